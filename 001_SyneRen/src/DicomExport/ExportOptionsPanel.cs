@@ -1,0 +1,48 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using Dialogs;
+using SyneRen;
+using SyneRen.Services;
+
+namespace DicomExport
+{
+    /// <summary>多檔匯出為資料夾的選項視窗。</summary>
+    internal sealed partial class ExportOptionsPanel : DialogBase
+    {
+        /// <summary>true = 全檢查；false = 僅目前序列。</summary>
+        public bool AllStudies => alx.IsChecked == true;
+        /// <summary>匯出時是否去識別化。</summary>
+        public bool Deidentify => amc.IsChecked == true;
+        /// <summary>去識別化時是否跳過疑似燒入標記的影像。</summary>
+        public bool SkipBurnedIn => amd.IsChecked == true;
+        /// <summary>是否附加產生 DICOMDIR 索引。</summary>
+        public bool MakeDicomDir => amb.IsChecked == true;
+        /// <summary>依目前選取回傳對應的匯出編碼設定。</summary>
+        public DicomExportSyntax Syntax
+        {
+            get
+            {
+                // Uncompressed is tested before LosslessJpeg, so if both were checked it wins;
+                // with neither checked the original encoding is kept.
+                if (alz.IsChecked == true) return DicomExportSyntax.Uncompressed;
+                if (ama.IsChecked == true) return DicomExportSyntax.LosslessJpeg;
+                return DicomExportSyntax.Original;
+            }
+        }
+        private static TextBlock CreateWrappedText(string a) => new TextBlock
+        {
+            Text = a,
+            TextWrapping = TextWrapping.Wrap
+        };
+        /// <summary>
+        /// No field here can hold an invalid value, so the dialog always accepts.
+        /// </summary>
+        protected override bool ValidateInput() => true;
+        /// <summary>
+        /// The burned-in skip option only matters while de-identifying, so it is enabled only then.
+        /// </summary>
+        private void OnDeidentifyChecked(object a, RoutedEventArgs b) => amd.IsEnabled = true;
+        private void OnDeidentifyUnchecked(object a, RoutedEventArgs b) => amd.IsEnabled = false;
+    }
+}

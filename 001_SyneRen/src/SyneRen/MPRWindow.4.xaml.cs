@@ -1,0 +1,687 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+
+namespace SyneRen
+{
+    using Dialogs;
+    using Imaging;
+    using Resources;
+
+    internal partial class MprWindow : Window
+    {
+        // Small lime crosshair with the voxel value under the pointer (ellipse tool only)
+        private void ShowPointerProbe(int pane, MouseEventArgs e)
+        {
+            Canvas handleCanvas = PaneHandleCanvases[pane];
+            if (activeTool != Tool.Ellipse || phase != MprPhase.Ready || isBusy || CurrentLabel == StringTable.GetString203()
+                || handleCanvas == null || overlayCanvases[pane] == null)
+            {
+                djg();
+                return;
+            }
+            // The crosshair lives on one pane's handle canvas. When the pointer moves to another
+            // pane, djg runs before the crosshair is reused here.
+            if (CrosshairHorizontal != null && VisualTreeHelper.GetParent(CrosshairHorizontal) != handleCanvas)
+            {
+                djg();
+            }
+
+            // The lines and label are built only when absent and then reused on every mouse move.
+            if (CrosshairHorizontal == null)
+            {
+                CrosshairHorizontal = new Line { Stroke = Brushes.Lime, StrokeThickness = 0.5, IsHitTestVisible = false };
+                CrosshairVertical = new Line { Stroke = Brushes.Lime, StrokeThickness = 0.5, IsHitTestVisible = false };
+                CrosshairLabel = new TextBlock
+                {
+                    Foreground = Brushes.Lime,
+                    FontSize = 13,
+                    FontWeight = FontWeights.SemiBold,
+                    IsHitTestVisible = false,
+                    Background = new SolidColorBrush(Color.FromArgb(160, 0, 0, 0)),
+                };
+                foreach (UIElement element in new UIElement[] { CrosshairHorizontal, CrosshairVertical, CrosshairLabel })
+                {
+                    // Z index 300 keeps the probe above the pane chrome. Because IsHitTestVisible
+                    // is false, clicks still reach the shapes underneath.
+                    Panel.SetZIndex(element, 300);
+                    handleCanvas.Children.Add(element);
+                }
+            }
+
+            Point pointer = e.GetPosition(handleCanvas);
+            CrosshairHorizontal.X1 = pointer.X - 10;
+            CrosshairHorizontal.Y1 = pointer.Y;
+            CrosshairHorizontal.X2 = pointer.X + 10;
+            CrosshairHorizontal.Y2 = pointer.Y;
+            CrosshairVertical.X1 = pointer.X;
+            CrosshairVertical.Y1 = pointer.Y - 10;
+            CrosshairVertical.X2 = pointer.X;
+            CrosshairVertical.Y2 = pointer.Y + 10;
+
+            Point overlayPoint = e.GetPosition(overlayCanvases[pane]);
+            string text = StringTable.lrk();
+            // The sample is only taken when the mapped point lies inside the voxel grid, from 0 to
+            // count - 1 on every axis. Otherwise the label keeps the default text.
+            if (TryMapScreenToVolume(pane, overlayPoint.X, overlayPoint.Y, out double vx, out double vy, out double vz)
+                && vx >= 0 && vy >= 0 && vz >= 0
+                && vx <= volume.VoxelCountX - 1 && vy <= volume.VoxelCountY - 1 && vz <= volume.VoxelCountZ - 1)
+            {
+                text = volume.SampleTrilinear(vx, vy, vz).ToString(StringTable.GetString173()) + StringTable.GetString182();
+            }
+            CrosshairLabel.Text = text;
+            Canvas.SetLeft(CrosshairLabel, pointer.X + 12);
+            Canvas.SetTop(CrosshairLabel, pointer.Y + 8);
+        }
+
+        private void RotateClockwise(object sender, RoutedEventArgs e)
+        {
+            PushUndoState();
+            // Adding 90 and wrapping keeps the angle within 0..359, so 270 + 90 becomes 0. The
+            // branch below catches a negative stored angle that % leaves negative.
+            PlaneBounds[ActivePaneIndex] = (PlaneBounds[ActivePaneIndex] + 90) % 360;
+            if (PlaneBounds[ActivePaneIndex] < 0)
+            {
+                PlaneBounds[ActivePaneIndex] += 360;
+            }
+            UpdatePaneTransform(ActivePaneIndex);
+            RefreshPaneLayout(ActivePaneIndex);
+            PostStatusText(Localizer.Choose(PaneNames[ActivePaneIndex] + StringTable.moa(), PaneNames[ActivePaneIndex] + StringTable.mob()));
+        }
+
+        private void RotateCounterClockwise(object sender, RoutedEventArgs e)
+        {
+            PushUndoState();
+            // Adding 270 turns by -90 without producing a negative value from a non-negative
+            // angle. For example, 0 becomes 270.
+            PlaneBounds[ActivePaneIndex] = (PlaneBounds[ActivePaneIndex] + 270) % 360;
+            if (PlaneBounds[ActivePaneIndex] < 0)
+            {
+                PlaneBounds[ActivePaneIndex] += 360;
+            }
+            UpdatePaneTransform(ActivePaneIndex);
+            RefreshPaneLayout(ActivePaneIndex);
+            PostStatusText(Localizer.Choose(PaneNames[ActivePaneIndex] + StringTable.moc(), PaneNames[ActivePaneIndex] + StringTable.mod()));
+        }
+
+        // Flips the active pane and mirrors the matching axis in the other panes
+        private void FlipSlice(bool horizontal)
+        {
+            int pane = ActivePaneIndex;
+            GetPlaneTransform(pane, out double ux, out double uy, out double uz, out double vx, out double vy, out double vz);
+            // Normalises the stored angle to 0..3 quarter turns, including negative angles,
+            // because C# % keeps the sign. For example, -90 gives Round(-1) % 4 = -1, then (-1 +
+            // 4) % 4 = 3.
+            int quarterTurns = ((int)Math.Round(PlaneBounds[pane] / 90) % 4 + 4) % 4;
+            // On an odd quarter turn the plane's first axis is drawn vertically. A horizontal flip
+            // then has to mirror the second axis, and a vertical flip the first.
+            bool useFirstAxis = horizontal ^ (quarterTurns % 2 == 1);
+            double ax = useFirstAxis ? ux : vx;
+            double ay = useFirstAxis ? uy : vy;
+            double az = useFirstAxis ? uz : vz;
+
+            for (int i = 0; i < 3; i++)
+            {
+                if (i == pane)
+                {
+                    if (horizontal)
+                    {
+                        PaneInteractive[i] = !PaneInteractive[i];
+                    }
+                    else
+                    {
+                        PaneVisible[i] = !PaneVisible[i];
+                    }
+                    // Mirroring reverses the rotation direction, so the angle becomes its
+                    // negative, kept within 0..359. For example, 90 becomes 270 and 0 stays 0.
+                    PlaneBounds[i] = (360 - PlaneBounds[i]) % 360;
+                }
+                else
+                {
+                    GetPlaneTransform(i, out double ox, out double oy, out double oz, out double px, out double py, out double pz);
+                    // A dot product of unit axes near ±1 means the two axes are parallel or
+                    // opposite, within about 2.6 degrees. The absolute value treats an opposite
+                    // axis as the same one.
+                    if (Math.Abs(ax * ox + ay * oy + az * oz) > 0.999)
+                    {
+                        PaneInteractive[i] = !PaneInteractive[i];
+                    }
+                    else if (Math.Abs(ax * px + ay * py + az * pz) > 0.999)
+                    {
+                        PaneVisible[i] = !PaneVisible[i];
+                    }
+                    else
+                    {
+                        // Panes with neither axis along the flipped direction keep their transform
+                        // and skip the refresh.
+                        continue;
+                    }
+                }
+                UpdatePaneTransform(i);
+                RefreshPaneLayout(i);
+            }
+        }
+
+        private void FlipHorizontal(object sender, RoutedEventArgs e)
+        {
+            PushUndoState();
+            FlipSlice(true);
+            PostStatusText(Localizer.Choose(PaneNames[ActivePaneIndex] + StringTable.moe(), PaneNames[ActivePaneIndex] + StringTable.mof()));
+        }
+
+        private void FlipVertical(object sender, RoutedEventArgs e)
+        {
+            PushUndoState();
+            FlipSlice(false);
+            PostStatusText(Localizer.Choose(PaneNames[ActivePaneIndex] + StringTable.mog(), PaneNames[ActivePaneIndex] + StringTable.moh()));
+        }
+
+        private void RestoreUndoState(object sender, RoutedEventArgs e)
+        {
+            // The current state is pushed first, so this restore can itself be undone. It is
+            // pushed even when the early return below is taken.
+            PushUndoState();
+            if (IsZooming && OverlayBorder != null)
+            {
+                OverlayBorder.Visibility = Visibility.Collapsed;
+            }
+            if (!IsZooming)
+            {
+                PostStatusText(Localizer.Choose(StringTable.moi(), StringTable.moj()));
+                return;
+            }
+
+            crosshairX = ViewportWidth;
+            crosshairY = del;
+            crosshairZ = PanX;
+            PaneOpacityY = PanY;
+            PaneOpacityZ = ZoomLevel;
+            PaneOpacityW = MinZoom;
+            SelectionBottom = MaxZoom;
+            SelectionWidth = RotationAngle;
+            SelectionHeight = ScaleX;
+            // IsSelecting is set before UpdateNormalizedOffsets so that the offsets are computed
+            // from the restored selection values.
+            IsSelecting = true;
+            UpdateNormalizedOffsets();
+            windowWidth = ScaleY;
+            windowLevel = OffsetX;
+            Axis0X = dev;
+            Axis0Y = CropX;
+            Axis0Z = CropY;
+            Axis1X = CropSize;
+            Axis1Y = SliceSpacingX;
+            Axis1Z = SliceSpacingY;
+            Axis2X = SliceSpacingZ;
+            Axis2Y = PixelSpacingX;
+            Axis2Z = PixelSpacingY;
+            // A saved crop is reapplied only when one was recorded. In every other case the
+            // volume's crop is cleared.
+            if (IsLayoutDirty && volume != null)
+            {
+                volume.SetCrop(LastPanX, LastPanY, LastZoom, LastRotation, WorldOriginX, WorldOriginY);
+            }
+            else
+            {
+                volume?.ResetCrop();
+            }
+
+            for (int i = 0; i < 3; i++)
+            {
+                PlaneCoords[i] = PaneCameraX[i];
+                PlaneScales[i] = PaneCameraY[i];
+                PlaneOffsets[i] = PaneCameraZ[i];
+                PaneZoom[i] = PaneCenterX[i];
+                PaneRotation[i] = PaneCenterY[i];
+                PaneSliceThickness[i] = PaneCenterZ[i];
+                PlaneBounds[i] = PaneSnapshotScale[i];
+                PaneInteractive[i] = PaneDirty[i];
+                PaneVisible[i] = PaneLocked[i];
+                PaneDistances[i] = PaneLastUpdate[i];
+            }
+
+            phase = MprPhase.Ready;
+            isBusy = false;
+            activeTool = Tool.Select;
+            ClearAllTransientOverlays();
+            // Annotations and overlay shapes are dropped in all three panes, because the restored
+            // camera no longer matches them.
+            for (int i = 0; i < 3; i++)
+            {
+                PaneAnnotations[i].Clear();
+                ClearSelection();
+                overlayCanvases[i]?.Children.Clear();
+            }
+            ApplyInteractionMode();
+            djd();
+            UpdateOverlayText();
+            for (int i = 0; i < 3; i++)
+            {
+                UpdatePaneTransform(i);
+                RefreshPaneLayout(i);
+            }
+            PostStatusText(Localizer.Choose(StringTable.mok(), StringTable.mol()));
+        }
+
+        private void ResetAll(object sender, RoutedEventArgs e)
+        {
+            PushUndoState();
+            Axis0X = 1; Axis0Y = 0; Axis0Z = 0;
+            Axis1X = 0; Axis1Y = 1; Axis1Z = 0;
+            Axis2X = 0; Axis2Y = 0; Axis2Z = 1;
+            // The crosshair moves to the centre of the voxel grid. For example, 512 voxels give
+            // index 255.5.
+            crosshairX = (volume.VoxelCountX - 1) / 2.0;
+            crosshairY = (volume.VoxelCountY - 1) / 2.0;
+            crosshairZ = (volume.VoxelCountZ - 1) / 2.0;
+            ResetSlicePositions();
+            ClearAllTransientOverlays();
+
+            for (int pane = 0; pane < 3; pane++)
+            {
+                SliceCleanup cleanup = new SliceCleanup();
+                PaneDistances[pane] = 0;
+                ScrollAccumulator = 0;
+                PaneAnnotations[pane].Clear();
+                ClearSelection();
+                PaneZoom[pane] = 1;
+                PaneRotation[pane] = 0;
+                PaneSliceThickness[pane] = 0;
+                PlaneBounds[pane] = 0;
+                PaneInteractive[pane] = false;
+                PaneVisible[pane] = false;
+                overlayCanvases[pane]?.Children.Clear();
+
+                // Keep the pane's own chrome, drop everything else from the handle canvas
+                cleanup.excludedElements = new HashSet<UIElement>();
+                if (PaneHorizontalLines[pane] != null) cleanup.excludedElements.Add(PaneHorizontalLines[pane]);
+                if (PaneVerticalLines[pane] != null) cleanup.excludedElements.Add(PaneVerticalLines[pane]);
+                if (PaneCenterDots[pane] != null) cleanup.excludedElements.Add(PaneCenterDots[pane]);
+                if (PaneTopLabels[pane] != null) cleanup.excludedElements.Add(PaneTopLabels[pane]);
+                if (PaneBottomLabels[pane] != null) cleanup.excludedElements.Add(PaneBottomLabels[pane]);
+                if (PaneLeftLabels[pane] != null) cleanup.excludedElements.Add(PaneLeftLabels[pane]);
+                if (PaneRightLabels[pane] != null) cleanup.excludedElements.Add(PaneRightLabels[pane]);
+                if (PaneSelectionRects[pane] != null) cleanup.excludedElements.Add(PaneSelectionRects[pane]);
+                for (int h = 0; h < 4; h++)
+                {
+                    if (PaneHandleDots[pane, h] != null) cleanup.excludedElements.Add(PaneHandleDots[pane, h]);
+                }
+                if (PaneCenterRings[pane] != null) cleanup.excludedElements.Add(PaneCenterRings[pane]);
+                if (PaneHorizontalHandles[pane] != null) cleanup.excludedElements.Add(PaneHorizontalHandles[pane]);
+                if (PaneVerticalHandles[pane] != null) cleanup.excludedElements.Add(PaneVerticalHandles[pane]);
+
+                // ToList takes a copy of the children first, because removing from Children while
+                // enumerating it would throw.
+                foreach (UIElement child in PaneHandleCanvases[pane].Children.Cast<UIElement>().Where(cleanup.IsNotExcluded).ToList())
+                {
+                    PaneHandleCanvases[pane].Children.Remove(child);
+                }
+            }
+
+            windowWidth = volume.DefaultWw;
+            windowLevel = volume.DefaultWl;
+            activeTool = Tool.Select;
+            PaneOpacityY = PaneOpacityZ = PaneOpacityW = 0.8;
+            PaneOpacityX = 0.8;
+            // isBusy stays true through the field-of-view setup, so pointer tools such as the
+            // probe and selection stay inactive.
+            isBusy = true;
+            for (int i = 0; i < 3; i++)
+            {
+                PaneMinValues[i] = 0;
+                PaneMaxValues[i] = 0;
+            }
+            SelectionLeft = SelectionTop = SelectionRight = 0;
+            IsSelecting = false;
+            IsZooming = false;
+            CenterVolumeIfNeeded();
+            volume?.ResetCrop();
+
+            // The axes and crosshair are set again after CenterVolumeIfNeeded and ResetCrop, so
+            // the final state is always the identity orientation at the grid centre.
+            Axis0X = 1; Axis0Y = 0; Axis0Z = 0;
+            Axis1X = 0; Axis1Y = 1; Axis1Z = 0;
+            Axis2X = 0; Axis2Y = 0; Axis2Z = 1;
+            crosshairX = (volume.VoxelCountX - 1) / 2.0;
+            crosshairY = (volume.VoxelCountY - 1) / 2.0;
+            crosshairZ = (volume.VoxelCountZ - 1) / 2.0;
+            for (int i = 0; i < 3; i++)
+            {
+                PlaneCoords[i] = crosshairX;
+                PlaneScales[i] = crosshairY;
+                PlaneOffsets[i] = crosshairZ;
+            }
+            djd();
+            UpdateFlipState();
+            BeginFovSetup();
+            // Background priority lets the pending layout pass run before the redraw.
+            Dispatcher.BeginInvoke(new Action(RefreshAndRedraw), DispatcherPriority.Background);
+            PostStatusText(Localizer.Choose(StringTable.mom(), StringTable.mon()));
+        }
+
+        private void ApplySoftTissueWindow(object sender, RoutedEventArgs e)
+        {
+            PushUndoState();
+            // Width 400 and level 40 show the range -160..240. Values outside it clip to black or
+            // white.
+            windowWidth = 400;
+            windowLevel = 40;
+            UpdateOverlayText();
+        }
+
+        private void ApplyBoneWindow(object sender, RoutedEventArgs e)
+        {
+            PushUndoState();
+            // Width 1500 and level 300 show the range -450..1050.
+            windowWidth = 1500;
+            windowLevel = 300;
+            UpdateOverlayText();
+        }
+
+        private void ApplyLungWindow(object sender, RoutedEventArgs e)
+        {
+            PushUndoState();
+            // Width 1500 and level -750 show the range -1500..0.
+            windowWidth = 1500;
+            windowLevel = -750;
+            UpdateOverlayText();
+        }
+
+        private void ToggleBoldLabel(object sender, RoutedEventArgs e)
+        {
+            ShowOverlays = !ShowOverlays;
+            if (HelpButton != null)
+            {
+                HelpButton.FontWeight = ShowOverlays ? FontWeights.Bold : FontWeights.Normal;
+            }
+            if (StatusText != null)
+            {
+                StatusText.Text = ShowOverlays ? StringTable.luy() : StringTable.lux();
+            }
+            for (int i = 0; i < 3; i++)
+            {
+                RefreshPaneLayout(i);
+            }
+            // The overlay change is forwarded to the other windows.
+            PushCropToWindows(true);
+            PostStatusText(ShowOverlays
+                ? Localizer.Choose(StringTable.moq(), StringTable.mor())
+                : Localizer.Choose(StringTable.moo(), StringTable.mop()));
+        }
+
+        private void ToggleHighlight(object sender, RoutedEventArgs e)
+        {
+            IsSyncEnabled = !IsSyncEnabled;
+            if (ConfirmButton != null)
+            {
+                ConfirmButton.FontWeight = IsSyncEnabled ? FontWeights.Bold : FontWeights.SemiBold;
+                ConfirmButton.Background = IsSyncEnabled
+                    ? new SolidColorBrush(Color.FromRgb(42, 77, 134))
+                    : new SolidColorBrush(Color.FromRgb(42, 42, 42));
+            }
+            PushCropToWindows(true);
+            PostStatusText(IsSyncEnabled
+                ? Localizer.Choose(StringTable.mou(), StringTable.mov())
+                : Localizer.Choose(StringTable.mos(), StringTable.mot()));
+        }
+
+        private void OpenColorPopup(object sender, RoutedEventArgs e)
+        {
+            if (ToolPopup != null)
+            {
+                ToolPopup.IsOpen = true;
+            }
+        }
+
+        private void PickColor(object sender, RoutedEventArgs e)
+        {
+            if (sender is Button button && button.Tag is string tag)
+            {
+                try
+                {
+                    // ConvertFromString throws on an unknown tag. The catch below keeps the colour
+                    // unchanged, and the popup still closes.
+                    Color color = (Color)ColorConverter.ConvertFromString(tag);
+                    OverlayColor = color;
+                    if (colorSwatch != null)
+                    {
+                        colorSwatch.Fill = new SolidColorBrush(color);
+                    }
+                }
+                catch
+                {
+                    // Unparsable color tag: keep the current color
+                }
+            }
+            if (ToolPopup != null)
+            {
+                ToolPopup.IsOpen = false;
+            }
+        }
+
+        private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // The opacity only changes when the item's content parses as a number.
+            if (LayoutComboBox?.SelectedItem is ComboBoxItem item && LineThicknessMenu.TryParseThickness(item.Content, out double thickness))
+            {
+                OverlayOpacity = thickness;
+            }
+        }
+
+        // Selects the nearest annotation of the current slice under the pointer
+        private bool TrySelectShape(int pane, MouseButtonEventArgs e)
+        {
+            if (activeTool != Tool.Select || phase != MprPhase.Ready || isBusy)
+            {
+                ClearSelection();
+                return false;
+            }
+            Canvas canvas = overlayCanvases[pane];
+            Border clipper = PaneClippers[pane];
+            if (canvas == null || clipper == null)
+            {
+                return false;
+            }
+
+            Point point = e.GetPosition(canvas);
+            // The tolerance is 7 on-screen pixels converted into canvas units, so hit testing
+            // feels the same at every zoom level.
+            double tolerance = HitTesting.ScaleToVisual(canvas, clipper, 7);
+            string sliceKey = FormatSliceIndex(pane);
+            Annotation nearest = null;
+            double nearestDistance = double.PositiveInfinity;
+            foreach (Annotation annotation in PaneAnnotations[pane])
+            {
+                // Only shapes drawn on the slice currently shown can be picked.
+                if (annotation.Caption != sliceKey)
+                {
+                    continue;
+                }
+                double distance = HitTesting.DistanceToElements(annotation.Elements, point, canvas);
+                if (distance < nearestDistance)
+                {
+                    nearestDistance = distance;
+                    nearest = annotation;
+                }
+            }
+            // A shape farther away than the tolerance counts as a miss, and the current selection
+            // is cleared.
+            if (nearest == null || nearestDistance > tolerance)
+            {
+                ClearSelection();
+                return false;
+            }
+
+            PanZoomState.Highlight(nearest.Elements);
+            dec = nearest;
+            AnnotationIndex = pane;
+            PostStatusText(Localizer.Choose(StringTable.mow(), StringTable.mox()));
+            Focus();
+            // Marking the event handled stops the click from also starting a new drawing or pan.
+            e.Handled = true;
+            return true;
+        }
+
+        private void ClearSelection()
+        {
+            PanZoomState.Restore();
+            dec = null;
+            AnnotationIndex = -1;
+        }
+
+        private void DeleteSelectedShape()
+        {
+            Annotation selected = dec;
+            int pane = AnnotationIndex;
+            // The guard handles a selection that is stale, for example after an undo replaced the
+            // pane's annotation list.
+            if (selected == null || pane < 0 || !PaneAnnotations[pane].Contains(selected))
+            {
+                ClearSelection();
+                return;
+            }
+            // The snapshot is taken before removal, so undo brings the shape back.
+            PushUndoState();
+            ClearSelection();
+            foreach (UIElement element in selected.Elements)
+            {
+                overlayCanvases[pane]?.Children.Remove(element);
+            }
+            PaneAnnotations[pane].Remove(selected);
+            PostStatusText(Localizer.Choose(StringTable.moy(), StringTable.moz()));
+        }
+
+        private void PushUndoState()
+        {
+            // No snapshot is taken while panning, which keeps a drag from filling the undo stack.
+            // None is taken without a loaded volume either.
+            if (IsPanning || volume == null)
+            {
+                return;
+            }
+            MprStateRestorer restorer = new MprStateRestorer
+            {
+                window = this,
+                phase = this.phase,
+                savedAutoFit = isBusy,
+                savedScale = PaneOpacityY,
+                savedOffsetX = PaneOpacityZ,
+                savedOffsetY = PaneOpacityW,
+                savedZoomLevel = SelectionBottom,
+                savedRotation = SelectionWidth,
+                savedSliceSpacing = SelectionHeight,
+                savedCenter = crosshairX,
+                savedWidth = crosshairY,
+                savedLevel = crosshairZ,
+                savedZoom = (double[])PlaneCoords.Clone(),
+                savedPanX = (double[])PlaneScales.Clone(),
+                savedPanY = (double[])PlaneOffsets.Clone(),
+                savedAngles = (double[])PaneZoom.Clone(),
+                savedSlab = (double[])PaneRotation.Clone(),
+                savedWindowCenter = (double[])PaneSliceThickness.Clone(),
+                savedWindowWidth = (double[])PlaneBounds.Clone(),
+                savedFlipped = (bool[])PaneInteractive.Clone(),
+                savedInverted = (bool[])PaneVisible.Clone(),
+                savedThickness = (double[])PaneDistances.Clone(),
+                savedCropLeft = Axis0X,
+                savedCropTop = Axis0Y,
+                savedCropRight = Axis0Z,
+                savedCropBottom = Axis1X,
+                savedRotationAngle = Axis1Y,
+                savedMipThickness = Axis1Z,
+                savedMipOffset = Axis2X,
+                savedBlendFactor = Axis2Y,
+                savedOpacity = Axis2Z,
+                savedRenderX = windowWidth,
+                savedRenderY = windowLevel,
+                hasCameraState = volume.CropEnabled,
+                cameraX = volume.CropMinX,
+                cameraY = volume.CropMaxX,
+                cameraZ = volume.CropMinY,
+                cameraPitch = volume.CropMaxY,
+                cameraYaw = volume.CropMinZ,
+                cameraDistance = volume.CropMaxZ,
+                savedAnnotations = new List<Annotation>[]
+                {
+                    PaneAnnotations[0].ToList(),
+                    PaneAnnotations[1].ToList(),
+                    PaneAnnotations[2].ToList(),
+                },
+            };
+            // The restore delegate is stored, and calling it later reapplies this snapshot.
+            Settings.Push(restorer.RestoreState);
+        }
+
+        // Saves a screenshot of one pane, or of all panes stitched together when pane < 0
+        private void ExportSlice(int pane)
+        {
+            try
+            {
+                string[] paneNames = { StringTable.mpa(), StringTable.mpb(), StringTable.mpc() };
+                BitmapSource image;
+                string name;
+                if (pane < 0)
+                {
+                    List<BitmapSource> captures = new List<BitmapSource>();
+                    for (int i = 0; i < 3; i++)
+                    {
+                        Border clipper = PaneClippers[i];
+                        // Panes narrower than 2 pixels count as collapsed and are left out of the
+                        // stitched image.
+                        if (clipper == null || clipper.ActualWidth < 2)
+                        {
+                            continue;
+                        }
+                        BitmapSource capture = ScreenshotCapture.CaptureElement(clipper);
+                        if (capture != null)
+                        {
+                            captures.Add(capture);
+                        }
+                    }
+                    // With every pane skipped, the capture list is empty, and the image == null
+                    // check below reports the failure.
+                    image = ScreenshotCapture.StitchImages(captures);
+                    name = StringTable.ltk();
+                }
+                else
+                {
+                    // Pane numbers above 2 are rejected here. Any negative number takes the
+                    // stitched branch above.
+                    if (pane > 2 || PaneClippers[pane] == null)
+                    {
+                        PostStatusText(Localizer.Choose(
+                            $"{StringTable.ltl()}{pane + 1}{StringTable.mpd()}",
+                            $"{StringTable.ltl()}{pane + 1}{StringTable.mpe()}"));
+                        return;
+                    }
+                    image = ScreenshotCapture.CaptureElement(PaneClippers[pane]);
+                    name = paneNames[pane];
+                }
+
+                if (image == null)
+                {
+                    PostStatusText(Localizer.Choose(StringTable.lts(), StringTable.mpf()));
+                    return;
+                }
+
+                string path = ScreenshotCapture.SaveScreenshot(image, name);
+                PostStatusText(Localizer.Choose(
+                    $"{StringTable.lty()}{name}{StringTable.GetString323()}{image.PixelWidth}{StringTable.lqx()}{image.PixelHeight}{StringTable.GetString228()}{path}",
+                    $"{StringTable.ltz()}{name}{StringTable.GetString323()}{image.PixelWidth}{StringTable.lqx()}{image.PixelHeight}{StringTable.GetString228()}{path}"));
+            }
+            catch (Exception ex)
+            {
+                // Any capture or save failure is shown in the status bar with the exception
+                // message rather than passed up to the caller.
+                PostStatusText(Localizer.Choose(StringTable.luc(), StringTable.lud()) + ex.Message);
+            }
+        }
+    }
+}

@@ -1,0 +1,589 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using Dialogs;
+using Imaging;
+using Resources;
+
+namespace SyneRen
+{
+    internal partial class MainWindow : Window
+    {
+        private const double LabelScale = 0.7;
+        private int ClickStep;
+        private Polyline FreehandStroke;
+        private ViewState StrokeViewport;
+        private bool IsClosedStroke;
+        private const string KeyImageLabel = "★ Key image";
+        private const string KeyBundleTag = "CynoVel.KeyBundle";
+        private Point? PressPoint;
+        private StudyViewModel ActiveBundle;
+        private const double HandleRadius = 3d;
+        private LengthGrab LengthGrab2;
+        private Annotation PendingOverlay;
+        private ViewState HoverViewport;
+        private UIElement grabbedElement;
+        private Point StartPoint;
+        private Point LastPoint;
+        private Point ReferencePoint;
+        private double PanOffsetX;
+        private double PanOffsetY;
+        private Action PendingAction;
+        private int PendingCount;
+        private Point firstAnchor;
+        private Point firstDataPoint;
+        private Point secondAnchor;
+        private Point secondDataPoint;
+        private bool IsDragging;
+        private bool IsPanning;
+        private bool IsZooming;
+        private int ZoomStep;
+        private Point ZoomCenter;
+        private Point ZoomAnchor;
+        private Point WindowLevelStart;
+        private Point WindowLevelCurrent;
+        private Point RotateAnchor;
+        private Point RotateCurrent;
+        private Point CropStart;
+        private Point CropEnd;
+        private double CropRatio;
+        private ReportWindow reportWindow;
+        private string ReportPath;
+        private StudyViewModel reportStudy;
+        private DispatcherTimer AutoPlayTimer;
+        private string SeriesLabel;
+        private int FrameCount;
+        private int CurrentFrame;
+        private SettingsWindow2 ProgressModelField;
+        private string pendingFolder;
+        private const string SpineKeyword = "spine";
+        private int SliceCount;
+        private Point startViewPoint;
+        private Point endViewPoint;
+        private Point startImagePoint;
+        private Point endImagePoint;
+        private Point secondStartViewPoint;
+        private Point secondEndViewPoint;
+        private Point secondStartImagePoint;
+        private Point secondEndImagePoint;
+        private Annotation HoverMeasure;
+        private int MeasureIndex;
+        private Point toolStartViewPoint;
+        private Point toolEndViewPoint;
+        private Point primaryStart;
+        private Point primaryEnd;
+        private Point secondToolStartViewPoint;
+        private Point secondToolEndViewPoint;
+        private Point secondToolStartImagePoint;
+        private Point secondToolEndImagePoint;
+        private double primaryLength;
+        private double secondToolLength;
+        private Point markerViewPoint;
+        private Point anchorStart;
+        private Point confirmViewPoint;
+        private Point anchorEnd;
+        private Point labelAnchor;
+        private Point labelTarget;
+        private bool IsRegistering;
+        private DragState DragStateField;
+        private LoadingProfile loadingProfile;
+        private DispatcherTimer RefreshTimer;
+        private bool IsLoading;
+        private bool IsPlaying;
+        private int PlaybackIndex;
+        private MediaElement VideoPlayer;
+        private Border VideoBorder;
+        private CancellationTokenSource LoadCancellation;
+        private int selectedIndex;
+        private bool IsSelecting;
+        private Tool activeTool;
+        private bool IsCalibrated;
+        private double[] ScaleFactors;
+        private RegPhase RegistrationPhaseField;
+        private DicomSeries FixedSeries;
+        private DicomSeries MovingSeries;
+        private BitmapSource FixedImage;
+        private BitmapSource MovingImage;
+        private bool IsOverlayVisible;
+        private int OverlayAlpha;
+        private int OverlayIndex;
+        private double OverlayScale;
+        private double OverlayOffset;
+        private bool IsLocked;
+        private Point? LockedPoint;
+        private Point? LockedOrigin;
+        private const int MaxPoints = 5;
+        private bool IsLabelShown;
+        private Point? LabelPoint;
+        private DicomSeries PrimarySeries;
+        private DicomSeries SecondarySeries;
+        private int SeriesCount;
+        private int SeriesIndex;
+        private bool IsBusy;
+        private bool IsCancelled;
+        private const double ThumbnailSize = 22d;
+        private const double ThumbnailGap = 10d;
+        private new const double MaxWidth = 1000d;
+        private new const double MaxHeight = 700d;
+        private long ElapsedTicks;
+        private CancellationTokenSource SearchCancellation;
+        private PacsSearchWindow PacsSearch;
+        private bool IsSearchOpen;
+        private string StudyUid;
+        private bool IsStudyLoaded;
+        private bool IsSeriesLoaded;
+        private DragMode dragMode;
+        private bool IsMeasuring;
+        private Point MeasureStart;
+        private ViewState MeasureViewport;
+        private Point MeasureEnd;
+        private bool IsMeasureClosed;
+        private ViewState MeasureOverlayField;
+        private const double PointRadius = 4d;
+        private long LastClickTicks;
+        private bool IsPointerDown;
+        private Ellipse PointMarker;
+        private Line measureLine;
+        private TextBlock previewLabel;
+        private Line SecondLineMarker;
+        private TextBlock SecondLineLabel;
+        private TextBlock ThirdLabel;
+        private Line crosshairHorizontal;
+        private Line crosshairVertical;
+        private Point? AnchorPoint;
+        private long AnchorTicks;
+        private ViewState AnchorViewport;
+        private double AnchorScale;
+        private TextBlock AnchorLabel;
+        private Point AnchorOffset;
+        private double AnchorAngle;
+        private double AnchorLength;
+        private int AnchorIndex;
+
+        private void OnAboutClick(object sender, MouseButtonEventArgs e)
+        {
+            new AboutWindow { Owner = this }.ShowDialog();
+            e.Handled = true;
+        }
+
+        // -------- Measure (distance) tool --------
+
+        private void ResetClickState() => ClickStep = 0;
+
+        private void RemoveMeasurePreview(ViewState d)
+        {
+            if (measureLine != null)
+            {
+                // Removal errors are ignored and the field is still cleared, so a reset never
+                // throws.
+                try { d.canvas.Children.Remove(measureLine); } catch { }
+                measureLine = null;
+            }
+            if (previewLabel != null)
+            {
+                try { d.canvas.Children.Remove(previewLabel); } catch { }
+                previewLabel = null;
+            }
+            // Clearing dragStart and the click step puts the tool back to waiting for its first
+            // click.
+            d.dragStart = null;
+            ResetClickState();
+        }
+
+        private void OnMeasureClick(ViewState d, MouseButtonEventArgs e)
+        {
+            // Right-click clears
+            if (e.ChangedButton == MouseButton.Right)
+            {
+                RemoveMeasurePreview(d);
+                statusText.Text = Localizer.Choose(StringTable.GetString142(), StringTable.GetString143());
+                return;
+            }
+            if (e.ChangedButton != MouseButton.Left) return;
+
+            var pos = e.GetPosition(d.canvas);
+            // A click that cannot be mapped to the image is refused and the click step stays the
+            // same.
+            if (!TryImageToViewport(d, pos.X, pos.Y, out double ix, out double iy))
+            {
+                statusText.Text = Localizer.Choose(StringTable.GetString144(), StringTable.GetString145());
+                return;
+            }
+            var imgPt = new Point(ix, iy);
+
+            if (ClickStep == 0)
+            {
+                d.dragStart = pos;
+                d.lastPoint = imgPt;
+                ShowPreview(d, pos);
+                ClickStep = 1;
+                statusText.Text = Localizer.Choose(StringTable.GetString146(), StringTable.GetString147());
+                return;
+            }
+            // The second click needs the stored first point. If it is missing, the click does
+            // nothing and the tool stays at step 1.
+            if (ClickStep == 1 && d.dragStart.HasValue)
+            {
+                var p1 = d.dragStart.Value;
+                var p1Img = d.lastPoint;
+                // The preview is cleared before the final dimension is drawn, so the dimension
+                // does not sit under the preview line.
+                ClearPreview(d);
+
+                double mmDist = DrawDimension(d, p1, pos, p1Img, imgPt,
+                    Localizer.Choose(StringTable.GetString148(), StringTable.GetString149()));
+                Annotation annotation = d.selectedAnnotation;
+
+                // The label value is the measured distance times LabelScale (0.7). A 50 mm
+                // distance is shown as 35.
+                double shapeSize = mmDist * LabelScale;
+                TryImageToCanvas(d, imgPt.X, imgPt.Y, out double textX, out double textY);
+                var labelFg = CreateColorBrush();
+                string labelString = $"{StringTable.GetString150()}{FormatMeasurement(shapeSize, d.hasFocus)}{StringTable.GetString151()}{LabelScale.ToString(StringTable.GetString152())}{StringTable.GetString153()}";
+                var labelText = new TextBlock
+                {
+                    Text = labelString,
+                    Foreground = labelFg,
+                    FontSize = 14,
+                    FontWeight = FontWeights.Bold,
+                    Background = new SolidColorBrush(Color.FromArgb(160, 0, 0, 0)),
+                    Padding = new Thickness(4, 2, 4, 2),
+                    IsHitTestVisible = true,
+                    Cursor = Cursors.Hand,
+                };
+                PositionLabelOnLine(d, labelText, p1, pos, 26d);
+                // The label is registered only when DrawDimension left a selected annotation.
+                // Otherwise it is not attached to an annotation.
+                if (annotation != null) RegisterOverlayElement(d, annotation, labelText);
+
+                ResetClickState();
+                SelectToolWithStatus(labelString);
+            }
+        }
+
+        // -------- Freehand tool --------
+
+        private void BeginFreehand(ViewState d, Point start, bool closed = false)
+        {
+            ClearFreehand();
+            FitCanvasToViewport(d);
+            IsClosedStroke = closed;
+            FreehandStroke = new Polyline
+            {
+                Stroke = CreateColorBrush(),
+                StrokeThickness = Math.Max(0.5, lineThickness) / GetCurrentScale(),
+                StrokeLineJoin = PenLineJoin.Round,
+                StrokeStartLineCap = PenLineCap.Round,
+                StrokeEndLineCap = PenLineCap.Round,
+                Fill = closed ? null : new SolidColorBrush(Color.FromArgb(30, accentColor.R, accentColor.G, accentColor.B)),
+                IsHitTestVisible = false,
+            };
+            FreehandStroke.Points.Add(start);
+            d.canvas.Children.Add(FreehandStroke);
+            // The viewport is kept so ClearFreehand can remove the stroke from the same canvas
+            // later.
+            StrokeViewport = d;
+            dragMode = DragMode.Freehand;
+            MeasureViewport = d;
+            statusText.Text = closed
+                ? Localizer.Choose(StringTable.GetString156(), StringTable.GetString157())
+                : Localizer.Choose(StringTable.GetString154(), StringTable.GetString155());
+        }
+
+        /// <summary>Follow the cursor while drawing the stroke.</summary>
+        private void AddFreehandPoint(Point pos)
+        {
+            if (FreehandStroke == null) return;
+            var pc = FreehandStroke.Points;
+            // BeginFreehand always adds the start point, so the collection has at least one point
+            // here.
+            var last = pc[pc.Count - 1];
+            double dx = pos.X - last.X, dy = pos.Y - last.Y;
+            // The minimum spacing is 1.5 divided by the zoom, with the zoom floored at 0.05. At
+            // zoom 2 a point needs to be at least 0.75 units from the last one. At zoom 0.05 or
+            // below the spacing is 30.
+            double minDist = 1.5 / Math.Max(0.05, StrokeViewport?.zoom ?? 1);
+            // Distances are compared squared, which skips the square root. A point closer than the
+            // minimum spacing is dropped.
+            if (dx * dx + dy * dy >= minDist * minDist) pc.Add(pos);
+        }
+
+        private void ClearFreehand()
+        {
+            if (FreehandStroke != null && StrokeViewport != null)
+            {
+                // Removal errors are ignored so the fields below are always reset.
+                try { StrokeViewport.canvas.Children.Remove(FreehandStroke); } catch { }
+            }
+            FreehandStroke = null;
+            StrokeViewport = null;
+        }
+
+        private void FinishFreehand(ViewState d)
+        {
+            // The stroke is kept in a local before ClearFreehand sets the field to null and takes
+            // the preview off the canvas.
+            var poly = FreehandStroke;
+            ClearFreehand();
+            if (poly == null) return;
+            var list = System.Linq.Enumerable.ToList(poly.Points);
+            if (IsClosedStroke)
+            {
+                // The closed mode needs at least 2 points to make a line.
+                if (list.Count < 2) { statusText.Text = Localizer.Choose(StringTable.GetString158(), StringTable.GetString159()); return; }
+                AddClosedPolylineMeasure(d, list);
+                return;
+            }
+            // These run before the count check. The list holds at least the start point, so Min
+            // and Max have input.
+            double minX = System.Linq.Enumerable.Min(list, pt => pt.X),
+                   maxX = System.Linq.Enumerable.Max(list, pt => pt.X),
+                   minY = System.Linq.Enumerable.Min(list, pt => pt.Y),
+                   maxY = System.Linq.Enumerable.Max(list, pt => pt.Y);
+            // An open stroke needs at least 3 points and a bounding box of at least 4 units on one
+            // side or the other, so a tiny scribble is refused.
+            if (list.Count < 3 || (maxX - minX < 4.0 && maxY - minY < 4.0)) { statusText.Text = Localizer.Choose(StringTable.GetString160(), StringTable.GetString161()); return; }
+            try { AddAreaMeasure(d, list); }
+            catch (Exception ex) { statusText.Text = Localizer.Choose(StringTable.GetString162(), StringTable.GetString163()) + ex.Message; }
+        }
+
+        /// <summary>Open polyline without an area annotation.</summary>
+        private void AddClosedPolylineMeasure(ViewState d, List<Point> list)
+        {
+            PushUndoMeasurement(d);
+            FitCanvasToViewport(d);
+            // The polyline is not closed back to its start point and no statistics are computed
+            // for it.
+            var line = new Polyline { Points = new PointCollection(list) };
+            line.Stroke = CreateColorBrush(); line.StrokeThickness = Math.Max(0.5, lineThickness) / GetCurrentScale();
+            line.StrokeLineJoin = PenLineJoin.Round; line.StrokeStartLineCap = PenLineCap.Round; line.StrokeEndLineCap = PenLineCap.Round;
+            line.IsHitTestVisible = true; line.Cursor = Cursors.Hand;
+            var annotation = new Annotation
+            {
+                comment = StringTable.GetString164(),
+                color = accentColor,
+                opacity = Math.Max(0.5, lineThickness),
+            };
+            annotation.visuals.Add(line);
+            AttachItem(d, annotation);
+            statusText.Text = Localizer.Choose(StringTable.GetString165(), StringTable.GetString166());
+        }
+
+        /// <summary>Closes the ROI and reports mean / min / max / area.</summary>
+        private void AddAreaMeasure(ViewState d, List<Point> list)
+        {
+            PushUndoMeasurement(d);
+            FitCanvasToViewport(d);
+            var brush = CreateColorBrush();
+            // The first point is added again at the end to close the outline. The list passed to
+            // the statistics has no repeated point.
+            var line = new Polyline { Points = new PointCollection(list) { list[0] } }; // close back to the start point
+            line.Stroke = brush;
+            line.StrokeThickness = Math.Max(0.5, lineThickness) / GetCurrentScale();
+            line.Fill = new SolidColorBrush(Color.FromArgb(40, accentColor.R, accentColor.G, accentColor.B));
+            line.IsHitTestVisible = true; line.Cursor = Cursors.Hand;
+
+            if (!string.IsNullOrEmpty(d.filePath))
+            {
+                // Pixel spacing from the file replaces the view's scale only when both values are
+                // positive. Otherwise the existing scale and focus flag stay as they are.
+                var (sx, sy, ok) = PixelSpacingReader.ReadPixelSpacing(d.filePath);
+                if (ok && sx > 0 && sy > 0) { d.scaleX = sx; d.scaleY = sy; d.hasFocus = true; }
+            }
+
+            var pts = new List<(double, double)>();
+            foreach (var pt in list)
+            {
+                // Points that fail the conversion are left out, so the polygon can end up with
+                // fewer than 3 vertices even when the stroke had more.
+                if (TryImageToViewport(d, pt.X, pt.Y, out double ix, out double iy))
+                    pts.Add((ix, iy));
+            }
+            string path = d.filePath;
+            // With no file path on the view, the current image of the series is used. The index is
+            // clamped into the series range.
+            if (string.IsNullOrEmpty(path) && d.series != null && d.series.Count > 0)
+                path = d.series.Instances[Math.Clamp(d.imageIndex, 0, d.series.Count - 1)].FilePath;
+
+            string info;
+            string status;
+            if (pts.Count < 3)
+            {
+                info = StringTable.GetString167();
+                status = Localizer.Choose(StringTable.GetString168(), StringTable.GetString169());
+            }
+            else
+            {
+                RoiStatistics.RoiResult? measurement = RoiStatistics.MeasurePolygon(path ?? StringTable.GetString15(), pts,
+                    d.scaleX, d.scaleY, d.hasFocus, Math.Max(0, d.trackIndex));
+
+                string areaText;
+                if (measurement is RoiStatistics.RoiResult area)
+                {
+                    // An area not in mm² is shown as it is. An area in mm² is shown in mm² below
+                    // 100 and otherwise divided by 100 for the larger unit.
+                    areaText = !area.AreaIsMm2
+                        ? $"{StringTable.GetString170()}{area.Area.ToString(StringTable.GetString171())}{StringTable.GetString172()}"
+                        : (area.Area < 100
+                            ? $"{StringTable.GetString170()}{area.Area.ToString(StringTable.GetString173())}{StringTable.GetString174()}"
+                            : $"{StringTable.GetString170()}{(area.Area / 100).ToString(StringTable.GetString175())}{StringTable.GetString176()}");
+                }
+                else
+                {
+                    areaText = StringTable.GetString177();
+                }
+
+                // The mean, spread, maximum and minimum are shown only when at least one pixel was
+                // counted. Otherwise only the area is shown, with any debug text added to the
+                // status.
+                if (measurement is RoiStatistics.RoiResult sv && sv.Count > 0)
+                {
+                    string unit = sv.IsHu ? StringTable.GetString182() : StringTable.GetString15();
+                    info = $"{StringTable.GetString183()}{sv.Mean.ToString(StringTable.GetString173())}{unit}" +
+                           $"{StringTable.GetString184()}{sv.StdDev.ToString(StringTable.GetString173())}" +
+                           $"{StringTable.GetString185()}{sv.Max.ToString(StringTable.GetString171())}" +
+                           $"{StringTable.GetString186()}{sv.Min.ToString(StringTable.GetString171())}" +
+                           $"{StringTable.GetString130()}{areaText}";
+                    status = Localizer.Choose(
+                        $"{StringTable.GetString187()}{sv.Count}{StringTable.GetString153()}",
+                        $"{StringTable.GetString188()}{sv.Count}{StringTable.GetString153()}");
+                }
+                else
+                {
+                    info = StringTable.GetString178() + areaText;
+                    string debug = measurement?.Debug;
+                    status = Localizer.Choose(StringTable.GetString179(), StringTable.GetString180())
+                             + (!string.IsNullOrEmpty(debug) ? StringTable.GetString181() + debug : StringTable.GetString15());
+                }
+            }
+
+            double maxX = System.Linq.Enumerable.Max(list, pt => pt.X);
+            double minY = System.Linq.Enumerable.Min(list, pt => pt.Y);
+
+            var labelText = new TextBlock
+            {
+                Text = info,
+                Foreground = brush,
+                FontSize = 14,
+                FontWeight = FontWeights.Bold,
+                IsHitTestVisible = true,
+                Cursor = Cursors.Hand,
+            };
+            // The label starts 4 units to the right of the outline's top-right corner, then
+            // PositionLabelForShape places it.
+            Canvas.SetLeft(labelText, maxX + 4d);
+            Canvas.SetTop(labelText, minY);
+            PositionLabelForShape(d, labelText, line);
+
+            var annotation = new Annotation
+            {
+                comment = StringTable.GetString189(),
+                color = accentColor,
+                opacity = Math.Max(0.5, lineThickness),
+            };
+            annotation.visuals.Add(line);
+            annotation.visuals.Add(labelText);
+            AttachItem(d, annotation);
+
+            statusText.Text = status;
+        }
+
+        // -------- Key images --------
+
+        private static bool IsSameKeyImage(KeyImage2 key, DicomSeries series, int imageIndex, int frameIndex)
+        {
+            // Series are compared by reference, so an equal series held in a different object does
+            // not match.
+            return ReferenceEquals(key.Series, series) && key.ImageIndex == imageIndex && key.FrameIndex == frameIndex;
+        }
+
+        private static int GetFrameIndex(ViewState d)
+        {
+            // Single-frame images always use frame 0, so the bookmark comparison does not depend
+            // on the value of trackIndex.
+            if (!d.IsMultiFrame) return 0;
+            return d.trackIndex;
+        }
+
+        private DicomSeries CreateKeySeries(StudyViewModel study)
+        {
+            // Drops every cached series that belongs to this study before the new key series is
+            // built, so the study keeps at most one key series in the cache.
+            foreach (var old in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(seriesCache, kvp => ReferenceEquals(kvp.Value.Study, study)), kvp => kvp.Key)))
+                seriesCache.Remove(old);
+            // Modality, folder, dates and patient come from the first key image's series. The
+            // first entry must exist, so an empty KeyImages list throws here.
+            var first = study.KeyImages[0].Series;
+            var keySeries = new DicomSeries
+            {
+                SeriesInstanceUid = StringTable.GetString190() + StudyKey(study),
+                Modality = first.Modality,
+                Description = StringTable.GetString191(),
+                SeriesNumber = StringTable.GetString15(),
+                FolderPath = first.FolderPath,
+                StudyDate = first.StudyDate,
+                SeriesDate = first.SeriesDate,
+                PatientId = first.PatientId,
+                StudyTime = first.StudyTime
+            };
+            var keyMeta = new CachedSeries { Study = study };
+            foreach (var row in study.KeyImages)
+            {
+                // Bookmarks whose image index is outside the series are skipped. The instance list
+                // and keyMeta.Series are filled in the same step, so their positions stay paired.
+                if (row.ImageIndex >= 0 && row.ImageIndex < row.Series.Instances.Count)
+                {
+                    keySeries.Instances.Add(row.Series.Instances[row.ImageIndex]);
+                    keyMeta.Series.Add(row);
+                }
+            }
+            seriesCache[keySeries] = keyMeta;
+            return keySeries;
+        }
+
+        private bool HasKeyImages(ViewState d)
+        {
+            if (d.series == null) return false;
+            // A series found in seriesCache is a key series built from bookmarks, so every image
+            // in it counts as a key image.
+            if (seriesCache.ContainsKey(d.series)) return true;
+            var study = FindStudyForKey(d.series);
+            if (study == null) return false;
+            int fi = GetFrameIndex(d);
+            return study.KeyImages.Any(row => IsSameKeyImage(row, d.series, d.imageIndex, fi));
+        }
+
+        private void OnAnalyzeClick(object sender, RoutedEventArgs e)
+        {
+            RunAnalysisAsync(GetCurrentCell());
+        }
+
+        private static int CompareKeyImages(StudyViewModel study, KeyImage2 key)
+        {
+            // Sort key for a key image: series position × 10,000,000 + image index × 100 + frame
+            // index capped at 99. Example: series 2, image 15, frame 3 gives 20,001,503. A series
+            // not found in the study counts as position 0, and every frame from 99 up shares one
+            // slot.
+            return Math.Max(0, study.Series.IndexOf(key.Series)) * 10000000 + key.ImageIndex * 100 + Math.Min(99, key.FrameIndex);
+        }
+
+        private static void InsertKeyImageSorted(StudyViewModel study, KeyImage2 key)
+        {
+            int order = CompareKeyImages(study, key);
+            int index = 0;
+            // The loop steps past entries whose key is equal to the new one, so equal keys keep
+            // their insertion order and the new entry goes after them.
+            while (index < study.KeyImages.Count && CompareKeyImages(study, study.KeyImages[index]) <= order)
+                index++;
+            study.KeyImages.Insert(index, key);
+        }
+    }
+}
