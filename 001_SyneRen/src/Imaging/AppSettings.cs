@@ -21,6 +21,15 @@ internal sealed class AppSettings
     public int SettingsVersion { get; set; } = CurrentSettingsVersion;
     public int PollSeconds { get; set; } = 20;
 
+    /// <summary>The application's data folder name (under ApplicationData / LocalApplicationData).</summary>
+    public static string AppFolder => StringTable.GetString126();
+
+    /// <summary>Folder, under <see cref="AppFolder"/>, that holds one profile folder per user.</summary>
+    public const string UsersFolderName = "Users";
+
+    /// <summary>File name of the per-user <see cref="Settings"/>.</summary>
+    public const string SessionSettingsFileName = "session-settings.json";
+
     static string FilePath => Path.Combine(Environment.GetFolderPath(
         Environment.SpecialFolder.ApplicationData), StringTable.GetString126(), StringTable.pfc());
 

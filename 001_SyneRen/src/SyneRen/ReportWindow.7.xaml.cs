@@ -50,5 +50,13 @@ namespace Dialogs
         /// The Korean argument is never read. Every caller gets the English text.
         /// </summary>
         public static string Choose(string ko, string en) => en;
+
+        // Stand-ins for the hidden texts (Dialogs/DicomExporter.cs): the key, the invariant number,
+        // and the key joined with its values.
+        public static string GetString(string key) => key;
+
+        public static string FormatCount(int count) => count.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+        public static string FormatDatasetValue(string key, string a, string b) => string.Join(" ", key, a, b);
     }
 }

@@ -1,0 +1,43 @@
+using Dialogs;
+using Resources;
+using Xunit;
+
+namespace SyneRen.Tests;
+
+/// <summary>The licence checks refuse whatever this repository holds: no record, bad serials, unsigned leases.</summary>
+public class LicenseTests
+{
+    [Fact]
+    public void GateAndValidationRefuseWhenNoLicenceIsStored()
+    {
+        Assert.False(LicenseGate.IsLicensed(out var gateReason));
+        Assert.NotEmpty(gateReason);
+        Assert.False(LicenseManager2.ValidateLicense(out _));
+        Assert.False(LicenseManager2.VerifyLease(out _));
+    }
+
+    [Theory]
+    [InlineData("ABC")]
+    [InlineData("XX-1234-5678-9ABC-DEF0")]
+    [InlineData("")]
+    public void MalformedSerialIsRejected(string serial)
+    {
+        Assert.False(LicenseManager2.NormalizeSerial(serial, out _, out var reason));
+        Assert.NotEmpty(reason);
+        Assert.False(LicenseManager2.Activate(serial, out _));
+    }
+
+    [Fact]
+    public void WellFormedLeaseWithForgedSignatureIsRefused()
+    {
+        string serial = LicenseManager2.SerialPrefix + "-1234-5678-9ABC-DEF0";
+        string machine = LicenseManager2.GetMachineFingerprint();
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        string message = string.Join("|", StringTable.opr(), StringTable.ops(), "nonce", serial, machine,
+            StringTable.oev(), "", (now + 86_400_000).ToString(), now.ToString());
+        string forged = Convert.ToBase64String(new byte[64]);
+
+        Assert.False(LicenseService.TryValidateLease(message, forged, serial, machine, out _, out _));
+        Assert.False(LicenseService.TryReadLeaseExpiry(message, forged, serial, machine, out _));
+    }
+}
