@@ -1,11 +1,13 @@
 using Dialogs;
+using Resources;
 using Xunit;
 
 namespace SyneRen.Tests;
 
 /// <summary>
-/// The WPF-free rules the echo calculations rest on: reading a measured value and the ratio
-/// helper. (Filling a FlowDocument needs WPF, which does not run here.)
+/// The WPF-free rules the echo calculations rest on: reading a measured value, the ratio helper
+/// and finding the columns of a calculated table. (The Teichholz and Simpson results are written
+/// into a FlowDocument by ExtractReport, which needs WPF and does not run here.)
 /// </summary>
 public class EchoReportParserTests
 {
@@ -30,5 +32,27 @@ public class EchoReportParserTests
         Assert.Equal(1.5, EchoReportParser.Divide(EchoReportParser.ParseNumber("30 mm"), EchoReportParser.ParseNumber("20")));
         Assert.Null(EchoReportParser.Divide(30, 0));
         Assert.Null(EchoReportParser.Divide(null, 20));
+    }
+
+    static string Average => Localizer.Choose(StringTable.AverageColumnPrimary(), StringTable.AverageColumnSecondary());
+    static string Measurement1 => Localizer.Choose(StringTable.Measurement1ColumnPrimary(), StringTable.Measurement1ColumnSecondary());
+    static string Measurement2 => Localizer.Choose(StringTable.Measurement2ColumnPrimary(), StringTable.Measurement2ColumnSecondary());
+
+    [Fact]
+    public void ColumnMapFindsInputsAverageAndReference()
+    {
+        var map = EchoReportParser.ParseColumnMap(new[] { "Item", Measurement1, Measurement2, " " + Average + " ", StringTable.ReferenceColumn() });
+
+        Assert.NotNull(map);
+        Assert.Equal(new[] { 1, 2 }, map.Inputs);
+        Assert.Equal(3, map.AverageColumn);
+        Assert.Equal(4, map.Ref);
+    }
+
+    [Fact]
+    public void TableWithoutTheAverageAfterTheLabelGivesNoCalculation()
+    {
+        Assert.Null(EchoReportParser.ParseColumnMap(new[] { "Item", Measurement1, Measurement2 }));
+        Assert.Null(EchoReportParser.ParseColumnMap(new[] { Average, Measurement1 }));
     }
 }

@@ -40,4 +40,23 @@ public class LicenseTests
         Assert.False(LicenseService.TryValidateLease(message, forged, serial, machine, out _, out _));
         Assert.False(LicenseService.TryReadLeaseExpiry(message, forged, serial, machine, out _));
     }
+
+    [Theory]
+    [InlineData("http://opn/setup.exe")]          // not https
+    [InlineData("https://user@opn/setup.exe")]    // user info
+    [InlineData("https://elsewhere.example/x")]   // host outside the list
+    [InlineData("https://opo/setup.exe")]         // second host, path outside its prefixes
+    [InlineData("setup.exe")]                     // not absolute
+    public void UpdateDownloadOutsideAllowedHostsIsRefused(string url)
+    {
+        Assert.False(LicenseService.IsAllowedUrl(url));
+        Assert.False(LicenseService.OpenInBrowser(url));
+    }
+
+    [Fact]
+    public void UpdateCheckWithoutAServerOffersNothing()
+    {
+        Assert.True(LicenseService.IsAllowedUrl("https://" + StringTable.opn() + "/any/path"));
+        Assert.Null(LicenseService.CheckForUpdateAsync().GetAwaiter().GetResult());
+    }
 }

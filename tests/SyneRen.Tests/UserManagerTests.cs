@@ -37,4 +37,15 @@ public class UserManagerTests
     [InlineData("123456789012345678901234567890123", false)]
     public void UserNameRules(string id, bool valid)
         => Assert.Equal(valid, UserManager.IsValidUserName(id));
+
+    [Fact]
+    public void WithoutAStoreLoginIsOffAndTheBuiltInAdminIsThere()
+    {
+        Assert.False(UserManager.LoginEnabled);
+        var users = UserManager.LoadUsers();
+        var admin = UserManager.FindUser(users, "ADMIN ");
+        Assert.NotNull(admin);
+        Assert.True(admin!.IsAdmin);
+        Assert.True(UserManager.VerifyPassword(admin, UserManager.AdminName));
+    }
 }

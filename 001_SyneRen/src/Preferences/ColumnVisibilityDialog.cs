@@ -19,6 +19,67 @@ namespace Preferences
         public List<int> HiddenRows { get; private set; } = new();
         /// <summary>未勾選而要隱藏的欄索引；沒有則為 null。</summary>
         public List<int> HiddenCols { get; private set; } = new();
+        private readonly Block2 erc;
+        /// <summary>Columns, sections (merged banner rows with the rows under them) and rows, each with its box.</summary>
+        private readonly List<(int, CheckBox)> erd = new();
+        private readonly List<(int Idx, CheckBox Chk, List<(int Idx, CheckBox Chk)> Rows)> ere = new();
+        private readonly List<(int, CheckBox)> erf = new();
+        /// <summary>True while boxes are set in bulk, so no box reacts to another.</summary>
+        private bool erg;
+        public ColumnVisibilityDialog(Block2 a)
+        {
+            erc=a;
+            Title=nameof(ColumnVisibilityDialog);
+            var rows=a.Rows??new List<List<Cell>>();
+            var hiddenRows=a.HiddenRows??new List<int>();
+            var hiddenCols=a.HiddenCols??new List<int>();
+            EchoReportParser.ColumnMap echo=EchoReportParser.ParseColumnMap(rows.Count>0?rows[0].Select(b=>b.Text.Trim()).ToList():new List<string>());
+            var cols=new WrapPanel{Margin=new(0,0,0,8)};
+            // One box per column of the first row, at its column position (spans count).
+            int col=0;
+            foreach(Cell c in rows.Count>0?rows[0]:new List<Cell>())
+            {
+                var chk=new CheckBox{Content=c.Text.Trim(),IsChecked=!hiddenCols.Contains(col),Margin=new(0,0,12,4)};
+                erd.Add((col,chk));cols.Children.Add(chk);
+                col+=Math.Max(1,c.Span);
+            }
+            var list=new StackPanel();
+            (int Idx, CheckBox Chk, List<(int Idx, CheckBox Chk)> Rows)? section=null;
+            for(int r=Math.Max(1,a.HeaderRows);r<rows.Count;r++)
+            {
+                var chk=new CheckBox{IsChecked=!hiddenRows.Contains(r),Margin=new(0,2,0,2)};
+                if(SyneRen.ReportWindow.IsMergedRow(rows[r]))
+                {
+                    chk.Content=rows[r][0].Text.Trim();chk.FontWeight=FontWeights.SemiBold;
+                    var s=(r,chk,new List<(int Idx, CheckBox Chk)>());
+                    ere.Add(s);section=s;
+                    chk.Checked+=(b,e)=>SetSection(s,true);chk.Unchecked+=(b,e)=>SetSection(s,false);
+                }
+                else
+                {
+                    string value=GetRowValue(rows[r],echo);
+                    chk.Content=(rows[r].Count>0?rows[r][0].Text.Trim():StringTable.GetString15())+(value.Length>0?StringTable.GetString181()+value:StringTable.GetString15());
+                    chk.Margin=new(section==null?0:16,2,0,2);
+                    erf.Add((r,chk));section?.Rows.Add((r,chk));
+                    var owner=section;
+                    chk.Checked+=(b,e)=>SyncSection(owner);chk.Unchecked+=(b,e)=>SyncSection(owner);
+                }
+                list.Children.Add(chk);
+            }
+            var bar=new StackPanel{Orientation=Orientation.Horizontal,Margin=new(0,8,0,0)};
+            bar.Children.Add(CreateButton(nameof(CheckAll),CheckAll));
+            bar.Children.Add(CreateButton(nameof(UncheckAll),UncheckAll));
+            bar.Children.Add(CreateButton(nameof(ResetChecks),ResetChecks));
+            SetBody(new StackPanel{Children={cols,new ScrollViewer{Content=list,MaxHeight=420,Width=360,VerticalScrollBarVisibility=ScrollBarVisibility.Auto},bar}});
+        }
+        /// <summary>A section box sets every row under it.</summary>
+        private void SetSection((int Idx, CheckBox Chk, List<(int Idx, CheckBox Chk)> Rows) a,bool b)
+        {
+            if(erg)return;
+            erg=true;
+            foreach(var (_,chk) in a.Rows)chk.IsChecked=b;
+            erg=false;
+        }
         private Button CreateButton(string a, Action b)
         {
             var d=new Button{Content=a,Margin=new(0,0,6,0),Padding=new(10,3,10,3)};

@@ -12,7 +12,27 @@ namespace Preferences
     /// <summary>設定視窗。<see cref="Result"/> 是確定後更新的同一個物件。</summary>
     internal sealed partial class GeneralSettingsDialog : DialogBase
     {
+        private readonly AppSettings eqp;
+        private readonly TextBox eqq, eqr, eqs, eqt, equ, eqw;
+        private readonly CheckBox eqv;
         public AppSettings Result => eqp;
+        public GeneralSettingsDialog(AppSettings a)
+        {
+            eqp=a;
+            Title=nameof(GeneralSettingsDialog);
+            TextBox Box(string text)=>new TextBox{Text=text,MinWidth=320,Padding=new(4,3,4,3)};
+            eqq=Box(a.AuthorName);eqr=Box(a.HospitalName);eqs=Box(a.HospitalPhone);eqt=Box(a.SharedTemplateFolder);equ=Box(a.SharedDataFolder);eqw=Box(a.PollSeconds.ToString());
+            // A forced PACS save overrides the user's choice, so the box only shows it.
+            eqv=new CheckBox{Content=nameof(AppSettings.SyncWithPacs),IsChecked=a.SyncWithPacs||PacsSaveStore.ForcePacsSave,IsEnabled=!PacsSaveStore.ForcePacsSave,Margin=new(0,8,0,0)};
+            var p=new StackPanel();
+            void Add(string label,UIElement field){p.Children.Add(new TextBlock{Text=label,Margin=new(0,8,0,2)});p.Children.Add(field);}
+            Add(nameof(AppSettings.AuthorName),eqq);Add(nameof(AppSettings.HospitalName),eqr);Add(nameof(AppSettings.HospitalPhone),eqs);
+            Add(nameof(AppSettings.SharedTemplateFolder),CreateFolderRow(eqt,nameof(AppSettings.SharedTemplateFolder)));
+            Add(nameof(AppSettings.SharedDataFolder),CreateFolderRow(equ,nameof(AppSettings.SharedDataFolder)));
+            Add(nameof(AppSettings.PollSeconds),eqw);
+            p.Children.Add(eqv);
+            SetBody(p);
+        }
         private DockPanel CreateFolderRow(TextBox a, string b)
         {
             var d=new Button{Content=Localizer.Choose(StringTable.qvc(),StringTable.qvd()),Margin=new(6,0,0,0),Padding=new(10,4,10,4)};

@@ -475,6 +475,49 @@ namespace SyneRen
             menu.IsOpen = true;
         }
 
+        /// <summary>
+        /// The table menu at the caret. A calculated table offers properties, row insert and
+        /// delete (not on its header row) and widths; any other table also offers columns, the
+        /// header-row toggle and removal (column entries are off while columns are hidden).
+        /// </summary>
+        private IEnumerable<Control> GetTableMenuItems()
+        {
+            CellLocation? location = GetCurrentTableLocation();
+            if (location != null && IsCalculatedTable(location.Table))
+            {
+                bool isHeader = Equals(location.Row.Tag, FlowDocumentConverter.HeaderRowTag);
+                yield return CreateMenuItem(Localizer.Choose(Strings.nws(), Strings.nwt()), EditTableProperties, true);
+                yield return CreateMenuSeparator();
+                yield return CreateMenuItem(Localizer.Choose(Strings.nwu(), Strings.nwv()), DisableOption, !isHeader);
+                yield return CreateMenuItem(Localizer.Choose(Strings.nww(), Strings.nwx()), EnableOption, true);
+                yield return CreateMenuItem(Localizer.Choose(Strings.nwy(), Strings.nwz()), DeleteRow, !isHeader);
+                yield return CreateMenuItem(Localizer.Choose(Strings.sia(), Strings.sib()), null, false);
+                yield return CreateMenuSeparator();
+                yield return CreateMenuItem(Localizer.Choose(Strings.sic(), Strings.sid()), IncreaseFontSize, true);
+                yield return CreateMenuItem(Localizer.Choose(Strings.sie(), Strings.sif()), DecreaseFontSize, true);
+                yield return CreateMenuItem(Localizer.Choose(Strings.sig(), Strings.sih()), ResetColumnWidths, true);
+                yield return BuildZoomMenu();
+                yield return CreateMenuItem(Localizer.Choose(Strings.sii(), Strings.sij()), null, false);
+                yield break;
+            }
+            bool hiddenColumns = location != null && FlowDocumentConverter.HasHiddenColumns(location.Table);
+            yield return CreateMenuItem(Localizer.Choose(Strings.nwu(), Strings.nwv()), ClearOption, true);
+            yield return CreateMenuItem(Localizer.Choose(Strings.nww(), Strings.nwx()), SetOption, true);
+            yield return CreateMenuItem(Localizer.Choose(Strings.sik(), Strings.sil()), UnsetFlag, !hiddenColumns);
+            yield return CreateMenuItem(Localizer.Choose(Strings.sim(), Strings.sin()), SetFlag, !hiddenColumns);
+            yield return CreateMenuSeparator();
+            yield return CreateMenuItem(Localizer.Choose(Strings.nwy(), Strings.nwz()), DeleteRow, true);
+            yield return CreateMenuItem(Localizer.Choose(Strings.sio(), Strings.sip()), DeleteColumn, !hiddenColumns);
+            yield return CreateMenuItem(Localizer.Choose(Strings.siq(), Strings.sir()), ToggleRowHighlight, true);
+            yield return CreateMenuSeparator();
+            yield return CreateMenuItem(Localizer.Choose(Strings.sic(), Strings.sid()), IncreaseLineScale, true);
+            yield return CreateMenuItem(Localizer.Choose(Strings.sie(), Strings.sif()), DecreaseLineScale, true);
+            yield return CreateMenuItem(Localizer.Choose(Strings.sig(), Strings.sih()), ResetColumnWidths, true);
+            yield return BuildZoomMenu();
+            yield return CreateMenuSeparator();
+            yield return CreateMenuItem(Localizer.Choose(Strings.sis(), Strings.sit()), RemoveTable, true);
+        }
+
         private MenuItem BuildZoomMenu()
         {
             MenuItem top = new MenuItem { Header = Localizer.Choose(StringTable.ReportColW(), StringTable.ReportColWEn()), Style = MenuStyle };

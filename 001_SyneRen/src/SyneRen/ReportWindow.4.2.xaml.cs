@@ -15,7 +15,7 @@ using Resources;
 
 namespace SyneRen;
 
-internal partial class ReportWindow : Window, IComponentConnector
+internal partial class ReportWindow : Window
 {
     private static void NormalizeColumns(Table table)
     {
@@ -78,9 +78,7 @@ internal partial class ReportWindow : Window, IComponentConnector
             {
                 if (rowEditing.HiddenRowCells[i].Anchor == data.Row)
                 {
-                    FlowDocumentConverter.RowCellGroup copy = rowEditing.HiddenRowCells[i].Clone();
-                    copy.Anchor = previous;
-                    rowEditing.HiddenRowCells[i] = copy;
+                    rowEditing.HiddenRowCells[i] = rowEditing.HiddenRowCells[i] with { Anchor = previous };
                 }
             }
         }

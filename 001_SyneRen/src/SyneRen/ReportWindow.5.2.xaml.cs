@@ -41,6 +41,23 @@ internal partial class ReportWindow : Window
         List<ReportTemplate> templates = TemplateRepository.LoadAllTemplates(settings, out string sharedError);
         ContextMenu menu = new() { PlacementTarget = TemplateMenuButton, Placement = PlacementMode.Bottom, Style = TryFindResource(StringTable.GetString195()) as Style };
 
+        // A disabled heading, then the templates of that scope that suit this window's mode, or
+        // the disabled empty text when there are none.
+        void AddTemplateMenu(string header, TemplateScope scope, string emptyText)
+        {
+            menu.Items.Add(CreateMenuItem(header, null, false));
+            List<ReportTemplate> inScope = templates.Where(t => t.Scope == scope && MatchesCalculatorMode(t)).ToList();
+            if (inScope.Count == 0)
+                menu.Items.Add(CreateMenuItem(Strings.nyc() + emptyText, null, false));
+            foreach (ReportTemplate template in inScope)
+            {
+                MenuItem item = CreateMenuItem(Strings.nyc() + template.Name, () => ApplyTemplate(template), true);
+                if (!string.IsNullOrEmpty(template.UpdatedAt) || !string.IsNullOrEmpty(template.Author))
+                    item.ToolTip = string.Concat(template.Author, Strings.lqx(), template.UpdatedAt).Trim(' ', '·');
+                menu.Items.Add(item);
+            }
+        }
+
         AddTemplateMenu(Localizer.Choose(StringTable.GetString1701(), StringTable.GetString1702()), TemplateScope.BuiltIn, StringTable.GetString15());
         // The shared entry shows the load error when there is one, otherwise a hint that depends
         // on whether a shared folder is set.
@@ -101,12 +118,42 @@ internal partial class ReportWindow : Window
 
             menu.Items.Add(defaultMenu);
 
-            // Loading the default is offered only when a default name is stored.
+            // Clearing the default is offered only when a default name is stored.
             if (!string.IsNullOrEmpty(defaults.DefaultTemplateName))
                 menu.Items.Add(CreateMenuItem(Localizer.Choose(StringTable.GetString1737(), StringTable.GetString1738()), ApplyDefaultTemplate, true));
         }
 
         menu.IsOpen = true;
+    }
+
+    private bool IsGlobalTemplate(ReportTemplate template) => template.Scope == TemplateScope.BuiltIn && MatchesCalculatorMode(template);
+
+    private bool IsScopedTemplate(ReportTemplate template) => template.Scope != TemplateScope.BuiltIn && MatchesCalculatorMode(template);
+
+    private static void OpenPersonalFolder()
+    {
+        // Created first, so there is always a folder to open.
+        Directory.CreateDirectory(TemplateRepository.PersonalDir);
+        System.Diagnostics.Process.Start(Strings.rkc(), TemplateRepository.PersonalDir);
+    }
+
+    /// <summary>Name and scope are stored together, since one name may stand in several scopes.</summary>
+    private void SelectAsDefault(ReportTemplate template)
+    {
+        Settings settings = Settings.Load();
+        settings.DefaultTemplateName = template.Name;
+        settings.DefaultTemplateScope = template.Scope;
+        settings.Save();
+        StatusText.Text = string.Format(Localizer.Choose(Strings.shw(), Strings.shx()), template.Name);
+    }
+
+    /// <summary>Clears the stored default, so new reports start empty again.</summary>
+    private void ApplyDefaultTemplate()
+    {
+        Settings settings = Settings.Load();
+        settings.DefaultTemplateName = StringTable.GetString15();
+        settings.Save();
+        StatusText.Text = Localizer.Choose(Strings.shu(), Strings.shv());
     }
 
     private void ApplyTemplate(ReportTemplate template)
@@ -382,6 +429,10 @@ internal partial class ReportWindow : Window
         }
     }
 
+    private static bool HasTableRows(Block2 block) => block.IsTable && block.Rows is { Count: > 0 };
+
+    private static string TextOfSection(Cell cell) => cell.Text;
+
     private void OnSettingsClick(object sender, RoutedEventArgs e)
     {
         GeneralSettingsDialog dialog = new(AppSettings.Load()) { Owner = this };
@@ -394,6 +445,8 @@ internal partial class ReportWindow : Window
         refreshSelectionAction?.Invoke();
         StatusText.Text = Localizer.Choose(StringTable.GetString1795(), StringTable.GetString1796());
     }
+
+    private bool contentLoaded;
 
     public void InitializeComponent()
     {
@@ -582,7 +635,7 @@ internal partial class ReportWindow : Window
         => row.Count == 1 && row[0].Span > 1;
 
     private static bool IsValueCellFilled(List<Cell> row, EchoReportParser.ColumnMap map)
-        => map.ValueCol < row.Count && row[map.ValueCol].Text.Trim().Length > 0;
+        => map.AverageColumn < row.Count && row[map.AverageColumn].Text.Trim().Length > 0;
 
     internal static Block2 CloneTable(Block2 block)
         => new()
@@ -590,6 +643,8 @@ internal partial class ReportWindow : Window
             Type = StringTable.GetString1822(),
             Runs = (block.Runs ?? new List<Run2>()).Select(CopyRun).ToList()
         };
+
+    private static Run2 CopyRun(Run2 run) => new() { Text = run.Text, Bold = run.Bold, Italic = run.Italic, Underline = run.Underline };
 
     private void OnWindowLoaded(object sender, EventArgs e)
     {
@@ -643,5 +698,14 @@ internal partial class ReportWindow : Window
         // Deferred to Input priority so ApplySelection sees the selection after the click has
         // moved it.
         Dispatcher.BeginInvoke(new Action(() => ApplySelection(box)), DispatcherPriority.Input);
+    }
+
+    /// <summary>A bare caret in a formula cell opens the formula menu; a range selection does not.</summary>
+    private void ApplySelection(RichTextBox box)
+    {
+        if (!box.Selection.IsEmpty) return;
+        (TableCell Cell, string[] Formulas)? calcCell = FindCalcCellAt(box.CaretPosition);
+        if (calcCell.HasValue)
+            ShowFormulaMenu(box, calcCell.Value.Cell, calcCell.Value.Formulas);
     }
 }

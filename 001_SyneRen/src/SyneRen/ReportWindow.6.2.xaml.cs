@@ -1,6 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using Dialogs;
 using Imaging;
 using SyneRen.Services;
 using Resources;
@@ -13,9 +17,166 @@ internal partial class ReportWindow : Window
 
     private sealed class CellOptions
     {
-        public bool Enabled;
+        public bool IsHeader;
+        public bool IsBanner;
+        /// <summary>Header and banner cells are the ones copied in bold.</summary>
+        public bool Enabled => IsHeader || IsBanner;
         public string Title = StringTable.GetString15();
         public int Span = 1;
+    }
+
+    /// <summary>Drags the right edge of a table to set its width percent.</summary>
+    private sealed class ColumnResizeHandler
+    {
+        public ReportWindow Owner;
+        public RichTextBox TextBox;
+
+        internal void OnQueryCursor(object sender, QueryCursorEventArgs e)
+        {
+            // While a drag is in progress the resize cursor stays, even off the edge.
+            if (Owner.documentTable != null)
+            {
+                e.Cursor = Cursors.SizeWE;
+                e.Handled = true;
+                return;
+            }
+            var hit = HitTestTableResize(TextBox, Mouse.GetPosition(TextBox));
+            if (hit.HasValue)
+            {
+                e.Cursor = hit.Value.isColumnResizeHandle ? Cursors.SizeNWSE : Cursors.SizeWE;
+                e.Handled = true;
+            }
+        }
+
+        internal void OnMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            var hit = HitTestTableResize(TextBox, e.GetPosition(TextBox));
+            // A press away from an edge is left to caret placement and selection.
+            if (!hit.HasValue) return;
+            Owner.documentTable = hit.Value.table;
+            TextBox.CaptureMouse();
+            e.Handled = true;
+        }
+
+        internal void OnMouseMove(object sender, MouseEventArgs e)
+        {
+            if (Owner.documentTable == null || !TextBox.IsMouseCaptured) return;
+            double width = AvailableWidth(TextBox);
+            if (width <= 0d) return;
+            // Percent of the text width measured from the left inset: 300 px of 600 gives 50.
+            int percent = (int)Math.Round((e.GetPosition(TextBox).X - ContentLeftOffset(TextBox)) / width * 100d);
+            if (percent == FlowDocumentConverter.GetWidthPercent(Owner.documentTable)) return;
+            FlowDocumentConverter.SetWidthPercent(Owner.documentTable, percent);
+            FlowDocumentConverter.ApplyTableMargins(TextBox.Document, width);
+            Owner.StatusText.Text = Localizer.Choose(
+                $"{Strings.obh()}{FlowDocumentConverter.GetWidthPercent(Owner.documentTable)}{Strings.ndn()}",
+                $"{Strings.obi()}{FlowDocumentConverter.GetWidthPercent(Owner.documentTable)}{Strings.ndn()}");
+            e.Handled = true;
+        }
+
+        internal void OnMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            if (Owner.documentTable == null) return;
+            Owner.documentTable = null;
+            TextBox.ReleaseMouseCapture();
+            // Tables are refitted once, on release, rather than on every move.
+            Owner.ApplyDocumentWidth(TextBox);
+            Owner.RaiseContentEdited();
+            e.Handled = true;
+        }
+
+        internal void OnLostCapture(object sender, MouseEventArgs e)
+        {
+            Owner.documentTable = null;
+        }
+    }
+
+    /// <summary>
+    /// Whether a column keeps its star width: its share of TotalStars (a non-star column counts
+    /// as 1) times TotalWidth must reach the measured minimum at its index.
+    /// </summary>
+    private sealed class ColumnWidthFilter
+    {
+        public double[] MinWidths;
+        public double TotalWidth;
+        public double TotalStars;
+
+        internal bool IsWideEnough(TableColumn column, int index)
+            => (column.Width.IsStar ? column.Width.Value : 1d) / TotalStars * TotalWidth >= MinWidths[index];
+    }
+
+    /// <summary>Typing in a colour, and the IME composition state of one editor.</summary>
+    private sealed class TextInputContext
+    {
+        public ReportWindow Owner;
+        public RichTextBox Editor;
+
+        internal void OnTextInput(object sender, TextCompositionEventArgs e) => Owner.OnTextComposed(Editor, e);
+
+        internal void MarkComposing(object sender, TextCompositionEventArgs e)
+        {
+            if (e.TextComposition is FrameworkTextComposition)
+                Owner.IsComposing = true;
+        }
+
+        internal void OnKeyDown(object sender, KeyEventArgs e)
+        {
+            // Any key other than ImeProcessed ends the composition; colours held back are applied.
+            if (e.Key != Key.ImeProcessed && Owner.IsComposing)
+            {
+                Owner.IsComposing = false;
+                Owner.ApplyPendingColors();
+            }
+            if (e.Key == Key.Space && Keyboard.Modifiers == ModifierKeys.None && !Owner.IsComposing
+                && Owner.InsertColoredText(Editor, Strings.lwj()))
+                e.Handled = true;
+        }
+    }
+
+    /// <summary>The 10 x 8 grid popup of the insert-table button.</summary>
+    private sealed class CellPickerControls
+    {
+        public ReportWindow Owner;
+        public RichTextBox Editor;
+        public Popup Host;
+        public TextBlock Label;
+        public CheckBox IncludeCheck;
+        public Border[,] Cells;
+    }
+
+    private sealed class CellPickerHandlers
+    {
+        public CellPickerControls Picker;
+        public int Row2;
+        public int Column;
+
+        internal void ShowCellHighlight(object sender, MouseEventArgs e)
+        {
+            Picker.Label.Text = Localizer.Choose(
+                $"{Row2 + 1}{Strings.shp()}{Column + 1}{Strings.shq()}",
+                $"{Row2 + 1}{Strings.shr()}{Column + 1}{Strings.shs()}");
+            // Every cell from the top-left corner to the hovered one is filled.
+            for (int r = 0; r < Picker.Cells.GetLength(0); r++)
+                for (int c = 0; c < Picker.Cells.GetLength(1); c++)
+                    Picker.Cells[r, c].Background = r <= Row2 && c <= Column
+                        ? (Brush)Picker.Owner.FindResource(Strings.sht())
+                        : Brushes.Transparent;
+        }
+
+        internal void ConfirmCellSelection(object sender, MouseButtonEventArgs e)
+        {
+            Picker.Host.IsOpen = false;
+            Picker.Owner.InsertTable(Picker.Editor, Row2 + 1, Column + 1, Picker.IncludeCheck.IsChecked == true);
+        }
+    }
+
+    /// <summary>One width preset of the table-width menu.</summary>
+    private sealed class RowRefresher
+    {
+        public ReportWindow Owner;
+        public int Index;
+
+        internal void RefreshRow() => Owner.SetColumnCount(Index);
     }
 
     private sealed class ReportSection

@@ -12,6 +12,7 @@ using Dialogs;
 using Imaging;
 using Preferences;
 using Resources;
+using SyneRen.Services;
 
 namespace SyneRen;
 
@@ -129,10 +130,10 @@ internal partial class ReportWindow : Window
         List<ReportTemplate> templates = TemplateRepository.LoadAllTemplates(settings, out _)
             .Where(e => e.Calc != null)
             .ToList();
-        // The template is chosen in this order: the remembered name within calculator scope, then
-        // that name in any scope, then the built-in base template by name, then the first
-        // calculator template. If none exist, the editor is left as it is.
-        ReportTemplate? t = templates.FirstOrDefault(e => e.Scope == TemplateScope.Calculator && e.Name == settings.EchoCalcTemplate)
+        // The template is chosen in this order: the remembered name among the user's (not
+        // built-in) templates, then that name in any scope, then the built-in base template by
+        // name, then the first calculator template. If none exist, the editor is left as it is.
+        ReportTemplate? t = templates.FirstOrDefault(e => e.Scope != TemplateScope.BuiltIn && e.Name == settings.EchoCalcTemplate)
                          ?? templates.FirstOrDefault(e => e.Name == settings.EchoCalcTemplate)
                          ?? templates.FirstOrDefault(e => e.Name == "基础模板")
                          ?? templates.FirstOrDefault();
@@ -144,8 +145,8 @@ internal partial class ReportWindow : Window
     private void ApplyTemplate(ReportTemplate entry, bool remember = true)
     {
         SetContent(entry.Findings, null, entry.Calc);
-        // Templates in the Generate scope are not remembered as the current calculation template.
-        calcResult = entry.Scope == TemplateScope.Generate ? null : entry;
+        // Built-in templates are not remembered as the current calculation template.
+        calcResult = entry.Scope == TemplateScope.BuiltIn ? null : entry;
         IsDirty = false;
         if (remember)
         {
@@ -173,7 +174,7 @@ internal partial class ReportWindow : Window
         sibling.PasteRequested += PasteDocument;
         // The state is saved on Closing, not Closed, so the calculator's document can still be
         // read. The next window opened here starts from that state.
-        sibling.Closing += (_, _) => savedState = new CalcRequest { Doc = sibling.FindingsDoc, Calc = sibling.Calc, Template = sibling.calcResult, Dirty = sibling.IsDirty };
+        sibling.Closing += (_, _) => savedState = new CalcRequest(sibling.FindingsDoc, sibling.Calc, sibling.calcResult, sibling.IsDirty);
         sibling.Closed += (_, _) => { calculatorWindow = null; StatusText.Text = Localizer.Choose("计算器已归位主窗体", "Calculator returned to the main window"); };
         calculatorWindow = sibling; sibling.Show();
     }

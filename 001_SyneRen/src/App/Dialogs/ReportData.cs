@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using System.Windows.Media.Imaging;
-using App.Core;
+using Imaging;
 
-namespace App.Dialogs;
+namespace Dialogs;
 
 /// <summary>
 /// 放射病历的内容：医院页眉、诊疗信息表、描述、诊断、关键影像与报告署名。
-/// 由调用方组装后传入，<see cref="ReportBuilder.BuildDocument"/> 据此出纸。
+/// 由调用方组装后传入，<see cref="ReportDocumentBuilder.BuildReportDocument"/> 据此出纸。
 /// </summary>
 internal sealed class ReportData
 {
@@ -24,10 +24,10 @@ internal sealed class ReportData
     public List<(string Name, string Value)> Info { get; init; } = new();
 
     /// <summary>描述 / 发现。</summary>
-    public ReportDocument? Findings { get; init; }
+    public Document? Findings { get; init; }
 
     /// <summary>诊断 / 提示。</summary>
-    public ReportDocument? Impression { get; init; }
+    public Document? Impression { get; init; }
 
     /// <summary>
     /// A blank or whitespace signature adds no signature paragraph.
@@ -36,4 +36,7 @@ internal sealed class ReportData
 
     /// <summary>关键影像：(图像, 题注)。为空时整节不出。</summary>
     public List<(BitmapSource Image, string Caption)> KeyImages { get; init; } = new();
+
+    /// <summary>Footer text at the left of every page (patient); blank draws none.</summary>
+    public string FooterLeft { get; init; } = Resources.Strings.lkn();
 }
