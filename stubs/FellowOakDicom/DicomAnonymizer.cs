@@ -5,13 +5,14 @@ namespace FellowOakDicom
 {
     public class DicomAnonymizer
     {
-        // Tag (ggggeeee) and action: X remove, Z empty, U new UID, C kept with RetainPatientChars (else X).
+        // Tag (ggggeeee) and action: X remove, Z empty, U new UID; C and S are kept with
+        // RetainPatientChars, else C is removed and S emptied.
         private const string BasicProfile =
             "00080014U 00080018U 00080020Z 00080021X 00080022X 00080023Z 00080024X 00080025X 0008002AX 00080030Z " +
             "00080031X 00080032X 00080033Z 00080050Z 00080080X 00080081X 00080082X 00080090Z 00080092X 00080094X " +
             "00080096X 00080201X 00081010X 00081030X 0008103EX 00081040X 00081048X 00081049X 00081050X 00081052X " +
             "00081060X 00081062X 00081070X 00081072X 00081080X 00081084X 00081110X 00081111X 00081120X 00081155U " +
-            "00082111X 00083010U 00084000X 00100010Z 00100020Z 00100021X 00100030Z 00100032X 00100040Z 00100050X " +
+            "00082111X 00083010U 00084000X 00100010Z 00100020Z 00100021X 00100030Z 00100032X 00100040S 00100050X " +
             "00100101X 00101000X 00101001X 00101002X 00101005X 00101010C 00101020C 00101030C 00101040X 00101050X " +
             "00101060X 00101080X 00101081X 00101090X 00102000C 00102110C 00102150X 00102152X 00102154X 00102160C " +
             "00102180X 001021A0C 001021B0X 001021C0C 001021D0X 001021F0X 00102203C 00102297X 00102299X 00104000X " +
@@ -65,13 +66,14 @@ namespace FellowOakDicom
                 }
                 switch (action)
                 {
-                    case 'C' when retainChars:
+                    case 'C' or 'S' when retainChars:
                         break;
                     case 'X':
                     case 'C':
                         dataset.Remove(item.Tag);
                         break;
                     case 'Z':
+                    case 'S':
                         if (item is DicomSequence) dataset.AddOrUpdate(new DicomSequence(item.Tag));
                         else dataset.AddOrUpdate(DicomElement.Create(item.Tag, ((DicomElement)item).ValueRepresentation, Array.Empty<string>()));
                         break;

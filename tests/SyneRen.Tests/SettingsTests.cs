@@ -81,7 +81,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void WhatsNewIsRecordedOnFirstStartAndDueAfterAVersionChange()
+    public void WhatsNewIsShownOnceForANewVersion()
     {
         string stateFile = Path.Combine(LocalAppDir, StringTable.WhatsNewStateFileName());
         var due = typeof(WhatsNewManager).GetField("_firstLaunchIsUpdate", BindingFlags.NonPublic | BindingFlags.Static)!;
@@ -91,6 +91,10 @@ public class SettingsTests
         WhatsNewManager.EvaluateVisibility(false);
         Assert.False((bool)due.GetValue(null)!);
         string seen = File.ReadAllText(stateFile);
+
+        // The recorded version was seen: not due again, even on a start that follows an update.
+        WhatsNewManager.EvaluateVisibility(true);
+        Assert.False((bool)due.GetValue(null)!);
 
         // An older version was seen last: due, and the state stays pending until the notes are shown.
         string old = "{\"LastSeenVersion\":\"0.0.1\"}";
