@@ -14,7 +14,7 @@ namespace FellowOakDicom
         {
         }
 
-        public DicomDataset(params DicomItem[] items)
+        internal DicomDataset(params DicomItem[] items)
         {
             Add(items);
         }

@@ -39,8 +39,6 @@ namespace FellowOakDicom
                 "126" => 28597, "138" => 28598, "148" => 28599, "203" => 28605, "166" => 874, "13" => 932,
                 "GB18030" => 54936, "GBK" => 936, _ => 0,
             };
-            if (codePage == 0 && term == "GB18030") codePage = 54936;
-            if (codePage == 0 && term == "GBK") codePage = 936;
             try { return codePage == 0 ? null : Encoding.GetEncoding(codePage); }
             catch { return null; }
         }

@@ -45,8 +45,6 @@ namespace FellowOakDicom
             return Read(fs, option == FileReadOption.ReadAll ? null : fileName, largeObjectSize > 0 ? largeObjectSize : LargeValueSize);
         }
 
-        public static DicomFile Open(Stream stream, FileReadOption option = FileReadOption.Default) => Read(stream, null, LargeValueSize);
-
         public static Task<DicomFile> OpenAsync(Stream stream, FileReadOption option = FileReadOption.Default)
         {
             if (stream is MemoryStream)
@@ -79,7 +77,7 @@ namespace FellowOakDicom
         }
 
         /// <summary>Writes preamble, meta group (with its group length) and the dataset in its syntax.</summary>
-        public void Save(Stream stream)
+        internal void Save(Stream stream)
         {
             var syntax = Dataset.InternalTransferSyntax ?? DicomTransferSyntax.ExplicitVRLittleEndian;
             if (!syntax.IsEncapsulated && FileMetaInfo.TransferSyntax is { IsEncapsulated: false } metaSyntax) syntax = metaSyntax;

@@ -54,10 +54,7 @@ namespace FellowOakDicom.Network
         NoReasonGiven = 1,
         ApplicationContextNotSupported = 2,
         CallingAENotRecognized = 3,
-        CalledAENotRecognized = 7,
-        ProtocolVersionNotSupported = 2,
-        TemporaryCongestion = 1,
-        LocalLimitExceeded = 2
+        CalledAENotRecognized = 7
     }
 
     /// <summary>A-ABORT fields (PS3.8 9.3.8).</summary>

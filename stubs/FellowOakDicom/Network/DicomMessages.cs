@@ -46,7 +46,7 @@ namespace FellowOakDicom.Network
         internal static DicomDataset Identifier(DicomQueryRetrieveLevel level, string study = null, string series = null, string instance = null)
         {
             var ds = new DicomDataset();
-            ds.AddOrUpdate(DicomTag.QueryRetrieveLevel, level == DicomQueryRetrieveLevel.Image ? "IMAGE" : level.ToString().ToUpperInvariant());
+            ds.AddOrUpdate(DicomTag.QueryRetrieveLevel, level.ToString().ToUpperInvariant());
             if (study != null) ds.AddOrUpdate(DicomTag.StudyInstanceUID, study);
             if (series != null) ds.AddOrUpdate(DicomTag.SeriesInstanceUID, series);
             if (instance != null) ds.AddOrUpdate(DicomTag.SOPInstanceUID, instance);
@@ -110,8 +110,7 @@ namespace FellowOakDicom.Network
         }
 
         public DicomCFindRequest(DicomQueryRetrieveLevel level, DicomPriority priority)
-            : base(DicomCommandField.CFindRequest, level == DicomQueryRetrieveLevel.Patient
-                ? new DicomUID("1.2.840.10008.5.1.4.1.2.1.1") : DicomUID.StudyRootQueryRetrieveInformationModelFind, priority)
+            : base(DicomCommandField.CFindRequest, DicomUID.StudyRootQueryRetrieveInformationModelFind, priority)
         {
             Dataset = Identifier(level);
         }

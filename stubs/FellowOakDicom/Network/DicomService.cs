@@ -45,7 +45,7 @@ namespace FellowOakDicom.Network
         protected Task SendAssociationAcceptAsync(DicomAssociation association)
         {
             foreach (var pc in association.Contexts.Where(c => c.Result == DicomPresentationContextResult.Proposed))
-                pc.Result = DicomPresentationContextResult.RejectNoReason;
+                pc.Result = DicomPresentationContextResult.RejectAbstractSyntaxNotSupported;
             association.MaximumPduLength = Options.MaxPDULength;
             answered = true;
             return link.SendAsync(DicomPdu.EncodeAssociate(association, accept: true));

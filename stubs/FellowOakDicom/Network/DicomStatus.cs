@@ -22,7 +22,6 @@ namespace FellowOakDicom.Network
     /// <summary>Query/Retrieve Level (0008,0052) of a C-FIND identifier (PS3.4 C.2.2.1).</summary>
     public enum DicomQueryRetrieveLevel
     {
-        Patient,
         Study,
         Series,
         Image
@@ -32,12 +31,12 @@ namespace FellowOakDicom.Network
     {
         public static readonly DicomStatus Success = new DicomStatus(0x0000, DicomState.Success, "Success");
         public static readonly DicomStatus Pending = new DicomStatus(0xFF00, DicomState.Pending, "Pending");
-        public static readonly DicomStatus Cancel = new DicomStatus(0xFE00, DicomState.Cancel, "Sub-operations terminated due to Cancel indication");
         public static readonly DicomStatus ProcessingFailure = new DicomStatus(0x0110, DicomState.Failure, "Processing failure");
 
         private static readonly Dictionary<ushort, string> Descriptions = new Dictionary<ushort, string>
         {
             [0xFF01] = "Pending, optional keys not supported",
+            [0xFE00] = "Sub-operations terminated due to Cancel indication",
             [0x0001] = "Requested optional attributes are not supported",
             [0x0107] = "Attribute list error",
             [0x0112] = "No such SOP instance",
@@ -73,7 +72,7 @@ namespace FellowOakDicom.Network
         /// <summary>The status for a code, classed by the ranges of PS3.7 C.1.</summary>
         internal static DicomStatus Lookup(ushort code)
         {
-            foreach (var known in new[] { Success, Pending, Cancel, ProcessingFailure })
+            foreach (var known in new[] { Success, Pending, ProcessingFailure })
                 if (known.Code == code) return known;
             var state = code switch
             {

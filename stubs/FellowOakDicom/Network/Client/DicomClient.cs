@@ -111,15 +111,22 @@ namespace FellowOakDicom.Network.Client
 
             using var link = new DicomLink(stream);
             var association = Propose(requests);
+            bool established = false;
             try
             {
                 await NegotiateAsync(link, association, cancellationToken).ConfigureAwait(false);
+                established = true;
                 await ExchangeAsync(link, association, requests, cancellationToken).ConfigureAwait(false);
-                await ReleaseAsync(link, cancellationToken).ConfigureAwait(false);
+                // Every request has its final response; a peer that does not answer the release in time is
+                // simply disconnected (ARTIM, PS3.8 9.1.5).
+                using var artim = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                artim.CancelAfter(Math.Max(1, ClientOptions.AssociationRequestTimeoutInMs));
+                try { await ReleaseAsync(link, artim.Token).ConfigureAwait(false); }
+                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { }
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
-                if (cancellationMode == DicomClientCancellationMode.ImmediatelyReleaseAssociation)
+                if (established && cancellationMode == DicomClientCancellationMode.ImmediatelyReleaseAssociation)
                 {
                     using var grace = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                     try { await ReleaseAsync(link, grace.Token).ConfigureAwait(false); } catch { }
