@@ -16,7 +16,7 @@ namespace App.Dicom;
 internal static class FileCache
 {
     /// <summary>
-    /// The cache lives per user under LocalApplicationData; Clear deletes this whole directory.
+    /// The cache lives per user under LocalApplicationData; ClearCache deletes this whole directory.
     /// </summary>
     private static readonly string CacheDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -27,7 +27,7 @@ internal static class FileCache
     /// is enabled and applies to the path, creating it on first use, or the
     /// source path unchanged otherwise.
     /// </summary>
-    public static string GetCachedPath(string sourcePath, bool enabled)
+    public static string ResolveLocalPath(string sourcePath, bool enabled)
     {
         if (!enabled || string.IsNullOrWhiteSpace(sourcePath))
         {
@@ -36,7 +36,7 @@ internal static class FileCache
 
         try
         {
-            if (!LoadOptions.ShouldCache(sourcePath))
+            if (!global::Dialogs.LoadingProfile.PathIsOnNetwork(sourcePath))
             {
                 return sourcePath;
             }
@@ -133,7 +133,7 @@ internal static class FileCache
         }
     }
 
-    public static void Clear()
+    public static void ClearCache()
     {
         try
         {

@@ -11,6 +11,27 @@ namespace ArchiveExport
     /// <summary>封存匯出選項對話框。</summary>
     internal sealed partial class ArchiveExportPanel : DialogBase
     {
+        /// <summary>What is exported: the current series, the current study or every loaded study.</summary>
+        public enum Scope { Series, Study, All }
+        private readonly RadioButton fql=new(){Content=nameof(Scope.Series)};
+        private readonly RadioButton fqm=new(){Content=nameof(Scope.Study),IsChecked=true};
+        private readonly RadioButton fqn=new();
+        private readonly CheckBox fqq=new(){Content=nameof(Password)};
+        private readonly PasswordBox fqr=new(){IsEnabled=false};
+        private readonly PasswordBox fqs=new(){IsEnabled=false};
+        private readonly CheckBox fqt=new(){Content=nameof(HidePatient)};
+        private readonly CheckBox fqp=new(){Content=nameof(Compact)};
+        private readonly TextBlock fqu=CreateWrappedText(StringTable.GetString15());
+        /// <summary>The series scope needs a selected series, and all studies more than one study.</summary>
+        public ArchiveExportPanel(int studyCount,bool hasSeries)
+        {
+            Title=nameof(ArchiveExportPanel);
+            fql.IsEnabled=hasSeries;
+            fqn.Content=$"{nameof(Scope.All)} ({studyCount})";
+            fqn.IsEnabled=studyCount>1;
+            fqq.Checked+=OnPasswordChecked;fqq.Checked+=FocusPassword;fqq.Unchecked+=OnPasswordUnchecked;
+            SetBody(new StackPanel{Width=320,Children={fql,fqm,fqn,new Separator(),fqq,fqr,fqs,fqu,new Separator(),fqt,fqp}});
+        }
         /// <summary>使用者選定的匯出範圍（目前序列／整個檢查／全部檢查）。</summary>
         public Scope Range =>
             fql.IsChecked==true?Scope.Series:

@@ -140,17 +140,17 @@ internal static class DicomExporter
 
                 if (deidentifier is not null)
                 {
-                    // The dataset overload only decides whether the instance may be exported. The
-                    // file overload is run only when nothing is skipped. Skipped instances are
-                    // counted separately and never written.
-                    switch (deidentifier.AnonymizeInPlace(file.Dataset))
+                    // GetSkipReason only decides whether the instance may be exported. Deidentify
+                    // is run only when nothing is skipped. Skipped instances are counted
+                    // separately and never written.
+                    switch (deidentifier.GetSkipReason(file.Dataset))
                     {
                         case DeidSkipReason.NonImage: nonImage++; continue;
                         case DeidSkipReason.BurnedIn: burnedIn++; continue;
                         default:
                             try
                             {
-                                deidentifier.AnonymizeInPlace(file);
+                                deidentifier.Deidentify(file);
                             }
                             catch
                             {

@@ -662,13 +662,13 @@ namespace Dialogs
         /// transfer syntaxes, it retries once in uncompressed-only mode. The retry does not happen
         /// when that mode was already active, on success, or on cancellation.
         /// </summary>
-        public async Task<(bool success, string message, string details)> RetrieveStudyAsync(string studyInstanceUid,
+        public async Task<(bool Success, string Folder, string Message)> RetrieveStudyAsync(string studyInstanceUid,
                                                                                              IProgress<string>? progress = null,
                                                                                              CancellationToken ct = default,
                                                                                              string? patientId = null,
-                                                                                             string? accessionNumber = null)
+                                                                                             string? modalities = null)
         {
-            var result = await RetrieveStudyCoreAsync(studyInstanceUid, progress, ct, patientId, accessionNumber);
+            var result = await RetrieveStudyCoreAsync(studyInstanceUid, progress, ct, patientId, modalities);
             if (result.Item1 || !_compressedTransferRejected || IsUncompressedOnly(_settings) || ct.IsCancellationRequested)
                 return result;
 
@@ -697,7 +697,7 @@ namespace Dialogs
                 return result;
             }
 
-            var retry = await RetrieveStudyCoreAsync(studyInstanceUid, progress, ct, patientId, accessionNumber);
+            var retry = await RetrieveStudyCoreAsync(studyInstanceUid, progress, ct, patientId, modalities);
             if (retry.Item1)
             {
                 PersistUncompressedOnly(_settings);
@@ -714,6 +714,94 @@ namespace Dialogs
             }
 
             return retry;
+        }
+
+        /// <summary>
+        /// One retrieval of a study into its own folder under the temp root: it claims the global
+        /// retrieving state (a second caller gets FallbackLabel), points CStoreService at the
+        /// folder, lists the series, splits them into batches (CtMrParallelMoves at once for CT/MR
+        /// studies, one otherwise) and runs them by C-GET or, through a local C-STORE server, by
+        /// C-MOVE, under the stall watcher. When C-GET support is unknown it is probed: a C-GET
+        /// that stores nothing marks the server as C-MOVE only and the study is moved instead.
+        /// </summary>
+        private async Task<(bool Success, string Folder, string Message)> RetrieveStudyCoreAsync(string studyUid, IProgress<string>? progress,
+                                                                                                CancellationToken ct, string? patientId, string? modalities)
+        {
+            if (Interlocked.CompareExchange(ref _retrieving, 1, 0) != 0)
+                return (false, null, FallbackLabel);
+
+            var folder = Path.Combine(TempFolders.TempRoot, StringTable.GetString231(), CStoreService.SanitizeFileName(studyUid));
+            _activeRetrieveUid = folder;
+            _compressedTransferRejected = false;
+            IDicomServer? server = null;
+            var support = GetCGetSupport(_settings);
+            var useGet = support ?? true;
+            using var stopSource = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            using var forceStopSource = new CancellationTokenSource();
+            try
+            {
+                Directory.CreateDirectory(folder);
+                CStoreService.OutputDirectory = folder;
+                CStoreService.ExpectedCallingAe = _settings.RemoteAeTitle;
+                CStoreService.EnforceCallingAe = _settings.EnforceCallingAeCheck;
+                CStoreService.RestrictToBasicSyntaxes = IsUncompressedOnly(_settings);
+                CStoreService.ResetStatistics();
+                Interlocked.Exchange(ref CStoreService.FilesStored, 0);
+
+                // A folder that already holds every series the server lists is not fetched again.
+                if (Directory.EnumerateFiles(folder, StringTable.StoredFilePattern(), SearchOption.AllDirectories).Any()
+                    && !await HasMissingSeriesAsync(studyUid, patientId, folder, ct))
+                    return (true, folder, CStoreService.BuildStatisticsReport());
+
+                var seriesList = await GetSeriesListAsync(studyUid, patientId, ct);
+                Interlocked.Exchange(ref CStoreService.RequestCount, seriesList.Sum(s => s.Item2));
+                var concurrency = HasQueryRootToken(modalities) ? _settings.CtMrParallelMoves : 1;
+                var batches = await BuildSeriesBatchesAsync(seriesList, studyUid, patientId, concurrency, progress, ct);
+                // Without a series list the whole study is asked for at once.
+                if (batches.Count == 0)
+                    batches.Add(new SeriesInfo { SeriesUid = null });
+
+                _ = WatchForStallAsync(stopSource, forceStopSource.Token);
+                if (useGet)
+                {
+                    await RetrieveSeriesBatchesAsync(batches, studyUid, patientId, concurrency, folder, progress, stopSource.Token, true);
+                    if (support == null && CStoreService.FilesStored == 0 && !stopSource.IsCancellationRequested)
+                    {
+                        MarkCGetUnsupported(_settings, StringTable.GetMethodName());
+                        PersistCGetUnsupported(_settings);
+                        useGet = false;
+                    }
+                    else if (support == null && CStoreService.FilesStored > 0)
+                    {
+                        _cgetSupport[ServerKey] = true;
+                    }
+                }
+
+                if (!useGet)
+                {
+                    server = DicomServerFactory.Create<CStoreService>(_settings.LocalListenPort);
+                    ApplyHighPerformanceServerOptions(server.Options);
+                    await RetrieveSeriesBatchesAsync(batches, studyUid, patientId, concurrency, folder, progress, stopSource.Token);
+                }
+
+                await CStoreService.WaitForBackpressureAsync();
+                if (CStoreService.FilesStored > 0 && !stopSource.IsCancellationRequested)
+                    return (true, folder, CStoreService.BuildStatisticsReport());
+
+                // Series were listed but nothing arrived in full-syntax mode: the caller retries
+                // once with uncompressed syntaxes only.
+                _compressedTransferRejected = seriesList.Count > 0 && !CStoreService.RestrictToBasicSyntaxes && !stopSource.IsCancellationRequested;
+                return (false, folder, BuildMoveErrorMessage(CStoreService.BuildStatisticsReport(), _settings.LocalAeTitle, _settings.LocalListenPort));
+            }
+            catch (Exception ex)
+            {
+                return (false, folder, BuildMoveErrorMessage(ex.Message, _settings.LocalAeTitle, _settings.LocalListenPort));
+            }
+            finally
+            {
+                await FinishServerAsync(server, folder, studyUid, useGet ? StringTable.GetMethodName() : StringTable.MoveMethodName(),
+                    stopSource, forceStopSource);
+            }
         }
 
         /// <summary>

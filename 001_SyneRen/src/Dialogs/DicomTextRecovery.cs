@@ -52,7 +52,9 @@ internal static class DicomTextRecovery
         }
         best.Text = StringTable.GetString15();
         best.Score = int.MinValue;
-        if (raw != null && raw.Length > 0)
+        // Bytes with ISO 2022 escape sequences (ESC) are left to the library string, which reads
+        // them by the dataset's character set; decoded whole, the escapes would show in the text.
+        if (raw != null && raw.Length > 0 && Array.IndexOf(raw, (byte)0x1B) < 0)
         {
             try
             {

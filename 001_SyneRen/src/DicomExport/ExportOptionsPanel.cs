@@ -10,6 +10,23 @@ namespace DicomExport
     /// <summary>多檔匯出為資料夾的選項視窗。</summary>
     internal sealed partial class ExportOptionsPanel : DialogBase
     {
+        private readonly CheckBox alx = new();
+        private readonly CheckBox amb = new() { Content = nameof(MakeDicomDir), IsChecked = true };
+        private readonly CheckBox amc = new() { Content = nameof(Deidentify) };
+        private readonly CheckBox amd = new() { Content = nameof(SkipBurnedIn), IsChecked = true, IsEnabled = false, Margin = new Thickness(16, 0, 0, 0) };
+        private readonly RadioButton aly = new() { Content = nameof(DicomExportSyntax.Original), GroupName = nameof(Syntax), IsChecked = true };
+        private readonly RadioButton alz = new() { Content = nameof(DicomExportSyntax.Uncompressed), GroupName = nameof(Syntax) };
+        private readonly RadioButton ama = new() { Content = nameof(DicomExportSyntax.LosslessJpeg), GroupName = nameof(Syntax) };
+        /// <summary>All studies can be chosen only when more than one is loaded.</summary>
+        public ExportOptionsPanel(int studyCount)
+        {
+            Title = nameof(ExportOptionsPanel);
+            alx.Content = $"{nameof(AllStudies)} ({studyCount})";
+            alx.IsEnabled = studyCount > 1;
+            amc.Checked += OnDeidentifyChecked;
+            amc.Unchecked += OnDeidentifyUnchecked;
+            SetBody(new StackPanel { Width = 320, Children = { alx, new Separator(), amb, amc, amd, new Separator(), aly, alz, ama } });
+        }
         /// <summary>true = 全檢查；false = 僅目前序列。</summary>
         public bool AllStudies => alx.IsChecked == true;
         /// <summary>匯出時是否去識別化。</summary>

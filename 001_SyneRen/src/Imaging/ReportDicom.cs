@@ -53,7 +53,7 @@ internal static class ReportDicom
         // known series, then the UID hashed from the study. FindLatestReportAsync always probes
         // that hashed series as well.
         b.SeriesInstanceUid = head?.SeriesUid ?? knownSeriesUid ?? HashToUid(a.StudyInstanceUid);
-        b.SopInstanceUid = ExportFileValidator.ino(StringTable.GetString286(), a.StudyInstanceUid);
+        b.SopInstanceUid = ExportFileValidator.CreateUid(StringTable.GetString286(), a.StudyInstanceUid);
         b.SavedAt = DateTime.Now.ToString(StringTable.lns());
         DicomFile dicomFile;
         try
@@ -69,7 +69,7 @@ internal static class ReportDicom
         string actualSop;
         try
         {
-            (errorMessage, actualSop) = await ExportFileValidator.ino(settings, dicomFile.Dataset, b.SopInstanceUid, c);
+            (errorMessage, actualSop) = await ExportFileValidator.SendAsync(settings, dicomFile.Dataset, b.SopInstanceUid, c);
             // The remote side may report a SOP Instance UID other than the one generated above, so
             // the returned value replaces it and is what the caller gets back in b.
             b.SopInstanceUid = actualSop;
@@ -441,9 +441,9 @@ internal static class ReportDicom
         // incoming files to the same name, through BuildInboxPath, or the wait loop below never
         // finds the file.
         string destination = Path.Combine(InboxDir, SanitizeFileName(a.SopUid) + StringTable.osi());
-        // A cached inbox copy is reused only when inq accepts it for this version. A copy that
+        // A cached inbox copy is reused only when MatchesFileInstance accepts it for this version. A copy that
         // cannot be parsed falls through to a new retrieve.
-        if (ExportFileValidator.inq(destination, a.Version.ToString(CultureInfo.InvariantCulture)))
+        if (ExportFileValidator.MatchesFileInstance(destination, a.Version.ToString(CultureInfo.InvariantCulture)))
         {
             ReportInstance cached = ReadReportMetadata(destination);
             if (cached != null)

@@ -368,7 +368,7 @@ internal static class SnapshotPackager
         var settings = ClientSettings.Load();
         string path = Path.Combine(InboxDir, SafeFileToken(instance.SopUid) + StringTable.osi());
         // An already-present valid file in the inbox is used directly without contacting the PACS.
-        if (ExportFileValidator.inq(path, instance.InstanceNumber))
+        if (ExportFileValidator.MatchesFileInstance(path, instance.InstanceNumber))
             return (LoadManifestFromFile(path), StringTable.GetString15());
         Directory.CreateDirectory(InboxDir);
         IDicomServer? server = null;

@@ -27,7 +27,7 @@ namespace Imaging
 
         // Renders thumbnails from the start of the list, limited to VisibleEstimate + PrefetchExtra
         // series (fewer on network paths) and to ThumbnailMaxSeries.
-        public async Task LoadThumbnails(IReadOnlyList<DicomSeries> a, IProgress<string> progress = null, CancellationToken b = default, LoadingProfile policy = null)
+        public async Task PrefetchAsync(IReadOnlyList<DicomSeries> a, IProgress<string> progress = null, CancellationToken b = default, LoadingProfile policy = null)
         {
             policy ??= LoadingProfile.Create(StringTable.GetString15(), null);
             if (!policy.EnableThumbnails)
@@ -46,22 +46,22 @@ namespace Imaging
             progress?.Report(Localizer.Choose(
                 $"{StringTable.ThumbnailPlanPrefix()}{cap}{StringTable.ThumbnailPlanSuffix()}",
                 $"{StringTable.ThumbnailPlanPrefixAlt()}{cap}{StringTable.ThumbnailPlanSuffixAlt()}"));
-            await LoadThumbnails(a, 0, cap, progress, b, policy);
+            await PrefetchAsync(a, 0, cap, progress, b, policy);
         }
 
         // Renders thumbnails for a window around `b`: b - 2 .. b + VisibleEstimate + PrefetchExtra.
-        public async Task LoadThumbnails(IReadOnlyList<DicomSeries> a, int b, IProgress<string> progress = null, CancellationToken c = default, LoadingProfile policy = null)
+        public async Task PrefetchThumbnailsAsync(IReadOnlyList<DicomSeries> a, int b, IProgress<string> progress = null, CancellationToken c = default, LoadingProfile policy = null)
         {
             if (a.Count == 0) return;
             policy ??= LoadingProfile.Create(StringTable.GetString15(), null);
             int start = Math.Max(0, b - 2);
             int end = Math.Min(a.Count, b + VisibleEstimate + PrefetchExtra);
-            await LoadThumbnails(a, start, end, progress, c, policy);
+            await PrefetchAsync(a, start, end, progress, c, policy);
         }
 
         // Renders thumbnails for the series in [b, c), clamped to the list. In-flight renders are
         // deduplicated by series UID and file path.
-        public async Task LoadThumbnails(IReadOnlyList<DicomSeries> a, int b, int c, IProgress<string> progress = null, CancellationToken d = default, LoadingProfile policy = null)
+        public async Task PrefetchAsync(IReadOnlyList<DicomSeries> a, int b, int c, IProgress<string> progress = null, CancellationToken d = default, LoadingProfile policy = null)
         {
             // The windowed overload never checks EnableThumbnails itself, so this check is what
             // stops it when thumbnails are disabled.

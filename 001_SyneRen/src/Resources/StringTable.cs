@@ -2066,7 +2066,7 @@ namespace Resources
         public static string IvrtLabel() => nameof(IvrtLabel);
         public static string IvsdLabel() => nameof(IvsdLabel);
         public static string IvssLabel() => nameof(IvssLabel);
-        public static string JsonObjectStart() => nameof(JsonObjectStart);
+        public static string JsonObjectStart() => "{"; // Imaging/ProtectedFileStore.cs: start of a plain JSON object settings file (ClientSettings read by the PACS code)
         public static string KeyBindingsFileName() => nameof(KeyBindingsFileName);
         public static string KeyImageAddedPrefixA() => nameof(KeyImageAddedPrefixA);
         public static string KeyImageAddedPrefixB() => nameof(KeyImageAddedPrefixB);
@@ -3073,7 +3073,7 @@ namespace Resources
         public static string pbv() => "TEXT"; // Imaging/ReportDicom.cs: SR ValueType (CS) of the TextValue items, read back the same way
         public static string pbw() => nameof(pbw);
         public static string pbx() => "2.25."; // Imaging/ReportDicom.cs, SnapshotPackager.cs: UID root the hashed number is appended to (UI)
-        public static string pby() => nameof(pby);
+        public static string pby() => "GZB1"; // Imaging/ReportDicom.cs: 4-character marker before the base64 payload of the SR private element (DecodeMetadata skips exactly 4)
         public static string pcd() => "ISO_IR 6"; // Imaging/ReportDicom.cs, SnapshotPackager.cs: default character set compared with the ClientSettings default (CS)
         public static string pcs() => nameof(pcs);
         public static string pct() => nameof(pct);

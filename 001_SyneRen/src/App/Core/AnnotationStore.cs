@@ -2,9 +2,9 @@ using System;
 using System.Text.Json;
 using Resources;
 
-namespace App.Core;
+namespace Imaging;
 
-internal sealed class ReportRecord
+internal sealed class ReportInstance
 {
     public string SopInstanceUid     { get; set; } = Strings.Unknown();
     public string SeriesInstanceUid  { get; set; } = Strings.Unknown();
@@ -14,8 +14,8 @@ internal sealed class ReportRecord
     public string Creator            { get; set; }
     public string ReferringVet       { get; set; }
     public string SavedAt            { get; set; } = Strings.Unknown();
-    public ReportDocument  Findings     { get; set; } = new();
-    public ReportDocument  Impression   { get; set; } = new();
+    public Document  Findings     { get; set; } = new();
+    public Document  Impression   { get; set; } = new();
     public string       Calc         { get; set; }
     public bool         Deleted      { get; set; }
 
@@ -35,7 +35,7 @@ internal sealed class ReportRecord
         token != null && (token == Token || token == SopInstanceUid);
 }
 
-internal sealed record ContentKey(
+internal sealed record InstanceRef(
     string SeriesUid,
     string SopUid,
     int    Version,
@@ -43,7 +43,7 @@ internal sealed record ContentKey(
     string ContentTime)
 {
     /// <summary>
-    /// Built the same way as ReportRecord.Token, so a record and its content key give equal tokens
+    /// Built the same way as ReportInstance.Token, so a record and its content key give equal tokens
     /// for the same UID and version.
     /// </summary>
     public string Token => $"{SopUid}{Strings.Sidecar_TokenSuffix()}{Version}";

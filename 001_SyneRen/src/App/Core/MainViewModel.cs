@@ -1,4 +1,3 @@
-using App.Dialogs;
 using FellowOakDicom;
 using FellowOakDicom.Network;
 using FellowOakDicom.Network.Client;
@@ -11,9 +10,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-namespace App.Core;
+namespace Imaging;
 
-internal static class DicomForwarder
+internal static class ExportFileValidator
 {
     /// <summary>
     /// Shared across all calls for the process lifetime. Keys compare case-insensitively, so host
@@ -44,7 +43,7 @@ internal static class DicomForwarder
         return Resources.Strings.qkl() + new BigInteger(bytes).ToString(CultureInfo.InvariantCulture);
     }
 
-    public static string BuildKey(string scope, string value)
+    public static string CreateUid(string scope, string value)
     {
         return HashKey(Resources.Strings.qld() + scope + Resources.Strings.qle() + value.Trim());
     }
@@ -77,14 +76,14 @@ internal static class DicomForwarder
         }
         try
         {
-            FileLogger.WriteLog(Resources.Strings.qlf(), Picker.Pick(Resources.Strings.qlg(), Resources.Strings.qlh()) + reason);
+            Dialogs.DiagnosticLog.WriteLog(Resources.Strings.qlf(), Dialogs.Localizer.Choose(Resources.Strings.qlg(), Resources.Strings.qlh()) + reason);
         }
         catch
         {
         }
     }
 
-    public static async Task<(string? Error, string Token)> StoreInstanceAsync(ClientSettings settings, DicomDataset dataset, string sopUid, CancellationToken cancellationToken = default)
+    public static async Task<(string? Error, string Token)> SendAsync(ClientSettings settings, DicomDataset dataset, string sopUid, CancellationToken cancellationToken = default)
     {
         string studyUid = dataset.GetSingleValueOrDefault(DicomTag.StudyInstanceUID, Resources.Strings.lkn());
         string seriesUid = dataset.GetSingleValueOrDefault(DicomTag.SeriesInstanceUID, Resources.Strings.lkn());
@@ -106,7 +105,7 @@ internal static class DicomForwarder
                 {
                     return (Error: null, Token: sopUid);
                 }
-                DisableOverwrite(settings, Picker.Pick(Resources.Strings.syz(), Resources.Strings.sza()));
+                DisableOverwrite(settings, Dialogs.Localizer.Choose(Resources.Strings.syz(), Resources.Strings.sza()));
             }
             else if (firstState == DicomState.Failure)
             {
@@ -137,7 +136,7 @@ internal static class DicomForwarder
             client.ClientOptions.AssociationRequestTimeoutInMs = 15000;
             // Stays null if no C-STORE response arrives before SendAsync returns.
             DicomState? state = null;
-            string status = Picker.Pick(Resources.Strings.syx(), Resources.Strings.syy());
+            string status = Dialogs.Localizer.Choose(Resources.Strings.syx(), Resources.Strings.syy());
             var request = new DicomCStoreRequest(file, DicomPriority.Medium);
             request.OnResponseReceived += (_, response) =>
             {
@@ -291,11 +290,11 @@ internal static class DicomForwarder
         return false;
     }
 }
-internal sealed record InstanceIdentity(string? SeriesUid, string? SopUid, string? InstanceNumber, string? Unused)
+internal sealed record PacsResult(string? SeriesUid, string? SopUid, string? InstanceNumber, string? Unused)
 {
-    public string Token => DicomHelper.jfd(SopUid, InstanceNumber);
+    public string Token => SnapshotPackager.FormatInstanceKey(SopUid, InstanceNumber);
 
-    public bool Matches(string? value)
+    public bool MatchesSop(string? value)
     {
         // A null value never matches. Otherwise either the token or the bare SOP UID matches.
         if (value != null)

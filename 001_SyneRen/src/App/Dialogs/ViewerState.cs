@@ -2,28 +2,29 @@ using System;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Strings = Resources.Strings;
+using Resources;
 
-namespace App.Dialogs;
+namespace Dialogs;
 
 /// <summary>
-/// Disc-mode state for the process. Only TryLoadConfig sets it, and nothing here resets it.
+/// Disc-mode (CD/USB viewer) state for the process, not licensing: App.OnStartup calls Trim, which
+/// alone sets it, and nothing here resets it. The settings file is the one ViewerExporter writes.
 /// </summary>
-internal static class ViewerState
+internal static class LicenseManager
 {
     public static bool IsActive { get; private set; }
 
-    public static ViewerSettings? Current { get; private set; }
+    public static ra? Current { get; private set; }
 
     public static string AppDirectory =>
         AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
-    public static string ConfigPath => Path.Combine(AppDirectory, Strings.oys());
+    public static string ConfigPath => Path.Combine(AppDirectory, StringTable.obv());
 
     public static string ConfigDirectory => Path.GetDirectoryName(ConfigPath) ?? AppDirectory;
 
     /// <summary>실행 폴더의 뷰어 설정 파일을 읽어 디스크 모드를 켠다.</summary>
-    public static bool TryLoadConfig()
+    public static bool Trim()
     {
         try
         {
@@ -34,13 +35,13 @@ internal static class ViewerState
 
             // Default options match property names case-sensitively. Properties missing from the
             // file keep their initializer values.
-            var settings = JsonSerializer.Deserialize<ViewerSettings>(File.ReadAllText(ConfigPath), (JsonSerializerOptions?)null);
+            var settings = JsonSerializer.Deserialize<ra>(File.ReadAllText(ConfigPath), (JsonSerializerOptions?)null);
             if (settings == null)
             {
                 return false;
             }
 
-            if (!string.Equals(settings.Mode, Strings.oyy(), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(settings.Mode, StringTable.ocb(), StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
@@ -59,14 +60,14 @@ internal static class ViewerState
     /// Null when no settings are loaded or the folder does not exist. A blank value falls back to
     /// the default folder, and relative paths resolve against the settings file's folder.
     /// </summary>
-    public static string? GetDicomFolder()
+    public static string? gem()
     {
         if (Current == null)
         {
             return null;
         }
 
-        var folder = string.IsNullOrWhiteSpace(Current.DicomFolder) ? Strings.oyo() : Current.DicomFolder;
+        var folder = string.IsNullOrWhiteSpace(Current.DicomFolder) ? StringTable.obr() : Current.DicomFolder;
         var fullPath = Path.IsPathRooted(folder)
             ? folder
             : Path.GetFullPath(Path.Combine(ConfigDirectory, folder));
@@ -82,22 +83,22 @@ internal static class ViewerState
     /// Property names are fixed by attributes, so renaming members does not change the file shared
     /// by exporter and viewer.
     /// </summary>
-    public sealed class ViewerSettings
+    public sealed class ra
     {
         [JsonPropertyName("Mode")]
-        public string Mode { get; set; } = Strings.oyy();
+        public string Mode { get; set; } = StringTable.ocb();
 
         [JsonPropertyName("DicomFolder")]
-        public string DicomFolder { get; set; } = Strings.oyo();
+        public string DicomFolder { get; set; } = StringTable.obr();
 
         [JsonPropertyName("PatientName")]
-        public string PatientName { get; set; } = Strings.lkn();
+        public string PatientName { get; set; } = StringTable.GetString15();
 
         [JsonPropertyName("PatientId")]
-        public string PatientId { get; set; } = Strings.lkn();
+        public string PatientId { get; set; } = StringTable.GetString15();
 
         [JsonPropertyName("StudyDate")]
-        public string StudyDate { get; set; } = Strings.lkn();
+        public string StudyDate { get; set; } = StringTable.GetString15();
 
         [JsonPropertyName("AllowOpenOther")]
         public bool AllowOpenOther { get; set; }
