@@ -767,8 +767,12 @@ namespace Dialogs
                     await RetrieveSeriesBatchesAsync(batches, studyUid, patientId, concurrency, folder, progress, stopSource.Token, true);
                     if (support == null && CStoreService.FilesStored == 0 && !stopSource.IsCancellationRequested)
                     {
-                        MarkCGetUnsupported(_settings, StringTable.GetMethodName());
-                        PersistCGetUnsupported(_settings);
+                        // Only a server that listed series and then sent nothing is marked.
+                        if (seriesList.Count > 0)
+                        {
+                            MarkCGetUnsupported(_settings, StringTable.GetMethodName());
+                            PersistCGetUnsupported(_settings);
+                        }
                         useGet = false;
                     }
                     else if (support == null && CStoreService.FilesStored > 0)

@@ -168,7 +168,8 @@ internal static class DicomTextRecovery
         {
             text = text.Replace(StringTable.GetString235(), StringTable.GetString323());
         }
-        return text.Trim();
+        // The NUL that pads an odd-length UI value is dropped with the white space.
+        return text.TrimEnd('\0').Trim();
     }
 
     private static void Consider(string text, ref TextCandidate best)

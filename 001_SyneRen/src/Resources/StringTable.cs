@@ -3361,7 +3361,7 @@ namespace Resources
         public static string PresentationSeriesDescription() => nameof(PresentationSeriesDescription);
         public static string PresentationSeriesNumber() => "0"; // Dialogs/PresentationStateBuilder.cs: SeriesNumber (IS)
         public static string PresentationStateModality() => "PR"; // Dialogs/PresentationStateBuilder.cs: Modality (CS) of a presentation state
-        public static string PresentationUidPrefix() => "2.25."; // Dialogs/PresentationStateBuilder.cs: UID root passed to ExportFileValidator.CreateUid (UI)
+        public static string PresentationUidPrefix() => nameof(PresentationUidPrefix);
         public static string PreviewStatusEn() => nameof(PreviewStatusEn);
         public static string PreviewStatusZh() => nameof(PreviewStatusZh);
         public static string prj() => nameof(prj);
@@ -3612,8 +3612,8 @@ namespace Resources
         public static string QueryLevelImage() => "IMAGE"; // Dialogs/DicomRetriever.cs: QueryRetrieveLevel (CS)
         public static string QueryLevelSeries() => "SERIES"; // Dialogs/DicomRetriever.cs: QueryRetrieveLevel (CS)
         public static string QueryLevelStudy() => "STUDY"; // Dialogs/DicomRetriever.cs: QueryRetrieveLevel (CS)
-        public static string QueryRootToken1() => nameof(QueryRootToken1);
-        public static string QueryRootToken2() => nameof(QueryRootToken2);
+        public static string QueryRootToken1() => "CT"; // Dialogs/DicomRetriever.cs HasQueryRootToken: Modality (CS) token that selects ClientSettings.CtMrParallelMoves
+        public static string QueryRootToken2() => "MR"; // Dialogs/DicomRetriever.cs HasQueryRootToken: Modality (CS) token that selects ClientSettings.CtMrParallelMoves
         public static string qvc() => nameof(qvc);
         public static string qvd() => nameof(qvd);
         public static string qve() => nameof(qve);
