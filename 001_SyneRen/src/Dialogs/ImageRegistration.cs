@@ -922,8 +922,8 @@ namespace Dialogs
                     var sum = 0.0;
                     for (var k = 0; k < 3; ++k)
                     {
-                        // rotation = U·Vᵀ.
-                        sum += left[row, k] * eigenvectors[col, k];
+                        // rotation = V·Uᵀ, which maps fixed onto moving for C = Σ f·mᵀ.
+                        sum += eigenvectors[row, k] * left[col, k];
                     }
                     rotation[row, col] = sum;
                 }

@@ -19,4 +19,7 @@ internal static class WindowHelper
     public static void ApplyWindowStyle(Window window) => WindowFrameHelper.ApplyDarkMode(window);
 
     public static void Apply(Window window) => WindowFrameHelper.ApplyDarkMode(window);
+
+    /// <summary>The MPR window's SourceInitialized hook.</summary>
+    public static void Release(Window window) => WindowFrameHelper.ApplyDarkMode(window);
 }

@@ -22,7 +22,7 @@ namespace SyneRen
         /// length over the second. Each click stores both the canvas point and the image point,
         /// because drawing uses canvas coordinates and lengths use image coordinates.
         /// </summary>
-        internal void HandleToolClick(ViewState binding, Tool tool, MouseButtonEventArgs e)
+        private void HandleToolClick(ViewState binding, Tool tool, MouseButtonEventArgs e)
         {
             bool ttir = tool == Tool.Ttir;
             bool kidney = tool == Tool.KidneyL2L;
@@ -122,14 +122,14 @@ namespace SyneRen
             }
         }
 
-        internal Annotation AddRatioLabel(ViewState binding, Point t1Img, Point f1Img, Point t2Img, Point f2Img, string pfxA, out double px)
+        private Annotation AddRatioLabel(ViewState binding, Point t1Img, Point f1Img, Point t2Img, Point f2Img, string pfxA, out double px)
         {
             px = DrawDimension(binding, t1Img, f1Img, t2Img, f2Img, pfxA);
             // This relies on DrawDimension leaving the new dimension as the selected annotation.
             return binding.selectedAnnotation;
         }
 
-        internal double ComputeDistance(ViewState binding, Point t1Img, Point f1Img)
+        private double ComputeDistance(ViewState binding, Point t1Img, Point f1Img)
         {
             // Spacing is resolved again on every call, so scaleX and scaleY match the current
             // series before the distance is computed.
@@ -176,11 +176,11 @@ namespace SyneRen
             if (reportWindow == null)
             {
                 reportWindow = new ReportWindow(false) { Owner = this };
-                reportWindow.SaveRequested += OnReportRequestSave;
-                reportWindow.PrintRequested += OnReportRequestPrint;
-                reportWindow.DeleteRequested       += OnReportRequestDelete;
-                reportWindow.RefreshRequested      += OnReportRequestRefresh;
-                reportWindow.SettingsChanged       += OnReportRequestSettingsChanged;
+                reportWindow.SaveRequested += SaveReportUnflagged;
+                reportWindow.PrintRequested += StartDeferred;
+                reportWindow.DeleteRequested       += SaveReportFlagged;
+                reportWindow.RefreshRequested      += SaveAllReports;
+                reportWindow.SettingsChanged       += RestartPollAndSaveReports;
                 reportWindow.ContentEdited += RefreshReportTitle;
                 reportWindow.Closing += OnReportClosing;
                 reportWindow.Closed  += OnReportClosed;
@@ -189,7 +189,7 @@ namespace SyneRen
             // ReportPath must be set before ShowReportDetails and polling, because both use it to
             // decide which study the window shows.
             ReportPath = newKey;
-            api = study;
+            reportStudy = study;
             SeriesLabel = null;
             CurrentFrame = 0;
 
@@ -356,10 +356,10 @@ namespace SyneRen
             }
 
             filler.StudyUid = ReportPath;
-            StudyViewModel study = api;
+            StudyViewModel study = reportStudy;
             if (study == null)
             {
-                var candidates = arr;
+                var candidates = loadedStudies;
                 study = candidates?.FirstOrDefault(filler.StudyMatches);
                 if (study == null)
                     study = GetCurrentOrFirstStudy();
@@ -464,7 +464,7 @@ namespace SyneRen
             _ = SaveReportToPacsAsync(filler.Study, filler.StudyUid, saved, clear);
         }
 
-        internal void ApplyStudyUpdate(string key, StudyViewModel study, ImageSeries remote, bool refreshWindow, bool force)
+        internal void ApplyStudyUpdate(string key, StudyViewModel study, ReportInstance remote, bool refreshWindow, bool force)
         {
             var context = new RefreshContext();
             context.Study = study;
@@ -500,7 +500,7 @@ namespace SyneRen
             if (lookup.Report == null || string.IsNullOrWhiteSpace(lookup.Report.StudyInstanceUid))
                 return;
 
-            var candidates = arr;
+            var candidates = loadedStudies;
             StudyViewModel study = candidates?.FirstOrDefault(lookup.MatchesStudy);
             string key = study != null
                 ? StudyKey(study)
@@ -563,7 +563,7 @@ namespace SyneRen
 
             UserSettings settings = UserSettings.Load();
             // Labelling starts again from the configured start label each time the window opens.
-            app = settings.Start;
+            currentSpineLabel = settings.Start;
             context.SettingsStore = new SettingsWindow2(settings) { Owner = this };
             context.SettingsStore.CurrentPicked += context.SetCurrentPath;
             context.SettingsStore.SettingsChanged += context.ApplySettings;
@@ -574,14 +574,14 @@ namespace SyneRen
             context.SettingsStore.Top = Top + 120;
             ProgressModelField = context.SettingsStore;
             context.SettingsStore.Show();
-            statusText.Text = Localizer.Choose(StringTable.GetString325() + app + StringTable.GetString326(), StringTable.GetString327() + app);
+            statusText.Text = Localizer.Choose(StringTable.GetString325() + currentSpineLabel + StringTable.GetString326(), StringTable.GetString327() + currentSpineLabel);
         }
 
-        internal void DrawLabelAtPoint(ViewState binding, Point point)
+        private void DrawLabelAtPoint(ViewState binding, Point point)
         {
             // Live settings from the open window take priority over the stored ones.
             UserSettings settings = ProgressModelField?.Settings ?? UserSettings.Load();
-            if (app == null)
+            if (currentSpineLabel == null)
             {
                 statusText.Text = Localizer.Choose(StringTable.GetString328(), StringTable.GetString329());
                 return;
@@ -593,7 +593,7 @@ namespace SyneRen
             Color color = ParseToolColor(settings);
             var label = new TextBlock
             {
-                Text = app,
+                Text = currentSpineLabel,
                 Foreground = new SolidColorBrush(color),
                 FontSize = settings.FontSize,
                 FontWeight = FontWeights.Bold,
@@ -613,13 +613,13 @@ namespace SyneRen
             annotation.visuals.Add(label);
             AttachItem(binding, annotation);
 
-            string placed = app;
+            string placed = currentSpineLabel;
             // The label moves on to the next one in the settings list. When the list runs out it
             // becomes null, and further clicks are refused until it is reset.
-            app = settings.GetAdjacentLabel(placed);
-            ProgressModelField?.SelectStart(app);
-            statusText.Text = app != null
-                ? Localizer.Choose(StringTable.GetString331() + placed + StringTable.GetString334() + app, StringTable.GetString331() + placed + StringTable.GetString335() + app)
+            currentSpineLabel = settings.GetAdjacentLabel(placed);
+            ProgressModelField?.SelectStart(currentSpineLabel);
+            statusText.Text = currentSpineLabel != null
+                ? Localizer.Choose(StringTable.GetString331() + placed + StringTable.GetString334() + currentSpineLabel, StringTable.GetString331() + placed + StringTable.GetString335() + currentSpineLabel)
                 : Localizer.Choose(StringTable.GetString331() + placed + StringTable.GetString332(), StringTable.GetString331() + placed + StringTable.GetString333());
         }
 
@@ -750,7 +750,7 @@ namespace SyneRen
             }
 
             string start = (ProgressModelField?.Settings ?? UserSettings.Load()).Start;
-            app = start;
+            currentSpineLabel = start;
             ProgressModelField?.SelectStart(start);
             statusText.Text = Localizer.Choose(StringTable.GetString343() + start + StringTable.GetString344(), StringTable.GetString345() + start + StringTable.GetString346());
         }
@@ -775,7 +775,7 @@ namespace SyneRen
         {
             var filter = new SeriesFilter();
             filter.Series = series;
-            if (filter.Series == null || arr == null)
+            if (filter.Series == null || loadedStudies == null)
                 return null;
 
             // The series cache is checked first. A linear scan of all studies is only the
@@ -783,7 +783,7 @@ namespace SyneRen
             if (seriesCache.TryGetValue(filter.Series, out CachedSeries cached))
                 return cached.Study;
 
-            return arr.FirstOrDefault(filter.HasSeries);
+            return loadedStudies.FirstOrDefault(filter.HasSeries);
         }
 
         internal StudyViewModel GetCurrentOrFirstStudy()
@@ -791,7 +791,7 @@ namespace SyneRen
             StudyViewModel study = FindStudyForKey(GetCurrentCell()?.series);
             if (study == null)
             {
-                var candidates = arr;
+                var candidates = loadedStudies;
                 if (candidates == null)
                     return null;
                 study = candidates.FirstOrDefault();

@@ -24,14 +24,14 @@ namespace SyneRen
             if (activeTool != Tool.Ellipse || phase != MprPhase.Ready || isBusy || CurrentLabel == StringTable.GetString203()
                 || handleCanvas == null || overlayCanvases[pane] == null)
             {
-                djg();
+                RemoveCrosshairOverlay();
                 return;
             }
             // The crosshair lives on one pane's handle canvas. When the pointer moves to another
             // pane, djg runs before the crosshair is reused here.
             if (CrosshairHorizontal != null && VisualTreeHelper.GetParent(CrosshairHorizontal) != handleCanvas)
             {
-                djg();
+                RemoveCrosshairOverlay();
             }
 
             // The lines and label are built only when absent and then reused on every mouse move.
@@ -199,7 +199,7 @@ namespace SyneRen
             }
 
             crosshairX = ViewportWidth;
-            crosshairY = del;
+            crosshairY = SavedCrosshairY;
             crosshairZ = PanX;
             PaneOpacityY = PanY;
             PaneOpacityZ = ZoomLevel;
@@ -213,7 +213,7 @@ namespace SyneRen
             UpdateNormalizedOffsets();
             windowWidth = ScaleY;
             windowLevel = OffsetX;
-            Axis0X = dev;
+            Axis0X = SavedAxis0X;
             Axis0Y = CropX;
             Axis0Z = CropY;
             Axis1X = CropSize;
@@ -260,7 +260,7 @@ namespace SyneRen
                 overlayCanvases[i]?.Children.Clear();
             }
             ApplyInteractionMode();
-            djd();
+            SyncSliders();
             UpdateOverlayText();
             for (int i = 0; i < 3; i++)
             {
@@ -358,7 +358,7 @@ namespace SyneRen
                 PlaneScales[i] = crosshairY;
                 PlaneOffsets[i] = crosshairZ;
             }
-            djd();
+            SyncSliders();
             UpdateFlipState();
             BeginFovSetup();
             // Background priority lets the pending layout pass run before the redraw.

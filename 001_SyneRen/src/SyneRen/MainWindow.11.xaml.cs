@@ -126,19 +126,7 @@ RefreshTimer.Start();
 statusText.Text = (framesMode
 ? Localizer.Choose(StringTable.lvt() + steps + StringTable.lvu() + frameIntervalMs.ToString(StringTable.lvh()) + StringTable.lvi(), StringTable.lvv() + steps + StringTable.lvw() + frameIntervalMs.ToString(StringTable.lvh()) + StringTable.lvi())
 : Localizer.Choose(StringTable.lvp() + steps + StringTable.lvq() + frameIntervalMs.ToString(StringTable.lvh()) + StringTable.lvi(), StringTable.lvr() + steps + StringTable.lvs() + frameIntervalMs.ToString(StringTable.lvh()) + StringTable.lvi()));
-this.StartPlaybackLoop(view, refresh.RefreshGeneration);
-}
-
-[AsyncStateMachine(typeof(SeriesLoader))]
-private Task StartPlaybackLoop(ViewState view, int generation)
-{
-SeriesLoader loader = default(SeriesLoader);
-loader.Window = this;
-loader.Request = view;
-loader.Delta = generation;
-loader.State = -1;
-loader.Builder.Start<SeriesLoader>(ref loader);
-return loader.Builder.Task;
+this.LoadSliceAsync(view, refresh.RefreshGeneration);
 }
 
 private void StopPlayback()
@@ -236,43 +224,11 @@ catch
 }
 }
 
-[AsyncStateMachine(typeof(KeyDownStateMachine))]
-private void OnPreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
-{
-KeyDownStateMachine machine = default(KeyDownStateMachine);
-machine.Owner = this;
-machine.KeyArgs = e;
-machine.State66 = -1;
-machine.Builder.Start<KeyDownStateMachine>(ref machine);
-}
-
 private void UpdateLabels()
 {
 if (frameLabel != null) frameLabel.Text = $"{gridRows}{StringTable.llt()}{gridColumns}";
 if (sliceLabel != null) sliceLabel.Text = gridRows + StringTable.lqx() + gridColumns;
 UpdateLayoutButton();
-}
-
-[AsyncStateMachine(typeof(FrameSeeker))]
-private Task MoveToIndexAsync(int first, int second)
-{
-FrameSeeker seeker = default(FrameSeeker);
-seeker.owner = this;
-seeker.firstKey = first;
-seeker.secondKey = second;
-seeker.state = -1;
-seeker.builder.Start<FrameSeeker>(ref seeker);
-return seeker.builder.Task;
-}
-
-[AsyncStateMachine(typeof(AwaitBdaTaskFlow))]
-private Task RunBackgroundTaskAsync()
-{
-AwaitBdaTaskFlow flow = default(AwaitBdaTaskFlow);
-flow.Owner = this;
-flow.State19 = -1;
-flow.Builder.Start<AwaitBdaTaskFlow>(ref flow);
-return flow.Builder.Task;
 }
 
 private void RemoveMatchingAnnotations(System.Func<string, bool> keyFilter)
@@ -322,16 +278,6 @@ view.selectedAnnotation = null;
 }
 }
 }
-}
-
-[AsyncStateMachine(typeof(SeriesLoadStateMachine))]
-private Task ResetViewerAsync()
-{
-SeriesLoadStateMachine machine = default(SeriesLoadStateMachine);
-machine.Window = this;
-machine.State44 = -1;
-machine.Builder.Start<SeriesLoadStateMachine>(ref machine);
-return machine.Builder.Task;
 }
 
 private void ResetViewer()

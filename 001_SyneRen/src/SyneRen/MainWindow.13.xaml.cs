@@ -57,7 +57,7 @@ namespace SyneRen
 
         private bool TryClipToRect(double x, double y, out double mappedX, out double mappedY, ref MainWindow.ClipContext context)
         {
-            return this.TryGetElementPoint(context.Element, context.View, context.Label, x, y, out mappedX, out mappedY);
+            return this.TryGetElementPoint(context.Element, context.Viewport, context.Label, x, y, out mappedX, out mappedY);
         }
 
         /// <summary>
@@ -511,6 +511,49 @@ namespace SyneRen
             }
         }
 
+        private struct ClipContext
+        {
+            public MainWindow Owner;
+            public System.Windows.UIElement Element;
+            public MainWindow.ViewState Viewport;
+            public string Label;
+        }
+
+        private struct MapContext
+        {
+            public double Left;
+            public double Top;
+            public double Right;
+            public double Bottom;
+            public double Scale2;
+        }
+
+        private struct BuildContext
+        {
+            public MainWindow Owner;
+            public MainWindow.ViewState Viewport;
+            public System.Windows.Media.Brush Brush;
+            public double Opacity;
+            public MainWindow.Annotation Overlay;
+        }
+
+        private struct LabelState
+        {
+            public MainWindow.ViewState ActiveViewport;
+        }
+
+        private struct PanelRemoval
+        {
+            public MainWindow.ViewState Viewport;
+        }
+
+        private struct IntersectionSearchState
+        {
+            public ImageGeometry AnchorStart;
+            public ImageGeometry AnchorEnd;
+            public System.Collections.Generic.List<System.Windows.Point> Points;
+        }
+
         private sealed class CachedSeries
         {
             public StudyViewModel Study;
@@ -571,7 +614,7 @@ namespace SyneRen
         /// </summary>
         private sealed record ViewMemo(double WindowWidth, double WindowLevel, bool WwwlUser, double Scale, double PanX, double PanY, int Rotate, bool FlipH, bool FlipV, bool Invert);
 
-        private sealed class Annotation
+        internal sealed class Annotation
         {
             public long id;
             public bool isSelected;
@@ -583,7 +626,7 @@ namespace SyneRen
             public double opacity = 1.0;
         }
 
-        private sealed class ViewState
+        internal sealed class ViewState
         {
             public int slotIndex;
             public System.Windows.Controls.Border frameBorder;

@@ -19,23 +19,23 @@ namespace SyneRen
             public StudyViewModel StudyRecord;
             public Report Report;
             public ClientSettings Server;
-            public RemoteReport LocalReport;
-            public ImageSeries RemoteReport;
-            public ImageSeries SavedReport;
+            public InstanceRef LocalReport;
+            public ReportInstance RemoteReport;
+            public ReportInstance SavedReport;
 
-            internal Task<RemoteReport> FetchRemoteReport()
+            internal Task<InstanceRef> FetchRemoteReport()
             {
                 // Null and default select no extra filter and no cancellation for the archive
                 // lookup.
                 return ReportDicom.FindLatestReportAsync(Server, StudyRecord.StudyInstanceUid, StudyRecord.PatientId, null, default);
             }
 
-            internal Task<(ImageSeries, string)> FetchLocalReport()
+            internal Task<(ReportInstance, string)> FetchLocalReport()
             {
                 return ReportDicom.SendReportAsync(LocalReport, StudyRecord.StudyInstanceUid, StudyRecord.PatientId, default);
             }
 
-            internal Task<(bool, string, ImageSeries)> SaveReport()
+            internal Task<(bool, string, ReportInstance)> SaveReport()
             {
                 return ReportDicom.StoreReportAsync(StudyRecord, RemoteReport, LocalReport, Report.ReportSeriesUid, default);
             }
@@ -58,15 +58,15 @@ namespace SyneRen
             public MainWindow Window;
             public string Key;
             public ClientSettings Server;
-            public RemoteReport LocalReport;
-            public ImageSeries Report;
+            public InstanceRef LocalReport;
+            public ReportInstance Report;
 
-            internal Task<RemoteReport> FetchServerReport()
+            internal Task<InstanceRef> FetchServerReport()
             {
                 return ReportDicom.FindLatestReportAsync(Server, Study.StudyInstanceUid, Study.PatientId, null, default);
             }
 
-            internal Task<(ImageSeries, string)> FetchLocalReportData()
+            internal Task<(ReportInstance, string)> FetchLocalReportData()
             {
                 return ReportDicom.SendReportAsync(LocalReport, Study.StudyInstanceUid, Study.PatientId, default);
             }
@@ -80,7 +80,7 @@ namespace SyneRen
         private sealed class RefreshContext
         {
             public StudyViewModel Study;
-            public ImageSeries Report;
+            public ReportInstance Report;
 
             internal void CopyReportFields(Report report)
             {
@@ -124,7 +124,7 @@ namespace SyneRen
 
         private sealed class StudyLookupContext
         {
-            public ImageSeries Report;
+            public ReportInstance Report;
 
             internal bool MatchesStudy(StudyViewModel study)
             {
@@ -883,7 +883,7 @@ namespace SyneRen
             {
                 // While a dialog is open, left clicks on cells are swallowed and only a status
                 // message is shown.
-                if (Owner.IsDialogOpen())
+                if (Owner.IsDialogOpen)
                 {
                     Owner.statusText.Text = Localizer.Choose(StringTable.DialogOpenText(), StringTable.DialogOpenTextAlt());
                     e.Handled = true;

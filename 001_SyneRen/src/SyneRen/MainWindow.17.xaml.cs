@@ -458,7 +458,7 @@ internal partial class MainWindow
             RefreshHost.IsPlaying = true;
             try
             {
-                await RefreshHost.StartPlaybackLoop(view, RefreshGeneration);
+                await RefreshHost.LoadSliceAsync(view, RefreshGeneration);
             }
             catch
             {
@@ -563,7 +563,7 @@ internal partial class MainWindow
         public ClientSettings StudyConnection;
         public StudyViewModel StudyReference;
 
-        internal Task<RemoteReport> FetchSeriesAsync()
+        internal Task<InstanceRef> FetchSeriesAsync()
         {
             return ReportDicom.FindLatestReportAsync(StudyConnection, StudyReference.StudyInstanceUid, StudyReference.PatientId, null, default(CancellationToken));
         }
@@ -571,10 +571,10 @@ internal partial class MainWindow
 
     private sealed class PatientSearchOptions
     {
-        public RemoteReport SeriesSeed;
+        public InstanceRef SeriesSeed;
         public LoadContext2 ParentContext;
 
-        internal Task<(ImageSeries, string)> FetchSeriesDetailsAsync()
+        internal Task<(ReportInstance, string)> FetchSeriesDetailsAsync()
         {
             return ReportDicom.SendReportAsync(SeriesSeed, ParentContext.StudyReference.StudyInstanceUid, ParentContext.StudyReference.PatientId, default(CancellationToken));
         }

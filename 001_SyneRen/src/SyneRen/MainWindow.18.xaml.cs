@@ -20,7 +20,7 @@ namespace SyneRen;
 internal partial class MainWindow
 {
     /// <summary>DICOM フォルダーへのエクスポート</summary>
-    private async void onSaveTopLeftMenu(object sender, RoutedEventArgs e)
+    private async void OnToolbarActionAsync(object sender, RoutedEventArgs e)
     {
         // ライセンス確認
         if (!LicenseGate.IsLicensedOrPrompt(this))
@@ -28,13 +28,13 @@ internal partial class MainWindow
 
         // Export needs at least one loaded study; an empty or null list ends here before any
         // dialog opens.
-        if (_studies == null || _studies.Count == 0)
+        if (loadedStudies == null || loadedStudies.Count == 0)
         {
             MessageBox.Show(Localizer.Choose(StringTable.pyu(), StringTable.pyv()), Localizer.Choose(StringTable.prj(), StringTable.prk()));
             return;
         }
 
-        var dialog = new ExportOptionsPanel(_studies.Count)
+        var dialog = new ExportOptionsPanel(loadedStudies.Count)
         {
             Owner = this
         };
@@ -43,7 +43,7 @@ internal partial class MainWindow
 
         // With AllStudies off only one study is exported; the current study is used, falling back
         // to the first when there is none.
-        var target = dialog.AllStudies ? _studies.ToList() : new List<StudyViewModel> { GetCurrentOrFirstStudy() ?? _studies[0] };
+        var target = dialog.AllStudies ? loadedStudies.ToList() : new List<StudyViewModel> { GetCurrentOrFirstStudy() ?? loadedStudies[0] };
         var browser = new Microsoft.Win32.OpenFolderDialog
         {
             Title = Localizer.Choose(StringTable.pzu(), StringTable.pzv())
@@ -119,13 +119,13 @@ internal partial class MainWindow
     }
 
     /// <summary>アーカイブファイルへのエクスポート</summary>
-    private async void onSeriesMenu(object sender, RoutedEventArgs e)
+    private async void OnExportClickedAsync(object sender, RoutedEventArgs e)
     {
         // ライセンス確認
         if (!LicenseGate.IsLicensedOrPrompt(this))
             return;
 
-        if (_studies == null || _studies.Count == 0)
+        if (loadedStudies == null || loadedStudies.Count == 0)
         {
             MessageBox.Show(Localizer.Choose(StringTable.pyu(), StringTable.pyv()), Localizer.Choose(StringTable.qay(), StringTable.qaz()));
             return;
@@ -133,14 +133,14 @@ internal partial class MainWindow
 
         // The series scope is offered only when the current cell holds a series.
         var sel = GetCurrentCell()?.series;
-        var dialog = new ArchiveExportPanel(_studies.Count, sel != null)
+        var dialog = new ArchiveExportPanel(loadedStudies.Count, sel != null)
         {
             Owner = this
         };
         if (dialog.ShowDialog() != true)
             return;
 
-        var study = GetCurrentOrFirstStudy() ?? _studies[0];
+        var study = GetCurrentOrFirstStudy() ?? loadedStudies[0];
         // 保存範囲: 選択シリーズ・全検査・現在の検査
         System.Collections.Generic.List<(StudyViewModel study, System.Collections.Generic.IReadOnlyList<DicomSeries> serieses)> export;
         switch (dialog.Range)
@@ -155,7 +155,7 @@ internal partial class MainWindow
             case ArchiveExportPanel.Scope.All:
                 // Series are copied into lists so later changes to a study's collection cannot
                 // alter what is exported.
-                export = _studies.Select(s => (s, (IReadOnlyList<DicomSeries>)s.Series.ToList())).ToList();
+                export = loadedStudies.Select(s => (s, (IReadOnlyList<DicomSeries>)s.Series.ToList())).ToList();
                 break;
             default:
                 export = new List<(StudyViewModel, IReadOnlyList<DicomSeries>)> { (study, (IReadOnlyList<DicomSeries>)study.Series.ToList()) };
@@ -224,7 +224,7 @@ internal partial class MainWindow
     }
 
     /// <summary>現在のセルの表示状態を切り替えて再表示します。</summary>
-    private async void onVr3dClicked(object sender, RoutedEventArgs e)
+    private async void OnLoadSeriesClick(object sender, RoutedEventArgs e)
     {
         var p = GetCurrentCell();
         // Flipping the flag and redrawing with the cell's own dragging state keeps the other view
@@ -234,7 +234,7 @@ internal partial class MainWindow
     }
 
     /// <summary>現在のシリーズで MPR ウィンドウを開きます。</summary>
-    private async void onMipClicked(object sender, RoutedEventArgs e)
+    private async void OnNextSeriesClick(object sender, RoutedEventArgs e)
     {
         var p = GetCurrentCell();
         // A multi-plane view needs at least two images in the series.
@@ -266,7 +266,7 @@ internal partial class MainWindow
     }
 
     /// <summary>フォルダーを選択して読み込みます。</summary>
-    private async void onOpenClicked(object sender, RoutedEventArgs e)
+    private async void OnCommandInvokedAsync(object sender, RoutedEventArgs e)
     {
         // Opening other folders is blocked only when a license is active and does not allow it;
         // with no active license the check passes.
@@ -287,7 +287,7 @@ internal partial class MainWindow
         await SaveSessionAsync(dlg.FolderName, false);
     }
 
-    private async void onPacsSearchClicked(object sender, RoutedEventArgs e)
+    private async void OnViewerLoadedAsync(object sender, RoutedEventArgs e)
     {
         // An existing search window, or more than one monitor under a layout other than the given
         // one, reuses the non-modal search view instead of a modal dialog.

@@ -14,7 +14,7 @@ namespace SyneRen
     internal partial class MainWindow : Window
     {
         /// <summary>Confirms the matched pair of series and switches the registration into the fused view.</summary>
-        private async void ConfirmRegistrationMatch()
+        private async void OnApplyTransformClick(object sender, RoutedEventArgs e)
         {
             if (RegistrationPhaseField != RegPhase.Match || FixedSeries == null || MovingSeries == null)
                 return;
@@ -88,6 +88,13 @@ namespace SyneRen
             // A cancelled dialog or a pick missing either series leaves everything unchanged.
             if (picker.ShowDialog() != true || picker.Series1 == null || picker.Series2 == null)
                 return;
+            // A single image cannot make a volume, so such a pair is matched and fused in the viewer.
+            if (picker.Series1.Count < 2 || picker.Series2.Count < 2)
+            {
+                SetLayoutButtonState(true);
+                await LoadComparisonAsync(picker.Series1, picker.Series2);
+                return;
+            }
 
             try
             {
@@ -103,9 +110,41 @@ namespace SyneRen
             }
         }
 
-        private async void ResetViewer()
+        /// <summary>LayoutButton and the OpenReg key: the registration toggle.</summary>
+        private void OnExportClick(object sender, RoutedEventArgs e)
         {
+            StartRegistration();
+        }
+
+        /// <summary>Resets the view, as the Reset key does.</summary>
+        private async void OnOpenFolderClick(object sender, RoutedEventArgs e)
+        {
+            PushUndoState();
             await ResetViewerAsync();
+        }
+
+        /// <summary>Opens the volume rendering of the series in the current cell (saveButton, OpenVolume key).</summary>
+        private async void OnSaveClick(object sender, RoutedEventArgs e)
+        {
+            ViewState cell = GetCurrentCell();
+            // A volume needs a stack of two or more slices, as the multiplanar view does.
+            if (cell.series == null || cell.series.Count < 2 || cell.series.IsCine || cell.series.IsExternalVideo)
+            {
+                statusText.Text = Localizer.Choose(StringTable.MprNeedsSlices(), StringTable.MprNeedsSlicesAlt());
+                return;
+            }
+            if (!LicenseGate.IsLicensedOrPrompt(this))
+                return;
+            try
+            {
+                Volume volume = await Volume.LoadAsync(cell.series, new Progress<string>(PostStatusMessage));
+                if (volume != null)
+                    new VolumeRenderWindow(volume) { Owner = this }.Show();
+            }
+            catch (Exception ex)
+            {
+                SetStatusText(false, Localizer.Choose(StringTable.MprFailed(), StringTable.MprFailedAlt()) + ex.Message);
+            }
         }
 
         private async Task ResetViewerTaskAsync()
@@ -295,13 +334,13 @@ namespace SyneRen
                 List<DicomSeries> remaining = loadedSeries.Where(filter.IsNotInItems).ToList();
                 await renderCache.PrefetchAsync(remaining, progress, token, options);
 
-                foreach (StudyViewModel study in studies)
+                foreach (StudyViewModel study in loadedStudies)
                     study.SortSeries();
 
                 RefreshStudyList(true, true);
                 SetStatusText(false, Localizer.Choose(
-                    $"{StringTable.PrefetchDonePrefix()}{studies.Count}{StringTable.PrefetchDoneInfix()}{loadedSeries.Count}{StringTable.PrefetchDoneSuffix()}",
-                    $"{studies.Count}{StringTable.PrefetchDoneInfixAlt()}{loadedSeries.Count}{StringTable.PrefetchDoneSuffixAlt()}"));
+                    $"{StringTable.PrefetchDonePrefix()}{loadedStudies.Count}{StringTable.PrefetchDoneInfix()}{loadedSeries.Count}{StringTable.PrefetchDoneSuffix()}",
+                    $"{loadedStudies.Count}{StringTable.PrefetchDoneInfixAlt()}{loadedSeries.Count}{StringTable.PrefetchDoneSuffixAlt()}"));
             }
             catch
             {

@@ -160,18 +160,18 @@ namespace SyneRen
         {
             var lookup = new SeriesLookup();
             lookup.Series = series;
-            foreach (var study in arr)
+            foreach (var study in loadedStudies)
                 if (study.Series.Contains(series)) return study;
             if (seriesCache.TryGetValue(series, out var state))
                 return state.Study;
             if (series.SeriesInstanceUid?.StartsWith(StringTable.GetString190(), StringComparison.Ordinal) ?? false)
-                return arr.FirstOrDefault(lookup.IsSeriesOfStudy);
+                return loadedStudies.FirstOrDefault(lookup.IsSeriesOfStudy);
             if (!string.IsNullOrEmpty(series.SeriesInstanceUid))
             {
-                var direct = arr.FirstOrDefault(l => l.Series.Any(ln => ln.SeriesInstanceUid == series.SeriesInstanceUid));
+                var direct = loadedStudies.FirstOrDefault(l => l.Series.Any(ln => ln.SeriesInstanceUid == series.SeriesInstanceUid));
                 if (direct != null) return direct;
                 if (settingsValues.TryGetValue(series.SeriesInstanceUid, out var studyUid))
-                    return arr.FirstOrDefault(l => l.StudyInstanceUid == studyUid);
+                    return loadedStudies.FirstOrDefault(l => l.StudyInstanceUid == studyUid);
             }
             return null;
         }
@@ -182,7 +182,7 @@ namespace SyneRen
         /// </summary>
         private void IndexSeriesStudies()
         {
-            foreach (var loadedStudy in arr)
+            foreach (var loadedStudy in loadedStudies)
             {
                 if (string.IsNullOrEmpty(loadedStudy.StudyInstanceUid))
                     continue;

@@ -292,12 +292,12 @@ namespace SyneRen
 
         private void ResolveKeyImages()
         {
-            if (arr == null)
+            if (loadedStudies == null)
             {
                 return;
             }
 
-            foreach (StudyViewModel study in arr)
+            foreach (StudyViewModel study in loadedStudies)
             {
                 // The report flag is refreshed on every pass, but key images are loaded only once
                 // per study.
@@ -655,7 +655,7 @@ namespace SyneRen
             ReferencePoint = p2;
             PanOffsetX = ZeroIfNaN(Canvas.GetLeft(label));
             PanOffsetY = ZeroIfNaN(Canvas.GetTop(label));
-            any = element;
+            grabbedElement = element;
             // The snapshot is taken before any change, so undo restores the state from before the
             // drag.
             PendingAction = CaptureAnnotationSnapshot(annotation);
@@ -712,12 +712,12 @@ namespace SyneRen
             // State is copied to locals and the fields are cleared first. EndGrab can run twice,
             // on release and then on lost capture, and the second call finds no element and
             // returns.
-            UIElement element = any;
+            UIElement element = grabbedElement;
             ViewState pane = HoverViewport;
             state.SelectedEntry = PendingOverlay;
             state.OnApply = PendingAction;
             PendingAction = null;
-            any = null;
+            grabbedElement = null;
             LengthGrab2 = LengthGrab.None;
             PendingOverlay = null;
             HoverViewport = null;

@@ -33,7 +33,7 @@ namespace SyneRen
             await saveGate.WaitAsync();
             try
             {
-                if (studies == null || studies.Count == 0)
+                if (loadedStudies == null || loadedStudies.Count == 0)
                 {
                     await PrepareStudyAsync(folderPath);
                 }
@@ -86,7 +86,7 @@ namespace SyneRen
             // Captured before any await, so the study opens in the viewer that was selected when
             // the record was chosen, even if the selection changes during retrieval.
             int index = selectedIndex;
-            StudyViewModel study = studies.FirstOrDefault(s => s.StudyInstanceUid == record.StudyInstanceUid);
+            StudyViewModel study = loadedStudies.FirstOrDefault(s => s.StudyInstanceUid == record.StudyInstanceUid);
             if (study != null)
             {
                 studyPopup.IsOpen = false;

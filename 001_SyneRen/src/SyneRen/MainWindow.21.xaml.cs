@@ -40,7 +40,7 @@ internal partial class MainWindow : Window
 				Report report = LoadStudyCache(reportContext.ParentContext.StudyReference) ?? new Report();
 				// The server copy is skipped when it is the same SOP, older than the local report,
 				// or when a local upload is still pending.
-				if (reportContext.SeriesSeed.IsSameSop(report.ReportSopUid) || reportContext.SeriesSeed.Version < report.ReportVersion || report.ReportPendingUpload)
+				if (reportContext.SeriesSeed.MatchesIdentifier(report.ReportSopUid) || reportContext.SeriesSeed.Version < report.ReportVersion || report.ReportPendingUpload)
 				{
 					return;
 				}
@@ -49,7 +49,7 @@ internal partial class MainWindow : Window
 				{
 					return;
 				}
-				ImageSeries series = (await Task.Run(() => reportContext.FetchSeriesDetailsAsync())).Item1;
+				ReportInstance series = (await Task.Run(() => reportContext.FetchSeriesDetailsAsync())).Item1;
 				// The study may have been closed while the details were fetched.
 				if (series == null || !IsStudyOpen(reportContext.ParentContext.StudyReference))
 				{

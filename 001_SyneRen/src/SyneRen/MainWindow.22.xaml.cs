@@ -17,7 +17,7 @@ namespace SyneRen
     {
         #region MainWindow
 
-        private async Task SaveReportToPacsAsync(StudyViewModel study, string key, Report report, bool deleted)
+        private async Task SyncReportAsync(StudyViewModel study, string key, Report report, bool deleted)
         {
             var pending = new PendingContext();
             pending.StudyRecord = study;
@@ -33,7 +33,7 @@ namespace SyneRen
 
                 try
                 {
-                    pending.LocalReport = await Task.Run<RemoteReport>(pending.FetchRemoteReport);
+                    pending.LocalReport = await Task.Run<InstanceRef>(pending.FetchRemoteReport);
                 }
                 catch (Exception ex)
                 {
@@ -45,7 +45,7 @@ namespace SyneRen
                 // least ours. For example, server version 3 against local version 3 warns, but
                 // server version 2 against local version 3 saves directly.
                 if (pending.LocalReport != null
-                    && !pending.LocalReport.IsSameSop(pending.Report.ReportSopUid)
+                    && !pending.LocalReport.MatchesIdentifier(pending.Report.ReportSopUid)
                     && pending.LocalReport.Version >= pending.Report.ReportVersion)
                 {
                     string dateText = FormatStudyLabel(pending.LocalReport.ContentDate, pending.LocalReport.ContentTime);
@@ -86,7 +86,7 @@ namespace SyneRen
                         {
                         }
 
-                        var (local, error) = await Task.Run<(ImageSeries, string)>(pending.FetchLocalReport);
+                        var (local, error) = await Task.Run<(ReportInstance, string)>(pending.FetchLocalReport);
                         if (local == null)
                         {
                             UpdateReportText(key, error);
@@ -102,7 +102,7 @@ namespace SyneRen
                     }
                 }
 
-                pending.RemoteReport = new ImageSeries
+                pending.RemoteReport = new ReportInstance
                 {
                     Author = settings.AuthorName,
                     Creator = deleted ? null : pending.Report.ReportCreator,
@@ -112,7 +112,7 @@ namespace SyneRen
                     Deleted = deleted,
                 };
 
-                var (succeeded, message, saved) = await Task.Run<(bool, string, ImageSeries)>(pending.SaveReport);
+                var (succeeded, message, saved) = await Task.Run<(bool, string, ReportInstance)>(pending.SaveReport);
                 pending.SavedReport = saved;
                 // A reported success that returns no saved record is still treated as a failure.
                 if (!succeeded || pending.SavedReport == null)
@@ -147,7 +147,7 @@ namespace SyneRen
             }
         }
 
-        private async Task SaveSessionAsync(string patientId, bool forceRefresh)
+        private async Task LoadPatientStudiesAsync(string patientId, bool forceRefresh)
         {
             var filter = new PatientRecordFilter();
             filter.PatientId = patientId;
@@ -210,7 +210,7 @@ namespace SyneRen
             }
         }
 
-        private async void OnFrameRateChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private async void OnPositionSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // Blending applies only in the fuse phase with the overlay hidden.
             if (IsOverlayVisible || RegistrationPhaseField != RegPhase.Fuse)
@@ -291,7 +291,7 @@ namespace SyneRen
                 // it.
                 if (!annotations.Any(context.MatchesSeriesUid))
                 {
-                    foreach (StudyViewModel item in studies.Where(context.MatchesStudyKey).ToList())
+                    foreach (StudyViewModel item in loadedStudies.Where(context.MatchesStudyKey).ToList())
                     {
                         RemoveStudy(item);
                         removed.Add(item);

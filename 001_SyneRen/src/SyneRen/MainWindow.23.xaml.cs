@@ -90,7 +90,7 @@ internal partial class MainWindow : Window
                     await RenderAsync(view, token);
                     // Series refresh runs only for non-cine series and only when this render was
                     // not superseded.
-                    if (prefetch && IsTertiaryOptionChecked() && view.series != null && !view.series.IsCine && !token.IsCancellationRequested)
+                    if (prefetch && IsTertiaryOptionChecked && view.series != null && !view.series.IsCine && !token.IsCancellationRequested)
                         await RefreshSeriesAsync(view);
                 }
                 catch (OperationCanceledException)
@@ -118,7 +118,7 @@ internal partial class MainWindow : Window
         }
     }
 
-    private async Task ResetCurrentViewAsync()
+    private async Task ResetViewerAsync()
     {
         ResetViewer();
         var view = GetCurrentCell();
@@ -349,7 +349,7 @@ internal partial class MainWindow : Window
         try
         {
             await Task.Delay(80, token);
-            await renderCache.PrefetchThumbnailsAsync(GetDistinctSeries(), index, null, token, prefetchOptions);
+            await renderCache.PrefetchThumbnailsAsync(GetDistinctSeries(), index, null, token, loadingProfile);
             itemsHost.Items.Refresh();
         }
         catch (OperationCanceledException)

@@ -210,8 +210,8 @@ namespace SyneRen
                                 decoded.Modality
                             }.Where(s => !string.IsNullOrWhiteSpace(s)));
                             if (!string.IsNullOrWhiteSpace(decoded.PatientName))
-                                PatientInfoText.Text = BuildOverlayText(decoded.PatientName, decoded.PatientAge, decoded.PatientSex);
-                            SeriesLabel.Text = seriesLabelText;
+                                patientNameText.Text = BuildOverlayText(decoded.PatientName, decoded.PatientAge, decoded.PatientSex);
+                            headerLineText.Text = seriesLabelText;
                         }
                         statusText.Text = $"{vs.series.Description}{StringTable.GetString181()}{vs.imageIndex + 1}{StringTable.GetString252()}{vs.series.Count}";
 

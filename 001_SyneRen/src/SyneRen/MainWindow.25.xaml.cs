@@ -237,7 +237,7 @@ namespace SyneRen
                 if (!force && context.LocalReport.Token == SeriesLabel)
                     return;
 
-                (ImageSeries, string) result = await Task.Run(context.FetchLocalReportData);
+                (ReportInstance, string) result = await Task.Run(context.FetchLocalReportData);
                 context.Report = result.Item1;
                 string message = result.Item2;
 

@@ -21,7 +21,7 @@ internal partial class MainWindow :
     private void HandleMouseDown(ViewState view, MouseButtonEventArgs e) {
         // While a dialog is open every press is swallowed, so no tool state, capture or active
         // panel changes underneath it.
-        if (IsDialogOpen()) {
+        if (IsDialogOpen) {
             statusText.Text = Localizer.Choose(StringTable.GetString606(), StringTable.GetString607());
             e.Handled = true;
             return;
@@ -255,7 +255,7 @@ internal partial class MainWindow :
             return;
         }
 
-        if (toolToHandle is Tool.Pencil or Tool.FreehandRoi) {
+        if (toolToHandle is Tool.Pencil or Tool.Freehand) {
             BeginFreehand(view, e.GetPosition(view.canvas), toolToHandle == Tool.Pencil);
             view.frameBorder.CaptureMouse();
             e.Handled = true;
@@ -434,7 +434,7 @@ internal partial class MainWindow :
             view.panX += dx2;
             view.panY += dy2;
             ApplyTransforms(view);
-            if (IsSecondaryOptionChecked()) {
+            if (IsSecondaryOptionChecked) {
                 PropagateSeriesState(view);
             }
         } else if (dragMode == DragMode.Zoom) {
@@ -446,7 +446,7 @@ internal partial class MainWindow :
             double factor = Math.Exp(-dy2 * 0.010);
             view.zoom = Math.Clamp(view.zoom * factor, 0.05, 30.0);
             ApplyTransforms(view);
-            if (IsSecondaryOptionChecked()) {
+            if (IsSecondaryOptionChecked) {
                 PropagateSeriesState(view);
             }
             statusText.Text = $"{StringTable.GetString628()}{view.zoom.ToString(StringTable.GetString175())}{StringTable.GetString629()}";
@@ -541,7 +541,7 @@ internal partial class MainWindow :
         RenderPixels(view, view.windowWidth, view.windowLevel);
         // When the primary option is checked, every other panel with a series gets the same width
         // and level and is re-rendered.
-        if (!IsPrimaryOptionChecked()) return;
+        if (!IsPrimaryOptionChecked) return;
         foreach (var other in viewers) {
             if (other == null || ReferenceEquals(other, view) || other.series == null) continue;
             other.windowWidth = view.windowWidth;

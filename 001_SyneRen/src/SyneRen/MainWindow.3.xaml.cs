@@ -25,8 +25,8 @@ internal partial class MainWindow : Window
         {
             // With no series in the current cell, a study is chosen only when exactly one is open;
             // otherwise there is no unambiguous target.
-            if (arr != null && arr.Count == 1)
-                return arr[0];
+            if (loadedStudies != null && loadedStudies.Count == 1)
+                return loadedStudies[0];
             reason = Localizer.Choose(StringTable.GetString350(), StringTable.GetString351());
             return null;
         }
@@ -34,13 +34,13 @@ internal partial class MainWindow : Window
         // An open study is matched first by reference and then by its cache key, so a different
         // view model for the same study still resolves.
         StudyViewModel? study = FindStudyForKey(series) ?? FindStudyForSeries(series);
-        if (study != null && arr != null)
+        if (study != null && loadedStudies != null)
         {
             var matcher = new ShotKeyMatcher();
-            if (arr.Contains(study))
+            if (loadedStudies.Contains(study))
                 return study;
             matcher.ExpectedKey = StudyKey(study);
-            StudyViewModel? match = arr.FirstOrDefault(matcher.MatchesKey);
+            StudyViewModel? match = loadedStudies.FirstOrDefault(matcher.MatchesKey);
             if (match != null)
                 return match;
         }

@@ -27,7 +27,7 @@ internal partial class MainWindow : Window
                 return;
             }
             string filePath = keyImage.Series.Instances[keyImage.ImageIndex].FilePath;
-            string localPath = FileCache.ResolveLocalPath(filePath, arg?.UseLocalCache ?? true);
+            string localPath = FileCache.ResolveLocalPath(filePath, loadingProfile?.UseLocalCache ?? true);
             DicomImageLoader.LoadedImage image = await renderQueue.LoadImageAsync(localPath, null, null, default, keyImage.FrameIndex);
             if (image != null)
             {
@@ -41,6 +41,12 @@ internal partial class MainWindow : Window
         {
         }
     }
+
+    /// <summary>
+    /// Elements that disc mode hides. This window's markup names none of them, so they stay null
+    /// and ActivateLicensedSession skips them.
+    /// </summary>
+    private UIElement ayg, avt;
 
     private async void ActivateLicensedSession()
     {
@@ -127,15 +133,15 @@ internal partial class MainWindow : Window
             HashSet<string> studyUids = new HashSet<string>(newStudies.Select(s => s.StudyInstanceUid), StringComparer.OrdinalIgnoreCase);
             // Thumbnails from studies being replaced are carried over to their new instances
             // before the old entries are dropped from the list.
-            CopyThumbnailsBetweenStudies(arr.Where(s => studyUids.Contains(s.StudyInstanceUid)), newStudies);
+            CopyThumbnailsBetweenStudies(loadedStudies.Where(s => studyUids.Contains(s.StudyInstanceUid)), newStudies);
             // Studies whose UID reappears are replaced, not duplicated, with UIDs compared
             // ignoring case; new studies go to the end of the list.
-            List<StudyViewModel> merged = arr.Where(s => !studyUids.Contains(s.StudyInstanceUid)).ToList();
+            List<StudyViewModel> merged = loadedStudies.Where(s => !studyUids.Contains(s.StudyInstanceUid)).ToList();
             merged.AddRange(newStudies);
-            arr = merged;
+            loadedStudies = merged;
             // The flat series list is rebuilt from the merged list, so it must come after the
             // assignment to arr and before positions and the study list are refreshed.
-            loadedSeries = arr.SelectMany(s => s.Series).ToList();
+            loadedSeries = loadedStudies.SelectMany(s => s.Series).ToList();
             RebindPositions();
             RefreshStudyList(true, isRefresh);
             ResolveKeyImages();
@@ -155,8 +161,8 @@ internal partial class MainWindow : Window
             if (!isRefresh)
             {
                 SetStatusText(false, Localizer.Choose(
-                    $"{StringTable.qeb()}{arr.Count}{StringTable.qec()}{loadedSeries.Count}{StringTable.qgn()}",
-                    $"{arr.Count}{StringTable.qee()}{loadedSeries.Count}{StringTable.qgo()}"));
+                    $"{StringTable.qeb()}{loadedStudies.Count}{StringTable.qec()}{loadedSeries.Count}{StringTable.qgn()}",
+                    $"{loadedStudies.Count}{StringTable.qee()}{loadedSeries.Count}{StringTable.qgo()}"));
             }
             RunBackgroundWorkAsync(CancellationToken.None, profile);
         }
@@ -210,7 +216,7 @@ internal partial class MainWindow : Window
         {
             view.isDragging = true;
             await ShowSeriesAsync(view, true);
-            if (IsPrimaryOptionChecked())
+            if (IsPrimaryOptionChecked)
             {
                 await RefreshViewerAsync(view);
             }
@@ -309,7 +315,7 @@ internal partial class MainWindow : Window
     /// </summary>
     private async void HandleMouseWheelAsync(ViewState view, MouseWheelEventArgs e)
     {
-        if (IsDialogOpen())
+        if (IsDialogOpen)
         {
             statusText.Text = Localizer.Choose(StringTable.lqa(), StringTable.lqb());
             e.Handled = true;
@@ -326,7 +332,7 @@ internal partial class MainWindow : Window
             // 1.1, then 1.21, and 30 stays 30.
             view.zoom = Math.Clamp(view.zoom * (e.Delta > 0 ? 1.1 : 0.9), 0.05, 30.0);
             ApplyTransforms(view);
-            if (IsSecondaryOptionChecked())
+            if (IsSecondaryOptionChecked)
             {
                 PropagateSeriesState(view);
             }
@@ -336,7 +342,7 @@ internal partial class MainWindow : Window
         // Wheel down (negative delta) steps forward one slice and wheel up steps back; the event
         // is marked handled only when a slice was actually loaded, so it can still bubble at
         // either end of the series.
-        if (await LoadSliceAsync(view, e.Delta < 0 ? 1 : -1))
+        if (await StepSliceAsync(view, e.Delta < 0 ? 1 : -1))
         {
             e.Handled = true;
         }

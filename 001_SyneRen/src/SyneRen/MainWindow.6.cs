@@ -31,7 +31,7 @@ internal partial class MainWindow : Window
     /// The keyboard handler assigns most of these straight to activeTool. Freehand, Pencil and
     /// SpineLabel are instead chosen through their toolbar button handlers.
     /// </summary>
-    private enum Tool
+    internal enum Tool
     {
         Select,
         Pan,
@@ -54,7 +54,9 @@ internal partial class MainWindow : Window
         EtTube,
         SpineLabel,
         Freehand,
-        Pencil
+        Pencil,
+        Lesion,
+        LesionTrace
     }
 
     private enum UndoKind

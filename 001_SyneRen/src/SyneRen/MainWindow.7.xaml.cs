@@ -135,9 +135,9 @@ namespace SyneRen
             };
             bool hasDynamicItem = false;
             var selectedSeries = GetCurrentCell()?.series;
-            if (arr != null)
+            if (loadedStudies != null)
             {
-                foreach (var study in arr)
+                foreach (var study in loadedStudies)
                 {
                     var seriesList = new List<DicomSeries>();
                     // Cine series are listed before image series under each study.

@@ -128,7 +128,7 @@ internal partial class MainWindow : Window
         if (ScaleFactors != null) ResetViewportOverlays();
         if (imageStep != 0)
         {
-            LoadSliceAsync(view, imageStep);
+            StepSliceAsync(view, imageStep);
         }
         else if (IsCineSeries(view))
         {

@@ -15,7 +15,7 @@ namespace SyneRen
 {
     internal partial class MainWindow : Window
     {
-        private async Task OnMeasureClick(ViewState view, MouseButtonEventArgs e)
+        private async Task HandleViewportClickAsync(ViewState view, MouseButtonEventArgs e)
         {
             try
             {

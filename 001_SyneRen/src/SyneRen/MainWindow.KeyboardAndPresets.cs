@@ -16,7 +16,7 @@ internal partial class MainWindow
     private async void HandleKeyDownAsync(object sender, KeyEventArgs e)
     {
         // An open dialog takes the keyboard: Escape closes it, any other key brings it forward.
-        if (IsDialogOpen())
+        if (IsDialogOpen)
         {
             // Any key other than Escape only brings the measurement window forward. If
             // DragStateField or its measurement is null, nothing happens.
@@ -134,13 +134,13 @@ internal partial class MainWindow
         else if (ViewerPreferences.MatchesShortcut(e, bindings.Layout1x2))  { await MoveToIndexAsync(1, 2); e.Handled = true; }
         else if (ViewerPreferences.MatchesShortcut(e, bindings.Layout1x3))  { await MoveToIndexAsync(1, 3); e.Handled = true; }
         else if (ViewerPreferences.MatchesShortcut(e, bindings.Layout1x4))  { await MoveToIndexAsync(1, 4); e.Handled = true; }
-        else if (ViewerPreferences.MatchesShortcut(e, bindings.Reset))      { PushUndoState(); await RunBackgroundTaskAsync(); e.Handled = true; }
+        else if (ViewerPreferences.MatchesShortcut(e, bindings.Reset))      { PushUndoState(); await ResetViewerAsync(); e.Handled = true; }
     }
 
     /// <summary>
     /// Handles the reset and save-work keys and hands every other key to HandleKeyDown.
     /// </summary>
-    private async void HandleResetKeyAsync(object sender, KeyEventArgs e)
+    private async void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
         // The reset binding is read from freshly loaded preferences on each press, while save-work
         // uses the cached shortcuts. The undo state is pushed before the reset so the reset can be

@@ -144,9 +144,9 @@ internal partial class MainWindow : Window
         RefreshBorderHighlights();
 
         ThumbnailLoader.ClearThumbnails(loadedSeries);
-        if (studies != null)
+        if (loadedStudies != null)
         {
-            foreach (var study in studies)
+            foreach (var study in loadedStudies)
             {
                 ThumbnailLoader.ClearThumbnails(study.CineSeriesList);
                 ThumbnailLoader.ClearThumbnails(study.ImageSeriesList);
@@ -176,16 +176,16 @@ internal partial class MainWindow : Window
         // A fresh loader replaces the old one after its caches are cleared, so later renders start
         // with an empty queue.
         renderQueue = new DicomImageLoader(1);
-        studies = Array.Empty<StudyViewModel>();
+        loadedStudies = Array.Empty<StudyViewModel>();
         loadedSeries = Array.Empty<DicomSeries>();
         itemsHost.ItemsSource = null;
-        if (SeriesList != null)
+        if (videoSeriesList != null)
         {
-            SeriesList.ItemsSource = null;
+            videoSeriesList.ItemsSource = null;
         }
-        if (SeriesListPanel != null)
+        if (videoPanel != null)
         {
-            SeriesListPanel.Visibility = Visibility.Collapsed;
+            videoPanel.Visibility = Visibility.Collapsed;
         }
         undoStack.Clear();
         ScaleFactors = null;
@@ -205,7 +205,7 @@ internal partial class MainWindow : Window
 
         PrimaryHeaderText.Text = Localizer.Choose(StringTable.GetString501(), StringTable.GetString502());
         SecondaryHeaderText.Text = Localizer.Choose(StringTable.GetString503(), StringTable.GetString504());
-        ImageIndexLabel.Text = StringTable.GetString15();
+        ImageIndexText.Text = StringTable.GetString15();
         SecondaryWwwcLabel.Text = StringTable.GetString15();
         SetStatusText(false, Localizer.Choose(StringTable.GetString505(), StringTable.GetString506()));
 
@@ -258,8 +258,8 @@ internal partial class MainWindow : Window
         ThumbnailLoader.ClearThumbnails(study.Series);
         // Projections produce new lists, so any existing reference to the old studies collection
         // is left unchanged.
-        studies = studies.Where(other => other != study).ToList();
-        loadedSeries = studies.SelectMany(other => other.Series).ToList();
+        loadedStudies = loadedStudies.Where(other => other != study).ToList();
+        loadedSeries = loadedStudies.SelectMany(other => other.Series).ToList();
         recentFiles.Clear();
         UpdateCineVisibility();
     }
@@ -303,7 +303,7 @@ internal partial class MainWindow : Window
             return;
         }
 
-        var listedStudies = (studies ?? new List<StudyViewModel>()).Where(study => !study.IsVideo).ToList();
+        var listedStudies = (loadedStudies ?? new List<StudyViewModel>()).Where(study => !study.IsVideo).ToList();
         // The study list is shown only when two or more non-video studies exist. With zero or one,
         // the panel is hidden and unbound.
         if (listedStudies.Count < 2)
@@ -599,7 +599,7 @@ internal partial class MainWindow : Window
 
         if (panel == GetCurrentCell())
         {
-            ImageIndexLabel.Text = $"{panel.imageIndex + 1}{StringTable.GetString517()}{panel.series.Count}";
+            ImageIndexText.Text = $"{panel.imageIndex + 1}{StringTable.GetString517()}{panel.series.Count}";
         }
     }
 }

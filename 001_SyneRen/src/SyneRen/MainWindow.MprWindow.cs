@@ -25,7 +25,7 @@ internal partial class MprWindow : Window
         var sliceKey = FormatSliceIndex(pane);
         // A selection belonging to another slice of this pane would be left pointing at an element
         // that is not displayed, so it is cleared first.
-        if (SelectedAnnotation is not null && AnnotationIndex == pane && SelectedAnnotation.Caption != sliceKey)
+        if (dec is not null && AnnotationIndex == pane && dec.Caption != sliceKey)
         {
             ClearSelection();
         }
@@ -124,7 +124,7 @@ internal partial class MprWindow : Window
                 RenderPane(view);
             }
 
-            RefreshSidePanels();
+            SyncSliders();
             PostStatusText($"{PaneNames[ActivePaneIndex]}" + StringTable.GetString1102() + crosshairX.ToString(StringTable.GetString171()) + StringTable.GetString1103() + crosshairY.ToString(StringTable.GetString171()) + StringTable.GetString1103() + crosshairZ.ToString(StringTable.GetString171()) + StringTable.GetString1104() + $"{Math.Round(windowWidth)}" + StringTable.GetString1105() + $"{Math.Round(windowLevel)}");
         }
         finally

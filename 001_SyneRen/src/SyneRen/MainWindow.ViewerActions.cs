@@ -28,7 +28,7 @@ internal partial class MainWindow
         slice.isDragging = true;
         await ShowSeriesAsync(slice, true);
 
-        if (IsPrimaryOptionChecked())
+        if (IsPrimaryOptionChecked)
             await RefreshViewerAsync(slice);
 
         statusText.Text = string.Concat(
@@ -88,7 +88,7 @@ internal partial class MainWindow
             {
                 // The moving image is reloaded only when the target index changes or nothing is
                 // cached yet, so scrolling within the same moving slice reuses the bitmap.
-                string path = FileCache.ResolveLocalPath(MovingSeries.Instances[targetIndex].FilePath, settings?.UseLocalCache ?? true);
+                string path = FileCache.ResolveLocalPath(MovingSeries.Instances[targetIndex].FilePath, loadingProfile?.UseLocalCache ?? true);
                 // Window values are passed only while the fixed cell is in a dragged window state,
                 // so the moving image follows the same level and width; otherwise null is passed.
                 double? width = slice.isDragging ? slice.windowWidth : null;
@@ -229,7 +229,7 @@ internal partial class MainWindow
             MaybeStartCine(slice);
     }
 
-    private async void OnExportClick(object sender, RoutedEventArgs e)
+    private async void OnRefreshAsync(object sender, RoutedEventArgs e)
     {
         if (!LicenseGate.IsLicensedOrPrompt(this))
             return;

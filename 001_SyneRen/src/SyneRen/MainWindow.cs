@@ -287,7 +287,7 @@ namespace SyneRen
         {
             // Polling is skipped during a drag, with no open studies, or while the license manager
             // is active.
-            if (IsDragging || arr == null || LicenseManager.IsActive)
+            if (IsDragging || loadedStudies == null || LicenseManager.IsActive)
                 return;
 
             ClientSettings settings;
@@ -303,7 +303,7 @@ namespace SyneRen
             if (!ReportDicom.IsRemoteConfigured(settings))
                 return;
 
-            foreach (StudyViewModel study in arr.ToList())
+            foreach (StudyViewModel study in loadedStudies.ToList())
             {
                 if (string.IsNullOrWhiteSpace(study.StudyInstanceUid))
                     continue;
@@ -402,7 +402,7 @@ namespace SyneRen
 
         private bool IsDisplayedStudy(StudyViewModel study)
         {
-            return arr != null && arr.Contains(study);
+            return loadedStudies != null && loadedStudies.Contains(study);
         }
 
         private void StoreWorkSop(string key, string workSop)
@@ -553,9 +553,9 @@ namespace SyneRen
 
             // Study UIDs are compared case-insensitively, matching the isCurrent comparison below.
             HashSet<string> openStudyUids = new(
-                arr.Select(DelegateCache.Instance.StudyUidOfStudy),
+                loadedStudies.Select(DelegateCache.Instance.StudyUidOfStudy),
                 StringComparer.OrdinalIgnoreCase);
-            string patientName = arr.FirstOrDefault(context.MatchesPatientStudy)?.PatientName ?? StringTable.GetString15();
+            string patientName = loadedStudies.FirstOrDefault(context.MatchesPatientStudy)?.PatientName ?? StringTable.GetString15();
             studyHeaderText.Text = (context.PatientId + StringTable.GetString235() + patientName).Trim() +
                                    Localizer.Choose(StringTable.GetString236(), StringTable.GetString237());
             studyListPanel.Children.Add(CreateStudyRow(

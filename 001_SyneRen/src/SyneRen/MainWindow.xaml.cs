@@ -95,6 +95,7 @@ namespace SyneRen
         private bool IsRegistering;
         private DragState DragStateField;
         private LoadingProfile loadingProfile;
+        private string currentSpineLabel;
         private DispatcherTimer RefreshTimer;
         private bool IsLoading;
         private bool IsPlaying;

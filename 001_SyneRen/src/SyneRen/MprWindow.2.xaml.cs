@@ -41,9 +41,9 @@ namespace SyneRen
                     // Each origin coordinate is clamped to the voxel index range [0, N-1].
                     // Math.Max(0, ...) keeps the upper bound from going negative when an axis has
                     // zero voxels.
-                    PlaneCoords[pane] = Math.Clamp(PlaneCoords[pane] + point * distance, 0.0, Math.Max(0, volume.Nx - 1));
-                    PlaneScales[pane] = Math.Clamp(PlaneScales[pane] + screenColumnWorld * distance, 0.0, Math.Max(0, volume.Ny - 1));
-                    PlaneOffsets[pane] = Math.Clamp(PlaneOffsets[pane] + slicePlaneNormal * distance, 0.0, Math.Max(0, volume.Nz - 1));
+                    PlaneCoords[pane] = Math.Clamp(PlaneCoords[pane] + point * distance, 0.0, Math.Max(0, volume.VoxelCountX - 1));
+                    PlaneScales[pane] = Math.Clamp(PlaneScales[pane] + screenColumnWorld * distance, 0.0, Math.Max(0, volume.VoxelCountY - 1));
+                    PlaneOffsets[pane] = Math.Clamp(PlaneOffsets[pane] + slicePlaneNormal * distance, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
                     RenderPane(pane);
                 }
                 UpdatePaneOverlay(pane);
@@ -81,10 +81,10 @@ namespace SyneRen
             if (volume != null)
             {
                 SetCursorFromTarget();
-                double halfX = Math.Max(2.0, PaneOpacityY * volume.Nx / 2.0);
-                double halfY = Math.Max(2.0, PaneOpacityZ * volume.Ny / 2.0);
-                double halfZ = Math.Max(2.0, PaneOpacityW * volume.Nz / 2.0);
-                volume.SetCropBox(crosshairX - halfX, crosshairX + halfX, crosshairY - halfY, crosshairY + halfY, crosshairZ - halfZ, crosshairZ + halfZ);
+                double halfX = Math.Max(2.0, PaneOpacityY * volume.VoxelCountX / 2.0);
+                double halfY = Math.Max(2.0, PaneOpacityZ * volume.VoxelCountY / 2.0);
+                double halfZ = Math.Max(2.0, PaneOpacityW * volume.VoxelCountZ / 2.0);
+                volume.SetCrop(crosshairX - halfX, crosshairX + halfX, crosshairY - halfY, crosshairY + halfY, crosshairZ - halfZ, crosshairZ + halfZ);
                 // PaneRotation and PaneSliceThickness feed the per-pane TranslateTransform, so
                 // this clears every pane's pan offset after cropping.
                 for (int i = 0; i < 3; i++)
@@ -184,8 +184,8 @@ namespace SyneRen
             double spacingY;
             // The output size has a floor of 2 pixels per side, so the spacing is defined even
             // before a render size is set.
-            volume.GetSliceGeometry(0.0, 0.0, 0.0, rowX, rowY, rowZ, columnX, columnY, columnZ, Math.Max(2, PendingClickCount), Math.Max(2, SelectedHandle), out spacingX, out spacingY, 1.0, 1.0, null);
-            return spacingX * volume.GetAxisSpacing(rowX, rowY, rowZ);
+            volume.ComputeSliceSpacingCore(0.0, 0.0, 0.0, rowX, rowY, rowZ, columnX, columnY, columnZ, Math.Max(2, PendingClickCount), Math.Max(2, SelectedHandle), out spacingX, out spacingY, 1.0, 1.0, null);
+            return spacingX * volume.ScaledLength(rowX, rowY, rowZ);
         }
 
         /// <summary>
@@ -307,8 +307,8 @@ namespace SyneRen
             double frameHeight = heights[0];
             // The extents use ?? fallbacks, so they stay positive and finite when there is no
             // volume or a spacing of zero.
-            double extentY = Math.Max(1e-6, PaneOpacityZ * Math.Max(1, volume?.Ny ?? 1) * Math.Max(1e-6, volume?.Sy ?? 1.0));
-            double extentZ = Math.Max(1e-6, PaneOpacityW * Math.Max(1, volume?.Nz ?? 1) * Math.Max(1e-6, volume?.Sz ?? 1.0));
+            double extentY = Math.Max(1e-6, PaneOpacityZ * Math.Max(1, volume?.VoxelCountY ?? 1) * Math.Max(1e-6, volume?.SpacingY ?? 1.0));
+            double extentZ = Math.Max(1e-6, PaneOpacityW * Math.Max(1, volume?.VoxelCountZ ?? 1) * Math.Max(1e-6, volume?.SpacingZ ?? 1.0));
             // The depth side is scaled by the world Z-to-Y extent ratio. For example, with equal
             // factors, Ny 200 at 0.5 mm and Nz 100 at 1 mm give a ratio of 1, so the depth side
             // equals frameHeight.
@@ -441,7 +441,7 @@ namespace SyneRen
             GetPaneScaleFactors(viewIndex, out var followWidthMm, out var followHeightMm);
             // RenderSlice takes the plane origin, the row and column directions, the output size,
             // the contrast window and the per-pixel span.
-            PaneImages[viewIndex].Source = volume.RenderSlice(PlaneCoords[viewIndex], PlaneScales[viewIndex], PlaneOffsets[viewIndex], point, screenColumnWorld, slicePlaneNormal, columnX, columnY, columnZ, PendingClickCount, SelectedHandle, windowWidth, windowLevel, followWidthMm, followHeightMm, ComputeSliceSpan(viewIndex));
+            PaneImages[viewIndex].Source = volume.RenderSliceCore(PlaneCoords[viewIndex], PlaneScales[viewIndex], PlaneOffsets[viewIndex], point, screenColumnWorld, slicePlaneNormal, columnX, columnY, columnZ, PendingClickCount, SelectedHandle, windowWidth, windowLevel, followWidthMm, followHeightMm, ComputeSliceSpan(viewIndex));
             UpdatePaneTransform(viewIndex);
             // Any earlier clip is removed after re-rendering, so the new slice shows in full.
             ClearClipping(viewIndex);
@@ -466,9 +466,9 @@ namespace SyneRen
                 double deltaY = crosshairY - PlaneScales[i];
                 double deltaZ = crosshairZ - PlaneOffsets[i];
                 double distance = deltaX * point + deltaY * screenColumnWorld + deltaZ * slicePlaneNormal;
-                PlaneCoords[i] = Math.Clamp(PlaneCoords[i] + point * distance, 0.0, Math.Max(0, volume.Nx - 1));
-                PlaneScales[i] = Math.Clamp(PlaneScales[i] + screenColumnWorld * distance, 0.0, Math.Max(0, volume.Ny - 1));
-                PlaneOffsets[i] = Math.Clamp(PlaneOffsets[i] + slicePlaneNormal * distance, 0.0, Math.Max(0, volume.Nz - 1));
+                PlaneCoords[i] = Math.Clamp(PlaneCoords[i] + point * distance, 0.0, Math.Max(0, volume.VoxelCountX - 1));
+                PlaneScales[i] = Math.Clamp(PlaneScales[i] + screenColumnWorld * distance, 0.0, Math.Max(0, volume.VoxelCountY - 1));
+                PlaneOffsets[i] = Math.Clamp(PlaneOffsets[i] + slicePlaneNormal * distance, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
             }
         }
 
@@ -981,7 +981,7 @@ namespace SyneRen
             GetPlaneTransform(idx, out var rowX, out var rowY, out var rowZ,
                                    out var columnX, out var columnY, out var columnZ);
             GetPaneScaleFactors(idx, out var scaleX, out var scaleY);
-            volume.GetSliceGeometry(PlaneCoords[idx], PlaneScales[idx], PlaneOffsets[idx], rowX, rowY, rowZ, columnX, columnY, columnZ, PendingClickCount, SelectedHandle, out var spacingX, out var spacingY, scaleX, scaleY, ComputeSliceSpan(idx));
+            volume.ComputeSliceSpacingCore(PlaneCoords[idx], PlaneScales[idx], PlaneOffsets[idx], rowX, rowY, rowZ, columnX, columnY, columnZ, PendingClickCount, SelectedHandle, out var spacingX, out var spacingY, scaleX, scaleY, ComputeSliceSpan(idx));
             // The crosshair offset is projected onto the row and column directions and divided by
             // the pixel spacing, giving a pixel offset from the image center.
             var relX = (dx * rowX + dy * rowY + dz * rowZ) / spacingX;

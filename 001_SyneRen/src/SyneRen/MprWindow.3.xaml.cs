@@ -94,7 +94,7 @@ internal partial class MprWindow : Window
             }
             else
             {
-                CompleteLengthMeasurement(pane, AnchorPoint.Value, p);
+                DrawLengthMeasurement(pane, AnchorPoint.Value, p);
                 AnchorPoint = null;
                 CurrentLabel = StringTable.GetString15();
             }

@@ -98,7 +98,7 @@ namespace SyneRen
                     DrawPointProbe(pane, center);
                 }
                 else
-                    AddEllipseRoi(pane, left, top, width, height);
+                    DrawEllipseMeasurement(pane, left, top, width, height);
             }
             else if (CurrentLabel == StringTable.GetString673() && ProbeLine != null)
             {

@@ -22,6 +22,19 @@ internal partial class MprWindow : Window
     private static readonly Color HighlightColor = CyanAccent;
     private static readonly Color TertiaryColor = OrangeAccent;
 
+    // Elements built by InitializeComponent (the window has no XAML).
+    private StackPanel ToolbarPanel, ModePanel, SliceControlPanel, FooterPanel;
+    private TextBlock TitleText, StatusText, HintText, FooterText;
+    private Button ViewButton1, ViewButton2, RotateLeftButton, RotateRightButton, FlipButton, ResetViewButton, ViewButton7, InvertButton, SaveButton, ExportButton;
+    private Button ModeButton, OrientationAxialButton, OrientationCoronalButton, OrientationSagittalButton, PlayButton, PauseButton, NextSliceButton, PreviousSliceButton;
+    private Button HelpButton, MenuButton, ApplyButton, CancelButton, ConfirmButton, ClearButton;
+    private Ellipse colorSwatch;
+    private WrapPanel ButtonPanel;
+    private Popup ToolPopup;
+    private ComboBox LayoutComboBox, SliceComboBox;
+    private Border OverlayBorder, SidebarBorder;
+    private Grid PaneGrid;
+
     public void InitializeComponent()
     {
         if (IsLoaded)
@@ -35,19 +48,19 @@ internal partial class MprWindow : Window
         DockPanel.SetDock(ToolbarPanel, Dock.Top);
         TitleText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         ToolbarPanel.Children.Add(TitleText);
-        ViewButton1 = AddButton(ToolbarPanel, OnToolButtonClick);
-        ViewButton2 = AddButton(ToolbarPanel, OnToolButtonClick);
-        RotateLeftButton = AddButton(ToolbarPanel, OnToolButtonClick);
-        RotateRightButton = AddButton(ToolbarPanel, OnToolButtonClick);
-        FlipButton = AddButton(ToolbarPanel, OnToolButtonClick);
-        ResetViewButton = AddButton(ToolbarPanel, OnToolButtonClick);
-        ViewButton7 = AddButton(ToolbarPanel, OnToolButtonClick);
-        InvertButton = AddButton(ToolbarPanel, OnToolButtonClick);
-        SaveButton = AddButton(ToolbarPanel, OnToolButtonClick);
-        ExportButton = AddButton(ToolbarPanel, OnToolButtonClick);
+        ViewButton1 = AddButton(ToolbarPanel, OnToolButtonClick, nameof(ViewButton1), nameof(Tool.Select));
+        ViewButton2 = AddButton(ToolbarPanel, OnToolButtonClick, nameof(ViewButton2), StringTable.GetString957());
+        RotateLeftButton = AddButton(ToolbarPanel, OnToolButtonClick, nameof(RotateLeftButton), StringTable.GetString966());
+        RotateRightButton = AddButton(ToolbarPanel, OnToolButtonClick, nameof(RotateRightButton), StringTable.GetString1221());
+        FlipButton = AddButton(ToolbarPanel, OnToolButtonClick, nameof(FlipButton), StringTable.GetString1222());
+        ResetViewButton = AddButton(ToolbarPanel, OnToolButtonClick, nameof(ResetViewButton), StringTable.GetString943());
+        ViewButton7 = AddButton(ToolbarPanel, OnToolButtonClick, nameof(ViewButton7), StringTable.GetString945());
+        InvertButton = AddButton(ToolbarPanel, OnToolButtonClick, nameof(InvertButton), StringTable.GetString597());
+        SaveButton = AddButton(ToolbarPanel, OnToolButtonClick, nameof(SaveButton), StringTable.GetString596());
+        ExportButton = AddButton(ToolbarPanel, OnToolButtonClick, nameof(ExportButton), StringTable.GetString949());
 
         ModePanel = new StackPanel { Orientation = Orientation.Horizontal };
-        ModeButton = AddButton(ModePanel, OpenColorPopup);
+        ModeButton = AddButton(ModePanel, OpenColorPopup, nameof(ModeButton));
         colorSwatch = new Ellipse { Width = 12, Height = 12 };
         ModeButton.Content = colorSwatch;
         ButtonPanel = new WrapPanel();
@@ -55,19 +68,24 @@ internal partial class MprWindow : Window
         ModePanel.Children.Add(ToolPopup);
         ToolbarPanel.Children.Add(ModePanel);
 
-        LayoutComboBox = new ComboBox();
+        LayoutComboBox = new ComboBox { Name = nameof(LayoutComboBox) };
+        foreach (double thickness in new[] { 0.5, 1.0, 1.5, 2.0, 3.0 })
+            LayoutComboBox.Items.Add(new ComboBoxItem { Content = thickness.ToString(System.Globalization.CultureInfo.InvariantCulture) });
         LayoutComboBox.SelectionChanged += OnSelectionChanged;
         ToolbarPanel.Children.Add(LayoutComboBox);
-        OrientationAxialButton = AddButton(ToolbarPanel, OnToolButtonClick);
-        OrientationCoronalButton = AddButton(ToolbarPanel, RotateClockwise);
-        OrientationSagittalButton = AddButton(ToolbarPanel, RotateCounterClockwise);
-        PlayButton = AddButton(ToolbarPanel, FlipHorizontal);
-        PauseButton = AddButton(ToolbarPanel, FlipVertical);
-        NextSliceButton = AddButton(ToolbarPanel, RestoreUndoState);
-        PreviousSliceButton = AddButton(ToolbarPanel, ResetAll);
+        OrientationAxialButton = AddButton(ToolbarPanel, OnToolButtonClick, nameof(OrientationAxialButton), StringTable.GetString1223());
+        OrientationCoronalButton = AddButton(ToolbarPanel, RotateClockwise, nameof(OrientationCoronalButton));
+        OrientationSagittalButton = AddButton(ToolbarPanel, RotateCounterClockwise, nameof(OrientationSagittalButton));
+        PlayButton = AddButton(ToolbarPanel, FlipHorizontal, nameof(PlayButton));
+        PauseButton = AddButton(ToolbarPanel, FlipVertical, nameof(PauseButton));
+        NextSliceButton = AddButton(ToolbarPanel, RestoreUndoState, nameof(NextSliceButton));
+        PreviousSliceButton = AddButton(ToolbarPanel, ResetAll, nameof(PreviousSliceButton));
 
         SliceControlPanel = new StackPanel { Orientation = Orientation.Horizontal };
-        SliceComboBox = new ComboBox();
+        SliceComboBox = new ComboBox { Name = nameof(SliceComboBox) };
+        foreach (int size in new[] { 256, 512, 768, 1024, 1536 })
+            SliceComboBox.Items.Add(new ComboBoxItem { Content = size });
+        SliceComboBox.SelectedIndex = 2; // MaxImageSize starts at 768
         SliceComboBox.SelectionChanged += OnRenderSizeChanged;
         SliceControlPanel.Children.Add(SliceComboBox);
         ToolbarPanel.Children.Add(SliceControlPanel);
@@ -78,18 +96,18 @@ internal partial class MprWindow : Window
         AddButton(FooterPanel, ApplySoftTissueWindow);
         AddButton(FooterPanel, ApplyBoneWindow);
         AddButton(FooterPanel, ApplyLungWindow);
-        HelpButton = AddButton(FooterPanel, ToggleBoldLabel);
+        HelpButton = AddButton(FooterPanel, ToggleBoldLabel, nameof(HelpButton));
         StatusText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         FooterPanel.Children.Add(StatusText);
-        MenuButton = AddButton(FooterPanel, ToggleCropMode);
+        MenuButton = AddButton(FooterPanel, ToggleCropMode, nameof(MenuButton));
 
         var overlayRow = new StackPanel { Orientation = Orientation.Horizontal };
-        ApplyButton = AddButton(overlayRow, ResetToReadyState);
-        CancelButton = AddButton(overlayRow, OnResetViewClick);
-        ConfirmButton = AddButton(overlayRow, ToggleHighlight);
+        ApplyButton = AddButton(overlayRow, ResetToReadyState, nameof(ApplyButton));
+        CancelButton = AddButton(overlayRow, OnResetViewClick, nameof(CancelButton));
+        ConfirmButton = AddButton(overlayRow, ToggleHighlight, nameof(ConfirmButton));
         HintText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         overlayRow.Children.Add(HintText);
-        ClearButton = AddButton(overlayRow, OnSettingsClick);
+        ClearButton = AddButton(overlayRow, OnSettingsClick, nameof(ClearButton));
         OverlayBorder = new Border { Child = overlayRow };
         DockPanel.SetDock(OverlayBorder, Dock.Top);
 
@@ -107,9 +125,10 @@ internal partial class MprWindow : Window
         root.Children.Add(PaneGrid);
         Content = root;
 
-        static Button AddButton(Panel parent, RoutedEventHandler click)
+        // OnToolButtonClick picks the tool by the button's Tag.
+        static Button AddButton(Panel parent, RoutedEventHandler click, string name = null, string tag = null)
         {
-            var button = new Button();
+            var button = new Button { Name = name ?? string.Empty, Tag = tag };
             button.Click += click;
             parent.Children.Add(button);
             return button;
@@ -127,7 +146,7 @@ internal partial class MprWindow : Window
         {
             // Delete and Backspace remove a shape only with no modifiers and a selection. In any
             // other case they fall through to the shortcut checks below.
-            if (Keyboard.Modifiers == ModifierKeys.None && selectedAnnotation != null)
+            if (Keyboard.Modifiers == ModifierKeys.None && dec != null)
             {
                 DeleteSelectedShape();
                 e.Handled = true;
@@ -141,7 +160,7 @@ internal partial class MprWindow : Window
             && (e.Key is Key.PageUp or Key.PageDown or Key.Up or Key.Down);
         if (stepKey)
         {
-            StepSlice(ActivePaneIndex, e.Key == Key.PageUp || e.Key == Key.Up);
+            ScrollSlice(ActivePaneIndex, e.Key == Key.PageUp || e.Key == Key.Up);
             e.Handled = true;
             return;
         }
@@ -402,7 +421,7 @@ internal partial class MprWindow : Window
                 if (colorSwatch != null)
                     colorSwatch.Fill = new SolidColorBrush(OverlayColor);
             }
-            ApplyDisplaySettings();
+            UpdateToolButtons();
             PostStatusText(Localizer.Choose(StringTable.SettingsAppliedMessage(), StringTable.SettingsAppliedMessageAlt()));
         }
     }
@@ -454,7 +473,7 @@ internal partial class MprWindow : Window
 
     private void OnPointerMoved(object sender, MouseEventArgs e)
     {
-        UpdateHoverReadout();
+        RemoveCrosshairOverlay();
     }
 
     private void EnableHitTesting()

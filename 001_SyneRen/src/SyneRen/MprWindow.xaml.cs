@@ -177,6 +177,11 @@ internal partial class MprWindow : Window
     private (double, double, double) LastSyncedWorldPoint = (double.NaN, double.NaN, double.NaN);
     private bool IsSyncEnabled = true;
     private int SyncedPaneIndex = -1;
+    private bool daw; // set while the sliders are moved from code, so their handlers ignore it
+    private bool dax; // reverses the axial slider and wheel direction
+    private Annotation dec; // the selected annotation
+    private double SavedCrosshairY;
+    private double SavedAxis0X;
 
     public MprWindow(Volume view, int syncFrame = -1, bool primary = false)
     {
@@ -239,7 +244,10 @@ internal partial class MprWindow : Window
         // borders, sliders and overlay text touch their arrays. This order has to be kept.
         ComputeViewportSize();
         RebuildPanes();
-        RenderAllPanes();
+        for (int pane = 0; pane < 3; pane++)
+        {
+            RenderPane(pane);
+        }
         RefreshPaneBorders();
         ResetSlicePositions();
         UpdateFlipState();

@@ -80,7 +80,7 @@ internal partial class MprWindow : Window
         internal void OnMouseWheel(object sender, MouseWheelEventArgs e)
         {
             owner.SetActivePane(sliceIndex);
-            owner.HandlePanelMouseMove(sliceIndex, e);
+            owner.OnPaneMouseWheel(sliceIndex, e);
         }
     }
 
@@ -192,9 +192,9 @@ internal partial class MprWindow : Window
         {
             // Ignores value changes raised while the window itself repositions the sliders.
             // Without this check, each programmatic update would feed back as a user move.
-            if (window.suppressSliderSync)
+            if (window.daw)
                 return;
-            if (window.IsPaneOblique(axis))
+            if (window.IsObliquePlane(axis))
             {
                 window.GetPlaneNormal(axis, out double nx, out double ny, out double nz);
                 double component = axis == 0 ? nz : axis == 1 ? nx : ny;
@@ -207,8 +207,8 @@ internal partial class MprWindow : Window
                     // The slider delta is scaled by 1/component, so the plane moves far enough
                     // along its tilted normal to cross the slider's delta on the fixed axis. For
                     // example, a delta of 2 with a component of 0.5 gives a shift of 4.
-                    window.ShiftSliceAlongNormal(axis, (e.NewValue - e.OldValue) / component);
-                    window.OnSliceAxisChanged(axis);
+                    window.StepAlongNormal(axis, (e.NewValue - e.OldValue) / component);
+                    window.ApplySliceChange(axis);
                     return;
                 }
             }
@@ -220,7 +220,7 @@ internal partial class MprWindow : Window
                 window.crosshairX = slider.Value;
             else
                 window.crosshairY = slider.Value;
-            window.OnSliceAxisChanged(axis);
+            window.ApplySliceChange(axis);
         }
     }
 
@@ -365,7 +365,7 @@ internal partial class MprWindow : Window
         Ready
     }
 
-    private enum Tool { Select, Pan, Zoom, Wwwc, Length, Ellipse, Rotate, Rot2d, Angle, Arrow, Text }
+    private enum Tool { Select, Pan, Zoom, Wwwc, Length, Ellipse, Rotate, Rot2d, Angle, Arrow, Text, Crosshair }
 
     // ── Pencereyi aç ────────────────────────────────────────────────────────
 
@@ -416,7 +416,7 @@ internal partial class MprWindow : Window
         // keeps the index from going negative when Nz is 0, since (0 - 1) / 2 truncates to 0 and
         // (-1) / 2 would otherwise be the concern if Nz were ever negative. sliceHint is not used
         // here.
-        int num = Math.Max(0, (builtVolume.Nz - 1) / 2);
+        int num = Math.Max(0, (builtVolume.VoxelCountZ - 1) / 2);
         MprWindow mpr = new MprWindow(builtVolume, num, false)
         {
             Owner = owner
@@ -425,8 +425,8 @@ internal partial class MprWindow : Window
         Action<string> action1 = onProgress;
         if (action1 != null)
         {
-            string msg1 = $"{StringTable.qnp()}{builtVolume.Nx}{StringTable.lne()}{builtVolume.Ny}{StringTable.lne()}{builtVolume.Nz}";
-            string msg2 = $"{StringTable.qnq()}{builtVolume.Nx}{StringTable.lne()}{builtVolume.Ny}{StringTable.lne()}{builtVolume.Nz}";
+            string msg1 = $"{StringTable.qnp()}{builtVolume.VoxelCountX}{StringTable.lne()}{builtVolume.VoxelCountY}{StringTable.lne()}{builtVolume.VoxelCountZ}";
+            string msg2 = $"{StringTable.qnq()}{builtVolume.VoxelCountX}{StringTable.lne()}{builtVolume.VoxelCountY}{StringTable.lne()}{builtVolume.VoxelCountZ}";
             action1(Localizer.Choose(msg1, msg2));
         }
         return mpr;
@@ -470,7 +470,7 @@ internal partial class MprWindow : Window
             onProgress?.Invoke(Localizer.Choose(StringTable.qnx(), StringTable.qny()));
             return null;
         }
-        int num = Math.Max(0, (builtVolume.Nz - 1) / 2);
+        int num = Math.Max(0, (builtVolume.VoxelCountZ - 1) / 2);
         MprWindow mpr = new MprWindow(builtVolume, num, true);
         if (owner != null)
         {
@@ -489,8 +489,8 @@ internal partial class MprWindow : Window
         Action<string> action1 = onProgress;
         if (action1 != null)
         {
-            string msg1 = $"{StringTable.qnz()}{builtVolume.Nx}{StringTable.lne()}{builtVolume.Ny}{StringTable.lne()}{builtVolume.Nz}";
-            string msg2 = $"{StringTable.qoa()}{builtVolume.Nx}{StringTable.lne()}{builtVolume.Ny}{StringTable.lne()}{builtVolume.Nz}";
+            string msg1 = $"{StringTable.qnz()}{builtVolume.VoxelCountX}{StringTable.lne()}{builtVolume.VoxelCountY}{StringTable.lne()}{builtVolume.VoxelCountZ}";
+            string msg2 = $"{StringTable.qoa()}{builtVolume.VoxelCountX}{StringTable.lne()}{builtVolume.VoxelCountY}{StringTable.lne()}{builtVolume.VoxelCountZ}";
             action1(Localizer.Choose(msg1, msg2));
         }
         return mpr;
