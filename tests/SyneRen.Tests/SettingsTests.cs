@@ -7,7 +7,11 @@ using Xunit;
 
 namespace SyneRen.Tests;
 
-/// <summary>Settings kept as plain JSON files (no DPAPI) and the What's New state: they survive a restart.</summary>
+/// <summary>
+/// Settings kept as plain JSON files (no DPAPI) and the What's New state: they survive a restart.
+/// Shares the per-user settings files with TemplateRepositoryTests, so both run in one collection.
+/// </summary>
+[Collection("Per-user settings files")]
 public class SettingsTests
 {
     private static string LocalAppDir =>

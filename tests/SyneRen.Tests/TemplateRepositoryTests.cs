@@ -4,6 +4,7 @@ using Xunit;
 
 namespace SyneRen.Tests;
 
+[Collection("Per-user settings files")]
 public class TemplateRepositoryTests
 {
     [Fact]

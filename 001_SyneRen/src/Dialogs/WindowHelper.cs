@@ -22,4 +22,7 @@ internal static class WindowHelper
 
     /// <summary>The MPR window's SourceInitialized hook.</summary>
     public static void Release(Window window) => WindowFrameHelper.ApplyDarkMode(window);
+
+    /// <summary>The registration window's SourceInitialized hook.</summary>
+    public static void HandleClosed(Window window) => WindowFrameHelper.ApplyDarkMode(window);
 }

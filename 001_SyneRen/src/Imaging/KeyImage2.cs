@@ -72,4 +72,10 @@ internal sealed class KeyImage2 : INotifyPropertyChanged
 
     /// <summary>True when the key image is still a draft and has not been saved.</summary>
     public bool IsDraft => !_isSaved;
+
+    /// <summary>
+    /// Key of this frame's annotations in the viewer: series UID, image index and frame index
+    /// joined with the viewer's key separator.
+    /// </summary>
+    public string SopInstanceUid => Series.SeriesInstanceUid + Resources.StringTable.GetString354() + ImageIndex + Resources.StringTable.GetString354() + FrameIndex;
 }

@@ -28,4 +28,25 @@ internal static class ReportRetrieval
         }
         return null;
     }
+
+    /// <summary>
+    /// Deletes the retrieved report copies of a study from the report inbox, so the next lookup
+    /// retrieves the stored version again. Files that cannot be read are left alone.
+    /// </summary>
+    public static void RemoveCached(string studyUid)
+    {
+        if (string.IsNullOrEmpty(studyUid) || !Directory.Exists(ReportDicom.InboxDir))
+            return;
+        foreach (string path in Directory.EnumerateFiles(ReportDicom.InboxDir))
+        {
+            try
+            {
+                if (DicomFile.Open(path).Dataset.GetSingleValueOrDefault(DicomTag.StudyInstanceUID, StringTable.GetString15()) == studyUid)
+                    File.Delete(path);
+            }
+            catch
+            {
+            }
+        }
+    }
 }

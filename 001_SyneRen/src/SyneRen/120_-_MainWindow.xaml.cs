@@ -33,7 +33,7 @@ namespace SyneRen
             // A right click at any step abandons the whole measurement, not just the last point.
             if (e.ChangedButton == MouseButton.Right)
             {
-                CancelMeasurement(binding);
+                RemoveMeasureLine(binding);
                 statusText.Text = Localizer.Choose(p2d + StringTable.GetString272(), p2d + StringTable.GetString273());
                 return;
             }
@@ -117,7 +117,7 @@ namespace SyneRen
                     RegisterOverlayElement(binding, ratioText, labelCanvas);
                 // Saving happens only after both lines are complete. A cancelled or half-drawn
                 // measurement is never saved.
-                ApplyMeasurementFinalizedSave();
+                LoadStudy();
                 SelectToolWithStatus($"{p2d}{StringTable.GetString276()}{ratio2.ToString(StringTable.GetString175())}");
             }
         }
@@ -223,7 +223,7 @@ namespace SyneRen
             // The timer restarts on each open so the poll interval follows the current settings.
             RestartPollTimer();
             // Fire-and-forget: the save is not awaited, so any errors are not seen here.
-            _ = SaveReportsAsync(false);
+            _ = TryRefreshReportsAsync(false);
         }
 
         /// <summary>
@@ -314,8 +314,8 @@ namespace SyneRen
 
             // Both calls are fire-and-forget. One tick can start a poll and a save that run at the
             // same time.
-            _ = PollReportsAsync();
-            _ = SaveReportsAsync(false);
+            _ = CheckSharedReportAsync();
+            _ = TryRefreshReportsAsync(false);
         }
 
         /// <summary>
@@ -475,7 +475,7 @@ namespace SyneRen
             // keeps local work from being overwritten.
             if (!force)
             {
-                if (existing.ReportPendingUpload || context.Report.Version < existing.ReportVersion || context.Report.MatchesSopUid(existing.ReportSopUid))
+                if (existing.ReportPendingUpload || context.Report.Version < existing.ReportVersion || context.Report.MatchesToken(existing.ReportSopUid))
                     return;
             }
 

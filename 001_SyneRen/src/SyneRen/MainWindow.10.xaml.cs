@@ -512,7 +512,7 @@ namespace SyneRen
                     SetCrosshairVisible(v, false);
                 return;
             }
-            _ = RunAnalysisAsync();
+            _ = RunAnalysisAsync(-1);
         }
 
         private static void FitCanvasToViewport(ViewState v)

@@ -385,7 +385,7 @@ angleSegments.Clear();
 this.ClearCrosshair();
 this.ClearPendingOverlay();
 this.ClearStaleElements();
-ResetDrawingState();
+ClearRegionPreview();
 this.ResetClickState();
 try
 {

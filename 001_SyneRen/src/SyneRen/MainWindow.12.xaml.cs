@@ -147,7 +147,7 @@ namespace SyneRen
         /// </summary>
         private void StartDeferred()
         {
-            this.RunStartupAsync();
+            this.GenerateReportPreviewAsync();
         }
 
         private void SaveReportFlagged()
@@ -160,7 +160,7 @@ namespace SyneRen
         /// </summary>
         private void SaveAllReports()
         {
-            this.SaveReportsAsync(true);
+            this.TryRefreshReportsAsync(true);
         }
 
         /// <summary>
@@ -170,7 +170,7 @@ namespace SyneRen
         private void RestartPollAndSaveReports()
         {
             this.RestartPollTimer();
-            this.SaveReportsAsync(true);
+            this.TryRefreshReportsAsync(true);
         }
     }
 }

@@ -749,7 +749,7 @@ namespace SyneRen
             public double y;
             public double width;
             public double height;
-            public double depth;
+            public double level;
             public bool isActive;
             public bool isVisible;
             public bool isSelected;

@@ -374,7 +374,7 @@ namespace SyneRen
 
             internal void ApplyStatusToWindow()
             {
-                Parent.Window.ApplyStoredPresentation(Parent.Name, Error);
+                Parent.Window.StoreWorkSop(Parent.Name, Error);
             }
 
             internal string BuildStatusText()

@@ -139,7 +139,7 @@ internal partial class MainWindow : Window
 
         internal bool IsNotExcluded(KeyImage keyImage)
         {
-            return !ExcludedSeriesUids.Contains(KeyImageKey(keyImage));
+            return !ExcludedSeriesUids.Contains(BuildKeyImageKey(keyImage));
         }
     }
 
@@ -293,7 +293,7 @@ internal partial class MainWindow : Window
                     StringTable.GetString3524() + summary + StringTable.GetString3525());
             }
 
-            Owner.TryRefreshFolder(Label);
+            Owner.ScheduleTaskFor(Label);
         }
     }
 

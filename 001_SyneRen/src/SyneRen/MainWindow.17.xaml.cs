@@ -394,7 +394,7 @@ internal partial class MainWindow
 
         internal int ComputeFrameIndex()
         {
-            return ComputeHost.GetVolumeMapper(ComputeItem.series).jik(ComputeValues);
+            return ComputeHost.GetVolumeMapper(ComputeItem.series).GetIndex(ComputeValues);
         }
     }
 

@@ -248,7 +248,7 @@ namespace SyneRen
         {
             try
             {
-                await ShutdownAsync();
+                await GenerateReportPreviewAsync();
             }
             catch (Exception ex)
             {

@@ -236,7 +236,7 @@ namespace SyneRen
         {
             var handlers = new ItemClickHandlers();
             handlers.Owner = this;
-            handlers.cap = loaded;
+            handlers.Entry = loaded;
             // Without a panel no tile is made and loaded.border stays null. UpdateThumbnailLabels
             // and RefreshBorderHighlights then skip this entry.
             if (thumbnailPanel == null) return;

@@ -215,7 +215,7 @@ namespace SyneRen
             var filter = new ExcludedSeriesFilter();
             // Hidden entries whose key matches one already collected are left out, ignoring case,
             // so one image is never listed twice.
-            filter.ExcludedSeriesUids = new HashSet<string>(keyImages.Select(KeyImageKey), StringComparer.OrdinalIgnoreCase);
+            filter.ExcludedSeriesUids = new HashSet<string>(keyImages.Select(BuildKeyImageKey), StringComparer.OrdinalIgnoreCase);
             return keyImages.Concat(hidden.Where(filter.IsNotExcluded)).ToList();
         }
 
@@ -363,7 +363,7 @@ namespace SyneRen
             }
             UpdateReportIndicator();
             RefreshAllLabels();
-            RefreshKeyImageList();
+            RefreshStudyList(true, true);
         }
 
         private void RefreshReportFlag(StudyViewModel study)

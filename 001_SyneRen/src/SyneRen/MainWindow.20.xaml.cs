@@ -56,11 +56,11 @@ namespace SyneRen
             }
             else
             {
-                await ReloadFolderAsync(folderPath, position);
+                await ReloadFolderIfChangedAsync(folderPath, position);
             }
             // Falls back to the current selection when the requested position is out of range or
             // its viewer ended up with no series.
-            SelectViewer(position < viewers.Count && viewers[position].series != null ? position : selectedIndex);
+            ApplyCellState(position < viewers.Count && viewers[position].series != null ? position : selectedIndex);
         }
 
         /// <summary>

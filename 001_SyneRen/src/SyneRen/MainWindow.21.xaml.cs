@@ -51,7 +51,7 @@ internal partial class MainWindow : Window
 				}
 				ReportInstance series = (await Task.Run(() => reportContext.FetchSeriesDetailsAsync())).Item1;
 				// The study may have been closed while the details were fetched.
-				if (series == null || !IsStudyOpen(reportContext.ParentContext.StudyReference))
+				if (series == null || !IsDisplayedStudy(reportContext.ParentContext.StudyReference))
 				{
 					return;
 				}
@@ -103,7 +103,7 @@ internal partial class MainWindow : Window
 				}
 				return;
 			}
-			if (!IsStudyOpen(workContext.ParentStudy.StudyRef))
+			if (!IsDisplayedStudy(workContext.ParentStudy.StudyRef))
 			{
 				return;
 			}
@@ -111,7 +111,7 @@ internal partial class MainWindow : Window
 			report = LoadStudyCache(workContext.ParentStudy.StudyRef);
 			bool isEmpty = report == null || (report.Shots.All(DelegateCache.Instance.HasNoItems) && report.KeyImages.Count == 0);
 			bool hashMatches = report?.PacsWorkHash != null && SnapshotPackager.ComputeSelectionHash(report) == report.PacsWorkHash;
-			bool hasLocalChanges = HasLocalChanges(workContext.ParentStudy.StudyRef);
+			bool hasLocalChanges = HasPendingChanges(workContext.ParentStudy.StudyRef);
 			// With no local edits and a clean build, identical selection hashes mean the local
 			// report already equals the archive copy; only the sync token is stored, with no
 			// prompt and no status update.
@@ -123,7 +123,7 @@ internal partial class MainWindow : Window
 					KeyImages = keyImages
 				}) == SnapshotPackager.ComputeSelectionHash(report))
 				{
-					StoreSyncToken(sopUid, workContext.PacsResultValue.Token);
+					StoreWorkSop(sopUid, workContext.PacsResultValue.Token);
 					return;
 				}
 			}
@@ -153,7 +153,7 @@ internal partial class MainWindow : Window
 			}
 			// The token is passed only after a clean build, so a partial load is not recorded as
 			// synced with the archive.
-			ApplyPacsWork(workContext.ParentStudy.StudyRef, sopUid, shots, keyImages, failures == 0 ? workContext.PacsResultValue.Token : null);
+			ApplyRemoteReport(workContext.ParentStudy.StudyRef, sopUid, shots, keyImages, failures == 0 ? workContext.PacsResultValue.Token : null);
 			// After partial failures the study stays unmarked, so a later call tries the load
 			// again.
 			if (failures == 0)

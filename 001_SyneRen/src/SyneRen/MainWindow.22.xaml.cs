@@ -206,7 +206,7 @@ namespace SyneRen
             finally
             {
                 skippedPaths.Remove(filter.PatientId);
-                RefreshPriorStudies();
+                UpdatePatientButton();
             }
         }
 

@@ -222,7 +222,7 @@ namespace SyneRen
 
                 // When the server copy is the one already cached, or is older, the local report
                 // stands and the server copy is not loaded.
-                if (context.LocalReport.MatchesSop(report.ReportSopUid) || context.LocalReport.Version < report.ReportVersion)
+                if (context.LocalReport.MatchesIdentifier(report.ReportSopUid) || context.LocalReport.Version < report.ReportVersion)
                 {
                     UpdateReportText(context.Key, !report.ReportPendingUpload
                         ? Localizer.Choose(

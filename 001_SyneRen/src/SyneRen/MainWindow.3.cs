@@ -175,7 +175,7 @@ internal partial class MainWindow :
             return;
         }
         if (toolToHandle == Tool.Na) {
-            HandleNaToolClick(view, e);
+            MeasurementTool_MouseDown(view, e);
             e.Handled = true;
             return;
         }

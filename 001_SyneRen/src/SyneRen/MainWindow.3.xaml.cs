@@ -284,13 +284,13 @@ internal partial class MainWindow : Window
         foreach (ViewState view in viewers)
         {
             var matcher = new ActiveSeriesMatcher();
-            matcher.btn = view;
-            if (!IsSeriesInStudy(matcher.btn.series, context.Study))
+            matcher.View = view;
+            if (!IsSeriesInStudy(matcher.View.series, context.Study))
                 continue;
-            ResetAnnotations(matcher.btn, false);
-            if (matcher.btn.series != null)
+            ResetAnnotations(matcher.View, false);
+            if (matcher.View.series != null)
             {
-                dirtySeriesUids.Remove(matcher.btn.series.SeriesInstanceUid);
+                dirtySeriesUids.Remove(matcher.View.series.SeriesInstanceUid);
                 completedKeys.RemoveWhere(matcher.IsActiveSeriesPath);
             }
         }

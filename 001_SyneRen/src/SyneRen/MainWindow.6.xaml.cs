@@ -128,6 +128,127 @@ internal partial class MainWindow
         }
     }
 
+    /// <summary>The viewer that has the selection; null only while the grid has no cells.</summary>
+    private ViewState GetCurrentCell() => viewers.Count == 0 ? null : viewers[Math.Clamp(selectedIndex, 0, viewers.Count - 1)];
+
+    /// <summary>
+    /// Zoom of the current viewer. Overlay strokes are divided by it so they keep their width on
+    /// screen; a missing viewer or zero zoom counts as 1.
+    /// </summary>
+    private double GetCurrentScale()
+    {
+        ViewState view = GetCurrentCell();
+        return view != null && view.zoom > 0 ? view.zoom : 1d;
+    }
+
+    /// <summary>Makes the viewer at index the current one; an index outside the grid is ignored.</summary>
+    private void ApplyCellState(int index)
+    {
+        if (index < 0 || index >= viewers.Count)
+            return;
+        selectedIndex = index;
+        UpdateCellBorders();
+        UpdateCineVisibility();
+    }
+
+    /// <summary>The current viewer gets the accent border, the others a thin dark one.</summary>
+    private void UpdateCellBorders()
+    {
+        for (int i = 0; i < viewers.Count; i++)
+        {
+            bool current = i == selectedIndex;
+            viewers[i].frameBorder.BorderBrush = current ? new SolidColorBrush(Color.FromRgb(106, 164, 240)) : new SolidColorBrush(Color.FromRgb(58, 74, 93));
+            viewers[i].frameBorder.BorderThickness = new Thickness(current ? 2d : 1d);
+        }
+    }
+
+    /// <summary>
+    /// Replaces the viewer cells with gridRows × gridColumns empty ones in viewerGrid and wires
+    /// each cell's input through its CellBuildContext. Callers put series back themselves.
+    /// Left press starts the tool (HandleMouseDown) and left release ends its drag; a right press
+    /// arms the right-drag window/level and a right release ends it or opens the context menu;
+    /// the middle button pans.
+    /// </summary>
+    private void RebuildGrid()
+    {
+        foreach (ViewState old in viewers)
+        {
+            old.cancelSource?.Cancel();
+            viewerGrid.Children.Remove(old.frameBorder);
+        }
+        viewers.Clear();
+        viewerGrid.RowDefinitions.Clear();
+        viewerGrid.ColumnDefinitions.Clear();
+        for (int r = 0; r < gridRows; r++)
+            viewerGrid.RowDefinitions.Add(new RowDefinition());
+        for (int c = 0; c < gridColumns; c++)
+            viewerGrid.ColumnDefinitions.Add(new ColumnDefinition());
+        for (int i = 0; i < gridRows * gridColumns; i++)
+        {
+            var view = new ViewState { slotIndex = i };
+            var context = new CellBuildContext { Owner = this, Frame = view };
+            context.Container = new Grid { Background = Brushes.Black, ClipToBounds = true };
+            context.Canvas = new Canvas { Background = Brushes.Transparent };
+            context.TopLeftLabel = CreateCornerLabel(HorizontalAlignment.Left, VerticalAlignment.Top);
+            context.TopRightLabel = CreateCornerLabel(HorizontalAlignment.Right, VerticalAlignment.Top);
+            context.BottomLeftLabel = CreateCornerLabel(HorizontalAlignment.Left, VerticalAlignment.Bottom);
+            context.BottomRightLabel = CreateCornerLabel(HorizontalAlignment.Right, VerticalAlignment.Bottom);
+            context.FrameScrollBar = new System.Windows.Controls.Primitives.ScrollBar
+            {
+                Orientation = Orientation.Vertical,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                Minimum = 0d,
+                Maximum = 0d,
+                SmallChange = 1d,
+                LargeChange = 1d,
+            };
+            view.overlayGrid = context.Container;
+            view.canvas = context.Canvas;
+            view.previewImage = new Image { Stretch = Stretch.Uniform };
+            view.topLeftText = context.TopLeftLabel;
+            view.topRightText = context.TopRightLabel;
+            view.bottomLeftText = context.BottomLeftLabel;
+            view.bottomRightText = context.BottomRightLabel;
+            view.leftText = CreateCornerLabel(HorizontalAlignment.Left, VerticalAlignment.Center);
+            view.rightText = CreateCornerLabel(HorizontalAlignment.Right, VerticalAlignment.Center);
+            view.scrollBar = context.FrameScrollBar;
+            foreach (UIElement child in new UIElement[] { view.previewImage, view.canvas, view.topLeftText, view.topRightText, view.bottomLeftText, view.bottomRightText, view.leftText, view.rightText, view.scrollBar })
+                context.Container.Children.Add(child);
+            view.frameBorder = new Border { Child = context.Container, Background = Brushes.Black, AllowDrop = true };
+            Grid.SetRow(view.frameBorder, i / gridColumns);
+            Grid.SetColumn(view.frameBorder, i % gridColumns);
+
+            context.Container.SizeChanged += context.OnCanvasSizeChanged;
+            context.Container.SizeChanged += context.OnLabelsSizeChanged;
+            context.Canvas.Loaded += context.OnCanvasLoaded;
+            context.FrameScrollBar.ValueChanged += context.OnScrollChanged;
+            view.frameBorder.SizeChanged += context.OnFrameSizeChanged;
+            view.frameBorder.MouseLeftButtonDown += context.OnTileMouseUp;
+            view.frameBorder.MouseLeftButtonDown += context.OnTileDoubleClick;
+            view.frameBorder.MouseLeftButtonUp += context.OnTileRightUp;
+            view.frameBorder.MouseRightButtonDown += context.OnTileLeftDown;
+            view.frameBorder.MouseRightButtonUp += context.OnMouseUp;
+            view.frameBorder.MouseDown += context.OnTileMouseDown;
+            view.frameBorder.MouseUp += context.OnMouseDown;
+            view.frameBorder.MouseMove += context.OnTileMouseMove;
+            view.frameBorder.MouseWheel += context.OnMouseWheel;
+            view.frameBorder.Drop += context.OnDropAsync;
+
+            viewerGrid.Children.Add(view.frameBorder);
+            viewers.Add(view);
+        }
+        selectedIndex = Math.Clamp(selectedIndex, 0, Math.Max(0, viewers.Count - 1));
+        UpdateCellBorders();
+    }
+
+    private static TextBlock CreateCornerLabel(HorizontalAlignment horizontal, VerticalAlignment vertical) => new TextBlock
+    {
+        Foreground = Brushes.White,
+        HorizontalAlignment = horizontal,
+        VerticalAlignment = vertical,
+        IsHitTestVisible = false,
+    };
+
     private bool IsDialogOpen => DragStateField != null;
 
     private bool IsPrimaryOptionChecked => primaryCheckBox.IsChecked.GetValueOrDefault();

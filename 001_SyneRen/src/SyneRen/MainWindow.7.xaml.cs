@@ -174,7 +174,7 @@ namespace SyneRen
                         // The series shown in the current cell is compared by reference and shown
                         // in bold.
                         var mi = new MenuItem { Header = (StringTable.GetString591() + displayText.Trim()), Tag = s, Style = itemStyle, ToolTip = Localizer.Choose(StringTable.GetString592(), StringTable.GetString593()), FontWeight = (object)s == (object)selectedSeries ? FontWeights.Bold : FontWeights.Normal };
-                        mi.Click += OnSeriesItemClickAsync;
+                        mi.Click += OnSeriesMenuItemClick;
                         cm.Items.Add(mi);
                         hasDynamicItem = true;
                     }

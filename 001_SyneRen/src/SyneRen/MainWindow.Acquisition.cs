@@ -131,9 +131,9 @@ namespace SyneRen
                 return;
             }
 
-            // The first path passing IsVideoFile is opened through RefreshFolderAsync, which
-            // extracts it as a zip archive; it takes priority over accepted files and folders.
-            string firstPath = paths.FirstOrDefault(IsVideoFile);
+            // The first zip archive is opened through RefreshFolderAsync, which extracts it; it
+            // takes priority over accepted files and folders.
+            string firstPath = paths.FirstOrDefault(path => File.Exists(path) && string.Equals(Path.GetExtension(path), ".zip", StringComparison.OrdinalIgnoreCase));
 
             if (firstPath != null)
             {
@@ -147,7 +147,7 @@ namespace SyneRen
                 return;
             }
 
-            string acceptedFile = paths.FirstOrDefault(IsAcceptedFile);
+            string acceptedFile = paths.FirstOrDefault(Imaging.SeriesLoader.IsVideoFile);
 
             if (acceptedFile != null)
             {
@@ -173,7 +173,7 @@ namespace SyneRen
             // message.
             List<string> files = paths
                 .Where(File.Exists)
-                .Where(IsNotVideoExtension)
+                .Where(path => !Imaging.SeriesLoader.IsVideoFile(path))
                 .ToList();
 
             if (files.Count == 0)
@@ -273,7 +273,7 @@ namespace SyneRen
                             return;
 
                         DicomSeries firstSeries = batch
-                            .Where(study => !IsVideoStudy(study))
+                            .Where(study => !study.IsVideoStudy)
                             .SelectMany(study => study.Series)
                             .FirstOrDefault();
 
@@ -294,10 +294,10 @@ namespace SyneRen
                         loadingProfile,
                         batchProgress.Report);
 
-                StudyViewModel videoStudy = studies.FirstOrDefault(IsVideoStudy);
+                StudyViewModel videoStudy = studies.FirstOrDefault(study => study.IsVideoStudy);
 
                 List<StudyViewModel> imageStudies = studies
-                    .Where(study => !IsVideoStudy(study))
+                    .Where(study => !study.IsVideoStudy)
                     .ToList();
 
                 // Thumbnails from the previous study list are carried over before it is replaced;

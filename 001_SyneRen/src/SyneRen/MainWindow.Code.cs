@@ -37,7 +37,7 @@ namespace SyneRen
             // viewers fall back to the raw index.
             double[] position = geometry != null && geometry.Valid ? geometry.ImageCenter() : null;
             if (position == null)
-                position = GetVolumeMapper(view.series).PositionOf(view.imageIndex);
+                position = GetVolumeMapper(view.series).GetSample(view.imageIndex);
 
             var changed = new List<ViewState>();
             foreach (var other in viewers)
@@ -47,7 +47,7 @@ namespace SyneRen
                 if (IsSameStudy(view.series, other.series))
                 {
                     target = position != null
-                        ? GetVolumeMapper(other.series).NearestIndex(position)
+                        ? GetVolumeMapper(other.series).GetIndex(position)
                         : view.imageIndex;
                 }
                 else
@@ -247,6 +247,47 @@ namespace SyneRen
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// Records the grid layout and every viewer's display state, so undo can put them back.
+        /// </summary>
+        private void PushUndoState()
+        {
+            var layout = new ImageHandle { start = gridRows, end = gridColumns, step = selectedIndex };
+            foreach (var view in viewers)
+            {
+                layout.slices.Add(new CellSnapshot
+                {
+                    series = view.series,
+                    index = view.imageIndex,
+                    x = view.zoom,
+                    y = view.panX,
+                    width = view.panY,
+                    height = view.windowWidth,
+                    level = view.windowLevel,
+                    isActive = view.isDragging,
+                    isVisible = view.isLoaded,
+                    isSelected = view.isBusy,
+                    isLocked = view.isReady,
+                    slot = view.phase,
+                });
+            }
+            undoStack.Push(new UndoEntry { Kind = UndoKind.State, Target = layout, Position = selectedIndex });
+        }
+
+        /// <summary>
+        /// Marks the start of a measurement on a viewer: undo removes every annotation attached
+        /// after this point (their ids are above the stamp).
+        /// </summary>
+        private void PushUndoMeasurement(ViewState view)
+        {
+            undoStack.Push(new UndoEntry { Kind = UndoKind.Measurement, Position = view?.slotIndex ?? selectedIndex, Stamp = ElapsedTicks });
+        }
+
+        private void PushUndoAction(Action revert, string description)
+        {
+            undoStack.Push(new UndoEntry { Kind = UndoKind.MeasRevert, Revert = revert, Description = description });
         }
 
         private async Task ApplyUndoAsync()

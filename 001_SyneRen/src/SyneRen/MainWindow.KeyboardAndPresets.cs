@@ -60,7 +60,7 @@ internal partial class MainWindow
         else if (ViewerPreferences.MatchesShortcut(e, bindings.CaptureLayout2))   { SaveScreenshot(1);  e.Handled = true; }
         else if (ViewerPreferences.MatchesShortcut(e, bindings.CaptureLayout3))   { SaveScreenshot(2);  e.Handled = true; }
         else if (ViewerPreferences.MatchesShortcut(e, bindings.CaptureLayoutAll)) { SaveScreenshot(-1); e.Handled = true; }
-        else if (ViewerPreferences.MatchesShortcut(e, bindings.Undo))        { await LoadSeriesAsync(); e.Handled = true; }
+        else if (ViewerPreferences.MatchesShortcut(e, bindings.Undo))        { await ApplyUndoAsync(); e.Handled = true; }
 
         /* -- Global -- */
         else if (ViewerPreferences.MatchesShortcut(e, bindings.Settings))    { OnSettingsClick(this, new RoutedEventArgs()); e.Handled = true; }

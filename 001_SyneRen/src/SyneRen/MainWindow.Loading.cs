@@ -53,7 +53,7 @@ internal partial class MainWindow : Window
             WindowStartupLocation = WindowStartupLocation.Manual
         };
         PacsSearch = pacsSearchWindow;
-        pacsSearchWindow.StudyDownloaded += ShowStatusAsync;
+        pacsSearchWindow.StudyDownloaded += BoostAdjacentSeriesPrefetchOnceAsync;
         pacsSearchWindow.Closed += OnPacsSearchClosed;
         pacsSearchWindow.ScreenLayoutChanged += ActivateWindowFor;
         pacsSearchWindow.Show();
@@ -303,7 +303,7 @@ internal partial class MainWindow : Window
             return;
         }
 
-        var listedStudies = (loadedStudies ?? new List<StudyViewModel>()).Where(study => !study.IsVideo).ToList();
+        var listedStudies = (loadedStudies ?? new List<StudyViewModel>()).Where(study => !study.IsVideoStudy).ToList();
         // The study list is shown only when two or more non-video studies exist. With zero or one,
         // the panel is hidden and unbound.
         if (listedStudies.Count < 2)
@@ -387,6 +387,9 @@ internal partial class MainWindow : Window
         DicomRetriever.RetrieveProgress += ScheduleRefresh;
         DicomRetriever.RetrieveCompleted += ScheduleTaskFor;
     }
+
+    /// <summary>The studies the study list shows: the loaded ones without the video studies.</summary>
+    private List<StudyViewModel> GetFilteredStudies() => loadedStudies.Where(study => !study.IsVideoStudy).ToList();
 
     private List<DicomSeries> GetDistinctSeries()
     {

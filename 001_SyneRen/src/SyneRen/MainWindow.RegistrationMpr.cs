@@ -21,10 +21,10 @@ internal partial class RegistrationMprWindow
     private void ResetViewport()
     {
         ResetToCropCenter();
-        double b = Math.Max(2.0, SpacingX * Volume.Nx / 2.0);
-        double d = Math.Max(2.0, SpacingY * Volume.Ny / 2.0);
-        double f = Math.Max(2.0, SpacingZ * Volume.Nz / 2.0);
-        Volume.SetCropBounds(CursorX - b, CursorX + b, CursorY - d, CursorY + d, CursorZ - f, CursorZ + f);
+        double b = Math.Max(2.0, SpacingX * Volume.VoxelCountX / 2.0);
+        double d = Math.Max(2.0, SpacingY * Volume.VoxelCountY / 2.0);
+        double f = Math.Max(2.0, SpacingZ * Volume.VoxelCountZ / 2.0);
+        Volume.SetCrop(CursorX - b, CursorX + b, CursorY - d, CursorY + d, CursorZ - f, CursorZ + f);
         UpdateCropBox();
         for (int i = 0; i < 3; i++)
         {
@@ -80,7 +80,7 @@ internal partial class RegistrationMprWindow
             }
         }
 
-        movingVolume.SetCropBounds(val, val4, val2, val5, val3, val6);
+        movingVolume.SetCrop(val, val4, val2, val5, val3, val6);
     }
 
     /// <summary>
@@ -557,7 +557,7 @@ internal partial class RegistrationMprWindow
         handler.ViewIndex = idx;
         // Math.Max(1, ...) keeps the slider range non-empty for a single-slice volume. View 0
         // steps Z, view 1 steps X, and view 2 steps Y.
-        double num = ((handler.ViewIndex == 0) ? Math.Max(1, Volume.Nz - 1) : ((handler.ViewIndex == 1) ? Math.Max(1, Volume.Nx - 1) : Math.Max(1, Volume.Ny - 1)));
+        double num = ((handler.ViewIndex == 0) ? Math.Max(1, Volume.VoxelCountZ - 1) : ((handler.ViewIndex == 1) ? Math.Max(1, Volume.VoxelCountX - 1) : Math.Max(1, Volume.VoxelCountY - 1)));
         double num2 = ((handler.ViewIndex == 0) ? CursorZ : ((handler.ViewIndex == 1) ? CursorX : CursorY));
         // For a vertical slider, reversing the direction puts the minimum at the top. Only the
         // axial slider can opt out, through flipAxialSlider.
@@ -629,11 +629,11 @@ internal partial class RegistrationMprWindow
         isUpdatingSliders = true;
         // Without a crop box the limits are the full voxel index range 0..N-1.
         double num = (Volume.CropEnabled ? Volume.CropMinZ : 0.0);
-        double num2 = (Volume.CropEnabled ? Volume.CropMaxZ : (Volume.Nz - 1));
+        double num2 = (Volume.CropEnabled ? Volume.CropMaxZ : (Volume.VoxelCountZ - 1));
         double num3 = (Volume.CropEnabled ? Volume.CropMinX : 0.0);
-        double num4 = (Volume.CropEnabled ? Volume.CropMaxX : (Volume.Nx - 1));
+        double num4 = (Volume.CropEnabled ? Volume.CropMaxX : (Volume.VoxelCountX - 1));
         double num5 = (Volume.CropEnabled ? Volume.CropMinY : 0.0);
-        double num6 = (Volume.CropEnabled ? Volume.CropMaxY : (Volume.Ny - 1));
+        double num6 = (Volume.CropEnabled ? Volume.CropMaxY : (Volume.VoxelCountY - 1));
         if (idx == 0)
         {
             CursorZ = Math.Clamp(value, num, num2);
@@ -674,9 +674,9 @@ internal partial class RegistrationMprWindow
                 // valid for an empty axis.
                 if (Math.Abs(num10) >= 0.35)
                 {
-                    ViewOriginsX[i] = Math.Clamp(ViewOriginsX[i] + num7 * num10, 0.0, Math.Max(0, Volume.Nx - 1));
-                    ViewOriginsY[i] = Math.Clamp(ViewOriginsY[i] + num8 * num10, 0.0, Math.Max(0, Volume.Ny - 1));
-                    ViewOriginsZ[i] = Math.Clamp(ViewOriginsZ[i] + num9 * num10, 0.0, Math.Max(0, Volume.Nz - 1));
+                    ViewOriginsX[i] = Math.Clamp(ViewOriginsX[i] + num7 * num10, 0.0, Math.Max(0, Volume.VoxelCountX - 1));
+                    ViewOriginsY[i] = Math.Clamp(ViewOriginsY[i] + num8 * num10, 0.0, Math.Max(0, Volume.VoxelCountY - 1));
+                    ViewOriginsZ[i] = Math.Clamp(ViewOriginsZ[i] + num9 * num10, 0.0, Math.Max(0, Volume.VoxelCountZ - 1));
                     RenderView(i);
                 }
 
@@ -699,19 +699,19 @@ internal partial class RegistrationMprWindow
             {
                 // Ranges are reset before values so a value beyond the old maximum is not cut
                 // short. The value is clamped to the new range.
-                rotationSliders[0].Maximum = Math.Max(1, Volume.Nz - 1);
+                rotationSliders[0].Maximum = Math.Max(1, Volume.VoxelCountZ - 1);
                 rotationSliders[0].Value = Math.Clamp(CursorZ, 0.0, rotationSliders[0].Maximum);
             }
 
             if (rotationSliders[1] != null)
             {
-                rotationSliders[1].Maximum = Math.Max(1, Volume.Nx - 1);
+                rotationSliders[1].Maximum = Math.Max(1, Volume.VoxelCountX - 1);
                 rotationSliders[1].Value = Math.Clamp(CursorX, 0.0, rotationSliders[1].Maximum);
             }
 
             if (rotationSliders[2] != null)
             {
-                rotationSliders[2].Maximum = Math.Max(1, Volume.Ny - 1);
+                rotationSliders[2].Maximum = Math.Max(1, Volume.VoxelCountY - 1);
                 rotationSliders[2].Value = Math.Clamp(CursorY, 0.0, rotationSliders[2].Maximum);
             }
         }
@@ -861,9 +861,9 @@ internal partial class RegistrationMprWindow
         if (IsInitialized)
         {
             EnsureCenter();
-            double num = Math.Max(2.0, SpacingX * Volume.Nx / 2.0);
-            double num2 = Math.Max(2.0, SpacingY * Volume.Ny / 2.0);
-            double num3 = Math.Max(2.0, SpacingZ * Volume.Nz / 2.0);
+            double num = Math.Max(2.0, SpacingX * Volume.VoxelCountX / 2.0);
+            double num2 = Math.Max(2.0, SpacingY * Volume.VoxelCountY / 2.0);
+            double num3 = Math.Max(2.0, SpacingZ * Volume.VoxelCountZ / 2.0);
             minX = CenterX - num;
             maxX = CenterX + num;
             minY = CenterY - num2;
@@ -885,9 +885,9 @@ internal partial class RegistrationMprWindow
         }
 
         EnsureCenter();
-        halfX = Math.Max(2.0, SpacingX * Volume.Nx / 2.0);
-        halfY = Math.Max(2.0, SpacingY * Volume.Ny / 2.0);
-        halfZ = Math.Max(2.0, SpacingZ * Volume.Nz / 2.0);
+        halfX = Math.Max(2.0, SpacingX * Volume.VoxelCountX / 2.0);
+        halfY = Math.Max(2.0, SpacingY * Volume.VoxelCountY / 2.0);
+        halfZ = Math.Max(2.0, SpacingZ * Volume.VoxelCountZ / 2.0);
         minX = CenterX - halfX;
         maxX = CenterX + halfX;
         minY = CenterY - halfY;

@@ -29,7 +29,7 @@ internal partial class MainWindow
         await ShowSeriesAsync(slice, true);
 
         if (IsPrimaryOptionChecked)
-            await RefreshViewerAsync(slice);
+            await PropagateWindowLevelAsync(slice);
 
         statusText.Text = string.Concat(
             StringTable.WindowPresetStatusPrefix(),

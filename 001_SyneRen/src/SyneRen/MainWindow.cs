@@ -320,7 +320,7 @@ namespace SyneRen
                     continue;
 
                 lastAttemptTimes[key] = DateTime.Now;
-                _ = FetchRemoteReportAsync(study, key, settings);
+                _ = LoadPacsWorkAsync(study, key, settings);
             }
         }
 
@@ -514,7 +514,7 @@ namespace SyneRen
             if (!IsZooming)
             {
                 IsZooming = true;
-                studyPopup.Closed += OnStudyPopupClosed;
+                studyPopup.Closed += RecordPopupToggle;
             }
 
             if (studyPopup.IsOpen)

@@ -21,7 +21,7 @@ internal partial class RegistrationMprWindow : Window
     {
         for (int view = 0; view < 3; view++)
         {
-            this.GetPlaneBasis(view, out _, out _, out _, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
+            this.GetPlaneAxes(view, out _, out _, out _, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
 
             // Reference row axis.
             var rowWorld = this.ToWorldCoordinates(rowX, rowY, rowZ);
@@ -55,7 +55,7 @@ internal partial class RegistrationMprWindow : Window
             return;
         }
 
-        this.GetPlaneBasis(index, out _, out _, out _, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
+        this.GetPlaneAxes(index, out _, out _, out _, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
 
         // A view is mirrored only when its current flip differs from its default flip. Flipping
         // twice, or sitting at the default, leaves the axes as they are.
@@ -122,11 +122,11 @@ internal partial class RegistrationMprWindow : Window
 
         Canvas.SetLeft(this.cornerLabelsA[index], 8.0);
         Canvas.SetTop(this.cornerLabelsA[index], height / 2.0 - 10.0);
-        Canvas.SetLeft(this.cornerLabelsB[index], width - 12.0 - this.MeasureTextWidth(this.cornerLabelsB[index]));
+        Canvas.SetLeft(this.cornerLabelsB[index], width - 12.0 - MeasureTextWidth(this.cornerLabelsB[index]));
         Canvas.SetTop(this.cornerLabelsB[index], height / 2.0 - 10.0);
-        Canvas.SetLeft(this.cornerLabelsC[index], width / 2.0 - this.MeasureTextWidth(this.cornerLabelsC[index]) / 2.0);
+        Canvas.SetLeft(this.cornerLabelsC[index], width / 2.0 - MeasureTextWidth(this.cornerLabelsC[index]) / 2.0);
         Canvas.SetTop(this.cornerLabelsC[index], 6.0);
-        Canvas.SetLeft(this.bottomLabels[index], width / 2.0 - this.MeasureTextWidth(this.bottomLabels[index]) / 2.0);
+        Canvas.SetLeft(this.bottomLabels[index], width / 2.0 - MeasureTextWidth(this.bottomLabels[index]) / 2.0);
         Canvas.SetTop(this.bottomLabels[index], height - 28.0);
     }
 
@@ -202,7 +202,7 @@ internal partial class RegistrationMprWindow : Window
 
     private void PanCenter(int index, double dx, double dy)
     {
-        this.GetPlaneBasis(index, out _, out _, out _, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
+        this.GetPlaneAxes(index, out _, out _, out _, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
 
         // Uses at least 2 samples, which keeps the pixel-to-spacing conversion from dividing by a
         // degenerate resolution. This is the full SampleCount, not the preview resolution, so pan
@@ -251,7 +251,7 @@ internal partial class RegistrationMprWindow : Window
 
     private void ScreenToWorldDelta(int index, double deltaRow, double deltaCol, out double worldDeltaX, out double worldDeltaY, out double worldDeltaZ)
     {
-        this.GetPlaneBasis(index, out _, out _, out _, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
+        this.GetPlaneAxes(index, out _, out _, out _, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
 
         int resolution = Math.Max(2, this.SampleCount);
 
@@ -495,7 +495,7 @@ internal partial class RegistrationMprWindow : Window
     {
         try
         {
-            this.GetPlaneBasis(index, out double centerX, out double centerY, out double centerZ, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
+            this.GetPlaneAxes(index, out double centerX, out double centerY, out double centerZ, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
 
             int resolution = this.CurrentResolution();
 
@@ -595,7 +595,7 @@ internal partial class RegistrationMprWindow : Window
     {
         for (int i = 0; i < 3; i++)
         {
-            this.GetPlaneBasis(i, out double centerX, out double centerY, out double centerZ, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
+            this.GetPlaneAxes(i, out double centerX, out double centerY, out double centerZ, out double rowX, out double rowY, out double rowZ, out double colX, out double colY, out double colZ);
 
             int resolution = this.CurrentResolution();
 

@@ -66,7 +66,7 @@ internal partial class RegistrationMprWindow : Window
         CursorY = savedCursorY;
         CursorZ = savedCursorZ;
         // Restores the dispatcher before the spacing and centre values that follow are assigned.
-        panelDispatcher.RestoreFrom(sourceDispatcher);
+        panelDispatcher.CopyFrom(sourceDispatcher);
         SpacingX = savedSpacingX;
         SpacingY = savedSpacingY;
         SpacingZ = savedSpacingZ;
@@ -572,7 +572,7 @@ internal partial class RegistrationMprWindow : Window
 
     private void ClearSelection()
     {
-        undoStack.ClearHighlight();
+        undoStack.Restore();
         activeRegistrationPoint = null;
     }
 

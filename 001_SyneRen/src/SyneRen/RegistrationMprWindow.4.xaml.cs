@@ -26,7 +26,7 @@ internal partial class RegistrationMprWindow : Window
         PushUndoSnapshot();
         // isTargetSelected keeps a second alignment from starting while one is running. The
         // finally block clears it on every path after it is set, including the early return when
-        // eir yields no seedA.
+        // ComputeMovingSearchBox yields no seedA.
         if (isTargetSelected) return;
 
         // Both volumes must share the same modality. With the StringTable.mqq pair a fallback
@@ -49,9 +49,9 @@ internal partial class RegistrationMprWindow : Window
 
         try
         {
-            // eir returns seedB and sets seedA through the out parameter. Only seedA is checked
+            // ComputeMovingSearchBox returns seedB and sets seedA through the out parameter. Only seedA is checked
             // for a value.
-            var seedB = eir(out var seedA);
+            var seedB = ComputeMovingSearchBox(out var seedA);
             if (!seedA.HasValue)
             {
                 SetStatusText(Localizer.Choose(StringTable.qse(), StringTable.qsf()));
@@ -363,8 +363,8 @@ internal partial class RegistrationMprWindow : Window
 
         internal void OnSliderValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            // While Window.ebn is set, value changes are ignored and nothing is refreshed.
-            if (Window.ebn)
+            // While Window.isSyncingWindowSliders is set, value changes are ignored and nothing is refreshed.
+            if (Window.isSyncingWindowSliders)
                 return;
 
             if (IsSecondary)
@@ -409,8 +409,8 @@ internal partial class RegistrationMprWindow : Window
 
         internal void OnSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            // While Window.ebr is set, slider changes do not move the cursor.
-            if (Window.ebr)
+            // While Window.isUpdatingSliders is set, slider changes do not move the cursor.
+            if (Window.isUpdatingSliders)
                 return;
             Window.MoveCursor(ViewIndex, TrackSlider.Value);
         }
@@ -659,6 +659,9 @@ internal partial class RegistrationMprWindow : Window
         Wwwc,
         Length,
         Ellipse,
+        Crosshair,
+        PolEdit,
+        PolBrush,
     }
 
     private struct ViewSlot

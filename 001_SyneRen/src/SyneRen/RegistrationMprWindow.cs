@@ -163,9 +163,9 @@ namespace SyneRen
                         // The origin moves along the normal by the distance and is clamped to the
                         // voxel grid. Max(0, N - 1) keeps the upper bound at 0 or above for an
                         // empty axis.
-                        ViewOriginsX[other] = Math.Clamp(ViewOriginsX[other] + nx * distance, 0.0, (double)Math.Max(0, Volume.Nx - 1));
-                        ViewOriginsY[other] = Math.Clamp(ViewOriginsY[other] + ny * distance, 0.0, (double)Math.Max(0, Volume.Ny - 1));
-                        ViewOriginsZ[other] = Math.Clamp(ViewOriginsZ[other] + nz * distance, 0.0, (double)Math.Max(0, Volume.Nz - 1));
+                        ViewOriginsX[other] = Math.Clamp(ViewOriginsX[other] + nx * distance, 0.0, (double)Math.Max(0, Volume.VoxelCountX - 1));
+                        ViewOriginsY[other] = Math.Clamp(ViewOriginsY[other] + ny * distance, 0.0, (double)Math.Max(0, Volume.VoxelCountY - 1));
+                        ViewOriginsZ[other] = Math.Clamp(ViewOriginsZ[other] + nz * distance, 0.0, (double)Math.Max(0, Volume.VoxelCountZ - 1));
                         // Full re-slices of the other views are throttled to one every 80 ms and
                         // share lastClickTime with the move mode. The plain RefreshView below
                         // still runs on every event.
@@ -197,8 +197,8 @@ namespace SyneRen
                     secondaryImages[view].RenderTransformOrigin = new Point(0.5, 0.5);
                 }
                 string translationFormat = StringTable.GetString173();
-                string matrixText = StringTable.GetString1409() + panelDispatcher.TranslationX.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.TranslationY.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.TranslationZ.ToString(translationFormat) + StringTable.GetString640();
-                string statusText = StringTable.GetString1410() + panelDispatcher.TranslationX.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.TranslationY.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.TranslationZ.ToString(translationFormat) + StringTable.GetString640();
+                string matrixText = StringTable.GetString1409() + panelDispatcher.translateX.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.translateY.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.translateZ.ToString(translationFormat) + StringTable.GetString640();
+                string statusText = StringTable.GetString1410() + panelDispatcher.translateX.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.translateY.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.translateZ.ToString(translationFormat) + StringTable.GetString640();
                 SetStatusText(Localizer.Choose(matrixText, statusText));
             }
         }
@@ -264,11 +264,11 @@ namespace SyneRen
             // When a crop is on, stepping stays inside the crop box. Otherwise it spans the whole
             // volume, 0 to N - 1.
             double cropMinZ = Volume.CropEnabled ? Volume.CropMinZ : 0.0;
-            double cropMaxZ = Volume.CropEnabled ? Volume.CropMaxZ : Volume.Nz - 1;
+            double cropMaxZ = Volume.CropEnabled ? Volume.CropMaxZ : Volume.VoxelCountZ - 1;
             double cropMinX = Volume.CropEnabled ? Volume.CropMinX : 0.0;
-            double cropMaxX = Volume.CropEnabled ? Volume.CropMaxX : Volume.Nx - 1;
+            double cropMaxX = Volume.CropEnabled ? Volume.CropMaxX : Volume.VoxelCountX - 1;
             double cropMinY = Volume.CropEnabled ? Volume.CropMinY : 0.0;
-            double cropMaxY = Volume.CropEnabled ? Volume.CropMaxY : Volume.Ny - 1;
+            double cropMaxY = Volume.CropEnabled ? Volume.CropMaxY : Volume.VoxelCountY - 1;
             // View 0 steps along Z, view 1 along X and any other view along Y. The stepped view's
             // origin follows the cursor on that axis only.
             if (view == 0)
@@ -307,9 +307,9 @@ namespace SyneRen
                     // single slice step always realigns the other planes.
                     if (Math.Abs(distance) >= 0.35)
                     {
-                        ViewOriginsX[i] = Math.Clamp(ViewOriginsX[i] + nx * distance, 0.0, (double)Math.Max(0, Volume.Nx - 1));
-                        ViewOriginsY[i] = Math.Clamp(ViewOriginsY[i] + ny * distance, 0.0, (double)Math.Max(0, Volume.Ny - 1));
-                        ViewOriginsZ[i] = Math.Clamp(ViewOriginsZ[i] + nz * distance, 0.0, (double)Math.Max(0, Volume.Nz - 1));
+                        ViewOriginsX[i] = Math.Clamp(ViewOriginsX[i] + nx * distance, 0.0, (double)Math.Max(0, Volume.VoxelCountX - 1));
+                        ViewOriginsY[i] = Math.Clamp(ViewOriginsY[i] + ny * distance, 0.0, (double)Math.Max(0, Volume.VoxelCountY - 1));
+                        ViewOriginsZ[i] = Math.Clamp(ViewOriginsZ[i] + nz * distance, 0.0, (double)Math.Max(0, Volume.VoxelCountZ - 1));
                         RefreshView(i, true, false);
                     }
                     RefreshView(i);
@@ -349,8 +349,8 @@ namespace SyneRen
             {
                 rotationAnglesA[i] = rotationAnglesB[i] = 0.0;
                 normalizedCenterX = normalizedCenterY = normalizedCenterZ = 0.0;
-                Volume.ResetTransform();
-                movingVolume.ResetTransform();
+                Volume.ResetCrop();
+                movingVolume.ResetCrop();
             }
             // The status message depends on whether both volumes carry world geometry.
             bool hasGeometry = Volume.HasWorldGeometry && movingVolume.HasWorldGeometry;
@@ -504,9 +504,9 @@ namespace SyneRen
             CenterX = (minX + maxX) / 2.0;
             CenterY = (minY + maxY) / 2.0;
             CenterZ = (minZ + maxZ) / 2.0;
-            SpacingX = Math.Clamp((maxX - minX) / Math.Max(1, Volume.Nx), 0.15, 1.0);
-            SpacingY = Math.Clamp((maxY - minY) / Math.Max(1, Volume.Ny), 0.15, 1.0);
-            SpacingZ = Math.Clamp((maxZ - minZ) / Math.Max(1, Volume.Nz), 0.15, 1.0);
+            SpacingX = Math.Clamp((maxX - minX) / Math.Max(1, Volume.VoxelCountX), 0.15, 1.0);
+            SpacingY = Math.Clamp((maxY - minY) / Math.Max(1, Volume.VoxelCountY), 0.15, 1.0);
+            SpacingZ = Math.Clamp((maxZ - minZ) / Math.Max(1, Volume.VoxelCountZ), 0.15, 1.0);
             UpdateAverageOffset();
         }
 
@@ -623,9 +623,9 @@ namespace SyneRen
         private void EnsureCenter()
         {
             if (centerInitialized || Volume == null) return;
-            CenterX = (Volume.Nx - 1) / 2.0;
-            CenterY = (Volume.Ny - 1) / 2.0;
-            CenterZ = (Volume.Nz - 1) / 2.0;
+            CenterX = (Volume.VoxelCountX - 1) / 2.0;
+            CenterY = (Volume.VoxelCountY - 1) / 2.0;
+            CenterZ = (Volume.VoxelCountZ - 1) / 2.0;
             centerInitialized = true;
             UpdateNormalizedCenter();
         }
@@ -636,21 +636,21 @@ namespace SyneRen
         /// </summary>
         private void UpdateNormalizedCenter()
         {
-            double sizeX = Math.Max(1, Volume.Nx);
-            double sizeY = Math.Max(1, Volume.Ny);
-            double sizeZ = Math.Max(1, Volume.Nz);
-            normalizedCenterX = (CenterX - (Volume.Nx - 1) / 2.0) / sizeX;
-            normalizedCenterY = (CenterY - (Volume.Ny - 1) / 2.0) / sizeY;
-            normalizedCenterZ = (CenterZ - (Volume.Nz - 1) / 2.0) / sizeZ;
+            double sizeX = Math.Max(1, Volume.VoxelCountX);
+            double sizeY = Math.Max(1, Volume.VoxelCountY);
+            double sizeZ = Math.Max(1, Volume.VoxelCountZ);
+            normalizedCenterX = (CenterX - (Volume.VoxelCountX - 1) / 2.0) / sizeX;
+            normalizedCenterY = (CenterY - (Volume.VoxelCountY - 1) / 2.0) / sizeY;
+            normalizedCenterZ = (CenterZ - (Volume.VoxelCountZ - 1) / 2.0) / sizeZ;
         }
 
         private void ComputeScreenPoint(int view, double canvasWidth, double canvasHeight, out double screenX, out double screenY)
         {
             EnsureCenter();
             GetPlaneAxes(view, out _, out _, out _, out double ux, out double uy, out double uz, out double vx, out double vy, out double vz);
-            double midX = (Volume.Nx - 1) / 2.0;
-            double midY = (Volume.Ny - 1) / 2.0;
-            double midZ = (Volume.Nz - 1) / 2.0;
+            double midX = (Volume.VoxelCountX - 1) / 2.0;
+            double midY = (Volume.VoxelCountY - 1) / 2.0;
+            double midZ = (Volume.VoxelCountZ - 1) / 2.0;
             double offsetX = CenterX - midX;
             double offsetY = CenterY - midY;
             double offsetZ = CenterZ - midZ;
@@ -659,7 +659,7 @@ namespace SyneRen
             // At least 2 samples, so the scale and extents are never computed from a single
             // sample.
             int samples = Math.Max(2, SampleCount);
-            Volume.ComputeSliceExtent(midX, midY, midZ, ux, uy, uz, vx, vy, vz, samples, samples, out double extentU, out double extentV, 1.0, 1.0, null);
+            Volume.ComputeSliceSpacingCore(midX, midY, midZ, ux, uy, uz, vx, vy, vz, samples, samples, out double extentU, out double extentV, 1.0, 1.0, null);
             double scale = Math.Min(canvasWidth / samples, canvasHeight / samples);
             // A scale under 1e-06 (for example, a collapsed canvas) falls back to 1.
             if (scale < 1e-06) scale = 1.0;
@@ -686,9 +686,9 @@ namespace SyneRen
             // The scales are floored at 1e-09 to avoid dividing by zero.
             double moveU = dx / Math.Max(1e-09, scaleU) * stepU;
             double moveV = dy / Math.Max(1e-09, scaleV) * stepV;
-            CenterX = Math.Clamp(CenterX + ux * moveU + vx * moveV, 0.0, (double)Math.Max(0, Volume.Nx - 1));
-            CenterY = Math.Clamp(CenterY + uy * moveU + vy * moveV, 0.0, (double)Math.Max(0, Volume.Ny - 1));
-            CenterZ = Math.Clamp(CenterZ + uz * moveU + vz * moveV, 0.0, (double)Math.Max(0, Volume.Nz - 1));
+            CenterX = Math.Clamp(CenterX + ux * moveU + vx * moveV, 0.0, (double)Math.Max(0, Volume.VoxelCountX - 1));
+            CenterY = Math.Clamp(CenterY + uy * moveU + vy * moveV, 0.0, (double)Math.Max(0, Volume.VoxelCountY - 1));
+            CenterZ = Math.Clamp(CenterZ + uz * moveU + vz * moveV, 0.0, (double)Math.Max(0, Volume.VoxelCountZ - 1));
             UpdateNormalizedCenter();
         }
 
@@ -722,12 +722,12 @@ namespace SyneRen
             double directionZ = signU * uz + signV * vz;
             // Example: SpacingX rising from 0.5 to 0.6 with Nx = 100 moves CenterX by 5 in the
             // direction of the grabbed corner.
-            CenterX = startCenterX + Math.Sign(directionX) * (SpacingX - startSpacingX) * Volume.Nx / 2.0;
-            CenterY = startCenterY + Math.Sign(directionY) * (SpacingY - startSpacingY) * Volume.Ny / 2.0;
-            CenterZ = startCenterZ + Math.Sign(directionZ) * (SpacingZ - startSpacingZ) * Volume.Nz / 2.0;
-            CenterX = Math.Clamp(CenterX, 0.0, (double)Math.Max(0, Volume.Nx - 1));
-            CenterY = Math.Clamp(CenterY, 0.0, (double)Math.Max(0, Volume.Ny - 1));
-            CenterZ = Math.Clamp(CenterZ, 0.0, (double)Math.Max(0, Volume.Nz - 1));
+            CenterX = startCenterX + Math.Sign(directionX) * (SpacingX - startSpacingX) * Volume.VoxelCountX / 2.0;
+            CenterY = startCenterY + Math.Sign(directionY) * (SpacingY - startSpacingY) * Volume.VoxelCountY / 2.0;
+            CenterZ = startCenterZ + Math.Sign(directionZ) * (SpacingZ - startSpacingZ) * Volume.VoxelCountZ / 2.0;
+            CenterX = Math.Clamp(CenterX, 0.0, (double)Math.Max(0, Volume.VoxelCountX - 1));
+            CenterY = Math.Clamp(CenterY, 0.0, (double)Math.Max(0, Volume.VoxelCountY - 1));
+            CenterZ = Math.Clamp(CenterZ, 0.0, (double)Math.Max(0, Volume.VoxelCountZ - 1));
             UpdateNormalizedCenter();
         }
 
