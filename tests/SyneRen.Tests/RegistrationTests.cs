@@ -79,7 +79,6 @@ public class RegistrationTests : IDisposable
 
     private static void AssertPose(ImageRegistration.RegistrationResult result)
     {
-        Console.WriteLine($"DBG {result.Message} {result.TranslationX} {result.TranslationY} {result.TranslationZ} {result.RotationX} {result.RotationY} {result.RotationZ} {result.FirstCount} {result.SecondCount} {result.Score2}");
         Assert.True(result.Success, result.Message);
         Assert.InRange(result.TranslationX, Tx - 1, Tx + 1);
         Assert.InRange(result.TranslationY, Ty - 1, Ty + 1);
@@ -144,7 +143,7 @@ public class RegistrationTests : IDisposable
     public async Task ModalityAndSlopeChecksRefuseMismatchedSeries()
     {
         var native = await LoadAsync("native", (x, y, z) => Phantom(x, y, z) == 100 ? 50 : Phantom(x, y, z), 16, StringTable.mqr());
-        var contrast = await LoadAsync("contrast", Phantom, 16, "MR");
+        var contrast = await LoadAsync("contrast", Phantom, 16, StringTable.mqq());
 
         Assert.True(VolumeProjection.IsModalityMatch(native));
         Assert.False(VolumeProjection.IsModalityMatch(contrast));

@@ -923,7 +923,7 @@ namespace Dialogs
                     for (var k = 0; k < 3; ++k)
                     {
                         // rotation = V·Uᵀ, which maps fixed onto moving for C = Σ f·mᵀ.
-                        sum += left[row, k] * eigenvectors[col, k];
+                        sum += eigenvectors[row, k] * left[col, k];
                     }
                     rotation[row, col] = sum;
                 }

@@ -73,6 +73,7 @@ internal partial class MainWindow
     private readonly List<Point> angleImagePoints = new();
     private readonly List<UIElement> angleSegments = new();
     private string defaultTitle = StringTable.GetString15();
+    private (int Rows, int Columns)? maximizedFrom;
 
     public MainWindow()
     {
@@ -239,6 +240,56 @@ internal partial class MainWindow
         }
         selectedIndex = Math.Clamp(selectedIndex, 0, Math.Max(0, viewers.Count - 1));
         UpdateCellBorders();
+    }
+
+    /// <summary>Start-up: in disc mode the study on the disc is opened at once.</summary>
+    private void OnLoadedAsync(object sender, RoutedEventArgs e)
+    {
+        ActivateLicensedSession();
+    }
+
+    /// <summary>Brings the labels, patient button and cine controls in line with the current viewer's series.</summary>
+    private void RefreshActiveSeries()
+    {
+        RefreshAllLabels();
+        UpdatePatientButton();
+        UpdateCineVisibility();
+    }
+
+    /// <summary>
+    /// Drops a ratio measurement in progress (TTIR, kidney): its preview line and label leave the
+    /// viewer that holds them and the step counter starts again.
+    /// </summary>
+    private void ClearRegionPreview()
+    {
+        ViewState owner = viewers.FirstOrDefault(view => view.canvas != null
+            && ((measureLine != null && view.canvas.Children.Contains(measureLine)) || (previewLabel != null && view.canvas.Children.Contains(previewLabel))));
+        if (owner != null)
+            RemoveMeasureLine(owner);
+        else
+            ResetZoomStep();
+    }
+
+    /// <summary>
+    /// A double click shows the clicked viewer's series alone; a double click on the single viewer
+    /// goes back to the grid it came from.
+    /// </summary>
+    private async void HandleCellLeftClick(ViewState view, MouseButtonEventArgs e)
+    {
+        e.Handled = true;
+        if (gridRows * gridColumns > 1)
+        {
+            DicomSeries series = view.series;
+            maximizedFrom = (gridRows, gridColumns);
+            await MoveToIndexAsync(1, 1);
+            if (series != null && viewers.Count > 0 && viewers[0].series != series)
+                await SelectSeriesAtAsync(0, series);
+        }
+        else if (maximizedFrom is (int rows, int columns))
+        {
+            maximizedFrom = null;
+            await MoveToIndexAsync(rows, columns);
+        }
     }
 
     private static TextBlock CreateCornerLabel(HorizontalAlignment horizontal, VerticalAlignment vertical) => new TextBlock

@@ -133,7 +133,7 @@ internal partial class RegistrationMprWindow
 
         // This has to be read before hoverHandle is overwritten two lines below. Otherwise a drag
         // of the cursor handle could never be told apart from other drags.
-        bool flag = hoverHandle == StringTable.GetCursorHandleName();
+        bool flag = hoverHandle == StringTable.GetString1123();
         ActiveViewIndex = -1;
         hoverHandle = StringTable.GetString15();
         int k;

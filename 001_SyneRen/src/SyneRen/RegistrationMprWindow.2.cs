@@ -493,7 +493,7 @@ namespace SyneRen {
 
         private void OnExportClick(object sender, RoutedEventArgs e) {
             try {
-                LayoutSettings.SyncPanel(ScreenshotPanel, StringTable.ScreenshotLayoutKey());
+                LayoutSettings.SyncPanel(ScreenshotPanel, StringTable.mcq());
             } catch {
             }
         }
@@ -653,7 +653,7 @@ namespace SyneRen {
             public Action ClickAction;
 
             internal void OnMouseDown(object sender, MouseButtonEventArgs e) {
-                Owner.BeginHandleDrag(SlotIndex, e, StringTable.CenterHandleName());
+                Owner.BeginHandleDrag(SlotIndex, e, StringTable.GetString1123());
             }
 
             internal void OnMouseDrag(object sender, MouseEventArgs e) {
