@@ -147,7 +147,7 @@ namespace SyneRen
         /// </summary>
         private void StartDeferred()
         {
-            this.GenerateReportPreviewAsync();
+            this.ShutdownWithNoticeAsync();
         }
 
         private void SaveReportFlagged()

@@ -85,7 +85,8 @@ namespace SyneRen
             internal string SeriesUidOfE(DicomSeries s) => s.SeriesInstanceUid;
             internal string SeriesUidForKey(DicomSeries s) => s.SeriesInstanceUid;
             internal DicomSeries GroupItemsB(KeyValuePair<DicomSeries, CachedSeries> pair) => pair.Key;
-            internal string PrefixOrderKey((string SeriesUid, Dictionary<string, List<Annotation>> Overlays, ViewState View) source) => source.SeriesUid;
+            // Sources shown in a viewer come first, so when a key is held twice the live viewer wins.
+            internal int PrefixOrderKey((string SeriesUid, Dictionary<string, List<Annotation>> Overlays, ViewState View) source) => source.View != null ? 0 : 1;
             // Work in progress on a viewer: a drag start or end that has not been cleared yet.
             internal bool HasCropValues(ViewState v) => v != null && (v.dragStart.HasValue || v.dragEnd.HasValue);
             // The popup opens below its target, left edges aligned.

@@ -91,7 +91,6 @@ namespace SyneRen
             // A single image cannot make a volume, so such a pair is matched and fused in the viewer.
             if (picker.Series1.Count < 2 || picker.Series2.Count < 2)
             {
-                SetLayoutButtonState(true);
                 await LoadComparisonAsync(picker.Series1, picker.Series2);
                 return;
             }

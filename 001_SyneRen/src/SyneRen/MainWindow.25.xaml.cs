@@ -88,10 +88,10 @@ namespace SyneRen
 
             if (ResultBorder != null)
                 ResultBorder.Visibility = Visibility.Visible;
-            if (RegistrationPanel != null)
-                RegistrationPanel.Visibility = Visibility.Visible;
-            if (LayoutPanel != null)
-                LayoutPanel.Visibility = Visibility.Collapsed;
+            if (matchPanel != null)
+                matchPanel.Visibility = Visibility.Visible;
+            if (fusePanel != null)
+                fusePanel.Visibility = Visibility.Collapsed;
 
             if (SecondaryStatusText != null)
             {

@@ -224,8 +224,9 @@ internal partial class MainWindow
             context.Canvas.Loaded += context.OnCanvasLoaded;
             context.FrameScrollBar.ValueChanged += context.OnScrollChanged;
             view.frameBorder.SizeChanged += context.OnFrameSizeChanged;
-            view.frameBorder.MouseLeftButtonDown += context.OnTileMouseUp;
+            // The double click comes first: when it takes the second press, the tool does not.
             view.frameBorder.MouseLeftButtonDown += context.OnTileDoubleClick;
+            view.frameBorder.MouseLeftButtonDown += context.OnTileMouseUp;
             view.frameBorder.MouseLeftButtonUp += context.OnTileRightUp;
             view.frameBorder.MouseRightButtonDown += context.OnTileLeftDown;
             view.frameBorder.MouseRightButtonUp += context.OnMouseUp;
