@@ -234,6 +234,7 @@ public class CdExportTests : IDisposable
         Assert.True(LicenseManager.Trim());
         Assert.True(LicenseManager.IsActive);
         Assert.Equal(("PID7", "Max", "20240102", false), (LicenseManager.Current!.PatientId, LicenseManager.Current.PatientName, LicenseManager.Current.StudyDate, LicenseManager.Current.AllowOpenOther));
+        Assert.Equal(images, LicenseManager.gem());
     }
 
     [Fact]

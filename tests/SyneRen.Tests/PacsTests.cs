@@ -242,6 +242,24 @@ public class PacsTests : IClassFixture<PacsFixture>
     }
 
     [Fact]
+    public async Task MeasurementsStoredToThePacsComeBackThroughTheSnapshotInbox()
+    {
+        var settings = pacs.Settings(PacsFixture.QrAe, pacs.QrPort);
+        var study = LoadedStudy();
+        var report = new Report();
+        report.KeyImages.Add(new KeyImage { SeriesUid = study.Series[0].SeriesInstanceUid, ImageIndex = 0 });
+        var (status, detail) = await PresentationStateBuilder.StoreAsync(study, report).WaitAsync(Limit);
+        Assert.True(status == StringTable.SentSecondary(), detail);
+
+        // The listener routes the measurements series into the snapshot inbox, where the move waits for it.
+        var found = await SnapshotPackager.FindSeriesAsync(settings, study.StudyInstanceUid, study.PatientId).WaitAsync(Limit);
+        Assert.NotNull(found);
+        var (document, error) = await SnapshotPackager.RetrieveInstanceAsync(found, study.StudyInstanceUid, study.PatientId).WaitAsync(Limit);
+        Assert.True(document != null, error);
+        Assert.Equal(study.Series[0].SeriesInstanceUid, Assert.Single(document.KeyImages).SeriesUid);
+    }
+
+    [Fact]
     public async Task CStoreServiceWritesWhatStorescuSendsIntoItsOutputFolder()
     {
         var port = PacsFixture.FreePort();

@@ -85,6 +85,20 @@ public class SettingsTests
     }
 
     [Fact]
+    public void ReportSettingsKeepPacsSyncAndOnlyAFileWithoutVersionKeyIsMigrated()
+    {
+        string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), StringTable.GetString126(), StringTable.pfc());
+        new AppSettings { SyncWithPacs = true }.Save();
+        Assert.True(AppSettings.Load().SyncWithPacs);
+
+        // A file from before the version key: PACS sync is turned off once, and the file is rewritten.
+        File.WriteAllText(file, "{\"SyncWithPacs\":true}");
+        Assert.False(AppSettings.Load().SyncWithPacs);
+        Assert.Equal(2, JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(file))!.SettingsVersion);
+        File.Delete(file);
+    }
+
+    [Fact]
     public void WhatsNewIsShownOnceForANewVersion()
     {
         string stateFile = Path.Combine(LocalAppDir, StringTable.WhatsNewStateFileName());

@@ -105,7 +105,7 @@ namespace Resources
         public static string DateHeaderZh() => nameof(DateHeaderZh);
         public static string DatePrefixEn() => nameof(DatePrefixEn);
         public static string DatePrefixZh() => nameof(DatePrefixZh);
-        public static string DateTimeFormat() => nameof(DateTimeFormat);
+        public static string DateTimeFormat() => "yyyy-MM-dd HH:mm"; // MainWindow.21: date-time format of a shown saved-at time
         public static string DaysLeftA() => nameof(DaysLeftA);
         public static string DaysLeftEndA() => nameof(DaysLeftEndA);
         public static string DaysLeftEndB() => nameof(DaysLeftEndB);
@@ -272,7 +272,7 @@ namespace Resources
         public static string ExportResultSuffixB() => nameof(ExportResultSuffixB);
         public static string ExportRunningStatusA() => nameof(ExportRunningStatusA);
         public static string ExportRunningStatusB() => nameof(ExportRunningStatusB);
-        public static string ExportTimestampFormat() => nameof(ExportTimestampFormat);
+        public static string ExportTimestampFormat() => "yyyyMMdd_HHmmss"; // MainWindow.ViewerActions: timestamp format in export folder names
         public static string ExtractingArchive() => nameof(ExtractingArchive);
         public static string ExtractingArchiveAlt() => nameof(ExtractingArchiveAlt);
         public static string FailedInstancesRetryText() => nameof(FailedInstancesRetryText);
@@ -1532,7 +1532,7 @@ namespace Resources
         public static string GetString404() => nameof(GetString404);
         public static string GetString405() => nameof(GetString405);
         public static string GetString406() => "#FF808080"; // Dialogs/ColorSettings.cs: fallback colour for ColorConverter.ConvertFromString
-        public static string GetString407() => nameof(GetString407);
+        public static string GetString407() => "#"; // SyneRen/MainWindow.7.xaml.cs (TryParseColor): prefix of a hex colour for ColorConverter.ConvertFromString
         public static string GetString409() => nameof(GetString409);
         public static string GetString410() => nameof(GetString410);
         public static string GetString411() => nameof(GetString411);
@@ -1985,7 +1985,7 @@ namespace Resources
         public static string GetTempFileSuffix() => nameof(GetTempFileSuffix);
         public static string GetThirdSectionMark() => nameof(GetThirdSectionMark);
         public static string GetThirdSectionMarkAlt() => nameof(GetThirdSectionMarkAlt);
-        public static string GetTimestampFormat() => nameof(GetTimestampFormat);
+        public static string GetTimestampFormat() => "yyyy-MM-dd HH:mm:ss"; // Imaging/ReportStore.cs, MainWindow.14: date-time format of a saved-at stamp
         public static string GetTitleSeparator() => nameof(GetTitleSeparator);
         public static string GetToolLockedMessage() => nameof(GetToolLockedMessage);
         public static string GetToolLockedMessageAlt() => nameof(GetToolLockedMessageAlt);
@@ -2150,7 +2150,7 @@ namespace Resources
         public static string lnp() => nameof(lnp);
         public static string lnq() => nameof(lnq);
         public static string lnr() => nameof(lnr);
-        public static string lns() => nameof(lns);
+        public static string lns() => "yyyy-MM-dd HH:mm:ss"; // Imaging/ReportDicom.cs, MainWindow.2.cs: date-time format of a saved-at stamp
         public static string lnt() => nameof(lnt);
         public static string lnu() => nameof(lnu);
         public static string lnv() => nameof(lnv);
@@ -2494,7 +2494,7 @@ namespace Resources
         public static string mqn() => nameof(mqn);
         public static string mqo() => nameof(mqo);
         public static string mqp() => nameof(mqp);
-        public static string mqq() => nameof(mqq);
+        public static string mqq() => "CT"; // SyneRen/RegistrationMprWindow.4.xaml.cs AlignAsync: Modality (CS) whose pair may fall back to the surface registration on the HU range 500..3000
         public static string mqr() => nameof(mqr);
         public static string mqs() => nameof(mqs);
         public static string mqt() => nameof(mqt);
@@ -2534,9 +2534,9 @@ namespace Resources
         public static string mry() => nameof(mry);
         public static string mrz() => nameof(mrz);
         public static string msa() => nameof(msa);
-        public static string msb() => nameof(msb);
-        public static string msc() => nameof(msc);
-        public static string msd() => nameof(msd);
+        public static string msb() => "today"; // SyneRen/PacsSearchWindow.xaml.cs GetSelectedDateRange: Tag of the date-range item PacsSearchWindow.xaml gives it
+        public static string msc() => "3days"; // SyneRen/PacsSearchWindow.xaml.cs GetSelectedDateRange: Tag of the date-range item PacsSearchWindow.xaml gives it (also an OpenTarget of Dialogs/OpenOptionsWindow.cs, set and compared there)
+        public static string msd() => "7days"; // SyneRen/PacsSearchWindow.xaml.cs GetSelectedDateRange: Tag of the date-range item PacsSearchWindow.xaml gives it
         public static string mse() => "yyyyMMdd"; // Imaging/ReportDicom.cs, PacsSearchWindow.xaml.cs: DateTime format of a DICOM DA value
         public static string msf() => nameof(msf);
         public static string msg() => nameof(msg);
@@ -2846,7 +2846,7 @@ namespace Resources
         public static string obn() => nameof(obn);
         public static string obo() => nameof(obo);
         public static string obp() => nameof(obp);
-        public static string obq() => nameof(obq);
+        public static string obq() => Dialogs.ViewerExporter.ViewerExecutableName; // Dialogs/App.ProductViewerLauncher.cs: viewer start file it looks for and copies into rbv(), the one the 003 launcher starts
         public static string obr() => nameof(obr);
         public static string obs() => nameof(obs);
         public static string obt() => nameof(obt);
@@ -3029,8 +3029,8 @@ namespace Resources
         public static string ozt() => nameof(ozt);
         public static string ozu() => nameof(ozu);
         public static string ozw() => "ISO_IR 192"; // Imaging/ReportDicom.cs: SpecificCharacterSet (CS)
-        public static string ozx() => nameof(ozx);
-        public static string ozz() => nameof(ozz);
+        public static string ozx() => PresentationStateModality(); // Imaging/SnapshotPackager.cs IsMatchingSeries: Modality (CS) of the measurements series Dialogs/PresentationStateBuilder.cs writes
+        public static string ozz() => PresentationSeriesDescription(); // Imaging/SnapshotPackager.cs IsMatchingSeries: compared with the SeriesDescription Dialogs/PresentationStateBuilder.cs writes
         public static string PacsSearchTitleEn() => nameof(PacsSearchTitleEn);
         public static string PacsSearchTitlePl() => nameof(PacsSearchTitlePl);
         public static string pae() => "HHmmss"; // Imaging/ReportDicom.cs: DateTime format of a DICOM TM value
@@ -3113,7 +3113,7 @@ namespace Resources
         public static string pfa() => nameof(pfa);
         public static string pfb() => nameof(pfb);
         public static string pfc() => nameof(pfc);
-        public static string pfd() => nameof(pfd);
+        public static string pfd() => "\"SettingsVersion\""; // Imaging/AppSettings.cs Load: JSON key the serializer writes for SettingsVersion
         public static string pfe() => nameof(pfe);
         public static string pff() => nameof(pff);
         public static string pfg() => nameof(pfg);
@@ -3385,7 +3385,7 @@ namespace Resources
         public static string pyu() => nameof(pyu);
         public static string pyv() => nameof(pyv);
         public static string pza() => nameof(pza);
-        public static string pzb() => nameof(pzb);
+        public static string pzb() => "yyyyMMdd_HHmmss"; // MainWindow.18: timestamp format in export file names
         public static string pzp() => nameof(pzp);
         public static string pzu() => nameof(pzu);
         public static string pzv() => nameof(pzv);
@@ -3655,9 +3655,9 @@ namespace Resources
         public static string rbr() => nameof(rbr);
         public static string rbs() => nameof(rbs);
         public static string rbt() => nameof(rbt);
-        public static string rbu() => nameof(rbu);
-        public static string rbv() => nameof(rbv);
-        public static string rbw() => nameof(rbw);
+        public static string rbu() => "VetSliceCdLauncher.exe"; // Dialogs/App.ProductViewerLauncher.cs: launcher file beside the viewer, the name the 003 launcher project builds
+        public static string rbv() => Dialogs.ViewerExporter.ProgramFolderName; // Dialogs/App.ProductViewerLauncher.cs: viewer folder beside the launcher, the one the 003 launcher looks in
+        public static string rbw() => System.IO.Path.Combine("..", obr()); // Dialogs/App.ProductViewerLauncher.cs: DicomFolder of the viewer in rbv(), relative path to the obr() folder beside it
         public static string rbx() => nameof(rbx);
         public static string rby() => nameof(rby);
         public static string rbz() => nameof(rbz);
@@ -4060,7 +4060,7 @@ namespace Resources
         public static string ScreenshotNameStart() => nameof(ScreenshotNameStart);
         public static string ScreenshotSaved() => nameof(ScreenshotSaved);
         public static string ScreenshotSavedAlt() => nameof(ScreenshotSavedAlt);
-        public static string ScreenshotTimestampFormat() => nameof(ScreenshotTimestampFormat);
+        public static string ScreenshotTimestampFormat() => "yyyyMMdd_HHmmss"; // Imaging/ScreenshotCapture.cs, MainWindow.9: timestamp format in screenshot file names
         public static string SecondScreenLayout() => nameof(SecondScreenLayout);
         public static string SelectedPrefix() => nameof(SelectedPrefix);
         public static string SelectedPrefixAlt() => nameof(SelectedPrefixAlt);
@@ -4106,7 +4106,7 @@ namespace Resources
         public static string ShortBufferExpected() => nameof(ShortBufferExpected);
         public static string ShutdownFailed() => nameof(ShutdownFailed);
         public static string ShutdownFailedAlt() => nameof(ShutdownFailedAlt);
-        public static string SignatureDateFormat() => nameof(SignatureDateFormat);
+        public static string SignatureDateFormat() => "yyyy-MM-dd"; // MainWindow.20: date format of the report signature
         public static string SlotNotVisible() => nameof(SlotNotVisible);
         public static string SlotNotVisibleAlt() => nameof(SlotNotVisibleAlt);
         public static string SlotOutOfRange() => nameof(SlotOutOfRange);

@@ -364,6 +364,7 @@ namespace SyneRen
             UpdateReportIndicator();
             RefreshAllLabels();
             RefreshStudyList(true, true);
+            CheckRemoteReports();
         }
 
         private void RefreshReportFlag(StudyViewModel study)

@@ -254,7 +254,7 @@ namespace SyneRen
         /// </summary>
         private void PushUndoState()
         {
-            var layout = new ImageHandle { start = gridRows, end = gridColumns, step = selectedIndex };
+            var layout = new ImageHandle { start = gridRows, end = gridColumns, step = selectedIndex, isReversed = IsCalibrated, values = ScaleFactors };
             foreach (var view in viewers)
             {
                 layout.slices.Add(new CellSnapshot

@@ -393,7 +393,7 @@ internal partial class MprWindow : Window
 
     private void OnSettingsClick(object sender, RoutedEventArgs e)
     {
-        var settingsWindow = new MprSettingsWindow(ViewTransformState, StringTable.MprLayoutKey());
+        var settingsWindow = new MprSettingsWindow(ViewTransformState, StringTable.MprKind());
         settingsWindow.Owner = this;
 
         // Seed the stored toolbar layout from the live toolbar when it is empty or outdated.
@@ -581,7 +581,7 @@ internal partial class MprWindow : Window
 
         internal void OnPressed(object sender, MouseButtonEventArgs e)
         {
-            owner.BeginPanelDrag(ViewIndex, e, StringTable.PanDragMode());
+            owner.BeginPanelDrag(ViewIndex, e, StringTable.GetString1123());
         }
 
         internal void OnDragMoved(object sender, MouseEventArgs e)
@@ -625,7 +625,7 @@ internal partial class MprWindow : Window
             // keep routing.
             e.Handled = true;
             owner.HoveredHandle = TargetIndex;
-            owner.CurrentLabel = StringTable.MoveHandleLabel();
+            owner.CurrentLabel = StringTable.GetString1138();
             // CursorPoint is relative to the clipper while LastMouseX/Y are relative to the handle
             // canvas. The two use different coordinate spaces.
             owner.CursorPoint = e.GetPosition(owner.PaneClippers[TargetIndex]);
@@ -646,7 +646,7 @@ internal partial class MprWindow : Window
                 return;
             e.Handled = true;
             owner.HoveredHandle = TargetIndex;
-            owner.CurrentLabel = StringTable.RotateHandleLabel();
+            owner.CurrentLabel = StringTable.GetString1137();
             owner.ComputePanePosition(TargetIndex, out double centerX, out double centerY);
             // The pane centre is stored in MouseDeltaY and ZoomFactor as the shown code writes it.
             // Rotation drags elsewhere read it back from these members.

@@ -380,10 +380,10 @@ internal partial class MprWindow : Window
             // share the NW–SE cursor, and 1 and 2 share NE–SW, so they are diagonal pairs.
             string[] handleNames = new string[]
             {
-                StringTable.miy(),
-                StringTable.miz(),
-                StringTable.mja(),
-                StringTable.mjb(),
+                StringTable.GetString1098(),
+                StringTable.GetString1099(),
+                StringTable.GetString1100(),
+                StringTable.GetString1101(),
             };
             System.Windows.Input.Cursor[] handleCursors =
             [

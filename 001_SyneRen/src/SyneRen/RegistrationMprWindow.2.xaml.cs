@@ -192,7 +192,7 @@ internal partial class RegistrationMprWindow : Window
             layout.Regist = LayoutSettings.ReadLayout(ScreenshotPanel);
             layout.Save();
         }
-        var dlg = new MprSettingsWindow(shortcuts, StringTable.SettingsContext()) { Owner = this };
+        var dlg = new MprSettingsWindow(shortcuts, StringTable.RegistKind()) { Owner = this };
         if (dlg.ShowDialog() == true)
         {
             shortcuts = KeyBindingSettings.Load();
