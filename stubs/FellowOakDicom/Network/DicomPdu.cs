@@ -21,7 +21,7 @@ namespace FellowOakDicom.Network
     internal sealed class DicomPdu
     {
         internal const string ApplicationContextName = "1.2.840.10008.3.1.1.1";
-        internal const string ImplementationClassUid = "1.2.826.0.1.3680043.10.1494.1.1";
+        internal static readonly string ImplementationClassUid = DicomUID.ImplementationClassUID.UID;
         internal const string ImplementationVersion = "SYNEREN_NET_1";
 
         public DicomPduType Type;
