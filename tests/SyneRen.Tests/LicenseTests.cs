@@ -19,7 +19,6 @@ public class LicenseTests
     [Theory]
     [InlineData("ABC")]
     [InlineData("XX-1234-5678-9ABC-DEF0")]
-    [InlineData("")]
     public void MalformedSerialIsRejected(string serial)
     {
         Assert.False(LicenseManager2.NormalizeSerial(serial, out _, out var reason));

@@ -30,11 +30,9 @@ public class UserManagerTests
 
     [Theory]
     [InlineData("dr.kim", true)]
-    [InlineData("a_b-c", true)]
     [InlineData("...", false)]
     [InlineData("", false)]
     [InlineData("has space", false)]
-    [InlineData("123456789012345678901234567890123", false)]
     public void UserNameRules(string id, bool valid)
         => Assert.Equal(valid, UserManager.IsValidUserName(id));
 

@@ -141,20 +141,29 @@ internal sealed class VolumeRenderWindow : Window
     }
 
     /// <summary>
-    /// Projects a point of the renderer's millimetre space onto the output image, the inverse of the
-    /// renderer's pixel-to-ray mapping (same centre, extents, basis and flip).
+    /// The output image's axes in the renderer's millimetre space (flipped in z like the
+    /// renderer), the volume centre and the half extents of the view.
     /// </summary>
-    private Point Project(double x, double y, double z)
+    private void GetView(out double[] axisU, out double[] axisV, out double cx, out double cy, out double cz, out double halfWidth, out double halfHeight)
     {
-        double[] axisU = (double[])right.Clone();
-        double[] axisV = Up;
+        axisU = (double[])right.Clone();
+        axisV = Up;
         if (flipZ)
         {
             axisU[2] = -axisU[2];
             axisV[2] = -axisV[2];
         }
-        VolumeRenderer.GetVolumeBounds(volume, out _, out _, out _, out _, out _, out _, out double cx, out double cy, out double cz, out _);
-        VolumeRenderer.GetViewExtents(volume, axisU[0], axisU[1], axisU[2], axisV[0], axisV[1], axisV[2], zoom, outputSize, outputSize, out double halfWidth, out double halfHeight);
+        VolumeRenderer.GetVolumeBounds(volume, out _, out _, out _, out _, out _, out _, out cx, out cy, out cz, out _);
+        VolumeRenderer.GetViewExtents(volume, axisU[0], axisU[1], axisU[2], axisV[0], axisV[1], axisV[2], zoom, outputSize, outputSize, out halfWidth, out halfHeight);
+    }
+
+    /// <summary>
+    /// Projects a point of the renderer's millimetre space onto the output image, the inverse of the
+    /// renderer's pixel-to-ray mapping (same centre, extents, basis and flip).
+    /// </summary>
+    private Point Project(double x, double y, double z)
+    {
+        GetView(out double[] axisU, out double[] axisV, out double cx, out double cy, out double cz, out double halfWidth, out double halfHeight);
         double u = (x - cx) * axisU[0] + (y - cy) * axisU[1] + (z - cz) * axisU[2] - panU;
         double v = (x - cx) * axisV[0] + (y - cy) * axisV[1] + (z - cz) * axisV[2] - panV;
         return new Point((u / (2 * halfWidth) + 0.5) * outputSize, (0.5 - v / (2 * halfHeight)) * outputSize);
@@ -258,15 +267,7 @@ internal sealed class VolumeRenderWindow : Window
         {
             return;
         }
-        double[] axisU = (double[])right.Clone();
-        double[] axisV = Up;
-        if (flipZ)
-        {
-            axisU[2] = -axisU[2];
-            axisV[2] = -axisV[2];
-        }
-        VolumeRenderer.GetVolumeBounds(volume, out _, out _, out _, out _, out _, out _, out double cx, out double cy, out double cz, out _);
-        VolumeRenderer.GetViewExtents(volume, axisU[0], axisU[1], axisU[2], axisV[0], axisV[1], axisV[2], zoom, outputSize, outputSize, out double halfWidth, out double halfHeight);
+        GetView(out double[] axisU, out double[] axisV, out double cx, out double cy, out double cz, out double halfWidth, out double halfHeight);
         var polygon = cropOutline.Points.Select(p => new VolumeRenderer.Point2(p.X / outputSize, p.Y / outputSize)).ToList();
         crops.Add(new VolumeRenderer.CropMask
         {
