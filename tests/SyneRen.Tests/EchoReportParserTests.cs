@@ -39,14 +39,19 @@ public class EchoReportParserTests
     static string Measurement2 => Localizer.Choose(StringTable.Measurement2ColumnPrimary(), StringTable.Measurement2ColumnSecondary());
 
     [Fact]
-    public void ColumnMapFindsInputsAverageAndReference()
+    public void BuiltInEchoTemplatesHaveACalculatedTableAndAKnownFormula()
     {
-        var map = EchoReportParser.ParseColumnMap(new[] { "Item", Measurement1, Measurement2, " " + Average + " ", StringTable.ReferenceColumn() });
+        var templates = ReportTemplates.Templates().ToList();
+        Assert.Equal(new[] { StringTable.FormulaTeichholz(), StringTable.FormulaSimpson() }, templates.Select(t => t.Calc));
+        foreach (var template in templates)
+        {
+            var table = template.Findings.Blocks.First(b => b.IsTable);
+            var map = EchoReportParser.ParseColumnMap(table.Rows[0].Select(c => c.Text).ToList());
 
-        Assert.NotNull(map);
-        Assert.Equal(new[] { 1, 2 }, map.Inputs);
-        Assert.Equal(3, map.AverageColumn);
-        Assert.Equal(4, map.Ref);
+            Assert.NotNull(map);
+            Assert.Equal(new[] { 1, 2, 3 }, map.Inputs);
+            Assert.Equal((4, 5), (map.AverageColumn, map.Ref));
+        }
     }
 
     [Fact]

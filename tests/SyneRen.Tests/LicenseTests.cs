@@ -27,6 +27,17 @@ public class LicenseTests
     }
 
     [Fact]
+    public void WellFormedSerialGetsPastTheFormatCheckToTheServiceRefusal()
+    {
+        Assert.True(LicenseManager2.NormalizeSerial(" " + LicenseManager2.SerialPrefix.ToLowerInvariant() + "-1234-5678-9abc-def0", out var serial, out _));
+        Assert.Equal(LicenseManager2.SerialPrefix + "-1234-5678-9ABC-DEF0", serial);
+
+        var status = LicenseService.CheckLicenseAsync(serial).GetAwaiter().GetResult();
+        Assert.False(status.ServerReachable && status.SerialValid);
+        Assert.False(LicenseManager2.ValidateLicense(out _));
+    }
+
+    [Fact]
     public void WellFormedLeaseWithForgedSignatureIsRefused()
     {
         string serial = LicenseManager2.SerialPrefix + "-1234-5678-9ABC-DEF0";

@@ -213,6 +213,14 @@ public class PacsTests : IClassFixture<PacsFixture>
         return model;
     }
 
+    /// <summary>An ellipse measured on the series' first image, keyed the way the viewer keys its overlays.</summary>
+    private static Shot Measured(DicomSeries series) => new()
+    {
+        SeriesUid = series.SeriesInstanceUid,
+        ShotKey = new KeyImage2 { Series = series, ImageIndex = 0 }.SopInstanceUid,
+        Items = { new Annotation { Elements = { new Annotation2 { Type = StringTable.GetString203(), HasPixel = true, Px1 = 2, Py1 = 2, Px2 = 6, Py2 = 5 } } } },
+    };
+
     private string Stored(string sopUid) => Directory.EnumerateFiles(pacs.StoreDir).Single(f => f.EndsWith(sopUid));
 
     [Fact]
@@ -222,7 +230,7 @@ public class PacsTests : IClassFixture<PacsFixture>
         var study = LoadedStudy();
         var image = study.Series[0].Instances[0].FilePath;
         var report = new Report();
-        report.Shots.Add(new Shot { SeriesUid = study.Series[0].SeriesInstanceUid, ShotKey = study.Series[0].SeriesInstanceUid + "|0" });
+        report.Shots.Add(Measured(study.Series[0]));
 
         var (status, detail) = await PresentationStateBuilder.StoreAsync(study, report).WaitAsync(Limit);
         Assert.Equal(StringTable.SentSecondary(), status);
@@ -231,6 +239,8 @@ public class PacsTests : IClassFixture<PacsFixture>
         var dump = TestDicom.Run("dcmdump", "-q", "-Un", Stored(sop));
         Assert.Contains(DicomUID.GrayscaleSoftcopyPresentationStateStorage.UID, dump);
         Assert.Contains(DicomFile.Open(image).Dataset.GetString(DicomTag.SOPInstanceUID), dump);
+        Assert.Contains("(0070,0001)", dump);
+        Assert.Contains(StringTable.EllipseGraphicType(), dump);
 
         // A deleted report is the SR variant whose text needs no document conversion.
         var (ok, message, saved) = await ReportDicom.StoreReportAsync(study, new ReportInstance { Author = "VET", Deleted = true, Version = 2 }, null, null).WaitAsync(Limit);
@@ -247,6 +257,7 @@ public class PacsTests : IClassFixture<PacsFixture>
         var settings = pacs.Settings(PacsFixture.QrAe, pacs.QrPort);
         var study = LoadedStudy();
         var report = new Report();
+        report.Shots.Add(Measured(study.Series[0]));
         report.KeyImages.Add(new KeyImage { SeriesUid = study.Series[0].SeriesInstanceUid, ImageIndex = 0 });
         var (status, detail) = await PresentationStateBuilder.StoreAsync(study, report).WaitAsync(Limit);
         Assert.True(status == StringTable.SentSecondary(), detail);
@@ -257,6 +268,11 @@ public class PacsTests : IClassFixture<PacsFixture>
         var (document, error) = await SnapshotPackager.RetrieveInstanceAsync(found, study.StudyInstanceUid, study.PatientId).WaitAsync(Limit);
         Assert.True(document != null, error);
         Assert.Equal(study.Series[0].SeriesInstanceUid, Assert.Single(document.KeyImages).SeriesUid);
+        // The measurement binds back to the image it was drawn on.
+        var shot = Assert.Single(SnapshotPackager.ResolveManifest(document, study).items);
+        Assert.True(SnapshotPackager.TryResolveShot(study, shot, out var series, out var index, out _));
+        Assert.Equal((study.Series[0], 0), (series, index));
+        Assert.Single(shot.Items);
     }
 
     [Fact]

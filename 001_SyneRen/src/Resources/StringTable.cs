@@ -1,6 +1,7 @@
 // Stand-in for the hidden string table Resources.StringTable: the program's own texts are not in this repository.
 // Each member returns its own name; only members whose callers need a machine-readable value
-// (colour, encoding, pattern, format, DICOM code string, dialog filter) return a neutral value of that kind.
+// (colour, encoding, pattern, format, DICOM code string, dialog filter, key separator, number, file name,
+// or another member's value it is compared with) return a neutral value of that kind.
 
 namespace Resources
 {
@@ -726,14 +727,14 @@ namespace Resources
         public static string GetString157() => nameof(GetString157);
         public static string GetString158() => nameof(GetString158);
         public static string GetString1581() => nameof(GetString1581);
-        public static string GetString1582() => nameof(GetString1582);
+        public static string GetString1582() => Measurement1ColumnSecondary(); // Dialogs/ReportTemplates.cs: column header EchoReportParser.ParseColumnMap looks for
         public static string GetString1583() => nameof(GetString1583);
-        public static string GetString1584() => nameof(GetString1584);
+        public static string GetString1584() => Measurement2ColumnSecondary(); // Dialogs/ReportTemplates.cs: column header EchoReportParser.ParseColumnMap looks for
         public static string GetString1585() => nameof(GetString1585);
-        public static string GetString1586() => nameof(GetString1586);
+        public static string GetString1586() => Measurement3ColumnSecondary(); // Dialogs/ReportTemplates.cs: column header EchoReportParser.ParseColumnMap looks for
         public static string GetString1587() => nameof(GetString1587);
-        public static string GetString1588() => nameof(GetString1588);
-        public static string GetString1589() => nameof(GetString1589);
+        public static string GetString1588() => AverageColumnSecondary(); // Dialogs/ReportTemplates.cs: column header EchoReportParser.ParseColumnMap looks for
+        public static string GetString1589() => "table"; // Dialogs/ReportTemplates.cs: findings block type, the value Block2.IsTable (Imaging/DocBuilder.cs) compares with
         public static string GetString159() => nameof(GetString159);
         public static string GetString160() => nameof(GetString160);
         public static string GetString1608() => nameof(GetString1608);
@@ -1197,7 +1198,7 @@ namespace Resources
         public static string GetString2463() => nameof(GetString2463);
         public static string GetString2464() => nameof(GetString2464);
         public static string GetString2465() => nameof(GetString2465);
-        public static string GetString2466() => nameof(GetString2466);
+        public static string GetString2466() => FormulaTeichholz(); // Dialogs/ReportTemplates.cs: first template's formula (its body-weight reference rows), compared by EchoReportParser with FormulaTeichholz
         public static string GetString2467() => nameof(GetString2467);
         public static string GetString2468() => nameof(GetString2468);
         public static string GetString2469() => nameof(GetString2469);
@@ -1242,14 +1243,14 @@ namespace Resources
         public static string GetString2504() => nameof(GetString2504);
         public static string GetString2505() => nameof(GetString2505);
         public static string GetString2506() => nameof(GetString2506);
-        public static string GetString2507() => nameof(GetString2507);
+        public static string GetString2507() => FormulaSimpson(); // Dialogs/ReportTemplates.cs: second template's formula, compared by EchoReportParser with FormulaSimpson
         public static string GetString2508() => nameof(GetString2508);
         public static string GetString2509() => nameof(GetString2509);
         public static string GetString251() => "*"; // Dialogs/DicomRetriever.cs, MainWindow.19.xaml.cs: file search pattern; DicomRetriever.cs: C-FIND wildcard
         public static string GetString2510() => nameof(GetString2510);
         public static string GetString2511() => nameof(GetString2511);
         public static string GetString2512() => nameof(GetString2512);
-        public static string GetString2513() => nameof(GetString2513);
+        public static string GetString2513() => ReferenceColumn(); // Dialogs/ReportTemplates.cs: column header EchoReportParser.ParseColumnMap looks for
         public static string GetString252() => nameof(GetString252);
         public static string GetString253() => nameof(GetString253);
         public static string GetString254() => nameof(GetString254);
@@ -1367,7 +1368,7 @@ namespace Resources
         public static string GetString3524() => nameof(GetString3524);
         public static string GetString3525() => nameof(GetString3525);
         public static string GetString353() => nameof(GetString353);
-        public static string GetString354() => nameof(GetString354);
+        public static string GetString354() => "|"; // MainWindow.4.cs BuildSeriesKey, KeyImage2.cs, MainWindow.3/12: overlay key separator; MainWindow.3.xaml.cs, PresentationStateBuilder.cs and SnapshotPackager.cs split the keys on '|'
         public static string GetString355() => nameof(GetString355);
         public static string GetString356() => nameof(GetString356);
         public static string GetString357() => nameof(GetString357);
@@ -2081,7 +2082,7 @@ namespace Resources
         public static string KeyImagesClearedText() => nameof(KeyImagesClearedText);
         public static string KeyImagesClearedTextAlt() => nameof(KeyImagesClearedTextAlt);
         public static string KeyImagesSeparator() => nameof(KeyImagesSeparator);
-        public static string KeySeparator() => nameof(KeySeparator);
+        public static string KeySeparator() => "|"; // SyneRen/MainWindow.20.xaml.cs: overlay key separator, the same as GetString354 that builds the keys
         public static string LaAortaLabel() => nameof(LaAortaLabel);
         public static string LaDiameterDiastoleLabel() => nameof(LaDiameterDiastoleLabel);
         public static string LaDiameterSystoleLabel() => nameof(LaDiameterSystoleLabel);
@@ -2099,7 +2100,7 @@ namespace Resources
         public static string LegacySerialA() => nameof(LegacySerialA);
         public static string LegacySerialB() => nameof(LegacySerialB);
         public static string LegacySettingsFileName() => nameof(LegacySettingsFileName);
-        public static string lgi() => nameof(lgi);
+        public static string lgi() => "|"; // SnapshotPackager.cs shot keys (split on '|' by MainWindow.3.xaml.cs and PresentationStateBuilder.cs), LicenseService.cs signed messages (split on '|'), SeriesLoader.cs keys ('|' replaced at :552)
         public static string lgq() => nameof(lgq);
         public static string lhd() => nameof(lhd);
         public static string lht() => nameof(lht);
@@ -2758,7 +2759,7 @@ namespace Resources
         public static string nre() => nameof(nre);
         public static string nrf() => nameof(nrf);
         public static string nrg() => nameof(nrg);
-        public static string nrh() => nameof(nrh);
+        public static string nrh() => "250"; // Dialogs/OpenOptionsWindow.cs: threshold box text read with int.TryParse, the default of VolumeProjection options.highThreshold
         public static string nri() => nameof(nri);
         public static string nrj() => nameof(nrj);
         public static string nrk() => nameof(nrk);
@@ -2855,8 +2856,8 @@ namespace Resources
         public static string obw() => nameof(obw);
         public static string obx() => nameof(obx);
         public static string oby() => nameof(oby);
-        public static string obz() => nameof(obz);
-        public static string oca() => nameof(oca);
+        public static string obz() => rbu(); // Dialogs/App.ProductViewerLauncher.cs ViewerFolderName: file name of the launcher copied to the export root, the start file
+        public static string oca() => rbu(); // Dialogs/App.ProductViewerLauncher.cs ViewerFolderName: file name of the launcher copied to the export root, the start file
         public static string ocb() => nameof(ocb);
         public static string ocg() => nameof(ocg);
         public static string ocl() => nameof(ocl);
@@ -3073,7 +3074,7 @@ namespace Resources
         public static string pbv() => "TEXT"; // Imaging/ReportDicom.cs: SR ValueType (CS) of the TextValue items, read back the same way
         public static string pbw() => nameof(pbw);
         public static string pbx() => "2.25."; // Imaging/ReportDicom.cs, SnapshotPackager.cs: UID root the hashed number is appended to (UI)
-        public static string pby() => "GZB1"; // Imaging/ReportDicom.cs: 4-character marker before the base64 payload of the SR private element (DecodeMetadata skips exactly 4)
+        public static string pby() => "PBY1"; // Imaging/ReportDicom.cs: 4-character marker before the base64 payload of the SR private element (DecodeMetadata skips exactly 4)
         public static string pcd() => "ISO_IR 6"; // Imaging/ReportDicom.cs, SnapshotPackager.cs: default character set compared with the ClientSettings default (CS)
         public static string pcs() => nameof(pcs);
         public static string pct() => nameof(pct);
@@ -4073,12 +4074,12 @@ namespace Resources
         public static string SentSecondary() => nameof(SentSecondary);
         public static string SerialInUseA() => nameof(SerialInUseA);
         public static string SerialInUseB() => nameof(SerialInUseB);
-        public static string SerialPrefixText() => nameof(SerialPrefixText);
+        public static string SerialPrefixText() => nameof(SerialPrefixText).ToUpperInvariant(); // Dialogs/LicenseManager2.cs: serial prefix, compared with the upper-cased first part of a typed serial
         public static string SeriesCountPrefix() => nameof(SeriesCountPrefix);
         public static string SeriesCountSeparator() => nameof(SeriesCountSeparator);
         public static string SeriesCountSeparatorAlt() => nameof(SeriesCountSeparatorAlt);
         public static string SeriesItemPrefix() => nameof(SeriesItemPrefix);
-        public static string SeriesKeySeparator() => nameof(SeriesKeySeparator);
+        public static string SeriesKeySeparator() => "|"; // MainWindow.15.xaml.cs, ThumbnailLoader.cs: separator after the series UID in overlay and cache keys, the same as GetString354
         public static string SeriesNumberSeparator() => nameof(SeriesNumberSeparator);
         public static string SeriesSplitText1() => nameof(SeriesSplitText1);
         public static string SeriesSplitText2() => nameof(SeriesSplitText2);
