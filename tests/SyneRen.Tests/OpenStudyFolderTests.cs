@@ -99,32 +99,34 @@ public class OpenStudyFolderTests : IDisposable
         Assert.Equal(0, FileCache.GetCacheSize());
     }
 
-    [Fact]
-    public async Task PatientNamesAreRecoveredFromKoreanIso2022AndPlainAscii()
+    /// <summary>Saves an image under a placeholder name of the same length, then puts the value
+    /// bytes in its place as they stand in the file.</summary>
+    private string WithNameBytes(string file, string characterSet, byte[] name)
     {
-        // Saved with a placeholder of the same length, then the value bytes are replaced by the
-        // ISO 2022 IR 149 form: ESC $ ) C designates KS X 1001, then the EUC-KR bytes.
-        var korean = Path.Combine(folder, "korean.dcm");
-        var ds = TestDicom.Image("K1", "1.2.3", "1.2.3.4", 1, 1, new ushort[16], 4);
-        ds.AddOrUpdate(DicomTag.SpecificCharacterSet, "\\ISO 2022 IR 149");
-        ds.AddOrUpdate(DicomTag.PatientName, "KOREANNAME");
-        TestDicom.Save(ds, korean);
-        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-        var encoded = new byte[] { 0x1B, 0x24, 0x29, 0x43 }.Concat(System.Text.Encoding.GetEncoding(949).GetBytes("홍길동")).ToArray();
-        var bytes = File.ReadAllBytes(korean);
-        var at = bytes.AsSpan().IndexOf("KOREANNAME"u8);
-        encoded.CopyTo(bytes, at);
-        File.WriteAllBytes(korean, bytes);
+        var ds = TestDicom.Image(file, "1.2.3", "1.2.3." + file.Length, 1, 1, new ushort[16], 4);
+        if (characterSet != null) ds.AddOrUpdate(DicomTag.SpecificCharacterSet, characterSet);
+        ds.AddOrUpdate(DicomTag.PatientName, new string('Q', name.Length));
+        var path = TestDicom.Save(ds, Path.Combine(folder, file));
+        var bytes = File.ReadAllBytes(path);
+        name.CopyTo(bytes, bytes.AsSpan().IndexOf(System.Text.Encoding.ASCII.GetBytes(new string('Q', name.Length))));
+        File.WriteAllBytes(path, bytes);
+        return path;
+    }
 
-        var asciiDataset = TestDicom.Image("A1", "1.2.3", "1.2.3.5", 1, 1, new ushort[16], 4);
-        asciiDataset.AddOrUpdate(DicomTag.PatientName, "BELLO");
-        var ascii = TestDicom.Save(asciiDataset, Path.Combine(folder, "ascii.dcm"));
+    [Fact]
+    public async Task PatientNamesAreRecoveredFromKoreanAndLatin1()
+    {
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        var euckr = System.Text.Encoding.GetEncoding(949).GetBytes("홍길동");
+        // ISO 2022 IR 149: ESC $ ) C designates KS X 1001, then the EUC-KR bytes.
+        var iso2022 = WithNameBytes("k", "\\ISO 2022 IR 149", new byte[] { 0x1B, 0x24, 0x29, 0x43 }.Concat(euckr).ToArray());
+        // EUC-KR bytes under no character set at all.
+        var undeclared = WithNameBytes("kr", null, euckr);
+        var latin1 = WithNameBytes("l1", "ISO_IR 100", System.Text.Encoding.Latin1.GetBytes("Müller^Rex"));
 
         var scanner = new DicomFileScanner();
-        var koreanHeader = await scanner.LoadAsync(korean);
-        var asciiHeader = await scanner.LoadAsync(ascii);
-        Assert.True(koreanHeader.Ok);
-        Assert.Equal("홍길동", koreanHeader.PatientName);
-        Assert.Equal("BELLO", asciiHeader.PatientName);
+        Assert.Equal("홍길동", (await scanner.LoadAsync(iso2022)).PatientName);
+        Assert.Equal("홍길동", (await scanner.LoadAsync(undeclared)).PatientName);
+        Assert.Equal("Müller^Rex", (await scanner.LoadAsync(latin1)).PatientName);
     }
 }

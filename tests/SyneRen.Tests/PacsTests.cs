@@ -202,15 +202,12 @@ public class PacsTests : IClassFixture<PacsFixture>
         }
     }
 
+    /// <summary>The first study as the viewer loads it from a folder, with the loader's series UIDs.</summary>
     private StudyViewModel LoadedStudy()
     {
-        var study = pacs.Studies.Keys.First();
-        var image = Path.Combine(pacs.Root, "src", pacs.Studies[study][0]);
-        var series = new DicomSeries { SeriesInstanceUid = DicomFile.Open(image).Dataset.GetString(DicomTag.SeriesInstanceUID) };
-        series.Instances.Add(new DicomInstance { FilePath = image });
-        var model = new StudyViewModel { StudyInstanceUid = study, PatientId = "PID1", PatientName = "PATIENT^PID1" };
-        model.Series.Add(series);
-        return model;
+        var src = Path.Combine(pacs.Root, "src");
+        var studies = new SeriesLoader().ScanStudiesAsync(src, null, CancellationToken.None, LoadingProfile.Create(src, new ViewerSettings())).GetAwaiter().GetResult();
+        return studies.Single(s => s.StudyInstanceUid == pacs.Studies.Keys.First());
     }
 
     /// <summary>An ellipse measured on the series' first image, keyed the way the viewer keys its overlays.</summary>
@@ -231,6 +228,7 @@ public class PacsTests : IClassFixture<PacsFixture>
         var image = study.Series[0].Instances[0].FilePath;
         var report = new Report();
         report.Shots.Add(Measured(study.Series[0]));
+        report.Views.Add(new DisplayState { SeriesUid = study.Series[0].SeriesInstanceUid, Wl = 35, Ww = 350, WwwlUser = true });
 
         var (status, detail) = await PresentationStateBuilder.StoreAsync(study, report).WaitAsync(Limit);
         Assert.Equal(StringTable.SentSecondary(), status);
@@ -241,6 +239,8 @@ public class PacsTests : IClassFixture<PacsFixture>
         Assert.Contains(DicomFile.Open(image).Dataset.GetString(DicomTag.SOPInstanceUID), dump);
         Assert.Contains("(0070,0001)", dump);
         Assert.Contains(StringTable.EllipseGraphicType(), dump);
+        Assert.Contains("(0028,1050) DS [35]", dump);
+        Assert.Contains("(0028,1051) DS [350]", dump);
 
         // A deleted report is the SR variant whose text needs no document conversion.
         var (ok, message, saved) = await ReportDicom.StoreReportAsync(study, new ReportInstance { Author = "VET", Deleted = true, Version = 2 }, null, null).WaitAsync(Limit);

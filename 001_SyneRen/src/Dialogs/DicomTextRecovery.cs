@@ -16,9 +16,9 @@ internal static class DicomTextRecovery
         // be one .NET provides without that provider.
         fallbackEncoding = Encoding.GetEncoding(StringTable.GetString2346());
         // The provider must be registered before code page 949 is requested, or GetEncoding
-        // throws.
+        // throws. Bytes that are no Korean text throw, so that decoding drops out.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        koreanEncoding = Encoding.GetEncoding(949);
+        koreanEncoding = Encoding.GetEncoding(949, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
     }
 
     public static string ReadBestString(DicomDataset dataset, DicomTag tag)
@@ -65,7 +65,7 @@ internal static class DicomTextRecovery
             }
             try
             {
-                Consider(Encoding.UTF8.GetString(raw), ref best);
+                Consider(new UTF8Encoding(false, true).GetString(raw), ref best);
             }
             catch
             {

@@ -55,7 +55,7 @@ internal static class PresentationStateBuilder
 
     private static DicomFile? BuildGrayscaleSoftcopyPresentationState(StudyViewModel context, Report session)
     {
-        var referencedImages = new List<(DicomFile File, int FrameNumber, Shot Shot)>();
+        var referencedImages = new List<(DicomFile File, int FrameNumber, Shot Shot, string ViewSeriesUid)>();
         foreach (var shot in session.Shots)
         {
             if (!TryGetShotSeries(context, shot, out var shotSeries, out var frameNumber))
@@ -71,7 +71,7 @@ internal static class PresentationStateBuilder
                 continue;
             }
 
-            referencedImages.Add((DicomFile.Open(path), frameNumber, shot));
+            referencedImages.Add((DicomFile.Open(path), frameNumber, shot, shotSeries.SeriesInstanceUid));
         }
 
         DicomFile? keyImageFile = null;
@@ -154,11 +154,11 @@ internal static class PresentationStateBuilder
         foreach (var group in referencedImages.GroupBy(x => x.File.Dataset.GetSingleValueOrDefault(DicomTag.SeriesInstanceUID, StringTable.GetString15())))
         {
             var referencedInstances = new List<DicomDataset>();
-            // Window settings are matched per series, not per image. Every image in the group
-            // shares the same display state, or none.
-            var displayState = session.Views?.FirstOrDefault(v => v.SeriesUid == group.Key);
             foreach (var image in group)
             {
+                // Window settings are kept per loaded series, whose UID the viewer derives from the
+                // file's, so each image takes the display state of the series it was shown in.
+                var displayState = session.Views?.FirstOrDefault(v => v.SeriesUid == image.ViewSeriesUid);
                 referencedInstances.Add(BuildReferencedImage(image.File.Dataset));
 
                 var graphicAnnotation = BuildGraphicAnnotation(image.File.Dataset, image.Shot);

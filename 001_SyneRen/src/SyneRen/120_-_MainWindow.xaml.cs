@@ -141,7 +141,7 @@ namespace SyneRen
         internal void StartReportListener()
         {
             Task.Run(DelegateCache.Instance.ClearCaches);
-            CStoreService.ReportReceived += _ => OnReportReceived();
+            CStoreService.ReportReceived += path => Dispatcher.BeginInvoke(() => OpenStudyByUid(path));
         }
 
         internal void OpenReport()

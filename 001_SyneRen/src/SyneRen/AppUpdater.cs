@@ -89,7 +89,7 @@ internal static class AppUpdater
         {
             hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, token)).ToLowerInvariant();
         }
-        if (hash != manifest.Sha256)
+        if (!string.Equals(hash, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
         {
             File.Delete(path);
             throw new InvalidDataException(hash);

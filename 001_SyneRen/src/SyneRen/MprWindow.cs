@@ -128,7 +128,8 @@ internal partial class MprWindow : Window
         // OnToolButtonClick picks the tool by the button's Tag.
         static Button AddButton(Panel parent, RoutedEventHandler click, string name = null, string tag = null)
         {
-            var button = new Button { Name = name ?? string.Empty, Tag = tag };
+            // The caption is the button's tool tag, else its name, else its handler's name.
+            var button = new Button { Name = name ?? string.Empty, Tag = tag, Content = tag ?? name ?? click.Method.Name };
             button.Click += click;
             parent.Children.Add(button);
             return button;
