@@ -186,16 +186,18 @@ public class CdExportTests : IDisposable
         return path;
     }
 
-    /// <summary>The installed program's folder: the viewer, a runtime file and folder, and a DICOM
-    /// folder of its own that must not reach the CD.</summary>
+    /// <summary>The viewer folder: the viewer, a runtime file and folder, and a DICOM folder of its
+    /// own that must not reach the CD. With the launcher it is laid out as the README's Start says:
+    /// CdViewer inside the program's folder; without, the program's folder itself.</summary>
     private string Install(bool withLauncher)
     {
         var install = Path.Combine(root, "install");
-        Write(Path.Combine("install", StringTable.obq()));
-        Write(Path.Combine("install", "runtime.dll"));
-        Write(Path.Combine("install", "lib", "codec.dll"));
-        Write(Path.Combine("install", StringTable.obr(), "old.dcm"));
-        if (withLauncher) Write(Path.Combine("install", StringTable.rbu()));
+        var viewer = withLauncher ? Path.Combine("install", "CdViewer") : "install";
+        Write(Path.Combine(viewer, StringTable.obq()));
+        Write(Path.Combine(viewer, "runtime.dll"));
+        Write(Path.Combine(viewer, "lib", "codec.dll"));
+        Write(Path.Combine(viewer, StringTable.obr(), "old.dcm"));
+        if (withLauncher) Write(Path.Combine(viewer, StringTable.rbu()));
         AppContext.SetData(BaseKey, install);
         return install;
     }
