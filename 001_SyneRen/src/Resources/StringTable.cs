@@ -64,7 +64,6 @@ namespace Resources
         public static string CancelledRetryTextAlt() => nameof(CancelledRetryTextAlt);
         public static string CaptureFailed() => nameof(CaptureFailed);
         public static string CaptureFailedAlt() => nameof(CaptureFailedAlt);
-        public static string CenterHandleName() => nameof(CenterHandleName);
         public static string CGetLogCategory() => nameof(CGetLogCategory);
         public static string CGetUnsupportedNote() => nameof(CGetUnsupportedNote);
         public static string CGetUnsupportedNoteAlt() => nameof(CGetUnsupportedNoteAlt);
@@ -345,7 +344,6 @@ namespace Resources
         public static string GetCursorCenterPrefixAlt() => nameof(GetCursorCenterPrefixAlt);
         public static string GetCursorDragMode() => nameof(GetCursorDragMode);
         public static string GetCursorDragModeAlt() => nameof(GetCursorDragModeAlt);
-        public static string GetCursorHandleName() => nameof(GetCursorHandleName);
         public static string GetDateSuffix1() => nameof(GetDateSuffix1);
         public static string GetDateSuffix2() => nameof(GetDateSuffix2);
         public static string GetDefaultAnnotationColor() => nameof(GetDefaultAnnotationColor);
@@ -2370,10 +2368,6 @@ namespace Resources
         public static string miv() => nameof(miv);
         public static string miw() => nameof(miw);
         public static string mix() => nameof(mix);
-        public static string miy() => nameof(miy);
-        public static string miz() => nameof(miz);
-        public static string mja() => nameof(mja);
-        public static string mjb() => nameof(mjb);
         public static string mjd() => nameof(mjd);
         public static string mkc() => nameof(mkc);
         public static string mkd() => nameof(mkd);
@@ -2430,7 +2424,6 @@ namespace Resources
         public static string MoveErrorText9() => nameof(MoveErrorText9);
         public static string MoveHandleHint() => nameof(MoveHandleHint);
         public static string MoveHandleHintAlt() => nameof(MoveHandleHintAlt);
-        public static string MoveHandleLabel() => nameof(MoveHandleLabel);
         public static string MoveMethodName() => nameof(MoveMethodName);
         public static string MoveRetryFailedNote() => nameof(MoveRetryFailedNote);
         public static string MoveRetryFailedNoteAlt() => nameof(MoveRetryFailedNoteAlt);
@@ -3039,7 +3032,6 @@ namespace Resources
         public static string PageStatusPrefixAlt() => nameof(PageStatusPrefixAlt);
         public static string PageStatusSeparator() => nameof(PageStatusSeparator);
         public static string PageStatusSeparatorAlt() => nameof(PageStatusSeparatorAlt);
-        public static string PanDragMode() => nameof(PanDragMode);
         public static string PastedStatusEn() => nameof(PastedStatusEn);
         public static string PastedStatusZh() => nameof(PastedStatusZh);
         public static string PatientPointPrefix() => nameof(PatientPointPrefix);
@@ -3870,7 +3862,6 @@ namespace Resources
         public static string Rot2dToolHintAlt() => nameof(Rot2dToolHintAlt);
         public static string RotateHandleHint() => nameof(RotateHandleHint);
         public static string RotateHandleHintAlt() => nameof(RotateHandleHintAlt);
-        public static string RotateHandleLabel() => nameof(RotateHandleLabel);
         public static string RotateModeOff() => nameof(RotateModeOff);
         public static string RotateModeOn() => nameof(RotateModeOn);
         public static string rou() => nameof(rou);
@@ -4053,7 +4044,6 @@ namespace Resources
         public static string ScreenshotFilePrefix() => nameof(ScreenshotFilePrefix);
         public static string ScreenshotFileSeparator() => nameof(ScreenshotFileSeparator);
         public static string ScreenshotFolderName() => nameof(ScreenshotFolderName);
-        public static string ScreenshotLayoutKey() => nameof(ScreenshotLayoutKey);
         public static string ScreenshotLogPrefix() => nameof(ScreenshotLogPrefix);
         public static string ScreenshotLogPrefixAlt() => nameof(ScreenshotLogPrefixAlt);
         public static string ScreenshotNameExtension() => nameof(ScreenshotNameExtension);
@@ -4091,7 +4081,6 @@ namespace Resources
         public static string ServerStoppedNoteAlt() => nameof(ServerStoppedNoteAlt);
         public static string SettingsAppliedMessage() => nameof(SettingsAppliedMessage);
         public static string SettingsAppliedMessageAlt() => nameof(SettingsAppliedMessageAlt);
-        public static string SettingsContext() => nameof(SettingsContext);
         public static string SettingsFileName() => nameof(SettingsFileName);
         public static string SettingsFolderName() => nameof(SettingsFolderName);
         public static string SeverityFindingLabel1() => nameof(SeverityFindingLabel1);
