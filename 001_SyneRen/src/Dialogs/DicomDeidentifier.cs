@@ -1,8 +1,6 @@
 using FellowOakDicom;
 using SyneRen.Services;
 
-// Moved from App/Dialogs/DicomExporter.cs (App.Dialogs.Deidentifier and ExportResult), where the
-// unbuilt App.Dialogs exporter kept them; renamed to the names Dialogs.DicomExporter uses.
 namespace Dialogs;
 
 /// <summary>
