@@ -222,7 +222,15 @@ internal sealed class CStoreService : DicomService, IDicomServiceProvider, IDico
         // set ignores case.
         if (createdDirectories.TryAdd(directory, 0))
         {
-            Directory.CreateDirectory(directory);
+            try
+            {
+                Directory.CreateDirectory(directory);
+            }
+            catch
+            {
+                createdDirectories.TryRemove(directory, out _);
+                throw;
+            }
         }
     }
 
