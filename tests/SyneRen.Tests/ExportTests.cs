@@ -134,7 +134,7 @@ public class ExportTests : IDisposable
 
         await Dialogs.DicomExporter.ExportAsync(output, new[] { Study("P1", "1.2.3.4", new[] { jpeg }) }, DicomExportSyntax.Uncompressed, false);
 
-        var file = Path.Combine(output, "PACSClient", "_1", "ST1", "SE1", "IM1");
+        var file = Path.Combine(output, "PACSCLNT", "_1", "ST1", "SE1", "IM1");
         Assert.Equal(new[] { "1.2.840.10008.1.2.1" }, Dump(file, "0002,0010"));
         Assert.Equal(Frame(native), Frame(file));
     }
@@ -148,7 +148,7 @@ public class ExportTests : IDisposable
         var result = await Dialogs.DicomExporter.ExportAsync(output, new[] { Study("P1", "1.2.3.4", new[] { native }) }, DicomExportSyntax.LosslessJpeg, false);
 
         Assert.Equal(0, result.Kept);
-        var file = Path.Combine(output, "PACSClient", "_1", "ST1", "SE1", "IM1");
+        var file = Path.Combine(output, "PACSCLNT", "_1", "ST1", "SE1", "IM1");
         Assert.Equal(new[] { "1.2.840.10008.1.2.4.70" }, Dump(file, "0002,0010"));
         var decoded = Path.Combine(root, "decoded");
         TestDicom.Run("dcmdjpeg", file, decoded);

@@ -83,7 +83,7 @@ internal static class DicomExporter
 
                     // The ordinal advances only for series that produced files, so skipped video
                     // or empty series leave no gaps in the SE numbering.
-                    var seriesDir = Path.Combine("PACSClient", patientRoot, studyDir, $"SE{++seriesOrdinal:X1}");
+                    var seriesDir = Path.Combine("PACSCLNT", patientRoot, studyDir, $"SE{++seriesOrdinal:X1}");
                     var instanceOrdinal = 0;
                     foreach (var filePath in instanceFiles)
                     {
