@@ -89,6 +89,18 @@ public class OpenStudyFolderTests : IDisposable
     }
 
     [Fact]
+    public async Task AStudyDateWrittenWithSeparatorsAndShortPartsStillOpens()
+    {
+        var ds = TestDicom.Image("P1", "1.2.3", "1.2.3.4", 1, 1, new ushort[16], 4);
+        ds.AddOrUpdate(DicomTag.StudyDate, "2024.3.5");
+        TestDicom.Save(ds, Path.Combine(folder, "dotted.dcm"));
+
+        var studies = await new SeriesLoader().ScanStudiesAsync(folder, null, CancellationToken.None, LoadingProfile.Create(folder, new ViewerSettings()));
+
+        Assert.Equal("P1", Assert.Single(studies).PatientId);
+    }
+
+    [Fact]
     public void LocalFilesAreReadInPlaceAndNeverCopiedToTheFileCache()
     {
         // Caching is for network folders: a local file is returned as it is even with caching on.

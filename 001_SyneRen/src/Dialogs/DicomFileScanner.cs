@@ -211,7 +211,10 @@ internal sealed class DicomFileScanner
         // Only values that start with a digit and have at least 8 characters are cut to 8
         // characters. Anything else is returned trimmed and unchanged.
         if (value.Length >= 8 && char.IsDigit(value[0]))
-            return value.Replace(StringTable.GetString287(), StringTable.GetString15()).Replace(StringTable.GetString198(), StringTable.GetString15()).Substring(0, 8);
+        {
+            var stripped = value.Replace(StringTable.GetString287(), StringTable.GetString15()).Replace(StringTable.GetString198(), StringTable.GetString15());
+            return stripped.Length >= 8 ? stripped.Substring(0, 8) : stripped;
+        }
         return value;
     }
 
