@@ -252,12 +252,15 @@ internal static class EchoReportParser
         foreach (var table in EnumerateTables(document.Blocks))
         {
             var header = FindColumnMap(table);
+            var allRows = table.RowGroups.SelectMany(static g => g.Rows).ToList();
+            var headerRow = allRows.FirstOrDefault(static r => Equals(r.Tag, FlowDocumentConverter.HeaderRowTag)) ?? allRows.FirstOrDefault();
             foreach (var rg in table.RowGroups)
                 foreach (var row in rg.Rows)
                 {
                     // Column-spanning row = section title.
                     if (row.Cells.Count < 2 || row.Cells[0].ColumnSpan > 1) continue;
                     if (Equals(row.Tag, FlowDocumentConverter.HeaderRowTag)) continue;
+                    if (header != null && ReferenceEquals(row, headerRow)) continue;
                     var key = NormalizeLabel(GetCellText(row.Cells[0]));
                     // The first occurrence of a label wins across all tables, so a duplicate row
                     // further down is never filled.
