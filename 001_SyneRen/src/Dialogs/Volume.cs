@@ -1278,8 +1278,8 @@ namespace Dialogs
                 DicomFile dicomFile = DicomFile.Open(path, FileReadOption.ReadAll);
                 DicomDataset dicomDataset = dicomFile.Dataset;
                 // Compressed pixel data is transcoded to uncompressed little-endian so the raw
-                // byte loop below can read it. If transcoding throws, the original dataset is
-                // kept.
+                // byte loop below can read it. If transcoding throws, the slice is treated as
+                // unreadable.
                 if (dicomDataset.InternalTransferSyntax?.IsEncapsulated ?? false)
                 {
                     try
@@ -1289,6 +1289,7 @@ namespace Dialogs
                     }
                     catch
                     {
+                        return null;
                     }
                 }
 
