@@ -364,7 +364,7 @@ namespace Imaging
                     runs.Add(new Run2
                     {
                         Text      = run.Text,
-                        Bold      = (run.FontWeight.ToOpenTypeWeight() >= FontWeights.SemiBold.ToOpenTypeWeight()),
+                        Bold      = IsBold(run),
                         Italic    = (run.FontStyle == FontStyles.Italic),
                         Underline = IsUnderlined(run),
                         Color     = GetForegroundColor(run),
@@ -383,6 +383,23 @@ namespace Imaging
                     AppendInlines(span.Inlines, runs);
                 }
             }
+        }
+
+        private static bool IsBold(Run run)
+        {
+            // Only weights set on the run or its enclosing elements up to its block count.
+            for (DependencyObject current = run; current is TextElement element; current = element.Parent)
+            {
+                if (element.ReadLocalValue(TextElement.FontWeightProperty) is FontWeight weight)
+                {
+                    return weight.ToOpenTypeWeight() >= FontWeights.SemiBold.ToOpenTypeWeight();
+                }
+                if (element is Block)
+                {
+                    break;
+                }
+            }
+            return false;
         }
 
         private static bool IsUnderlined(Inline inline)
