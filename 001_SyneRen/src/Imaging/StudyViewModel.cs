@@ -51,6 +51,7 @@ internal sealed class StudyViewModel : INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(KeyCount)));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(KeyCountText)));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HasKeyImages)));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HasDraftKeys)));
         // Raised by name because HasReportCheckMark is not a member of this class; a binding
         // listening for that name still gets refreshed.
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("HasReportCheckMark"));
