@@ -213,7 +213,7 @@ internal sealed class ViewerPreferences
         }
 
         // Under an input method the real key is in ImeProcessedKey.
-        var j = a.Key == Key.ImeProcessed ? a.ImeProcessedKey : a.Key;
+        var j = a.Key == Key.System ? a.SystemKey : a.Key == Key.ImeProcessed ? a.ImeProcessedKey : a.Key;
         if (g == StringTable.ovf() || g == StringTable.phk())
         {
             return j == Key.OemOpenBrackets;
