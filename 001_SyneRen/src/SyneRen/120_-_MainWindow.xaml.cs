@@ -186,6 +186,8 @@ namespace SyneRen
                 reportWindow.Closed  += OnReportClosed;
             }
 
+            bool keepEdits = reportWindow.IsDirty && ReportPath == newKey;
+
             // ReportPath must be set before ShowReportDetails and polling, because both use it to
             // decide which study the window shows.
             ReportPath = newKey;
@@ -201,7 +203,8 @@ namespace SyneRen
                 cachedReportKeys.Remove(newKey);
             }
 
-            ShowReportDetails(study);
+            if (!keepEdits)
+                ShowReportDetails(study);
 
             var studyDateRaw = study.StudyDate ?? StringTable.GetString15();
             // This only reformats when the first eight characters are digits, in YYYYMMDD form.
