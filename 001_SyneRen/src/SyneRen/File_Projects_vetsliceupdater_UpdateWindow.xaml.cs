@@ -19,7 +19,7 @@ namespace SyneRen
     {
         private readonly UpdateManifest _info;
         private readonly InstallScope _installScope;
-        private readonly CancellationTokenSource _cts = new();
+        private CancellationTokenSource _cts = new();
 
         // インストーラーを起動した後は、キャンセルやエラーで表示を切り替えない。
         private bool _isInstalling;
@@ -53,6 +53,12 @@ namespace SyneRen
             cancelButton.Visibility = Visibility.Visible;
             progressBar.Visibility = Visibility.Visible;
             statusText.Foreground = System.Windows.Media.Brushes.White;
+
+            if (_cts.IsCancellationRequested)
+            {
+                _cts.Dispose();
+                _cts = new CancellationTokenSource();
+            }
 
             try
             {
