@@ -44,7 +44,7 @@ StopPlayback();
 return;
 }
 ViewState view = GetCurrentCell();
-if (view.series == null || (!view.series.IsCine && view.series.NumberOfFrames <= 1))
+if (view.series == null || (!view.series.IsCine && view.series.NumberOfFrames <= 1 && view.series.Count <= 1))
 {
 statusText.Text = Localizer.Choose(StringTable.lvf(), StringTable.lvg());
 return;
@@ -75,7 +75,7 @@ if (view.series == null)
 {
 return;
 }
-if (!view.series.IsCine && view.frameCount <= 1 && view.series.NumberOfFrames <= 1)
+if (!view.series.IsCine && view.frameCount <= 1 && view.series.NumberOfFrames <= 1 && view.series.Count <= 1)
 {
 statusText.Text = Localizer.Choose(StringTable.lvj(), StringTable.lvk());
 return;
