@@ -356,10 +356,10 @@ internal partial class MainWindow :
                 MeasureStart = p;
             }
         }
-        // With the ellipse or probe tool and no ellipse drag in progress, every move only updates
-        // the probe and nothing below runs.
+        // With the ellipse or probe tool and no ellipse drag or pan in progress, every move only
+        // updates the probe and nothing below runs.
         if (activeTool == Tool.Ellipse || activeTool == Tool.HuProbe) {
-            if (dragMode != DragMode.Ellipse) {
+            if (dragMode != DragMode.Ellipse && dragMode != DragMode.Pan) {
                 var p = e.GetPosition(view.canvas);
                 UpdateProbe(view, p);
                 e.Handled = true;
