@@ -136,6 +136,8 @@ namespace SyneRen
                 FontWeight = FontWeights.Bold,
                 IsHitTestVisible = false
             };
+            Canvas.SetLeft(element2, left + Math.Max(1.0, width) + 8.0);
+            Canvas.SetTop(element2, top);
             Annotation item = new Annotation
             {
                 Caption = FormatSliceIndex(pane)
