@@ -1274,7 +1274,9 @@ internal partial class PacsSearchWindow : Window
             foreach (var code in new[] { StringTable.mqq(), StringTable.mqr(), StringTable.mqs(), StringTable.mqt(), StringTable.mqu() })
             {
                 if (token.IsCancellationRequested) return;
-                var found = await client.FindStudiesAsync(null, study.PatientId, code, dateFrom, dateTo, null, token, false);
+                var found = await client.FindStudiesAsync(
+                    string.IsNullOrWhiteSpace(study.PatientId) ? study.PatientName : null,
+                    study.PatientId, code, dateFrom, dateTo, null, token, false);
                 foreach (var hit in found)
                 {
                     string key = string.IsNullOrEmpty(hit.StudyInstanceUid)
