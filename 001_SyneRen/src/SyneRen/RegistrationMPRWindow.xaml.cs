@@ -841,17 +841,18 @@ internal partial class RegistrationMprWindow : Window
             }
         }
 
-        if (this.IsInitialized)
+        if (this.IsInitialized && this.HitTestHandle(a, args.GetPosition(this.overlayCanvases[a]), out string annotationHandle))
+        {
+            this.BeginHandleDrag(a, args, annotationHandle);
+            this.viewBorders[a].CaptureMouse();
+            args.Handled = true;
+            return;
+        }
+
+        if (this.IsInitialized && button != System.Windows.Input.MouseButton.Right && this.activeTool != Tool.Wwwc && this.activeTool != Tool.Zoom
+            && this.activeTool != Tool.Rot2d && this.activeTool != Tool.Length && this.activeTool != Tool.Ellipse)
         {
             Point pt = args.GetPosition(this.overlayCanvases[a]);
-
-            if (this.HitTestHandle(a, pt, out string annotationHandle))
-            {
-                this.BeginHandleDrag(a, args, annotationHandle);
-                this.viewBorders[a].CaptureMouse();
-                args.Handled = true;
-                return;
-            }
 
             this.activeView = a;
             this.dragged = false;
@@ -890,8 +891,8 @@ internal partial class RegistrationMprWindow : Window
             return;
         }
 
-        // The measuring tools are reached only while IsInitialized is false, because the branch
-        // above always returns.
+        // The measuring tools are reached when no handle is hit and the branch above was skipped
+        // for the active tool or button.
         if (this.activeTool == Tool.Length && this.ellipseReady && button == System.Windows.Input.MouseButton.Left)
         {
             this.BeginMeasureLine(a, args);
