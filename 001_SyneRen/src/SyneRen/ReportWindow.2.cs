@@ -369,7 +369,6 @@ namespace SyneRen
 
         private void AutoFitTables(RichTextBox rtb)
         {
-            if (IsCalculator) return;
             FlowDocumentConverter.ApplyTableIndent(rtb.Document, GetContentWidth(rtb));
             if (IsCalculator) ApplyColumnWidths(rtb);
         }
