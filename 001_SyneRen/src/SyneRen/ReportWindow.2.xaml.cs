@@ -340,7 +340,15 @@ internal partial class ReportWindow : Window
         builder.AppendLine(Picker.Pick(Strings.oav(), Strings.oaw()));
         builder.AppendLine(Impression);
         // UTF8Encoding(true) writes a byte order mark at the start of the file.
-        System.IO.File.WriteAllText(dialog.FileName, builder.ToString(), new System.Text.UTF8Encoding(true));
+        try
+        {
+            System.IO.File.WriteAllText(dialog.FileName, builder.ToString(), new System.Text.UTF8Encoding(true));
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        {
+            statusText.Text = ex.Message;
+            return;
+        }
         // Only the file name is shown in the status text, not the full path.
         statusText.Text = Picker.Pick(Strings.oax(), Strings.oay()) + System.IO.Path.GetFileName(dialog.FileName);
     }

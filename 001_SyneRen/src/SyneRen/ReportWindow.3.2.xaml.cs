@@ -84,7 +84,15 @@ namespace SyneRen
             sb.AppendLine(Impression);
 
             // The file is written as UTF-8 with a byte order mark.
-            File.WriteAllText(dlg.FileName, sb.ToString(), new UTF8Encoding(true));
+            try
+            {
+                File.WriteAllText(dlg.FileName, sb.ToString(), new UTF8Encoding(true));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+            {
+                StatusText.Text = ex.Message;
+                return;
+            }
             StatusText.Text = Localizer.Choose(StringTable.ReportTextSaveDone(), StringTable.ReportTextSaveDoneEn()) + Path.GetFileName(dlg.FileName);
         }
 
