@@ -458,7 +458,7 @@ internal static class RoiMeasurer
             }
             catch
             {
-                // ignore
+                return null;
             }
         }
 

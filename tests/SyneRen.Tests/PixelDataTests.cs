@@ -57,6 +57,13 @@ public class PixelDataTests : IDisposable
         // JPEG-LS has no codec here: the gate says so, and the ROI reports no pixels instead of throwing.
         Assert.True(DicomStreamReader.IsUnsupportedTransferSyntax(DicomFile.Open(jpegLs).FileMetaInfo.TransferSyntax));
         Assert.Equal(0, RoiStatistics.MeasurePolygon(jpegLs, WholeImage)!.Value.Count);
+        // Also when the compressed frame holds more bytes than the image has pixels.
+        var random = new Random(7);
+        var noisy = SaveCt("noisy.dcm", pixels.Select(_ => (ushort)random.Next(1024)).ToArray());
+        var noisyJpegLs = Path.Combine(folder, "noisy-jpegls.dcm");
+        TestDicom.Run("dcmcjpls", noisy, noisyJpegLs);
+        Assert.InRange(new FileInfo(noisyJpegLs).Length, Size * Size, Size * Size * 2);
+        Assert.Equal(0, RoiStatistics.MeasurePolygon(noisyJpegLs, WholeImage)!.Value.Count);
     }
 
     [Fact]

@@ -348,7 +348,10 @@ internal static class RoiStatistics
                 if (Data != null && Data.Length >= Math.Min(frameSize, rows * cols))
                     return Data;
             }
-            catch { }
+            catch
+            {
+                return null;
+            }
         }
 
         return Data; // may be null/too small - the caller's own size checks handle that
