@@ -212,7 +212,7 @@ internal sealed class ViewerPreferences
 
         // When an IME consumes the key, the real key is in ImeProcessedKey; without this,
         // shortcuts would fail while an input method is active.
-        var actualKey = e.Key == Key.ImeProcessed ? e.ImeProcessedKey : e.Key;
+        var actualKey = e.Key == Key.System ? e.SystemKey : (e.Key == Key.ImeProcessed ? e.ImeProcessedKey : e.Key);
         // Bracket keys are matched by two accepted spellings each, mapped to the Oem bracket keys,
         // since their names do not parse as Key values.
         if (key == StringTable.GetStringSegment301() || key == StringTable.GetStringSegment302()) return actualKey == Key.OemOpenBrackets;
