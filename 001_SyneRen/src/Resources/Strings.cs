@@ -6,7 +6,7 @@ namespace Resources
 {
     internal static class Strings
     {
-        public static string lkn() => ""; // App/Core/MainViewModel.cs: InstanceNumber (IS) return key; App/Dialogs/DicomExporter.cs: GetSingleValueOrDefault default tested for Length == 0
+        public static string lkn() => ""; // Imaging/MainViewModel.cs: InstanceNumber (IS) return key; App/Dialogs/DicomExporter.cs: GetSingleValueOrDefault default tested for Length == 0
         public static string lqx() => nameof(lqx);
         public static string lwj() => nameof(lwj);
         public static string lwk() => nameof(lwk);
@@ -53,7 +53,7 @@ namespace Resources
         public static string qdd() => nameof(qdd);
         public static string qil() => "PR"; // App/Core/PresentationStateBuilder.cs: Modality (CS) of a presentation state
         public static string qjj() => nameof(qjj);
-        public static string qkl() => "2.25."; // App/Core/MainViewModel.cs: UID root the hashed number is appended to (UI)
+        public static string qkl() => "2.25."; // Imaging/MainViewModel.cs: UID root the hashed number is appended to (UI)
         public static string qld() => nameof(qld);
         public static string qle() => nameof(qle);
         public static string qlf() => nameof(qlf);
@@ -99,7 +99,7 @@ namespace Resources
         public static string sir() => nameof(sir);
         public static string sis() => nameof(sis);
         public static string sit() => nameof(sit);
-        public static string soz() => "IMAGE"; // App/Core/MainViewModel.cs: QueryRetrieveLevel (CS)
+        public static string soz() => "IMAGE"; // Imaging/MainViewModel.cs: QueryRetrieveLevel (CS)
         public static string syx() => nameof(syx);
         public static string syy() => nameof(syy);
         public static string syz() => nameof(syz);
