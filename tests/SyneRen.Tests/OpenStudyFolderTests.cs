@@ -46,7 +46,7 @@ public class OpenStudyFolderTests : IDisposable
         File.WriteAllBytes(Path.Combine(folder, "clip.mp4"), new byte[16]);
 
         var profile = LoadingProfile.Create(folder, new ViewerSettings());
-        var studies = await new SeriesLoader().ScanStudiesAsync(folder, null, CancellationToken.None, profile);
+        var studies = await new SeriesLoader().LoadStudiesAsync(folder, null, CancellationToken.None, profile);
 
         // The video file is offered as a study of its own, listed first; the text file is dropped.
         Assert.Equal(3, studies.Count);
@@ -74,14 +74,14 @@ public class OpenStudyFolderTests : IDisposable
         var cache = new Dictionary<string, ScanResult>();
         var loader = new SeriesLoader();
 
-        Assert.Equal(2, (await loader.jdj(folder, cache, profile, CancellationToken.None)).Count);
+        Assert.Equal(2, (await loader.LoadStudiesWithCacheAsync(folder, cache, profile, CancellationToken.None)).Count);
         Assert.Equal(8, cache.Count);
 
         // A series arriving while the study is received: the next refresh adds it to its study.
         TestDicom.Save(TestDicom.Image("P1", "1.2.826.0.1.3680043.2.1.21", "1.2.826.0.1.3680043.2.1.1.3", 3, 1, new ushort[16], 4),
             Path.Combine(folder, "late.dcm"));
         var cached = cache[cache.Keys.First()];
-        var studies = await loader.jdj(folder, cache, profile, CancellationToken.None);
+        var studies = await loader.LoadStudiesWithCacheAsync(folder, cache, profile, CancellationToken.None);
 
         Assert.Equal(9, cache.Count);
         Assert.Same(cached, cache[cache.Keys.First()]);
@@ -95,7 +95,7 @@ public class OpenStudyFolderTests : IDisposable
         ds.AddOrUpdate(DicomTag.StudyDate, "2024.3.5");
         TestDicom.Save(ds, Path.Combine(folder, "dotted.dcm"));
 
-        var studies = await new SeriesLoader().ScanStudiesAsync(folder, null, CancellationToken.None, LoadingProfile.Create(folder, new ViewerSettings()));
+        var studies = await new SeriesLoader().LoadStudiesAsync(folder, null, CancellationToken.None, LoadingProfile.Create(folder, new ViewerSettings()));
 
         Assert.Equal("P1", Assert.Single(studies).PatientId);
     }

@@ -206,7 +206,7 @@ public class PacsTests : IClassFixture<PacsFixture>
     private StudyViewModel LoadedStudy()
     {
         var src = Path.Combine(pacs.Root, "src");
-        var studies = new SeriesLoader().ScanStudiesAsync(src, null, CancellationToken.None, LoadingProfile.Create(src, new ViewerSettings())).GetAwaiter().GetResult();
+        var studies = new SeriesLoader().LoadStudiesAsync(src, null, CancellationToken.None, LoadingProfile.Create(src, new ViewerSettings())).GetAwaiter().GetResult();
         return studies.Single(s => s.StudyInstanceUid == pacs.Studies.Keys.First());
     }
 

@@ -23,10 +23,6 @@ namespace Imaging
 
         private static readonly HashSet<string> PriorityDescriptions = new(StringComparer.OrdinalIgnoreCase) { StringTable.osr(), StringTable.phc(), StringTable.osu(), StringTable.osv(), StringTable.oss(), StringTable.ost(), StringTable.phd(), StringTable.phe(), StringTable.phf() };
 
-        public Task<IReadOnlyList<StudyViewModel>> ScanStudiesAsync(string folderPath, IProgress<string>? progress = null, CancellationToken cancellationToken = default, LoadingProfile? policy = null, Action<IReadOnlyList<StudyViewModel>>? onIncremental = null) => LoadStudiesAsync(folderPath, progress, cancellationToken, policy, onIncremental);
-
-        public Task<IReadOnlyList<StudyViewModel>> jdj(string folderPath, IProgress<string>? progress, CancellationToken cancellationToken, LoadingProfile? policy, Action<IReadOnlyList<StudyViewModel>>? onIncremental) => LoadStudiesAsync(folderPath, progress, cancellationToken, policy, onIncremental);
-
         public async Task<IReadOnlyList<StudyViewModel>> LoadStudiesAsync(
             string folderPath,
             IProgress<string>? progress = null,
@@ -230,7 +226,7 @@ namespace Imaging
         /// that is not yet in <paramref name="liveHeaders"/>, adds the readable
         /// ones to it and groups all cached headers into studies.
         /// </summary>
-        public async Task<IReadOnlyList<StudyViewModel>> jdj(
+        public async Task<IReadOnlyList<StudyViewModel>> LoadStudiesWithCacheAsync(
             string folderPath,
             Dictionary<string, ScanResult> liveHeaders,
             LoadingProfile policy, CancellationToken cancellationToken)
@@ -822,8 +818,6 @@ namespace Imaging
 
         /// <summary>True for the video container files that are listed beside the DICOM series.</summary>
         public static bool IsVideoFile(string path) => VideoExtensions.Contains(Path.GetExtension(path));
-
-        public static bool jdk(string path) => IsVideoFile(path);
 
         /// <summary>
         /// Returns the fourth backslash-separated ImageType value if it is a

@@ -287,7 +287,7 @@ namespace SyneRen
                     });
 
                 IReadOnlyList<StudyViewModel> studies =
-                    await renderScheduler.ScanStudiesAsync(
+                    await renderScheduler.LoadStudiesAsync(
                         seriesPath,
                         progress,
                         loadToken,

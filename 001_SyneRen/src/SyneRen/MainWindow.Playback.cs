@@ -179,7 +179,7 @@ private void LoadFile(string path)
 {
 try
 {
-if (!Imaging.SeriesLoader.jdk(path))
+if (!Imaging.SeriesLoader.IsVideoFile(path))
 {
 statusText.Text = Localizer.Choose(StringTable.lvz(), StringTable.lwa()) + System.IO.Path.GetFileName(path);
 MessageBox.Show(Localizer.Choose(StringTable.lwb(), StringTable.lwc()) + path, Localizer.Choose(StringTable.lwd(), StringTable.lwe()));

@@ -113,11 +113,11 @@ internal partial class MainWindow : Window
                     // reuse earlier scans instead of rescanning every file.
                     tagValues[sourcePath] = scanned = new Dictionary<string, DicomFileScanner.ScanResult>(StringComparer.OrdinalIgnoreCase);
                 }
-                studies = await renderScheduler.jdj(sourcePath, scanned, profile, CancellationToken.None);
+                studies = await renderScheduler.LoadStudiesWithCacheAsync(sourcePath, scanned, profile, CancellationToken.None);
             }
             else
             {
-                studies = await renderScheduler.jdj(sourcePath, progress, CancellationToken.None, profile, null);
+                studies = await renderScheduler.LoadStudiesAsync(sourcePath, progress, CancellationToken.None, profile, null);
             }
             // Video studies are filtered out before merging, so a folder holding only video ends
             // in the empty-result branch.
