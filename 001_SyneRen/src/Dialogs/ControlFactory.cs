@@ -123,7 +123,7 @@ static class ControlFactory
         window.FontFamily = new FontFamily("Segoe UI");
         // The title-bar hint is applied at SourceInitialized because the window handle exists from
         // that point.
-        window.SourceInitialized += (_, _) => WindowHelper.ApplyTitleBarHint(window);
+        window.SourceInitialized += (_, _) => WindowHelper.ApplyDarkMode(window);
     }
 
     public static void RestartApplication()

@@ -291,7 +291,7 @@ namespace Dialogs
         /// </summary>
         private void OnSourceInitialized(object? sender, EventArgs e)
         {
-            WindowHelper.gfc(this);
+            WindowHelper.ApplyDarkMode(this);
         }
 
         /// <summary>

@@ -51,7 +51,7 @@ internal partial class App : System.Windows.Application
     /// </summary>
     protected override async void OnStartup(System.Windows.StartupEventArgs e)
     {
-        WindowHelper.Run();
+        WindowHelper.RegisterWindowLoadedHandler();
 
         try
         {

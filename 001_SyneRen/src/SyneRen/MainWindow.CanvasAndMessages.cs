@@ -140,7 +140,7 @@ namespace SyneRen
 
         private void OnWindowSourceInitialized(object sender, System.EventArgs e)
         {
-            WindowHelper.ApplyWindowStyle(this);
+            WindowHelper.ApplyDarkMode(this);
         }
 
         /// <summary>

@@ -439,9 +439,9 @@ internal partial class MprWindow : Window
         OpenVolumeRenderWindow();
     }
 
-    private void OnUnloaded(object sender, EventArgs e)
+    private void OnSourceInitialized(object sender, EventArgs e)
     {
-        WindowHelper.Release(this);
+        WindowHelper.ApplyDarkMode(this);
     }
 
     private void UpdateZoomLabel(double zoom)

@@ -185,7 +185,7 @@ internal partial class MprWindow : Window
 
     public MprWindow(Volume view, int syncFrame = -1, bool primary = false)
     {
-        SourceInitialized += new EventHandler(this.OnUnloaded);
+        SourceInitialized += new EventHandler(this.OnSourceInitialized);
         InitializeComponent();
         LineThicknessMenu.SelectCurrentThickness(LayoutComboBox);
         LineThicknessMenu.AttachThicknessMenu(LayoutComboBox, new Action<double>(this.UpdateZoomLabel));

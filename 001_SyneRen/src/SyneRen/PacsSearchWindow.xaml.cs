@@ -99,7 +99,7 @@ internal partial class PacsSearchWindow : Window
     public PacsSearchWindow(ClientSettings? cfg = null, string? autoFindPatientId = null,
                             string? autoFindPatientName = null)
     {
-        SourceInitialized += (_, _) => WindowHelper.gfc(this);
+        SourceInitialized += (_, _) => WindowHelper.ApplyDarkMode(this);
 
         InitializeComponent();
         _cfg = cfg ?? ClientSettings.Load();

@@ -475,8 +475,8 @@ namespace SyneRen {
             StatusText.Text = text;
         }
 
-        private void OnWindowClosed(object sender, EventArgs e) {
-            WindowHelper.HandleClosed(this);
+        private void OnSourceInitialized(object sender, EventArgs e) {
+            WindowHelper.ApplyDarkMode(this);
         }
 
         private void ShowCoordinates(double value) {

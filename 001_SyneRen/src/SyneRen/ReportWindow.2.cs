@@ -23,7 +23,7 @@ namespace SyneRen
         {
             // The handler is attached before InitializeComponent, so it is in place before the
             // window's source is initialized.
-            SourceInitialized += OnWindowLoaded;
+            SourceInitialized += OnSourceInitialized;
             InitializeComponent();
 
             activeEditor = ContentEditor;

@@ -126,7 +126,7 @@ namespace SyneRen
             RebuildReport();
         }
 
-        private void OnWindowLoaded(object sender, EventArgs e)
+        private void OnSourceInitialized(object sender, EventArgs e)
         {
             WindowFrameHelper.ApplyDarkMode(this);
         }

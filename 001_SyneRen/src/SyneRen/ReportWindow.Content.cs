@@ -305,7 +305,7 @@ internal partial class ReportWindow : Window
     {
         // The handler is attached before InitializeComponent so that it is in place before any
         // window initialization can fire.
-        SourceInitialized += OnWindowLoaded;
+        SourceInitialized += OnSourceInitialized;
         InitializeComponent();
         editor = FindingsEditor;
         FindingsEditor.IsDocumentEnabled = true;

@@ -646,9 +646,9 @@ internal partial class ReportWindow : Window
 
     private static Run2 CopyRun(Run2 run) => new() { Text = run.Text, Bold = run.Bold, Italic = run.Italic, Underline = run.Underline };
 
-    private void OnWindowLoaded(object sender, EventArgs e)
+    private void OnSourceInitialized(object sender, EventArgs e)
     {
-        WindowHelper.Apply(this);
+        WindowHelper.ApplyDarkMode(this);
     }
 
     /// <summary>

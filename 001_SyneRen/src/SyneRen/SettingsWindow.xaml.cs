@@ -51,7 +51,7 @@ namespace SyneRen
         {
             // The handler is attached before InitializeComponent so it is in place when the window
             // handle is created.
-            SourceInitialized += (_, _) => WindowHelper.gfc(this);
+            SourceInitialized += (_, _) => WindowHelper.ApplyDarkMode(this);
             InitializeComponent();
             // These are the caller's own instances. ApplySettings writes into them in place.
             ResultShortcuts = current;

@@ -88,7 +88,7 @@ internal sealed class VolumeRenderWindow : Window
         overlay.MouseUp += OnMouseUp;
         overlay.MouseWheel += OnMouseWheel;
         KeyDown += OnKeyDown;
-        SourceInitialized += (_, _) => WindowHelper.gfc(this);
+        SourceInitialized += (_, _) => WindowHelper.ApplyDarkMode(this);
         Loaded += (_, _) => Render(false);
     }
 
