@@ -86,44 +86,44 @@ internal sealed class ViewerPreferences
         {
             // Loading resolves the file through ResolveProfileFile while saving uses
             // GetProfilePath, so the file read may differ from the file written.
-            var a = Session.ResolveProfileFile(BuildSettingsPath());
-            if (File.Exists(a))
+            var path = Session.ResolveProfileFile(BuildSettingsPath());
+            if (File.Exists(path))
             {
                 // Properties missing from the file keep their initializer defaults; entries
                 // written as null stay null unless filled in below.
-                var b = JsonSerializer.Deserialize<ViewerPreferences>(File.ReadAllText(a));
-                if (b != null)
+                var loaded = JsonSerializer.Deserialize<ViewerPreferences>(File.ReadAllText(path));
+                if (loaded != null)
                 {
-                    var c = new ViewerPreferences();
+                    var defaults = new ViewerPreferences();
                     // These entries are replaced when blank, not only when null, so a stored empty
                     // string is not kept.
-                    b.CaptureLayout1 = string.IsNullOrWhiteSpace(b.CaptureLayout1) ? c.CaptureLayout1 : b.CaptureLayout1;
-                    b.CaptureLayout2 = string.IsNullOrWhiteSpace(b.CaptureLayout2) ? c.CaptureLayout2 : b.CaptureLayout2;
-                    b.CaptureLayout3 = string.IsNullOrWhiteSpace(b.CaptureLayout3) ? c.CaptureLayout3 : b.CaptureLayout3;
-                    b.CaptureLayoutAll = string.IsNullOrWhiteSpace(b.CaptureLayoutAll) ? c.CaptureLayoutAll : b.CaptureLayoutAll;
-                    b.ToggleAnnotation = string.IsNullOrWhiteSpace(b.ToggleAnnotation) ? c.ToggleAnnotation : b.ToggleAnnotation;
-                    if (string.IsNullOrWhiteSpace(b.ToolArrow)) b.ToolArrow = c.ToolArrow;
-                    if (string.IsNullOrWhiteSpace(b.ToolAngle)) b.ToolAngle = c.ToolAngle;
+                    loaded.CaptureLayout1 = string.IsNullOrWhiteSpace(loaded.CaptureLayout1) ? defaults.CaptureLayout1 : loaded.CaptureLayout1;
+                    loaded.CaptureLayout2 = string.IsNullOrWhiteSpace(loaded.CaptureLayout2) ? defaults.CaptureLayout2 : loaded.CaptureLayout2;
+                    loaded.CaptureLayout3 = string.IsNullOrWhiteSpace(loaded.CaptureLayout3) ? defaults.CaptureLayout3 : loaded.CaptureLayout3;
+                    loaded.CaptureLayoutAll = string.IsNullOrWhiteSpace(loaded.CaptureLayoutAll) ? defaults.CaptureLayoutAll : loaded.CaptureLayoutAll;
+                    loaded.ToggleAnnotation = string.IsNullOrWhiteSpace(loaded.ToggleAnnotation) ? defaults.ToggleAnnotation : loaded.ToggleAnnotation;
+                    if (string.IsNullOrWhiteSpace(loaded.ToolArrow)) loaded.ToolArrow = defaults.ToolArrow;
+                    if (string.IsNullOrWhiteSpace(loaded.ToolAngle)) loaded.ToolAngle = defaults.ToolAngle;
                     // This entry is replaced only when null, so a blank value in the file survives
                     // as the user's choice.
-                    if (b.ToolHuProbe == null) b.ToolHuProbe = c.ToolHuProbe;
-                    if (string.IsNullOrWhiteSpace(b.ToolText)) b.ToolText = c.ToolText;
+                    if (loaded.ToolHuProbe == null) loaded.ToolHuProbe = defaults.ToolHuProbe;
+                    if (string.IsNullOrWhiteSpace(loaded.ToolText)) loaded.ToolText = defaults.ToolText;
                     // An Undo stored as the same text Escape is described as is treated like an
                     // empty one and reset to the default.
-                    if (string.IsNullOrWhiteSpace(b.Undo) || b.Undo == StringTable.ovi()) b.Undo = StringTable.our();
+                    if (string.IsNullOrWhiteSpace(loaded.Undo) || loaded.Undo == StringTable.ovi()) loaded.Undo = StringTable.our();
                     // The default is restored only when no other command already holds it, so two
                     // commands never get the default key from this step.
-                    if (string.IsNullOrWhiteSpace(b.ToolVhs) && !b.IsShortcutInUse(c.ToolVhs))
-                        b.ToolVhs = c.ToolVhs;
-                    b.ToolNa ??= StringTable.GetString15();
-                    b.ToolTtir ??= StringTable.GetString15();
-                    b.ToolKidneyL2L ??= StringTable.GetString15();
-                    b.ToolKidneyL2R ??= StringTable.GetString15();
-                    b.ToolEtTube ??= StringTable.GetString15();
-                    b.ToolFreehand ??= StringTable.GetString15();
-                    b.ToolPencil ??= StringTable.GetString15();
-                    b.ToolSpineLabel ??= StringTable.GetString15();
-                    return b;
+                    if (string.IsNullOrWhiteSpace(loaded.ToolVhs) && !loaded.IsShortcutInUse(defaults.ToolVhs))
+                        loaded.ToolVhs = defaults.ToolVhs;
+                    loaded.ToolNa ??= StringTable.GetString15();
+                    loaded.ToolTtir ??= StringTable.GetString15();
+                    loaded.ToolKidneyL2L ??= StringTable.GetString15();
+                    loaded.ToolKidneyL2R ??= StringTable.GetString15();
+                    loaded.ToolEtTube ??= StringTable.GetString15();
+                    loaded.ToolFreehand ??= StringTable.GetString15();
+                    loaded.ToolPencil ??= StringTable.GetString15();
+                    loaded.ToolSpineLabel ??= StringTable.GetString15();
+                    return loaded;
                 }
             }
         }
@@ -138,16 +138,16 @@ internal sealed class ViewerPreferences
     /// Compares the shortcut to every readable string property, ignoring case, including the one
     /// being checked.
     /// </summary>
-    private bool IsShortcutInUse(string a)
+    private bool IsShortcutInUse(string shortcut)
     {
-        foreach (var p in typeof(ViewerPreferences).GetProperties())
+        foreach (var property in typeof(ViewerPreferences).GetProperties())
         {
-            if (p.PropertyType != typeof(string) || !p.CanRead)
+            if (property.PropertyType != typeof(string) || !property.CanRead)
             {
                 continue;
             }
 
-            if (string.Equals(p.GetValue(this) as string, a, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(property.GetValue(this) as string, shortcut, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
@@ -174,112 +174,112 @@ internal sealed class ViewerPreferences
     /// Modifier words come before the last '+' and the key comes last; a shortcut matches only when
     /// Ctrl, Shift and Alt are each held exactly as listed, so extra modifiers fail the match.
     /// </summary>
-    public static bool MatchesShortcut(KeyEventArgs a, string b)
+    public static bool MatchesShortcut(KeyEventArgs keyArgs, string shortcut)
     {
-        if (string.IsNullOrWhiteSpace(b))
+        if (string.IsNullOrWhiteSpace(shortcut))
         {
             return false;
         }
 
-        var c = b.Split('+');
-        var d = false;
-        var e = false;
-        var f = false;
+        var parts = shortcut.Split('+');
+        var needsCtrl = false;
+        var needsShift = false;
+        var needsAlt = false;
         // The key is the text after the last '+', so a shortcut for the plus key itself needs its
         // own name, not a bare '+'.
-        var g = c[^1].Trim();
-        foreach (var h in c.Take(c.Length - 1))
+        var keyName = parts[^1].Trim();
+        foreach (var part in parts.Take(parts.Length - 1))
         {
-            var i = h.Trim().ToUpperInvariant();
-            if (i == StringTable.phg() || i == StringTable.phh()) d = true;
-            if (i == StringTable.phi()) e = true;
-            if (i == StringTable.phj()) f = true;
+            var modifier = part.Trim().ToUpperInvariant();
+            if (modifier == StringTable.phg() || modifier == StringTable.phh()) needsCtrl = true;
+            if (modifier == StringTable.phi()) needsShift = true;
+            if (modifier == StringTable.phj()) needsAlt = true;
         }
 
         // Keyboard.Modifiers is read at call time, not from the event.
-        if (d != ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control))
+        if (needsCtrl != ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control))
         {
             return false;
         }
 
-        if (e != ((Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift))
+        if (needsShift != ((Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift))
         {
             return false;
         }
 
-        if (f != ((Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt))
+        if (needsAlt != ((Keyboard.Modifiers & ModifierKeys.Alt) == ModifierKeys.Alt))
         {
             return false;
         }
 
         // Under an input method the real key is in ImeProcessedKey.
-        var j = a.Key == Key.System ? a.SystemKey : a.Key == Key.ImeProcessed ? a.ImeProcessedKey : a.Key;
-        if (g == StringTable.ovf() || g == StringTable.phk())
+        var pressedKey = keyArgs.Key == Key.System ? keyArgs.SystemKey : keyArgs.Key == Key.ImeProcessed ? keyArgs.ImeProcessedKey : keyArgs.Key;
+        if (keyName == StringTable.ovf() || keyName == StringTable.phk())
         {
-            return j == Key.OemOpenBrackets;
+            return pressedKey == Key.OemOpenBrackets;
         }
 
-        if (g == StringTable.ovg() || g == StringTable.phl())
+        if (keyName == StringTable.ovg() || keyName == StringTable.phl())
         {
-            return j == Key.OemCloseBrackets;
+            return pressedKey == Key.OemCloseBrackets;
         }
 
         // "D5" and "5" both match either the top-row 5 or numpad 5.
-        if (g.Length == 2 && char.ToUpperInvariant(g[0]) == 'D' && char.IsDigit(g[1]))
+        if (keyName.Length == 2 && char.ToUpperInvariant(keyName[0]) == 'D' && char.IsDigit(keyName[1]))
         {
-            var k = g[1] - '0';
-            return j == (Key.D0 + k) || j == (Key.NumPad0 + k);
+            var digit = keyName[1] - '0';
+            return pressedKey == (Key.D0 + digit) || pressedKey == (Key.NumPad0 + digit);
         }
 
-        if (g.Length == 1 && char.IsDigit(g[0]))
+        if (keyName.Length == 1 && char.IsDigit(keyName[0]))
         {
-            var l = g[0] - '0';
-            return j == (Key.D0 + l) || j == (Key.NumPad0 + l);
+            var digit = keyName[0] - '0';
+            return pressedKey == (Key.D0 + digit) || pressedKey == (Key.NumPad0 + digit);
         }
 
         // Any other name must parse as a Key enum name, ignoring case; unknown names never match.
-        if (!Enum.TryParse<Key>(g, true, out var m))
+        if (!Enum.TryParse<Key>(keyName, true, out var namedKey))
         {
             return false;
         }
 
         // SystemKey is also compared so keys sent while Alt is held, which arrive as Key.System,
         // still match.
-        return j == m || a.SystemKey == m;
+        return pressedKey == namedKey || keyArgs.SystemKey == namedKey;
     }
 
     /// <summary>
     /// Builds shortcut text from a key press in the format MatchesShortcut reads back; returns null
     /// for a lone modifier so capture waits for a real key.
     /// </summary>
-    public static string? DescribeShortcut(KeyEventArgs a)
+    public static string? DescribeShortcut(KeyEventArgs keyArgs)
     {
         // Alt combinations arrive as Key.System and IME keys as ImeProcessed; both are unwrapped
         // to the physical key.
-        var b = a.Key == Key.System ? a.SystemKey : a.Key == Key.ImeProcessed ? a.ImeProcessedKey : a.Key;
-        if (b is Key.None or Key.LWin or Key.RWin or Key.LeftShift or Key.RightShift or Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt or Key.System)
+        var key = keyArgs.Key == Key.System ? keyArgs.SystemKey : keyArgs.Key == Key.ImeProcessed ? keyArgs.ImeProcessedKey : keyArgs.Key;
+        if (key is Key.None or Key.LWin or Key.RWin or Key.LeftShift or Key.RightShift or Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt or Key.System)
         {
             return null;
         }
 
         // Both physical key state and the event's modifiers are checked, so a modifier counts if
         // either reports it.
-        var c = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl) || (a.KeyboardDevice.Modifiers & ModifierKeys.Control) != 0;
-        var d = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift) || (a.KeyboardDevice.Modifiers & ModifierKeys.Shift) != 0;
-        var e = Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt) || (a.KeyboardDevice.Modifiers & ModifierKeys.Alt) != 0;
-        var f = new List<string>();
-        if (c) f.Add(StringTable.phm());
-        if (d) f.Add(StringTable.phn());
-        if (e) f.Add(StringTable.pho());
+        var hasCtrl = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl) || (keyArgs.KeyboardDevice.Modifiers & ModifierKeys.Control) != 0;
+        var hasShift = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift) || (keyArgs.KeyboardDevice.Modifiers & ModifierKeys.Shift) != 0;
+        var hasAlt = Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt) || (keyArgs.KeyboardDevice.Modifiers & ModifierKeys.Alt) != 0;
+        var parts = new List<string>();
+        if (hasCtrl) parts.Add(StringTable.phm());
+        if (hasShift) parts.Add(StringTable.phn());
+        if (hasAlt) parts.Add(StringTable.pho());
         // Bracket, digit and Oem keys get their own names because Key.ToString gives names like
         // "D5" or "OemPlus"; numpad digits come out the same as top-row digits, e.g. NumPad7 gives
         // "7".
-        var g = b switch
+        var keyName = key switch
         {
             Key.OemOpenBrackets => StringTable.ovf(),
             Key.OemCloseBrackets => StringTable.ovg(),
-            >= Key.NumPad0 and <= Key.NumPad9 => ((char)('0' + (b - Key.NumPad0))).ToString(),
-            >= Key.D0 and <= Key.D9 => ((char)('0' + (b - Key.D0))).ToString(),
+            >= Key.NumPad0 and <= Key.NumPad9 => ((char)('0' + (key - Key.NumPad0))).ToString(),
+            >= Key.D0 and <= Key.D9 => ((char)('0' + (key - Key.D0))).ToString(),
             Key.Space => StringTable.phq(),
             Key.Escape => StringTable.ovi(),
             Key.Enter => StringTable.oux(),
@@ -290,9 +290,9 @@ internal sealed class ViewerPreferences
             Key.OemComma => StringTable.mjd(),
             Key.OemMinus => StringTable.GetString287(),
             Key.OemPeriod => StringTable.GetString198(),
-            _ => b.ToString()
+            _ => key.ToString()
         };
-        f.Add(g);
-        return string.Join(StringTable.pht(), f);
+        parts.Add(keyName);
+        return string.Join(StringTable.pht(), parts);
     }
 }
