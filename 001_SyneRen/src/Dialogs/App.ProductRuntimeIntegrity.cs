@@ -56,55 +56,55 @@ internal static class SignatureVerifier
     {
         try
         {
-            using var b = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-            using var c = new System.IO.BinaryReader(b);
-            if (b.Length < 64 || c.ReadUInt16() != 0x5A4D)
+            using var stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+            using var reader = new System.IO.BinaryReader(stream);
+            if (stream.Length < 64 || reader.ReadUInt16() != 0x5A4D)
             {
                 return false;
             }
 
-            b.Position = 60;
-            var d = c.ReadInt32();
+            stream.Position = 60;
+            var peHeaderOffset = reader.ReadInt32();
             // The offset must leave room for the signature and the 20-byte file header after it,
             // or later reads would run past the file.
-            if (d <= 0 || d > b.Length - 24)
+            if (peHeaderOffset <= 0 || peHeaderOffset > stream.Length - 24)
             {
                 return false;
             }
 
-            b.Position = d;
-            if (c.ReadUInt32() != 17744)
+            stream.Position = peHeaderOffset;
+            if (reader.ReadUInt32() != 17744)
             {
                 return false;
             }
 
-            var e = d + 24L;
-            b.Position = e;
-            var f = c.ReadUInt16();
-            var g = f switch
+            var optionalHeaderOffset = peHeaderOffset + 24L;
+            stream.Position = optionalHeaderOffset;
+            var magic = reader.ReadUInt16();
+            var dataDirectoryOffset = magic switch
             {
-                267 => e + 96,
-                523 => e + 112,
+                267 => optionalHeaderOffset + 96,
+                523 => optionalHeaderOffset + 112,
                 _ => -1
             };
-            if (g < 0)
+            if (dataDirectoryOffset < 0)
             {
                 return false;
             }
 
             // Offset 92 in PE32 and 108 in PE32+ is the data directory count; with 4 or fewer
             // entries there is no security directory entry, so the file is accepted without one.
-            b.Position = e + (f == 267 ? 92 : 108);
-            if (c.ReadUInt32() <= 4)
+            stream.Position = optionalHeaderOffset + (magic == 267 ? 92 : 108);
+            if (reader.ReadUInt32() <= 4)
             {
                 return true;
             }
 
             // Data directories start at 96 or 112; entry 4 (the security directory) is 32 bytes
             // in, and its size field must be zero.
-            b.Position = g + 32;
-            _ = c.ReadUInt32();
-            return c.ReadUInt32() == 0;
+            stream.Position = dataDirectoryOffset + 32;
+            _ = reader.ReadUInt32();
+            return reader.ReadUInt32() == 0;
         }
         catch
         {
@@ -121,48 +121,48 @@ internal static class SignatureVerifier
     /// </summary>
     private static int VerifyTrust(string path, bool checkRevocation)
     {
-        var c = new System.Guid(StringTable.obh());
-        var d = new WintrustFileInfo
+        var actionId = new System.Guid(StringTable.obh());
+        var fileInfo = new WintrustFileInfo
         {
             cbStruct = (uint)Marshal.SizeOf<WintrustFileInfo>(),
             pcwszFilePath = Marshal.StringToHGlobalUni(path)
         };
-        var e = Marshal.AllocHGlobal(Marshal.SizeOf<WintrustFileInfo>());
+        var fileInfoPointer = Marshal.AllocHGlobal(Marshal.SizeOf<WintrustFileInfo>());
         try
         {
             // The file info is copied into unmanaged memory because WINTRUST_DATA holds it by
             // pointer.
-            Marshal.StructureToPtr(d, e, false);
-            var f = new WintrustData
+            Marshal.StructureToPtr(fileInfo, fileInfoPointer, false);
+            var trustData = new WintrustData
             {
                 cbStruct = (uint)Marshal.SizeOf<WintrustData>(),
                 dwUIChoice = 2,
                 fdwRevocationChecks = (uint)(checkRevocation ? 1 : 0),
                 dwUnionChoice = 1,
-                pFile = e,
+                pFile = fileInfoPointer,
                 dwStateAction = 1,
                 dwProvFlags = 0x00000100
             };
-            var g = WinVerifyTrust(nint.Zero, ref c, ref f);
+            var result = WinVerifyTrust(nint.Zero, ref actionId, ref trustData);
             // A verify action (1) leaves state data that must be released by a second call with
             // close action (2).
-            if (f.hWVTStateData != nint.Zero)
+            if (trustData.hWVTStateData != nint.Zero)
             {
-                f.dwStateAction = 2;
-                f.pFile = nint.Zero;
-                _ = WinVerifyTrust(nint.Zero, ref c, ref f);
+                trustData.dwStateAction = 2;
+                trustData.pFile = nint.Zero;
+                _ = WinVerifyTrust(nint.Zero, ref actionId, ref trustData);
             }
 
-            return g;
+            return result;
         }
         finally
         {
-            Marshal.FreeHGlobal(e);
-            Marshal.FreeHGlobal(d.pcwszFilePath);
+            Marshal.FreeHGlobal(fileInfoPointer);
+            Marshal.FreeHGlobal(fileInfo.pcwszFilePath);
         }
     }
     [DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust", CharSet = CharSet.Unicode, ExactSpelling = true)]
-    private static extern int WinVerifyTrust(nint p0, ref System.Guid p1, ref WintrustData p2);
+    private static extern int WinVerifyTrust(nint hwnd, ref System.Guid actionId, ref WintrustData trustData);
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct WintrustFileInfo
     {
