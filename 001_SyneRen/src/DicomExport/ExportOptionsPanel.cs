@@ -10,31 +10,31 @@ namespace DicomExport
     /// <summary>多檔匯出為資料夾的選項視窗。</summary>
     internal sealed partial class ExportOptionsPanel : DialogBase
     {
-        private readonly CheckBox alx = new();
-        private readonly CheckBox amb = new() { Content = nameof(MakeDicomDir), IsChecked = true };
-        private readonly CheckBox amc = new() { Content = nameof(Deidentify) };
-        private readonly CheckBox amd = new() { Content = nameof(SkipBurnedIn), IsChecked = true, IsEnabled = false, Margin = new Thickness(16, 0, 0, 0) };
-        private readonly RadioButton aly = new() { Content = nameof(DicomExportSyntax.Original), GroupName = nameof(Syntax), IsChecked = true };
-        private readonly RadioButton alz = new() { Content = nameof(DicomExportSyntax.Uncompressed), GroupName = nameof(Syntax) };
-        private readonly RadioButton ama = new() { Content = nameof(DicomExportSyntax.LosslessJpeg), GroupName = nameof(Syntax) };
+        private readonly CheckBox allStudiesBox = new();
+        private readonly CheckBox dicomDirBox = new() { Content = nameof(MakeDicomDir), IsChecked = true };
+        private readonly CheckBox deidentifyBox = new() { Content = nameof(Deidentify) };
+        private readonly CheckBox skipBurnedInBox = new() { Content = nameof(SkipBurnedIn), IsChecked = true, IsEnabled = false, Margin = new Thickness(16, 0, 0, 0) };
+        private readonly RadioButton originalSyntaxButton = new() { Content = nameof(DicomExportSyntax.Original), GroupName = nameof(Syntax), IsChecked = true };
+        private readonly RadioButton uncompressedButton = new() { Content = nameof(DicomExportSyntax.Uncompressed), GroupName = nameof(Syntax) };
+        private readonly RadioButton losslessJpegButton = new() { Content = nameof(DicomExportSyntax.LosslessJpeg), GroupName = nameof(Syntax) };
         /// <summary>All studies can be chosen only when more than one is loaded.</summary>
         public ExportOptionsPanel(int studyCount)
         {
             Title = nameof(ExportOptionsPanel);
-            alx.Content = $"{nameof(AllStudies)} ({studyCount})";
-            alx.IsEnabled = studyCount > 1;
-            amc.Checked += OnDeidentifyChecked;
-            amc.Unchecked += OnDeidentifyUnchecked;
-            SetBody(new StackPanel { Width = 320, Children = { alx, new Separator(), amb, amc, amd, new Separator(), aly, alz, ama } });
+            allStudiesBox.Content = $"{nameof(AllStudies)} ({studyCount})";
+            allStudiesBox.IsEnabled = studyCount > 1;
+            deidentifyBox.Checked += OnDeidentifyChecked;
+            deidentifyBox.Unchecked += OnDeidentifyUnchecked;
+            SetBody(new StackPanel { Width = 320, Children = { allStudiesBox, new Separator(), dicomDirBox, deidentifyBox, skipBurnedInBox, new Separator(), originalSyntaxButton, uncompressedButton, losslessJpegButton } });
         }
         /// <summary>true = 全檢查；false = 僅目前序列。</summary>
-        public bool AllStudies => alx.IsChecked == true;
+        public bool AllStudies => allStudiesBox.IsChecked == true;
         /// <summary>匯出時是否去識別化。</summary>
-        public bool Deidentify => amc.IsChecked == true;
+        public bool Deidentify => deidentifyBox.IsChecked == true;
         /// <summary>去識別化時是否跳過疑似燒入標記的影像。</summary>
-        public bool SkipBurnedIn => amd.IsChecked == true;
+        public bool SkipBurnedIn => skipBurnedInBox.IsChecked == true;
         /// <summary>是否附加產生 DICOMDIR 索引。</summary>
-        public bool MakeDicomDir => amb.IsChecked == true;
+        public bool MakeDicomDir => dicomDirBox.IsChecked == true;
         /// <summary>依目前選取回傳對應的匯出編碼設定。</summary>
         public DicomExportSyntax Syntax
         {
@@ -42,14 +42,14 @@ namespace DicomExport
             {
                 // Uncompressed is tested before LosslessJpeg, so if both were checked it wins;
                 // with neither checked the original encoding is kept.
-                if (alz.IsChecked == true) return DicomExportSyntax.Uncompressed;
-                if (ama.IsChecked == true) return DicomExportSyntax.LosslessJpeg;
+                if (uncompressedButton.IsChecked == true) return DicomExportSyntax.Uncompressed;
+                if (losslessJpegButton.IsChecked == true) return DicomExportSyntax.LosslessJpeg;
                 return DicomExportSyntax.Original;
             }
         }
-        private static TextBlock CreateWrappedText(string a) => new TextBlock
+        private static TextBlock CreateWrappedText(string text) => new TextBlock
         {
-            Text = a,
+            Text = text,
             TextWrapping = TextWrapping.Wrap
         };
         /// <summary>
@@ -59,7 +59,7 @@ namespace DicomExport
         /// <summary>
         /// The burned-in skip option only matters while de-identifying, so it is enabled only then.
         /// </summary>
-        private void OnDeidentifyChecked(object a, RoutedEventArgs b) => amd.IsEnabled = true;
-        private void OnDeidentifyUnchecked(object a, RoutedEventArgs b) => amd.IsEnabled = false;
+        private void OnDeidentifyChecked(object sender, RoutedEventArgs e) => skipBurnedInBox.IsEnabled = true;
+        private void OnDeidentifyUnchecked(object sender, RoutedEventArgs e) => skipBurnedInBox.IsEnabled = false;
     }
 }
