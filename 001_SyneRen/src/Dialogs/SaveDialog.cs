@@ -54,18 +54,18 @@ internal sealed class SaveDialog
             StringTable.GetString1367(), StringTable.GetString1368())));
 
         // 保存区：命名 + 保存按钮
-        var botPanel = new DockPanel { Margin = new Thickness(0, 0, 0, 4) };
+        var savePanel = new DockPanel { Margin = new Thickness(0, 0, 0, 4) };
         var saveBtn = ControlFactory.CreateButton(Localizer.Choose(
             StringTable.GetString1369(), StringTable.GetString1370()), true);
         saveBtn.Margin = new Thickness(8, 0, 0, 0);
         saveBtn.Click += OnSaveClick;
         DockPanel.SetDock(saveBtn, Dock.Right);
-        botPanel.Children.Add(saveBtn);
+        savePanel.Children.Add(saveBtn);
         // The name box is prefilled with the store's default name so a save can happen without
         // typing.
         nameBox.Text = SlotStore.DefaultName;
-        botPanel.Children.Add(nameBox);
-        p.Children.Add(botPanel);
+        savePanel.Children.Add(nameBox);
+        p.Children.Add(savePanel);
 
         p.Children.Add(ControlFactory.CreateHeader(Localizer.Choose(
             StringTable.GetString1371(), StringTable.GetString1372())));
@@ -92,17 +92,17 @@ internal sealed class SaveDialog
     }
 
     // 读取选中的会话：确认后导入，再决定重启或关闭。
-    private async void OnLoadClick(object a, RoutedEventArgs b)
+    private async void OnLoadClick(object sender, RoutedEventArgs e)
     {
         var item = slotCombo.SelectedItem as ComboBoxItem;
-        var ses = item?.Tag as SaveSlot;
+        var slot = item?.Tag as SaveSlot;
         // Nothing happens when no slot is selected or the selected item has no SaveSlot tag.
-        if (ses == null)
+        if (slot == null)
             return;
 
         // When signed in, the confirmation includes the current session id. Otherwise a fixed text
         // is used instead.
-        var code = Session.SignedIn
+        var accountText = Session.SignedIn
             ? Localizer.Choose(
                 StringTable.GetString3992() + Session.CurrentId + StringTable.GetString153(),
                 StringTable.GetString3993() + Session.CurrentId + StringTable.GetString153())
@@ -111,8 +111,8 @@ internal sealed class SaveDialog
 
         if (MessageBox.Show(owner,
                 Localizer.Choose(
-                StringTable.GetString1739() + ses.Name + StringTable.GetString3994() + ses.Computer + StringTable.GetString639() + ses.SavedAt.ToString(StringTable.GetString1920()) + StringTable.GetString3995() + code + StringTable.GetString3996(),
-                StringTable.GetString3997() + ses.Name + StringTable.GetString3998() + ses.Computer + StringTable.GetString639() + ses.SavedAt.ToString(StringTable.GetString1920()) + StringTable.GetString3999() + code + StringTable.GetString4000()),
+                StringTable.GetString1739() + slot.Name + StringTable.GetString3994() + slot.Computer + StringTable.GetString639() + slot.SavedAt.ToString(StringTable.GetString1920()) + StringTable.GetString3995() + accountText + StringTable.GetString3996(),
+                StringTable.GetString3997() + slot.Name + StringTable.GetString3998() + slot.Computer + StringTable.GetString639() + slot.SavedAt.ToString(StringTable.GetString1920()) + StringTable.GetString3999() + accountText + StringTable.GetString4000()),
                 owner.Title, MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
             return;
 
@@ -127,7 +127,7 @@ internal sealed class SaveDialog
         {
             // The path is read into a local before Task.Run so the background import does not read
             // the slot object itself.
-            var path = ses.Path;
+            var path = slot.Path;
             summary = await Task.Run(() => SlotStore.Import(path));
         }
         catch (Exception ex)
@@ -171,11 +171,11 @@ internal sealed class SaveDialog
             // The list is cleared and refilled after the await, which resumes on the UI thread, so
             // the combo box is only touched from that thread.
             slotCombo.Items.Clear();
-            foreach (var v in list)
+            foreach (var slot in list)
             {
                 var item = new ComboBoxItem();
-                item.Content = v.Name + StringTable.GetString181() + v.Computer + StringTable.GetString181() + v.SavedAt.ToString(StringTable.GetString1920());
-                item.Tag = v;
+                item.Content = slot.Name + StringTable.GetString181() + slot.Computer + StringTable.GetString181() + slot.SavedAt.ToString(StringTable.GetString1920());
+                item.Tag = slot;
                 _ = slotCombo.Items.Add(item);
             }
 
@@ -200,7 +200,7 @@ internal sealed class SaveDialog
     }
 
     // 按给定名称保存会话文件；同名文件存在时先确认覆盖，保存后刷新列表。
-    private async void OnSaveClick(object a, RoutedEventArgs b)
+    private async void OnSaveClick(object sender, RoutedEventArgs e)
     {
         var name = nameBox.Text.Trim();
         // A name that becomes empty after sanitizing is rejected before anything is written. This
@@ -239,17 +239,17 @@ internal sealed class SaveDialog
         // 写会话文件可能较慢：后台线程做，避免 WPF 卡成灰色窗口。
         try
         {
-            var result = await Task.Run(() => SlotStore.Save(folderPath, name));
+            var savedPath = await Task.Run(() => SlotStore.Save(folderPath, name));
             // The refresh gets the path returned by Save so that the newly written slot ends up
             // selected.
-            await RefreshSlotsAsync(result);
+            await RefreshSlotsAsync(savedPath);
             statusText.Text = Localizer.Choose(
                 StringTable.GetString1739() + name + StringTable.GetString4024(), StringTable.GetString4025() + name + StringTable.GetString4026());
         }
-        catch (Exception h)
+        catch (Exception ex)
         {
             statusText.Text = Localizer.Choose(
-                StringTable.GetString4027(), StringTable.GetString2673()) + h.Message;
+                StringTable.GetString4027(), StringTable.GetString2673()) + ex.Message;
         }
     }
 }
