@@ -28,9 +28,9 @@ internal static class DicomExporter
     public static string FolderOpenName => Localizer.Choose("Open viewer.html", "ビューアを開く.html");
 
     /// <param name="scope">Studies with their selected series; only these are scanned.</param>
-    public static async Task<ExportResult> ExportSeriesAsync(string zipPath, IReadOnlyList<(StudyViewModel Study, IReadOnlyList<DicomSeries> Series)> scope, ExportOptions options, IProgress<string>? progress = null, CancellationToken ct = default)
+    public static async Task<ExportResult> ExportSeriesAsync(string outputPath, IReadOnlyList<(StudyViewModel Study, IReadOnlyList<DicomSeries> Series)> scope, ExportOptions options, IProgress<string>? progress = null, CancellationToken ct = default)
     {
-        var prog = new ExportResult();
+        var result = new ExportResult();
         var render = new DicomImageLoader(1);
         var studiesJson = new List<object>();
         string folder = Path.Combine(Path.GetTempPath(), "vsp_" + Guid.NewGuid().ToString("N"));
@@ -47,37 +47,37 @@ internal static class DicomExporter
                 Dictionary<string, string>? patientMeta = null;
                 foreach (var sr in series)
                 {
-                    if (sr.IsExternalVideo) { prog.Skipped++; continue; }
+                    if (sr.IsExternalVideo) { result.Skipped++; continue; }
                     var frameJson = new List<object>();
                     byte[]? thumbJpeg = null;
                     // For a series with no instances, mid is 0 and no thumbnail is made.
                     int mid = sr.Instances.Count / 2; // representative slice for the mosaic thumbnail
-                    int[]? xf = null;
+                    int[]? seriesFlags = null;
                     // Stacks of three or more non-cine slices take one orientation from the middle
                     // slice, so every frame in the series is flipped and rotated the same way.
                     if (sr.Instances.Count >= 3 && !sr.IsCine)
-                    { var vd = ImageGeometry.LoadFromFile(sr.Instances[mid].FilePath); if (vd != null && vd.Valid) { var (fh, fv, rt) = ImageGeometry.FindBestOrientation(vd, false, false, 0); xf = [fh ? 1 : 0, fv ? 1 : 0, ((rt % 360) + 360) % 360]; } }
+                    { var middleGeometry = ImageGeometry.LoadFromFile(sr.Instances[mid].FilePath); if (middleGeometry != null && middleGeometry.Valid) { var (fh, fv, rt) = ImageGeometry.FindBestOrientation(middleGeometry, false, false, 0); seriesFlags = [fh ? 1 : 0, fv ? 1 : 0, ((rt % 360) + 360) % 360]; } }
                     for (int i = 0; i < sr.Instances.Count; i++)
                     {
                         ct.ThrowIfCancellationRequested();
                         var inst = sr.Instances[i]; n++;
                         if (n % 5 == 0) progress?.Report(Localizer.Choose($"Processing… {n}/{total}", $"テンソル処理中… {n}/{total}"));
-                        var sm = SmeReader(inst.FilePath);
-                        if (sm == null) { prog.Skipped++; continue; }
+                        var metaAndSpacing = ReadMetaAndSpacing(inst.FilePath);
+                        if (metaAndSpacing == null) { result.Skipped++; continue; }
                         // Patient meta comes from the first readable instance in the study.
-                        patientMeta ??= sm.Value.Meta;
+                        patientMeta ??= metaAndSpacing.Value.Meta;
                         var geometry = ImageGeometry.LoadFromFile(inst.FilePath);
                         var (gh, gv, grt) = ImageGeometry.FindBestOrientation(geometry, false, false, 0);
                         var pair = ImageGeometry.GetOrientationPair(geometry, false, false, 0);
                         string[]? orient = pair.HasValue ? new[] { pair.Value.Item1, pair.Value.Item2 } : null;
-                        int[] flags = xf ?? new[] { gh ? 1 : 0, gv ? 1 : 0, ((grt % 360) + 360) % 360 };
+                        int[] flags = seriesFlags ?? new[] { gh ? 1 : 0, gv ? 1 : 0, ((grt % 360) + 360) % 360 };
                         var first = await render.LoadImageAsync(inst.FilePath, null, null, ct, 0);
-                        if (first == null) { prog.Skipped++; continue; }
+                        if (first == null) { result.Skipped++; continue; }
                         int frames = Math.Max(1, first.NumberOfFrames);
                         for (int f = 0; f < frames; f++)
                         {
                             var image = f == 0 ? first : await render.LoadImageAsync(inst.FilePath, null, null, ct, f);
-                            if (image == null) { prog.Skipped++; continue; }
+                            if (image == null) { result.Skipped++; continue; }
                             if (i == mid && f == 0)
                                 thumbJpeg = JpegBytes(MosaicScale(XformBitmap(image.Bitmap, flags)), 80);
                             // The limit is checked before a frame is added, so one volume can
@@ -90,8 +90,8 @@ internal static class DicomExporter
                             // task must write to the stream that was current when the frame was
                             // queued.
                             var output = buffer;
-                            frameJson.Add(await Task.Run(() => PackFrame(image, sm.Value.Spacing, output, options.Compact, fileIndex, orient, flags), ct));
-                            prog.Images++;
+                            frameJson.Add(await Task.Run(() => PackFrame(image, metaAndSpacing.Value.Spacing, output, options.Compact, fileIndex, orient, flags), ct));
+                            result.Images++;
                         }
                     }
                     if (frameJson.Count == 0) continue;
@@ -120,16 +120,16 @@ internal static class DicomExporter
             bool split = files.Count > 1;
             progress?.Report(Localizer.Choose("Finishing…", "最終処理中…"));
             // The made time is local time, not UTC.
-            var manifest = new { v = 1, lang = options.Lang, made = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), zh = options.HidePatient, cs = ThemeBytes(), vol = split ? files.Count : 0, studies = studiesJson };
-            var mf1 = JsonSerializer.SerializeToUtf8Bytes(manifest);
-            // With one volume, its bytes follow the manifest inside the pack. With several, vol1
+            var manifest = new { v = 1, lang = options.Lang, made = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), zh = options.HidePatient, cs = ThemeColorHex(), vol = split ? files.Count : 0, studies = studiesJson };
+            var manifestBytes = JsonSerializer.SerializeToUtf8Bytes(manifest);
+            // With one volume, its bytes follow the manifest inside the pack. With several, inlineVolume
             // is empty and the volumes go to separate files.
-            byte[] vol1 = split ? [] : await File.ReadAllBytesAsync(files[0], ct);
-            var pack = new byte[8 + mf1.Length + vol1.Length];
+            byte[] inlineVolume = split ? [] : await File.ReadAllBytesAsync(files[0], ct);
+            var pack = new byte[8 + manifestBytes.Length + inlineVolume.Length];
             // The pack header is "VSP1" followed by the manifest length as a uint32 in machine
             // byte order. The manifest starts at byte 8.
-            Encoding.ASCII.GetBytes("VSP1").CopyTo(pack, 0); BitConverter.GetBytes((uint)mf1.Length).CopyTo(pack, 4);
-            mf1.CopyTo(pack, 8); vol1.CopyTo(pack, 8 + mf1.Length);
+            Encoding.ASCII.GetBytes("VSP1").CopyTo(pack, 0); BitConverter.GetBytes((uint)manifestBytes.Length).CopyTo(pack, 4);
+            manifestBytes.CopyTo(pack, 8); inlineVolume.CopyTo(pack, 8 + manifestBytes.Length);
             byte[]? key = null;
             string packMeta = "null";
             try
@@ -157,9 +157,9 @@ internal static class DicomExporter
                     // A split export writes a folder named after the chosen file without its
                     // extension. The output path is switched to the viewer page inside that
                     // folder.
-                    string dir = Path.Combine(Path.GetDirectoryName(zipPath)!, Path.GetFileNameWithoutExtension(zipPath));
+                    string dir = Path.Combine(Path.GetDirectoryName(outputPath)!, Path.GetFileNameWithoutExtension(outputPath));
                     string blobs = Path.Combine(dir, "blobs"); Directory.CreateDirectory(blobs);
-                    zipPath = Path.Combine(dir, FolderOpenName);
+                    outputPath = Path.Combine(dir, FolderOpenName);
                     for (int v = 0; v < files.Count; v++)
                     {
                         progress?.Report(Localizer.Choose($"Encrypting {v + 1}/{files.Count}", $"歯列解析中… {v + 1}/{files.Count}"));
@@ -168,28 +168,28 @@ internal static class DicomExporter
                         // nonce. The nonce is stored as the first 12 bytes of the blob; reusing a
                         // nonce under one GCM key would expose the plaintext.
                         if (key != null) { byte[] nonce = RandomNumberGenerator.GetBytes(12); var enc = AesGcmEncrypt(key, nonce, raw); raw = new byte[12 + enc.Length]; nonce.CopyTo(raw, 0); enc.CopyTo(raw, 12); }
-                        await using var fsv = new FileStream(Path.Combine(blobs, $"v{v}.js"), FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20);
-                        await using var svw = new StreamWriter(fsv, new UTF8Encoding(false));
+                        await using var blobStream = new FileStream(Path.Combine(blobs, $"v{v}.js"), FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20);
+                        await using var blobWriter = new StreamWriter(blobStream, new UTF8Encoding(false));
                         // Each blob file is a script that stores its base64 text at index v of the
                         // global array __g, creating the array if it does not exist.
-                        await svw.WriteAsync($"if(!__g)var __g=[];__g[{v}]=\"");
-                        await WriteBase64Async(svw, raw);
-                        await svw.WriteAsync("\";");
+                        await blobWriter.WriteAsync($"if(!__g)var __g=[];__g[{v}]=\"");
+                        await WriteBase64Async(blobWriter, raw);
+                        await blobWriter.WriteAsync("\";");
                     }
-                    prog.Folder = dir;
+                    result.Folder = dir;
                 }
 
-                await using (var fs = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
+                await using (var fs = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
                 await using (var sw = new StreamWriter(fs, new UTF8Encoding(false)))
                 {
                     await sw.WriteAsync(head);
                     await WriteBase64Async(sw, pack);
                     await sw.WriteAsync(tail);
                 }
-                prog.OpenFile = zipPath; prog.Bytes = prog.Folder != null ? new DirectoryInfo(prog.Folder).EnumerateFiles("*.*", SearchOption.AllDirectories).Sum(f => f.Length) : new FileInfo(zipPath).Length;
+                result.OpenFile = outputPath; result.Bytes = result.Folder != null ? new DirectoryInfo(result.Folder).EnumerateFiles("*.*", SearchOption.AllDirectories).Sum(f => f.Length) : new FileInfo(outputPath).Length;
             }
             finally { if (key != null) CryptographicOperations.ZeroMemory(key); }
-            return prog;
+            return result;
         }
         finally
         {
@@ -238,7 +238,7 @@ internal static class DicomExporter
     }
 
     /// <summary>Reads the patient meta values and the pixel spacing from a DICOM file; <c>null</c> on read failure.</summary>
-    static (Dictionary<string, string> Meta, double[]? Spacing)? SmeReader(string file)
+    static (Dictionary<string, string> Meta, double[]? Spacing)? ReadMetaAndSpacing(string file)
     {
         try
         {
@@ -270,7 +270,7 @@ internal static class DicomExporter
         catch { return null; }
     }
 
-    static string ThemeBytes()
+    static string ThemeColorHex()
     {
         var c = ColorSettings.GetDefaultColor();
         return $"#{c.R:X2}{c.G:X2}{c.B:X2}";
@@ -283,14 +283,14 @@ internal static class DicomExporter
     static object PackFrame(DicomImageLoader.LoadedImage image, double[]? spacing, MemoryStream w, bool compact, int fileIndex, string[]? orient, int[] xform)
     {
         long anchor = w.Length;
-        var tw = image.LiveWindow;
+        var liveWindow = image.LiveWindow;
         // Raw values are used only when at least cols×rows of them are stored. Otherwise the frame
         // falls back to a JPEG.
-        if (tw != null && tw.Stored.Length >= tw.Cols * tw.Rows)
+        if (liveWindow != null && liveWindow.Stored.Length >= liveWindow.Cols * liveWindow.Rows)
         {
-            int cols = tw.Cols, rows = tw.Rows;
-            int[] px = tw.Stored;
-            double slopeHU = tw.Slope;
+            int cols = liveWindow.Cols, rows = liveWindow.Rows;
+            int[] px = liveWindow.Stored;
+            double slopeHU = liveWindow.Slope;
             int mn = int.MaxValue, mx = int.MinValue;
             for (int i = 0; i < cols * rows; i++) { int v = px[i]; if (v < mn) mn = v; if (v > mx) mx = v; }
 
@@ -318,19 +318,19 @@ internal static class DicomExporter
                     // correct.
                     if (spacing != null) spacing = [spacing[0] * bin, spacing[1] * bin];
                 }
-                int nint = 1; // at most 512 intensity steps across the window
+                int quantStep = 1; // at most 512 intensity steps across the window
                 // maxStep is the window width in stored units. For a 4000 HU window with slope 1,
-                // nint doubles to 4 and leaves 1000 steps.
-                double maxStep = image.WindowWidth / Math.Max(1e-9, Math.Abs(tw.Slope));
-                while (maxStep / (nint * 2) >= 512) nint *= 2;
-                if (nint > 1 || bin > 1)
+                // quantStep doubles to 4 and leaves 1000 steps.
+                double maxStep = image.WindowWidth / Math.Max(1e-9, Math.Abs(liveWindow.Slope));
+                while (maxStep / (quantStep * 2) >= 512) quantStep *= 2;
+                if (quantStep > 1 || bin > 1)
                 {
                     var qx = new int[cols * rows];
-                    for (int i2 = 0; i2 < qx.Length; i2++) qx[i2] = (int)Math.Round(px[i2] / (double)nint);
-                    // The slope is multiplied by nint, so stored × slope + intercept still gives
+                    for (int i2 = 0; i2 < qx.Length; i2++) qx[i2] = (int)Math.Round(px[i2] / (double)quantStep);
+                    // The slope is multiplied by quantStep, so stored × slope + intercept still gives
                     // the original intensity. min and max are then recomputed on the quantised
                     // values.
-                    px = qx; slopeHU *= nint; mn = int.MaxValue; mx = int.MinValue;
+                    px = qx; slopeHU *= quantStep; mn = int.MaxValue; mx = int.MinValue;
                     foreach (int v in px) { if (v < mn) mn = v; if (v > mx) mx = v; }
                 }
             }
@@ -351,7 +351,7 @@ internal static class DicomExporter
             using (var gz = new GZipStream(w, CompressionLevel.Optimal, leaveOpen: true)) gz.Write(buf, 0, buf.Length);
             // c, off and len locate this frame's gzip member inside volume c. The offset and
             // length are relative to the buffer, which becomes that volume file.
-            return new { kind = "nii_hu", w = cols, h = rows, interp = kind, slope = slopeHU, intercept = tw.Intercept, mono1 = tw.Mono1, ww = image.WindowWidth, wc = image.WindowCenter, min = mn * slopeHU + tw.Intercept, max = mx * slopeHU + tw.Intercept, ps = spacing, o = orient, p = xform, c = fileIndex, off = anchor, len = w.Length - anchor };
+            return new { kind = "nii_hu", w = cols, h = rows, interp = kind, slope = slopeHU, intercept = liveWindow.Intercept, mono1 = liveWindow.Mono1, ww = image.WindowWidth, wc = image.WindowCenter, min = mn * slopeHU + liveWindow.Intercept, max = mx * slopeHU + liveWindow.Intercept, ps = spacing, o = orient, p = xform, c = fileIndex, off = anchor, len = w.Length - anchor };
         }
         byte[] bytes = JpegBytes(image.Bitmap, 90);
         w.Write(bytes, 0, bytes.Length);
