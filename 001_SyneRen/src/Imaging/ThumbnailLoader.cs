@@ -27,7 +27,7 @@ namespace Imaging
 
         // Renders thumbnails from the start of the list, limited to VisibleEstimate + PrefetchExtra
         // series (fewer on network paths) and to ThumbnailMaxSeries.
-        public async Task PrefetchAsync(IReadOnlyList<DicomSeries> a, IProgress<string> progress = null, CancellationToken b = default, LoadingProfile policy = null)
+        public async Task PrefetchAsync(IReadOnlyList<DicomSeries> seriesList, IProgress<string> progress = null, CancellationToken cancellationToken = default, LoadingProfile policy = null)
         {
             policy ??= LoadingProfile.Create(StringTable.GetString15(), null);
             if (!policy.EnableThumbnails)
@@ -42,43 +42,43 @@ namespace Imaging
             int visibleSlice = policy.IsNetworkPath ? Math.Min(VisibleEstimate, 6) : VisibleEstimate;
             // At least one series is planned even if both slices are zero, then the count is
             // capped by the profile limit and the list length.
-            int cap = Math.Min(a.Count, Math.Min(policy.ThumbnailMaxSeries, Math.Max(1, visibleSlice + prefetchSlice)));
+            int cap = Math.Min(seriesList.Count, Math.Min(policy.ThumbnailMaxSeries, Math.Max(1, visibleSlice + prefetchSlice)));
             progress?.Report(Localizer.Choose(
                 $"{StringTable.ThumbnailPlanPrefix()}{cap}{StringTable.ThumbnailPlanSuffix()}",
                 $"{StringTable.ThumbnailPlanPrefixAlt()}{cap}{StringTable.ThumbnailPlanSuffixAlt()}"));
-            await PrefetchAsync(a, 0, cap, progress, b, policy);
+            await PrefetchAsync(seriesList, 0, cap, progress, cancellationToken, policy);
         }
 
-        // Renders thumbnails for a window around `b`: b - 2 .. b + VisibleEstimate + PrefetchExtra.
-        public async Task PrefetchThumbnailsAsync(IReadOnlyList<DicomSeries> a, int b, IProgress<string> progress = null, CancellationToken c = default, LoadingProfile policy = null)
+        // Renders thumbnails for a window around `centerIndex`: centerIndex - 2 .. centerIndex + VisibleEstimate + PrefetchExtra.
+        public async Task PrefetchThumbnailsAsync(IReadOnlyList<DicomSeries> seriesList, int centerIndex, IProgress<string> progress = null, CancellationToken cancellationToken = default, LoadingProfile policy = null)
         {
-            if (a.Count == 0) return;
+            if (seriesList.Count == 0) return;
             policy ??= LoadingProfile.Create(StringTable.GetString15(), null);
-            int start = Math.Max(0, b - 2);
-            int end = Math.Min(a.Count, b + VisibleEstimate + PrefetchExtra);
-            await PrefetchAsync(a, start, end, progress, c, policy);
+            int start = Math.Max(0, centerIndex - 2);
+            int end = Math.Min(seriesList.Count, centerIndex + VisibleEstimate + PrefetchExtra);
+            await PrefetchAsync(seriesList, start, end, progress, cancellationToken, policy);
         }
 
-        // Renders thumbnails for the series in [b, c), clamped to the list. In-flight renders are
+        // Renders thumbnails for the series in [startIndex, endIndex), clamped to the list. In-flight renders are
         // deduplicated by series UID and file path.
-        public async Task PrefetchAsync(IReadOnlyList<DicomSeries> a, int b, int c, IProgress<string> progress = null, CancellationToken d = default, LoadingProfile policy = null)
+        public async Task PrefetchAsync(IReadOnlyList<DicomSeries> seriesList, int startIndex, int endIndex, IProgress<string> progress = null, CancellationToken cancellationToken = default, LoadingProfile policy = null)
         {
             // The windowed overload never checks EnableThumbnails itself, so this check is what
             // stops it when thumbnails are disabled.
             policy ??= LoadingProfile.Create(StringTable.GetString15(), null);
             if (!policy.EnableThumbnails) return;
-            int start = Math.Clamp(b, 0, a.Count);
+            int start = Math.Clamp(startIndex, 0, seriesList.Count);
             // Clamping end to start turns an inverted range into an empty loop instead of an
             // error.
-            int end = Math.Clamp(c, start, a.Count);
+            int end = Math.Clamp(endIndex, start, seriesList.Count);
 
             // One loader is shared by every render in this call.
             var loader = new DicomImageLoader(1);
             int done = 0;
             for (int i = start; i < end; i++)
             {
-                d.ThrowIfCancellationRequested();
-                DicomSeries series = a[i];
+                cancellationToken.ThrowIfCancellationRequested();
+                DicomSeries series = seriesList[i];
                 // Series that already have a thumbnail are skipped, so repeated scroll calls only
                 // render what is missing.
                 if (series.IsExternalVideo || series.Thumbnail != null || series.Count == 0) continue;
@@ -93,21 +93,21 @@ namespace Imaging
                     {
                         // The task is created inside the lock, so two callers can never both start
                         // a decode for the same key.
-                        inFlight = RenderThumbnailAsync(series, loader, d, policy);
+                        inFlight = RenderThumbnailAsync(series, loader, cancellationToken, policy);
                         inFlightThumbnails[key] = inFlight;
                         owns = true;
                     }
                 }
                 try
                 {
-                    BitmapSource jpeg = await inFlight;
+                    BitmapSource thumbnail = await inFlight;
                     // A shared task can come back null, for example when another caller cancelled
                     // it, so a non-owner retries once with its own token.
-                    if (jpeg == null && !owns && !d.IsCancellationRequested)
-                        jpeg = await RenderThumbnailAsync(series, loader, d, policy);
-                    if (jpeg == null) continue;
+                    if (thumbnail == null && !owns && !cancellationToken.IsCancellationRequested)
+                        thumbnail = await RenderThumbnailAsync(series, loader, cancellationToken, policy);
+                    if (thumbnail == null) continue;
 
-                    series.Thumbnail = jpeg;
+                    series.Thumbnail = thumbnail;
                     done++;
                 }
                 finally
@@ -163,11 +163,11 @@ namespace Imaging
                 var tg = new TransformGroup();
                 tg.Children.Add(new ScaleTransform(flipHp ? -scale : scale, flipVp ? -scale : scale));
                 if (rot % 360 != 0) tg.Children.Add(new RotateTransform(rot));
-                BitmapFrame jpeg = BitmapFrame.Create(new TransformedBitmap(decoded, tg));
+                BitmapFrame thumbnail = BitmapFrame.Create(new TransformedBitmap(decoded, tg));
                 // Freezing lets the bitmap be used on the UI thread although it was built
                 // elsewhere.
-                jpeg.Freeze();
-                return jpeg;
+                thumbnail.Freeze();
+                return thumbnail;
             }
             catch
             {
