@@ -32,31 +32,31 @@ internal sealed class LoadingProfile
 	/// All limits are clamped here, so every profile holds in-range values whatever the settings
 	/// file contains.
 	/// </summary>
-	private LoadingProfile(bool a, int b, int c, int d, int e, bool f, bool g, bool h, int i, int o, int p)
+	private LoadingProfile(bool isNetworkPath, int headerConcurrency, int decodeConcurrency, int thumbnailMaxSeries, int delayBetweenFilesMs, bool enableThumbnails, bool useLocalCache, bool blockNetworkZip, int ioTimeoutSeconds, int maxIoRetries, int maxDecodedSliceCache)
 	{
-		IsNetworkPath = a;
+		IsNetworkPath = isNetworkPath;
 		// Concurrency is at least 1, so a zero or negative setting cannot leave the loader with no
 		// workers.
-		HeaderConcurrency = Math.Max(1, b);
-		DecodeConcurrency = Math.Max(1, c);
+		HeaderConcurrency = Math.Max(1, headerConcurrency);
+		DecodeConcurrency = Math.Max(1, decodeConcurrency);
 		// Zero is allowed for counts, delays, timeouts and retries; only negatives are raised to
 		// 0.
-		ThumbnailMaxSeries = Math.Max(0, d);
-		DelayBetweenFilesMs = Math.Max(0, e);
-		EnableThumbnails = f;
-		UseLocalCache = g;
-		BlockNetworkZip = h;
-		IoTimeoutSeconds = Math.Max(0, i);
-		MaxIoRetries = Math.Max(0, o);
+		ThumbnailMaxSeries = Math.Max(0, thumbnailMaxSeries);
+		DelayBetweenFilesMs = Math.Max(0, delayBetweenFilesMs);
+		EnableThumbnails = enableThumbnails;
+		UseLocalCache = useLocalCache;
+		BlockNetworkZip = blockNetworkZip;
+		IoTimeoutSeconds = Math.Max(0, ioTimeoutSeconds);
+		MaxIoRetries = Math.Max(0, maxIoRetries);
 		// A floor of 4 keeps a small decoded-slice cache even when the setting is zero or
 		// negative.
-		MaxDecodedSliceCache = Math.Max(4, p);
+		MaxDecodedSliceCache = Math.Max(4, maxDecodedSliceCache);
 	}
 
 	/// <summary>
 	/// When settings is null, they are loaded from disk on every call.
 	/// </summary>
-	public static LoadingProfile Create(string a, ViewerSettings settings = null)
+	public static LoadingProfile Create(string folderPath, ViewerSettings settings = null)
 	{
 		if (settings == null)
 		{
@@ -64,15 +64,15 @@ internal sealed class LoadingProfile
 		}
 		// ForceLowLoadMode applies the network limits to local folders too, so IsNetworkPath
 		// reports true even for a local drive.
-		if (settings.ForceLowLoadMode || PathIsOnNetwork(a))
+		if (settings.ForceLowLoadMode || PathIsOnNetwork(folderPath))
 		{
 			// The network profile caps the decoded-slice cache at 12 and the constructor then
 			// raises it to at least 4. For example, a setting of 16 becomes 12, and a setting of 2
 			// becomes 4.
-			return new LoadingProfile(a: true, settings.NetworkHeaderConcurrency, settings.NetworkDecodeConcurrency, settings.NetworkThumbnailMaxSeries, settings.NetworkDelayBetweenFilesMs, settings.NetworkEnableThumbnails, settings.NetworkUseLocalCache, settings.BlockNetworkZip, settings.IoTimeoutSeconds, settings.MaxIoRetries, Math.Min(12, settings.MaxDecodedSliceCache));
+			return new LoadingProfile(isNetworkPath: true, settings.NetworkHeaderConcurrency, settings.NetworkDecodeConcurrency, settings.NetworkThumbnailMaxSeries, settings.NetworkDelayBetweenFilesMs, settings.NetworkEnableThumbnails, settings.NetworkUseLocalCache, settings.BlockNetworkZip, settings.IoTimeoutSeconds, settings.MaxIoRetries, Math.Min(12, settings.MaxDecodedSliceCache));
 		}
 		// Local folders never block zip files, whatever BlockNetworkZip says.
-		return new LoadingProfile(a: false, settings.LocalHeaderConcurrency, settings.LocalDecodeConcurrency, settings.LocalThumbnailMaxSeries, settings.LocalDelayBetweenFilesMs, settings.LocalEnableThumbnails, settings.LocalUseLocalCache, h: false, settings.IoTimeoutSeconds, settings.MaxIoRetries, settings.MaxDecodedSliceCache);
+		return new LoadingProfile(isNetworkPath: false, settings.LocalHeaderConcurrency, settings.LocalDecodeConcurrency, settings.LocalThumbnailMaxSeries, settings.LocalDelayBetweenFilesMs, settings.LocalEnableThumbnails, settings.LocalUseLocalCache, blockNetworkZip: false, settings.IoTimeoutSeconds, settings.MaxIoRetries, settings.MaxDecodedSliceCache);
 	}
 
 	public static bool PathIsOnNetwork(string rootPath)
@@ -117,17 +117,17 @@ internal sealed class LoadingProfile
 		if (!IsNetworkPath)
 		{
 			string thumbnails = EnableThumbnails ? StringTable.luy() : StringTable.lux();
-			string item = $"{StringTable.ovn()}{HeaderConcurrency}{StringTable.ovo()}{DecodeConcurrency}{StringTable.ovp()}{thumbnails}{StringTable.GetString153()}";
-			string text2 = $"{StringTable.ovq()}{HeaderConcurrency}{StringTable.ovr()}{DecodeConcurrency}{StringTable.ovs()}{thumbnails}{StringTable.GetString153()}";
+			string localText = $"{StringTable.ovn()}{HeaderConcurrency}{StringTable.ovo()}{DecodeConcurrency}{StringTable.ovp()}{thumbnails}{StringTable.GetString153()}";
+			string localTextAlt = $"{StringTable.ovq()}{HeaderConcurrency}{StringTable.ovr()}{DecodeConcurrency}{StringTable.ovs()}{thumbnails}{StringTable.GetString153()}";
 			// Both language variants are built first and Localizer picks one.
-			return Localizer.Choose(item, text2);
+			return Localizer.Choose(localText, localTextAlt);
 		}
 		// When thumbnails are off, the off text replaces the series limit.
-		string text12 = !EnableThumbnails ? StringTable.lux() : $"{StringTable.ovu()}{ThumbnailMaxSeries}";
-		string item2 = $"{StringTable.ovt()}{HeaderConcurrency}{StringTable.ovo()}{DecodeConcurrency}{StringTable.ovp()}{text12}{StringTable.ovv()}{zip}{StringTable.ovw()}{MaxDecodedSliceCache}{StringTable.GetString153()}";
-		string text20 = !EnableThumbnails ? StringTable.lux() : $"{StringTable.ovy()}{ThumbnailMaxSeries}";
-		string text3 = $"{StringTable.ovx()}{HeaderConcurrency}{StringTable.ovr()}{DecodeConcurrency}{StringTable.ovs()}{text20}{StringTable.ovz()}{zip}{StringTable.owa()}{MaxDecodedSliceCache}{StringTable.GetString153()}";
-		return Localizer.Choose(item2, text3);
+		string thumbnailLimitText = !EnableThumbnails ? StringTable.lux() : $"{StringTable.ovu()}{ThumbnailMaxSeries}";
+		string networkText = $"{StringTable.ovt()}{HeaderConcurrency}{StringTable.ovo()}{DecodeConcurrency}{StringTable.ovp()}{thumbnailLimitText}{StringTable.ovv()}{zip}{StringTable.ovw()}{MaxDecodedSliceCache}{StringTable.GetString153()}";
+		string thumbnailLimitTextAlt = !EnableThumbnails ? StringTable.lux() : $"{StringTable.ovy()}{ThumbnailMaxSeries}";
+		string networkTextAlt = $"{StringTable.ovx()}{HeaderConcurrency}{StringTable.ovr()}{DecodeConcurrency}{StringTable.ovs()}{thumbnailLimitTextAlt}{StringTable.ovz()}{zip}{StringTable.owa()}{MaxDecodedSliceCache}{StringTable.GetString153()}";
+		return Localizer.Choose(networkText, networkTextAlt);
 	}
 }
 internal sealed class ViewerSettings
@@ -265,19 +265,19 @@ internal sealed class ViewerSettings
 	{
 		try
 		{
-			string text = SettingsFilePath();
-			if (File.Exists(text))
+			string settingsPath = SettingsFilePath();
+			if (File.Exists(settingsPath))
 			{
-				ViewerSettings settings = JsonSerializer.Deserialize<ViewerSettings>(File.ReadAllText(text));
+				ViewerSettings settings = JsonSerializer.Deserialize<ViewerSettings>(File.ReadAllText(settingsPath));
 				if (settings != null)
 				{
-					string text2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), StringTable.ltj());
+					string defaultScreenshotFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), StringTable.ltj());
 					// A blank screenshot folder, or one matching any of these markers, is reset to
 					// the default desktop folder. The last marker resets the folder only when it
 					// lacks the default folder name.
 					if (string.IsNullOrWhiteSpace(settings.ScreenshotFolder) || settings.ScreenshotFolder.IndexOf(StringTable.nzz(), StringComparison.OrdinalIgnoreCase) >= 0 || settings.ScreenshotFolder.IndexOf(StringTable.GetString126(), StringComparison.OrdinalIgnoreCase) >= 0 || settings.ScreenshotFolder.IndexOf(StringTable.owc(), StringComparison.OrdinalIgnoreCase) >= 0 || (settings.ScreenshotFolder.IndexOf(StringTable.owd(), StringComparison.OrdinalIgnoreCase) >= 0 && settings.ScreenshotFolder.IndexOf(StringTable.ltj(), StringComparison.OrdinalIgnoreCase) < 0))
 					{
-						settings.ScreenshotFolder = text2;
+						settings.ScreenshotFolder = defaultScreenshotFolder;
 					}
 					return settings;
 				}
@@ -317,23 +317,23 @@ internal sealed class ViewerSettings
 	/// <summary>
 	/// Only the listed properties are copied; any property not listed keeps its current value.
 	/// </summary>
-	public void CopyFrom(ViewerSettings a)
+	public void CopyFrom(ViewerSettings source)
 	{
-		NetworkHeaderConcurrency = a.NetworkHeaderConcurrency;
-		NetworkDecodeConcurrency = a.NetworkDecodeConcurrency;
-		NetworkThumbnailMaxSeries = a.NetworkThumbnailMaxSeries;
-		NetworkDelayBetweenFilesMs = a.NetworkDelayBetweenFilesMs;
-		NetworkEnableThumbnails = a.NetworkEnableThumbnails;
-		NetworkUseLocalCache = a.NetworkUseLocalCache;
-		LocalHeaderConcurrency = a.LocalHeaderConcurrency;
-		LocalDecodeConcurrency = a.LocalDecodeConcurrency;
-		LocalThumbnailMaxSeries = a.LocalThumbnailMaxSeries;
-		LocalDelayBetweenFilesMs = a.LocalDelayBetweenFilesMs;
-		LocalEnableThumbnails = a.LocalEnableThumbnails;
-		LocalUseLocalCache = a.LocalUseLocalCache;
-		ForceLowLoadMode = a.ForceLowLoadMode;
-		AutoClearCacheOnExit = a.AutoClearCacheOnExit;
-		CollectTrainingData = a.CollectTrainingData;
-		ScreenshotFolder = a.ScreenshotFolder;
+		NetworkHeaderConcurrency = source.NetworkHeaderConcurrency;
+		NetworkDecodeConcurrency = source.NetworkDecodeConcurrency;
+		NetworkThumbnailMaxSeries = source.NetworkThumbnailMaxSeries;
+		NetworkDelayBetweenFilesMs = source.NetworkDelayBetweenFilesMs;
+		NetworkEnableThumbnails = source.NetworkEnableThumbnails;
+		NetworkUseLocalCache = source.NetworkUseLocalCache;
+		LocalHeaderConcurrency = source.LocalHeaderConcurrency;
+		LocalDecodeConcurrency = source.LocalDecodeConcurrency;
+		LocalThumbnailMaxSeries = source.LocalThumbnailMaxSeries;
+		LocalDelayBetweenFilesMs = source.LocalDelayBetweenFilesMs;
+		LocalEnableThumbnails = source.LocalEnableThumbnails;
+		LocalUseLocalCache = source.LocalUseLocalCache;
+		ForceLowLoadMode = source.ForceLowLoadMode;
+		AutoClearCacheOnExit = source.AutoClearCacheOnExit;
+		CollectTrainingData = source.CollectTrainingData;
+		ScreenshotFolder = source.ScreenshotFolder;
 	}
 }
