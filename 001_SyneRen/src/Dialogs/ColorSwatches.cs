@@ -125,24 +125,24 @@ internal static class ColorSwatches
 		menuItem2.Click += delegate
 		{
 			// A swatch without a string Tag has no colour to save, so nothing happens.
-			if (!(victim.Tag is string text))
+			if (!(victim.Tag is string savedHex))
 			{
 				return;
 			}
-			ColorSettings.SaveDefaultHex(text);
+			ColorSettings.SaveDefaultHex(savedHex);
 			// Every swatch tooltip is rebuilt so that only the new default carries the suffix.
-			foreach (Button item in panel.Children.OfType<Button>())
+			foreach (Button swatch in panel.Children.OfType<Button>())
 			{
-				object tag = item.Tag;
+				object tag = swatch.Tag;
 				if (!(tag is string hex))
 				{
 					continue;
 				}
 				// A tag missing from the palette yields a default tuple with a null Tooltip, so
 				// the raw colour string is shown instead.
-				string text2 = Swatches.FirstOrDefault(((string Hex, string Tooltip) c) => c.Hex.Equals(hex, StringComparison.OrdinalIgnoreCase)).Tooltip ?? hex;
-				System.Windows.FrameworkElement frameworkElement = item;
-				frameworkElement.ToolTip = (hex.Equals(text, StringComparison.OrdinalIgnoreCase) ? (text2 + Localizer.Choose(StringTable.GetString2141(), StringTable.GetString2142())) : text2);
+				string tooltip = Swatches.FirstOrDefault(((string Hex, string Tooltip) c) => c.Hex.Equals(hex, StringComparison.OrdinalIgnoreCase)).Tooltip ?? hex;
+				System.Windows.FrameworkElement frameworkElement = swatch;
+				frameworkElement.ToolTip = (hex.Equals(savedHex, StringComparison.OrdinalIgnoreCase) ? (tooltip + Localizer.Choose(StringTable.GetString2141(), StringTable.GetString2142())) : tooltip);
 			}
 			// Raising the normal click handler applies the chosen colour straight away, just as a
 			// left-click would.

@@ -32,27 +32,27 @@ internal static class TempFolders
 		try
 		{
 			string folderPath = Environment.GetFolderPath(folder);
-			string text = Path.Combine(folderPath, StringTable.GetString2217());
-			string text2 = Path.Combine(folderPath, StringTable.GetString126());
-			if (!Directory.Exists(text))
+			string legacyFolder = Path.Combine(folderPath, StringTable.GetString2217());
+			string currentFolder = Path.Combine(folderPath, StringTable.GetString126());
+			if (!Directory.Exists(legacyFolder))
 			{
 				return;
 			}
-			if (!Directory.Exists(text2))
+			if (!Directory.Exists(currentFolder))
 			{
 				try
 				{
 					// A whole-directory move is tried first when the target is absent; if it
 					// throws, the code falls back to a file-by-file merge.
-					Directory.Move(text, text2);
+					Directory.Move(legacyFolder, currentFolder);
 					return;
 				}
 				catch
 				{
 				}
 			}
-			MoveContents(text, text2);
-			DeleteEmptyDirectories(text);
+			MoveContents(legacyFolder, currentFolder);
+			DeleteEmptyDirectories(legacyFolder);
 		}
 		catch
 		{
@@ -66,16 +66,16 @@ internal static class TempFolders
 	private static void MoveContents(string source, string target)
 	{
 		Directory.CreateDirectory(target);
-		foreach (string item in Directory.EnumerateFiles(source))
+		foreach (string file in Directory.EnumerateFiles(source))
 		{
-			string text = Path.Combine(target, Path.GetFileName(item));
-			if (File.Exists(text))
+			string targetFile = Path.Combine(target, Path.GetFileName(file));
+			if (File.Exists(targetFile))
 			{
 				continue;
 			}
 			try
 			{
-				File.Move(item, text);
+				File.Move(file, targetFile);
 			}
 			catch
 			{
@@ -83,17 +83,17 @@ internal static class TempFolders
 				// source file stays put.
 				try
 				{
-					File.Copy(item, text);
-					File.Delete(item);
+					File.Copy(file, targetFile);
+					File.Delete(file);
 				}
 				catch
 				{
 				}
 			}
 		}
-		foreach (string item2 in Directory.EnumerateDirectories(source))
+		foreach (string subfolder in Directory.EnumerateDirectories(source))
 		{
-			MoveContents(item2, Path.Combine(target, Path.GetFileName(item2)));
+			MoveContents(subfolder, Path.Combine(target, Path.GetFileName(subfolder)));
 		}
 	}
 
@@ -105,9 +105,9 @@ internal static class TempFolders
 	{
 		try
 		{
-			foreach (string item in Directory.EnumerateDirectories(directory))
+			foreach (string subfolder in Directory.EnumerateDirectories(directory))
 			{
-				DeleteEmptyDirectories(item);
+				DeleteEmptyDirectories(subfolder);
 			}
 			// Checking only the first entry avoids listing the whole directory.
 			if (!Directory.EnumerateFileSystemEntries(directory).GetEnumerator().MoveNext())
