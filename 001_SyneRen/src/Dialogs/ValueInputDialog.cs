@@ -151,15 +151,15 @@ internal class ValueInputDialog : Window
             // primary work area.
             if (screenIndex >= 0 && screenIndex < screens.Count)
             {
-                var s = screens[screenIndex].Work;
+                var monitorWork = screens[screenIndex].Work;
                 var source = System.Windows.PresentationSource.FromVisual(Owner);
                 // Monitor bounds are in device pixels; TransformFromDevice turns them into DIPs.
                 // At 150% scaling a 1920-pixel width becomes 1280 DIPs.
                 var invert = source?.CompositionTarget?.TransformFromDevice;
                 if (invert.HasValue)
                 {
-                    var topLeft = invert.Value.Transform(new System.Windows.Point(s.Left, s.Top));
-                    var bottomRight = invert.Value.Transform(new System.Windows.Point(s.Right, s.Bottom));
+                    var topLeft = invert.Value.Transform(new System.Windows.Point(monitorWork.Left, monitorWork.Top));
+                    var bottomRight = invert.Value.Transform(new System.Windows.Point(monitorWork.Right, monitorWork.Bottom));
                     ownerLeft = topLeft.X;
                     ownerTop = topLeft.Y;
                     ownerWidth = bottomRight.X - topLeft.X;
@@ -225,12 +225,12 @@ internal class ValueInputDialog : Window
             ? StringTable.GetString173()
             : StringTable.GetString171();
         var fieldText = $"{label} ({value.ToString(format)})";
-        var text1 = Localizer.Choose(fieldText, fieldText);
+        var labelText = Localizer.Choose(fieldText, fieldText);
 
         var labelBlock = new TextBlock
         {
             Foreground = System.Windows.Media.Brushes.White,
-            Text = text1,
+            Text = labelText,
             Margin = new Thickness(0, 0, 0, 4)
         };
         parent.Children.Add(labelBlock);
