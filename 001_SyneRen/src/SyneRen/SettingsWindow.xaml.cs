@@ -42,7 +42,7 @@ namespace SyneRen
         /// boxes to properties by these names through reflection.
         /// </summary>
         private readonly Dictionary<string, TextBox> _boxes = new();
-        private LayoutSettings _account = LayoutSettings.Load();
+        private LayoutSettings _layoutSettings = LayoutSettings.Load();
         private List<ViewerMenuItem> _draftLines = new();
         private readonly ColorOptionsView _colorOptions = new(ColorItems, true);
         private SecuritySettingsPanel _securityPanel;
@@ -74,11 +74,11 @@ namespace SyneRen
             UpdateCacheInfo();
 
             if (accountTextBox is not null)
-                accountTextBox.Text = _account.Account;
+                accountTextBox.Text = _layoutSettings.Account;
             // When the stored menu list is non-empty, _draftLines is that same list object, not a
-            // copy. Edits made in the Menu tab therefore change _account.Main in memory before
+            // copy. Edits made in the Menu tab therefore change _layoutSettings.Main in memory before
             // Save is pressed.
-            _draftLines = _account.Main.Count > 0 ? _account.Main : new List<ViewerMenuItem>();
+            _draftLines = _layoutSettings.Main.Count > 0 ? _layoutSettings.Main : new List<ViewerMenuItem>();
             LayoutSettings.BindListBox(mainListBox, _draftLines);
 
             // Focusing waits for Loaded, because the shortcut boxes and tab must exist and be laid
@@ -423,10 +423,10 @@ namespace SyneRen
 
             // A blank account box keeps the stored account instead of clearing it.
             if (accountTextBox is not null && !string.IsNullOrWhiteSpace(accountTextBox.Text))
-                _account.Account = accountTextBox.Text.Trim();
+                _layoutSettings.Account = accountTextBox.Text.Trim();
             // Divider and visibility edits are saved only here. Cancel does not save them.
-            _account.Main = _draftLines;
-            _account.Save();
+            _layoutSettings.Main = _draftLines;
+            _layoutSettings.Save();
             ApplyColorOptions();
         }
 
