@@ -685,10 +685,10 @@ internal sealed class DicomImageLoader
             int bitsAllocated = ds.GetSingleValueOrDefault(DicomTag.BitsAllocated, (ushort)16);
             bool signed = ds.GetSingleValueOrDefault(DicomTag.PixelRepresentation, (ushort)0) == 1;
 
-            lut.Slope2 = 1.0;
-            lut.Intercept2 = 0.0;
-            try { lut.Slope2 = ds.GetSingleValueOrDefault(DicomTag.RescaleSlope, 1.0); } catch { }
-            try { lut.Intercept2 = ds.GetSingleValueOrDefault(DicomTag.RescaleIntercept, 0.0); } catch { }
+            lut.RescaleSlope = 1.0;
+            lut.RescaleIntercept = 0.0;
+            try { lut.RescaleSlope = ds.GetSingleValueOrDefault(DicomTag.RescaleSlope, 1.0); } catch { }
+            try { lut.RescaleIntercept = ds.GetSingleValueOrDefault(DicomTag.RescaleIntercept, 0.0); } catch { }
 
             // Always frame 0: this path is only reached for single-frame data.
             var pd = DicomPixelData.Create(ds);
@@ -779,8 +779,8 @@ internal sealed class DicomImageLoader
                 Stored = stored,
                 Cols = cols,
                 Rows = rows,
-                Slope = lut.Slope2,
-                Intercept = lut.Intercept2,
+                Slope = lut.RescaleSlope,
+                Intercept = lut.RescaleIntercept,
                 Mono1 = lut.Invert
             };
 
@@ -833,22 +833,22 @@ internal sealed class DicomImageLoader
             var output = new byte[pixelCount * 4];
             for (int i = 0; i < pixelCount; i++)
             {
-                byte a;
-                byte b;
-                byte c;
+                byte channel0;
+                byte channel1;
+                byte channel2;
                 // Planar configuration 0 interleaves samples per pixel; any other value stores
                 // three whole planes one after another.
                 if (planarConfiguration == 0)
                 {
-                    a = data[i * 3];
-                    b = data[i * 3 + 1];
-                    c = data[i * 3 + 2];
+                    channel0 = data[i * 3];
+                    channel1 = data[i * 3 + 1];
+                    channel2 = data[i * 3 + 2];
                 }
                 else
                 {
-                    a = data[i];
-                    b = data[pixelCount + i];
-                    c = data[pixelCount * 2 + i];
+                    channel0 = data[i];
+                    channel1 = data[pixelCount + i];
+                    channel2 = data[pixelCount * 2 + i];
                 }
 
                 byte red;
@@ -856,9 +856,9 @@ internal sealed class DicomImageLoader
                 byte blue;
                 if (looksLikeYbr)
                 {
-                    double y = a;
-                    double cb = b - 128.0;
-                    double cr = c - 128.0;
+                    double y = channel0;
+                    double cb = channel1 - 128.0;
+                    double cr = channel2 - 128.0;
                     // Full-range YCbCr to RGB. Example: Y=128, Cb=128, Cr=255 gives red 306,
                     // clamped to 255.
                     red = ClampToByte(y + 1.402 * cr);
@@ -867,9 +867,9 @@ internal sealed class DicomImageLoader
                 }
                 else
                 {
-                    red = a;
-                    green = b;
-                    blue = c;
+                    red = channel0;
+                    green = channel1;
+                    blue = channel2;
                 }
 
                 int pos = i * 4;
@@ -1023,7 +1023,7 @@ internal sealed class DicomImageLoader
     private static byte ApplyModalityLut(double stored, ref ModalityLutState lut)
     {
         // Same math as FillWindowedGrayscale, with the inversion driven only by MONOCHROME1.
-        double v = (stored * lut.Slope2 + lut.Intercept2 - lut.WindowStart) * lut.Scale;
+        double v = (stored * lut.RescaleSlope + lut.RescaleIntercept - lut.WindowStart) * lut.Scale;
         if (v < 0) v = 0;
         else if (v > 255) v = 255;
         byte px = (byte)(v + 0.5);
@@ -1073,8 +1073,8 @@ internal sealed class DicomImageLoader
     /// </summary>
     private struct ModalityLutState
     {
-        public double Slope2;
-        public double Intercept2;
+        public double RescaleSlope;
+        public double RescaleIntercept;
         public double WindowStart;
         public double Scale;
         public bool Invert;
