@@ -76,14 +76,14 @@ internal static class LabelPlacement
 
         // Only the first Ellipse and the first TextBlock count; an element that is taken as the
         // ellipse is never also considered as the label.
-        foreach (var a in adornments)
+        foreach (var element in adornments)
         {
-            if (ellipse == null && a is Ellipse e)
+            if (ellipse == null && element is Ellipse foundEllipse)
             {
-                ellipse = e;
+                ellipse = foundEllipse;
                 continue;
             }
-            if (label == null && a is TextBlock tb)
+            if (label == null && element is TextBlock tb)
                 label = tb;
         }
 
@@ -126,15 +126,15 @@ internal static class LabelPlacement
 		}
 
 		// Canvas 로 배치된 shape 의 좌표는 Points 원본 + Canvas.GetLeft/Top.
-		double cl = System.Windows.Controls.Canvas.GetLeft(shape);
-		double ct = System.Windows.Controls.Canvas.GetTop(shape);
+		double canvasLeft = System.Windows.Controls.Canvas.GetLeft(shape);
+		double canvasTop = System.Windows.Controls.Canvas.GetTop(shape);
 		// An unset Canvas offset is treated as 0, so Points are taken as canvas coordinates
 		// directly.
-		if (double.IsNaN(cl)) cl = 0;
-		if (double.IsNaN(ct)) ct = 0;
+		if (double.IsNaN(canvasLeft)) canvasLeft = 0;
+		if (double.IsNaN(canvasTop)) canvasTop = 0;
 
-		left = minX + cl;
-		top = minY + ct;
+		left = minX + canvasLeft;
+		top = minY + canvasTop;
 		width = maxX - minX;
 		height = maxY - minY;
 		return true;
@@ -158,7 +158,7 @@ internal static class LabelPlacement
 
         // A zoom at or below 1e-6 falls back to scale 1 to avoid dividing by zero or a negative
         // scale.
-        var sc = zoom > 1e-6 ? 1.0 / zoom : 1.0;
+        var scale = zoom > 1e-6 ? 1.0 / zoom : 1.0;
         var centerX = left + labelW / 2.0;
         var centerY = top + labelH / 2.0;
 
@@ -167,20 +167,20 @@ internal static class LabelPlacement
         var quarter = ((int)Math.Round(rotationDegrees / 90.0) % 4 + 4) % 4;
         // At 90° or 270° the label is turned sideways, so width and height swap; e.g. a 40×10
         // label at zoom 2 and 90° occupies 5×20.
-        var w = (quarter % 2 == 1 ? labelH : labelW) * sc;
-        var h = (quarter % 2 == 1 ? labelW : labelH) * sc;
+        var w = (quarter % 2 == 1 ? labelH : labelW) * scale;
+        var h = (quarter % 2 == 1 ? labelW : labelH) * scale;
 
         return new Rect(centerX - w / 2.0, centerY - h / 2.0, w, h);
     }
 
     /// <summary>
-    /// 캔버스상 top-left(cx, cy)와 크기(width, height)를 아는 도형 바깥에 라벨을 배치.
+    /// 캔버스상 top-left(shapeLeft, shapeTop)와 크기(width, height)를 아는 도형 바깥에 라벨을 배치.
     /// 도형 경계는 사각형으로 근사한다.
     /// </summary>
     public static void PlaceLabel(
         TextBlock label,
-        double cx,
-        double cy,
+        double shapeLeft,
+        double shapeTop,
         double width,
         double height,
         double angleDegrees,
@@ -189,13 +189,13 @@ internal static class LabelPlacement
         double zoom,
         double padding)
     {
-        PlaceLabel(label, cx, cy, width, height, false, angleDegrees, flipHorizontal, flipVertical, zoom, padding);
+        PlaceLabel(label, shapeLeft, shapeTop, width, height, false, angleDegrees, flipHorizontal, flipVertical, zoom, padding);
     }
 
     private static void PlaceLabel(
         TextBlock label,
-        double cx,     // shape top-left X (캔버스 좌표)
-        double cy,     // shape top-left Y (캔버스 좌표)
+        double shapeLeft,     // shape top-left X (캔버스 좌표)
+        double shapeTop,     // shape top-left Y (캔버스 좌표)
         double width,
         double height,
         bool isEllipse, // true 면 타원 경계, false 면 사각형 근사 경계
@@ -209,22 +209,22 @@ internal static class LabelPlacement
         var labelW = label.DesiredSize.Width;
         var labelH = label.DesiredSize.Height;
 
-        // 라벨 크기(화면 픽셀)를 캔버스 좌표로 환산: sc = 1 / zoom
-        var sc = zoom > 1e-6 ? 1.0 / zoom : 1.0;
+        // 라벨 크기(화면 픽셀)를 캔버스 좌표로 환산: scale = 1 / zoom
+        var scale = zoom > 1e-6 ? 1.0 / zoom : 1.0;
 
         // The angle is measured counter-clockwise in screen terms; uy is negated because canvas Y
         // grows downward.
-        var la = angleDegrees * Math.PI / 180.0;
-        var ux = Math.Cos(la) * (flipHorizontal ? -1 : 1);
-        var uy = -Math.Sin(la) * (flipVertical ? -1 : 1);
+        var angleRadians = angleDegrees * Math.PI / 180.0;
+        var ux = Math.Cos(angleRadians) * (flipHorizontal ? -1 : 1);
+        var uy = -Math.Sin(angleRadians) * (flipVertical ? -1 : 1);
 
         // shape 의 X/Y 반경
         double px = width / 2;
         double py = height / 2;
 
         // 도형 중심
-        double ax = cx + px;
-        double ay = cy + py;
+        double shapeCenterX = shapeLeft + px;
+        double shapeCenterY = shapeTop + py;
 
         // 라벨 중심이 도형 경계에서 padding + 라벨 반폭만큼 떨어지도록 거리 계산.
         //  - 타원: 경계 거리 = sqrt((px*ux)² + (py*uy)²)
@@ -244,10 +244,10 @@ internal static class LabelPlacement
         }
         // Only the label's half-width is added, in canvas units, so tall labels placed above or
         // below may sit closer to the shape than padding.
-        var distance = (boundDist + padding + labelW / 2.0 * sc);
+        var distance = (boundDist + padding + labelW / 2.0 * scale);
 
-        var centerX = ax + ux * distance;
-        var centerY = ay + uy * distance;
+        var centerX = shapeCenterX + ux * distance;
+        var centerY = shapeCenterY + uy * distance;
 
         // Left/Top are set from the unscaled label size while distance used the 1/zoom size, so
         // the label's centre lands on the computed point only at zoom 1.
