@@ -334,13 +334,13 @@ namespace Imaging
                 set.Add(imageType);
             }
 
-            var multiFrameSeriesUids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var mixedImageTypeSeriesKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var kvp in seriesImageTypes)
             {
                 // Only keys with two or more distinct image-type tokens are split. A uniform
                 // series stays in one bucket.
                 if (kvp.Value.Count > 1)
-                    multiFrameSeriesUids.Add(kvp.Key);
+                    mixedImageTypeSeriesKeys.Add(kvp.Key);
             }
 
             // Series that mix more than one diffusion label.
@@ -370,7 +370,7 @@ namespace Imaging
                 var modKey = h.SeriesInstanceUid + (IsMultiFrame(h) ? StringTable.pgj() : StringTable.pgi());
                 var parts = new List<string>(2);
 
-                if (multiFrameSeriesUids.Contains(modKey))
+                if (mixedImageTypeSeriesKeys.Contains(modKey))
                 {
                     var t = GetImageTypeToken(h);
                     // The image-type token is left out when it equals the diffusion label, so the
@@ -864,42 +864,42 @@ namespace Imaging
         /// Sort comparer for DICOM instances: image position along the dominant axis,
         /// then slice location, then instance number, then file name.
         /// </summary>
-        private static int CompareInstances(ScanResult a, ScanResult f)
+        private static int CompareInstances(ScanResult a, ScanResult b)
         {
             // The axis is chosen per pair from these differences, so different pairs may be
             // compared along different axes.
-            double dx = Math.Abs((a.ImagePositionX ?? 0) - (f.ImagePositionX ?? 0));
-            double dy = Math.Abs((a.ImagePositionY ?? 0) - (f.ImagePositionY ?? 0));
-            double dz = Math.Abs((a.ImagePositionZ ?? 0) - (f.ImagePositionZ ?? 0));
+            double dx = Math.Abs((a.ImagePositionX ?? 0) - (b.ImagePositionX ?? 0));
+            double dy = Math.Abs((a.ImagePositionY ?? 0) - (b.ImagePositionY ?? 0));
+            double dz = Math.Abs((a.ImagePositionZ ?? 0) - (b.ImagePositionZ ?? 0));
 
-            if (a.ImagePositionX.HasValue && f.ImagePositionX.HasValue &&
-                a.ImagePositionY.HasValue && f.ImagePositionY.HasValue &&
-                a.ImagePositionZ.HasValue && f.ImagePositionZ.HasValue)
+            if (a.ImagePositionX.HasValue && b.ImagePositionX.HasValue &&
+                a.ImagePositionY.HasValue && b.ImagePositionY.HasValue &&
+                a.ImagePositionZ.HasValue && b.ImagePositionZ.HasValue)
             {
                 // The 0.0001 tolerance treats nearly equal positions as equal, so the comparison
                 // falls through to later keys.
-                if (dz >= dx && dz >= dy && dz > 0.0001) return a.ImagePositionZ!.Value.CompareTo(f.ImagePositionZ!.Value);
-                if (dy >= dx && dy > 0.0001) return a.ImagePositionY!.Value.CompareTo(f.ImagePositionY!.Value);
-                if (dx > 0.0001) return a.ImagePositionX!.Value.CompareTo(f.ImagePositionX!.Value);
+                if (dz >= dx && dz >= dy && dz > 0.0001) return a.ImagePositionZ!.Value.CompareTo(b.ImagePositionZ!.Value);
+                if (dy >= dx && dy > 0.0001) return a.ImagePositionY!.Value.CompareTo(b.ImagePositionY!.Value);
+                if (dx > 0.0001) return a.ImagePositionX!.Value.CompareTo(b.ImagePositionX!.Value);
             }
-            else if (a.ImagePositionZ.HasValue && f.ImagePositionZ.HasValue &&
-                     Math.Abs(a.ImagePositionZ.Value - f.ImagePositionZ.Value) > 0.0001)
+            else if (a.ImagePositionZ.HasValue && b.ImagePositionZ.HasValue &&
+                     Math.Abs(a.ImagePositionZ.Value - b.ImagePositionZ.Value) > 0.0001)
             {
-                return a.ImagePositionZ.Value.CompareTo(f.ImagePositionZ.Value);
+                return a.ImagePositionZ.Value.CompareTo(b.ImagePositionZ.Value);
             }
 
-            if (a.SliceLocation.HasValue && f.SliceLocation.HasValue &&
-                Math.Abs(a.SliceLocation.Value - f.SliceLocation.Value) > 0.0001)
+            if (a.SliceLocation.HasValue && b.SliceLocation.HasValue &&
+                Math.Abs(a.SliceLocation.Value - b.SliceLocation.Value) > 0.0001)
             {
-                return a.SliceLocation.Value.CompareTo(f.SliceLocation.Value);
+                return a.SliceLocation.Value.CompareTo(b.SliceLocation.Value);
             }
 
             // An instance number of 0 counts as unknown and does not decide the order.
-            if (a.InstanceNumber != 0 && f.InstanceNumber != 0 && a.InstanceNumber != f.InstanceNumber)
-                return a.InstanceNumber.CompareTo(f.InstanceNumber);
+            if (a.InstanceNumber != 0 && b.InstanceNumber != 0 && a.InstanceNumber != b.InstanceNumber)
+                return a.InstanceNumber.CompareTo(b.InstanceNumber);
 
             // As a final tie-break, file names are compared in natural order.
-            return ImageScanner.CompareNatural(Path.GetFileName(a.FilePath), Path.GetFileName(f.FilePath));
+            return ImageScanner.CompareNatural(Path.GetFileName(a.FilePath), Path.GetFileName(b.FilePath));
         }
     }
 }
