@@ -31,14 +31,14 @@ internal static class ImageComposer
             {
                 int mx = (int)System.Math.Floor(((x + 0.5) / width - shiftX) * movingWidth);
                 bool inside = mx >= 0 && mx < movingWidth && my >= 0 && my < movingHeight;
-                int f = (y * width + x) * 4;
-                int m = (my * movingWidth + mx) * 4;
+                int fixedOffset = (y * width + x) * 4;
+                int movingOffset = (my * movingWidth + mx) * 4;
                 for (int c = 0; c < 3; c++)
                 {
-                    double moving = inside ? movingPixels[m + c] : 0d;
-                    result[f + c] = (byte)System.Math.Round((1d - weight) * fixedPixels[f + c] + weight * moving);
+                    double moving = inside ? movingPixels[movingOffset + c] : 0d;
+                    result[fixedOffset + c] = (byte)System.Math.Round((1d - weight) * fixedPixels[fixedOffset + c] + weight * moving);
                 }
-                result[f + 3] = 255;
+                result[fixedOffset + 3] = 255;
             }
         }
         BitmapSource composed = BitmapSource.Create(width, height, 96d, 96d, PixelFormats.Bgra32, null, result, width * 4);
