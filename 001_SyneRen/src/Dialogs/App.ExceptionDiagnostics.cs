@@ -49,13 +49,13 @@ internal static class DiagnosticLog
             return StringTable.GetString15();
         }
 
-        var a = s.Replace('\t', ' ').Replace('\n', ' ').Replace('\r', ' ');
-        if (a.Length > 240)
+        var flattened = s.Replace('\t', ' ').Replace('\n', ' ').Replace('\r', ' ');
+        if (flattened.Length > 240)
         {
-            a = a.Substring(0, 240);
+            flattened = flattened.Substring(0, 240);
         }
 
-        return a;
+        return flattened;
     }
     private static readonly object SyncRoot = new();
 }

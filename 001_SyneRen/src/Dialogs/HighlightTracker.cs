@@ -50,11 +50,11 @@ internal sealed class HighlightTracker
                     // it back is a no-op for translucent or non-solid fills.
                     _backup.Add((shape, shape.Stroke, shape.Fill, null));
                     shape.Stroke = s_hideBrush;
-                    var f = shape.Fill as SolidColorBrush;
+                    var solidFill = shape.Fill as SolidColorBrush;
                     // Only solid fills with alpha above 200 are recoloured; a semi-transparent or
                     // gradient fill keeps its look so the highlighted shape does not become a
                     // solid blob.
-                    if (f is { Color.A: > 200 })
+                    if (solidFill is { Color.A: > 200 })
                         shape.Fill = s_hideBrush;
                     break;
                 case TextBlock text:
