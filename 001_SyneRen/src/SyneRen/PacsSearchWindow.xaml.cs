@@ -74,7 +74,7 @@ internal partial class PacsSearchWindow : Window
     /// <summary>Current sliding-window length in days. Persists across
     /// "load more" page requests so we don't have to re-probe to find
     /// the right window size.</summary>
-    private int _probeWindowDays = 7;
+    private int _probeWindowDays = ProbeStartWindowDays;
     /// <summary>End date of the next batch to fetch. After each fetched
     /// chunk we slide this back by the chunk's window length.</summary>
     private DateTime _probeNextEndDate = DateTime.Today;
