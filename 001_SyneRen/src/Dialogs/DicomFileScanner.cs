@@ -122,9 +122,9 @@ internal sealed class DicomFileScanner
                 // Backslash is the DICOM multi-value delimiter.
                 foreach (var part in imageType.Split('\\', StringSplitOptions.None))
                 {
-                    var p = part.Trim().ToUpperInvariant();
-                    if (p.Contains(StringTable.GetAdcMarker())) return StringTable.GetAdcLabel();
-                    if (p == StringTable.GetDiffusionWeightedLabel() || p.StartsWith(StringTable.GetDiffusionWeightedPrefix(), StringComparison.Ordinal) || p.EndsWith(StringTable.GetDiffusionWeightedSuffix(), StringComparison.Ordinal))
+                    var token = part.Trim().ToUpperInvariant();
+                    if (token.Contains(StringTable.GetAdcMarker())) return StringTable.GetAdcLabel();
+                    if (token == StringTable.GetDiffusionWeightedLabel() || token.StartsWith(StringTable.GetDiffusionWeightedPrefix(), StringComparison.Ordinal) || token.EndsWith(StringTable.GetDiffusionWeightedSuffix(), StringComparison.Ordinal))
                         return StringTable.GetDiffusionWeightedLabel();
                 }
             }
@@ -175,8 +175,8 @@ internal sealed class DicomFileScanner
             {
                 // The text form is tried first. A binary read is only the fallback when that text
                 // does not parse.
-                if (double.TryParse((elem.Get<string>(0) ?? StringTable.GetString15()).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d1))
-                    return d1;
+                if (double.TryParse((elem.Get<string>(0) ?? StringTable.GetString15()).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed))
+                    return parsed;
             }
             catch
             {
@@ -194,7 +194,7 @@ internal sealed class DicomFileScanner
         return null;
     }
 
-    private static string NormalizeDate(string value)
+    private static string NormalizeTime(string value)
     {
         if (string.IsNullOrWhiteSpace(value)) return StringTable.GetString15();
         value = value.Trim().Replace(StringTable.GetString324(), StringTable.GetString15()).Replace(StringTable.GetString198(), StringTable.GetString15());
@@ -418,7 +418,7 @@ internal sealed class DicomFileScanner
                 DiffusionLabel = GetDiffusionLabel(dataset),
                 SeriesNumber = GetTagValue(dataset, DicomTag.SeriesNumber),
                 SeriesTime = GetTagValue(dataset, DicomTag.SeriesTime),
-                StudyTime = NormalizeDate(GetTagValue(dataset, DicomTag.StudyTime)),
+                StudyTime = NormalizeTime(GetTagValue(dataset, DicomTag.StudyTime)),
                 SopClassUid = sopClass,
                 InstanceNumber = instanceNumber,
                 ImagePositionX = imagePositionX,
