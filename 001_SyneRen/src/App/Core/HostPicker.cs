@@ -16,7 +16,7 @@ namespace App.Core
         private readonly System.Action<string> _showToast;
 
         private bool _snipping;
-        private bool _capturePickMode;
+        private bool _captureAllPanels;
 
         public HostPicker(
             System.Windows.Window owner,
@@ -87,7 +87,7 @@ namespace App.Core
             }
 
             _snipping = true;
-            _capturePickMode = allPanels;
+            _captureAllPanels = allPanels;
             System.Windows.Input.Mouse.OverrideCursor = CursorFactory.GetCursor();
             _showToast(_hosts().Count == 1
                 ? Picker.Pick(Resources.Strings.qqo(), Resources.Strings.qqp())
@@ -144,7 +144,7 @@ namespace App.Core
             e.Handled = true;
             // In all-panels mode the clicked host only confirms the pick, and -1 is passed instead
             // of its index.
-            int snapshotIndex = _capturePickMode ? -1 : target;
+            int snapshotIndex = _captureAllPanels ? -1 : target;
             Deactivate();
             // Deactivate has already cleared the cursor override. Background priority defers the
             // snapshot until the current input has been processed.
