@@ -33,11 +33,11 @@ internal static class RoiStatistics
 
     public static RoiResult? MeasureAtPoint(
         string filePath,
-        double tumourXPx,
-        double tumourYPx,
+        double centerXPx,
+        double centerYPx,
         int sliceIndex = 0)
     {
-        var xCentre = (int)Math.Floor(tumourXPx); var yCentre = (int)Math.Floor(tumourYPx);
+        var xCentre = (int)Math.Floor(centerXPx); var yCentre = (int)Math.Floor(centerYPx);
         return Compute(
             filePath, sliceIndex, 1, false,
             (w, h) => { xCentre = Math.Clamp(xCentre, 0, w - 1); yCentre = Math.Clamp(yCentre, 0, h - 1); return (xCentre, xCentre, yCentre, yCentre); },
@@ -47,10 +47,10 @@ internal static class RoiStatistics
 
     public static RoiResult? MeasureEllipse(
         string filePath,
-        double tumourXPx,
-        double tumourYPx,
-        double ellipseWidthMm,
-        double ellipseHeightMm,
+        double centerXPx,
+        double centerYPx,
+        double radiusXPx,
+        double radiusYPx,
         double pixelSpacingRowMm = 1,
         double pixelSpacingColumnMm = 1,
         bool haveTrueMmSpacing = false,
@@ -58,14 +58,14 @@ internal static class RoiStatistics
     {
         // Radii below 0.5 are raised to 0.5 so the squared divisors are never zero. The shown
         // ellipse test uses these values unchanged as pixel distances.
-        var radiusX = Math.Max(0.5, ellipseWidthMm); var radiusY = Math.Max(0.5, ellipseHeightMm);
+        var radiusX = Math.Max(0.5, radiusXPx); var radiusY = Math.Max(0.5, radiusYPx);
         var pixelArea = haveTrueMmSpacing && pixelSpacingColumnMm > 0 && pixelSpacingRowMm > 0
             ? Math.PI * (radiusX * pixelSpacingColumnMm) * (radiusY * pixelSpacingRowMm) : Math.PI * radiusX * radiusY;
         var areaIsMm2 = haveTrueMmSpacing && pixelSpacingColumnMm > 0 && pixelSpacingRowMm > 0;
         var radiusXSquared = radiusX * radiusX; var radiusYSquared = radiusY * radiusY;
         // Shifting the centre by half a pixel lets the integer indexes in the inside test stand
         // for pixel centres.
-        var x = tumourXPx - 0.5; var y = tumourYPx - 0.5;
+        var x = centerXPx - 0.5; var y = centerYPx - 0.5;
 
         return Compute(
             filePath, sliceIndex, pixelArea, areaIsMm2,
