@@ -25,7 +25,7 @@ internal partial class MprWindow : Window
         var sliceKey = FormatSliceIndex(pane);
         // A selection belonging to another slice of this pane would be left pointing at an element
         // that is not displayed, so it is cleared first.
-        if (dec is not null && AnnotationIndex == pane && dec.Caption != sliceKey)
+        if (selectedAnnotation is not null && AnnotationIndex == pane && selectedAnnotation.Caption != sliceKey)
         {
             ClearSelection();
         }

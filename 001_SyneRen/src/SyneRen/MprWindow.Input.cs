@@ -280,7 +280,7 @@ namespace SyneRen
                 Minimum = 0.0,
                 Maximum = ((axis == 0) ? Math.Max(1, volume.VoxelCountZ - 1) : ((axis == 1) ? Math.Max(1, volume.VoxelCountX - 1) : Math.Max(1, volume.VoxelCountY - 1))),
                 Value = ((axis == 0) ? crosshairZ : ((axis == 1) ? crosshairX : crosshairY)),
-                IsDirectionReversed = ((axis == 0) ? !dax : true),
+                IsDirectionReversed = ((axis == 0) ? !reverseAxialDirection : true),
                 ToolTip = ((axis == 0) ? Dialogs.Localizer.Choose(StringTable.GetString1210(), StringTable.GetString1211()) : ((axis == 1) ? Dialogs.Localizer.Choose(StringTable.GetString1208(), StringTable.GetString1209()) : Dialogs.Localizer.Choose(StringTable.GetString1206(), StringTable.GetString1207())))
             };
             handler.slider.ValueChanged += handler.OnSliderValueChanged;
@@ -292,9 +292,9 @@ namespace SyneRen
             {
                 return;
             }
-            // The daw flag is raised while the values are set from code and is always cleared in
+            // isSyncingSliders is raised while the values are set from code and is always cleared in
             // finally, even if a setter throws.
-            daw = true;
+            isSyncingSliders = true;
             try
             {
                 if (PaneSliders[0] != null)
@@ -317,7 +317,7 @@ namespace SyneRen
             }
             finally
             {
-                daw = false;
+                isSyncingSliders = false;
             }
         }
         private void ApplySliceChange(int pane)
@@ -452,9 +452,9 @@ namespace SyneRen
         private void ScrollSlice(int pane, bool up)
         {
             int num = (up ? (-1) : 1);
-            // Wheel up means step -1. For pane 0 the direction flips with dax, matching the
+            // Wheel up means step -1. For pane 0 the direction flips with reverseAxialDirection, matching the
             // reversed slider on that axis.
-            int steps = ((pane == 0 && dax) ? (-num) : num);
+            int steps = ((pane == 0 && reverseAxialDirection) ? (-num) : num);
             StepSlice(pane, steps);
             ApplySliceChange(pane);
         }

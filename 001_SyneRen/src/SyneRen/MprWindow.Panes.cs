@@ -403,7 +403,7 @@ namespace SyneRen
         /// </summary>
         private void OnRenderSizeChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (!IsLoaded)
+            if (!componentsBuilt)
             {
                 return;
             }

@@ -192,7 +192,7 @@ internal partial class MprWindow : Window
         {
             // Ignores value changes raised while the window itself repositions the sliders.
             // Without this check, each programmatic update would feed back as a user move.
-            if (window.daw)
+            if (window.isSyncingSliders)
                 return;
             if (window.IsObliquePlane(axis))
             {

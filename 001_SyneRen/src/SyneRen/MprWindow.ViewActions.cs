@@ -28,7 +28,7 @@ namespace SyneRen
                 return;
             }
             // The crosshair lives on one pane's handle canvas. When the pointer moves to another
-            // pane, djg runs before the crosshair is reused here.
+            // pane, RemoveCrosshairOverlay runs before the crosshair is reused here.
             if (CrosshairHorizontal != null && VisualTreeHelper.GetParent(CrosshairHorizontal) != handleCanvas)
             {
                 RemoveCrosshairOverlay();
@@ -519,8 +519,8 @@ namespace SyneRen
                 return false;
             }
 
-            PanZoomState.Highlight(nearest.Elements);
-            dec = nearest;
+            selectionHighlight.Highlight(nearest.Elements);
+            selectedAnnotation = nearest;
             AnnotationIndex = pane;
             PostStatusText(Localizer.Choose(StringTable.mow(), StringTable.mox()));
             Focus();
@@ -531,14 +531,14 @@ namespace SyneRen
 
         private void ClearSelection()
         {
-            PanZoomState.Restore();
-            dec = null;
+            selectionHighlight.Restore();
+            selectedAnnotation = null;
             AnnotationIndex = -1;
         }
 
         private void DeleteSelectedShape()
         {
-            Annotation selected = dec;
+            Annotation selected = selectedAnnotation;
             int pane = AnnotationIndex;
             // The guard handles a selection that is stale, for example after an undo replaced the
             // pane's annotation list.
@@ -616,7 +616,7 @@ namespace SyneRen
                 },
             };
             // The restore delegate is stored, and calling it later reapplies this snapshot.
-            Settings.Push(restorer.RestoreState);
+            undoBuffer.Push(restorer.RestoreState);
         }
 
         // Saves a screenshot of one pane, or of all panes stitched together when pane < 0

@@ -37,9 +37,9 @@ internal partial class MprWindow : Window
 
     public void InitializeComponent()
     {
-        if (IsLoaded)
+        if (componentsBuilt)
             return;
-        IsLoaded = true;
+        componentsBuilt = true;
 
         PreviewKeyDown += OnPreviewKeyDown;
 
@@ -147,7 +147,7 @@ internal partial class MprWindow : Window
         {
             // Delete and Backspace remove a shape only with no modifiers and a selection. In any
             // other case they fall through to the shortcut checks below.
-            if (Keyboard.Modifiers == ModifierKeys.None && dec != null)
+            if (Keyboard.Modifiers == ModifierKeys.None && selectedAnnotation != null)
             {
                 DeleteSelectedShape();
                 e.Handled = true;
@@ -166,7 +166,7 @@ internal partial class MprWindow : Window
             return;
         }
 
-        KeyBindingSettings keys = ViewTransformState;
+        KeyBindingSettings keys = keyBindings;
 
         void SwitchTool(Tool tool)
         {
@@ -178,7 +178,7 @@ internal partial class MprWindow : Window
         // Ctrl+Z always undoes, even if the configured undo shortcut is bound to something else.
         if (ViewerPreferences.MatchesShortcut(e, keys.Undo) || (e.Key == Key.Z && Keyboard.Modifiers == ModifierKeys.Control))
         {
-            if (!Settings.Undo())
+            if (!undoBuffer.Undo())
                 PostStatusText(Localizer.Choose(StringTable.UndoEmptyMessage(), StringTable.UndoEmptyMessageAlt()));
             e.Handled = true;
             return;
@@ -394,7 +394,7 @@ internal partial class MprWindow : Window
 
     private void OnSettingsClick(object sender, RoutedEventArgs e)
     {
-        var settingsWindow = new MprSettingsWindow(ViewTransformState, StringTable.MprKind());
+        var settingsWindow = new MprSettingsWindow(keyBindings, StringTable.MprKind());
         settingsWindow.Owner = this;
 
         // Seed the stored toolbar layout from the live toolbar when it is empty or outdated.
@@ -412,7 +412,7 @@ internal partial class MprWindow : Window
         {
             // Key bindings and layout are reloaded from storage only after the dialog returns
             // true. A cancelled dialog leaves the live state unchanged.
-            ViewTransformState = KeyBindingSettings.Load();
+            keyBindings = KeyBindingSettings.Load();
             LayoutSettings.ApplyLayout(ToolbarPanel, LayoutSettings.Load().Mpr);
             // The overlay colour is reset to the default only when colours are shared rather than
             // per tool.

@@ -100,7 +100,7 @@ internal partial class MprWindow : Window
     private Line CrosshairHorizontal;
     private Line CrosshairVertical;
     private TextBlock CrosshairLabel;
-    private bool IsLoaded;
+    private bool componentsBuilt;
     private readonly double[] PlaneCoords = new double[3];
     private readonly double[] PlaneScales = new double[3];
     private readonly double[] PlaneOffsets = new double[3];
@@ -160,9 +160,9 @@ internal partial class MprWindow : Window
     private string CurrentStatus = StringTable.GetString15();
     private readonly List<Annotation>[] PaneAnnotations = new List<Annotation>[]{new List<Annotation>(), new List<Annotation>(), new List<Annotation>()};
     private int AnnotationIndex = -1;
-    private readonly HighlightTracker PanZoomState = new HighlightTracker();
-    private KeyBindingSettings ViewTransformState = KeyBindingSettings.Load();
-    private readonly UndoBuffer Settings = new UndoBuffer();
+    private readonly HighlightTracker selectionHighlight = new HighlightTracker();
+    private KeyBindingSettings keyBindings = KeyBindingSettings.Load();
+    private readonly UndoBuffer undoBuffer = new UndoBuffer();
     private readonly double[] PaneCameraX = new double[3];
     private readonly double[] PaneCameraY = new double[3];
     private readonly double[] PaneCameraZ = new double[3];
@@ -177,9 +177,9 @@ internal partial class MprWindow : Window
     private (double, double, double) LastSyncedWorldPoint = (double.NaN, double.NaN, double.NaN);
     private bool IsSyncEnabled = true;
     private int SyncedPaneIndex = -1;
-    private bool daw; // set while the sliders are moved from code, so their handlers ignore it
-    private bool dax; // reverses the axial slider and wheel direction
-    private Annotation dec; // the selected annotation
+    private bool isSyncingSliders; // set while the sliders are moved from code, so their handlers ignore it
+    private bool reverseAxialDirection; // reverses the axial slider and wheel direction
+    private Annotation selectedAnnotation; // the selected annotation
     private double SavedCrosshairY;
     private double SavedAxis0X;
 
