@@ -171,7 +171,7 @@ namespace SyneRen
                 SetStatusText(true, Localizer.Choose(StringTable.MprOpening(), StringTable.MprOpeningAlt()));
                 if (statusText != null)
                     statusText.Text = Localizer.Choose(StringTable.MprOpening(), StringTable.MprOpeningAlt());
-                await MprWindow.OnFovToggleClick(this, cell.series, cell.imageIndex, PostErrorMessage);
+                await MprWindow.OpenWithFovSetupAsync(this, cell.series, cell.imageIndex, PostErrorMessage);
                 SetStatusText(false, Localizer.Choose(StringTable.MprOpened(), StringTable.MprOpenedAlt()));
             }
             catch (Exception ex)

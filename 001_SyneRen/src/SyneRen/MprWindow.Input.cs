@@ -122,7 +122,7 @@ namespace SyneRen
                 Width = Math.Max(1.0, width),
                 Height = Math.Max(1.0, height),
                 Stroke = new SolidColorBrush(OverlayColor),
-                StrokeThickness = Math.Max(0.5, OverlayOpacity),
+                StrokeThickness = Math.Max(0.5, LineThickness),
                 Fill = new SolidColorBrush(Color.FromArgb(40, OverlayColor.R, OverlayColor.G, OverlayColor.B)),
                 IsHitTestVisible = false
             };
@@ -205,7 +205,7 @@ namespace SyneRen
             double distance = GetDepthFromScreenDelta(pane, end.X - start.X, end.Y - start.Y);
             string text = ((!(distance < 10.0)) ? (distance / 10.0).ToString(StringTable.GetString175()) + StringTable.GetString641() : distance.ToString(StringTable.GetString173()) + StringTable.GetString640());
             SolidColorBrush stroke = new SolidColorBrush(OverlayColor);
-            double strokeThickness = Math.Max(0.5, OverlayOpacity);
+            double strokeThickness = Math.Max(0.5, LineThickness);
             Line item = new Line
             {
                 X1 = start.X,

@@ -164,7 +164,7 @@ namespace SyneRen
             var brush = new SolidColorBrush(OverlayColor);
             // The overlay opacity setting also serves as the stroke width, with a floor of 0.5 so
             // thin lines stay visible.
-            double thickness = Math.Max(0.5, OverlayOpacity);
+            double thickness = Math.Max(0.5, LineThickness);
 
             var firstArm = new Line
             {

@@ -49,7 +49,7 @@ namespace SyneRen
         private void DrawLineAnnotation(int pane, Point start, Point end)
         {
             var brush = new SolidColorBrush(OverlayColor);
-            double thickness = Math.Max(0.5, OverlayOpacity);
+            double thickness = Math.Max(0.5, LineThickness);
             var line = new Line { X1 = start.X, Y1 = start.Y, X2 = end.X, Y2 = end.Y, Stroke = brush, StrokeThickness = thickness, IsHitTestVisible = false };
             var head = new Polygon { Fill = brush, IsHitTestVisible = false };
             DrawArrowHead(head, start, end);
@@ -276,8 +276,8 @@ namespace SyneRen
             string text = StringTable.GetString1196() + value.ToString(format);
 
             // The sample point is marked by a 12-pixel cross centred on it.
-            var horizontal = new Line { X1 = position.X - 6, Y1 = position.Y, X2 = position.X + 6, Y2 = position.Y, Stroke = new SolidColorBrush(OverlayColor), StrokeThickness = Math.Max(0.5, OverlayOpacity), IsHitTestVisible = false };
-            var vertical = new Line { X1 = position.X, Y1 = position.Y - 6, X2 = position.X, Y2 = position.Y + 6, Stroke = new SolidColorBrush(OverlayColor), StrokeThickness = Math.Max(0.5, OverlayOpacity), IsHitTestVisible = false };
+            var horizontal = new Line { X1 = position.X - 6, Y1 = position.Y, X2 = position.X + 6, Y2 = position.Y, Stroke = new SolidColorBrush(OverlayColor), StrokeThickness = Math.Max(0.5, LineThickness), IsHitTestVisible = false };
+            var vertical = new Line { X1 = position.X, Y1 = position.Y - 6, X2 = position.X, Y2 = position.Y + 6, Stroke = new SolidColorBrush(OverlayColor), StrokeThickness = Math.Max(0.5, LineThickness), IsHitTestVisible = false };
             var label = new TextBlock { Text = text, Foreground = new SolidColorBrush(OverlayColor), FontSize = 14, FontWeight = FontWeights.SemiBold, IsHitTestVisible = false };
             Canvas.SetLeft(label, position.X + 8);
             Canvas.SetTop(label, position.Y - 10);

@@ -74,7 +74,7 @@ internal partial class MprWindow : Window
                 {
                     X1 = p.X, Y1 = p.Y, X2 = p.X, Y2 = p.Y,
                     Stroke = new SolidColorBrush(OverlayColor),
-                    StrokeThickness = Math.Max(0.5, OverlayOpacity),
+                    StrokeThickness = Math.Max(0.5, LineThickness),
                     IsHitTestVisible = false
                 };
                 MeasureLabel = new TextBlock
@@ -112,7 +112,7 @@ internal partial class MprWindow : Window
                 Width = 1.0,
                 Height = 1.0,
                 Stroke = new SolidColorBrush(OverlayColor),
-                StrokeThickness = Math.Max(0.5, OverlayOpacity),
+                StrokeThickness = Math.Max(0.5, LineThickness),
                 Fill = new SolidColorBrush(Color.FromArgb(40, OverlayColor.R, OverlayColor.G, OverlayColor.B)),
                 IsHitTestVisible = false
             };
@@ -141,7 +141,7 @@ internal partial class MprWindow : Window
                 {
                     X1 = last.X, Y1 = last.Y, X2 = p.X, Y2 = p.Y,
                     Stroke = new SolidColorBrush(OverlayColor),
-                    StrokeThickness = Math.Max(0.5, OverlayOpacity),
+                    StrokeThickness = Math.Max(0.5, LineThickness),
                     IsHitTestVisible = false
                 };
                 overlayCanvases[pane].Children.Add(arm);
@@ -155,7 +155,7 @@ internal partial class MprWindow : Window
                 AngleLine = new Line
                 {
                     Stroke = new SolidColorBrush(OverlayColor),
-                    StrokeThickness = Math.Max(0.5, OverlayOpacity),
+                    StrokeThickness = Math.Max(0.5, LineThickness),
                     IsHitTestVisible = false
                 };
                 overlayCanvases[pane].Children.Add(AngleLine);
@@ -189,7 +189,7 @@ internal partial class MprWindow : Window
             {
                 X1 = p.X, Y1 = p.Y, X2 = p.X, Y2 = p.Y,
                 Stroke = new SolidColorBrush(OverlayColor),
-                StrokeThickness = Math.Max(0.5, OverlayOpacity),
+                StrokeThickness = Math.Max(0.5, LineThickness),
                 IsHitTestVisible = false
             };
             ArrowHead = new Polygon

@@ -137,7 +137,7 @@ internal partial class MprWindow : Window
 
         internal void RefreshAfterClose()
         {
-            window.ToggleHighlight(window, new RoutedEventArgs());
+            window.ToggleVrCursorSync(window, new RoutedEventArgs());
         }
 
         internal void OnRenderWindowDisposed(object sender, EventArgs e)
@@ -398,7 +398,7 @@ internal partial class MprWindow : Window
         try
         {
             // The load cannot be cancelled, and the byte limit passed here is shared with
-            // OnFovToggleClick. Any exception is turned into a progress message plus null instead
+            // OpenWithFovSetupAsync. Any exception is turned into a progress message plus null instead
             // of being rethrown.
             builtVolume = await Volume.LoadAsync(series, iProgress, CancellationToken.None, 400000000L, 0);
         }
@@ -436,7 +436,7 @@ internal partial class MprWindow : Window
     /// This follows the same checks and load as OpenWindowAsync. The differences are that it opens
     /// in FovSetup mode (third argument true) and sizes itself to the owner.
     /// </summary>
-    public static async Task<MprWindow> OnFovToggleClick(
+    public static async Task<MprWindow> OpenWithFovSetupAsync(
         Window owner,
         DicomSeries series,
         int sliceHint,

@@ -394,7 +394,7 @@ namespace SyneRen
             UpdateOverlayText();
         }
 
-        private void ToggleBoldLabel(object sender, RoutedEventArgs e)
+        private void ToggleReferenceLines(object sender, RoutedEventArgs e)
         {
             ShowOverlays = !ShowOverlays;
             if (HelpButton != null)
@@ -416,7 +416,7 @@ namespace SyneRen
                 : Localizer.Choose(StringTable.moo(), StringTable.mop()));
         }
 
-        private void ToggleHighlight(object sender, RoutedEventArgs e)
+        private void ToggleVrCursorSync(object sender, RoutedEventArgs e)
         {
             IsSyncEnabled = !IsSyncEnabled;
             if (ConfirmButton != null)
@@ -466,12 +466,12 @@ namespace SyneRen
             }
         }
 
-        private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void OnLineThicknessChanged(object sender, SelectionChangedEventArgs e)
         {
-            // The opacity only changes when the item's content parses as a number.
+            // The thickness only changes when the item's content parses as a number.
             if (LayoutComboBox?.SelectedItem is ComboBoxItem item && LineThicknessMenu.TryParseThickness(item.Content, out double thickness))
             {
-                OverlayOpacity = thickness;
+                LineThickness = thickness;
             }
         }
 

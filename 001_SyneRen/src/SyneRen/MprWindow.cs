@@ -71,7 +71,7 @@ internal partial class MprWindow : Window
         LayoutComboBox = new ComboBox { Name = nameof(LayoutComboBox) };
         foreach (double thickness in new[] { 0.5, 1.0, 1.5, 2.0, 3.0 })
             LayoutComboBox.Items.Add(new ComboBoxItem { Content = thickness.ToString(System.Globalization.CultureInfo.InvariantCulture) });
-        LayoutComboBox.SelectionChanged += OnSelectionChanged;
+        LayoutComboBox.SelectionChanged += OnLineThicknessChanged;
         ToolbarPanel.Children.Add(LayoutComboBox);
         OrientationAxialButton = AddButton(ToolbarPanel, OnToolButtonClick, nameof(OrientationAxialButton), StringTable.GetString1223());
         OrientationCoronalButton = AddButton(ToolbarPanel, RotateClockwise, nameof(OrientationCoronalButton));
@@ -96,7 +96,7 @@ internal partial class MprWindow : Window
         AddButton(FooterPanel, ApplySoftTissueWindow);
         AddButton(FooterPanel, ApplyBoneWindow);
         AddButton(FooterPanel, ApplyLungWindow);
-        HelpButton = AddButton(FooterPanel, ToggleBoldLabel, nameof(HelpButton));
+        HelpButton = AddButton(FooterPanel, ToggleReferenceLines, nameof(HelpButton));
         StatusText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         FooterPanel.Children.Add(StatusText);
         MenuButton = AddButton(FooterPanel, ToggleCropMode, nameof(MenuButton));
@@ -104,7 +104,7 @@ internal partial class MprWindow : Window
         var overlayRow = new StackPanel { Orientation = Orientation.Horizontal };
         ApplyButton = AddButton(overlayRow, ResetToReadyState, nameof(ApplyButton));
         CancelButton = AddButton(overlayRow, OnResetViewClick, nameof(CancelButton));
-        ConfirmButton = AddButton(overlayRow, ToggleHighlight, nameof(ConfirmButton));
+        ConfirmButton = AddButton(overlayRow, ToggleVrCursorSync, nameof(ConfirmButton));
         HintText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         overlayRow.Children.Add(HintText);
         ClearButton = AddButton(overlayRow, OnSettingsClick, nameof(ClearButton));
@@ -325,7 +325,7 @@ internal partial class MprWindow : Window
         }
         if (ViewerPreferences.MatchesShortcut(e, keys.RefLines))
         {
-            ToggleBoldLabel(this, new RoutedEventArgs());
+            ToggleReferenceLines(this, new RoutedEventArgs());
             e.Handled = true;
             return;
         }
@@ -334,7 +334,7 @@ internal partial class MprWindow : Window
             // This toggle is only useful when at least one linked window exists. Otherwise the
             // user gets a message instead.
             if (SyncedWindows.Count > 0)
-                ToggleHighlight(this, new RoutedEventArgs());
+                ToggleVrCursorSync(this, new RoutedEventArgs());
             else
                 PostStatusText(Localizer.Choose(StringTable.NoVolumeWindowMessage(), StringTable.NoVolumeWindowMessageAlt()));
             e.Handled = true;
@@ -444,14 +444,14 @@ internal partial class MprWindow : Window
         WindowHelper.ApplyDarkMode(this);
     }
 
-    private void UpdateZoomLabel(double zoom)
+    private void ReportSavedThickness(double thickness)
     {
-        string primary = StringTable.ZoomLabelPrefix() + zoom.ToString(StringTable.ZoomFormat()) + StringTable.ZoomLabelSuffix();
-        string secondary = StringTable.ZoomLabelPrefixAlt() + zoom.ToString(StringTable.ZoomFormat());
+        string primary = StringTable.ZoomLabelPrefix() + thickness.ToString(StringTable.ZoomFormat()) + StringTable.ZoomLabelSuffix();
+        string secondary = StringTable.ZoomLabelPrefixAlt() + thickness.ToString(StringTable.ZoomFormat());
         PostStatusText(Localizer.Choose(primary, secondary));
     }
 
-    private void OnToggleExpandClick(object sender, RoutedEventArgs e)
+    private void OnLoaded(object sender, RoutedEventArgs e)
     {
         if (IsPrimaryVolume)
         {

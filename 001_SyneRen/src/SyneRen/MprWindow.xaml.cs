@@ -137,7 +137,7 @@ internal partial class MprWindow : Window
     private readonly double[] PaneDistances = new double[3];
     private readonly string[] PaneNames = new string[]{StringTable.mii(), StringTable.mij(), StringTable.mik()};
     private System.Windows.Media.Color OverlayColor = ColorSettings.GetDefaultColor();
-    private double OverlayOpacity = 1;
+    private double LineThickness = 1;
     private bool ShowOverlays = true;
     private int HoveredHandle = -1;
     private string CurrentLabel = StringTable.GetString15();
@@ -188,13 +188,13 @@ internal partial class MprWindow : Window
         SourceInitialized += new EventHandler(this.OnSourceInitialized);
         InitializeComponent();
         LineThicknessMenu.SelectCurrentThickness(LayoutComboBox);
-        LineThicknessMenu.AttachThicknessMenu(LayoutComboBox, new Action<double>(this.UpdateZoomLabel));
+        LineThicknessMenu.AttachThicknessMenu(LayoutComboBox, new Action<double>(this.ReportSavedThickness));
         ColorSwatches.BuildSwatches(ButtonPanel, new RoutedEventHandler(this.PickColor), true);
         if (colorSwatch != null)
         {
             colorSwatch.Fill = new SolidColorBrush(OverlayColor);
         }
-        Loaded += new RoutedEventHandler(this.OnToggleExpandClick);
+        Loaded += new RoutedEventHandler(this.OnLoaded);
         // The volume is converted to isotropic form first. Every later step, including crosshair
         // placement, slice sync and the window defaults, reads this converted volume and not the
         // one passed in.
