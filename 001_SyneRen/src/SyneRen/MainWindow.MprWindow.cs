@@ -138,10 +138,10 @@ internal partial class MprWindow : Window
         int largest = Math.Max(volume.VoxelCountX, Math.Max(volume.VoxelCountY, volume.VoxelCountZ));
         // The largest voxel dimension is never below MaxImageSize here, so the clamp always yields
         // MaxImageSize. The lower bound of 256 only applies if MaxImageSize itself is below 256.
-        PendingClickCount = Math.Clamp(Math.Max(largest, MaxImageSize), 256, MaxImageSize);
+        RenderWidth = Math.Clamp(Math.Max(largest, MaxImageSize), 256, MaxImageSize);
         // Both viewport axes get the same count, so the fit factor in the slice helpers uses a
         // square sampling grid.
-        SelectedHandle = PendingClickCount;
+        RenderHeight = RenderWidth;
     }
 
     private void BeginFovSetup()
@@ -685,7 +685,7 @@ internal partial class MprWindow : Window
         GetPlaneTransform(pane, out rightX, out rightY, out rightZ, out downX, out downY, out downZ);
         // Sampling counts are floored at 2 so the spacing computation always gets at least two
         // samples per axis, even before ComputeViewportSize has set them.
-        volume.ComputeSliceSpacingCore(centerX, centerY, centerZ, rightX, rightY, rightZ, downX, downY, downZ, Math.Max(2, PendingClickCount), Math.Max(2, SelectedHandle), out spacingX, out spacingY, 1.0, 1.0, ComputeSliceSpan(pane));
+        volume.ComputeSliceSpacingCore(centerX, centerY, centerZ, rightX, rightY, rightZ, downX, downY, downZ, Math.Max(2, RenderWidth), Math.Max(2, RenderHeight), out spacingX, out spacingY, 1.0, 1.0, ComputeSliceSpan(pane));
         // The flips are applied before rotation, so a flipped pane is rotated in its flipped
         // frame. Swapping these steps would change which way a flipped pane turns.
         if (PaneInteractive[pane])
@@ -735,7 +735,7 @@ internal partial class MprWindow : Window
         // Fit is the screen pixels per sample along the tighter of the two axes. For example, a
         // 512x300 pane with 512 samples each way gives min(1.0, 0.586) = 0.586. A degenerate pane
         // falls back to 1 so that positions never collapse to zero.
-        double fit = Math.Min(width / Math.Max(1, PendingClickCount), height / Math.Max(1, SelectedHandle));
+        double fit = Math.Min(width / Math.Max(1, RenderWidth), height / Math.Max(1, RenderHeight));
         if (fit < 1E-06)
         {
             fit = 1.0;
@@ -804,7 +804,7 @@ internal partial class MprWindow : Window
         double deltaZ = SelectionHeight - centerZ;
         double alongRight = deltaX * rightX + deltaY * rightY + deltaZ * rightZ;
         double alongDown = deltaX * downX + deltaY * downY + deltaZ * downZ;
-        double fit = Math.Min(width / Math.Max(1, PendingClickCount), height / Math.Max(1, SelectedHandle));
+        double fit = Math.Min(width / Math.Max(1, RenderWidth), height / Math.Max(1, RenderHeight));
         if (fit < 1E-06)
         {
             fit = 1.0;
@@ -824,7 +824,7 @@ internal partial class MprWindow : Window
         double centerY = (volume.VoxelCountY - 1) / 2.0;
         double centerZ = (volume.VoxelCountZ - 1) / 2.0;
         ComputeSliceTransform(pane, out var rightX, out var rightY, out var rightZ, out var downX, out var downY, out var downZ, out var spacingX, out var spacingY, centerX, centerY, centerZ);
-        double fit = Math.Min(width / Math.Max(1, PendingClickCount), height / Math.Max(1, SelectedHandle));
+        double fit = Math.Min(width / Math.Max(1, RenderWidth), height / Math.Max(1, RenderHeight));
         if (fit < 1E-06)
         {
             fit = 1.0;

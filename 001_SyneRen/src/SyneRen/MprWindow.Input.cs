@@ -25,7 +25,7 @@ namespace SyneRen
             // Fit scale between the pane size and the image grid; the smaller ratio is used so the
             // whole image fits. A near-zero result falls back to 1 so the divisions below cannot
             // blow up.
-            double scale = Math.Min(paneWidth / PendingClickCount, paneHeight / SelectedHandle);
+            double scale = Math.Min(paneWidth / RenderWidth, paneHeight / RenderHeight);
             if (scale < 1E-06)
             {
                 scale = 1.0;
@@ -36,7 +36,7 @@ namespace SyneRen
             double radiusY = Math.Max(0.5, height / 2.0 / scale);
             GetPlaneTransform(pane, out double ux, out double uy, out double uz, out double vx, out double vy, out double vz);
             GetPaneScaleFactors(pane, out double scaleU, out double scaleV);
-            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], ux, uy, uz, vx, vy, vz, PendingClickCount, SelectedHandle, out double spacingU, out double spacingV, scaleU, scaleV, ComputeSliceSpan(pane));
+            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], ux, uy, uz, vx, vy, vz, RenderWidth, RenderHeight, out double spacingU, out double spacingV, scaleU, scaleV, ComputeSliceSpan(pane));
             // Sampling resolution follows the on-grid diameter but is held between 3 and 48 steps
             // per axis, so cost stays bounded: a 10-unit radius gives 20 steps, i.e. a 21x21
             // lattice before the ellipse test.

@@ -212,14 +212,14 @@ namespace SyneRen
             // The image is fitted uniformly inside the pane, so the smaller of the two ratios is
             // the screen pixels per image pixel. For example, a 600 by 400 pane showing a 512 by
             // 512 image gives min(1.17, 0.78) = 0.78.
-            double scale = Math.Min(width / PendingClickCount, height / SelectedHandle);
+            double scale = Math.Min(width / RenderWidth, height / RenderHeight);
             // A zero or negative scale is replaced by 1 so the division below stays finite.
             if (scale < 0.000001) scale = 1.0;
 
             GetPlaneTransform(pane, out double uX, out double uY, out double uZ, out double vX, out double vY, out double vZ);
             GetPaneScaleFactors(pane, out double scaleX, out double scaleY);
 
-            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, PendingClickCount, SelectedHandle, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
+            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
             double imageDx = deltaX / scale * stepX;
             double imageDy = deltaY / scale * stepY;
 
@@ -237,7 +237,7 @@ namespace SyneRen
             volumeX = volumeY = volumeZ = 0;
             double width = Math.Max(1, PaneClippers[pane].ActualWidth);
             double height = Math.Max(1, PaneClippers[pane].ActualHeight);
-            double scale = Math.Min(width / PendingClickCount, height / SelectedHandle);
+            double scale = Math.Min(width / RenderWidth, height / RenderHeight);
             if (scale < 0.000001) scale = 1.0;
 
             // This mapping assumes the image is centred in the pane with no pan or zoom, unlike
@@ -248,7 +248,7 @@ namespace SyneRen
             GetPlaneTransform(pane, out double uX, out double uY, out double uZ, out double vX, out double vY, out double vZ);
             GetPaneScaleFactors(pane, out double scaleX, out double scaleY);
 
-            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, PendingClickCount, SelectedHandle, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
+            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
 
             volumeX = PlaneCoords[pane] + uX * (offsetX * stepX) + vX * (offsetY * stepY);
             volumeY = PlaneScales[pane] + uY * (offsetX * stepX) + vY * (offsetY * stepY);

@@ -184,7 +184,7 @@ namespace SyneRen
             double spacingY;
             // The output size has a floor of 2 pixels per side, so the spacing is defined even
             // before a render size is set.
-            volume.ComputeSliceSpacingCore(0.0, 0.0, 0.0, rowX, rowY, rowZ, columnX, columnY, columnZ, Math.Max(2, PendingClickCount), Math.Max(2, SelectedHandle), out spacingX, out spacingY, 1.0, 1.0, null);
+            volume.ComputeSliceSpacingCore(0.0, 0.0, 0.0, rowX, rowY, rowZ, columnX, columnY, columnZ, Math.Max(2, RenderWidth), Math.Max(2, RenderHeight), out spacingX, out spacingY, 1.0, 1.0, null);
             return spacingX * volume.ScaledLength(rowX, rowY, rowZ);
         }
 
@@ -201,13 +201,13 @@ namespace SyneRen
             double centerY = roiWorldHeightMm / 2.0 + slideVerticalPx;
             // The fit scale is the smaller of the two ratios, which keeps the aspect ratio. For
             // example, a 600x400 area with a 512x512 output gives 400/512 = 0.78.
-            double fillScale = Math.Min(roiWorldWidthMm / Math.Max(1, PendingClickCount), roiWorldHeightMm / Math.Max(1, SelectedHandle));
+            double fillScale = Math.Min(roiWorldWidthMm / Math.Max(1, RenderWidth), roiWorldHeightMm / Math.Max(1, RenderHeight));
             if (fillScale < 1e-6)
             {
                 fillScale = 1.0;
             }
-            double drawWidth = PendingClickCount * fillScale * (PaneZoom[viewIndex] > 1e-6 ? PaneZoom[viewIndex] : 1.0);
-            double drawHeight = SelectedHandle * fillScale * (PaneZoom[viewIndex] > 1e-6 ? PaneZoom[viewIndex] : 1.0);
+            double drawWidth = RenderWidth * fillScale * (PaneZoom[viewIndex] > 1e-6 ? PaneZoom[viewIndex] : 1.0);
+            double drawHeight = RenderHeight * fillScale * (PaneZoom[viewIndex] > 1e-6 ? PaneZoom[viewIndex] : 1.0);
             // A degenerate draw size under 8 px falls back to 92% of the area, so the frame never
             // collapses.
             if (drawWidth < 8.0)
@@ -421,8 +421,8 @@ namespace SyneRen
             MaxImageSize = Math.Clamp(result, 256, 1536);
             ComputeViewportSize();
             UpdateOverlayText();
-            string titleFormat = $"{StringTable.GetRenderSizePrefix()}{PendingClickCount}{StringTable.GetRenderZoomInfix()}{(PaneOpacityX * 100.0).ToString(StringTable.GetString171())}{StringTable.GetRenderSizeSuffix()}";
-            string statusFormat = $"{StringTable.GetRenderSizePrefixAlt()}{PendingClickCount}{StringTable.GetRenderZoomInfix()}{(PaneOpacityX * 100.0).ToString(StringTable.GetString171())}{StringTable.GetRenderSizeSuffix()}";
+            string titleFormat = $"{StringTable.GetRenderSizePrefix()}{RenderWidth}{StringTable.GetRenderZoomInfix()}{(PaneOpacityX * 100.0).ToString(StringTable.GetString171())}{StringTable.GetRenderSizeSuffix()}";
+            string statusFormat = $"{StringTable.GetRenderSizePrefixAlt()}{RenderWidth}{StringTable.GetRenderZoomInfix()}{(PaneOpacityX * 100.0).ToString(StringTable.GetString171())}{StringTable.GetRenderSizeSuffix()}";
             PostStatusText(Localizer.Choose(titleFormat, statusFormat));
         }
         private void RenderPane(int viewIndex)
@@ -441,7 +441,7 @@ namespace SyneRen
             GetPaneScaleFactors(viewIndex, out var followWidthMm, out var followHeightMm);
             // RenderSlice takes the plane origin, the row and column directions, the output size,
             // the contrast window and the per-pixel span.
-            PaneImages[viewIndex].Source = volume.RenderSliceCore(PlaneCoords[viewIndex], PlaneScales[viewIndex], PlaneOffsets[viewIndex], point, screenColumnWorld, slicePlaneNormal, columnX, columnY, columnZ, PendingClickCount, SelectedHandle, windowWidth, windowLevel, followWidthMm, followHeightMm, ComputeSliceSpan(viewIndex));
+            PaneImages[viewIndex].Source = volume.RenderSliceCore(PlaneCoords[viewIndex], PlaneScales[viewIndex], PlaneOffsets[viewIndex], point, screenColumnWorld, slicePlaneNormal, columnX, columnY, columnZ, RenderWidth, RenderHeight, windowWidth, windowLevel, followWidthMm, followHeightMm, ComputeSliceSpan(viewIndex));
             UpdatePaneTransform(viewIndex);
             // Any earlier clip is removed after re-rendering, so the new slice shows in full.
             ClearClipping(viewIndex);
@@ -934,9 +934,9 @@ namespace SyneRen
                 // The image is fitted uniformly and centered, so the fit factor is the smaller
                 // ratio and the offsets are the letterbox margins. For example, an 800x600 image
                 // with a 512x512 output gives f = 1.17, drawW = 600 and offX = 100.
-                double f = Math.Min(imageActualWidth / Math.Max(1, PendingClickCount), imageActualHeight / Math.Max(1, SelectedHandle));
+                double f = Math.Min(imageActualWidth / Math.Max(1, RenderWidth), imageActualHeight / Math.Max(1, RenderHeight));
                 if (f < 1e-6) return false;
-                double drawW = PendingClickCount * f, drawH = SelectedHandle * f;
+                double drawW = RenderWidth * f, drawH = RenderHeight * f;
                 double offX = (imageActualWidth - drawW) / 2.0, offY = (imageActualHeight - drawH) / 2.0;
                 imageX = (s1.X - offX) / f;
                 imageY = (s1.Y - offY) / f;
@@ -956,9 +956,9 @@ namespace SyneRen
             {
                 double imageActualWidth = image.ActualWidth;
                 double imageActualHeight = image.ActualHeight;
-                double f = Math.Min(imageActualWidth / Math.Max(1, PendingClickCount), imageActualHeight / Math.Max(1, SelectedHandle));
+                double f = Math.Min(imageActualWidth / Math.Max(1, RenderWidth), imageActualHeight / Math.Max(1, RenderHeight));
                 if (f < 1e-6) return false;
-                double drawW = PendingClickCount * f, drawH = SelectedHandle * f;
+                double drawW = RenderWidth * f, drawH = RenderHeight * f;
                 double offX = (imageActualWidth - drawW) / 2.0, offY = (imageActualHeight - drawH) / 2.0;
                 // This is the inverse of TryPointToImage. It uses the same fit factor and offsets,
                 // then maps into canvas coordinates.
@@ -981,13 +981,13 @@ namespace SyneRen
             GetPlaneTransform(idx, out var rowX, out var rowY, out var rowZ,
                                    out var columnX, out var columnY, out var columnZ);
             GetPaneScaleFactors(idx, out var scaleX, out var scaleY);
-            volume.ComputeSliceSpacingCore(PlaneCoords[idx], PlaneScales[idx], PlaneOffsets[idx], rowX, rowY, rowZ, columnX, columnY, columnZ, PendingClickCount, SelectedHandle, out var spacingX, out var spacingY, scaleX, scaleY, ComputeSliceSpan(idx));
+            volume.ComputeSliceSpacingCore(PlaneCoords[idx], PlaneScales[idx], PlaneOffsets[idx], rowX, rowY, rowZ, columnX, columnY, columnZ, RenderWidth, RenderHeight, out var spacingX, out var spacingY, scaleX, scaleY, ComputeSliceSpan(idx));
             // The crosshair offset is projected onto the row and column directions and divided by
             // the pixel spacing, giving a pixel offset from the image center.
             var relX = (dx * rowX + dy * rowY + dz * rowZ) / spacingX;
             var relY = (dx * columnX + dy * columnY + dz * columnZ) / spacingY;
-            double imageX = PendingClickCount / 2.0 + relX;
-            double imageY = SelectedHandle / 2.0 + relY;
+            double imageX = RenderWidth / 2.0 + relX;
+            double imageY = RenderHeight / 2.0 + relY;
             if (TryImageToPoint(idx, imageX, imageY, out var scr))
             {
                 screenX = scr.X;

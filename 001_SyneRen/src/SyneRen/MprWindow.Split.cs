@@ -164,8 +164,8 @@ namespace SyneRen
             double screenDx = axisX * uX + axisY * uY + axisZ * uZ;
             double screenDy = axisX * vX + axisY * vY + axisZ * vZ;
 
-            double centerX = PendingClickCount / 2.0;
-            double centerY = SelectedHandle / 2.0;
+            double centerX = RenderWidth / 2.0;
+            double centerY = RenderHeight / 2.0;
 
             // Mapping the image centre and a point 100 units along the axis through the pane's
             // current view transform gives the angle as it is really drawn.
@@ -207,13 +207,13 @@ namespace SyneRen
         {
             if (!TryPointToImage(pane, new Point(screenX, screenY), out double imageX, out double imageY)) return;
             // Image offsets are measured from the centre of the slice image, whose size is
-            // PendingClickCount by SelectedHandle.
-            double offsetX = imageX - PendingClickCount / 2.0;
-            double offsetY = imageY - SelectedHandle / 2.0;
+            // RenderWidth by RenderHeight.
+            double offsetX = imageX - RenderWidth / 2.0;
+            double offsetY = imageY - RenderHeight / 2.0;
             GetPlaneTransform(pane, out double uX, out double uY, out double uZ, out double vX, out double vY, out double vZ);
             GetPaneScaleFactors(pane, out double scaleX, out double scaleY);
 
-            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, PendingClickCount, SelectedHandle, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
+            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
             double volumeX = PlaneCoords[pane] + uX * (offsetX * stepX) + vX * (offsetY * stepY);
             double volumeY = PlaneScales[pane] + uY * (offsetX * stepX) + vY * (offsetY * stepY);
             double volumeZ = PlaneOffsets[pane] + uZ * (offsetX * stepX) + vZ * (offsetY * stepY);
@@ -249,7 +249,7 @@ namespace SyneRen
             GetPaneScaleFactors(pane, out double scaleX, out double scaleY);
 
             double stepX, stepY;
-            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, PendingClickCount, SelectedHandle, out stepX, out stepY, scaleX, scaleY, ComputeSliceSpan(pane));
+            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out stepX, out stepY, scaleX, scaleY, ComputeSliceSpan(pane));
             // Unlike MoveCursorToScreen, the step is added to the current crosshair and the result
             // is clamped only to the volume bounds, not to the crop.
             crosshairX = Math.Clamp(crosshairX + uX * (imageDx * stepX) + vX * (imageDy * stepY), 0, volume.VoxelCountX - 1);

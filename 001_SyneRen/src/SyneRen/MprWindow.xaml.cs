@@ -52,8 +52,8 @@ internal partial class MprWindow : Window
     private Line ProbeLine;
     private Polygon ArrowHead;
     private TextBox CoordinateInput;
-    private int PendingClickCount;
-    private int SelectedHandle;
+    private int RenderWidth;
+    private int RenderHeight;
     private MprWindow.MprPhase phase;
     private double SelectionLeft;
     private double SelectionTop;
