@@ -505,9 +505,9 @@ internal partial class MprWindow : Window
 
         for (int pane = 0; pane < 3; pane++)
         {
-            PaneCameraX[pane] = PlaneCoords[pane];
-            PaneCameraY[pane] = PlaneScales[pane];
-            PaneCameraZ[pane] = PlaneOffsets[pane];
+            PaneCameraX[pane] = PlaneOriginX[pane];
+            PaneCameraY[pane] = PlaneOriginY[pane];
+            PaneCameraZ[pane] = PlaneOriginZ[pane];
             PaneCenterX[pane] = PaneZoom[pane];
             PaneCenterY[pane] = PaneRotation[pane];
             PaneCenterZ[pane] = PaneSliceThickness[pane];
@@ -728,9 +728,9 @@ internal partial class MprWindow : Window
     private void ComputeSliceBounds(int pane, double width, double height, out double left, out double top, out double frameWidth, out double frameHeight)
     {
         CenterVolumeIfNeeded();
-        double originX = PlaneCoords[pane];
-        double originY = PlaneScales[pane];
-        double originZ = PlaneOffsets[pane];
+        double originX = PlaneOriginX[pane];
+        double originY = PlaneOriginY[pane];
+        double originZ = PlaneOriginZ[pane];
         ComputeSliceTransform(pane, out var rightX, out var rightY, out var rightZ, out var downX, out var downY, out var downZ, out var spacingX, out var spacingY, originX, originY, originZ);
         // Fit is the screen pixels per sample along the tighter of the two axes. For example, a
         // 512x300 pane with 512 samples each way gives min(1.0, 0.586) = 0.586. A degenerate pane
@@ -906,7 +906,7 @@ internal partial class MprWindow : Window
         double previousY = PaneOpacityZ;
         double previousZ = PaneOpacityW;
         CenterVolumeIfNeeded();
-        ComputeSliceTransform(pane, out var rightX, out var rightY, out var rightZ, out var downX, out var downY, out var downZ, out _, out _, PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane]);
+        ComputeSliceTransform(pane, out var rightX, out var rightY, out var rightZ, out var downX, out var downY, out var downZ, out _, out _, PlaneOriginX[pane], PlaneOriginY[pane], PlaneOriginZ[pane]);
         // Only the volume axis that dominates each screen direction is resized. On an oblique
         // plane the other axes keep their extent.
         AdjustZoom(IndexOfLargestAbs(rightX, rightY, rightZ), zoomRight);

@@ -36,7 +36,7 @@ namespace SyneRen
             double radiusY = Math.Max(0.5, height / 2.0 / scale);
             GetPlaneTransform(pane, out double ux, out double uy, out double uz, out double vx, out double vy, out double vz);
             GetPaneScaleFactors(pane, out double scaleU, out double scaleV);
-            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], ux, uy, uz, vx, vy, vz, RenderWidth, RenderHeight, out double spacingU, out double spacingV, scaleU, scaleV, ComputeSliceSpan(pane));
+            volume.ComputeSliceSpacingCore(PlaneOriginX[pane], PlaneOriginY[pane], PlaneOriginZ[pane], ux, uy, uz, vx, vy, vz, RenderWidth, RenderHeight, out double spacingU, out double spacingV, scaleU, scaleV, ComputeSliceSpan(pane));
             // Sampling resolution follows the on-grid diameter but is held between 3 and 48 steps
             // per axis, so cost stays bounded: a 10-unit radius gives 20 steps, i.e. a 21x21
             // lattice before the ellipse test.
@@ -61,13 +61,13 @@ namespace SyneRen
                         continue;
                     }
                     // The offset is measured from the pane centre, because the plane origin
-                    // (PlaneCoords/PlaneScales/PlaneOffsets) corresponds to the middle of the
+                    // (PlaneOriginX/PlaneOriginY/PlaneOriginZ) corresponds to the middle of the
                     // pane.
                     double offsetU = (centerX - paneWidth / 2.0) / scale + normX * radiusX;
                     double offsetV = (centerY - paneHeight / 2.0) / scale + normY * radiusY;
-                    double sampleX = PlaneCoords[pane] + ux * (offsetU * spacingU) + vx * (offsetV * spacingV);
-                    double sampleY = PlaneScales[pane] + uy * (offsetU * spacingU) + vy * (offsetV * spacingV);
-                    double sampleZ = PlaneOffsets[pane] + uz * (offsetU * spacingU) + vz * (offsetV * spacingV);
+                    double sampleX = PlaneOriginX[pane] + ux * (offsetU * spacingU) + vx * (offsetV * spacingV);
+                    double sampleY = PlaneOriginY[pane] + uy * (offsetU * spacingU) + vy * (offsetV * spacingV);
+                    double sampleZ = PlaneOriginZ[pane] + uz * (offsetU * spacingU) + vz * (offsetV * spacingV);
                     // Points outside the voxel grid are skipped rather than clamped, so the
                     // statistics cover only real data; when every point is skipped, count stays 0
                     // and the no-data branch is taken.
@@ -328,15 +328,15 @@ namespace SyneRen
             {
                 if (pane == 0)
                 {
-                    PlaneOffsets[pane] = crosshairZ;
+                    PlaneOriginZ[pane] = crosshairZ;
                 }
                 else if (pane == 1)
                 {
-                    PlaneCoords[pane] = crosshairX;
+                    PlaneOriginX[pane] = crosshairX;
                 }
                 else
                 {
-                    PlaneScales[pane] = crosshairY;
+                    PlaneOriginY[pane] = crosshairY;
                 }
             }
             // The order matters: the pane is rendered first, then the other panes and layouts
@@ -392,9 +392,9 @@ namespace SyneRen
                 crosshairZ = num10;
                 // The plane origin moves by the same vector but is clamped to the volume
                 // separately, so it can stop at the edge while the crosshair moved.
-                PlaneCoords[pane] = Math.Clamp(PlaneCoords[pane] + x * distance, 0.0, Math.Max(0, volume.VoxelCountX - 1));
-                PlaneScales[pane] = Math.Clamp(PlaneScales[pane] + y * distance, 0.0, Math.Max(0, volume.VoxelCountY - 1));
-                PlaneOffsets[pane] = Math.Clamp(PlaneOffsets[pane] + z * distance, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
+                PlaneOriginX[pane] = Math.Clamp(PlaneOriginX[pane] + x * distance, 0.0, Math.Max(0, volume.VoxelCountX - 1));
+                PlaneOriginY[pane] = Math.Clamp(PlaneOriginY[pane] + y * distance, 0.0, Math.Max(0, volume.VoxelCountY - 1));
+                PlaneOriginZ[pane] = Math.Clamp(PlaneOriginZ[pane] + z * distance, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
             }
         }
         private void StepSlice(int pane, int steps)

@@ -219,7 +219,7 @@ namespace SyneRen
             GetPlaneTransform(pane, out double uX, out double uY, out double uZ, out double vX, out double vY, out double vZ);
             GetPaneScaleFactors(pane, out double scaleX, out double scaleY);
 
-            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
+            volume.ComputeSliceSpacingCore(PlaneOriginX[pane], PlaneOriginY[pane], PlaneOriginZ[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
             double imageDx = deltaX / scale * stepX;
             double imageDy = deltaY / scale * stepY;
 
@@ -248,11 +248,11 @@ namespace SyneRen
             GetPlaneTransform(pane, out double uX, out double uY, out double uZ, out double vX, out double vY, out double vZ);
             GetPaneScaleFactors(pane, out double scaleX, out double scaleY);
 
-            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
+            volume.ComputeSliceSpacingCore(PlaneOriginX[pane], PlaneOriginY[pane], PlaneOriginZ[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
 
-            volumeX = PlaneCoords[pane] + uX * (offsetX * stepX) + vX * (offsetY * stepY);
-            volumeY = PlaneScales[pane] + uY * (offsetX * stepX) + vY * (offsetY * stepY);
-            volumeZ = PlaneOffsets[pane] + uZ * (offsetX * stepX) + vZ * (offsetY * stepY);
+            volumeX = PlaneOriginX[pane] + uX * (offsetX * stepX) + vX * (offsetY * stepY);
+            volumeY = PlaneOriginY[pane] + uY * (offsetX * stepX) + vY * (offsetY * stepY);
+            volumeZ = PlaneOriginZ[pane] + uZ * (offsetX * stepX) + vZ * (offsetY * stepY);
             // This mapping always succeeds; the coordinates are not clamped and can fall outside
             // the volume.
             return true;

@@ -498,9 +498,9 @@ internal partial class MprWindow : Window
                     if (other == pane)
                         continue;
                     GetPlaneTransform(other, out double ux, out double uy, out double uz, out double vx, out double vy, out double vz);
-                    double rx = crosshairX - PlaneCoords[other];
-                    double ry = crosshairY - PlaneScales[other];
-                    double rz = crosshairZ - PlaneOffsets[other];
+                    double rx = crosshairX - PlaneOriginX[other];
+                    double ry = crosshairY - PlaneOriginY[other];
+                    double rz = crosshairZ - PlaneOriginZ[other];
                     offsets[other] = (rx * ux + ry * uy + rz * uz, rx * vx + ry * vy + rz * vz);
                 }
                 double sign = GetFlipSign(pane);
@@ -515,9 +515,9 @@ internal partial class MprWindow : Window
                     (double u, double v) = offsets[other];
                     // The origins are clamped to the voxel index range. Math.Max keeps the upper
                     // bound at 0 for an empty axis, so Clamp never gets max below min.
-                    PlaneCoords[other] = Math.Clamp(crosshairX - (u * ux + v * vx), 0.0, (double)Math.Max(0, volume.VoxelCountX - 1));
-                    PlaneScales[other] = Math.Clamp(crosshairY - (u * uy + v * vy), 0.0, (double)Math.Max(0, volume.VoxelCountY - 1));
-                    PlaneOffsets[other] = Math.Clamp(crosshairZ - (u * uz + v * vz), 0.0, (double)Math.Max(0, volume.VoxelCountZ - 1));
+                    PlaneOriginX[other] = Math.Clamp(crosshairX - (u * ux + v * vx), 0.0, (double)Math.Max(0, volume.VoxelCountX - 1));
+                    PlaneOriginY[other] = Math.Clamp(crosshairY - (u * uy + v * vy), 0.0, (double)Math.Max(0, volume.VoxelCountY - 1));
+                    PlaneOriginZ[other] = Math.Clamp(crosshairZ - (u * uz + v * vz), 0.0, (double)Math.Max(0, volume.VoxelCountZ - 1));
                 }
                 DrawPaneLines(pane, centerX, centerY, ComputeViewAngle(pane));
                 UpdateOtherPanes(pane);

@@ -33,7 +33,7 @@ namespace SyneRen
                 // Signed distance from this pane's plane origin to the crosshair, measured along
                 // the plane normal. Moving the origin by normal*distance puts the crosshair on the
                 // plane and leaves the in-plane position unchanged.
-                double distance = (crosshairX - PlaneCoords[pane]) * point + (crosshairY - PlaneScales[pane]) * screenColumnWorld + (crosshairZ - PlaneOffsets[pane]) * slicePlaneNormal;
+                double distance = (crosshairX - PlaneOriginX[pane]) * point + (crosshairY - PlaneOriginY[pane]) * screenColumnWorld + (crosshairZ - PlaneOriginZ[pane]) * slicePlaneNormal;
                 // Drift under 0.35 voxel does not re-render, so tiny adjustments don't redraw
                 // every pane. The overlay and layout below still refresh every time.
                 if (Math.Abs(distance) >= 0.35)
@@ -41,9 +41,9 @@ namespace SyneRen
                     // Each origin coordinate is clamped to the voxel index range [0, N-1].
                     // Math.Max(0, ...) keeps the upper bound from going negative when an axis has
                     // zero voxels.
-                    PlaneCoords[pane] = Math.Clamp(PlaneCoords[pane] + point * distance, 0.0, Math.Max(0, volume.VoxelCountX - 1));
-                    PlaneScales[pane] = Math.Clamp(PlaneScales[pane] + screenColumnWorld * distance, 0.0, Math.Max(0, volume.VoxelCountY - 1));
-                    PlaneOffsets[pane] = Math.Clamp(PlaneOffsets[pane] + slicePlaneNormal * distance, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
+                    PlaneOriginX[pane] = Math.Clamp(PlaneOriginX[pane] + point * distance, 0.0, Math.Max(0, volume.VoxelCountX - 1));
+                    PlaneOriginY[pane] = Math.Clamp(PlaneOriginY[pane] + screenColumnWorld * distance, 0.0, Math.Max(0, volume.VoxelCountY - 1));
+                    PlaneOriginZ[pane] = Math.Clamp(PlaneOriginZ[pane] + slicePlaneNormal * distance, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
                     RenderPane(pane);
                 }
                 UpdatePaneOverlay(pane);
@@ -441,7 +441,7 @@ namespace SyneRen
             GetPaneScaleFactors(viewIndex, out var followWidthMm, out var followHeightMm);
             // RenderSlice takes the plane origin, the row and column directions, the output size,
             // the contrast window and the per-pixel span.
-            PaneImages[viewIndex].Source = volume.RenderSliceCore(PlaneCoords[viewIndex], PlaneScales[viewIndex], PlaneOffsets[viewIndex], point, screenColumnWorld, slicePlaneNormal, columnX, columnY, columnZ, RenderWidth, RenderHeight, windowWidth, windowLevel, followWidthMm, followHeightMm, ComputeSliceSpan(viewIndex));
+            PaneImages[viewIndex].Source = volume.RenderSliceCore(PlaneOriginX[viewIndex], PlaneOriginY[viewIndex], PlaneOriginZ[viewIndex], point, screenColumnWorld, slicePlaneNormal, columnX, columnY, columnZ, RenderWidth, RenderHeight, windowWidth, windowLevel, followWidthMm, followHeightMm, ComputeSliceSpan(viewIndex));
             UpdatePaneTransform(viewIndex);
             // Any earlier clip is removed after re-rendering, so the new slice shows in full.
             ClearClipping(viewIndex);
@@ -462,13 +462,13 @@ namespace SyneRen
                     continue;
                 }
                 GetPlaneNormal(i, out var point, out var screenColumnWorld, out var slicePlaneNormal);
-                double deltaX = crosshairX - PlaneCoords[i];
-                double deltaY = crosshairY - PlaneScales[i];
-                double deltaZ = crosshairZ - PlaneOffsets[i];
+                double deltaX = crosshairX - PlaneOriginX[i];
+                double deltaY = crosshairY - PlaneOriginY[i];
+                double deltaZ = crosshairZ - PlaneOriginZ[i];
                 double distance = deltaX * point + deltaY * screenColumnWorld + deltaZ * slicePlaneNormal;
-                PlaneCoords[i] = Math.Clamp(PlaneCoords[i] + point * distance, 0.0, Math.Max(0, volume.VoxelCountX - 1));
-                PlaneScales[i] = Math.Clamp(PlaneScales[i] + screenColumnWorld * distance, 0.0, Math.Max(0, volume.VoxelCountY - 1));
-                PlaneOffsets[i] = Math.Clamp(PlaneOffsets[i] + slicePlaneNormal * distance, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
+                PlaneOriginX[i] = Math.Clamp(PlaneOriginX[i] + point * distance, 0.0, Math.Max(0, volume.VoxelCountX - 1));
+                PlaneOriginY[i] = Math.Clamp(PlaneOriginY[i] + screenColumnWorld * distance, 0.0, Math.Max(0, volume.VoxelCountY - 1));
+                PlaneOriginZ[i] = Math.Clamp(PlaneOriginZ[i] + slicePlaneNormal * distance, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
             }
         }
 
@@ -479,9 +479,9 @@ namespace SyneRen
         {
             for (int i = 0; i < 3; i++)
             {
-                PlaneCoords[i] = crosshairX;
-                PlaneScales[i] = crosshairY;
-                PlaneOffsets[i] = crosshairZ;
+                PlaneOriginX[i] = crosshairX;
+                PlaneOriginY[i] = crosshairY;
+                PlaneOriginZ[i] = crosshairZ;
             }
         }
 
@@ -975,13 +975,13 @@ namespace SyneRen
         /// <summary>计算十字光标在面板中的位置。</summary>
         private void ComputePanePosition(int idx, out double screenX, out double screenY)
         {
-            var dx = crosshairX - PlaneCoords[idx];
-            var dy = crosshairY - PlaneScales[idx];
-            var dz = crosshairZ - PlaneOffsets[idx];
+            var dx = crosshairX - PlaneOriginX[idx];
+            var dy = crosshairY - PlaneOriginY[idx];
+            var dz = crosshairZ - PlaneOriginZ[idx];
             GetPlaneTransform(idx, out var rowX, out var rowY, out var rowZ,
                                    out var columnX, out var columnY, out var columnZ);
             GetPaneScaleFactors(idx, out var scaleX, out var scaleY);
-            volume.ComputeSliceSpacingCore(PlaneCoords[idx], PlaneScales[idx], PlaneOffsets[idx], rowX, rowY, rowZ, columnX, columnY, columnZ, RenderWidth, RenderHeight, out var spacingX, out var spacingY, scaleX, scaleY, ComputeSliceSpan(idx));
+            volume.ComputeSliceSpacingCore(PlaneOriginX[idx], PlaneOriginY[idx], PlaneOriginZ[idx], rowX, rowY, rowZ, columnX, columnY, columnZ, RenderWidth, RenderHeight, out var spacingX, out var spacingY, scaleX, scaleY, ComputeSliceSpan(idx));
             // The crosshair offset is projected onto the row and column directions and divided by
             // the pixel spacing, giving a pixel offset from the image center.
             var relX = (dx * rowX + dy * rowY + dz * rowZ) / spacingX;

@@ -299,9 +299,9 @@ internal partial class MprWindow : Window
                 window.crosshairZ = savedLevel;
                 for (int i = 0; i < 3; i++)
                 {
-                    window.PlaneCoords[i] = savedZoom[i];
-                    window.PlaneScales[i] = savedPanX[i];
-                    window.PlaneOffsets[i] = savedPanY[i];
+                    window.PlaneOriginX[i] = savedZoom[i];
+                    window.PlaneOriginY[i] = savedPanX[i];
+                    window.PlaneOriginZ[i] = savedPanY[i];
                     window.PaneZoom[i] = savedAngles[i];
                     window.PaneRotation[i] = savedSlab[i];
                     window.PaneSliceThickness[i] = savedWindowCenter[i];

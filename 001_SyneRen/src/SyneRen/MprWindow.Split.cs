@@ -213,10 +213,10 @@ namespace SyneRen
             GetPlaneTransform(pane, out double uX, out double uY, out double uZ, out double vX, out double vY, out double vZ);
             GetPaneScaleFactors(pane, out double scaleX, out double scaleY);
 
-            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
-            double volumeX = PlaneCoords[pane] + uX * (offsetX * stepX) + vX * (offsetY * stepY);
-            double volumeY = PlaneScales[pane] + uY * (offsetX * stepX) + vY * (offsetY * stepY);
-            double volumeZ = PlaneOffsets[pane] + uZ * (offsetX * stepX) + vZ * (offsetY * stepY);
+            volume.ComputeSliceSpacingCore(PlaneOriginX[pane], PlaneOriginY[pane], PlaneOriginZ[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out double stepX, out double stepY, scaleX, scaleY, ComputeSliceSpan(pane));
+            double volumeX = PlaneOriginX[pane] + uX * (offsetX * stepX) + vX * (offsetY * stepY);
+            double volumeY = PlaneOriginY[pane] + uY * (offsetX * stepX) + vY * (offsetY * stepY);
+            double volumeZ = PlaneOriginZ[pane] + uZ * (offsetX * stepX) + vZ * (offsetY * stepY);
             // Each axis is clamped to the valid voxel index range 0..count-1 before the crop
             // limits are applied.
             crosshairX = Math.Clamp(volumeX, 0, volume.VoxelCountX - 1);
@@ -249,7 +249,7 @@ namespace SyneRen
             GetPaneScaleFactors(pane, out double scaleX, out double scaleY);
 
             double stepX, stepY;
-            volume.ComputeSliceSpacingCore(PlaneCoords[pane], PlaneScales[pane], PlaneOffsets[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out stepX, out stepY, scaleX, scaleY, ComputeSliceSpan(pane));
+            volume.ComputeSliceSpacingCore(PlaneOriginX[pane], PlaneOriginY[pane], PlaneOriginZ[pane], uX, uY, uZ, vX, vY, vZ, RenderWidth, RenderHeight, out stepX, out stepY, scaleX, scaleY, ComputeSliceSpan(pane));
             // Unlike MoveCursorToScreen, the step is added to the current crosshair and the result
             // is clamped only to the volume bounds, not to the crop.
             crosshairX = Math.Clamp(crosshairX + uX * (imageDx * stepX) + vX * (imageDy * stepY), 0, volume.VoxelCountX - 1);

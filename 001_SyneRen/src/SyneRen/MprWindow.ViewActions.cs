@@ -235,9 +235,9 @@ namespace SyneRen
 
             for (int i = 0; i < 3; i++)
             {
-                PlaneCoords[i] = PaneCameraX[i];
-                PlaneScales[i] = PaneCameraY[i];
-                PlaneOffsets[i] = PaneCameraZ[i];
+                PlaneOriginX[i] = PaneCameraX[i];
+                PlaneOriginY[i] = PaneCameraY[i];
+                PlaneOriginZ[i] = PaneCameraZ[i];
                 PaneZoom[i] = PaneCenterX[i];
                 PaneRotation[i] = PaneCenterY[i];
                 PaneSliceThickness[i] = PaneCenterZ[i];
@@ -354,9 +354,9 @@ namespace SyneRen
             crosshairZ = (volume.VoxelCountZ - 1) / 2.0;
             for (int i = 0; i < 3; i++)
             {
-                PlaneCoords[i] = crosshairX;
-                PlaneScales[i] = crosshairY;
-                PlaneOffsets[i] = crosshairZ;
+                PlaneOriginX[i] = crosshairX;
+                PlaneOriginY[i] = crosshairY;
+                PlaneOriginZ[i] = crosshairZ;
             }
             SyncSliders();
             UpdateFlipState();
@@ -580,9 +580,9 @@ namespace SyneRen
                 savedCenter = crosshairX,
                 savedWidth = crosshairY,
                 savedLevel = crosshairZ,
-                savedZoom = (double[])PlaneCoords.Clone(),
-                savedPanX = (double[])PlaneScales.Clone(),
-                savedPanY = (double[])PlaneOffsets.Clone(),
+                savedZoom = (double[])PlaneOriginX.Clone(),
+                savedPanX = (double[])PlaneOriginY.Clone(),
+                savedPanY = (double[])PlaneOriginZ.Clone(),
                 savedAngles = (double[])PaneZoom.Clone(),
                 savedSlab = (double[])PaneRotation.Clone(),
                 savedWindowCenter = (double[])PaneSliceThickness.Clone(),

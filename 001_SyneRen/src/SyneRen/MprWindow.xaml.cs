@@ -101,9 +101,9 @@ internal partial class MprWindow : Window
     private Line CrosshairVertical;
     private TextBlock CrosshairLabel;
     private bool componentsBuilt;
-    private readonly double[] PlaneCoords = new double[3];
-    private readonly double[] PlaneScales = new double[3];
-    private readonly double[] PlaneOffsets = new double[3];
+    private readonly double[] PlaneOriginX = new double[3];
+    private readonly double[] PlaneOriginY = new double[3];
+    private readonly double[] PlaneOriginZ = new double[3];
     private double Axis0X = 1;
     private double Axis1Y = 1;
     private double Axis2Z = 1;
