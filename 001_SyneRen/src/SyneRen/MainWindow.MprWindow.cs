@@ -154,8 +154,8 @@ internal partial class MprWindow : Window
             // A primary volume starts from a full-size, centered crop with default pan, zoom and
             // rotation. A later volume keeps its view, and only a still-full crop is shrunk to 80%
             // so the frame is visible inside the image.
-            PaneOpacityY = (PaneOpacityZ = (PaneOpacityW = 1.0));
-            SelectionLeft = (SelectionTop = (SelectionRight = 0.0));
+            CropFractionX = (CropFractionY = (CropFractionZ = 1.0));
+            CropCenterOffsetX = (CropCenterOffsetY = (CropCenterOffsetZ = 0.0));
             for (int pane = 0; pane < 3; pane++)
             {
                 PaneZoom[pane] = 1.0;
@@ -163,12 +163,12 @@ internal partial class MprWindow : Window
                 PaneSliceThickness[pane] = 0.0;
             }
         }
-        else if (PaneOpacityY > 0.99 && PaneOpacityZ > 0.99 && PaneOpacityW > 0.99)
+        else if (CropFractionX > 0.99 && CropFractionY > 0.99 && CropFractionZ > 0.99)
         {
-            PaneOpacityY = (PaneOpacityZ = (PaneOpacityW = 0.8));
+            CropFractionX = (CropFractionY = (CropFractionZ = 0.8));
         }
 
-        UpdateAverageZoom();
+        UpdateAverageCropFraction();
         activeTool = Tool.Select;
         OverlayBorder?.Visibility = Visibility.Visible;
         MenuButton?.Visibility = Visibility.Visible;
@@ -472,13 +472,13 @@ internal partial class MprWindow : Window
         ViewportWidth = crosshairX;
         SavedCrosshairY = crosshairY;
         PanX = crosshairZ;
-        PanY = PaneOpacityY;
-        ZoomLevel = PaneOpacityZ;
-        MinZoom = PaneOpacityW;
+        PanY = CropFractionX;
+        ZoomLevel = CropFractionY;
+        MinZoom = CropFractionZ;
 
-        MaxZoom = SelectionBottom;
-        RotationAngle = SelectionWidth;
-        ScaleX = SelectionHeight;
+        MaxZoom = CropCenterX;
+        RotationAngle = CropCenterY;
+        ScaleX = CropCenterZ;
         ScaleY = windowWidth;
         OffsetX = windowLevel;
         SavedAxis0X = Axis0X;
@@ -586,12 +586,12 @@ internal partial class MprWindow : Window
         // rebuilding it from the volume bounds.
         if (isBusy)
         {
-            PanY = PaneOpacityY;
-            ZoomLevel = PaneOpacityZ;
-            MinZoom = PaneOpacityW;
-            MaxZoom = SelectionBottom;
-            RotationAngle = SelectionWidth;
-            ScaleX = SelectionHeight;
+            PanY = CropFractionX;
+            ZoomLevel = CropFractionY;
+            MinZoom = CropFractionZ;
+            MaxZoom = CropCenterX;
+            RotationAngle = CropCenterY;
+            ScaleX = CropCenterZ;
             IsZooming = true;
         }
         isBusy = !isBusy;
@@ -599,26 +599,26 @@ internal partial class MprWindow : Window
         {
             if (IsZooming)
             {
-                PaneOpacityY = PanY;
-                PaneOpacityZ = ZoomLevel;
-                PaneOpacityW = MinZoom;
-                SelectionBottom = MaxZoom;
-                SelectionWidth = RotationAngle;
-                SelectionHeight = ScaleX;
+                CropFractionX = PanY;
+                CropFractionY = ZoomLevel;
+                CropFractionZ = MinZoom;
+                CropCenterX = MaxZoom;
+                CropCenterY = RotationAngle;
+                CropCenterZ = ScaleX;
             }
             else if (volume != null && volume.CropEnabled)
             {
-                SelectionBottom = (volume.CropMinX + volume.CropMaxX) / 2.0;
-                SelectionWidth = (volume.CropMinY + volume.CropMaxY) / 2.0;
-                SelectionHeight = (volume.CropMinZ + volume.CropMaxZ) / 2.0;
+                CropCenterX = (volume.CropMinX + volume.CropMaxX) / 2.0;
+                CropCenterY = (volume.CropMinY + volume.CropMaxY) / 2.0;
+                CropCenterZ = (volume.CropMinZ + volume.CropMaxZ) / 2.0;
                 // Each extent is the fraction of voxels covered, kept between 0.15 and 1. For
                 // example, a crop of 40..140 on 200 voxels gives 0.5. The Math.Max(1, …) avoids
                 // dividing by zero on an empty axis.
-                PaneOpacityY = Math.Clamp((volume.CropMaxX - volume.CropMinX) / Math.Max(1, volume.VoxelCountX), 0.15, 1.0);
-                PaneOpacityZ = Math.Clamp((volume.CropMaxY - volume.CropMinY) / Math.Max(1, volume.VoxelCountY), 0.15, 1.0);
-                PaneOpacityW = Math.Clamp((volume.CropMaxZ - volume.CropMinZ) / Math.Max(1, volume.VoxelCountZ), 0.15, 1.0);
+                CropFractionX = Math.Clamp((volume.CropMaxX - volume.CropMinX) / Math.Max(1, volume.VoxelCountX), 0.15, 1.0);
+                CropFractionY = Math.Clamp((volume.CropMaxY - volume.CropMinY) / Math.Max(1, volume.VoxelCountY), 0.15, 1.0);
+                CropFractionZ = Math.Clamp((volume.CropMaxZ - volume.CropMinZ) / Math.Max(1, volume.VoxelCountZ), 0.15, 1.0);
             }
-            UpdateAverageZoom();
+            UpdateAverageCropFraction();
         }
         ApplyInteractionMode();
         PostStatusText(isBusy ? Localizer.Choose(StringTable.GetString1121(), StringTable.GetString1122()) : Localizer.Choose(StringTable.GetString1119(), StringTable.GetString1120()));
@@ -653,14 +653,14 @@ internal partial class MprWindow : Window
 
     private void CenterVolumeIfNeeded()
     {
-        if (!IsSelecting && volume != null)
+        if (!IsCropCentered && volume != null)
         {
             // The crop is centered once on the middle voxel, for example 99.5 for 200 voxels.
-            // IsSelecting prevents later calls from re-centering it.
-            SelectionBottom = (volume.VoxelCountX - 1) / 2.0;
-            SelectionWidth = (volume.VoxelCountY - 1) / 2.0;
-            SelectionHeight = (volume.VoxelCountZ - 1) / 2.0;
-            IsSelecting = true;
+            // IsCropCentered prevents later calls from re-centering it.
+            CropCenterX = (volume.VoxelCountX - 1) / 2.0;
+            CropCenterY = (volume.VoxelCountY - 1) / 2.0;
+            CropCenterZ = (volume.VoxelCountZ - 1) / 2.0;
+            IsCropCentered = true;
             UpdateNormalizedOffsets();
         }
     }
@@ -674,9 +674,9 @@ internal partial class MprWindow : Window
             double sizeZ = Math.Max(1, volume.VoxelCountZ);
             // The offset of the crop center from the volume center is expressed as a fraction of
             // the volume size, for example (149.5 - 99.5) / 200 = 0.25.
-            SelectionLeft = (SelectionBottom - (double)(volume.VoxelCountX - 1) / 2.0) / sizeX;
-            SelectionTop = (SelectionWidth - (double)(volume.VoxelCountY - 1) / 2.0) / sizeY;
-            SelectionRight = (SelectionHeight - (double)(volume.VoxelCountZ - 1) / 2.0) / sizeZ;
+            CropCenterOffsetX = (CropCenterX - (double)(volume.VoxelCountX - 1) / 2.0) / sizeX;
+            CropCenterOffsetY = (CropCenterY - (double)(volume.VoxelCountY - 1) / 2.0) / sizeY;
+            CropCenterOffsetZ = (CropCenterZ - (double)(volume.VoxelCountZ - 1) / 2.0) / sizeZ;
         }
     }
 
@@ -744,9 +744,9 @@ internal partial class MprWindow : Window
         double paneZoom = ((PaneZoom[pane] > 1E-06) ? PaneZoom[pane] : 1.0);
         // Half extents of the crop box in voxels per axis, floored at one voxel. For example,
         // fraction 0.5 on 200 voxels gives 50.
-        double halfX = Math.Max(1.0, PaneOpacityY * volume.VoxelCountX / 2.0);
-        double halfY = Math.Max(1.0, PaneOpacityZ * volume.VoxelCountY / 2.0);
-        double halfZ = Math.Max(1.0, PaneOpacityW * volume.VoxelCountZ / 2.0);
+        double halfX = Math.Max(1.0, CropFractionX * volume.VoxelCountX / 2.0);
+        double halfY = Math.Max(1.0, CropFractionY * volume.VoxelCountY / 2.0);
+        double halfZ = Math.Max(1.0, CropFractionZ * volume.VoxelCountZ / 2.0);
         // The projected half width is the sum of |component| times the half extent. This bounds
         // the axis-aligned box as seen along screen-right, so it also holds when the plane is
         // oblique.
@@ -755,8 +755,8 @@ internal partial class MprWindow : Window
         // The crop center is measured from this pane's plane origin, whereas ComputeSliceOrigin
         // measures it from the volume center. The two positions therefore differ unless the plane
         // origin is at the volume center.
-        double alongRight = (SelectionBottom - originX) * rightX + (SelectionWidth - originY) * rightY + (SelectionHeight - originZ) * rightZ;
-        double alongDown = (SelectionBottom - originX) * downX + (SelectionWidth - originY) * downY + (SelectionHeight - originZ) * downZ;
+        double alongRight = (CropCenterX - originX) * rightX + (CropCenterY - originY) * rightY + (CropCenterZ - originZ) * rightZ;
+        double alongDown = (CropCenterX - originX) * downX + (CropCenterY - originY) * downY + (CropCenterZ - originZ) * downZ;
         left = width / 2.0 + alongRight / Math.Max(1E-09, spacingX) * fit * paneZoom + PaneRotation[pane];
         top = height / 2.0 + alongDown / Math.Max(1E-09, spacingY) * fit * paneZoom + PaneSliceThickness[pane];
         // The frame never shrinks below 24 pixels, so the handles stay grabbable on tiny crops or
@@ -799,9 +799,9 @@ internal partial class MprWindow : Window
         double centerY = (volume.VoxelCountY - 1) / 2.0;
         double centerZ = (volume.VoxelCountZ - 1) / 2.0;
         ComputeSliceTransform(pane, out var rightX, out var rightY, out var rightZ, out var downX, out var downY, out var downZ, out var spacingX, out var spacingY, centerX, centerY, centerZ);
-        double deltaX = SelectionBottom - centerX;
-        double deltaY = SelectionWidth - centerY;
-        double deltaZ = SelectionHeight - centerZ;
+        double deltaX = CropCenterX - centerX;
+        double deltaY = CropCenterY - centerY;
+        double deltaZ = CropCenterZ - centerZ;
         double alongRight = deltaX * rightX + deltaY * rightY + deltaZ * rightZ;
         double alongDown = deltaX * downX + deltaY * downY + deltaZ * downZ;
         double fit = Math.Min(width / Math.Max(1, RenderWidth), height / Math.Max(1, RenderHeight));
@@ -838,9 +838,9 @@ internal partial class MprWindow : Window
         double stepDown = deltaY / (fit * paneZoom) * spacingY;
         // Each crop center coordinate stays within the voxel index range. Math.Max(0, …) keeps the
         // upper bound valid when a dimension has zero voxels.
-        SelectionBottom = Math.Clamp(SelectionBottom + rightX * stepRight + downX * stepDown, 0.0, Math.Max(0, volume.VoxelCountX - 1));
-        SelectionWidth = Math.Clamp(SelectionWidth + rightY * stepRight + downY * stepDown, 0.0, Math.Max(0, volume.VoxelCountY - 1));
-        SelectionHeight = Math.Clamp(SelectionHeight + rightZ * stepRight + downZ * stepDown, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
+        CropCenterX = Math.Clamp(CropCenterX + rightX * stepRight + downX * stepDown, 0.0, Math.Max(0, volume.VoxelCountX - 1));
+        CropCenterY = Math.Clamp(CropCenterY + rightY * stepRight + downY * stepDown, 0.0, Math.Max(0, volume.VoxelCountY - 1));
+        CropCenterZ = Math.Clamp(CropCenterZ + rightZ * stepRight + downZ * stepDown, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
         UpdateNormalizedOffsets();
     }
 
@@ -902,27 +902,27 @@ internal partial class MprWindow : Window
         double usableHeight = Math.Max(8.0, height * 0.92);
         double zoomRight = signX * deltaX / usableWidth;
         double zoomDown = signY * deltaY / usableHeight;
-        double previousX = PaneOpacityY;
-        double previousY = PaneOpacityZ;
-        double previousZ = PaneOpacityW;
+        double previousX = CropFractionX;
+        double previousY = CropFractionY;
+        double previousZ = CropFractionZ;
         CenterVolumeIfNeeded();
         ComputeSliceTransform(pane, out var rightX, out var rightY, out var rightZ, out var downX, out var downY, out var downZ, out _, out _, PlaneOriginX[pane], PlaneOriginY[pane], PlaneOriginZ[pane]);
         // Only the volume axis that dominates each screen direction is resized. On an oblique
         // plane the other axes keep their extent.
-        AdjustZoom(IndexOfLargestAbs(rightX, rightY, rightZ), zoomRight);
-        AdjustZoom(IndexOfLargestAbs(downX, downY, downZ), zoomDown);
+        AdjustCropFraction(IndexOfLargestAbs(rightX, rightY, rightZ), zoomRight);
+        AdjustCropFraction(IndexOfLargestAbs(downX, downY, downZ), zoomDown);
         double directionX = signX * rightX + signY * downX;
         double directionY = signX * rightY + signY * downY;
         double directionZ = signX * rightZ + signY * downZ;
         // The center moves by half the change in extent toward the dragged corner, so the opposite
         // corner stays put. For example, growing from 0.5 to 0.6 on 200 voxels shifts the center
         // by 10 voxels.
-        SelectionBottom += (double)Math.Sign(directionX) * (PaneOpacityY - previousX) * (double)volume.VoxelCountX / 2.0;
-        SelectionWidth += (double)Math.Sign(directionY) * (PaneOpacityZ - previousY) * (double)volume.VoxelCountY / 2.0;
-        SelectionHeight += (double)Math.Sign(directionZ) * (PaneOpacityW - previousZ) * (double)volume.VoxelCountZ / 2.0;
-        SelectionBottom = Math.Clamp(SelectionBottom, 0.0, Math.Max(0, volume.VoxelCountX - 1));
-        SelectionWidth = Math.Clamp(SelectionWidth, 0.0, Math.Max(0, volume.VoxelCountY - 1));
-        SelectionHeight = Math.Clamp(SelectionHeight, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
+        CropCenterX += (double)Math.Sign(directionX) * (CropFractionX - previousX) * (double)volume.VoxelCountX / 2.0;
+        CropCenterY += (double)Math.Sign(directionY) * (CropFractionY - previousY) * (double)volume.VoxelCountY / 2.0;
+        CropCenterZ += (double)Math.Sign(directionZ) * (CropFractionZ - previousZ) * (double)volume.VoxelCountZ / 2.0;
+        CropCenterX = Math.Clamp(CropCenterX, 0.0, Math.Max(0, volume.VoxelCountX - 1));
+        CropCenterY = Math.Clamp(CropCenterY, 0.0, Math.Max(0, volume.VoxelCountY - 1));
+        CropCenterZ = Math.Clamp(CropCenterZ, 0.0, Math.Max(0, volume.VoxelCountZ - 1));
         UpdateNormalizedOffsets();
     }
 
@@ -953,7 +953,7 @@ internal partial class MprWindow : Window
         else
         {
             NudgeSliceByDrag(pane, deltaX, deltaY, width, height);
-            UpdateAverageZoom();
+            UpdateAverageCropFraction();
             RefreshAllPaneOverlays();
         }
     }

@@ -21,12 +21,12 @@ namespace SyneRen
         /// </summary>
         private void ConvergeSlicePlanes()
         {
-            // The volume is centered before the Selection* values are read, because the crosshair
+            // The volume is centered before the CropCenter* values are read, because the crosshair
             // is copied from them.
             CenterVolumeIfNeeded();
-            crosshairX = SelectionBottom;
-            crosshairY = SelectionWidth;
-            crosshairZ = SelectionHeight;
+            crosshairX = CropCenterX;
+            crosshairY = CropCenterY;
+            crosshairZ = CropCenterZ;
             for (int pane = 0; pane < 3; pane++)
             {
                 GetPlaneNormal(pane, out var point, out var screenColumnWorld, out var slicePlaneNormal);
@@ -65,15 +65,15 @@ namespace SyneRen
             if (volume != null)
             {
                 CenterVolumeIfNeeded();
-                crosshairX = SelectionBottom;
-                crosshairY = SelectionWidth;
-                crosshairZ = SelectionHeight;
+                crosshairX = CropCenterX;
+                crosshairY = CropCenterY;
+                crosshairZ = CropCenterZ;
             }
         }
 
         /// <summary>
         /// Builds a crop box centered on the crosshair. Each half extent is the axis factor times
-        /// half the voxel count, with a floor of 2 voxels. For example, PaneOpacityY 0.5 with Nx
+        /// half the voxel count, with a floor of 2 voxels. For example, CropFractionX 0.5 with Nx
         /// 256 gives halfX = 64.
         /// </summary>
         private void ApplyCropBox()
@@ -81,9 +81,9 @@ namespace SyneRen
             if (volume != null)
             {
                 SetCursorFromTarget();
-                double halfX = Math.Max(2.0, PaneOpacityY * volume.VoxelCountX / 2.0);
-                double halfY = Math.Max(2.0, PaneOpacityZ * volume.VoxelCountY / 2.0);
-                double halfZ = Math.Max(2.0, PaneOpacityW * volume.VoxelCountZ / 2.0);
+                double halfX = Math.Max(2.0, CropFractionX * volume.VoxelCountX / 2.0);
+                double halfY = Math.Max(2.0, CropFractionY * volume.VoxelCountY / 2.0);
+                double halfZ = Math.Max(2.0, CropFractionZ * volume.VoxelCountZ / 2.0);
                 volume.SetCrop(crosshairX - halfX, crosshairX + halfX, crosshairY - halfY, crosshairY + halfY, crosshairZ - halfZ, crosshairZ + halfZ);
                 // PaneRotation and PaneSliceThickness feed the per-pane TranslateTransform, so
                 // this clears every pane's pan offset after cropping.
@@ -142,10 +142,10 @@ namespace SyneRen
             SelectedPane = -1;
             CurrentStatus = StringTable.GetString15();
             RefreshAllPaneOverlays();
-            // Two localized zoom messages are built. PaneOpacityX is shown as a percentage, so
+            // Two localized zoom messages are built. CropFractionAverage is shown as a percentage, so
             // 0.75 becomes 75.
-            string statusZoom = $"{StringTable.GetZoomPrefix()}{(PaneOpacityX * 100.0).ToString(StringTable.GetString171())}{StringTable.GetFrameReleaseSuffix()}";
-            string titleZoom = $"{StringTable.GetZoomPrefix()}{(PaneOpacityX * 100.0).ToString(StringTable.GetString171())}{StringTable.GetFrameReleaseSuffixAlt()}";
+            string statusZoom = $"{StringTable.GetZoomPrefix()}{(CropFractionAverage * 100.0).ToString(StringTable.GetString171())}{StringTable.GetFrameReleaseSuffix()}";
+            string titleZoom = $"{StringTable.GetZoomPrefix()}{(CropFractionAverage * 100.0).ToString(StringTable.GetString171())}{StringTable.GetFrameReleaseSuffixAlt()}";
             PostStatusText(Localizer.Choose(statusZoom, titleZoom));
         }
         /// <summary>
@@ -219,16 +219,16 @@ namespace SyneRen
             switch (viewIndex)
             {
                 case 0:
-                    axisScaleX = PaneOpacityY;
-                    axisScaleY = PaneOpacityZ;
+                    axisScaleX = CropFractionX;
+                    axisScaleY = CropFractionY;
                     break;
                 case 1:
-                    axisScaleX = PaneOpacityW;
-                    axisScaleY = PaneOpacityZ;
+                    axisScaleX = CropFractionZ;
+                    axisScaleY = CropFractionY;
                     break;
                 default:
-                    axisScaleX = PaneOpacityY;
-                    axisScaleY = PaneOpacityW;
+                    axisScaleX = CropFractionX;
+                    axisScaleY = CropFractionZ;
                     break;
             }
 
@@ -251,9 +251,9 @@ namespace SyneRen
             }
         }
 
-        private void UpdateAverageZoom()
+        private void UpdateAverageCropFraction()
         {
-            PaneOpacityX = (PaneOpacityY + PaneOpacityZ + PaneOpacityW) / 3.0;
+            CropFractionAverage = (CropFractionX + CropFractionY + CropFractionZ) / 3.0;
         }
 
         private void RefreshAllPaneOverlays()
@@ -307,8 +307,8 @@ namespace SyneRen
             double frameHeight = heights[0];
             // The extents use ?? fallbacks, so they stay positive and finite when there is no
             // volume or a spacing of zero.
-            double extentY = Math.Max(1e-6, PaneOpacityZ * Math.Max(1, volume?.VoxelCountY ?? 1) * Math.Max(1e-6, volume?.SpacingY ?? 1.0));
-            double extentZ = Math.Max(1e-6, PaneOpacityW * Math.Max(1, volume?.VoxelCountZ ?? 1) * Math.Max(1e-6, volume?.SpacingZ ?? 1.0));
+            double extentY = Math.Max(1e-6, CropFractionY * Math.Max(1, volume?.VoxelCountY ?? 1) * Math.Max(1e-6, volume?.SpacingY ?? 1.0));
+            double extentZ = Math.Max(1e-6, CropFractionZ * Math.Max(1, volume?.VoxelCountZ ?? 1) * Math.Max(1e-6, volume?.SpacingZ ?? 1.0));
             // The depth side is scaled by the world Z-to-Y extent ratio. For example, with equal
             // factors, Ny 200 at 0.5 mm and Nz 100 at 1 mm give a ratio of 1, so the depth side
             // equals frameHeight.
@@ -421,8 +421,8 @@ namespace SyneRen
             MaxImageSize = Math.Clamp(result, 256, 1536);
             ComputeViewportSize();
             UpdateOverlayText();
-            string titleFormat = $"{StringTable.GetRenderSizePrefix()}{RenderWidth}{StringTable.GetRenderZoomInfix()}{(PaneOpacityX * 100.0).ToString(StringTable.GetString171())}{StringTable.GetRenderSizeSuffix()}";
-            string statusFormat = $"{StringTable.GetRenderSizePrefixAlt()}{RenderWidth}{StringTable.GetRenderZoomInfix()}{(PaneOpacityX * 100.0).ToString(StringTable.GetString171())}{StringTable.GetRenderSizeSuffix()}";
+            string titleFormat = $"{StringTable.GetRenderSizePrefix()}{RenderWidth}{StringTable.GetRenderZoomInfix()}{(CropFractionAverage * 100.0).ToString(StringTable.GetString171())}{StringTable.GetRenderSizeSuffix()}";
+            string statusFormat = $"{StringTable.GetRenderSizePrefixAlt()}{RenderWidth}{StringTable.GetRenderZoomInfix()}{(CropFractionAverage * 100.0).ToString(StringTable.GetString171())}{StringTable.GetRenderSizeSuffix()}";
             PostStatusText(Localizer.Choose(titleFormat, statusFormat));
         }
         private void RenderPane(int viewIndex)

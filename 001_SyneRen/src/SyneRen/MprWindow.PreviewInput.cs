@@ -288,12 +288,12 @@ internal partial class MprWindow : Window
             {
                 window.phase = phase;
                 window.isBusy = savedAutoFit;
-                window.PaneOpacityY = savedScale;
-                window.PaneOpacityZ = savedOffsetX;
-                window.PaneOpacityW = savedOffsetY;
-                window.SelectionBottom = savedZoomLevel;
-                window.SelectionWidth = savedRotation;
-                window.SelectionHeight = savedSliceSpacing;
+                window.CropFractionX = savedScale;
+                window.CropFractionY = savedOffsetX;
+                window.CropFractionZ = savedOffsetY;
+                window.CropCenterX = savedZoomLevel;
+                window.CropCenterY = savedRotation;
+                window.CropCenterZ = savedSliceSpacing;
                 window.crosshairX = savedCenter;
                 window.crosshairY = savedWidth;
                 window.crosshairZ = savedLevel;

@@ -201,15 +201,15 @@ namespace SyneRen
             crosshairX = ViewportWidth;
             crosshairY = SavedCrosshairY;
             crosshairZ = PanX;
-            PaneOpacityY = PanY;
-            PaneOpacityZ = ZoomLevel;
-            PaneOpacityW = MinZoom;
-            SelectionBottom = MaxZoom;
-            SelectionWidth = RotationAngle;
-            SelectionHeight = ScaleX;
-            // IsSelecting is set before UpdateNormalizedOffsets so that the offsets are computed
+            CropFractionX = PanY;
+            CropFractionY = ZoomLevel;
+            CropFractionZ = MinZoom;
+            CropCenterX = MaxZoom;
+            CropCenterY = RotationAngle;
+            CropCenterZ = ScaleX;
+            // IsCropCentered is set before UpdateNormalizedOffsets so that the offsets are computed
             // from the restored selection values.
-            IsSelecting = true;
+            IsCropCentered = true;
             UpdateNormalizedOffsets();
             windowWidth = ScaleY;
             windowLevel = OffsetX;
@@ -328,8 +328,8 @@ namespace SyneRen
             windowWidth = volume.DefaultWw;
             windowLevel = volume.DefaultWl;
             activeTool = Tool.Select;
-            PaneOpacityY = PaneOpacityZ = PaneOpacityW = 0.8;
-            PaneOpacityX = 0.8;
+            CropFractionX = CropFractionY = CropFractionZ = 0.8;
+            CropFractionAverage = 0.8;
             // isBusy stays true through the field-of-view setup, so pointer tools such as the
             // probe and selection stay inactive.
             isBusy = true;
@@ -338,8 +338,8 @@ namespace SyneRen
                 PaneMinValues[i] = 0;
                 PaneMaxValues[i] = 0;
             }
-            SelectionLeft = SelectionTop = SelectionRight = 0;
-            IsSelecting = false;
+            CropCenterOffsetX = CropCenterOffsetY = CropCenterOffsetZ = 0;
+            IsCropCentered = false;
             IsZooming = false;
             CenterVolumeIfNeeded();
             volume?.ResetCrop();
@@ -571,12 +571,12 @@ namespace SyneRen
                 window = this,
                 phase = this.phase,
                 savedAutoFit = isBusy,
-                savedScale = PaneOpacityY,
-                savedOffsetX = PaneOpacityZ,
-                savedOffsetY = PaneOpacityW,
-                savedZoomLevel = SelectionBottom,
-                savedRotation = SelectionWidth,
-                savedSliceSpacing = SelectionHeight,
+                savedScale = CropFractionX,
+                savedOffsetX = CropFractionY,
+                savedOffsetY = CropFractionZ,
+                savedZoomLevel = CropCenterX,
+                savedRotation = CropCenterY,
+                savedSliceSpacing = CropCenterZ,
                 savedCenter = crosshairX,
                 savedWidth = crosshairY,
                 savedLevel = crosshairZ,

@@ -515,21 +515,21 @@ internal partial class MprWindow : Window
         return Math.Abs(y) >= Math.Abs(z) ? 1 : 2;
     }
 
-    private void AdjustZoom(int pane, double delta)
+    private void AdjustCropFraction(int axis, double delta)
     {
-        // Pane 0 maps to Y and pane 1 to Z, and any other index falls to W. Each value is clamped
-        // to the range 0.15 to 1.0, so a pane never becomes fully transparent.
-        if (pane == 0)
+        // Axis 0 is X and axis 1 is Y, and any other index falls to Z. Each value is clamped
+        // to the range 0.15 to 1.0, so the crop box never collapses.
+        if (axis == 0)
         {
-            PaneOpacityY = Math.Clamp(PaneOpacityY + delta, 0.15, 1.0);
+            CropFractionX = Math.Clamp(CropFractionX + delta, 0.15, 1.0);
             return;
         }
-        if (pane == 1)
+        if (axis == 1)
         {
-            PaneOpacityZ = Math.Clamp(PaneOpacityZ + delta, 0.15, 1.0);
+            CropFractionY = Math.Clamp(CropFractionY + delta, 0.15, 1.0);
             return;
         }
-        PaneOpacityW = Math.Clamp(PaneOpacityW + delta, 0.15, 1.0);
+        CropFractionZ = Math.Clamp(CropFractionZ + delta, 0.15, 1.0);
     }
 
     internal static double MeasureTextWidth(TextBlock text)
