@@ -159,8 +159,8 @@ internal partial class MprWindow : Window
             for (int pane = 0; pane < 3; pane++)
             {
                 PaneZoom[pane] = 1.0;
-                PaneRotation[pane] = 0.0;
-                PaneSliceThickness[pane] = 0.0;
+                PanePanX[pane] = 0.0;
+                PanePanY[pane] = 0.0;
             }
         }
         else if (CropFractionX > 0.99 && CropFractionY > 0.99 && CropFractionZ > 0.99)
@@ -249,8 +249,8 @@ internal partial class MprWindow : Window
         ResetSlicePositions();
         for (int pane = 0; pane < 3; pane++)
         {
-            PaneRotation[pane] = 0.0;
-            PaneSliceThickness[pane] = 0.0;
+            PanePanX[pane] = 0.0;
+            PanePanY[pane] = 0.0;
         }
 
         activeTool = Tool.Select;
@@ -509,12 +509,12 @@ internal partial class MprWindow : Window
             PaneCameraY[pane] = PlaneOriginY[pane];
             PaneCameraZ[pane] = PlaneOriginZ[pane];
             PaneCenterX[pane] = PaneZoom[pane];
-            PaneCenterY[pane] = PaneRotation[pane];
-            PaneCenterZ[pane] = PaneSliceThickness[pane];
-            PaneSnapshotScale[pane] = PlaneBounds[pane];
-            PaneDirty[pane] = PaneInteractive[pane];
-            PaneLocked[pane] = PaneVisible[pane];
-            PaneLastUpdate[pane] = PaneDistances[pane];
+            PaneCenterY[pane] = PanePanX[pane];
+            PaneCenterZ[pane] = PanePanY[pane];
+            PaneSnapshotScale[pane] = PaneAngle[pane];
+            PaneDirty[pane] = PaneFlipH[pane];
+            PaneLocked[pane] = PaneFlipV[pane];
+            PaneLastUpdate[pane] = PaneCrosshairAngle[pane];
         }
     }
 
@@ -688,14 +688,14 @@ internal partial class MprWindow : Window
         volume.ComputeSliceSpacingCore(centerX, centerY, centerZ, rightX, rightY, rightZ, downX, downY, downZ, Math.Max(2, RenderWidth), Math.Max(2, RenderHeight), out spacingX, out spacingY, 1.0, 1.0, ComputeSliceSpan(pane));
         // The flips are applied before rotation, so a flipped pane is rotated in its flipped
         // frame. Swapping these steps would change which way a flipped pane turns.
-        if (PaneInteractive[pane])
+        if (PaneFlipH[pane])
         {
             rightX = 0.0 - rightX;
             rightY = 0.0 - rightY;
             rightZ = 0.0 - rightZ;
         }
 
-        if (PaneVisible[pane])
+        if (PaneFlipV[pane])
         {
             downX = 0.0 - downX;
             downY = 0.0 - downY;
@@ -705,7 +705,7 @@ internal partial class MprWindow : Window
         // Normalizes the pane's rotation in degrees to whole quarter turns in 0..3, even for
         // negative angles. For example, -90 gives (-1 % 4 + 4) % 4 = 3, and 450 gives 5 % 4 = 1.
         // Angles that are not multiples of 90 round to the nearest quarter turn.
-        int quarterTurns = ((int)Math.Round((double)PlaneBounds[pane] / 90.0) % 4 + 4) % 4;
+        int quarterTurns = ((int)Math.Round((double)PaneAngle[pane] / 90.0) % 4 + 4) % 4;
         // Each quarter turn maps (right, down) to (-down, right). Pixel spacing swaps with the
         // axes so that spacingX keeps measuring along the new screen-right vector.
         for (int turn = 0; turn < quarterTurns; turn++)
@@ -757,8 +757,8 @@ internal partial class MprWindow : Window
         // origin is at the volume center.
         double alongRight = (CropCenterX - originX) * rightX + (CropCenterY - originY) * rightY + (CropCenterZ - originZ) * rightZ;
         double alongDown = (CropCenterX - originX) * downX + (CropCenterY - originY) * downY + (CropCenterZ - originZ) * downZ;
-        left = width / 2.0 + alongRight / Math.Max(1E-09, spacingX) * fit * paneZoom + PaneRotation[pane];
-        top = height / 2.0 + alongDown / Math.Max(1E-09, spacingY) * fit * paneZoom + PaneSliceThickness[pane];
+        left = width / 2.0 + alongRight / Math.Max(1E-09, spacingX) * fit * paneZoom + PanePanX[pane];
+        top = height / 2.0 + alongDown / Math.Max(1E-09, spacingY) * fit * paneZoom + PanePanY[pane];
         // The frame never shrinks below 24 pixels, so the handles stay grabbable on tiny crops or
         // heavy zoom-out.
         frameWidth = Math.Max(24.0, 2.0 * halfWidth / Math.Max(1E-09, spacingX) * fit * paneZoom);
@@ -813,8 +813,8 @@ internal partial class MprWindow : Window
         double paneZoom = ((PaneZoom[pane] > 1E-06) ? PaneZoom[pane] : 1.0);
         // Unlike ComputeSliceBounds, the spacing here is not floored at 1e-9, so a zero spacing
         // from the transform would produce infinity or NaN.
-        x = width / 2.0 + alongRight / spacingX * fit * paneZoom + PaneRotation[pane];
-        y = height / 2.0 + alongDown / spacingY * fit * paneZoom + PaneSliceThickness[pane];
+        x = width / 2.0 + alongRight / spacingX * fit * paneZoom + PanePanX[pane];
+        y = height / 2.0 + alongDown / spacingY * fit * paneZoom + PanePanY[pane];
     }
 
     private void PanSlice(int pane, double deltaX, double deltaY, double width, double height)

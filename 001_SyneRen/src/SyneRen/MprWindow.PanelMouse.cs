@@ -414,8 +414,8 @@ internal partial class MprWindow : Window
         else if (CurrentLabel == StringTable.GetString1145())
         {
             CursorPoint = pos;
-            PaneRotation[pane] += dx;
-            PaneSliceThickness[pane] += dy;
+            PanePanX[pane] += dx;
+            PanePanY[pane] += dy;
             UpdatePaneTransform(pane);
             RefreshPaneLayout(pane);
         }
@@ -462,14 +462,14 @@ internal partial class MprWindow : Window
             CursorPoint = pos;
             // In C#, % keeps the sign, so a negative result is shifted by 360. For example, -5
             // becomes 355, keeping the angle in 0..360.
-            PlaneBounds[pane] = (PlaneBounds[pane] + delta) % 360.0;
-            if (PlaneBounds[pane] < 0.0)
-                PlaneBounds[pane] += 360.0;
+            PaneAngle[pane] = (PaneAngle[pane] + delta) % 360.0;
+            if (PaneAngle[pane] < 0.0)
+                PaneAngle[pane] += 360.0;
             UpdatePaneTransform(pane);
             RefreshPaneLayout(pane);
             string format = StringTable.GetString171();
-            string first = PaneNames[pane] + StringTable.GetString1169() + PlaneBounds[pane].ToString(format) + StringTable.GetString229();
-            string second = PaneNames[pane] + StringTable.GetString1170() + PlaneBounds[pane].ToString(format) + StringTable.GetString229();
+            string first = PaneNames[pane] + StringTable.GetString1169() + PaneAngle[pane].ToString(format) + StringTable.GetString229();
+            string second = PaneNames[pane] + StringTable.GetString1170() + PaneAngle[pane].ToString(format) + StringTable.GetString229();
             PostStatusText(Localizer.Choose(first, second));
         }
         else if (CurrentLabel == StringTable.GetString1137())
@@ -506,7 +506,7 @@ internal partial class MprWindow : Window
                 double sign = GetFlipSign(pane);
                 RotatePaneBasis(pane, GetPlaneFacing(pane) * sign * delta);
                 // This angle may stay negative because % keeps the sign, and it is only displayed.
-                PaneDistances[pane] = (PaneDistances[pane] + sign * delta) % 360.0;
+                PaneCrosshairAngle[pane] = (PaneCrosshairAngle[pane] + sign * delta) % 360.0;
                 for (int other = 0; other < 3; other++)
                 {
                     if (other == pane)
@@ -522,8 +522,8 @@ internal partial class MprWindow : Window
                 DrawPaneLines(pane, centerX, centerY, ComputeViewAngle(pane));
                 UpdateOtherPanes(pane);
                 string format = StringTable.GetString171();
-                string first = StringTable.GetString1171() + PaneDistances[pane].ToString(format) + StringTable.GetString1172() + PaneNames[pane] + StringTable.GetString1173();
-                string second = StringTable.GetString1174() + PaneDistances[pane].ToString(format) + StringTable.GetString1172() + PaneNames[pane] + StringTable.GetString1175();
+                string first = StringTable.GetString1171() + PaneCrosshairAngle[pane].ToString(format) + StringTable.GetString1172() + PaneNames[pane] + StringTable.GetString1173();
+                string second = StringTable.GetString1174() + PaneCrosshairAngle[pane].ToString(format) + StringTable.GetString1172() + PaneNames[pane] + StringTable.GetString1175();
                 PostStatusText(Localizer.Choose(first, second));
             }
         }

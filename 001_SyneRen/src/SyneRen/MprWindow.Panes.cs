@@ -85,12 +85,12 @@ namespace SyneRen
                 double halfY = Math.Max(2.0, CropFractionY * volume.VoxelCountY / 2.0);
                 double halfZ = Math.Max(2.0, CropFractionZ * volume.VoxelCountZ / 2.0);
                 volume.SetCrop(crosshairX - halfX, crosshairX + halfX, crosshairY - halfY, crosshairY + halfY, crosshairZ - halfZ, crosshairZ + halfZ);
-                // PaneRotation and PaneSliceThickness feed the per-pane TranslateTransform, so
+                // PanePanX and PanePanY feed the per-pane TranslateTransform, so
                 // this clears every pane's pan offset after cropping.
                 for (int i = 0; i < 3; i++)
                 {
-                    PaneRotation[i] = 0.0;
-                    PaneSliceThickness[i] = 0.0;
+                    PanePanX[i] = 0.0;
+                    PanePanY[i] = 0.0;
                 }
             }
         }
@@ -507,13 +507,13 @@ namespace SyneRen
                 string text = FormatDirection(rowWorldX, rowWorldY, rowWorldZ);
                 if (text == StringTable.GetString225() || text == StringTable.GetString226())
                 {
-                    PaneInteractive[i] = text == StringTable.GetString225();
+                    PaneFlipH[i] = text == StringTable.GetString225();
                 }
                 var (columnWorldX, columnWorldY, columnWorldZ) = TransformToWorld(columnX, columnY, columnZ);
                 string text2 = FormatDirection(columnWorldX, columnWorldY, columnWorldZ);
                 if (text2 == StringTable.GetUprightLabel() || text2 == StringTable.GetInvertedLabel())
                 {
-                    PaneVisible[i] = text2 == StringTable.GetInvertedLabel();
+                    PaneFlipV[i] = text2 == StringTable.GetInvertedLabel();
                 }
             }
         }
@@ -529,10 +529,10 @@ namespace SyneRen
                 PaneImages[viewIndex].RenderTransformOrigin = new Point(0.5, 0.5);
             }
             TransformGroup transformGroup = new TransformGroup();
-            transformGroup.Children.Add(new ScaleTransform(PaneInteractive[viewIndex] ? -1 : 1, PaneVisible[viewIndex] ? -1 : 1));
-            transformGroup.Children.Add(new RotateTransform(PlaneBounds[viewIndex]));
+            transformGroup.Children.Add(new ScaleTransform(PaneFlipH[viewIndex] ? -1 : 1, PaneFlipV[viewIndex] ? -1 : 1));
+            transformGroup.Children.Add(new RotateTransform(PaneAngle[viewIndex]));
             transformGroup.Children.Add(new ScaleTransform(PaneZoom[viewIndex], PaneZoom[viewIndex]));
-            transformGroup.Children.Add(new TranslateTransform(PaneRotation[viewIndex], PaneSliceThickness[viewIndex]));
+            transformGroup.Children.Add(new TranslateTransform(PanePanX[viewIndex], PanePanY[viewIndex]));
             PaneHosts[viewIndex].RenderTransform = transformGroup;
             PaneHosts[viewIndex].RenderTransformOrigin = new Point(0.5, 0.5);
             UpdateLabelTransforms(viewIndex);
@@ -558,8 +558,8 @@ namespace SyneRen
                     double inverseZoom = PaneZoom[viewIndex] > 1e-6 ? 1.0 / PaneZoom[viewIndex] : 1.0;
                     TransformGroup transformGroup = new TransformGroup();
                     transformGroup.Children.Add(new ScaleTransform(inverseZoom, inverseZoom));
-                    transformGroup.Children.Add(new RotateTransform(-PlaneBounds[viewIndex]));
-                    transformGroup.Children.Add(new ScaleTransform(PaneInteractive[viewIndex] ? -1 : 1, PaneVisible[viewIndex] ? -1 : 1));
+                    transformGroup.Children.Add(new RotateTransform(-PaneAngle[viewIndex]));
+                    transformGroup.Children.Add(new ScaleTransform(PaneFlipH[viewIndex] ? -1 : 1, PaneFlipV[viewIndex] ? -1 : 1));
                     child.RenderTransform = transformGroup;
                     child.RenderTransformOrigin = new Point(0.5, 0.5);
                 }
@@ -568,7 +568,7 @@ namespace SyneRen
             double paneZoom = ((PaneZoom[viewIndex] > 1e-6) ? PaneZoom[viewIndex] : 1.0);
             foreach (Annotation annotation in PaneAnnotations[viewIndex])
             {
-                LabelPlacement.PlaceLabels(annotation.Elements, PlaneBounds[viewIndex], PaneInteractive[viewIndex], PaneVisible[viewIndex], paneZoom, 8.0 / paneZoom);
+                LabelPlacement.PlaceLabels(annotation.Elements, PaneAngle[viewIndex], PaneFlipH[viewIndex], PaneFlipV[viewIndex], paneZoom, 8.0 / paneZoom);
                 // The stroke is divided by the zoom so lines keep a constant width on screen, with
                 // a floor of 0.4.
                 double strokeThickness = Math.Max(0.4, annotation.Opacity / paneZoom);
@@ -758,24 +758,24 @@ namespace SyneRen
             double downY = columnY;
             double downZ = columnZ;
             // A flipped axis reverses the screen direction that the label must describe.
-            if (PaneInteractive[viewIndex])
+            if (PaneFlipH[viewIndex])
             {
                 rightX = 0.0 - rightX;
                 rightY = 0.0 - rightY;
                 rightZ = 0.0 - rightZ;
             }
-            if (PaneVisible[viewIndex])
+            if (PaneFlipV[viewIndex])
             {
                 downX = 0.0 - downX;
                 downY = 0.0 - downY;
                 downZ = 0.0 - downZ;
             }
 
-            if (Math.Abs(PlaneBounds[viewIndex] % 360.0) > 0.1)
+            if (Math.Abs(PaneAngle[viewIndex] % 360.0) > 0.1)
             {
                 // The rotation is snapped to quarter turns and normalized to 0..3, including for
                 // negative angles. For example, -90 gives (-1 % 4 + 4) % 4 = 3.
-                int quarterTurns = ((int)Math.Round(PlaneBounds[viewIndex] / 90.0) % 4 + 4) % 4;
+                int quarterTurns = ((int)Math.Round(PaneAngle[viewIndex] / 90.0) % 4 + 4) % 4;
                 for (int i = 0; i < quarterTurns; i++)
                 {
                     // Each quarter turn makes right become minus down, and down become the old

@@ -303,12 +303,12 @@ internal partial class MprWindow : Window
                     window.PlaneOriginY[i] = savedPanX[i];
                     window.PlaneOriginZ[i] = savedPanY[i];
                     window.PaneZoom[i] = savedAngles[i];
-                    window.PaneRotation[i] = savedSlab[i];
-                    window.PaneSliceThickness[i] = savedWindowCenter[i];
-                    window.PlaneBounds[i] = savedWindowWidth[i];
-                    window.PaneInteractive[i] = savedFlipped[i];
-                    window.PaneVisible[i] = savedInverted[i];
-                    window.PaneDistances[i] = savedThickness[i];
+                    window.PanePanX[i] = savedSlab[i];
+                    window.PanePanY[i] = savedWindowCenter[i];
+                    window.PaneAngle[i] = savedWindowWidth[i];
+                    window.PaneFlipH[i] = savedFlipped[i];
+                    window.PaneFlipV[i] = savedInverted[i];
+                    window.PaneCrosshairAngle[i] = savedThickness[i];
                     // Each saved annotation list replaces the live one. First the old shapes are
                     // removed from the overlay canvas, so they do not stay drawn after the list no
                     // longer tracks them.

@@ -52,10 +52,10 @@ namespace SyneRen
                 HoveredHandle = -1;
                 RefreshPaneLayout(releasedPane);
                 string format = StringTable.GetString171();
-                // The status reports the distance stored for this pane after the drag, formatted
+                // The status reports the crosshair angle stored for this pane after the drag, formatted
                 // the same way as the crosshair coordinates.
-                string primaryText = $"{StringTable.GetString1183()}{PaneDistances[releasedPane].ToString(format)}{StringTable.GetString1172()}{PaneNames[releasedPane]}{StringTable.GetString1164()}";
-                string alternateText = $"{StringTable.GetString1184()}{PaneDistances[releasedPane].ToString(format)}{StringTable.GetString1172()}{PaneNames[releasedPane]}{StringTable.GetString1166()}";
+                string primaryText = $"{StringTable.GetString1183()}{PaneCrosshairAngle[releasedPane].ToString(format)}{StringTable.GetString1172()}{PaneNames[releasedPane]}{StringTable.GetString1164()}";
+                string alternateText = $"{StringTable.GetString1184()}{PaneCrosshairAngle[releasedPane].ToString(format)}{StringTable.GetString1172()}{PaneNames[releasedPane]}{StringTable.GetString1166()}";
                 PostStatusText(Localizer.Choose(primaryText, alternateText));
                 return;
             }
@@ -149,7 +149,7 @@ namespace SyneRen
         private double GetFlipSign(int pane)
         {
             // The flags cancel each other: exactly one set gives -1, while none or both give +1.
-            return PaneInteractive[pane] ^ PaneVisible[pane] ? -1 : 1;
+            return PaneFlipH[pane] ^ PaneFlipV[pane] ? -1 : 1;
         }
 
         // ============================================================
@@ -179,11 +179,11 @@ namespace SyneRen
                     return Math.Atan2(to.Y - from.Y, to.X - from.X) * 180.0 / Math.PI;
             }
 
-            double directionX = PaneInteractive[pane] ? -screenDx : screenDx;
-            double directionY = PaneVisible[pane] ? -screenDy : screenDy;
+            double directionX = PaneFlipH[pane] ? -screenDx : screenDx;
+            double directionY = PaneFlipV[pane] ? -screenDy : screenDy;
             // The fallback negates each component of the axis by its flip flag, then adds the
             // pane's stored angular offset.
-            return Math.Atan2(directionY, directionX) * 180.0 / Math.PI + PlaneBounds[pane];
+            return Math.Atan2(directionY, directionX) * 180.0 / Math.PI + PaneAngle[pane];
         }
 
         // ============================================================

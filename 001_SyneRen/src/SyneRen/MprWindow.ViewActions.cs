@@ -86,10 +86,10 @@ namespace SyneRen
             PushUndoState();
             // Adding 90 and wrapping keeps the angle within 0..359, so 270 + 90 becomes 0. The
             // branch below catches a negative stored angle that % leaves negative.
-            PlaneBounds[ActivePaneIndex] = (PlaneBounds[ActivePaneIndex] + 90) % 360;
-            if (PlaneBounds[ActivePaneIndex] < 0)
+            PaneAngle[ActivePaneIndex] = (PaneAngle[ActivePaneIndex] + 90) % 360;
+            if (PaneAngle[ActivePaneIndex] < 0)
             {
-                PlaneBounds[ActivePaneIndex] += 360;
+                PaneAngle[ActivePaneIndex] += 360;
             }
             UpdatePaneTransform(ActivePaneIndex);
             RefreshPaneLayout(ActivePaneIndex);
@@ -101,10 +101,10 @@ namespace SyneRen
             PushUndoState();
             // Adding 270 turns by -90 without producing a negative value from a non-negative
             // angle. For example, 0 becomes 270.
-            PlaneBounds[ActivePaneIndex] = (PlaneBounds[ActivePaneIndex] + 270) % 360;
-            if (PlaneBounds[ActivePaneIndex] < 0)
+            PaneAngle[ActivePaneIndex] = (PaneAngle[ActivePaneIndex] + 270) % 360;
+            if (PaneAngle[ActivePaneIndex] < 0)
             {
-                PlaneBounds[ActivePaneIndex] += 360;
+                PaneAngle[ActivePaneIndex] += 360;
             }
             UpdatePaneTransform(ActivePaneIndex);
             RefreshPaneLayout(ActivePaneIndex);
@@ -119,7 +119,7 @@ namespace SyneRen
             // Normalises the stored angle to 0..3 quarter turns, including negative angles,
             // because C# % keeps the sign. For example, -90 gives Round(-1) % 4 = -1, then (-1 +
             // 4) % 4 = 3.
-            int quarterTurns = ((int)Math.Round(PlaneBounds[pane] / 90) % 4 + 4) % 4;
+            int quarterTurns = ((int)Math.Round(PaneAngle[pane] / 90) % 4 + 4) % 4;
             // On an odd quarter turn the plane's first axis is drawn vertically. A horizontal flip
             // then has to mirror the second axis, and a vertical flip the first.
             bool useFirstAxis = horizontal ^ (quarterTurns % 2 == 1);
@@ -133,15 +133,15 @@ namespace SyneRen
                 {
                     if (horizontal)
                     {
-                        PaneInteractive[i] = !PaneInteractive[i];
+                        PaneFlipH[i] = !PaneFlipH[i];
                     }
                     else
                     {
-                        PaneVisible[i] = !PaneVisible[i];
+                        PaneFlipV[i] = !PaneFlipV[i];
                     }
                     // Mirroring reverses the rotation direction, so the angle becomes its
                     // negative, kept within 0..359. For example, 90 becomes 270 and 0 stays 0.
-                    PlaneBounds[i] = (360 - PlaneBounds[i]) % 360;
+                    PaneAngle[i] = (360 - PaneAngle[i]) % 360;
                 }
                 else
                 {
@@ -151,11 +151,11 @@ namespace SyneRen
                     // axis as the same one.
                     if (Math.Abs(ax * ox + ay * oy + az * oz) > 0.999)
                     {
-                        PaneInteractive[i] = !PaneInteractive[i];
+                        PaneFlipH[i] = !PaneFlipH[i];
                     }
                     else if (Math.Abs(ax * px + ay * py + az * pz) > 0.999)
                     {
-                        PaneVisible[i] = !PaneVisible[i];
+                        PaneFlipV[i] = !PaneFlipV[i];
                     }
                     else
                     {
@@ -239,12 +239,12 @@ namespace SyneRen
                 PlaneOriginY[i] = PaneCameraY[i];
                 PlaneOriginZ[i] = PaneCameraZ[i];
                 PaneZoom[i] = PaneCenterX[i];
-                PaneRotation[i] = PaneCenterY[i];
-                PaneSliceThickness[i] = PaneCenterZ[i];
-                PlaneBounds[i] = PaneSnapshotScale[i];
-                PaneInteractive[i] = PaneDirty[i];
-                PaneVisible[i] = PaneLocked[i];
-                PaneDistances[i] = PaneLastUpdate[i];
+                PanePanX[i] = PaneCenterY[i];
+                PanePanY[i] = PaneCenterZ[i];
+                PaneAngle[i] = PaneSnapshotScale[i];
+                PaneFlipH[i] = PaneDirty[i];
+                PaneFlipV[i] = PaneLocked[i];
+                PaneCrosshairAngle[i] = PaneLastUpdate[i];
             }
 
             phase = MprPhase.Ready;
@@ -287,16 +287,16 @@ namespace SyneRen
             for (int pane = 0; pane < 3; pane++)
             {
                 SliceCleanup cleanup = new SliceCleanup();
-                PaneDistances[pane] = 0;
+                PaneCrosshairAngle[pane] = 0;
                 ScrollAccumulator = 0;
                 PaneAnnotations[pane].Clear();
                 ClearSelection();
                 PaneZoom[pane] = 1;
-                PaneRotation[pane] = 0;
-                PaneSliceThickness[pane] = 0;
-                PlaneBounds[pane] = 0;
-                PaneInteractive[pane] = false;
-                PaneVisible[pane] = false;
+                PanePanX[pane] = 0;
+                PanePanY[pane] = 0;
+                PaneAngle[pane] = 0;
+                PaneFlipH[pane] = false;
+                PaneFlipV[pane] = false;
                 overlayCanvases[pane]?.Children.Clear();
 
                 // Keep the pane's own chrome, drop everything else from the handle canvas
@@ -584,12 +584,12 @@ namespace SyneRen
                 savedPanX = (double[])PlaneOriginY.Clone(),
                 savedPanY = (double[])PlaneOriginZ.Clone(),
                 savedAngles = (double[])PaneZoom.Clone(),
-                savedSlab = (double[])PaneRotation.Clone(),
-                savedWindowCenter = (double[])PaneSliceThickness.Clone(),
-                savedWindowWidth = (double[])PlaneBounds.Clone(),
-                savedFlipped = (bool[])PaneInteractive.Clone(),
-                savedInverted = (bool[])PaneVisible.Clone(),
-                savedThickness = (double[])PaneDistances.Clone(),
+                savedSlab = (double[])PanePanX.Clone(),
+                savedWindowCenter = (double[])PanePanY.Clone(),
+                savedWindowWidth = (double[])PaneAngle.Clone(),
+                savedFlipped = (bool[])PaneFlipH.Clone(),
+                savedInverted = (bool[])PaneFlipV.Clone(),
+                savedThickness = (double[])PaneCrosshairAngle.Clone(),
                 savedCropLeft = Axis0X,
                 savedCropTop = Axis0Y,
                 savedCropRight = Axis0Z,

@@ -107,12 +107,12 @@ internal partial class MprWindow : Window
     private double Axis0X = 1;
     private double Axis1Y = 1;
     private double Axis2Z = 1;
-    private readonly double[] PlaneBounds = new double[3];
-    private readonly bool[] PaneInteractive = new bool[3];
-    private readonly bool[] PaneVisible = new bool[3];
+    private readonly double[] PaneAngle = new double[3];
+    private readonly bool[] PaneFlipH = new bool[3];
+    private readonly bool[] PaneFlipV = new bool[3];
     private readonly double[] PaneZoom = new double[]{1, 1, 1};
-    private readonly double[] PaneRotation = new double[3];
-    private readonly double[] PaneSliceThickness = new double[3];
+    private readonly double[] PanePanX = new double[3];
+    private readonly double[] PanePanY = new double[3];
     private readonly Image[] PaneImages = new Image[3];
     private readonly Slider[] PaneSliders = new Slider[3];
     private double AxisSignX = -1;
@@ -134,7 +134,7 @@ internal partial class MprWindow : Window
     private readonly TextBlock[] PaneLeftLabels = new TextBlock[3];
     private readonly TextBlock[] PaneRightLabels = new TextBlock[3];
     private int HoveredPane = -1;
-    private readonly double[] PaneDistances = new double[3];
+    private readonly double[] PaneCrosshairAngle = new double[3];
     private readonly string[] PaneNames = new string[]{StringTable.mii(), StringTable.mij(), StringTable.mik()};
     private System.Windows.Media.Color OverlayColor = ColorSettings.GetDefaultColor();
     private double LineThickness = 1;
@@ -536,7 +536,7 @@ internal partial class MprWindow : Window
         // The pane's base axes are fetched first. Rotation only ever adjusts them, so an unrotated
         // pane always gets exactly what GetPlaneAxes returns.
         GetPlaneAxes(pane, out ux, out uy, out uz, out vx, out vy, out vz);
-        double rotation = PaneDistances[pane];
+        double rotation = PaneCrosshairAngle[pane];
         // Below 1e-9 the rotation is treated as zero and the unrotated axes are returned as they
         // are. This skips two axis rotations that would change nothing.
         if (Math.Abs(rotation) < 1e-09)
