@@ -238,9 +238,9 @@ internal partial class MprWindow : Window
                 CurrentLabel = StringTable.GetString1137();
                 // These three fields hold the rotation pivot and the starting pointer angle in
                 // radians. The move handler reads them back as centre and reference angle.
-                MouseDeltaY = centerX;
-                ZoomFactor = centerY;
-                MouseDeltaX = Math.Atan2(p.Y - centerY, p.X - centerX);
+                RotationPivotX = centerX;
+                RotationPivotY = centerY;
+                RotationLastAngle = Math.Atan2(p.Y - centerY, p.X - centerX);
                 PostStatusText(Localizer.Choose(StringTable.GetString1161(), StringTable.GetString1162()));
             }
             else
@@ -476,17 +476,17 @@ internal partial class MprWindow : Window
         {
             Point p = e.GetPosition(PaneHandleCanvases[pane]);
             // These are the pivot and reference angle stored by the crosshair press.
-            double centerX = MouseDeltaY;
-            double centerY = ZoomFactor;
+            double centerX = RotationPivotX;
+            double centerY = RotationPivotY;
             double current = Math.Atan2(p.Y - centerY, p.X - centerX);
-            double delta = (current - MouseDeltaX) * 180.0 / Math.PI;
+            double delta = (current - RotationLastAngle) * 180.0 / Math.PI;
             if (delta > 180.0)
                 delta -= 360.0;
             if (delta < -180.0)
                 delta += 360.0;
             // The reference is updated on every move, so each delta is incremental and wrapping
             // stays correct.
-            MouseDeltaX = current;
+            RotationLastAngle = current;
             if (Math.Abs(delta) > 0.02)
             {
                 // Before rotating, the crosshair's in-plane (U, V) offsets in each other plane are
@@ -540,12 +540,12 @@ internal partial class MprWindow : Window
             if (Math.Abs(yaw) > 0.01)
             {
                 RotateBasis(vx, vy, vz, yaw);
-                ScrollAccumulator += yaw;
+                RotateToolDegrees += yaw;
             }
             if (Math.Abs(pitch) > 0.01)
             {
                 RotateBasis(ux, uy, uz, -pitch);
-                ScrollAccumulator += pitch;
+                RotateToolDegrees += pitch;
             }
             // The basis turns on every move, but the costly slice reset and status text are
             // throttled by IsThrottleElapsed(40).
@@ -554,8 +554,8 @@ internal partial class MprWindow : Window
                 ResetSlicePositions();
                 UpdateOverlayText();
                 string format = StringTable.GetString171();
-                string first = StringTable.GetString1176() + ScrollAccumulator.ToString(format) + StringTable.GetString1177();
-                string second = StringTable.GetString1178() + ScrollAccumulator.ToString(format) + StringTable.GetString1179();
+                string first = StringTable.GetString1176() + RotateToolDegrees.ToString(format) + StringTable.GetString1177();
+                string second = StringTable.GetString1178() + RotateToolDegrees.ToString(format) + StringTable.GetString1179();
                 PostStatusText(Localizer.Choose(first, second));
             }
         }

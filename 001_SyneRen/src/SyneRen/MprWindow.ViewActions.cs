@@ -288,7 +288,7 @@ namespace SyneRen
             {
                 SliceCleanup cleanup = new SliceCleanup();
                 PaneCrosshairAngle[pane] = 0;
-                ScrollAccumulator = 0;
+                RotateToolDegrees = 0;
                 PaneAnnotations[pane].Clear();
                 ClearSelection();
                 PaneZoom[pane] = 1;

@@ -649,14 +649,14 @@ internal partial class MprWindow : Window
             owner.HoveredHandle = TargetIndex;
             owner.CurrentLabel = StringTable.GetString1137();
             owner.ComputePanePosition(TargetIndex, out double centerX, out double centerY);
-            // The pane centre is stored in MouseDeltaY and ZoomFactor as the shown code writes it.
+            // The pane centre is stored in RotationPivotX and RotationPivotY.
             // Rotation drags elsewhere read it back from these members.
-            owner.MouseDeltaY = centerX;
-            owner.ZoomFactor = centerY;
+            owner.RotationPivotX = centerX;
+            owner.RotationPivotY = centerY;
             Point position = e.GetPosition(owner.PaneHandleCanvases[TargetIndex]);
             // The starting pointer angle is taken around the pane centre with Atan2(dy, dx), in
             // radians from -π to π. For example, a point straight below the centre gives π/2.
-            owner.MouseDeltaX = Math.Atan2(position.Y - centerY, position.X - centerX);
+            owner.RotationLastAngle = Math.Atan2(position.Y - centerY, position.X - centerX);
             owner.PaneClippers[TargetIndex].CaptureMouse();
             owner.PostStatusText(Localizer.Choose(StringTable.RotateHandleHint(), StringTable.RotateHandleHintAlt()));
         }

@@ -33,10 +33,10 @@ internal partial class MprWindow : Window
     private bool lacksOrientation;
     private double LastMouseX;
     private double LastMouseY;
-    private double MouseDeltaX;
-    private double MouseDeltaY;
-    private double ZoomFactor;
-    private double ScrollAccumulator;
+    private double RotationLastAngle;
+    private double RotationPivotX;
+    private double RotationPivotY;
+    private double RotateToolDegrees;
     private long LastTickTicks;
     private MprWindow.Tool activeTool;
     private int ActivePaneIndex;
