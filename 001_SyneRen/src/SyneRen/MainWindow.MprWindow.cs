@@ -48,7 +48,7 @@ internal partial class MprWindow : Window
                 overlayCanvases[pane].Children.Add(child);
             }
         }
-        if (MeasureLine != null && AnchorPoint.HasValue && CurrentLabel == StringTable.GetString205() && HoveredPointIndex == pane)
+        if (MeasureLine != null && AnchorPoint.HasValue && DragMode == StringTable.GetString205() && HoveredPointIndex == pane)
         {
             if (((FrameworkElement)MeasureLine).Parent is Panel lineParent)
                 lineParent.Children.Remove(MeasureLine);
@@ -80,7 +80,7 @@ internal partial class MprWindow : Window
                 }
             }
         }
-        if (AnchorDot != null && CurrentLabel == StringTable.GetString203() && HoveredHandle == pane)
+        if (AnchorDot != null && DragMode == StringTable.GetString203() && DragPane == pane)
         {
             if (((FrameworkElement)AnchorDot).Parent is Panel dotParent)
                 dotParent.Children.Remove(AnchorDot);
@@ -147,7 +147,7 @@ internal partial class MprWindow : Window
     private void BeginFovSetup()
     {
         phase = MprPhase.FovSetup;
-        isBusy = true;
+        isCropEditing = true;
         volume?.ResetCrop();
         if (IsPrimaryVolume)
         {
@@ -213,8 +213,8 @@ internal partial class MprWindow : Window
             }
         }
 
-        SelectedPane = -1;
-        CurrentStatus = StringTable.GetString15();
+        CropDragPane = -1;
+        CropDragHandle = StringTable.GetString15();
         UpdateToolButtons();
         RefreshAllPaneOverlays();
         UpdateOverlayText();
@@ -227,10 +227,10 @@ internal partial class MprWindow : Window
     private void ResetToReadyState(object sender, RoutedEventArgs e)
     {
         PushUndoState();
-        SelectedPane = -1;
-        CurrentStatus = StringTable.GetString15();
-        CurrentLabel = StringTable.GetString15();
-        HoveredHandle = -1;
+        CropDragPane = -1;
+        CropDragHandle = StringTable.GetString15();
+        DragMode = StringTable.GetString15();
+        DragPane = -1;
         phase = MprPhase.Ready;
         
         if (OverlayBorder != null)
@@ -255,7 +255,7 @@ internal partial class MprWindow : Window
 
         activeTool = Tool.Select;
         UpdateToolButtons();
-        isBusy = false;
+        isCropEditing = false;
         ApplyInteractionMode();
         for (int view = 0; view < 3; view++)
         {
@@ -520,9 +520,9 @@ internal partial class MprWindow : Window
 
     private void ApplyInteractionMode()
     {
-        // isBusy means crop editing. The crop frame and the crosshair handles take the mouse in
+        // While crop editing, the crop frame and the crosshair handles take the mouse in
         // turn, never both at once.
-        bool showFrames = isBusy;
+        bool showFrames = isCropEditing;
         for (int view = 0; view < 3; view++)
         {
             if (PaneSelectionRects[view] != null)
@@ -570,8 +570,8 @@ internal partial class MprWindow : Window
         if (MenuButton != null)
         {
             MenuButton.Visibility = ((phase != MprPhase.FovSetup) ? Visibility.Collapsed : Visibility.Visible);
-            MenuButton.FontWeight = (isBusy ? FontWeights.Bold : FontWeights.Normal);
-            MenuButton.Content = (isBusy ? StringTable.GetString1118() : StringTable.GetString1117());
+            MenuButton.FontWeight = (isCropEditing ? FontWeights.Bold : FontWeights.Normal);
+            MenuButton.Content = (isCropEditing ? StringTable.GetString1118() : StringTable.GetString1117());
         }
 
         if (showFrames)
@@ -584,7 +584,7 @@ internal partial class MprWindow : Window
         PushUndoState();
         // Leaving crop editing stashes the current crop, so re-entering restores it instead of
         // rebuilding it from the volume bounds.
-        if (isBusy)
+        if (isCropEditing)
         {
             PanY = CropFractionX;
             ZoomLevel = CropFractionY;
@@ -594,8 +594,8 @@ internal partial class MprWindow : Window
             ScaleX = CropCenterZ;
             IsZooming = true;
         }
-        isBusy = !isBusy;
-        if (isBusy && phase == MprPhase.Ready)
+        isCropEditing = !isCropEditing;
+        if (isCropEditing && phase == MprPhase.Ready)
         {
             if (IsZooming)
             {
@@ -621,20 +621,20 @@ internal partial class MprWindow : Window
             UpdateAverageCropFraction();
         }
         ApplyInteractionMode();
-        PostStatusText(isBusy ? Localizer.Choose(StringTable.GetString1121(), StringTable.GetString1122()) : Localizer.Choose(StringTable.GetString1119(), StringTable.GetString1120()));
+        PostStatusText(isCropEditing ? Localizer.Choose(StringTable.GetString1121(), StringTable.GetString1122()) : Localizer.Choose(StringTable.GetString1119(), StringTable.GetString1120()));
     }
 
     private void BeginPanelDrag(int pane, MouseButtonEventArgs e, string handle)
     {
         // Drags are ignored outside crop editing. Undo is pushed before any state changes, so one
         // drag undoes as one step.
-        if (!isBusy)
+        if (!isCropEditing)
         {
             return;
         }
         PushUndoState();
-        CurrentStatus = handle;
-        SelectedPane = pane;
+        CropDragHandle = handle;
+        CropDragPane = pane;
         SelectionStart = e.GetPosition(PaneHandleCanvases[pane]);
         // The mouse is captured so that moves and the release keep arriving when the pointer
         // leaves the handle during a fast drag.
@@ -860,7 +860,7 @@ internal partial class MprWindow : Window
 
         double signX = 0.0;
         double signY = 0.0;
-        string handle = CurrentStatus;
+        string handle = CropDragHandle;
         // Each corner handle maps to a pair of signs telling whether dragging right or down grows
         // or shrinks the box along each screen axis. An unrecognised handle leaves the crop
         // untouched.
@@ -928,7 +928,7 @@ internal partial class MprWindow : Window
 
     private void HandlePanelMouseMove(int pane, MouseEventArgs e)
     {
-        if (SelectedPane != pane || string.IsNullOrEmpty(CurrentStatus))
+        if (CropDragPane != pane || string.IsNullOrEmpty(CropDragHandle))
         {
             return;
         }
@@ -945,7 +945,7 @@ internal partial class MprWindow : Window
         // only the movement since the previous one.
         SelectionStart = point;
         GetPanelSize(pane, out var width, out var height);
-        if (CurrentStatus == StringTable.GetString1123())
+        if (CropDragHandle == StringTable.GetString1123())
         {
             PanSlice(pane, deltaX, deltaY, width, height);
             ConvergeSlicePlanes();

@@ -58,8 +58,8 @@ namespace SyneRen
             HoveredPointIndex = -1;
             // Only the point-marker tool's label is reset, so clearing while another tool is
             // active leaves that tool's state alone.
-            if (CurrentLabel == StringTable.GetString205())
-                CurrentLabel = StringTable.GetString15();
+            if (DragMode == StringTable.GetString205())
+                DragMode = StringTable.GetString15();
         }
 
         // ============================================================
@@ -84,8 +84,8 @@ namespace SyneRen
             AnchorDot = null;
             SecondAnchorPoint = null;
             // The label resets only if the ellipse tool was the active one.
-            if (CurrentLabel == StringTable.GetString203())
-                CurrentLabel = StringTable.GetString15();
+            if (DragMode == StringTable.GetString203())
+                DragMode = StringTable.GetString15();
         }
 
         // ============================================================
@@ -151,8 +151,8 @@ namespace SyneRen
             AngleLine = null;
             AngleLabel = null;
             SelectedPointIndex = -1;
-            if (CurrentLabel == StringTable.GetString644())
-                CurrentLabel = StringTable.GetString15();
+            if (DragMode == StringTable.GetString644())
+                DragMode = StringTable.GetString15();
         }
 
         // ============================================================
@@ -250,8 +250,8 @@ namespace SyneRen
             ArrowHead = null;
             AngleVertex = null;
             // Only the arrow tool's label is reset.
-            if (CurrentLabel == StringTable.GetString673())
-                CurrentLabel = StringTable.GetString15();
+            if (DragMode == StringTable.GetString673())
+                DragMode = StringTable.GetString15();
         }
     }
 }

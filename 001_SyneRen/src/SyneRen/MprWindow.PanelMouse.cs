@@ -13,13 +13,13 @@ internal partial class MprWindow : Window
 {
     /// <summary>
     /// Handles a press in one of the three panes. The active tool picks a drag mode stored in
-    /// CurrentLabel, and OnPanelMouseMove acts on that mode until release.
+    /// DragMode, and OnPanelMouseMove acts on that mode until release.
     /// </summary>
     private void OnPanelMouseDown(int pane, MouseButtonEventArgs e, MouseButton button)
     {
         // While a background job runs, every press is refused with a hint, so no drag mode is set
         // and no undo state is pushed.
-        if (isBusy)
+        if (isCropEditing)
         {
             PostStatusText(Localizer.Choose(StringTable.GetString1141(), StringTable.GetString1142()));
             return;
@@ -34,35 +34,35 @@ internal partial class MprWindow : Window
         // even for a plain pan.
         PushUndoState();
         // The move handler only follows drags in the pane recorded here.
-        HoveredHandle = pane;
+        DragPane = pane;
         CursorPoint = e.GetPosition(PaneClippers[pane]);
         // The middle button always pans, whatever tool is active. It captures the mouse and
         // returns early, skipping all tool branches.
         if (button == MouseButton.Middle)
         {
-            CurrentLabel = StringTable.GetString1145();
+            DragMode = StringTable.GetString1145();
             PaneClippers[pane].CaptureMouse();
             e.Handled = true;
             return;
         }
         if (button == MouseButton.Right)
         {
-            CurrentLabel = StringTable.GetString1146();
+            DragMode = StringTable.GetString1146();
         }
         else if (activeTool == Tool.Zoom)
         {
-            CurrentLabel = StringTable.GetString1147();
+            DragMode = StringTable.GetString1147();
         }
         else if (activeTool == Tool.Length)
         {
-            CurrentLabel = StringTable.GetString205();
+            DragMode = StringTable.GetString205();
             Point p = e.GetPosition(overlayCanvases[pane]);
             // A length started in another pane is thrown away, because its anchor is in that
             // pane's canvas coordinates.
             if (AnchorPoint.HasValue && HoveredPointIndex != pane)
             {
                 ClearPointMarkers();
-                CurrentLabel = StringTable.GetString205();
+                DragMode = StringTable.GetString205();
             }
             // The first click sets the anchor and a zero-length line. The second click completes
             // the measurement and clears the anchor.
@@ -96,7 +96,7 @@ internal partial class MprWindow : Window
             {
                 DrawLengthMeasurement(pane, AnchorPoint.Value, p);
                 AnchorPoint = null;
-                CurrentLabel = StringTable.GetString15();
+                DragMode = StringTable.GetString15();
             }
         }
         else if (activeTool == Tool.Ellipse)
@@ -104,7 +104,7 @@ internal partial class MprWindow : Window
             // Only one ROI ellipse exists at a time. A new press removes the previous one before
             // starting again.
             ClearRoiEllipse();
-            CurrentLabel = StringTable.GetString203();
+            DragMode = StringTable.GetString203();
             Point p = e.GetPosition(overlayCanvases[pane]);
             SecondAnchorPoint = p;
             AnchorDot = new Ellipse
@@ -123,14 +123,14 @@ internal partial class MprWindow : Window
         }
         else if (activeTool == Tool.Angle)
         {
-            CurrentLabel = StringTable.GetString644();
+            DragMode = StringTable.GetString644();
             Point p = e.GetPosition(overlayCanvases[pane]);
             // Angle points gathered in another pane are discarded for the same coordinate reason
             // as the length tool.
             if (MarkerPoints.Count > 0 && SelectedPointIndex != pane)
             {
                 ClearProbes();
-                CurrentLabel = StringTable.GetString644();
+                DragMode = StringTable.GetString644();
             }
             SelectedPointIndex = pane;
             // From the second point on, a fixed arm joins the previous point to the new one.
@@ -182,7 +182,7 @@ internal partial class MprWindow : Window
         {
             // Starting an arrow clears any leftover angle arms first.
             ClearAngleArms();
-            CurrentLabel = StringTable.GetString673();
+            DragMode = StringTable.GetString673();
             Point p = e.GetPosition(overlayCanvases[pane]);
             AngleVertex = p;
             ProbeLine = new Line
@@ -208,11 +208,11 @@ internal partial class MprWindow : Window
         }
         else if (activeTool == Tool.Rot2d)
         {
-            CurrentLabel = StringTable.GetString1155();
+            DragMode = StringTable.GetString1155();
         }
         else if (activeTool == Tool.Rotate)
         {
-            CurrentLabel = StringTable.GetString1156();
+            DragMode = StringTable.GetString1156();
             PostStatusText(Localizer.Choose(StringTable.GetString1157(), StringTable.GetString1158()));
         }
         else if (activeTool == Tool.Crosshair)
@@ -229,13 +229,13 @@ internal partial class MprWindow : Window
             // lines cross, a press moves the crosshair rather than rotating it.
             if (Math.Sqrt((p.X - centerX) * (p.X - centerX) + (p.Y - centerY) * (p.Y - centerY)) <= 40.0)
             {
-                CurrentLabel = StringTable.GetString1138();
+                DragMode = StringTable.GetString1138();
                 CursorPoint = p;
                 PostStatusText(Localizer.Choose(StringTable.GetString1159(), StringTable.GetString1160()));
             }
             else if (distToFirstLine <= 14.0 || distToSecondLine <= 14.0)
             {
-                CurrentLabel = StringTable.GetString1137();
+                DragMode = StringTable.GetString1137();
                 // These three fields hold the rotation pivot and the starting pointer angle in
                 // radians. The move handler reads them back as centre and reference angle.
                 RotationPivotX = centerX;
@@ -247,7 +247,7 @@ internal partial class MprWindow : Window
             {
                 // A press elsewhere jumps the crosshair to the clicked point right away and
                 // reports the new coordinates.
-                CurrentLabel = StringTable.GetString1138();
+                DragMode = StringTable.GetString1138();
                 CursorPoint = p;
                 MoveCursorToScreen(pane, p.X, p.Y);
                 DrawRotationMarker(pane, p.X, p.Y);
@@ -266,7 +266,7 @@ internal partial class MprWindow : Window
         }
         else if (activeTool == Tool.Wwwc)
         {
-            CurrentLabel = StringTable.GetString1146();
+            DragMode = StringTable.GetString1146();
         }
         else if (activeTool == Tool.Pan)
         {
@@ -274,18 +274,18 @@ internal partial class MprWindow : Window
             ComputePanePosition(pane, out double centerX, out double centerY);
             if (Math.Sqrt((p.X - centerX) * (p.X - centerX) + (p.Y - centerY) * (p.Y - centerY)) <= 40.0)
             {
-                CurrentLabel = StringTable.GetString1138();
+                DragMode = StringTable.GetString1138();
                 CursorPoint = p;
                 PostStatusText(Localizer.Choose(StringTable.GetString1159(), StringTable.GetString1160()));
             }
             else
             {
-                CurrentLabel = StringTable.GetString1145();
+                DragMode = StringTable.GetString1145();
             }
         }
         else
         {
-            CurrentLabel = StringTable.GetString1145();
+            DragMode = StringTable.GetString1145();
         }
         // Capturing the mouse keeps move events coming to this pane while the drag leaves its
         // bounds.
@@ -314,7 +314,7 @@ internal partial class MprWindow : Window
     /// </summary>
     private void OnPanelMouseMove(int pane, MouseEventArgs e)
     {
-        if (CurrentLabel == StringTable.GetString205() && MeasureLine != null && AnchorPoint.HasValue && HoveredPointIndex == pane)
+        if (DragMode == StringTable.GetString205() && MeasureLine != null && AnchorPoint.HasValue && HoveredPointIndex == pane)
         {
             Point p = e.GetPosition(overlayCanvases[pane]);
             MeasureLine.X2 = p.X;
@@ -333,7 +333,7 @@ internal partial class MprWindow : Window
             }
             return;
         }
-        if (CurrentLabel == StringTable.GetString203() && AnchorDot != null && SecondAnchorPoint.HasValue)
+        if (DragMode == StringTable.GetString203() && AnchorDot != null && SecondAnchorPoint.HasValue)
         {
             Point p = e.GetPosition(overlayCanvases[pane]);
             Point start = SecondAnchorPoint.Value;
@@ -348,7 +348,7 @@ internal partial class MprWindow : Window
             AnchorDot.Height = Math.Max(1.0, height);
             return;
         }
-        if (CurrentLabel == StringTable.GetString644() && AngleLine != null && MarkerPoints.Count > 0 && SelectedPointIndex == pane)
+        if (DragMode == StringTable.GetString644() && AngleLine != null && MarkerPoints.Count > 0 && SelectedPointIndex == pane)
         {
             Point p = e.GetPosition(overlayCanvases[pane]);
             Point last = MarkerPoints[MarkerPoints.Count - 1];
@@ -377,7 +377,7 @@ internal partial class MprWindow : Window
             }
             return;
         }
-        if (CurrentLabel == StringTable.GetString673() && ProbeLine != null && AngleVertex.HasValue)
+        if (DragMode == StringTable.GetString673() && ProbeLine != null && AngleVertex.HasValue)
         {
             Point p = e.GetPosition(overlayCanvases[pane]);
             ProbeLine.X2 = p.X;
@@ -386,9 +386,9 @@ internal partial class MprWindow : Window
                 DrawArrowHead(ArrowHead, AngleVertex.Value, p);
             return;
         }
-        // While busy, moves in the selected pane are passed to HandlePanelMouseMove instead of the
+        // While crop editing, moves in the crop-drag pane go to HandlePanelMouseMove instead of the
         // drag modes.
-        if (isBusy && SelectedPane == pane && !string.IsNullOrEmpty(CurrentStatus))
+        if (isCropEditing && CropDragPane == pane && !string.IsNullOrEmpty(CropDragHandle))
         {
             HandlePanelMouseMove(pane, e);
             e.Handled = true;
@@ -396,13 +396,13 @@ internal partial class MprWindow : Window
         }
         // Only the pane that took the press, and only with an active drag mode, reacts past this
         // point.
-        if (HoveredHandle != pane || string.IsNullOrEmpty(CurrentLabel))
+        if (DragPane != pane || string.IsNullOrEmpty(DragMode))
             return;
 
         Point pos = e.GetPosition(PaneClippers[pane]);
         double dx = pos.X - CursorPoint.X;
         double dy = pos.Y - CursorPoint.Y;
-        if (CurrentLabel == StringTable.GetString1146())
+        if (DragMode == StringTable.GetString1146())
         {
             CursorPoint = pos;
             // Each pixel of horizontal drag changes the window width by 2, and the width never
@@ -411,7 +411,7 @@ internal partial class MprWindow : Window
             windowLevel -= dy * 2.0;
             UpdateOverlayText();
         }
-        else if (CurrentLabel == StringTable.GetString1145())
+        else if (DragMode == StringTable.GetString1145())
         {
             CursorPoint = pos;
             PanePanX[pane] += dx;
@@ -419,7 +419,7 @@ internal partial class MprWindow : Window
             UpdatePaneTransform(pane);
             RefreshPaneLayout(pane);
         }
-        else if (CurrentLabel == StringTable.GetString1167())
+        else if (DragMode == StringTable.GetString1167())
         {
             CursorPoint = pos;
             GetPlaneTransform(pane, out double ux, out double uy, out double uz, out double vx, out double vy, out double vz);
@@ -432,7 +432,7 @@ internal partial class MprWindow : Window
             ResetSlicePositions();
             UpdateOverlayText();
         }
-        else if (CurrentLabel == StringTable.GetString1147())
+        else if (DragMode == StringTable.GetString1147())
         {
             CursorPoint = pos;
             // Zoom is exponential in vertical drag. Dragging up 100 px multiplies the zoom by e
@@ -444,7 +444,7 @@ internal partial class MprWindow : Window
             PostStatusText(StringTable.GetString1168() + PaneZoom[pane].ToString(StringTable.GetString175()) + StringTable.GetString532());
             return;
         }
-        else if (CurrentLabel == StringTable.GetString1155())
+        else if (DragMode == StringTable.GetString1155())
         {
             FrameworkElement clipper = PaneClippers[pane];
             double centerX = clipper.ActualWidth / 2.0;
@@ -472,7 +472,7 @@ internal partial class MprWindow : Window
             string second = PaneNames[pane] + StringTable.GetString1170() + PaneAngle[pane].ToString(format) + StringTable.GetString229();
             PostStatusText(Localizer.Choose(first, second));
         }
-        else if (CurrentLabel == StringTable.GetString1137())
+        else if (DragMode == StringTable.GetString1137())
         {
             Point p = e.GetPosition(PaneHandleCanvases[pane]);
             // These are the pivot and reference angle stored by the crosshair press.
@@ -527,7 +527,7 @@ internal partial class MprWindow : Window
                 PostStatusText(Localizer.Choose(first, second));
             }
         }
-        else if (CurrentLabel == StringTable.GetString1156())
+        else if (DragMode == StringTable.GetString1156())
         {
             CursorPoint = pos;
             // A width and height of at least 1 avoid division by zero before layout. Dragging
@@ -559,7 +559,7 @@ internal partial class MprWindow : Window
                 PostStatusText(Localizer.Choose(first, second));
             }
         }
-        else if (CurrentLabel == StringTable.GetString1138())
+        else if (DragMode == StringTable.GetString1138())
         {
             Point p = e.GetPosition((IInputElement?)PaneHandleCanvases[pane] ?? PaneClippers[pane]);
             CursorPoint = pos;

@@ -114,7 +114,7 @@ namespace SyneRen
         /// </summary>
         private void ReleaseCapture(int viewIndex)
         {
-            if (SelectedPane != viewIndex)
+            if (CropDragPane != viewIndex)
             {
                 return;
             }
@@ -139,8 +139,8 @@ namespace SyneRen
             {
             }
 
-            SelectedPane = -1;
-            CurrentStatus = StringTable.GetString15();
+            CropDragPane = -1;
+            CropDragHandle = StringTable.GetString15();
             RefreshAllPaneOverlays();
             // Two localized zoom messages are built. CropFractionAverage is shown as a percentage, so
             // 0.75 becomes 75.
@@ -269,7 +269,7 @@ namespace SyneRen
         /// </summary>
         private void LayoutPaneFrames()
         {
-            if (!isBusy)
+            if (!isCropEditing)
             {
                 return;
             }
@@ -357,9 +357,9 @@ namespace SyneRen
             {
                 return;
             }
-            // The frame and handles are visible only while isBusy is set. When they are hidden,
+            // The frame and handles are visible only while isCropEditing is set. When they are hidden,
             // they are not repositioned.
-            bool handlesVisible = isBusy;
+            bool handlesVisible = isCropEditing;
             rectangle.Visibility = handlesVisible ? Visibility.Visible : Visibility.Collapsed;
             for (int i = 0; i < 4; i++)
             {
@@ -429,9 +429,9 @@ namespace SyneRen
         {
             // While in drag mode, the pane being dragged is not re-rendered, so its image does not
             // jump under the pointer.
-            if (CurrentLabel == StringTable.GetCursorDragMode() || CurrentLabel == StringTable.GetCursorDragModeAlt())
+            if (DragMode == StringTable.GetCursorDragMode() || DragMode == StringTable.GetCursorDragModeAlt())
             {
-                if (viewIndex == HoveredHandle)
+                if (viewIndex == DragPane)
                 {
                     return;
                 }
@@ -596,7 +596,7 @@ namespace SyneRen
             double top;
             // While dragging this pane, the lines follow the last pointer position instead of the
             // computed crosshair. The coordinates must be above 1 px to count.
-            if ((CurrentLabel == StringTable.GetCursorDragModeAlt() || CurrentLabel == StringTable.GetCursorDragMode()) && HoveredHandle == viewIndex && HoveredPane == viewIndex && LastMouseX > 1.0 && LastMouseY > 1.0)
+            if ((DragMode == StringTable.GetCursorDragModeAlt() || DragMode == StringTable.GetCursorDragMode()) && DragPane == viewIndex && HoveredPane == viewIndex && LastMouseX > 1.0 && LastMouseY > 1.0)
             {
                 left = LastMouseX;
                 top = LastMouseY;
@@ -686,7 +686,7 @@ namespace SyneRen
 
             // The drawn crosshair position is recorded here. RefreshPaneLayout reuses it while a
             // drag is in progress.
-            if ((CurrentLabel == StringTable.GetCursorDragModeAlt() || CurrentLabel == StringTable.GetCursorDragMode()) && HoveredHandle == viewIndex)
+            if ((DragMode == StringTable.GetCursorDragModeAlt() || DragMode == StringTable.GetCursorDragMode()) && DragPane == viewIndex)
             {
                 HoveredPane = viewIndex;
                 LastMouseX = tx;

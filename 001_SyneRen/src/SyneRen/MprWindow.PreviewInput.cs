@@ -287,7 +287,7 @@ internal partial class MprWindow : Window
             try
             {
                 window.phase = phase;
-                window.isBusy = savedAutoFit;
+                window.isCropEditing = savedAutoFit;
                 window.CropFractionX = savedScale;
                 window.CropFractionY = savedOffsetX;
                 window.CropFractionZ = savedOffsetY;
@@ -340,10 +340,10 @@ internal partial class MprWindow : Window
                     window.volume.SetCrop(cameraX, cameraY, cameraZ, cameraPitch, cameraYaw, cameraDistance);
                 else
                     window.volume.ResetCrop();
-                window.SelectedPane = -1;
-                window.CurrentStatus = StringTable.GetString15();
-                window.CurrentLabel = StringTable.GetString15();
-                window.HoveredHandle = -1;
+                window.CropDragPane = -1;
+                window.CropDragHandle = StringTable.GetString15();
+                window.DragMode = StringTable.GetString15();
+                window.DragPane = -1;
                 if (window.OverlayBorder != null)
                     window.OverlayBorder.Visibility = phase == MprPhase.FovSetup ? Visibility.Visible : Visibility.Collapsed;
                 if (window.ApplyButton != null && phase == MprPhase.FovSetup)

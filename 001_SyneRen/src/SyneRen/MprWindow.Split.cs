@@ -18,24 +18,24 @@ namespace SyneRen
         // ============================================================
         private void HandleViewMouseUp(int pane)
         {
-            // While busy, a release on the selected pane only ends the capture; no tool finishes
+            // While crop editing, a release on the crop-drag pane only ends the capture; no tool finishes
             // and the tool state is left as it is.
-            if (isBusy && SelectedPane == pane)
+            if (isCropEditing && CropDragPane == pane)
             {
                 ReleaseCapture(pane);
                 return;
             }
             // Only the pane that holds the hovered handle finishes a tool, so a release over
             // another pane is ignored.
-            if (HoveredHandle != pane) return;
+            if (DragPane != pane) return;
             PaneClippers[pane].ReleaseMouseCapture();
-            if (CurrentLabel == StringTable.GetString1138())
+            if (DragMode == StringTable.GetString1138())
             {
                 // The pane index is copied before the handle and label are reset so the refresh
                 // and the status text still name the pane that was dragged.
                 int releasedPane = pane;
-                CurrentLabel = StringTable.GetString15();
-                HoveredHandle = -1;
+                DragMode = StringTable.GetString15();
+                DragPane = -1;
                 RefreshPaneLayout(releasedPane);
                 string format = StringTable.GetString171();
                 // The status reports the final crosshair position in voxel coordinates with the
@@ -45,11 +45,11 @@ namespace SyneRen
                 PostStatusText(Localizer.Choose(primaryText, alternateText));
                 return;
             }
-            if (CurrentLabel == StringTable.GetString1137())
+            if (DragMode == StringTable.GetString1137())
             {
                 int releasedPane = pane;
-                CurrentLabel = StringTable.GetString15();
-                HoveredHandle = -1;
+                DragMode = StringTable.GetString15();
+                DragPane = -1;
                 RefreshPaneLayout(releasedPane);
                 string format = StringTable.GetString171();
                 // The status reports the crosshair angle stored for this pane after the drag, formatted
@@ -59,11 +59,11 @@ namespace SyneRen
                 PostStatusText(Localizer.Choose(primaryText, alternateText));
                 return;
             }
-            if (CurrentLabel == StringTable.GetString1156())
+            if (DragMode == StringTable.GetString1156())
             {
                 PostStatusText(Localizer.Choose(StringTable.GetString1185(), StringTable.GetString1186()));
             }
-            else if (CurrentLabel == StringTable.GetString203() && AnchorDot != null)
+            else if (DragMode == StringTable.GetString203() && AnchorDot != null)
             {
                 // Canvas.GetLeft and GetTop return NaN when no position was ever set, so NaN is
                 // treated as 0.
@@ -100,7 +100,7 @@ namespace SyneRen
                 else
                     DrawEllipseMeasurement(pane, left, top, width, height);
             }
-            else if (CurrentLabel == StringTable.GetString673() && ProbeLine != null)
+            else if (DragMode == StringTable.GetString673() && ProbeLine != null)
             {
                 // The stored vertex is preferred as the start, and the line's own first point is
                 // the fallback.
@@ -138,9 +138,9 @@ namespace SyneRen
 
             // The point-marker and angle tools keep their label after a release because they
             // collect several clicks; every other tool goes back to the idle label.
-            HoveredHandle = -1;
-            if (CurrentLabel != StringTable.GetString205() && CurrentLabel != StringTable.GetString644())
-                CurrentLabel = StringTable.GetString15();
+            DragPane = -1;
+            if (DragMode != StringTable.GetString205() && DragMode != StringTable.GetString644())
+                DragMode = StringTable.GetString15();
         }
 
         // ============================================================

@@ -21,7 +21,7 @@ namespace SyneRen
         private void ShowPointerProbe(int pane, MouseEventArgs e)
         {
             Canvas handleCanvas = PaneHandleCanvases[pane];
-            if (activeTool != Tool.Ellipse || phase != MprPhase.Ready || isBusy || CurrentLabel == StringTable.GetString203()
+            if (activeTool != Tool.Ellipse || phase != MprPhase.Ready || isCropEditing || DragMode == StringTable.GetString203()
                 || handleCanvas == null || overlayCanvases[pane] == null)
             {
                 RemoveCrosshairOverlay();
@@ -248,7 +248,7 @@ namespace SyneRen
             }
 
             phase = MprPhase.Ready;
-            isBusy = false;
+            isCropEditing = false;
             activeTool = Tool.Select;
             ClearAllTransientOverlays();
             // Annotations and overlay shapes are dropped in all three panes, because the restored
@@ -330,9 +330,9 @@ namespace SyneRen
             activeTool = Tool.Select;
             CropFractionX = CropFractionY = CropFractionZ = 0.8;
             CropFractionAverage = 0.8;
-            // isBusy stays true through the field-of-view setup, so pointer tools such as the
+            // isCropEditing stays true through the field-of-view setup, so pointer tools such as the
             // probe and selection stay inactive.
-            isBusy = true;
+            isCropEditing = true;
             for (int i = 0; i < 3; i++)
             {
                 PaneMinValues[i] = 0;
@@ -478,7 +478,7 @@ namespace SyneRen
         // Selects the nearest annotation of the current slice under the pointer
         private bool TrySelectShape(int pane, MouseButtonEventArgs e)
         {
-            if (activeTool != Tool.Select || phase != MprPhase.Ready || isBusy)
+            if (activeTool != Tool.Select || phase != MprPhase.Ready || isCropEditing)
             {
                 ClearSelection();
                 return false;
@@ -570,7 +570,7 @@ namespace SyneRen
             {
                 window = this,
                 phase = this.phase,
-                savedAutoFit = isBusy,
+                savedAutoFit = isCropEditing,
                 savedScale = CropFractionX,
                 savedOffsetX = CropFractionY,
                 savedOffsetY = CropFractionZ,

@@ -587,7 +587,7 @@ internal partial class MprWindow : Window
 
         internal void OnDragMoved(object sender, MouseEventArgs e)
         {
-            if (owner.SelectedPane == ViewIndex)
+            if (owner.CropDragPane == ViewIndex)
                 owner.HandlePanelMouseMove(ViewIndex, e);
         }
 
@@ -598,7 +598,7 @@ internal partial class MprWindow : Window
 
         internal void OnDragMovedAlt(object sender, MouseEventArgs e)
         {
-            if (owner.SelectedPane == ViewIndex)
+            if (owner.CropDragPane == ViewIndex)
                 owner.HandlePanelMouseMove(ViewIndex, e);
         }
 
@@ -609,10 +609,10 @@ internal partial class MprWindow : Window
 
         internal void OnLeftPressed(object sender, MouseButtonEventArgs e)
         {
-            // The pane becomes active before the busy and tool checks, so a rejected click still
+            // The pane becomes active before the crop-editing and tool checks, so a rejected click still
             // changes the active pane.
             owner.SetActivePane(TargetIndex);
-            if (owner.isBusy)
+            if (owner.isCropEditing)
             {
                 owner.PostStatusText(Localizer.Choose(StringTable.BusyMessage(), StringTable.BusyMessageAlt()));
                 return;
@@ -625,8 +625,8 @@ internal partial class MprWindow : Window
             // The event is marked handled only once the drag really starts, so rejected clicks
             // keep routing.
             e.Handled = true;
-            owner.HoveredHandle = TargetIndex;
-            owner.CurrentLabel = StringTable.GetString1138();
+            owner.DragPane = TargetIndex;
+            owner.DragMode = StringTable.GetString1138();
             // CursorPoint is relative to the clipper while LastMouseX/Y are relative to the handle
             // canvas. The two use different coordinate spaces.
             owner.CursorPoint = e.GetPosition(owner.PaneClippers[TargetIndex]);
@@ -646,8 +646,8 @@ internal partial class MprWindow : Window
             if (owner.activeTool != Tool.Pan)
                 return;
             e.Handled = true;
-            owner.HoveredHandle = TargetIndex;
-            owner.CurrentLabel = StringTable.GetString1137();
+            owner.DragPane = TargetIndex;
+            owner.DragMode = StringTable.GetString1137();
             owner.ComputePanePosition(TargetIndex, out double centerX, out double centerY);
             // The pane centre is stored in RotationPivotX and RotationPivotY.
             // Rotation drags elsewhere read it back from these members.

@@ -139,8 +139,8 @@ internal partial class MprWindow : Window
     private System.Windows.Media.Color OverlayColor = ColorSettings.GetDefaultColor();
     private double LineThickness = 1;
     private bool ShowOverlays = true;
-    private int HoveredHandle = -1;
-    private string CurrentLabel = StringTable.GetString15();
+    private int DragPane = -1;
+    private string DragMode = StringTable.GetString15();
     private int HoveredPointIndex = -1;
     private int SelectedPointIndex = -1;
     private readonly List<Point> MarkerPoints = new List<Point>();
@@ -151,13 +151,13 @@ internal partial class MprWindow : Window
     private double CropFractionY = 0.8;
     private double CropFractionZ = 0.8;
     private int MaxImageSize = 768;
-    private bool isBusy = true;
+    private bool isCropEditing = true;
     private readonly Rectangle[] PaneSelectionRects = new Rectangle[3];
     private readonly Ellipse[,] PaneHandleDots = new Ellipse[3, 4];
     private readonly double[] PaneMinValues = new double[3];
     private readonly double[] PaneMaxValues = new double[3];
-    private int SelectedPane = -1;
-    private string CurrentStatus = StringTable.GetString15();
+    private int CropDragPane = -1;
+    private string CropDragHandle = StringTable.GetString15();
     private readonly List<Annotation>[] PaneAnnotations = new List<Annotation>[]{new List<Annotation>(), new List<Annotation>(), new List<Annotation>()};
     private int AnnotationIndex = -1;
     private readonly HighlightTracker selectionHighlight = new HighlightTracker();
