@@ -66,7 +66,7 @@ internal partial class RegistrationMprWindow : Window
         CursorY = savedCursorY;
         CursorZ = savedCursorZ;
         // Restores the dispatcher before the spacing and centre values that follow are assigned.
-        panelDispatcher.CopyFrom(sourceDispatcher);
+        movingTransform.CopyFrom(savedMovingTransform);
         SpacingX = savedSpacingX;
         SpacingY = savedSpacingY;
         SpacingZ = savedSpacingZ;
@@ -212,7 +212,7 @@ internal partial class RegistrationMprWindow : Window
     private void OnResetClick(object sender, RoutedEventArgs e)
     {
         PushUndoSnapshot();
-        panelDispatcher.Reset();
+        movingTransform.Reset();
         Volume.ResetCrop();
         movingVolume.ResetCrop();
         // Default cross-hair sits at the centre of the volume.
@@ -562,7 +562,7 @@ internal partial class RegistrationMprWindow : Window
             ClearSelection();
             return false;
         }
-        undoStack.Highlight(nearest.Children);
+        selectionHighlight.Highlight(nearest.Children);
         activeRegistrationPoint = nearest;
         SetStatusText(Localizer.Choose(StringTable.LineSelected(), StringTable.LineSelectedAlt()));
         Focus();
@@ -572,7 +572,7 @@ internal partial class RegistrationMprWindow : Window
 
     private void ClearSelection()
     {
-        undoStack.Restore();
+        selectionHighlight.Restore();
         activeRegistrationPoint = null;
     }
 

@@ -59,14 +59,14 @@ internal partial class RegistrationMprWindow : Window
             }
 
             // The six parameters are copied into locals on the UI thread. The Task.Run body then
-            // works on fixed values and does not read panelDispatcher while the user may change
+            // works on fixed values and does not read movingTransform while the user may change
             // it.
-            double translateX = panelDispatcher.translateX;
-            double translateY = panelDispatcher.translateY;
-            double translateZ = panelDispatcher.translateZ;
-            double rotateX = panelDispatcher.rotateX;
-            double rotateY = panelDispatcher.rotateY;
-            double rotateZ = panelDispatcher.rotateZ;
+            double translateX = movingTransform.translateX;
+            double translateY = movingTransform.translateY;
+            double translateZ = movingTransform.translateZ;
+            double rotateX = movingTransform.rotateX;
+            double rotateY = movingTransform.rotateY;
+            double rotateZ = movingTransform.rotateZ;
 
             ImageRegistration.RegistrationResult result = await Task.Run(() =>
             {
@@ -89,12 +89,12 @@ internal partial class RegistrationMprWindow : Window
 
             // The results are written back only on success, so a failed attempt leaves the current
             // manual alignment untouched.
-            panelDispatcher.translateX = result.TranslationX;
-            panelDispatcher.translateY = result.TranslationY;
-            panelDispatcher.translateZ = result.TranslationZ;
-            panelDispatcher.rotateX = result.RotationX;
-            panelDispatcher.rotateY = result.RotationY;
-            panelDispatcher.rotateZ = result.RotationZ;
+            movingTransform.translateX = result.TranslationX;
+            movingTransform.translateY = result.TranslationY;
+            movingTransform.translateZ = result.TranslationZ;
+            movingTransform.rotateX = result.RotationX;
+            movingTransform.rotateY = result.RotationY;
+            movingTransform.rotateZ = result.RotationZ;
             // The crop box and cache are refreshed before redrawing, so the views do not show
             // samples computed under the old transform.
             UpdateCropBox();
@@ -142,7 +142,7 @@ internal partial class RegistrationMprWindow : Window
         bool consistentSlope = true;
         try
         {
-            consistentSlope = VolumeProjection.HasConsistentSlope(Volume, movingVolume, panelDispatcher, bothMatch);
+            consistentSlope = VolumeProjection.HasConsistentSlope(Volume, movingVolume, movingTransform, bothMatch);
         }
         catch
         {
@@ -154,8 +154,8 @@ internal partial class RegistrationMprWindow : Window
         isDisposed = true;
         CenterButton.IsEnabled = false;
         // The alignment is cloned so that the background computation sees a fixed snapshot and not
-        // later edits to panelDispatcher.
-        SliceTransform alignment = panelDispatcher.Clone();
+        // later edits to movingTransform.
+        SliceTransform alignment = movingTransform.Clone();
         VolumeProjection.ProjectionOptions options = dialog.Options;
         var progress = new Progress<string>(SetStatusText);
         // The sample dimensions are read from Volume before the run. They are passed to
@@ -526,7 +526,7 @@ internal partial class RegistrationMprWindow : Window
                 // pixelOffsetX and pixelOffsetY.
                 Window.displayWindowWidth = SavedStepA;
                 Window.displayWindowLevel = SavedSliderPrimary;
-                Window.panelDispatcher.CopyFrom(Alignment);
+                Window.movingTransform.CopyFrom(Alignment);
                 Window.isComparing = SavedAutoAlign;
                 Window.ellipseReady = SavedFlagB;
 

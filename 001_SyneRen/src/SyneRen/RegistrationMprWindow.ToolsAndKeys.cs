@@ -272,16 +272,16 @@ internal partial class RegistrationMprWindow
         Volume.VoxelToWorld(0.0, 0.0, 0.0, out double originX, out double originY, out double originZ);
         // The translation is decreased by the displacement, so each axis moves opposite to the
         // world delta.
-        panelDispatcher.translateX -= worldX - originX;
-        panelDispatcher.translateY -= worldY - originY;
-        panelDispatcher.translateZ -= worldZ - originZ;
+        movingTransform.translateX -= worldX - originX;
+        movingTransform.translateY -= worldY - originY;
+        movingTransform.translateZ -= worldZ - originZ;
         RenderAllViews();
 
         string format = StringTable.GetString173();
         string offsets = panelTitles[panel] + StringTable.GetString235()
-            + panelDispatcher.translateX.ToString(format) + StringTable.mjd()
-            + panelDispatcher.translateY.ToString(format) + StringTable.mjd()
-            + panelDispatcher.translateZ.ToString(format) + StringTable.mye();
+            + movingTransform.translateX.ToString(format) + StringTable.mjd()
+            + movingTransform.translateY.ToString(format) + StringTable.mjd()
+            + movingTransform.translateZ.ToString(format) + StringTable.mye();
         SetStatusText(Localizer.Choose(StringTable.myd() + offsets, StringTable.myf() + offsets));
         return true;
     }
@@ -337,10 +337,10 @@ internal partial class RegistrationMprWindow
             SavedFlagB = ellipseReady,
         };
         // The alignment is copied after construction, so the snapshot holds its own SliceTransform
-        // filled from panelDispatcher.
-        snapshot.Alignment.CopyFrom(panelDispatcher);
+        // filled from movingTransform.
+        snapshot.Alignment.CopyFrom(movingTransform);
         // The undo stack stores a delegate that reapplies this snapshot when popped.
-        imageCache.Push(new Action(snapshot.ApplySavedState));
+        undoBuffer.Push(new Action(snapshot.ApplySavedState));
     }
 
     private void CaptureLayout(int panel)
@@ -429,7 +429,7 @@ internal partial class RegistrationMprWindow
         // Ctrl+Z always undoes, whatever the stored binding is.
         if (Matches(keys.Undo) || (e.Key == Key.Z && Keyboard.Modifiers == ModifierKeys.Control))
         {
-            if (!imageCache.Undo())
+            if (!undoBuffer.Undo())
             {
                 SetStatusText(Localizer.Choose(StringTable.mpg(), StringTable.mph()));
             }

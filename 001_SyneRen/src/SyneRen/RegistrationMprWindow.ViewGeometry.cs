@@ -174,9 +174,9 @@ internal partial class RegistrationMprWindow : Window
 
         this.ScreenToWorldDelta(index, viewDeltaX, viewDeltaY, out double worldX, out double worldY, out double worldZ);
 
-        this.panelDispatcher.translateX -= worldX;
-        this.panelDispatcher.translateY -= worldY;
-        this.panelDispatcher.translateZ -= worldZ;
+        this.movingTransform.translateX -= worldX;
+        this.movingTransform.translateY -= worldY;
+        this.movingTransform.translateZ -= worldZ;
     }
 
     private void ViewToVolumeDelta(int index, double dx, double dy, out double deltaX, out double deltaY)
@@ -300,7 +300,7 @@ internal partial class RegistrationMprWindow : Window
 
     private void VolumeToWorld(double x, double y, double z, out double movingX, out double movingY, out double movingZ)
     {
-        this.panelDispatcher.ConvertPoint(this.Volume, this.movingVolume, x, y, z, out movingX, out movingY, out movingZ);
+        this.movingTransform.ConvertPoint(this.Volume, this.movingVolume, x, y, z, out movingX, out movingY, out movingZ);
     }
 
     private void ConvertPointPair(double rowX, double rowY, double rowZ, double colX, double colY, double colZ, out double movingRowX, out double movingRowY, out double movingRowZ,
@@ -308,8 +308,8 @@ internal partial class RegistrationMprWindow : Window
     {
         // Directions go through ComputeDirection rather than point conversion, so the row and
         // column axes are rotated into the moving volume without picking up its translation.
-        this.panelDispatcher.ComputeDirection(this.Volume, this.movingVolume, rowX, rowY, rowZ, out movingRowX, out movingRowY, out movingRowZ);
-        this.panelDispatcher.ComputeDirection(this.Volume, this.movingVolume, colX, colY, colZ, out movingColX, out movingColY, out movingColZ);
+        this.movingTransform.ComputeDirection(this.Volume, this.movingVolume, rowX, rowY, rowZ, out movingRowX, out movingRowY, out movingRowZ);
+        this.movingTransform.ComputeDirection(this.Volume, this.movingVolume, colX, colY, colZ, out movingColX, out movingColY, out movingColZ);
     }
 
     private void ResetCache()

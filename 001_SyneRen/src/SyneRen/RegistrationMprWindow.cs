@@ -197,8 +197,8 @@ namespace SyneRen
                     secondaryImages[view].RenderTransformOrigin = new Point(0.5, 0.5);
                 }
                 string translationFormat = StringTable.GetString173();
-                string matrixText = StringTable.GetString1409() + panelDispatcher.translateX.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.translateY.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.translateZ.ToString(translationFormat) + StringTable.GetString640();
-                string statusText = StringTable.GetString1410() + panelDispatcher.translateX.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.translateY.ToString(translationFormat) + StringTable.GetString639() + panelDispatcher.translateZ.ToString(translationFormat) + StringTable.GetString640();
+                string matrixText = StringTable.GetString1409() + movingTransform.translateX.ToString(translationFormat) + StringTable.GetString639() + movingTransform.translateY.ToString(translationFormat) + StringTable.GetString639() + movingTransform.translateZ.ToString(translationFormat) + StringTable.GetString640();
+                string statusText = StringTable.GetString1410() + movingTransform.translateX.ToString(translationFormat) + StringTable.GetString639() + movingTransform.translateY.ToString(translationFormat) + StringTable.GetString639() + movingTransform.translateZ.ToString(translationFormat) + StringTable.GetString640();
                 SetStatusText(Localizer.Choose(matrixText, statusText));
             }
         }
@@ -412,7 +412,7 @@ namespace SyneRen
             savedCursorX = CursorX;
             savedCursorY = CursorY;
             savedCursorZ = CursorZ;
-            sourceDispatcher.CopyFrom(panelDispatcher);
+            savedMovingTransform.CopyFrom(movingTransform);
             savedSpacingX = SpacingX;
             savedSpacingY = SpacingY;
             savedSpacingZ = SpacingZ;
