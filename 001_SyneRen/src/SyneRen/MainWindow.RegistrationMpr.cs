@@ -364,7 +364,7 @@ internal partial class RegistrationMprWindow
             Width = 12.0,
             Minimum = -1000.0,
             Maximum = 3000.0,
-            Value = (handler.IsSecondary ? previousWindowWidth : pixelOffsetY),
+            Value = (handler.IsSecondary ? movingWindowLevel : fixedWindowLevel),
             Visibility = Visibility.Collapsed,
             IsDirectionReversed = true,
             ToolTip = (handler.IsSecondary ? Localizer.Choose(StringTable.GetWidthSliderTooltip(), StringTable.GetWidthSliderTooltipAlt()) : Localizer.Choose(StringTable.GetLevelSliderTooltip(), StringTable.GetLevelSliderTooltipAlt()))
@@ -387,12 +387,12 @@ internal partial class RegistrationMprWindow
             {
                 if (sliceSliders[i] != null)
                 {
-                    sliceSliders[i].Value = pixelOffsetY;
+                    sliceSliders[i].Value = fixedWindowLevel;
                 }
 
                 if (offsetSliders[i] != null)
                 {
-                    offsetSliders[i].Value = previousWindowWidth;
+                    offsetSliders[i].Value = movingWindowLevel;
                 }
             }
         }

@@ -75,13 +75,13 @@ internal partial class RegistrationMprWindow : Window
         CenterZ = savedCenterZ;
         hasCapturedCenter = true;
         UpdateNormalizedCenter();
-        pixelOffsetX = savedPixelOffsetX;
-        pixelOffsetY = savedPixelOffsetY;
-        previousWindowCenter = savedWindowCenter;
-        previousWindowWidth = savedWindowWidth;
+        fixedWindowWidth = savedFixedWindowWidth;
+        fixedWindowLevel = savedFixedWindowLevel;
+        movingWindowWidth = savedMovingWindowWidth;
+        movingWindowLevel = savedMovingWindowLevel;
         // The display window copies the restored pixel offsets and not the saved window values.
-        displayWindowWidth = pixelOffsetX;
-        displayWindowLevel = pixelOffsetY;
+        displayWindowWidth = fixedWindowWidth;
+        displayWindowLevel = fixedWindowLevel;
         zoomScale = savedZoomScale;
         // Saved crop bounds are applied only when isAnimating is set, and the same bounds go to
         // both volumes.
@@ -233,14 +233,14 @@ internal partial class RegistrationMprWindow : Window
         isAnimating = false;
         EnsureCenter();
         // A default window width of 1 or less is treated as unusable, and 400 is used instead.
-        pixelOffsetX = Volume.DefaultWw > 1 ? Volume.DefaultWw : 400;
-        pixelOffsetY = Volume.DefaultWl;
+        fixedWindowWidth = Volume.DefaultWw > 1 ? Volume.DefaultWw : 400;
+        fixedWindowLevel = Volume.DefaultWl;
         // If the moving volume has no usable width, it takes the reference width chosen just
         // above.
-        previousWindowCenter = movingVolume.DefaultWw > 1 ? movingVolume.DefaultWw : pixelOffsetX;
-        previousWindowWidth = movingVolume.DefaultWl;
-        displayWindowWidth = pixelOffsetX;
-        displayWindowLevel = pixelOffsetY;
+        movingWindowWidth = movingVolume.DefaultWw > 1 ? movingVolume.DefaultWw : fixedWindowWidth;
+        movingWindowLevel = movingVolume.DefaultWl;
+        displayWindowWidth = fixedWindowWidth;
+        displayWindowLevel = fixedWindowLevel;
         zoomScale = 1;
         isComparing = false;
         isOverlayActive = false;

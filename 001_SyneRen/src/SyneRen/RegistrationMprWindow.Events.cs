@@ -368,9 +368,9 @@ internal partial class RegistrationMprWindow : Window
                 return;
 
             if (IsSecondary)
-                Window.previousWindowWidth = ValueSlider.Value;
+                Window.movingWindowLevel = ValueSlider.Value;
             else
-                Window.pixelOffsetY = ValueSlider.Value;
+                Window.fixedWindowLevel = ValueSlider.Value;
 
             // In comparing mode the other window sliders are synced and every view is redrawn.
             // Otherwise only this slider's view is redrawn.
@@ -389,12 +389,12 @@ internal partial class RegistrationMprWindow : Window
             string text;
             if (!IsSecondary)
             {
-                string valueText = Window.pixelOffsetY.ToString(StringTable.GetString171());
+                string valueText = Window.fixedWindowLevel.ToString(StringTable.GetString171());
                 text = Localizer.Choose(StringTable.qru() + valueText, StringTable.qrv() + valueText);
             }
             else
             {
-                string valueText = Window.previousWindowWidth.ToString(StringTable.GetString171());
+                string valueText = Window.movingWindowLevel.ToString(StringTable.GetString171());
                 text = Localizer.Choose(StringTable.qrw() + valueText, StringTable.qrx() + valueText);
             }
             Window.SetStatusText(text);
@@ -468,10 +468,10 @@ internal partial class RegistrationMprWindow : Window
         public double SavedScaleY;
         public double SavedScaleZ;
         public double SavedZoom;
-        public double SavedStepA;
-        public double SavedSliderPrimary;
-        public double SavedStepB;
-        public double SavedSliderSecondary;
+        public double SavedFixedWindowWidth;
+        public double SavedFixedWindowLevel;
+        public double SavedMovingWindowWidth;
+        public double SavedMovingWindowLevel;
         public SliceTransform Alignment;
         public bool SavedAutoAlign;
         public bool SavedFlagB;
@@ -518,14 +518,14 @@ internal partial class RegistrationMprWindow : Window
                 Window.CursorY = SavedScaleY;
                 Window.CursorZ = SavedScaleZ;
                 Window.zoomScale = SavedZoom;
-                Window.pixelOffsetX = SavedStepA;
-                Window.pixelOffsetY = SavedSliderPrimary;
-                Window.previousWindowCenter = SavedStepB;
-                Window.previousWindowWidth = SavedSliderSecondary;
+                Window.fixedWindowWidth = SavedFixedWindowWidth;
+                Window.fixedWindowLevel = SavedFixedWindowLevel;
+                Window.movingWindowWidth = SavedMovingWindowWidth;
+                Window.movingWindowLevel = SavedMovingWindowLevel;
                 // The display window width and level are restored from the same saved values as
-                // pixelOffsetX and pixelOffsetY.
-                Window.displayWindowWidth = SavedStepA;
-                Window.displayWindowLevel = SavedSliderPrimary;
+                // fixedWindowWidth and fixedWindowLevel.
+                Window.displayWindowWidth = SavedFixedWindowWidth;
+                Window.displayWindowLevel = SavedFixedWindowLevel;
                 Window.movingTransform.CopyFrom(Alignment);
                 Window.isComparing = SavedAutoAlign;
                 Window.ellipseReady = SavedFlagB;

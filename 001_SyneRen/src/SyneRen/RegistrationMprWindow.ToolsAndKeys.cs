@@ -222,8 +222,8 @@ internal partial class RegistrationMprWindow
 
     private void SetWindowLevel(double width, double level, string presetName)
     {
-        pixelOffsetX = width; pixelOffsetY = level;
-        previousWindowCenter = width; previousWindowWidth = level;
+        fixedWindowWidth = width; fixedWindowLevel = level;
+        movingWindowWidth = width; movingWindowLevel = level;
         displayWindowWidth = width; displayWindowLevel = level;
         // The cache is dropped so every view renders again with the new window.
         ResetCache();
@@ -314,10 +314,10 @@ internal partial class RegistrationMprWindow
             SavedWindowWidths = (double[])panelOffsetsA.Clone(),
             SavedMaximums = (double[])panelOffsetsB.Clone(),
             SavedZoom = zoomScale,
-            SavedStepA = pixelOffsetX,
-            SavedSliderPrimary = pixelOffsetY,
-            SavedStepB = previousWindowCenter,
-            SavedSliderSecondary = previousWindowWidth,
+            SavedFixedWindowWidth = fixedWindowWidth,
+            SavedFixedWindowLevel = fixedWindowLevel,
+            SavedMovingWindowWidth = movingWindowWidth,
+            SavedMovingWindowLevel = movingWindowLevel,
             Alignment = new SliceTransform(),
             SavedHasCropA = Volume.CropEnabled,
             SavedHasCropB = movingVolume.CropEnabled,

@@ -514,8 +514,8 @@ internal partial class RegistrationMprWindow : Window
                 && Math.Abs(this.cachedX[index] - this.ViewOriginsX[index]) < 1E-06
                 && Math.Abs(this.cachedY[index] - this.ViewOriginsY[index]) < 1E-06
                 && Math.Abs(this.cachedZ[index] - this.ViewOriginsZ[index]) < 1E-06
-                && Math.Abs(this.animationStep - this.pixelOffsetX) < 1E-06
-                && Math.Abs(this.animationStartValue - this.pixelOffsetY) < 1E-06
+                && Math.Abs(this.animationStep - this.fixedWindowWidth) < 1E-06
+                && Math.Abs(this.animationStartValue - this.fixedWindowLevel) < 1E-06
                 && Math.Abs(this.animationEndValue - (this.SpacingX + this.SpacingY + this.SpacingZ)) < 1E-06;
 
             // The reference voxel size goes to the moving render so that both slices share the
@@ -534,7 +534,7 @@ internal partial class RegistrationMprWindow : Window
                     rowX, rowY, rowZ,
                     colX, colY, colZ,
                     resolution, resolution,
-                    this.pixelOffsetX, this.pixelOffsetY,
+                    this.fixedWindowWidth, this.fixedWindowLevel,
                     scaleX, scaleY,
                     null);
 
@@ -546,8 +546,8 @@ internal partial class RegistrationMprWindow : Window
                 this.cachedX[index] = this.ViewOriginsX[index];
                 this.cachedY[index] = this.ViewOriginsY[index];
                 this.cachedZ[index] = this.ViewOriginsZ[index];
-                this.animationStep = this.pixelOffsetX;
-                this.animationStartValue = this.pixelOffsetY;
+                this.animationStep = this.fixedWindowWidth;
+                this.animationStartValue = this.fixedWindowLevel;
                 this.animationEndValue = this.SpacingX + this.SpacingY + this.SpacingZ;
             }
 
@@ -559,7 +559,7 @@ internal partial class RegistrationMprWindow : Window
                 movingRowX, movingRowY, movingRowZ,
                 movingColX, movingColY, movingColZ,
                 resolution, resolution,
-                this.previousWindowCenter, this.previousWindowWidth,
+                this.movingWindowWidth, this.movingWindowLevel,
                 scaleX, scaleY,
                 voxelSize);
 
@@ -610,7 +610,7 @@ internal partial class RegistrationMprWindow : Window
             this.ConvertPointPair(rowX, rowY, rowZ, colX, colY, colZ, out double movingRowX, out double movingRowY, out double movingRowZ, out double movingColX, out double movingColY, out double movingColZ);
 
             double voxelSize = this.Volume.ComputeVoxelSize(centerX, centerY, centerZ, rowX, rowY, rowZ, colX, colY, colZ, resolution, resolution, scaleX, scaleY);
-            WriteableBitmap moving = this.movingVolume.RenderSliceCore(movingX, movingY, movingZ, movingRowX, movingRowY, movingRowZ, movingColX, movingColY, movingColZ, resolution, resolution, this.previousWindowCenter, this.previousWindowWidth, scaleX, scaleY, voxelSize);
+            WriteableBitmap moving = this.movingVolume.RenderSliceCore(movingX, movingY, movingZ, movingRowX, movingRowY, movingRowZ, movingColX, movingColY, movingColZ, resolution, resolution, this.movingWindowWidth, this.movingWindowLevel, scaleX, scaleY, voxelSize);
 
             this.secondaryBitmaps[i] = moving;
 
@@ -620,7 +620,7 @@ internal partial class RegistrationMprWindow : Window
 
             if (reference == null || reference.PixelWidth != resolution)
             {
-                reference = this.Volume.RenderSliceCore(centerX, centerY, centerZ, rowX, rowY, rowZ, colX, colY, colZ, resolution, resolution, this.pixelOffsetX, this.pixelOffsetY, scaleX, scaleY, null);
+                reference = this.Volume.RenderSliceCore(centerX, centerY, centerZ, rowX, rowY, rowZ, colX, colY, colZ, resolution, resolution, this.fixedWindowWidth, this.fixedWindowLevel, scaleX, scaleY, null);
 
                 this.primaryBitmaps[i] = reference;
             }

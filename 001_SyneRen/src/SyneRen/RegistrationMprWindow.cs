@@ -37,15 +37,15 @@ namespace SyneRen
                     // Horizontal motion raises the center at 2 units per pixel, floored at 1.
                     // Vertical motion lowers the width, with no floor. Example: dx = 5 moves a
                     // center of 40 to 50.
-                    previousWindowCenter = Math.Max(1.0, previousWindowCenter + dx * 2.0);
-                    previousWindowWidth -= dy * 2.0;
+                    movingWindowWidth = Math.Max(1.0, movingWindowWidth + dx * 2.0);
+                    movingWindowLevel -= dy * 2.0;
                 }
                 else
                 {
                     // Same 2-per-pixel mapping as the secondary branch, applied to the primary
                     // pair. The X value is floored at 1 and Y is unbounded.
-                    pixelOffsetX = Math.Max(1.0, pixelOffsetX + dx * 2.0);
-                    pixelOffsetY -= dy * 2.0;
+                    fixedWindowWidth = Math.Max(1.0, fixedWindowWidth + dx * 2.0);
+                    fixedWindowLevel -= dy * 2.0;
                 }
                 // Cached renders depend on these values, so the cache is cleared before the
                 // redraw.
@@ -54,14 +54,14 @@ namespace SyneRen
                 string statusInfo;
                 if (!isSecondaryPan)
                 {
-                    string localText = StringTable.GetString1400() + pixelOffsetX.ToString(valueFormat) + StringTable.GetString1401() + pixelOffsetY.ToString(valueFormat);
-                    string otherText = StringTable.GetString1402() + pixelOffsetX.ToString(valueFormat) + StringTable.GetString1401() + pixelOffsetY.ToString(valueFormat);
+                    string localText = StringTable.GetString1400() + fixedWindowWidth.ToString(valueFormat) + StringTable.GetString1401() + fixedWindowLevel.ToString(valueFormat);
+                    string otherText = StringTable.GetString1402() + fixedWindowWidth.ToString(valueFormat) + StringTable.GetString1401() + fixedWindowLevel.ToString(valueFormat);
                     statusInfo = Localizer.Choose(localText, otherText);
                 }
                 else
                 {
-                    string localText = StringTable.GetString1403() + previousWindowCenter.ToString(valueFormat) + StringTable.GetString1401() + previousWindowWidth.ToString(valueFormat);
-                    string otherText = StringTable.GetString1404() + previousWindowCenter.ToString(valueFormat) + StringTable.GetString1401() + previousWindowWidth.ToString(valueFormat);
+                    string localText = StringTable.GetString1403() + movingWindowWidth.ToString(valueFormat) + StringTable.GetString1401() + movingWindowLevel.ToString(valueFormat);
+                    string otherText = StringTable.GetString1404() + movingWindowWidth.ToString(valueFormat) + StringTable.GetString1401() + movingWindowLevel.ToString(valueFormat);
                     statusInfo = Localizer.Choose(localText, otherText);
                 }
                 SetStatusText(statusInfo);
@@ -419,10 +419,10 @@ namespace SyneRen
             savedCenterX = CenterX;
             savedCenterY = CenterY;
             savedCenterZ = CenterZ;
-            savedPixelOffsetX = pixelOffsetX;
-            savedPixelOffsetY = pixelOffsetY;
-            savedWindowCenter = previousWindowCenter;
-            savedWindowWidth = previousWindowWidth;
+            savedFixedWindowWidth = fixedWindowWidth;
+            savedFixedWindowLevel = fixedWindowLevel;
+            savedMovingWindowWidth = movingWindowWidth;
+            savedMovingWindowLevel = movingWindowLevel;
             savedZoomScale = zoomScale;
             // Crop bounds are saved only while a crop is on. isAnimating records whether the saved
             // crop values are valid.
