@@ -21,9 +21,9 @@ internal partial class RegistrationMprWindow
     private void ResetViewport()
     {
         ResetToCropCenter();
-        double b = Math.Max(2.0, SpacingX * Volume.VoxelCountX / 2.0);
-        double d = Math.Max(2.0, SpacingY * Volume.VoxelCountY / 2.0);
-        double f = Math.Max(2.0, SpacingZ * Volume.VoxelCountZ / 2.0);
+        double b = Math.Max(2.0, CropFractionX * Volume.VoxelCountX / 2.0);
+        double d = Math.Max(2.0, CropFractionY * Volume.VoxelCountY / 2.0);
+        double f = Math.Max(2.0, CropFractionZ * Volume.VoxelCountZ / 2.0);
         Volume.SetCrop(CursorX - b, CursorX + b, CursorY - d, CursorY + d, CursorZ - f, CursorZ + f);
         UpdateCropBox();
         for (int i = 0; i < 3; i++)
@@ -154,8 +154,8 @@ internal partial class RegistrationMprWindow
             LayoutPlaneHandles(l);
         }
 
-        string text = StringTable.GetPercentLabelPrefix() + (averageOffset * 100.0).ToString(StringTable.GetString171()) + StringTable.GetPercentLabelSuffix();
-        string text2 = StringTable.GetPercentLabelPrefix() + (averageOffset * 100.0).ToString(StringTable.GetString171()) + StringTable.GetPercentLabelSuffixAlt();
+        string text = StringTable.GetPercentLabelPrefix() + (CropFractionAverage * 100.0).ToString(StringTable.GetString171()) + StringTable.GetPercentLabelSuffix();
+        string text2 = StringTable.GetPercentLabelPrefix() + (CropFractionAverage * 100.0).ToString(StringTable.GetString171()) + StringTable.GetPercentLabelSuffixAlt();
         SetStatusText(Localizer.Choose(text, text2));
     }
 
@@ -861,9 +861,9 @@ internal partial class RegistrationMprWindow
         if (IsInitialized)
         {
             EnsureCenter();
-            double num = Math.Max(2.0, SpacingX * Volume.VoxelCountX / 2.0);
-            double num2 = Math.Max(2.0, SpacingY * Volume.VoxelCountY / 2.0);
-            double num3 = Math.Max(2.0, SpacingZ * Volume.VoxelCountZ / 2.0);
+            double num = Math.Max(2.0, CropFractionX * Volume.VoxelCountX / 2.0);
+            double num2 = Math.Max(2.0, CropFractionY * Volume.VoxelCountY / 2.0);
+            double num3 = Math.Max(2.0, CropFractionZ * Volume.VoxelCountZ / 2.0);
             minX = CenterX - num;
             maxX = CenterX + num;
             minY = CenterY - num2;
@@ -885,15 +885,15 @@ internal partial class RegistrationMprWindow
         }
 
         EnsureCenter();
-        halfX = Math.Max(2.0, SpacingX * Volume.VoxelCountX / 2.0);
-        halfY = Math.Max(2.0, SpacingY * Volume.VoxelCountY / 2.0);
-        halfZ = Math.Max(2.0, SpacingZ * Volume.VoxelCountZ / 2.0);
+        halfX = Math.Max(2.0, CropFractionX * Volume.VoxelCountX / 2.0);
+        halfY = Math.Max(2.0, CropFractionY * Volume.VoxelCountY / 2.0);
+        halfZ = Math.Max(2.0, CropFractionZ * Volume.VoxelCountZ / 2.0);
         minX = CenterX - halfX;
         maxX = CenterX + halfX;
         minY = CenterY - halfY;
         maxY = CenterY + halfY;
         minZ = CenterZ - halfZ;
         maxZ = CenterZ + halfZ;
-        return SpacingX < 0.995 || SpacingY < 0.995 || SpacingZ < 0.995;
+        return CropFractionX < 0.995 || CropFractionY < 0.995 || CropFractionZ < 0.995;
     }
 }

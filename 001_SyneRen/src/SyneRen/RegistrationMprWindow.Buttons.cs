@@ -67,9 +67,9 @@ internal partial class RegistrationMprWindow : Window
         CursorZ = savedCursorZ;
         // Restores the dispatcher before the spacing and centre values that follow are assigned.
         movingTransform.CopyFrom(savedMovingTransform);
-        SpacingX = savedSpacingX;
-        SpacingY = savedSpacingY;
-        SpacingZ = savedSpacingZ;
+        CropFractionX = savedCropFractionX;
+        CropFractionY = savedCropFractionY;
+        CropFractionZ = savedCropFractionZ;
         CenterX = savedCenterX;
         CenterY = savedCenterY;
         CenterZ = savedCenterZ;
@@ -224,8 +224,8 @@ internal partial class RegistrationMprWindow : Window
             ViewOriginsX[pane] = CursorX; ViewOriginsY[pane] = CursorY; ViewOriginsZ[pane] = CursorZ;
             rotationAnglesA[pane] = 0; rotationAnglesB[pane] = 0;
         }
-        SpacingX = SpacingY = SpacingZ = 0.8;
-        averageOffset = 0.8;
+        CropFractionX = CropFractionY = CropFractionZ = 0.8;
+        CropFractionAverage = 0.8;
         IsInitialized = true;
         translationX = translationY = translationZ = 0;
         hasCapturedCenter = false;
@@ -312,8 +312,8 @@ internal partial class RegistrationMprWindow : Window
         PushUndoSnapshot();
 
         // The spacing is reset to 0.8 only when all three axes exceed 0.99.
-        if (SpacingX > 0.99 && SpacingY > 0.99 && SpacingZ > 0.99)
-            SpacingX = SpacingY = SpacingZ = 0.8;
+        if (CropFractionX > 0.99 && CropFractionY > 0.99 && CropFractionZ > 0.99)
+            CropFractionX = CropFractionY = CropFractionZ = 0.8;
 
         // The current cursor becomes the captured centre.
         CenterX = CursorX;
@@ -321,7 +321,7 @@ internal partial class RegistrationMprWindow : Window
         CenterZ = CursorZ;
         hasCapturedCenter = true;
         UpdateNormalizedCenter();
-        UpdateAverageOffset();
+        UpdateAverageCropFraction();
         IsInitialized = true;
         RefreshEditControls();
 

@@ -274,9 +274,9 @@ namespace SyneRen {
             EnsureCenter();
             ReadViewMetrics(index, out width, out height, out double scaleX, out double scaleY, out double spacingU, out double spacingV,
                 out double ux, out double uy, out double uz, out double vx, out double vy, out double vz);
-            double halfX = Math.Max(1d, SpacingX * Volume.VoxelCountX / 2d);
-            double halfY = Math.Max(1d, SpacingY * Volume.VoxelCountY / 2d);
-            double halfZ = Math.Max(1d, SpacingZ * Volume.VoxelCountZ / 2d);
+            double halfX = Math.Max(1d, CropFractionX * Volume.VoxelCountX / 2d);
+            double halfY = Math.Max(1d, CropFractionY * Volume.VoxelCountY / 2d);
+            double halfZ = Math.Max(1d, CropFractionZ * Volume.VoxelCountZ / 2d);
             double originX = ViewOriginsX[index];
             double originY = ViewOriginsY[index];
             double originZ = ViewOriginsZ[index];

@@ -458,9 +458,9 @@ internal partial class RegistrationMprWindow : Window
         public RegistrationMprWindow Window;
         public RegPhase Phase;
         public bool SavedCompareMode;
-        public double SavedAngleX;
-        public double SavedAngleY;
-        public double SavedAngleZ;
+        public double SavedCropFractionX;
+        public double SavedCropFractionY;
+        public double SavedCropFractionZ;
         public double SavedOffsetX;
         public double SavedOffsetY;
         public double SavedOffsetZ;
@@ -508,9 +508,9 @@ internal partial class RegistrationMprWindow : Window
             {
                 Window.currentPhase = Phase;
                 Window.IsInitialized = SavedCompareMode;
-                Window.SpacingX = SavedAngleX;
-                Window.SpacingY = SavedAngleY;
-                Window.SpacingZ = SavedAngleZ;
+                Window.CropFractionX = SavedCropFractionX;
+                Window.CropFractionY = SavedCropFractionY;
+                Window.CropFractionZ = SavedCropFractionZ;
                 Window.CenterX = SavedOffsetX;
                 Window.CenterY = SavedOffsetY;
                 Window.CenterZ = SavedOffsetZ;

@@ -416,9 +416,9 @@ internal partial class RegistrationMprWindow : Window
         }
     }
 
-    private void UpdateAverageOffset()
+    private void UpdateAverageCropFraction()
     {
-        this.averageOffset = (this.SpacingX + this.SpacingY + this.SpacingZ) / 3.0;
+        this.CropFractionAverage = (this.CropFractionX + this.CropFractionY + this.CropFractionZ) / 3.0;
     }
 
     private void RefreshViews(bool render = true)
@@ -516,7 +516,7 @@ internal partial class RegistrationMprWindow : Window
                 && Math.Abs(this.cachedZ[index] - this.ViewOriginsZ[index]) < 1E-06
                 && Math.Abs(this.animationStep - this.fixedWindowWidth) < 1E-06
                 && Math.Abs(this.animationStartValue - this.fixedWindowLevel) < 1E-06
-                && Math.Abs(this.animationEndValue - (this.SpacingX + this.SpacingY + this.SpacingZ)) < 1E-06;
+                && Math.Abs(this.animationEndValue - (this.CropFractionX + this.CropFractionY + this.CropFractionZ)) < 1E-06;
 
             // The reference voxel size goes to the moving render so that both slices share the
             // same pixel footprint.
@@ -548,7 +548,7 @@ internal partial class RegistrationMprWindow : Window
                 this.cachedZ[index] = this.ViewOriginsZ[index];
                 this.animationStep = this.fixedWindowWidth;
                 this.animationStartValue = this.fixedWindowLevel;
-                this.animationEndValue = this.SpacingX + this.SpacingY + this.SpacingZ;
+                this.animationEndValue = this.CropFractionX + this.CropFractionY + this.CropFractionZ;
             }
 
             this.VolumeToWorld(centerX, centerY, centerZ, out double movingX, out double movingY, out double movingZ);

@@ -334,11 +334,11 @@ namespace SyneRen
             ellipseReady = false;
             // When every spacing is above 0.99, the box starts at 0.8 on all axes instead. Spacing
             // here is a fraction of each axis, clamped elsewhere to 0.15 to 1.0.
-            if (SpacingX > 0.99 && SpacingY > 0.99 && SpacingZ > 0.99)
+            if (CropFractionX > 0.99 && CropFractionY > 0.99 && CropFractionZ > 0.99)
             {
-                SpacingX = SpacingY = SpacingZ = 0.8;
+                CropFractionX = CropFractionY = CropFractionZ = 0.8;
             }
-            UpdateAverageOffset();
+            UpdateAverageCropFraction();
             if (ColorBorder != null) ColorBorder.Visibility = Visibility.Visible;
             if (ColorButton != null) ColorButton.Visibility = Visibility.Visible;
             if (NextSliceButton != null) NextSliceButton.IsEnabled = true;
@@ -413,9 +413,9 @@ namespace SyneRen
             savedCursorY = CursorY;
             savedCursorZ = CursorZ;
             savedMovingTransform.CopyFrom(movingTransform);
-            savedSpacingX = SpacingX;
-            savedSpacingY = SpacingY;
-            savedSpacingZ = SpacingZ;
+            savedCropFractionX = CropFractionX;
+            savedCropFractionY = CropFractionY;
+            savedCropFractionZ = CropFractionZ;
             savedCenterX = CenterX;
             savedCenterY = CenterY;
             savedCenterZ = CenterZ;
@@ -489,7 +489,7 @@ namespace SyneRen
 
         /// <summary>
         /// Centers the box on the crop and sizes each axis as a fraction of the volume, within 0.15
-        /// to 1. Example: a crop of 20 to 80 on Nx = 100 gives CenterX 50 and SpacingX 0.6. Does
+        /// to 1. Example: a crop of 20 to 80 on Nx = 100 gives CenterX 50 and CropFractionX 0.6. Does
         /// nothing without a crop.
         /// </summary>
         private void FitToCropBounds()
@@ -504,10 +504,10 @@ namespace SyneRen
             CenterX = (minX + maxX) / 2.0;
             CenterY = (minY + maxY) / 2.0;
             CenterZ = (minZ + maxZ) / 2.0;
-            SpacingX = Math.Clamp((maxX - minX) / Math.Max(1, Volume.VoxelCountX), 0.15, 1.0);
-            SpacingY = Math.Clamp((maxY - minY) / Math.Max(1, Volume.VoxelCountY), 0.15, 1.0);
-            SpacingZ = Math.Clamp((maxZ - minZ) / Math.Max(1, Volume.VoxelCountZ), 0.15, 1.0);
-            UpdateAverageOffset();
+            CropFractionX = Math.Clamp((maxX - minX) / Math.Max(1, Volume.VoxelCountX), 0.15, 1.0);
+            CropFractionY = Math.Clamp((maxY - minY) / Math.Max(1, Volume.VoxelCountY), 0.15, 1.0);
+            CropFractionZ = Math.Clamp((maxZ - minZ) / Math.Max(1, Volume.VoxelCountZ), 0.15, 1.0);
+            UpdateAverageCropFraction();
         }
 
         /// <summary>
@@ -527,9 +527,9 @@ namespace SyneRen
             // than refitting.
             if (IsInitialized)
             {
-                savedSpacingX = SpacingX;
-                savedSpacingY = SpacingY;
-                savedSpacingZ = SpacingZ;
+                savedCropFractionX = CropFractionX;
+                savedCropFractionY = CropFractionY;
+                savedCropFractionZ = CropFractionZ;
                 savedCenterX = CenterX;
                 savedCenterY = CenterY;
                 savedCenterZ = CenterZ;
@@ -541,9 +541,9 @@ namespace SyneRen
                 // The crop fit is used only when no saved box exists yet.
                 if (isZooming)
                 {
-                    SpacingX = savedSpacingX;
-                    SpacingY = savedSpacingY;
-                    SpacingZ = savedSpacingZ;
+                    CropFractionX = savedCropFractionX;
+                    CropFractionY = savedCropFractionY;
+                    CropFractionZ = savedCropFractionZ;
                     CenterX = savedCenterX;
                     CenterY = savedCenterY;
                     CenterZ = savedCenterZ;
@@ -599,9 +599,9 @@ namespace SyneRen
             // width.
             handleDragWidth = Math.Max(8.0, imageWidth);
             handleDragHeight = Math.Max(8.0, imageHeight);
-            startSpacingX = SpacingX;
-            startSpacingY = SpacingY;
-            startSpacingZ = SpacingZ;
+            startCropFractionX = CropFractionX;
+            startCropFractionY = CropFractionY;
+            startCropFractionZ = CropFractionZ;
             startCenterX = CenterX;
             startCenterY = CenterY;
             startCenterZ = CenterZ;
@@ -720,11 +720,11 @@ namespace SyneRen
             double directionX = signU * ux + signV * vx;
             double directionY = signU * uy + signV * vy;
             double directionZ = signU * uz + signV * vz;
-            // Example: SpacingX rising from 0.5 to 0.6 with Nx = 100 moves CenterX by 5 in the
+            // Example: CropFractionX rising from 0.5 to 0.6 with Nx = 100 moves CenterX by 5 in the
             // direction of the grabbed corner.
-            CenterX = startCenterX + Math.Sign(directionX) * (SpacingX - startSpacingX) * Volume.VoxelCountX / 2.0;
-            CenterY = startCenterY + Math.Sign(directionY) * (SpacingY - startSpacingY) * Volume.VoxelCountY / 2.0;
-            CenterZ = startCenterZ + Math.Sign(directionZ) * (SpacingZ - startSpacingZ) * Volume.VoxelCountZ / 2.0;
+            CenterX = startCenterX + Math.Sign(directionX) * (CropFractionX - startCropFractionX) * Volume.VoxelCountX / 2.0;
+            CenterY = startCenterY + Math.Sign(directionY) * (CropFractionY - startCropFractionY) * Volume.VoxelCountY / 2.0;
+            CenterZ = startCenterZ + Math.Sign(directionZ) * (CropFractionZ - startCropFractionZ) * Volume.VoxelCountZ / 2.0;
             CenterX = Math.Clamp(CenterX, 0.0, (double)Math.Max(0, Volume.VoxelCountX - 1));
             CenterY = Math.Clamp(CenterY, 0.0, (double)Math.Max(0, Volume.VoxelCountY - 1));
             CenterZ = Math.Clamp(CenterZ, 0.0, (double)Math.Max(0, Volume.VoxelCountZ - 1));
@@ -753,13 +753,13 @@ namespace SyneRen
             switch (axis)
             {
                 case 0:
-                    SpacingX = Math.Clamp(startSpacingX * scale, 0.15, 1.0);
+                    CropFractionX = Math.Clamp(startCropFractionX * scale, 0.15, 1.0);
                     return;
                 case 1:
-                    SpacingY = Math.Clamp(startSpacingY * scale, 0.15, 1.0);
+                    CropFractionY = Math.Clamp(startCropFractionY * scale, 0.15, 1.0);
                     return;
                 default:
-                    SpacingZ = Math.Clamp(startSpacingZ * scale, 0.15, 1.0);
+                    CropFractionZ = Math.Clamp(startCropFractionZ * scale, 0.15, 1.0);
                     return;
             }
         }
@@ -792,7 +792,7 @@ namespace SyneRen
                 return;
             }
             ResizeCropByHandle(view, dx, dy, canvasWidth, canvasHeight);
-            UpdateAverageOffset();
+            UpdateAverageCropFraction();
             for (int i = 0; i < 3; i++) LayoutPlaneHandles(i);
         }
 
