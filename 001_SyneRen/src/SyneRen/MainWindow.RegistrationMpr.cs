@@ -194,7 +194,7 @@ internal partial class RegistrationMprWindow
             return;
         }
 
-        bool overlayRotatePending = IsInitialized;
+        bool overlayRotatePending = IsCropEditing;
         rectangle.Visibility = (overlayRotatePending ? Visibility.Visible : Visibility.Collapsed);
         for (int i = 0; i < 4; i++)
         {
@@ -255,7 +255,7 @@ internal partial class RegistrationMprWindow
     /// </summary>
     private void ArrangeHandleGroups()
     {
-        if (!IsInitialized)
+        if (!IsCropEditing)
         {
             return;
         }
@@ -471,7 +471,7 @@ internal partial class RegistrationMprWindow
 
         UpdateLabelTransforms(idx);
         RefreshView(idx);
-        if (IsInitialized)
+        if (IsCropEditing)
         {
             LayoutPlaneHandles(idx);
         }
@@ -775,7 +775,7 @@ internal partial class RegistrationMprWindow
     {
         // Once initialized, only the Select and Pan buttons switch tools. Every other button just
         // shows the locked message.
-        if (IsInitialized)
+        if (IsCropEditing)
         {
             if (sender is Button btn)
             {
@@ -858,7 +858,7 @@ internal partial class RegistrationMprWindow
         double halfX;
         double halfY;
         double halfZ;
-        if (IsInitialized)
+        if (IsCropEditing)
         {
             EnsureCenter();
             double num = Math.Max(2.0, CropFractionX * Volume.VoxelCountX / 2.0);

@@ -109,9 +109,9 @@ internal partial class RegistrationMprWindow : Window
         ellipseReady = false;
         ClearAllLines();
         SetPanMode(false);
-        // The restore leaves IsInitialized false, which TrySelectLineAt requires before lines can
+        // The restore leaves IsCropEditing false, which TrySelectLineAt requires before lines can
         // be selected.
-        IsInitialized = false;
+        IsCropEditing = false;
 
         // Return to the normal cursor/navigation mode.
         activeTool = Tool.Align;
@@ -226,7 +226,7 @@ internal partial class RegistrationMprWindow : Window
         }
         CropFractionX = CropFractionY = CropFractionZ = 0.8;
         CropFractionAverage = 0.8;
-        IsInitialized = true;
+        IsCropEditing = true;
         translationX = translationY = translationZ = 0;
         hasCapturedCenter = false;
         isZooming = false;
@@ -322,7 +322,7 @@ internal partial class RegistrationMprWindow : Window
         hasCapturedCenter = true;
         UpdateNormalizedCenter();
         UpdateAverageCropFraction();
-        IsInitialized = true;
+        IsCropEditing = true;
         RefreshEditControls();
 
         for (int pane = 0; pane < 3; pane++) { LayoutPlaneHandles(pane); RefreshView(pane); }
@@ -530,9 +530,9 @@ internal partial class RegistrationMprWindow : Window
 
     private bool TrySelectLineAt(int index, MouseButtonEventArgs e)
     {
-        // Lines can be selected only with the Select tool while IsInitialized is false. In any
+        // Lines can be selected only with the Select tool while IsCropEditing is false. In any
         // other case the current selection is cleared.
-        if (activeTool != Tool.Select || IsInitialized)
+        if (activeTool != Tool.Select || IsCropEditing)
         {
             ClearSelection();
             return false;

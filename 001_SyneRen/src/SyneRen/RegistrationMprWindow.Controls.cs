@@ -553,7 +553,7 @@ namespace SyneRen {
 
         private void RefreshCrosshairs() {
             // Skipped until the window is initialized, since the plane handles do not exist yet.
-            if (!IsInitialized) {
+            if (!IsCropEditing) {
                 return;
             }
             for (int i = 0; i < 3; i++) {

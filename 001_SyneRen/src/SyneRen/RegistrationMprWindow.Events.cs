@@ -45,7 +45,7 @@ internal partial class RegistrationMprWindow : Window
             PreviousSliceButton.IsEnabled = false;
             PreviousSliceButton.Content = Localizer.Choose(StringTable.qsa(), StringTable.qsb());
         }
-        SetStatusText(IsInitialized ? Localizer.Choose(StringTable.qsc(), StringTable.qsd()) : Localizer.Choose(StringTable.pmk(), StringTable.mfw()));
+        SetStatusText(IsCropEditing ? Localizer.Choose(StringTable.qsc(), StringTable.qsd()) : Localizer.Choose(StringTable.pmk(), StringTable.mfw()));
 
         try
         {
@@ -457,7 +457,7 @@ internal partial class RegistrationMprWindow : Window
     {
         public RegistrationMprWindow Window;
         public RegPhase Phase;
-        public bool SavedCompareMode;
+        public bool SavedCropEditing;
         public double SavedCropFractionX;
         public double SavedCropFractionY;
         public double SavedCropFractionZ;
@@ -507,7 +507,7 @@ internal partial class RegistrationMprWindow : Window
             try
             {
                 Window.currentPhase = Phase;
-                Window.IsInitialized = SavedCompareMode;
+                Window.IsCropEditing = SavedCropEditing;
                 Window.CropFractionX = SavedCropFractionX;
                 Window.CropFractionY = SavedCropFractionY;
                 Window.CropFractionZ = SavedCropFractionZ;

@@ -209,9 +209,9 @@ internal partial class RegistrationMprWindow
 
     private void SetActiveTool(Tool tool, string status)
     {
-        // While IsInitialized is true, only Select and Pan can be chosen. Other tools leave
+        // While IsCropEditing is true, only Select and Pan can be chosen. Other tools leave
         // activeTool unchanged and only report a status.
-        if (IsInitialized && tool != Tool.Select && tool != Tool.Pan)
+        if (IsCropEditing && tool != Tool.Select && tool != Tool.Pan)
         {
             SetStatusText(Localizer.Choose(StringTable.mxz(), StringTable.mya())); return;
         }
@@ -234,9 +234,9 @@ internal partial class RegistrationMprWindow
 
     private bool NudgePlane(KeyEventArgs e)
     {
-        // Nudging is refused while IsInitialized is true. Returning false lets the key fall
+        // Nudging is refused while IsCropEditing is true. Returning false lets the key fall
         // through to the later branches of OnWindowKeyDown.
-        if (IsInitialized)
+        if (IsCropEditing)
         {
             return false;
         }
@@ -294,7 +294,7 @@ internal partial class RegistrationMprWindow
         {
             Window = this,
             Phase = currentPhase,
-            SavedCompareMode = IsInitialized,
+            SavedCropEditing = IsCropEditing,
             SavedCropFractionX = CropFractionX,
             SavedCropFractionY = CropFractionY,
             SavedCropFractionZ = CropFractionZ,

@@ -633,7 +633,7 @@ internal partial class RegistrationMprWindow : Window
     {
         key = StringTable.GetString15();
 
-        if (!this.IsInitialized)
+        if (!this.IsCropEditing)
         {
             return false;
         }
@@ -757,7 +757,7 @@ internal partial class RegistrationMprWindow : Window
 
         this.ApplyCursorState(false, ref slot);
 
-        if (!this.IsInitialized)
+        if (!this.IsCropEditing)
         {
             this.viewBorders[a].Cursor = System.Windows.Input.Cursors.Arrow;
 
@@ -828,7 +828,7 @@ internal partial class RegistrationMprWindow : Window
 
             // A corner handle under the pointer beats the pan handle. The rectangle body does not,
             // so the pan handle can be grabbed through it.
-            if (!(this.IsInitialized && this.HitTestHandle(a, pt, out string key) && key != StringTable.GetString1123()) && this.IsOverPanHandle(a, pt))
+            if (!(this.IsCropEditing && this.HitTestHandle(a, pt, out string key) && key != StringTable.GetString1123()) && this.IsOverPanHandle(a, pt))
             {
                 this.activeView = a;
                 this.dragged = false;
@@ -841,7 +841,7 @@ internal partial class RegistrationMprWindow : Window
             }
         }
 
-        if (this.IsInitialized && this.HitTestHandle(a, args.GetPosition(this.overlayCanvases[a]), out string annotationHandle))
+        if (this.IsCropEditing && this.HitTestHandle(a, args.GetPosition(this.overlayCanvases[a]), out string annotationHandle))
         {
             this.BeginHandleDrag(a, args, annotationHandle);
             this.viewBorders[a].CaptureMouse();
@@ -849,7 +849,7 @@ internal partial class RegistrationMprWindow : Window
             return;
         }
 
-        if (this.IsInitialized && button != System.Windows.Input.MouseButton.Right && this.activeTool != Tool.Wwwc && this.activeTool != Tool.Zoom
+        if (this.IsCropEditing && button != System.Windows.Input.MouseButton.Right && this.activeTool != Tool.Wwwc && this.activeTool != Tool.Zoom
             && this.activeTool != Tool.Rot2d && this.activeTool != Tool.Length && this.activeTool != Tool.Ellipse)
         {
             Point pt = args.GetPosition(this.overlayCanvases[a]);

@@ -328,7 +328,7 @@ namespace SyneRen
         private void EnterFovSetup()
         {
             currentPhase = RegPhase.FovSetup;
-            IsInitialized = false;
+            IsCropEditing = false;
             activeTool = Tool.Pan;
             UpdateToolState();
             ellipseReady = false;
@@ -372,7 +372,7 @@ namespace SyneRen
             if (ColorBorder != null) ColorBorder.Visibility = Visibility.Collapsed;
             if (ColorButton != null) ColorButton.Visibility = Visibility.Visible;
             if (NextSliceButton != null) NextSliceButton.IsEnabled = true;
-            IsInitialized = false;
+            IsCropEditing = false;
             ResetViewport();
             // All three planes restart through the current cursor with zero panel offsets.
             for (int i = 0; i < 3; i++)
@@ -452,11 +452,11 @@ namespace SyneRen
 
         /// <summary>
         /// Shows or hides the cursor rectangles and the four corner handles of each view according
-        /// to IsInitialized. Hidden controls also stop taking hits.
+        /// to IsCropEditing. Hidden controls also stop taking hits.
         /// </summary>
         private void RefreshEditControls()
         {
-            bool editing = IsInitialized;
+            bool editing = IsCropEditing;
             for (int i = 0; i < 3; i++)
             {
                 if (CursorRectangles[i] != null)
@@ -475,8 +475,8 @@ namespace SyneRen
             }
             if (ColorButton != null)
             {
-                ColorButton.FontWeight = IsInitialized ? FontWeights.Bold : FontWeights.Normal;
-                ColorButton.Content = IsInitialized ? StringTable.GetString1118() : StringTable.GetString1117();
+                ColorButton.FontWeight = IsCropEditing ? FontWeights.Bold : FontWeights.Normal;
+                ColorButton.Content = IsCropEditing ? StringTable.GetString1118() : StringTable.GetString1117();
             }
             if (editing)
             {
@@ -525,7 +525,7 @@ namespace SyneRen
             double[] originsZ = (double[])ViewOriginsZ.Clone();
             // When leaving edit mode, the current box is saved so re-entering restores it rather
             // than refitting.
-            if (IsInitialized)
+            if (IsCropEditing)
             {
                 savedCropFractionX = CropFractionX;
                 savedCropFractionY = CropFractionY;
@@ -535,8 +535,8 @@ namespace SyneRen
                 savedCenterZ = CenterZ;
                 isZooming = true;
             }
-            IsInitialized = !IsInitialized;
-            if (IsInitialized)
+            IsCropEditing = !IsCropEditing;
+            if (IsCropEditing)
             {
                 // The crop fit is used only when no saved box exists yet.
                 if (isZooming)
@@ -572,12 +572,12 @@ namespace SyneRen
             }
             if (currentPhase == RegPhase.FovSetup)
             {
-                SetStatusText(IsInitialized
+                SetStatusText(IsCropEditing
                     ? Localizer.Choose(StringTable.GetString1421(), StringTable.GetString1422())
                     : Localizer.Choose(StringTable.GetString1419(), StringTable.GetString1420()));
                 return;
             }
-            SetStatusText(IsInitialized
+            SetStatusText(IsCropEditing
                 ? Localizer.Choose(StringTable.GetString1425(), StringTable.GetString1426())
                 : Localizer.Choose(StringTable.GetString1423(), StringTable.GetString1424()));
         }
