@@ -54,7 +54,7 @@ namespace SyneRen {
             SyncToggleButton = new Button { Content = SyncLabel };
             SyncToggleButton.Click += OnSyncClick;
             PreviousSliceButton = new Button();
-            PreviousSliceButton.Click += OnLoadedAsync;
+            PreviousSliceButton.Click += OnAutoAlignClick;
             NextSliceButton = new Button();
             NextSliceButton.Click += OnMatchButtonClick;
             CenterButton = new Button();
@@ -491,7 +491,7 @@ namespace SyneRen {
             }
         }
 
-        private void OnExportClick(object sender, RoutedEventArgs e) {
+        private void OnLoaded(object sender, RoutedEventArgs e) {
             try {
                 LayoutSettings.SyncPanel(ScreenshotPanel, StringTable.mcq());
             } catch {

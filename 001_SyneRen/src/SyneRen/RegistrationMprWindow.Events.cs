@@ -248,7 +248,7 @@ internal partial class RegistrationMprWindow : Window
 
     private sealed partial class ViewportHandlers
     {
-        internal void OnMouseDown2(object sender, MouseButtonEventArgs e)
+        internal void OnRightButtonDown(object sender, MouseButtonEventArgs e)
         {
             Owner.SelectPanel(ComponentIndex);
             Owner.draggedPanelIndex = ComponentIndex;

@@ -492,7 +492,7 @@ internal partial class RegistrationMprWindow
         }
         else if (Matches(keys.AlignmentAssist))
         {
-            OnLoadedAsync(this, new RoutedEventArgs());
+            OnAutoAlignClick(this, new RoutedEventArgs());
         }
         else if (Matches(keys.MatchDone))
         {
