@@ -14,17 +14,17 @@ namespace SyneRen;
 internal partial class RegistrationMprWindow
 {
     /// <summary>
-    /// The crop bounds are set to half of each axis's spacing-scaled size around the cursor, with a
-    /// minimum of 2 units. For example, 0.5 spacing times 200 voxels gives ±50. UpdateCropBox then
+    /// The crop bounds are set to half of each axis's crop-fraction-scaled size around the cursor, with a
+    /// minimum of 2 units. For example, a 0.5 fraction times 200 voxels gives ±50. UpdateCropBox then
     /// passes the result on to the moving volume.
     /// </summary>
     private void ResetViewport()
     {
         ResetToCropCenter();
-        double b = Math.Max(2.0, CropFractionX * Volume.VoxelCountX / 2.0);
-        double d = Math.Max(2.0, CropFractionY * Volume.VoxelCountY / 2.0);
-        double f = Math.Max(2.0, CropFractionZ * Volume.VoxelCountZ / 2.0);
-        Volume.SetCrop(CursorX - b, CursorX + b, CursorY - d, CursorY + d, CursorZ - f, CursorZ + f);
+        double halfX = Math.Max(2.0, CropFractionX * Volume.VoxelCountX / 2.0);
+        double halfY = Math.Max(2.0, CropFractionY * Volume.VoxelCountY / 2.0);
+        double halfZ = Math.Max(2.0, CropFractionZ * Volume.VoxelCountZ / 2.0);
+        Volume.SetCrop(CursorX - halfX, CursorX + halfX, CursorY - halfY, CursorY + halfY, CursorZ - halfZ, CursorZ + halfZ);
         UpdateCropBox();
         for (int i = 0; i < 3; i++)
         {
@@ -45,42 +45,42 @@ internal partial class RegistrationMprWindow
             return;
         // The infinities make sure the first corner sets every minimum and maximum. Nothing
         // changes when cropping is off or either volume is missing.
-        double val = double.PositiveInfinity;
-        double val2 = double.PositiveInfinity;
-        double val3 = double.PositiveInfinity;
-        double val4 = double.NegativeInfinity;
-        double val5 = double.NegativeInfinity;
-        double val6 = double.NegativeInfinity;
-        double[] array = new double[2] { Volume.CropMinX, Volume.CropMaxX };
-        double[] array2 = new double[2] { Volume.CropMinY, Volume.CropMaxY };
-        double[] array3 = new double[2] { Volume.CropMinZ, Volume.CropMaxZ };
-        double[] array4 = array;
-        foreach (double num in array4)
+        double minX = double.PositiveInfinity;
+        double minY = double.PositiveInfinity;
+        double minZ = double.PositiveInfinity;
+        double maxX = double.NegativeInfinity;
+        double maxY = double.NegativeInfinity;
+        double maxZ = double.NegativeInfinity;
+        double[] cornersX = new double[2] { Volume.CropMinX, Volume.CropMaxX };
+        double[] cornersY = new double[2] { Volume.CropMinY, Volume.CropMaxY };
+        double[] cornersZ = new double[2] { Volume.CropMinZ, Volume.CropMaxZ };
+        double[] array4 = cornersX;
+        foreach (double voxelX in array4)
         {
-            double[] array5 = array2;
-            foreach (double num2 in array5)
+            double[] array5 = cornersY;
+            foreach (double voxelY in array5)
             {
-                double[] array6 = array3;
-                foreach (double num3 in array6)
+                double[] array6 = cornersZ;
+                foreach (double voxelZ in array6)
                 {
-                    VolumeToWorld(num, num2, num3, out double num4, out double num5, out double num6);
-                    if (num4 < val)
-                        val = num4;
-                    if (num4 > val4)
-                        val4 = num4;
-                    if (num5 < val2)
-                        val2 = num5;
-                    if (num5 > val5)
-                        val5 = num5;
-                    if (num6 < val3)
-                        val3 = num6;
-                    if (num6 > val6)
-                        val6 = num6;
+                    VolumeToWorld(voxelX, voxelY, voxelZ, out double worldX, out double worldY, out double worldZ);
+                    if (worldX < minX)
+                        minX = worldX;
+                    if (worldX > maxX)
+                        maxX = worldX;
+                    if (worldY < minY)
+                        minY = worldY;
+                    if (worldY > maxY)
+                        maxY = worldY;
+                    if (worldZ < minZ)
+                        minZ = worldZ;
+                    if (worldZ > maxZ)
+                        maxZ = worldZ;
                 }
             }
         }
 
-        movingVolume.SetCrop(val, val4, val2, val5, val3, val6);
+        movingVolume.SetCrop(minX, maxX, minY, maxY, minZ, maxZ);
     }
 
     /// <summary>
@@ -861,15 +861,15 @@ internal partial class RegistrationMprWindow
         if (IsCropEditing)
         {
             EnsureCenter();
-            double num = Math.Max(2.0, CropFractionX * Volume.VoxelCountX / 2.0);
-            double num2 = Math.Max(2.0, CropFractionY * Volume.VoxelCountY / 2.0);
-            double num3 = Math.Max(2.0, CropFractionZ * Volume.VoxelCountZ / 2.0);
-            minX = CenterX - num;
-            maxX = CenterX + num;
-            minY = CenterY - num2;
-            maxY = CenterY + num2;
-            minZ = CenterZ - num3;
-            maxZ = CenterZ + num3;
+            double cropHalfX = Math.Max(2.0, CropFractionX * Volume.VoxelCountX / 2.0);
+            double cropHalfY = Math.Max(2.0, CropFractionY * Volume.VoxelCountY / 2.0);
+            double cropHalfZ = Math.Max(2.0, CropFractionZ * Volume.VoxelCountZ / 2.0);
+            minX = CenterX - cropHalfX;
+            maxX = CenterX + cropHalfX;
+            minY = CenterY - cropHalfY;
+            maxY = CenterY + cropHalfY;
+            minZ = CenterZ - cropHalfZ;
+            maxZ = CenterZ + cropHalfZ;
             return true;
         }
 
