@@ -629,7 +629,7 @@ internal partial class RegistrationMprWindow : Window
         }
     }
 
-    private bool HitTestHandle(int a, Point screen, out string key)
+    private bool HitTestHandle(int view, Point screen, out string key)
     {
         key = StringTable.GetString15();
 
@@ -650,7 +650,7 @@ internal partial class RegistrationMprWindow : Window
         // array order wins.
         for (int i = 0; i < 4; i++)
         {
-            Ellipse ellipse = this.handleEllipses[a, i];
+            Ellipse ellipse = this.handleEllipses[view, i];
 
             if (ellipse != null && ellipse.Visibility == Visibility.Visible)
             {
@@ -666,7 +666,7 @@ internal partial class RegistrationMprWindow : Window
             }
         }
 
-        Rectangle rectangle = this.CursorRectangles[a];
+        Rectangle rectangle = this.CursorRectangles[view];
 
         if (rectangle == null || rectangle.Visibility != Visibility.Visible)
         {
@@ -693,13 +693,13 @@ internal partial class RegistrationMprWindow : Window
         return false;
     }
 
-    private void UpdateCursor(int a, System.Windows.Input.MouseEventArgs args)
+    private void UpdateCursor(int view, System.Windows.Input.MouseEventArgs args)
     {
         ViewSlot slot = default;
         slot.Window = this;
-        slot.Index = a;
+        slot.Index = view;
 
-        if (a < 0 || a > 2 || this.viewBorders[a] == null)
+        if (view < 0 || view > 2 || this.viewBorders[view] == null)
         {
             return;
         }
@@ -729,19 +729,19 @@ internal partial class RegistrationMprWindow : Window
                 cursor = System.Windows.Input.Cursors.SizeAll;
             }
 
-            this.viewBorders[a].Cursor = cursor;
+            this.viewBorders[view].Cursor = cursor;
 
-            if (this.overlayCanvases[a] != null)
+            if (this.overlayCanvases[view] != null)
             {
-                this.overlayCanvases[a].Cursor = cursor;
+                this.overlayCanvases[view].Cursor = cursor;
             }
 
             return;
         }
 
-        Point position = args.GetPosition(this.overlayCanvases[a]);
+        Point position = args.GetPosition(this.overlayCanvases[view]);
 
-        if (this.activeView == a && this.dragMode == StringTable.GetString1138())
+        if (this.activeView == view && this.dragMode == StringTable.GetString1138())
         {
             this.ApplyCursorState(true, ref slot);
             return;
@@ -749,7 +749,7 @@ internal partial class RegistrationMprWindow : Window
 
         // The pan cursor is shown only when no corner handle is under the pointer. Corner hits
         // therefore keep their resize cursors.
-        if (!(this.HitTestHandle(a, position, out string key2) && key2 != StringTable.GetString1123()) && this.IsOverPanHandle(a, position))
+        if (!(this.HitTestHandle(view, position, out string key2) && key2 != StringTable.GetString1123()) && this.IsOverPanHandle(view, position))
         {
             this.ApplyCursorState(true, ref slot);
             return;
@@ -759,17 +759,17 @@ internal partial class RegistrationMprWindow : Window
 
         if (!this.IsCropEditing)
         {
-            this.viewBorders[a].Cursor = System.Windows.Input.Cursors.Arrow;
+            this.viewBorders[view].Cursor = System.Windows.Input.Cursors.Arrow;
 
-            if (this.overlayCanvases[a] != null)
+            if (this.overlayCanvases[view] != null)
             {
-                this.overlayCanvases[a].Cursor = System.Windows.Input.Cursors.Arrow;
+                this.overlayCanvases[view].Cursor = System.Windows.Input.Cursors.Arrow;
             }
 
             return;
         }
 
-        if (this.HitTestHandle(a, position, out string handleKey))
+        if (this.HitTestHandle(view, position, out string handleKey))
         {
             System.Windows.Input.Cursor cursor;
 
@@ -786,17 +786,17 @@ internal partial class RegistrationMprWindow : Window
                 cursor = System.Windows.Input.Cursors.SizeAll;
             }
 
-            this.viewBorders[a].Cursor = cursor;
-            this.overlayCanvases[a].Cursor = cursor;
+            this.viewBorders[view].Cursor = cursor;
+            this.overlayCanvases[view].Cursor = cursor;
 
             return;
         }
 
-        this.viewBorders[a].Cursor = System.Windows.Input.Cursors.Arrow;
-        this.overlayCanvases[a].Cursor = System.Windows.Input.Cursors.Arrow;
+        this.viewBorders[view].Cursor = System.Windows.Input.Cursors.Arrow;
+        this.overlayCanvases[view].Cursor = System.Windows.Input.Cursors.Arrow;
     }
 
-    private void HandleMouseDown(int a, System.Windows.Input.MouseButtonEventArgs args, System.Windows.Input.MouseButton button)
+    private void HandleMouseDown(int view, System.Windows.Input.MouseButtonEventArgs args, System.Windows.Input.MouseButton button)
     {
         if (this.ActiveViewIndex >= 0)
         {
@@ -809,12 +809,12 @@ internal partial class RegistrationMprWindow : Window
 
         if (button == System.Windows.Input.MouseButton.Middle)
         {
-            this.activeView = a;
+            this.activeView = view;
             this.dragged = false;
-            this.dragOrigin = args.GetPosition(this.viewBorders[a]);
+            this.dragOrigin = args.GetPosition(this.viewBorders[view]);
             this.dragMode = StringTable.GetString1388();
-            this.viewBorders[a].CaptureMouse();
-            this.SetImageScaling(a, true);
+            this.viewBorders[view].CaptureMouse();
+            this.SetImageScaling(view, true);
             this.SetStatusText(Localizer.Choose(StringTable.GetString1389(), StringTable.GetString1390()));
             args.Handled = true;
 
@@ -824,27 +824,27 @@ internal partial class RegistrationMprWindow : Window
         if (button == System.Windows.Input.MouseButton.Left)
         {
             // Check if an annotation handle or rectangle corner is under cursor
-            Point pt = args.GetPosition(this.overlayCanvases[a]);
+            Point pt = args.GetPosition(this.overlayCanvases[view]);
 
             // A corner handle under the pointer beats the pan handle. The rectangle body does not,
             // so the pan handle can be grabbed through it.
-            if (!(this.IsCropEditing && this.HitTestHandle(a, pt, out string key) && key != StringTable.GetString1123()) && this.IsOverPanHandle(a, pt))
+            if (!(this.IsCropEditing && this.HitTestHandle(view, pt, out string key) && key != StringTable.GetString1123()) && this.IsOverPanHandle(view, pt))
             {
-                this.activeView = a;
+                this.activeView = view;
                 this.dragged = false;
-                this.dragOrigin = args.GetPosition(this.viewBorders[a]);
+                this.dragOrigin = args.GetPosition(this.viewBorders[view]);
                 this.dragMode = StringTable.GetString1138();
-                this.viewBorders[a].CaptureMouse();
+                this.viewBorders[view].CaptureMouse();
                 this.SetStatusText(Localizer.Choose(StringTable.GetString1391(), StringTable.GetString1392()));
                 args.Handled = true;
                 return;
             }
         }
 
-        if (this.IsCropEditing && this.HitTestHandle(a, args.GetPosition(this.overlayCanvases[a]), out string annotationHandle))
+        if (this.IsCropEditing && this.HitTestHandle(view, args.GetPosition(this.overlayCanvases[view]), out string annotationHandle))
         {
-            this.BeginHandleDrag(a, args, annotationHandle);
-            this.viewBorders[a].CaptureMouse();
+            this.BeginHandleDrag(view, args, annotationHandle);
+            this.viewBorders[view].CaptureMouse();
             args.Handled = true;
             return;
         }
@@ -852,11 +852,11 @@ internal partial class RegistrationMprWindow : Window
         if (this.IsCropEditing && button != System.Windows.Input.MouseButton.Right && this.activeTool != Tool.Wwwc && this.activeTool != Tool.Zoom
             && this.activeTool != Tool.Rot2d && this.activeTool != Tool.Length && this.activeTool != Tool.Ellipse)
         {
-            Point pt = args.GetPosition(this.overlayCanvases[a]);
+            Point pt = args.GetPosition(this.overlayCanvases[view]);
 
-            this.activeView = a;
+            this.activeView = view;
             this.dragged = false;
-            this.dragOrigin = args.GetPosition(this.viewBorders[a]);
+            this.dragOrigin = args.GetPosition(this.viewBorders[view]);
 
             // Tool and overlay order decides the mode. Pan wins over the crosshair handle, which
             // wins over a plain crosshair drag.
@@ -864,7 +864,7 @@ internal partial class RegistrationMprWindow : Window
             {
                 this.dragMode = StringTable.GetString1393();
             }
-            else if (this.IsOverlayOn && this.IsOverHandle(a, pt))
+            else if (this.IsOverlayOn && this.IsOverHandle(view, pt))
             {
                 this.dragMode = StringTable.GetString1138();
             }
@@ -877,14 +877,14 @@ internal partial class RegistrationMprWindow : Window
                 this.dragMode = StringTable.GetString1395();
             }
 
-            this.viewBorders[a].CaptureMouse();
+            this.viewBorders[view].CaptureMouse();
 
             if (this.dragMode == StringTable.GetString1394())
             {
                 // A crosshair press moves the crosshair at once, so a click without a drag still
                 // takes effect.
-                this.DragCrosshair(a, pt);
-                this.AlignCursorToTarget(a);
+                this.DragCrosshair(view, pt);
+                this.AlignCursorToTarget(view);
             }
 
             args.Handled = true;
@@ -895,7 +895,7 @@ internal partial class RegistrationMprWindow : Window
         // for the active tool or button.
         if (this.activeTool == Tool.Length && this.ellipseReady && button == System.Windows.Input.MouseButton.Left)
         {
-            this.BeginMeasureLine(a, args);
+            this.BeginMeasureLine(view, args);
             args.Handled = true;
             return;
         }
@@ -909,14 +909,14 @@ internal partial class RegistrationMprWindow : Window
                 return;
             }
 
-            this.BeginRectangleSelection(a, args);
+            this.BeginRectangleSelection(view, args);
             args.Handled = true;
             return;
         }
 
-        this.activeView = a;
+        this.activeView = view;
         this.dragged = false;
-        this.dragOrigin = args.GetPosition(this.viewBorders[a]);
+        this.dragOrigin = args.GetPosition(this.viewBorders[view]);
 
         if (button == System.Windows.Input.MouseButton.Right || this.activeTool == Tool.Wwwc)
         {
@@ -932,21 +932,21 @@ internal partial class RegistrationMprWindow : Window
         }
         else if (this.IsOverlayOn)
         {
-            this.dragMode = this.IsOverHandle(a, args.GetPosition(this.overlayCanvases[a])) ? StringTable.GetString1138() : StringTable.GetString1394();
+            this.dragMode = this.IsOverHandle(view, args.GetPosition(this.overlayCanvases[view])) ? StringTable.GetString1138() : StringTable.GetString1394();
             if (this.dragMode == StringTable.GetString1394())
             {
-                this.DragCrosshair(a, args.GetPosition(this.overlayCanvases[a]));
-                this.AlignCursorToTarget(a);
+                this.DragCrosshair(view, args.GetPosition(this.overlayCanvases[view]));
+                this.AlignCursorToTarget(view);
             }
         }
         else if (this.activeTool == Tool.Crosshair)
         {
-            Point pt = args.GetPosition(this.overlayCanvases[a]);
-            this.dragMode = this.IsOverHandle(a, pt) ? StringTable.GetString1138() : StringTable.GetString1394();
+            Point pt = args.GetPosition(this.overlayCanvases[view]);
+            this.dragMode = this.IsOverHandle(view, pt) ? StringTable.GetString1138() : StringTable.GetString1394();
             if (this.dragMode == StringTable.GetString1394())
             {
-                this.DragCrosshair(a, pt);
-                this.AlignCursorToTarget(a);
+                this.DragCrosshair(view, pt);
+                this.AlignCursorToTarget(view);
             }
         }
         else if (this.isComparing)
@@ -962,7 +962,7 @@ internal partial class RegistrationMprWindow : Window
             this.dragMode = StringTable.GetString1388();
         }
 
-        this.viewBorders[a].CaptureMouse();
+        this.viewBorders[view].CaptureMouse();
 
         // Linear scaling is switched on for every pane when a drag affects all of them. Otherwise
         // it is set only on the pane being dragged.
@@ -972,7 +972,7 @@ internal partial class RegistrationMprWindow : Window
         }
         else if (this.dragMode == StringTable.GetString1147() || this.dragMode == StringTable.GetString1388() || this.dragMode == StringTable.GetString1155())
         {
-            this.SetImageScaling(a, true);
+            this.SetImageScaling(view, true);
         }
 
         args.Handled = true;
