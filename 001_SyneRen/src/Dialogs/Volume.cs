@@ -868,12 +868,12 @@ namespace Dialogs
                     pixels[rowStart + column] = (byte)Math.Clamp((int)Math.Round(normalized * 255.0), 0, 255);
                 }
             });
-            System.Windows.Media.Imaging.WriteableBitmap wob = new System.Windows.Media.Imaging.WriteableBitmap(outputWidth, outputHeight, 96.0, 96.0, System.Windows.Media.PixelFormats.Gray8, null);
-            wob.WritePixels(new System.Windows.Int32Rect(0, 0, outputWidth, outputHeight), pixels, outputWidth, 0);
+            System.Windows.Media.Imaging.WriteableBitmap bitmap = new System.Windows.Media.Imaging.WriteableBitmap(outputWidth, outputHeight, 96.0, 96.0, System.Windows.Media.PixelFormats.Gray8, null);
+            bitmap.WritePixels(new System.Windows.Int32Rect(0, 0, outputWidth, outputHeight), pixels, outputWidth, 0);
             // Freezing the bitmap lets the UI thread use it even though it was created on a
             // background thread.
-            wob.Freeze();
-            return wob;
+            bitmap.Freeze();
+            return bitmap;
         }
 
         public double PhysicalLength(double x, double y, double z)

@@ -90,12 +90,12 @@ internal sealed class SliceTransform
         source.VoxelToWorld(0, 0, 0, out double ox, out double oy, out double oz);
         (px, py, pz) = (px - ox, py - oy, pz - oz);
         RotatePoint(px, py, pz, out double rx, out double ry, out double rz);
-        target.WorldToVoxel(rx, ry, rz, out double r, out double r2, out double r3);
-        target.WorldToVoxel(0, 0, 0, out double w, out double w2, out double w3);
-        double dx2 = r - w, dy2 = r2 - w2, dz2 = r3 - w3;
-        double n = Math.Sqrt(dx2 * dx2 + dy2 * dy2 + dz2 * dz2);
+        target.WorldToVoxel(rx, ry, rz, out double endX, out double endY, out double endZ);
+        target.WorldToVoxel(0, 0, 0, out double startX, out double startY, out double startZ);
+        double dx2 = endX - startX, dy2 = endY - startY, dz2 = endZ - startZ;
+        double length = Math.Sqrt(dx2 * dx2 + dy2 * dy2 + dz2 * dz2);
         // A zero-length result is left as zero instead of dividing by zero.
-        if (n < 1e-9) n = 1.0;
-        outX = dx2 / n; outY = dy2 / n; outZ = dz2 / n;
+        if (length < 1e-9) length = 1.0;
+        outX = dx2 / length; outY = dy2 / length; outZ = dz2 / length;
     }
 }
