@@ -107,7 +107,7 @@ internal partial class MprSettingsWindow : Window
 
     /// <summary>Binding table entry: property name and its text box.</summary>
     private readonly Dictionary<string, TextBox> _boxes = new();
-    private readonly KeyBindingSettings _s;
+    private readonly KeyBindingSettings _settings;
     private TextBox _active;
     private readonly string _kind;
     private LayoutSettings _menus = LayoutSettings.Load();
@@ -115,7 +115,7 @@ internal partial class MprSettingsWindow : Window
     public MprSettingsWindow(KeyBindingSettings setup, string kind = "Mpr")
     {
         InitializeComponent();
-        _s = setup; _kind = kind;
+        _settings = setup; _kind = kind;
         Title = kind == StringTable.RegistKind() ? Localizer.Choose(StringTable.RegistTitle(), StringTable.RegistTitleAlt()) : kind == StringTable.MprKind() ? Localizer.Choose(StringTable.MprTitle(), StringTable.MprTitleAlt()) : Localizer.Choose(StringTable.DefaultTitle(), StringTable.DefaultTitleAlt());
 
         BuildRows();
@@ -136,7 +136,7 @@ internal partial class MprSettingsWindow : Window
             mprTab.Visibility = Visibility.Visible;
             // The comparison ignores case. Any stored value other than the On value, including
             // null, selects Off.
-            bool on = string.Equals(_s.VolumeRotateMode, StringTable.RotateModeOn(), StringComparison.OrdinalIgnoreCase);
+            bool on = string.Equals(_settings.VolumeRotateMode, StringTable.RotateModeOn(), StringComparison.OrdinalIgnoreCase);
             rotateOnRadio.IsChecked = on; rotateOffRadio.IsChecked = !on;
         }
         else
@@ -191,7 +191,7 @@ internal partial class MprSettingsWindow : Window
             };
             var box = new TextBox
             {
-                Text = prop.GetValue(_s) as string ?? StringTable.GetString15(),
+                Text = prop.GetValue(_settings) as string ?? StringTable.GetString15(),
                 Width = 140, IsReadOnly = true, Background = new SolidColorBrush(Color.FromRgb(0x1a,0x22,0x2c)),
                 Foreground = Brushes.White, BorderBrush = new SolidColorBrush(Color.FromRgb(0x3a,0x45,0x55)),
                 Padding = new Thickness(6, 4, 6, 4), Tag = name,
@@ -246,10 +246,10 @@ internal partial class MprSettingsWindow : Window
     {
         // A fresh instance supplies the built-in values. Only the rows shown in this mode are
         // reset, and nothing is stored until OK.
-        var d = new KeyBindingSettings();
+        var defaults = new KeyBindingSettings();
         foreach (var pair in Rows)
             if (typeof(KeyBindingSettings).GetProperty(pair.name) is { } prop && _boxes.TryGetValue(pair.name, out var box))
-                box.Text = prop.GetValue(d) as string ?? StringTable.GetString15();
+                box.Text = prop.GetValue(defaults) as string ?? StringTable.GetString15();
     }
 
     /// <summary>Writes the boxes back to the settings, saves them, and closes.</summary>
@@ -257,12 +257,12 @@ internal partial class MprSettingsWindow : Window
     {
         var t = typeof(KeyBindingSettings);
         foreach (KeyValuePair<string, TextBox> pair in _boxes)
-        { pair.Deconstruct(out var name, out var box); t.GetProperty(name)?.SetValue(_s, box.Text?.Trim() ?? StringTable.GetString15()); }
+        { pair.Deconstruct(out var name, out var box); t.GetProperty(name)?.SetValue(_settings, box.Text?.Trim() ?? StringTable.GetString15()); }
         if (_kind == StringTable.MprKind())
-            _s.VolumeRotateMode = rotateOnRadio.IsChecked.GetValueOrDefault() ? StringTable.RotateModeOn() : StringTable.RotateModeOff();
+            _settings.VolumeRotateMode = rotateOnRadio.IsChecked.GetValueOrDefault() ? StringTable.RotateModeOn() : StringTable.RotateModeOff();
         // Key settings are saved before the colour options are applied. _modeEditor is null in MPR
         // mode, so that step is skipped there.
-        _s.Save();
+        _settings.Save();
         _modeEditor?.ApplyChanges();
 
         // The menu layout is saved only outside MPR mode. Register mode writes Regist, and any
@@ -315,11 +315,11 @@ internal partial class MprSettingsWindow : Window
     private void OnItemAddDivider(object sender, RoutedEventArgs e)
     {
         int i = itemList.SelectedIndex;
-        var d = LayoutSettings.CreateDivider();
+        var divider = LayoutSettings.CreateDivider();
         // With no valid selection the divider goes at the end. Otherwise it goes directly below
         // the selected item.
-        if (i < 0 || i >= _tabs.Count) _tabs.Add(d);
-        else _tabs.Insert(i + 1, d);
+        if (i < 0 || i >= _tabs.Count) _tabs.Add(divider);
+        else _tabs.Insert(i + 1, divider);
         LayoutSettings.BindListBox(itemList, _tabs);
     }
     private void OnItemRemoveDivider(object sender, RoutedEventArgs e)
