@@ -159,26 +159,26 @@ namespace Dialogs
                 catch
                 {
                 }
-                string text;
-                string text2;
-                ReadPatientOrientation(dataset, out text, out text2);
+                string orientRow;
+                string orientCol;
+                ReadPatientOrientation(dataset, out orientRow, out orientCol);
                 // Geometry counts as Valid only with both position and orientation. Spacing falls
                 // back to 1.0 when it is missing, zero or negative, so later divisions stay
                 // finite.
-                bool flag = position != null && orientation != null;
-                double num = ((spacing != null && spacing[0] > 0.0) ? spacing[0] : 1.0);
-                double num2 = ((spacing != null && spacing[1] > 0.0) ? spacing[1] : 1.0);
+                bool hasGeometry = position != null && orientation != null;
+                double rowSpacing = ((spacing != null && spacing[0] > 0.0) ? spacing[0] : 1.0);
+                double colSpacing = ((spacing != null && spacing[1] > 0.0) ? spacing[1] : 1.0);
                 // Null is returned only when there is no usable geometry and no PatientOrientation
                 // label either. A file with only labels still yields an object whose label path
                 // drives the orientation.
-                if (!flag && string.IsNullOrEmpty(text) && string.IsNullOrEmpty(text2))
+                if (!hasGeometry && string.IsNullOrEmpty(orientRow) && string.IsNullOrEmpty(orientCol))
                 {
                     return null;
                 }
                 return new ImageGeometry
                 {
                     Origin = position ?? new double[3],
-                    RowCos = (flag ? new double[]
+                    RowCos = (hasGeometry ? new double[]
                     {
                         orientation[0],
                         orientation[1],
@@ -189,7 +189,7 @@ namespace Dialogs
                         0.0,
                         0.0
                     }),
-                    ColCos = (flag ? new double[]
+                    ColCos = (hasGeometry ? new double[]
                     {
                         orientation[3],
                         orientation[4],
@@ -200,13 +200,13 @@ namespace Dialogs
                         1.0,
                         0.0
                     }),
-                    RowSpacing = num,
-                    ColSpacing = num2,
+                    RowSpacing = rowSpacing,
+                    ColSpacing = colSpacing,
                     Rows = rowCount,
                     Cols = colCount,
-                    Valid = flag,
-                    PatientOrientRow = text,
-                    PatientOrientCol = text2
+                    Valid = hasGeometry,
+                    PatientOrientRow = orientRow,
+                    PatientOrientCol = orientCol
                 };
             }
             catch
@@ -340,11 +340,11 @@ namespace Dialogs
 
         public double DistanceAlongNormal(double[] p)
         {
-            double[] array = this.NormalVector();
-            double num = p[0] - this.Origin[0];
-            double num2 = p[1] - this.Origin[1];
-            double num3 = p[2] - this.Origin[2];
-            return num * array[0] + num2 * array[1] + num3 * array[2];
+            double[] normal = this.NormalVector();
+            double dx = p[0] - this.Origin[0];
+            double dy = p[1] - this.Origin[1];
+            double dz = p[2] - this.Origin[2];
+            return dx * normal[0] + dy * normal[1] + dz * normal[2];
         }
 
         /// <summary>
@@ -354,13 +354,13 @@ namespace Dialogs
         /// </summary>
         public ValueTuple<double, double, double> ProjectToSlice(double[] p)
         {
-            double num = p[0] - this.Origin[0];
-            double num2 = p[1] - this.Origin[1];
-            double num3 = p[2] - this.Origin[2];
-            double item = Math.Abs(this.DistanceAlongNormal(p));
-            double num4 = (num * this.RowCos[0] + num2 * this.RowCos[1] + num3 * this.RowCos[2]) / Math.Max(1E-12, this.ColSpacing);
-            double num5 = (num * this.ColCos[0] + num2 * this.ColCos[1] + num3 * this.ColCos[2]) / Math.Max(1E-12, this.RowSpacing);
-            return new ValueTuple<double, double, double>(num4, num5, item);
+            double dx = p[0] - this.Origin[0];
+            double dy = p[1] - this.Origin[1];
+            double dz = p[2] - this.Origin[2];
+            double distance = Math.Abs(this.DistanceAlongNormal(p));
+            double column = (dx * this.RowCos[0] + dy * this.RowCos[1] + dz * this.RowCos[2]) / Math.Max(1E-12, this.ColSpacing);
+            double row = (dx * this.ColCos[0] + dy * this.ColCos[1] + dz * this.ColCos[2]) / Math.Max(1E-12, this.RowSpacing);
+            return new ValueTuple<double, double, double>(column, row, distance);
         }
 
         private static void ReadPatientOrientation(DicomDataset ds, out string row, out string col)
@@ -476,11 +476,11 @@ namespace Dialogs
 
         public static string DominantAxisLabel(double x, double y, double z)
         {
-            double num = Math.Abs(x);
-            double num2 = Math.Abs(y);
-            double num3 = Math.Abs(z);
+            double absX = Math.Abs(x);
+            double absY = Math.Abs(y);
+            double absZ = Math.Abs(z);
             // Ties prefer x over y over z, and zero counts as positive.
-            if (num >= num2 && num >= num3)
+            if (absX >= absY && absX >= absZ)
             {
                 if (!(x >= 0.0))
                 {
@@ -488,7 +488,7 @@ namespace Dialogs
                 }
                 return StringTable.GetString226();
             }
-            else if (num2 >= num && num2 >= num3)
+            else if (absY >= absX && absY >= absZ)
             {
                 if (!(y >= 0.0))
                 {
@@ -511,46 +511,46 @@ namespace Dialogs
             // Normalises any integer rotation, including negative values, to a count of quarter
             // turns from 0 to 3. For example, -90 gives (-90 % 360 + 360) % 360 = 270, which is 3
             // quarter turns. Remainders under 90 are dropped, so 45 counts as 0.
-            int num = (rotation % 360 + 360) % 360 / 90;
+            int quarterTurns = (rotation % 360 + 360) % 360 / 90;
             if (geometry != null && geometry.Valid)
             {
-                double num2 = geometry.RowCos[0];
-                double num3 = geometry.RowCos[1];
-                double num4 = geometry.RowCos[2];
-                double num5 = geometry.ColCos[0];
-                double num6 = geometry.ColCos[1];
-                double num7 = geometry.ColCos[2];
+                double rowX = geometry.RowCos[0];
+                double rowY = geometry.RowCos[1];
+                double rowZ = geometry.RowCos[2];
+                double colX = geometry.ColCos[0];
+                double colY = geometry.ColCos[1];
+                double colZ = geometry.ColCos[2];
                 // Flips are applied before the rotation, so the result depends on the order. flipH
                 // reverses the on-screen row direction, and flipV reverses the column direction.
                 if (flipH)
                 {
-                    num2 = -num2;
-                    num3 = -num3;
-                    num4 = -num4;
+                    rowX = -rowX;
+                    rowY = -rowY;
+                    rowZ = -rowZ;
                 }
                 if (flipV)
                 {
-                    num5 = -num5;
-                    num6 = -num6;
-                    num7 = -num7;
+                    colX = -colX;
+                    colY = -colY;
+                    colZ = -colZ;
                 }
                 // Each quarter turn maps (row, col) to (-col, row). Four turns return the original
                 // axes.
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < quarterTurns; i++)
                 {
-                    double num8 = -num5;
-                    double num9 = -num6;
-                    double num10 = -num7;
-                    num5 = num2;
-                    num6 = num3;
-                    num7 = num4;
-                    num2 = num8;
-                    num3 = num9;
-                    num4 = num10;
+                    double nextRowX = -colX;
+                    double nextRowY = -colY;
+                    double nextRowZ = -colZ;
+                    colX = rowX;
+                    colY = rowY;
+                    colZ = rowZ;
+                    rowX = nextRowX;
+                    rowY = nextRowY;
+                    rowZ = nextRowZ;
                 }
                 // Labels come from the dominant component of each direction cosine, so oblique
                 // slices get the nearest axis label.
-                return new ValueTuple<string, string>?(new ValueTuple<string, string>(DominantAxisLabel(num2, num3, num4), DominantAxisLabel(num5, num6, num7)));
+                return new ValueTuple<string, string>?(new ValueTuple<string, string>(DominantAxisLabel(rowX, rowY, rowZ), DominantAxisLabel(colX, colY, colZ)));
             }
             // Without valid position and orientation, this falls back to the PatientOrientation
             // letters, and a missing row label gives no result. A missing column label is replaced
@@ -572,7 +572,7 @@ namespace Dialogs
             {
                 patientOrientCol = ParseLabelLetter(patientOrientCol);
             }
-            for (int j = 0; j < num; j++)
+            for (int j = 0; j < quarterTurns; j++)
             {
                 // Same quarter-turn rule as the vector path: the new row becomes the mapped old
                 // column, and the new column becomes the old row.
