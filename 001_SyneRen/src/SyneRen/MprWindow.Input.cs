@@ -364,32 +364,32 @@ namespace SyneRen
         private void StepAlongNormal(int pane, double distance)
         {
             GetPlaneNormal(pane, out double x, out double y, out double z);
-            double num = Math.Sqrt(x * x + y * y + z * z);
+            double length = Math.Sqrt(x * x + y * y + z * z);
             // A degenerate normal or a negligible distance leaves the state unchanged.
-            if (num < 1E-09 || Math.Abs(distance) < 1E-09)
+            if (length < 1E-09 || Math.Abs(distance) < 1E-09)
             {
                 return;
             }
-            x /= num;
-            y /= num;
-            z /= num;
-            double num2 = (volume.CropEnabled ? volume.CropMinX : 0.0);
-            double num3 = (volume.CropEnabled ? volume.CropMaxX : ((double)(volume.VoxelCountX - 1)));
-            double num4 = (volume.CropEnabled ? volume.CropMinY : 0.0);
-            double num5 = (volume.CropEnabled ? volume.CropMaxY : ((double)(volume.VoxelCountY - 1)));
-            double num6 = (volume.CropEnabled ? volume.CropMinZ : 0.0);
-            double num7 = (volume.CropEnabled ? volume.CropMaxZ : ((double)(volume.VoxelCountZ - 1)));
-            double num8 = crosshairX + x * distance;
-            double num9 = crosshairY + y * distance;
-            double num10 = crosshairZ + z * distance;
+            x /= length;
+            y /= length;
+            z /= length;
+            double minX = (volume.CropEnabled ? volume.CropMinX : 0.0);
+            double maxX = (volume.CropEnabled ? volume.CropMaxX : ((double)(volume.VoxelCountX - 1)));
+            double minY = (volume.CropEnabled ? volume.CropMinY : 0.0);
+            double maxY = (volume.CropEnabled ? volume.CropMaxY : ((double)(volume.VoxelCountY - 1)));
+            double minZ = (volume.CropEnabled ? volume.CropMinZ : 0.0);
+            double maxZ = (volume.CropEnabled ? volume.CropMaxZ : ((double)(volume.VoxelCountZ - 1)));
+            double newX = crosshairX + x * distance;
+            double newY = crosshairY + y * distance;
+            double newZ = crosshairZ + z * distance;
             // The step is applied only if the moved crosshair stays inside the crop box (or the
             // full volume), with a 1e-6 tolerance; otherwise the whole step is rejected rather
             // than clamped.
-            if (num8 >= num2 - 1E-06 && num8 <= num3 + 1E-06 && num9 >= num4 - 1E-06 && num9 <= num5 + 1E-06 && num10 >= num6 - 1E-06 && num10 <= num7 + 1E-06)
+            if (newX >= minX - 1E-06 && newX <= maxX + 1E-06 && newY >= minY - 1E-06 && newY <= maxY + 1E-06 && newZ >= minZ - 1E-06 && newZ <= maxZ + 1E-06)
             {
-                crosshairX = num8;
-                crosshairY = num9;
-                crosshairZ = num10;
+                crosshairX = newX;
+                crosshairY = newY;
+                crosshairZ = newZ;
                 // The plane origin moves by the same vector but is clamped to the volume
                 // separately, so it can stop at the edge while the crosshair moved.
                 PlaneOriginX[pane] = Math.Clamp(PlaneOriginX[pane] + x * distance, 0.0, Math.Max(0, volume.VoxelCountX - 1));
@@ -404,31 +404,31 @@ namespace SyneRen
                 GetPlaneNormal(pane, out var x, out var y, out var z);
                 // The sign of the main normal component makes one step on an oblique plane go the
                 // same way through the volume as on the matching axis-aligned plane.
-                double num = ((pane == 1) ? x : ((pane == 0) ? z : y));
+                double mainComponent = ((pane == 1) ? x : ((pane == 0) ? z : y));
                 // Step size in voxels is the inverse of the axis scale, so one step is about one
                 // physical slice along Z for pane 0, X for pane 1 and Y for pane 2.
-                double num2 = volume.GetInverseScale((pane == 0) ? 2 : ((pane == 1) ? 0 : 1));
-                StepAlongNormal(pane, steps * num2 * ((num < 0.0) ? (-1.0) : 1.0));
+                double stepSize = volume.GetInverseScale((pane == 0) ? 2 : ((pane == 1) ? 0 : 1));
+                StepAlongNormal(pane, steps * stepSize * ((mainComponent < 0.0) ? (-1.0) : 1.0));
                 return;
             }
-            double num3 = (volume.CropEnabled ? volume.CropMinZ : 0.0);
-            double num4 = (volume.CropEnabled ? volume.CropMaxZ : ((double)(volume.VoxelCountZ - 1)));
-            double num5 = (volume.CropEnabled ? volume.CropMinX : 0.0);
-            double num6 = (volume.CropEnabled ? volume.CropMaxX : ((double)(volume.VoxelCountX - 1)));
-            double num7 = (volume.CropEnabled ? volume.CropMinY : 0.0);
-            double num8 = (volume.CropEnabled ? volume.CropMaxY : ((double)(volume.VoxelCountY - 1)));
+            double minZ = (volume.CropEnabled ? volume.CropMinZ : 0.0);
+            double maxZ = (volume.CropEnabled ? volume.CropMaxZ : ((double)(volume.VoxelCountZ - 1)));
+            double minX = (volume.CropEnabled ? volume.CropMinX : 0.0);
+            double maxX = (volume.CropEnabled ? volume.CropMaxX : ((double)(volume.VoxelCountX - 1)));
+            double minY = (volume.CropEnabled ? volume.CropMinY : 0.0);
+            double maxY = (volume.CropEnabled ? volume.CropMaxY : ((double)(volume.VoxelCountY - 1)));
             switch (pane)
             {
                 case 0:
                     // Axis-aligned steps clamp to the crop box when cropping is enabled, otherwise
                     // to the full voxel range.
-                    crosshairZ = Math.Clamp(crosshairZ + steps * volume.GetInverseScale(2), num3, num4);
+                    crosshairZ = Math.Clamp(crosshairZ + steps * volume.GetInverseScale(2), minZ, maxZ);
                     break;
                 case 1:
-                    crosshairX = Math.Clamp(crosshairX + steps * volume.GetInverseScale(0), num5, num6);
+                    crosshairX = Math.Clamp(crosshairX + steps * volume.GetInverseScale(0), minX, maxX);
                     break;
                 default:
-                    crosshairY = Math.Clamp(crosshairY + steps * volume.GetInverseScale(1), num7, num8);
+                    crosshairY = Math.Clamp(crosshairY + steps * volume.GetInverseScale(1), minY, maxY);
                     break;
             }
         }
