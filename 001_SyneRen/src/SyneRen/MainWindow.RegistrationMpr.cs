@@ -628,25 +628,25 @@ internal partial class RegistrationMprWindow
         // here.
         isUpdatingSliders = true;
         // Without a crop box the limits are the full voxel index range 0..N-1.
-        double num = (Volume.CropEnabled ? Volume.CropMinZ : 0.0);
-        double num2 = (Volume.CropEnabled ? Volume.CropMaxZ : (Volume.VoxelCountZ - 1));
-        double num3 = (Volume.CropEnabled ? Volume.CropMinX : 0.0);
-        double num4 = (Volume.CropEnabled ? Volume.CropMaxX : (Volume.VoxelCountX - 1));
-        double num5 = (Volume.CropEnabled ? Volume.CropMinY : 0.0);
-        double num6 = (Volume.CropEnabled ? Volume.CropMaxY : (Volume.VoxelCountY - 1));
+        double minZ = (Volume.CropEnabled ? Volume.CropMinZ : 0.0);
+        double maxZ = (Volume.CropEnabled ? Volume.CropMaxZ : (Volume.VoxelCountZ - 1));
+        double minX = (Volume.CropEnabled ? Volume.CropMinX : 0.0);
+        double maxX = (Volume.CropEnabled ? Volume.CropMaxX : (Volume.VoxelCountX - 1));
+        double minY = (Volume.CropEnabled ? Volume.CropMinY : 0.0);
+        double maxY = (Volume.CropEnabled ? Volume.CropMaxY : (Volume.VoxelCountY - 1));
         if (idx == 0)
         {
-            CursorZ = Math.Clamp(value, num, num2);
+            CursorZ = Math.Clamp(value, minZ, maxZ);
             ViewOriginsZ[idx] = CursorZ;
         }
         else if (idx == 1)
         {
-            CursorX = Math.Clamp(value, num3, num4);
+            CursorX = Math.Clamp(value, minX, maxX);
             ViewOriginsX[idx] = CursorX;
         }
         else
         {
-            CursorY = Math.Clamp(value, num5, num6);
+            CursorY = Math.Clamp(value, minY, maxY);
             ViewOriginsY[idx] = CursorY;
         }
 
@@ -660,23 +660,23 @@ internal partial class RegistrationMprWindow
             }
             else
             {
-                // The cross product of the plane's in-plane axes u and v gives its normal. num10
+                // The cross product of the plane's in-plane axes u and v gives its normal. distance
                 // is the cursor's distance from this view's origin along that normal. For example,
                 // with normal (0,0,1), cursor Z 10 and origin Z 9.5, the distance is 0.5.
                 GetPlaneAxes(i, out double _, out double _, out double _, out var ux, out var uy, out var uz, out var vx, out var vy, out var vz);
-                double num7 = uy * vz - uz * vy;
-                double num8 = uz * vx - ux * vz;
-                double num9 = ux * vy - uy * vx;
-                double num10 = (CursorX - ViewOriginsX[i]) * num7 + (CursorY - ViewOriginsY[i]) * num8 + (CursorZ - ViewOriginsZ[i]) * num9;
+                double normalX = uy * vz - uz * vy;
+                double normalY = uz * vx - ux * vz;
+                double normalZ = ux * vy - uy * vx;
+                double distance = (CursorX - ViewOriginsX[i]) * normalX + (CursorY - ViewOriginsY[i]) * normalY + (CursorZ - ViewOriginsZ[i]) * normalZ;
                 // Distances under 0.35 are ignored, so small cursor moves do not re-render the
                 // other views. Larger ones shift the origin along the normal onto the cursor's
                 // plane, then clamp it to the voxel index range. Math.Max(0, ...) keeps that range
                 // valid for an empty axis.
-                if (Math.Abs(num10) >= 0.35)
+                if (Math.Abs(distance) >= 0.35)
                 {
-                    ViewOriginsX[i] = Math.Clamp(ViewOriginsX[i] + num7 * num10, 0.0, Math.Max(0, Volume.VoxelCountX - 1));
-                    ViewOriginsY[i] = Math.Clamp(ViewOriginsY[i] + num8 * num10, 0.0, Math.Max(0, Volume.VoxelCountY - 1));
-                    ViewOriginsZ[i] = Math.Clamp(ViewOriginsZ[i] + num9 * num10, 0.0, Math.Max(0, Volume.VoxelCountZ - 1));
+                    ViewOriginsX[i] = Math.Clamp(ViewOriginsX[i] + normalX * distance, 0.0, Math.Max(0, Volume.VoxelCountX - 1));
+                    ViewOriginsY[i] = Math.Clamp(ViewOriginsY[i] + normalY * distance, 0.0, Math.Max(0, Volume.VoxelCountY - 1));
+                    ViewOriginsZ[i] = Math.Clamp(ViewOriginsZ[i] + normalZ * distance, 0.0, Math.Max(0, Volume.VoxelCountZ - 1));
                     RenderView(i);
                 }
 
