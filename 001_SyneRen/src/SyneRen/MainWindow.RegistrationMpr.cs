@@ -194,38 +194,38 @@ internal partial class RegistrationMprWindow
             return;
         }
 
-        bool overlayRotatePending = IsCropEditing;
-        rectangle.Visibility = (overlayRotatePending ? Visibility.Visible : Visibility.Collapsed);
+        bool showHandles = IsCropEditing;
+        rectangle.Visibility = (showHandles ? Visibility.Visible : Visibility.Collapsed);
         for (int i = 0; i < 4; i++)
         {
             if (handleEllipses[idx, i] != null)
             {
-                handleEllipses[idx, i].Visibility = (overlayRotatePending ? Visibility.Visible : Visibility.Collapsed);
+                handleEllipses[idx, i].Visibility = (showHandles ? Visibility.Visible : Visibility.Collapsed);
             }
         }
 
-        if (!overlayRotatePending)
+        if (!showHandles)
         {
             return;
         }
 
         ScaleHandles(idx);
-        double num = Math.Max(1.0, viewBorders[idx].ActualWidth);
-        double num2 = Math.Max(1.0, viewBorders[idx].ActualHeight);
+        double width = Math.Max(1.0, viewBorders[idx].ActualWidth);
+        double height = Math.Max(1.0, viewBorders[idx].ActualHeight);
         EnsureCenter();
-        ComputeSliceBounds(idx, num, num2, out var px, out var py, out var pw, out var ph);
+        ComputeSliceBounds(idx, width, height, out var px, out var py, out var pw, out var ph);
         Canvas.SetLeft(rectangle, px - pw / 2.0);
         Canvas.SetTop(rectangle, py - ph / 2.0);
         rectangle.Width = pw;
         rectangle.Height = ph;
-        double[] array = new double[4]
+        double[] cornersX = new double[4]
         {
             px - pw / 2.0,
             px + pw / 2.0,
             px - pw / 2.0,
             px + pw / 2.0
         };
-        double[] array2 = new double[4]
+        double[] cornersY = new double[4]
         {
             py - ph / 2.0,
             py - ph / 2.0,
@@ -237,8 +237,8 @@ internal partial class RegistrationMprWindow
             Ellipse ellipse = handleEllipses[idx, j];
             if (ellipse != null)
             {
-                Canvas.SetLeft(ellipse, array[j] - ellipse.Width / 2.0);
-                Canvas.SetTop(ellipse, array2[j] - ellipse.Height / 2.0);
+                Canvas.SetLeft(ellipse, cornersX[j] - ellipse.Width / 2.0);
+                Canvas.SetTop(ellipse, cornersY[j] - ellipse.Height / 2.0);
                 // A z-index of 200 for the handles and 150 for the rectangle keeps the handles
                 // above the box so they receive clicks.
                 Panel.SetZIndex(ellipse, 200);
@@ -260,10 +260,10 @@ internal partial class RegistrationMprWindow
             return;
         }
 
-        double[] array = new double[3];
-        double[] array2 = new double[3];
-        double[] array3 = new double[3];
-        double[] array4 = new double[3];
+        double[] widths = new double[3];
+        double[] heights = new double[3];
+        double[] centersX = new double[3];
+        double[] centersY = new double[3];
         for (int i = 0; i < 3; i++)
         {
             if (CursorRectangles[i] == null)
@@ -271,43 +271,43 @@ internal partial class RegistrationMprWindow
                 return;
             }
 
-            array[i] = CursorRectangles[i].Width;
-            array2[i] = CursorRectangles[i].Height;
-            array3[i] = Canvas.GetLeft(CursorRectangles[i]) + array[i] / 2.0;
-            array4[i] = Canvas.GetTop(CursorRectangles[i]) + array2[i] / 2.0;
+            widths[i] = CursorRectangles[i].Width;
+            heights[i] = CursorRectangles[i].Height;
+            centersX[i] = Canvas.GetLeft(CursorRectangles[i]) + widths[i] / 2.0;
+            centersY[i] = Canvas.GetTop(CursorRectangles[i]) + heights[i] / 2.0;
             // Canvas.GetLeft and Canvas.GetTop return NaN when no position has been set. Those
             // centres are taken as 0.
-            if (double.IsNaN(array3[i]))
+            if (double.IsNaN(centersX[i]))
             {
-                array3[i] = 0.0;
+                centersX[i] = 0.0;
             }
 
-            if (double.IsNaN(array4[i]))
+            if (double.IsNaN(centersY[i]))
             {
-                array4[i] = 0.0;
+                centersY[i] = 0.0;
             }
         }
 
-        double[] array5 = new double[3];
-        int[] array6 = new int[3];
-        int[] array7 = new int[3];
-        int[] array8 = new int[3];
+        double[] axisSizeSums = new double[3];
+        int[] axisCounts = new int[3];
+        int[] uAxes = new int[3];
+        int[] vAxes = new int[3];
         for (int j = 0; j < 3; j++)
         {
             GetPlaneAxes(j, out var _, out var _, out var _, out var ux, out var uy, out var uz, out var vx, out var vy, out var vz);
-            array7[j] = DominantAxis(ux, uy, uz);
-            array8[j] = DominantAxis(vx, vy, vz);
-            array5[array7[j]] += array[j];
-            array6[array7[j]]++;
-            array5[array8[j]] += array2[j];
-            array6[array8[j]]++;
+            uAxes[j] = DominantAxis(ux, uy, uz);
+            vAxes[j] = DominantAxis(vx, vy, vz);
+            axisSizeSums[uAxes[j]] += widths[j];
+            axisCounts[uAxes[j]]++;
+            axisSizeSums[vAxes[j]] += heights[j];
+            axisCounts[vAxes[j]]++;
         }
 
         for (int k = 0; k < 3; k++)
         {
             // Math.Max(1, ...) avoids a division by zero for an axis that no view maps to. The sum
             // for such an axis is 0, so its size is 0 and is then raised to the 24 minimum.
-            PlaceHandleGroup(k, array3[k], array4[k], array5[array7[k]] / Math.Max(1, array6[array7[k]]), array5[array8[k]] / Math.Max(1, array6[array8[k]]));
+            PlaceHandleGroup(k, centersX[k], centersY[k], axisSizeSums[uAxes[k]] / Math.Max(1, axisCounts[uAxes[k]]), axisSizeSums[vAxes[k]] / Math.Max(1, axisCounts[vAxes[k]]));
         }
     }
 
