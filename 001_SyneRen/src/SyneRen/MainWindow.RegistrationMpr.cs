@@ -28,8 +28,8 @@ internal partial class RegistrationMprWindow
         UpdateCropBox();
         for (int i = 0; i < 3; i++)
         {
-            panelOffsetsA[i] = 0.0;
-            panelOffsetsB[i] = 0.0;
+            panOffsetsX[i] = 0.0;
+            panOffsetsY[i] = 0.0;
         }
 
     }
@@ -439,7 +439,7 @@ internal partial class RegistrationMprWindow
             transformGroup.Children.Add(new ScaleTransform(overlayRotateMoving ? (-1) : 1, overlayRotateReset ? (-1) : 1));
             transformGroup.Children.Add(new RotateTransform(offsetValuesA[idx]));
             transformGroup.Children.Add(new ScaleTransform(zoomScale, zoomScale));
-            transformGroup.Children.Add(new TranslateTransform(panelOffsetsA[idx], panelOffsetsB[idx]));
+            transformGroup.Children.Add(new TranslateTransform(panOffsetsX[idx], panOffsetsY[idx]));
             primaryImages[idx].RenderTransform = transformGroup;
             PositionAxisLabels(idx, viewBorders[idx]?.ActualWidth ?? 0.0, viewBorders[idx]?.ActualHeight ?? 0.0);
             return;
@@ -456,7 +456,7 @@ internal partial class RegistrationMprWindow
         transformGroup2.Children.Add(new ScaleTransform(overlayRotateMoving ? (-1) : 1, overlayRotateReset ? (-1) : 1));
         transformGroup2.Children.Add(new RotateTransform(offsetValuesA[idx]));
         transformGroup2.Children.Add(new ScaleTransform(zoomScale, zoomScale));
-        transformGroup2.Children.Add(new TranslateTransform(panelOffsetsA[idx], panelOffsetsB[idx]));
+        transformGroup2.Children.Add(new TranslateTransform(panOffsetsX[idx], panOffsetsY[idx]));
         grid.RenderTransform = transformGroup2;
         if (secondaryImages[idx] != null)
         {

@@ -99,8 +99,8 @@ internal partial class RegistrationMprWindow : Window
             offsetValuesA[pane] = savedOffsetValues[pane];
             defaultFlipX[pane] = savedFlipX[pane];
             defaultFlipY[pane] = savedFlipY[pane];
-            panelOffsetsA[pane] = savedPanelOffsetsA[pane];
-            panelOffsetsB[pane] = savedPanelOffsetsB[pane];
+            panOffsetsX[pane] = savedPanOffsetsX[pane];
+            panOffsetsY[pane] = savedPanOffsetsY[pane];
             if (opacitySliders[pane] != null)
                 opacitySliders[pane].Value = panelCenters[pane] * 100d;
             ApplyPlaneTransform(pane);
@@ -246,8 +246,8 @@ internal partial class RegistrationMprWindow : Window
         isOverlayActive = false;
         for (int pane = 0; pane < 3; pane++)
         {
-            panelOffsetsA[pane] = 0;
-            panelOffsetsB[pane] = 0;
+            panOffsetsX[pane] = 0;
+            panOffsetsY[pane] = 0;
             offsetValuesA[pane] = 0;
             defaultFlipX[pane] = false;
             defaultFlipY[pane] = false;

@@ -482,8 +482,8 @@ internal partial class RegistrationMprWindow : Window
         public double[] SavedWindowCenters;
         public bool[] SavedInverted;
         public bool[] SavedEnabledFlags;
-        public double[] SavedWindowWidths;
-        public double[] SavedMaximums;
+        public double[] SavedPanOffsetsX;
+        public double[] SavedPanOffsetsY;
         public bool SavedHasCropA;
         public double SavedCropMinX;
         public double SavedCropMinY;
@@ -540,8 +540,8 @@ internal partial class RegistrationMprWindow : Window
                     Window.offsetValuesA[i] = SavedWindowCenters[i];
                     Window.defaultFlipX[i] = SavedInverted[i];
                     Window.defaultFlipY[i] = SavedEnabledFlags[i];
-                    Window.panelOffsetsA[i] = SavedWindowWidths[i];
-                    Window.panelOffsetsB[i] = SavedMaximums[i];
+                    Window.panOffsetsX[i] = SavedPanOffsetsX[i];
+                    Window.panOffsetsY[i] = SavedPanOffsetsY[i];
                     if (Window.opacitySliders[i] != null)
                         Window.opacitySliders[i].Value = Window.panelCenters[i] * 100d;
                     Window.ApplyPlaneTransform(i);

@@ -112,8 +112,8 @@ namespace SyneRen
             {
                 // Screen-pixel offsets for this panel only. Horizontal and vertical motion are
                 // stored separately.
-                panelOffsetsA[view] += dx;
-                panelOffsetsB[view] += dy;
+                panOffsetsX[view] += dx;
+                panOffsetsY[view] += dy;
                 ApplyPlaneTransform(view);
                 SetStatusText(isComparing
                     ? Localizer.Choose(StringTable.GetString1407(), StringTable.GetString1408())
@@ -380,8 +380,8 @@ namespace SyneRen
                 ViewOriginsX[i] = CursorX;
                 ViewOriginsY[i] = CursorY;
                 ViewOriginsZ[i] = CursorZ;
-                panelOffsetsA[i] = 0.0;
-                panelOffsetsB[i] = 0.0;
+                panOffsetsX[i] = 0.0;
+                panOffsetsY[i] = 0.0;
             }
             RefreshEditControls();
             RefreshLabels();
@@ -445,8 +445,8 @@ namespace SyneRen
                 savedOffsetValues[i] = offsetValuesA[i];
                 savedFlipX[i] = defaultFlipX[i];
                 savedFlipY[i] = defaultFlipY[i];
-                savedPanelOffsetsA[i] = panelOffsetsA[i];
-                savedPanelOffsetsB[i] = panelOffsetsB[i];
+                savedPanOffsetsX[i] = panOffsetsX[i];
+                savedPanOffsetsY[i] = panOffsetsY[i];
             }
         }
 
