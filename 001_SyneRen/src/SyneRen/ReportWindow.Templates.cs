@@ -516,17 +516,17 @@ internal partial class ReportWindow : Window
         TemplateNameBorder = new Border();
         toolbar.Children.Add(TemplateNameBorder);
 
-        SaveButton = new Button();
-        SaveButton.Click += OnBoldClicked;
-        toolbar.Children.Add(SaveButton);
+        BoldButton = new Button();
+        BoldButton.Click += OnBoldClicked;
+        toolbar.Children.Add(BoldButton);
 
-        SaveAsButton = new Button();
-        SaveAsButton.Click += OnItalicClicked;
-        toolbar.Children.Add(SaveAsButton);
+        ItalicButton = new Button();
+        ItalicButton.Click += OnItalicClicked;
+        toolbar.Children.Add(ItalicButton);
 
-        RenameButton = new Button();
-        RenameButton.Click += OnUnderlineClicked;
-        toolbar.Children.Add(RenameButton);
+        UnderlineButton = new Button();
+        UnderlineButton.Click += OnUnderlineClicked;
+        toolbar.Children.Add(UnderlineButton);
 
         ColorButton = new Button();
         ColorButton.Click += OnColorButtonClicked;
@@ -548,13 +548,13 @@ internal partial class ReportWindow : Window
         ButtonBorder = new Border();
         toolbar.Children.Add(ButtonBorder);
 
-        ExportButton = new Button();
-        ExportButton.Click += OpenSecondaryWindow;
-        toolbar.Children.Add(ExportButton);
+        CalculatorButton = new Button();
+        CalculatorButton.Click += OpenSecondaryWindow;
+        toolbar.Children.Add(CalculatorButton);
 
-        ResetButton = new Button();
-        ResetButton.Click += PreviewCalculator;
-        toolbar.Children.Add(ResetButton);
+        PreviewButton = new Button();
+        PreviewButton.Click += PreviewCalculator;
+        toolbar.Children.Add(PreviewButton);
 
         DockPanel bottomBar = new();
         StackPanel bottomButtons = new() { Orientation = Orientation.Horizontal };
@@ -565,21 +565,21 @@ internal partial class ReportWindow : Window
         PrintButton.Click += OnPrintClick;
         bottomButtons.Children.Add(PrintButton);
 
-        ClearButton = new Button();
-        ClearButton.Click += OnSaveClicked;
-        bottomButtons.Children.Add(ClearButton);
+        ExportTextButton = new Button();
+        ExportTextButton.Click += OnSaveClicked;
+        bottomButtons.Children.Add(ExportTextButton);
 
         ClearAllButton = new Button();
         ClearAllButton.Click += OnClearClicked;
         bottomButtons.Children.Add(ClearAllButton);
 
-        SettingsButton = new Button();
-        SettingsButton.Click += OnSaveClick;
-        bottomButtons.Children.Add(SettingsButton);
+        SaveReportButton = new Button();
+        SaveReportButton.Click += OnSaveClick;
+        bottomButtons.Children.Add(SaveReportButton);
 
-        ExpandButton = new Button();
-        ExpandButton.Click += BuildReport;
-        bottomButtons.Children.Add(ExpandButton);
+        SendToReportButton = new Button();
+        SendToReportButton.Click += BuildReport;
+        bottomButtons.Children.Add(SendToReportButton);
 
         Button closeButton = new();
         closeButton.Click += OnCloseClicked;
