@@ -22,7 +22,7 @@ internal partial class ReportWindow : Window
     private Action<Document>? pasteHandlers;
     private ReportWindow? calculatorWindow;
     private CalcRequest? savedState;
-    private Table? documentTable;
+    private Table? resizingTable;
     private RichTextBox? editor;
     private bool isInitializing;
     private readonly DispatcherTimer refreshTimer;
@@ -30,15 +30,15 @@ internal partial class ReportWindow : Window
     private string? calcText;
     private bool isDirtyFlag;
     private Action? contentEditedHandlers;
-    private Action? refreshReportAction;
+    private Action? saveHandlers;
     private Action? printHandlers;
     private Action? clearRequested;
     private Action? refreshHandlers;
-    private Action? refreshSelectionAction;
+    private Action? settingsChangedHandlers;
     private string? currentColor;
     private bool IsComposing;
     private const string OptionArrowKey = "option-arrow";
-    private ReportTemplate? calcResult;
+    private ReportTemplate? currentTemplate;
 
     internal TextBlock TitleLabel;
     internal TextBlock DateLabel;
@@ -90,8 +90,8 @@ internal partial class ReportWindow : Window
 
     public string StudyDate
     {
-        get => emptyText;
-        set => emptyText = value;
+        get => studyDateText;
+        set => studyDateText = value;
     }
 
     private bool MatchesCalculatorMode(ReportTemplate e) =>
@@ -146,7 +146,7 @@ internal partial class ReportWindow : Window
     {
         SetContent(entry.Findings, null, entry.Calc);
         // Built-in templates are not remembered as the current calculation template.
-        calcResult = entry.Scope == TemplateScope.BuiltIn ? null : entry;
+        currentTemplate = entry.Scope == TemplateScope.BuiltIn ? null : entry;
         IsDirty = false;
         if (remember)
         {
@@ -167,14 +167,14 @@ internal partial class ReportWindow : Window
         if (borrowed != null)
         {
             sibling.SetContent(borrowed.Doc, null, borrowed.Calc);
-            sibling.calcResult = borrowed.Template;
+            sibling.currentTemplate = borrowed.Template;
             sibling.IsDirty = borrowed.Dirty;
             sibling.StatusText.Text = Localizer.Choose("已引用主窗体的结构计算器", "Borrowed the structure calculator from the main window");
         }
         sibling.PasteRequested += PasteDocument;
         // The state is saved on Closing, not Closed, so the calculator's document can still be
         // read. The next window opened here starts from that state.
-        sibling.Closing += (_, _) => savedState = new CalcRequest(sibling.FindingsDoc, sibling.Calc, sibling.calcResult, sibling.IsDirty);
+        sibling.Closing += (_, _) => savedState = new CalcRequest(sibling.FindingsDoc, sibling.Calc, sibling.currentTemplate, sibling.IsDirty);
         sibling.Closed += (_, _) => { calculatorWindow = null; StatusText.Text = Localizer.Choose("计算器已归位主窗体", "Calculator returned to the main window"); };
         calculatorWindow = sibling; sibling.Show();
     }
@@ -225,13 +225,13 @@ internal partial class ReportWindow : Window
 
     private void PreviewCalculator(object s, RoutedEventArgs e)
     {
-        // SetContent may replace calcResult, so it is saved first and restored after the preview
+        // SetContent may replace currentTemplate, so it is saved first and restored after the preview
         // is applied.
-        ReportTemplate? current = calcResult;
+        ReportTemplate? current = currentTemplate;
         var preview = new ReportTemplate { Findings = FindingsDoc, Calc = Calc };
         ApplyCalcHighlights(preview);
         SetContent(preview.Findings, null, Calc);
-        calcResult = current;
+        currentTemplate = current;
         StatusText.Text = Localizer.Choose(StringTable.PreviewStatusZh(), StringTable.PreviewStatusEn());
     }
 

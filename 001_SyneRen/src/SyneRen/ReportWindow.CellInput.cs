@@ -34,7 +34,7 @@ internal partial class ReportWindow : Window
         internal void OnQueryCursor(object sender, QueryCursorEventArgs e)
         {
             // While a drag is in progress the resize cursor stays, even off the edge.
-            if (Owner.documentTable != null)
+            if (Owner.resizingTable != null)
             {
                 e.Cursor = Cursors.SizeWE;
                 e.Handled = true;
@@ -53,31 +53,31 @@ internal partial class ReportWindow : Window
             var hit = HitTestTableResize(TextBox, e.GetPosition(TextBox));
             // A press away from an edge is left to caret placement and selection.
             if (!hit.HasValue) return;
-            Owner.documentTable = hit.Value.table;
+            Owner.resizingTable = hit.Value.table;
             TextBox.CaptureMouse();
             e.Handled = true;
         }
 
         internal void OnMouseMove(object sender, MouseEventArgs e)
         {
-            if (Owner.documentTable == null || !TextBox.IsMouseCaptured) return;
+            if (Owner.resizingTable == null || !TextBox.IsMouseCaptured) return;
             double width = AvailableWidth(TextBox);
             if (width <= 0d) return;
             // Percent of the text width measured from the left inset: 300 px of 600 gives 50.
             int percent = (int)Math.Round((e.GetPosition(TextBox).X - ContentLeftOffset(TextBox)) / width * 100d);
-            if (percent == FlowDocumentConverter.GetWidthPercent(Owner.documentTable)) return;
-            FlowDocumentConverter.SetWidthPercent(Owner.documentTable, percent);
+            if (percent == FlowDocumentConverter.GetWidthPercent(Owner.resizingTable)) return;
+            FlowDocumentConverter.SetWidthPercent(Owner.resizingTable, percent);
             FlowDocumentConverter.ApplyTableMargins(TextBox.Document, width);
             Owner.StatusText.Text = Localizer.Choose(
-                $"{Strings.obh()}{FlowDocumentConverter.GetWidthPercent(Owner.documentTable)}{Strings.ndn()}",
-                $"{Strings.obi()}{FlowDocumentConverter.GetWidthPercent(Owner.documentTable)}{Strings.ndn()}");
+                $"{Strings.obh()}{FlowDocumentConverter.GetWidthPercent(Owner.resizingTable)}{Strings.ndn()}",
+                $"{Strings.obi()}{FlowDocumentConverter.GetWidthPercent(Owner.resizingTable)}{Strings.ndn()}");
             e.Handled = true;
         }
 
         internal void OnMouseUp(object sender, MouseButtonEventArgs e)
         {
-            if (Owner.documentTable == null) return;
-            Owner.documentTable = null;
+            if (Owner.resizingTable == null) return;
+            Owner.resizingTable = null;
             TextBox.ReleaseMouseCapture();
             // Tables are refitted once, on release, rather than on every move.
             Owner.ApplyDocumentWidth(TextBox);
@@ -87,7 +87,7 @@ internal partial class ReportWindow : Window
 
         internal void OnLostCapture(object sender, MouseEventArgs e)
         {
-            Owner.documentTable = null;
+            Owner.resizingTable = null;
         }
     }
 

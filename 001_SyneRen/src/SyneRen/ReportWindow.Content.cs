@@ -297,7 +297,7 @@ internal partial class ReportWindow : Window
         return null;
     }
 
-    private string emptyText = StringTable.GetString15();
+    private string studyDateText = StringTable.GetString15();
 
     private readonly List<(TextPointer, string, Brush)> PendingColors = new List<(TextPointer, string, Brush)>();
 
@@ -512,7 +512,7 @@ internal partial class ReportWindow : Window
             FlowDocumentConverter.LoadDocumentModel(ImpressionEditor.Document, impressionDoc);
 
             Calc = calc;
-            calcResult = null;
+            currentTemplate = null;
             if (Calc != null)
             {
                 EchoReportParser.ExtractReport(FindingsEditor.Document, Calc);
@@ -683,8 +683,8 @@ internal partial class ReportWindow : Window
 
     public event Action? SaveRequested
     {
-        add => refreshReportAction += value;
-        remove => refreshReportAction -= value;
+        add => saveHandlers += value;
+        remove => saveHandlers -= value;
     }
 
     public event Action? PrintRequested
@@ -712,13 +712,13 @@ internal partial class ReportWindow : Window
 
     public event Action? SettingsChanged
     {
-        add => refreshSelectionAction += value;
-        remove => refreshSelectionAction -= value;
+        add => settingsChangedHandlers += value;
+        remove => settingsChangedHandlers -= value;
     }
 
     private void OnSaveClick(object sender, RoutedEventArgs e)
     {
-        refreshReportAction?.Invoke();
+        saveHandlers?.Invoke();
     }
 
     private void OnRefreshClick(object sender, RoutedEventArgs e)

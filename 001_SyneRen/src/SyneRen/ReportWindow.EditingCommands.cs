@@ -54,7 +54,7 @@ namespace SyneRen
             if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.S)
             {
                 // Ctrl+S refreshes the report rather than exporting it to a file.
-                refreshReportAction?.Invoke();
+                saveHandlers?.Invoke();
                 e.Handled = true;
             }
         }

@@ -68,8 +68,8 @@ internal partial class ReportWindow : Window
         menu.Items.Add(CreateMenuItem(Localizer.Choose(StringTable.GetString1711(), StringTable.GetString1712()), () => SaveAsNewTemplate(templates), true));
 
         // Captured into a local so the delete action acts on the template that was current when
-        // the menu opened, even if calcResult changes later.
-        ReportTemplate current = calcResult;
+        // the menu opened, even if currentTemplate changes later.
+        ReportTemplate current = currentTemplate;
 
         if (current != null && current.Scope != TemplateScope.BuiltIn)
             menu.Items.Add(CreateMenuItem(Localizer.Choose(StringTable.GetString1713() + current.Name + StringTable.GetString1714(), StringTable.GetString1715() + current.Name + StringTable.GetString1716()), () => RemoveTemplate(current), true));
@@ -199,7 +199,7 @@ internal partial class ReportWindow : Window
         SetContent(template.Findings, template.Impression, template.Calc);
         // Built-in templates are not tracked as current, so the menu never offers to delete one of
         // them.
-        calcResult = template.Scope == TemplateScope.BuiltIn ? null : template;
+        currentTemplate = template.Scope == TemplateScope.BuiltIn ? null : template;
         IsDirty = true;
         StatusText.Text = Localizer.Choose(StringTable.GetString1752() + template.Name, StringTable.GetString1753() + template.Name) + (template.Calc != null ? Localizer.Choose(StringTable.GetString1754(), StringTable.GetString1755()) : StringTable.GetString15());
         FindingsEditor.Focus();
@@ -230,7 +230,7 @@ internal partial class ReportWindow : Window
                 return false;
 
             SetContent(template.Findings, template.Impression, template.Calc);
-            calcResult = template.Scope == TemplateScope.BuiltIn ? null : template;
+            currentTemplate = template.Scope == TemplateScope.BuiltIn ? null : template;
             StatusText.Text = string.Format(Localizer.Choose(StringTable.GetString1756(), StringTable.GetString1757()), template.Name);
 
             return true;
@@ -271,7 +271,7 @@ internal partial class ReportWindow : Window
 
         if (SaveTemplate(template, dialog.Scope, settings, true))
         {
-            calcResult = template;
+            currentTemplate = template;
 
             string status = StringTable.GetString1758() + template.Name + StringTable.GetString638() + (dialog.Scope == TemplateScope.Shared ? StringTable.GetString1703() : StringTable.GetString1709()) + StringTable.GetString153();
             string localizedStatus = StringTable.GetString1759() + template.Name + StringTable.GetString638() + (dialog.Scope == TemplateScope.Shared ? StringTable.GetString1704() : StringTable.GetString1710()) + StringTable.GetString153();
@@ -329,7 +329,7 @@ internal partial class ReportWindow : Window
 
         if (SaveTemplate(updated, template.Scope, settings, false))
         {
-            calcResult = updated;
+            currentTemplate = updated;
             StatusText.Text = Localizer.Choose(StringTable.GetString1771() + updated.Name, StringTable.GetString1772() + updated.Name);
         }
     }
@@ -442,7 +442,7 @@ internal partial class ReportWindow : Window
 
         // Settings are saved only when the dialog is accepted; a cancelled dialog changes nothing.
         dialog.Result.Save();
-        refreshSelectionAction?.Invoke();
+        settingsChangedHandlers?.Invoke();
         StatusText.Text = Localizer.Choose(StringTable.GetString1795(), StringTable.GetString1796());
     }
 
