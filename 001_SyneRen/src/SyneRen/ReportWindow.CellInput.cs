@@ -174,9 +174,9 @@ internal partial class ReportWindow : Window
     private sealed class RowRefresher
     {
         public ReportWindow Owner;
-        public int Index;
+        public int Percent;
 
-        internal void RefreshRow() => Owner.SetColumnCount(Index);
+        internal void ApplyWidth() => Owner.SetTableWidthPercent(Percent);
     }
 
     private sealed class ReportSection
@@ -252,26 +252,26 @@ internal partial class ReportWindow : Window
     // =================================================================
     // コマンド
     // =================================================================
-    private void DisableOption() => InsertRow(false);
+    private void InsertCalcRowAbove() => InsertRow(false);
 
-    private void EnableOption() => InsertRow(true);
+    private void InsertCalcRowBelow() => InsertRow(true);
 
     /// <summary>
     /// 1.25 and 0.8 are reciprocals, so one increase followed by one decrease restores the width.
     /// </summary>
-    private void IncreaseFontSize() => ResizeColumn(1.25);
+    private void WidenCalcColumn() => ResizeColumn(1.25);
 
-    private void DecreaseFontSize() => ResizeColumn(0.8);
+    private void NarrowCalcColumn() => ResizeColumn(0.8);
 
-    private void ClearOption() => InsertRow(false);
+    private void InsertRowAbove() => InsertRow(false);
 
-    private void SetOption() => InsertRow(true);
+    private void InsertRowBelow() => InsertRow(true);
 
-    private void UnsetFlag() => InsertColumn(false);
+    private void InsertColumnLeft() => InsertColumn(false);
 
-    private void SetFlag() => InsertColumn(true);
+    private void InsertColumnRight() => InsertColumn(true);
 
-    private void IncreaseLineScale() => ResizeColumn(1.25);
+    private void WidenColumn() => ResizeColumn(1.25);
 
-    private void DecreaseLineScale() => ResizeColumn(0.8);
+    private void NarrowColumn() => ResizeColumn(0.8);
 }

@@ -496,30 +496,30 @@ namespace SyneRen
                 bool isHeader = Equals(location.Row.Tag, FlowDocumentConverter.HeaderRowTag);
                 yield return CreateMenuItem(Localizer.Choose(Strings.nws(), Strings.nwt()), EditTableProperties, true);
                 yield return CreateMenuSeparator();
-                yield return CreateMenuItem(Localizer.Choose(Strings.nwu(), Strings.nwv()), DisableOption, !isHeader);
-                yield return CreateMenuItem(Localizer.Choose(Strings.nww(), Strings.nwx()), EnableOption, true);
+                yield return CreateMenuItem(Localizer.Choose(Strings.nwu(), Strings.nwv()), InsertCalcRowAbove, !isHeader);
+                yield return CreateMenuItem(Localizer.Choose(Strings.nww(), Strings.nwx()), InsertCalcRowBelow, true);
                 yield return CreateMenuItem(Localizer.Choose(Strings.nwy(), Strings.nwz()), DeleteRow, !isHeader);
                 yield return CreateMenuItem(Localizer.Choose(Strings.sia(), Strings.sib()), null, false);
                 yield return CreateMenuSeparator();
-                yield return CreateMenuItem(Localizer.Choose(Strings.sic(), Strings.sid()), IncreaseFontSize, true);
-                yield return CreateMenuItem(Localizer.Choose(Strings.sie(), Strings.sif()), DecreaseFontSize, true);
+                yield return CreateMenuItem(Localizer.Choose(Strings.sic(), Strings.sid()), WidenCalcColumn, true);
+                yield return CreateMenuItem(Localizer.Choose(Strings.sie(), Strings.sif()), NarrowCalcColumn, true);
                 yield return CreateMenuItem(Localizer.Choose(Strings.sig(), Strings.sih()), ResetColumnWidths, true);
                 yield return BuildZoomMenu();
                 yield return CreateMenuItem(Localizer.Choose(Strings.sii(), Strings.sij()), null, false);
                 yield break;
             }
             bool hiddenColumns = location != null && FlowDocumentConverter.HasHiddenColumns(location.Table);
-            yield return CreateMenuItem(Localizer.Choose(Strings.nwu(), Strings.nwv()), ClearOption, true);
-            yield return CreateMenuItem(Localizer.Choose(Strings.nww(), Strings.nwx()), SetOption, true);
-            yield return CreateMenuItem(Localizer.Choose(Strings.sik(), Strings.sil()), UnsetFlag, !hiddenColumns);
-            yield return CreateMenuItem(Localizer.Choose(Strings.sim(), Strings.sin()), SetFlag, !hiddenColumns);
+            yield return CreateMenuItem(Localizer.Choose(Strings.nwu(), Strings.nwv()), InsertRowAbove, true);
+            yield return CreateMenuItem(Localizer.Choose(Strings.nww(), Strings.nwx()), InsertRowBelow, true);
+            yield return CreateMenuItem(Localizer.Choose(Strings.sik(), Strings.sil()), InsertColumnLeft, !hiddenColumns);
+            yield return CreateMenuItem(Localizer.Choose(Strings.sim(), Strings.sin()), InsertColumnRight, !hiddenColumns);
             yield return CreateMenuSeparator();
             yield return CreateMenuItem(Localizer.Choose(Strings.nwy(), Strings.nwz()), DeleteRow, true);
             yield return CreateMenuItem(Localizer.Choose(Strings.sio(), Strings.sip()), DeleteColumn, !hiddenColumns);
             yield return CreateMenuItem(Localizer.Choose(Strings.siq(), Strings.sir()), ToggleRowHighlight, true);
             yield return CreateMenuSeparator();
-            yield return CreateMenuItem(Localizer.Choose(Strings.sic(), Strings.sid()), IncreaseLineScale, true);
-            yield return CreateMenuItem(Localizer.Choose(Strings.sie(), Strings.sif()), DecreaseLineScale, true);
+            yield return CreateMenuItem(Localizer.Choose(Strings.sic(), Strings.sid()), WidenColumn, true);
+            yield return CreateMenuItem(Localizer.Choose(Strings.sie(), Strings.sif()), NarrowColumn, true);
             yield return CreateMenuItem(Localizer.Choose(Strings.sig(), Strings.sih()), ResetColumnWidths, true);
             yield return BuildZoomMenu();
             yield return CreateMenuSeparator();
@@ -537,10 +537,10 @@ namespace SyneRen
             int[] presets = { 100, 90, 80, 70, 60, 50, 40, 30 };
             foreach (int pct in presets)
             {
-                RowRefresher refresher = new() { Owner = this, Index = pct };
+                RowRefresher refresher = new() { Owner = this, Percent = pct };
                 top.Items.Add(CreateMenuItem(
-                    (refresher.Index == currentPct ? StringTable.ReportColWCheck() : StringTable.ReportColWUnchecked()) + $"{refresher.Index}{StringTable.ReportUnit()}",
-                    refresher.RefreshRow, true));
+                    (refresher.Percent == currentPct ? StringTable.ReportColWCheck() : StringTable.ReportColWUnchecked()) + $"{refresher.Percent}{StringTable.ReportUnit()}",
+                    refresher.ApplyWidth, true));
             }
 
             return top;
@@ -555,7 +555,7 @@ namespace SyneRen
             // 20..100 percent. Example: 73 + 10 = 83, which rounds down to 80. Likewise 25 - 10 =
             // 15, which rounds down to 10 and is then raised to the 20 floor.
             int pct = Math.Clamp((FlowDocumentConverter.GetWidthPercent(location.Table) + delta) / 10 * 10, 20, 100);
-            SetColumnCount(pct);
+            SetTableWidthPercent(pct);
             StatusText.Text = Localizer.Choose(
                 $"{StringTable.ReportTableWidth()}{pct}{StringTable.ReportUnit()}",
                 $"{StringTable.ReportTableWidthEn()}{pct}{StringTable.ReportUnit()}");

@@ -41,7 +41,7 @@ internal partial class ReportWindow : Window
             }
         }
     }
-    private void SetColumnCount(int percent)
+    private void SetTableWidthPercent(int percent)
     {
         CellLocation? data = GetCurrentTableLocation();
         if (data == null)
