@@ -140,25 +140,25 @@ internal partial class ReportWindow : Window
         public RichTextBox Editor;
         public Popup Host;
         public TextBlock Label;
-        public CheckBox IncludeCheck;
+        public CheckBox HeaderRowCheck;
         public Border[,] Cells;
     }
 
     private sealed class CellPickerHandlers
     {
         public CellPickerControls Picker;
-        public int Row2;
+        public int Row;
         public int Column;
 
         internal void ShowCellHighlight(object sender, MouseEventArgs e)
         {
             Picker.Label.Text = Localizer.Choose(
-                $"{Row2 + 1}{Strings.shp()}{Column + 1}{Strings.shq()}",
-                $"{Row2 + 1}{Strings.shr()}{Column + 1}{Strings.shs()}");
+                $"{Row + 1}{Strings.shp()}{Column + 1}{Strings.shq()}",
+                $"{Row + 1}{Strings.shr()}{Column + 1}{Strings.shs()}");
             // Every cell from the top-left corner to the hovered one is filled.
             for (int r = 0; r < Picker.Cells.GetLength(0); r++)
                 for (int c = 0; c < Picker.Cells.GetLength(1); c++)
-                    Picker.Cells[r, c].Background = r <= Row2 && c <= Column
+                    Picker.Cells[r, c].Background = r <= Row && c <= Column
                         ? (Brush)Picker.Owner.FindResource(Strings.sht())
                         : Brushes.Transparent;
         }
@@ -166,7 +166,7 @@ internal partial class ReportWindow : Window
         internal void ConfirmCellSelection(object sender, MouseButtonEventArgs e)
         {
             Picker.Host.IsOpen = false;
-            Picker.Owner.InsertTable(Picker.Editor, Row2 + 1, Column + 1, Picker.IncludeCheck.IsChecked == true);
+            Picker.Owner.InsertTable(Picker.Editor, Row + 1, Column + 1, Picker.HeaderRowCheck.IsChecked == true);
         }
     }
 

@@ -364,7 +364,7 @@ namespace SyneRen
                     Margin = new Thickness(2, 0, 0, 6),
                     FontSize = 12
                 },
-                IncludeCheck = new CheckBox
+                HeaderRowCheck = new CheckBox
                 {
                     Content = Localizer.Choose(StringTable.ReportBorderless(), StringTable.ReportBorderlessEn()),
                     IsChecked = true,
@@ -383,7 +383,7 @@ namespace SyneRen
             {
                 for (int c = 0; c < maxCols; c++)
                 {
-                    CellPickerHandlers handlers = new() { Picker = picker, Row2 = r, Column = c };
+                    CellPickerHandlers handlers = new() { Picker = picker, Row = r, Column = c };
                     Border cell = new()
                     {
                         Width = 18,
@@ -401,10 +401,10 @@ namespace SyneRen
                 }
             }
 
-            StackPanel maker = new();
-            maker.Children.Add(picker.Label);
-            maker.Children.Add(grid);
-            maker.Children.Add(picker.IncludeCheck);
+            StackPanel content = new();
+            content.Children.Add(picker.Label);
+            content.Children.Add(grid);
+            content.Children.Add(picker.HeaderRowCheck);
 
             picker.Host.Child = new Border
             {
@@ -413,15 +413,15 @@ namespace SyneRen
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(8),
-                Child = maker
+                Child = content
             };
 
             picker.Host.IsOpen = true;
         }
 
-        private void InsertTable(RichTextBox editor, int rows, int cols, bool borderless)
+        private void InsertTable(RichTextBox editor, int rows, int cols, bool withHeader)
         {
-            Table table = FlowDocumentConverter.CreateEmptyTable(rows, cols, borderless);
+            Table table = FlowDocumentConverter.CreateEmptyTable(rows, cols, withHeader);
 
             FlowDocument doc = editor.Document;
 
