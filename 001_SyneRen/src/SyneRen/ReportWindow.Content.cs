@@ -320,8 +320,8 @@ internal partial class ReportWindow : Window
             richTextBox.TextChanged += OnCalcTextChanged;
             richTextBox.PreviewKeyDown += OnReportKeyDown;
             richTextBox.PreviewTextInput += OnEditorTextInput;
-            richTextBox.SelectionChanged += OnEditorCommit;
-            richTextBox.PreviewMouseLeftButtonUp += OnEditorMouseDown;
+            richTextBox.SelectionChanged += OnEditorSelectionChanged;
+            richTextBox.PreviewMouseLeftButtonUp += OnEditorMouseUp;
             CommandManager.AddPreviewExecutedHandler(richTextBox, OnCommandExecuted);
             richTextBox.PreviewDragOver += OnRichTextDragOver;
             richTextBox.PreviewDrop += OnRichTextDrop;
@@ -576,7 +576,7 @@ internal partial class ReportWindow : Window
         }
     }
 
-    private void OnEditorTextChanged(object sender, TextChangedEventArgs e)
+    private void OnReportCreatorTextChanged(object sender, TextChangedEventArgs e)
     {
         if (isInitializing)
         {

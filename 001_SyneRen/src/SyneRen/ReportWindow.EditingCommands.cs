@@ -60,7 +60,7 @@ namespace SyneRen
         }
 
         /// <summary>Exports the report as a plain-text file.</summary>
-        private void OnSaveClicked(object? s, RoutedEventArgs e)
+        private void OnExportTextClicked(object? s, RoutedEventArgs e)
         {
             SaveFileDialog dlg = new()
             {

@@ -517,7 +517,7 @@ internal partial class ReportWindow : Window
         richText.CaretPosition = cell.ContentEnd.GetInsertionPosition(LogicalDirection.Backward);
         RaiseContentEdited();
     }
-    private bool ValidateSelection(RichTextBox richText)
+    private bool IsSelectionBlocked(RichTextBox richText)
     {
         if (Calc == null)
         {
@@ -592,7 +592,7 @@ internal partial class ReportWindow : Window
         bool isBreak = e.Command == EditingCommands.EnterParagraphBreak || e.Command == EditingCommands.EnterLineBreak;
         // Edits spanning cells or touching locked cells are rejected, and line breaks are never
         // allowed inside any calculated table.
-        if (ValidateSelection(richText) || isBreak && FindTableLocation(richText.Selection.Start) is CellLocation location && IsCalculatedTable(location.Table))
+        if (IsSelectionBlocked(richText) || isBreak && FindTableLocation(richText.Selection.Start) is CellLocation location && IsCalculatedTable(location.Table))
         {
             e.Handled = true;
         }

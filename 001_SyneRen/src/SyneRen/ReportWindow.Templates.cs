@@ -120,7 +120,7 @@ internal partial class ReportWindow : Window
 
             // Clearing the default is offered only when a default name is stored.
             if (!string.IsNullOrEmpty(defaults.DefaultTemplateName))
-                menu.Items.Add(CreateMenuItem(Localizer.Choose(StringTable.GetString1737(), StringTable.GetString1738()), ApplyDefaultTemplate, true));
+                menu.Items.Add(CreateMenuItem(Localizer.Choose(StringTable.GetString1737(), StringTable.GetString1738()), ClearDefaultTemplate, true));
         }
 
         menu.IsOpen = true;
@@ -148,7 +148,7 @@ internal partial class ReportWindow : Window
     }
 
     /// <summary>Clears the stored default, so new reports start empty again.</summary>
-    private void ApplyDefaultTemplate()
+    private void ClearDefaultTemplate()
     {
         Settings settings = Settings.Load();
         settings.DefaultTemplateName = StringTable.GetString15();
@@ -504,7 +504,7 @@ internal partial class ReportWindow : Window
         FooterPanel = new StackPanel { Orientation = Orientation.Horizontal };
 
         ReportCreatorBox = new TextBox();
-        ReportCreatorBox.TextChanged += OnEditorTextChanged;
+        ReportCreatorBox.TextChanged += OnReportCreatorTextChanged;
         FooterPanel.Children.Add(ReportCreatorBox);
 
         WrapPanel toolbar = new();
@@ -566,7 +566,7 @@ internal partial class ReportWindow : Window
         bottomButtons.Children.Add(PrintButton);
 
         ExportTextButton = new Button();
-        ExportTextButton.Click += OnSaveClicked;
+        ExportTextButton.Click += OnExportTextClicked;
         bottomButtons.Children.Add(ExportTextButton);
 
         ClearAllButton = new Button();
@@ -678,16 +678,16 @@ internal partial class ReportWindow : Window
             return;
         }
 
-        if (ValidateSelection(box))
+        if (IsSelectionBlocked(box))
             e.Handled = true;
     }
 
-    private void OnEditorCommit(object sender, RoutedEventArgs e)
+    private void OnEditorSelectionChanged(object sender, RoutedEventArgs e)
     {
         UpdateCaretBrush((RichTextBox)sender);
     }
 
-    private void OnEditorMouseDown(object sender, MouseButtonEventArgs e)
+    private void OnEditorMouseUp(object sender, MouseButtonEventArgs e)
     {
         RichTextBox box = (RichTextBox)sender;
 
@@ -695,13 +695,13 @@ internal partial class ReportWindow : Window
         if (e.OriginalSource is FrameworkElement element && IsWithinCalcMarker(element))
             return;
 
-        // Deferred to Input priority so ApplySelection sees the selection after the click has
+        // Deferred to Input priority so OpenFormulaMenuAtCaret sees the selection after the click has
         // moved it.
-        Dispatcher.BeginInvoke(new Action(() => ApplySelection(box)), DispatcherPriority.Input);
+        Dispatcher.BeginInvoke(new Action(() => OpenFormulaMenuAtCaret(box)), DispatcherPriority.Input);
     }
 
     /// <summary>A bare caret in a formula cell opens the formula menu; a range selection does not.</summary>
-    private void ApplySelection(RichTextBox box)
+    private void OpenFormulaMenuAtCaret(RichTextBox box)
     {
         if (!box.Selection.IsEmpty) return;
         (TableCell Cell, string[] Formulas)? calcCell = FindCalcCellAt(box.CaretPosition);
