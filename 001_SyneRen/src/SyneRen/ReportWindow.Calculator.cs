@@ -481,7 +481,7 @@ internal partial class ReportWindow : Window
             {
                 TextPointer from = MaxPointer(block.ContentStart, selection.Start);
                 TextPointer to = MinPointer(block.ContentEnd, selection.End);
-                sections.Add(new ReportSection { Heading = new TextRange(from, to).Text.TrimEnd('\r', '\n') });
+                sections.Add(new ReportSection { Text = new TextRange(from, to).Text.TrimEnd('\r', '\n') });
             }
         }
         // A selection with no table returns false and copies nothing, which leaves ordinary text
@@ -509,7 +509,7 @@ internal partial class ReportWindow : Window
             bool isBanner = row.Cells.Count == 1 && row.Cells[0].ColumnSpan > 1;
             grid.Add(row.Cells.Select(cell => new CellOptions
             {
-                Title = new TextRange(cell.ContentStart, cell.ContentEnd).Text.Trim(),
+                Text = new TextRange(cell.ContentStart, cell.ContentEnd).Text.Trim(),
                 Span = cell.ColumnSpan,
                 IsHeader = isHeader,
                 IsBanner = isBanner
@@ -521,7 +521,7 @@ internal partial class ReportWindow : Window
         {
             Grid = grid,
             Widths = widths,
-            MaxRows = percent > 0 && percent <= 100 ? percent : 100
+            WidthPercent = percent > 0 && percent <= 100 ? percent : 100
         };
     }
 
@@ -529,15 +529,15 @@ internal partial class ReportWindow : Window
     {
         try
         {
-            var od = new DataObject();
-            od.SetData(DataFormats.UnicodeText, text);
-            od.SetData(DataFormats.Text, text);
+            var data = new DataObject();
+            data.SetData(DataFormats.UnicodeText, text);
+            data.SetData(DataFormats.Text, text);
             // HTML is placed on the clipboard as UTF-8 bytes in a stream. Text and RTF are placed
             // as strings.
-            if (html != null) od.SetData(DataFormats.Html, new MemoryStream(Encoding.UTF8.GetBytes(html)));
-            if (rtf != null) od.SetData(DataFormats.Rtf, rtf);
+            if (html != null) data.SetData(DataFormats.Html, new MemoryStream(Encoding.UTF8.GetBytes(html)));
+            if (rtf != null) data.SetData(DataFormats.Rtf, rtf);
             // true keeps the data on the clipboard after the application exits.
-            Clipboard.SetDataObject(od, true);
+            Clipboard.SetDataObject(data, true);
             StatusText.Text = html != null
                 ? Localizer.Choose("已复制到剪贴板（含表头的格式化副本），可粘贴到 Word / 邮件'",
                                    "Copied to clipboard (with the headers, formatted — for pasting into Word / UltraVision Web)'")
@@ -552,23 +552,23 @@ internal partial class ReportWindow : Window
         }
     }
 
-    private static string BuildPlainText(List<ReportSection> ps)
+    private static string BuildPlainText(List<ReportSection> sections)
     {
         var sb = new StringBuilder();
-        foreach (var p in ps)
+        foreach (var section in sections)
         {
-            if (p.Grid == null) { sb.Append(p.Heading).Append("\r\n"); continue; }
-            foreach (var row in p.Grid)
+            if (section.Grid == null) { sb.Append(section.Text).Append("\r\n"); continue; }
+            foreach (var row in section.Grid)
             {
                 var cells = new List<string>();
-                foreach (var c in row)
+                foreach (var cell in row)
                 {
                     // Line breaks and tabs inside a cell become spaces, so each row stays one line
                     // and tabs only separate columns.
-                    cells.Add(c.Title.Replace("\r\n", " ").Replace('\t', ' '));
+                    cells.Add(cell.Text.Replace("\r\n", " ").Replace('\t', ' '));
                     // A cell spanning n columns adds n-1 filler entries, so the tab-separated
                     // columns line up with rows that are not merged.
-                    for (int k = 1; k < c.Span; k++) cells.Add(StringTable.GetString15());
+                    for (int k = 1; k < cell.Span; k++) cells.Add(StringTable.GetString15());
                 }
                 // Trailing tabs are trimmed, so rows that end in empty cells have no dangling
                 // separators.

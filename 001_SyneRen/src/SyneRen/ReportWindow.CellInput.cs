@@ -20,8 +20,8 @@ internal partial class ReportWindow : Window
         public bool IsHeader;
         public bool IsBanner;
         /// <summary>Header and banner cells are the ones copied in bold.</summary>
-        public bool Enabled => IsHeader || IsBanner;
-        public string Title = StringTable.GetString15();
+        public bool IsBold => IsHeader || IsBanner;
+        public string Text = StringTable.GetString15();
         public int Span = 1;
     }
 
@@ -181,10 +181,10 @@ internal partial class ReportWindow : Window
 
     private sealed class ReportSection
     {
-        public string? Heading;
+        public string? Text;
         public List<List<CellOptions>>? Grid;
         public List<double>? Widths;
-        public int MaxRows = 100;
+        public int WidthPercent = 100;
     }
 
     private sealed record CellLocation(TableCell Cell, TableRow Row, TableRowGroup Group, Table Table);

@@ -23,10 +23,10 @@ internal partial class ReportWindow : Window
         StringBuilder stringBuilder = new StringBuilder();
         foreach (ReportSection eachTableInfo in groupings)
         {
-            double num;
+            double totalWidth;
             if (eachTableInfo.Grid == null)
             {
-                string[] array = (eachTableInfo.Heading ?? StringTable.GetString15()).Replace(StringTable.GetString1608(), StringTable.GetString130()).Split('\n');
+                string[] array = (eachTableInfo.Text ?? StringTable.GetString15()).Replace(StringTable.GetString1608(), StringTable.GetString130()).Split('\n');
                 foreach (string text in array)
                 {
                     // An empty line gets a fixed substitute instead of an encoded empty string.
@@ -37,13 +37,13 @@ internal partial class ReportWindow : Window
             {
                 // Each column is written as a percentage of the summed widths. For example, widths
                 // 1 and 3 become 25 and 75.
-                num = eachTableInfo.Widths.Sum();
+                totalWidth = eachTableInfo.Widths.Sum();
                 _ = stringBuilder.Append(StringTable.GetString1613());
-                _ = stringBuilder.Append(StringTable.GetString1614()).Append(eachTableInfo.MaxRows).Append(StringTable.GetString1615());
+                _ = stringBuilder.Append(StringTable.GetString1614()).Append(eachTableInfo.WidthPercent).Append(StringTable.GetString1615());
                 _ = stringBuilder.Append(StringTable.GetString1616());
                 foreach (double item in eachTableInfo.Widths)
                 {
-                    _ = stringBuilder.Append(StringTable.GetString1617()).Append((item / num * 100.0).ToString(StringTable.GetString1618())).Append(StringTable.GetString1619());
+                    _ = stringBuilder.Append(StringTable.GetString1617()).Append((item / totalWidth * 100.0).ToString(StringTable.GetString1618())).Append(StringTable.GetString1619());
                 }
 
                 _ = stringBuilder.Append(StringTable.GetString1620());
@@ -53,7 +53,7 @@ internal partial class ReportWindow : Window
                     foreach (CellOptions info in eachRow)
                     {
                         _ = stringBuilder.Append(StringTable.GetString1622());
-                        if (info.Enabled)
+                        if (info.IsBold)
                         {
                             _ = stringBuilder.Append(StringTable.GetString1623());
                         }
@@ -67,7 +67,7 @@ internal partial class ReportWindow : Window
                         _ = stringBuilder.Append('>');
                         // Multi-line titles are encoded line by line and joined with a separator,
                         // so the separator itself is not HTML-encoded.
-                        _ = stringBuilder.Append((info.Title.Length != 0) ? string.Join(StringTable.GetString1625(), info.Title.Split('\n').Select(EncodeHtml)) : StringTable.GetString1611());
+                        _ = stringBuilder.Append((info.Text.Length != 0) ? string.Join(StringTable.GetString1625(), info.Text.Split('\n').Select(EncodeHtml)) : StringTable.GetString1611());
                         _ = stringBuilder.Append(StringTable.GetString1626());
                     }
 
@@ -96,13 +96,13 @@ internal partial class ReportWindow : Window
         // start at 120.
         int htmlFragmentStartPos = byteCount + Encoding.UTF8.GetByteCount(StringTable.GetString1630());
         // Continuing the example, 50 bytes of body text put the fragment end at 170.
-        int num = htmlFragmentStartPos + Encoding.UTF8.GetByteCount(text);
+        int fragmentEnd = htmlFragmentStartPos + Encoding.UTF8.GetByteCount(text);
         // Continuing the example, a 10-byte suffix makes the whole payload end at 180.
-        int htmlFragmentEndPos = num + Encoding.UTF8.GetByteCount(StringTable.GetString1631());
+        int htmlEnd = fragmentEnd + Encoding.UTF8.GetByteCount(StringTable.GetString1631());
 
         // The format arguments go in the order header length, payload end, fragment start,
         // fragment end. This order must match the placeholders in the format string.
-        return string.Format(StringTable.GetString1629(), byteCount, htmlFragmentEndPos, htmlFragmentStartPos, num) + StringTable.GetString1630() + text + StringTable.GetString1631();
+        return string.Format(StringTable.GetString1629(), byteCount, htmlEnd, htmlFragmentStartPos, fragmentEnd) + StringTable.GetString1630() + text + StringTable.GetString1631();
     }
 
     private static string BuildRtfBody(List<ReportSection> grouping)
@@ -113,7 +113,7 @@ internal partial class ReportWindow : Window
         {
             if (eachTableInfo.Grid == null)
             {
-                string[] array = (eachTableInfo.Heading ?? StringTable.GetString15()).Replace(StringTable.GetString1608(), StringTable.GetString130()).Split('\n');
+                string[] array = (eachTableInfo.Text ?? StringTable.GetString15()).Replace(StringTable.GetString1608(), StringTable.GetString130()).Split('\n');
                 foreach (string text in array)
                 {
                     _ = stringBuilder.Append(StringTable.GetString1633()).Append(EscapeRtfText(text)).Append(StringTable.GetString1634());
@@ -124,9 +124,9 @@ internal partial class ReportWindow : Window
                 // If Widths is empty, total is 0 and the loop below adds no edges. The cells then
                 // fall back to the full clip width.
                 double total = eachTableInfo.Widths.Sum();
-                // MaxRows is used as a width percentage of 9000 units, with integer division. For
+                // WidthPercent is used as a width percentage of 9000 units, with integer division. For
                 // example, 50 gives 4500.
-                int rtfPercentageClipRight = 9000 * eachTableInfo.MaxRows / 100;
+                int rtfPercentageClipRight = 9000 * eachTableInfo.WidthPercent / 100;
                 var list = new List<int>();
                 double soFar = 0.0;
                 // Builds cumulative right edges. For example, widths 1, 1 and 2 with a clip of
@@ -142,28 +142,28 @@ internal partial class ReportWindow : Window
                 foreach (List<CellOptions> eachRow in eachTableInfo.Grid)
                 {
                     _ = stringBuilder.Append(StringTable.GetString1635());
-                    int num = 0;
+                    int spanTotal = 0;
                     foreach (CellOptions info in eachRow)
                     {
                         // The running span total picks the right edge of the last column the cell
                         // covers. Math.Min clamps rows whose spans add up to more than the column
                         // count onto the final edge.
-                        num += info.Span;
-                        int num2 = ((list.Count != 0) ? list[Math.Min(list.Count, num) - 1] : rtfPercentageClipRight);
-                        _ = stringBuilder.Append(StringTable.GetString1636()).Append(StringTable.GetString1637()).Append(num2)
+                        spanTotal += info.Span;
+                        int rightEdge = ((list.Count != 0) ? list[Math.Min(list.Count, spanTotal) - 1] : rtfPercentageClipRight);
+                        _ = stringBuilder.Append(StringTable.GetString1636()).Append(StringTable.GetString1637()).Append(rightEdge)
                             .Append(' ');
                     }
 
                     foreach (CellOptions info2 in eachRow)
                     {
                         _ = stringBuilder.Append(StringTable.GetString1638());
-                        if (info2.Enabled)
+                        if (info2.IsBold)
                         {
-                            _ = stringBuilder.Append(StringTable.GetString1639()).Append(EscapeRtfText(info2.Title)).Append('}');
+                            _ = stringBuilder.Append(StringTable.GetString1639()).Append(EscapeRtfText(info2.Text)).Append('}');
                         }
                         else
                         {
-                            _ = stringBuilder.Append(EscapeRtfText(info2.Title));
+                            _ = stringBuilder.Append(EscapeRtfText(info2.Text));
                         }
 
                         _ = stringBuilder.Append(StringTable.GetString1640());
