@@ -41,8 +41,8 @@ internal partial class ReportWindow : Window
     private ReportTemplate? currentTemplate;
 
     internal TextBlock TitleLabel;
-    internal TextBlock DateLabel;
-    internal TextBlock AuthorLabel;
+    internal TextBlock PatientLabel;
+    internal TextBlock StudyLabel;
     internal StackPanel HeaderPanel;
     internal TextBlock FooterBlock;
     internal Border BannerBorder;
@@ -103,8 +103,8 @@ internal partial class ReportWindow : Window
         Title = Localizer.Choose("计算器", "Calculator");
         TitleLabel.Text = Localizer.Choose("计算器", "Calculator");
         HeaderPanel.Visibility = Visibility.Collapsed;
-        DateLabel.Text = Localizer.Choose("数量计算", "Quantity");
-        AuthorLabel.Text = Localizer.Choose("结果计算", "Result");
+        PatientLabel.Text = Localizer.Choose("数量计算", "Quantity");
+        StudyLabel.Text = Localizer.Choose("结果计算", "Result");
         ButtonBorder.Visibility = Visibility.Collapsed;
         CalculatorButton.Visibility = Visibility.Collapsed;
         PreviewButton.Visibility = Visibility.Visible;

@@ -639,10 +639,10 @@ internal partial class ReportWindow : Window
         }
     }
 
-    public void SetTitles(string findingsCaption, string impressionCaption)
+    public void SetTitles(string patientCaption, string studyCaption)
     {
-        DateLabel.Text = findingsCaption;
-        AuthorLabel.Text = impressionCaption;
+        PatientLabel.Text = patientCaption;
+        StudyLabel.Text = studyCaption;
     }
 
     public void SetFooterText(string value)

@@ -72,8 +72,8 @@ namespace SyneRen
 
             // Blank lines keep the header, findings and impression visually distinct.
             StringBuilder sb = new();
-            sb.AppendLine(DateLabel.Text);
-            sb.AppendLine(AuthorLabel.Text);
+            sb.AppendLine(PatientLabel.Text);
+            sb.AppendLine(StudyLabel.Text);
             sb.AppendLine();
             sb.AppendLine(Localizer.Choose(StringTable.ReportFindings(), StringTable.ReportFindingsEn()));
             // Findings and Impression are written as plain text, so colour and table layout are

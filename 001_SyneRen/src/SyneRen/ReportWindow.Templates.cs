@@ -458,8 +458,8 @@ internal partial class ReportWindow : Window
         PreviewKeyDown += OnSaveShortcut;
 
         TitleLabel  = new TextBlock();
-        DateLabel   = new TextBlock();
-        AuthorLabel = new TextBlock();
+        PatientLabel = new TextBlock();
+        StudyLabel = new TextBlock();
         HeaderPanel = new StackPanel { Orientation = Orientation.Horizontal };
 
         Button refreshButton = new();
@@ -474,8 +474,8 @@ internal partial class ReportWindow : Window
 
         StackPanel titlePanel = new();
         titlePanel.Children.Add(TitleLabel);
-        titlePanel.Children.Add(DateLabel);
-        titlePanel.Children.Add(AuthorLabel);
+        titlePanel.Children.Add(PatientLabel);
+        titlePanel.Children.Add(StudyLabel);
         titlePanel.Children.Add(FooterBlock);
 
         DockPanel header = new();
