@@ -94,8 +94,8 @@ internal partial class ReportWindow : Window
         set => studyDateText = value;
     }
 
-    private bool MatchesCalculatorMode(ReportTemplate e) =>
-        IsCalculator ? e.Calc != null : e.Calc == null;
+    private bool MatchesCalculatorMode(ReportTemplate template) =>
+        IsCalculator ? template.Calc != null : template.Calc == null;
 
     private void InitializeCalculator()
     {
@@ -133,13 +133,13 @@ internal partial class ReportWindow : Window
         // The template is chosen in this order: the remembered name among the user's (not
         // built-in) templates, then that name in any scope, then the built-in base template by
         // name, then the first calculator template. If none exist, the editor is left as it is.
-        ReportTemplate? t = templates.FirstOrDefault(e => e.Scope != TemplateScope.BuiltIn && e.Name == settings.EchoCalcTemplate)
+        ReportTemplate? template = templates.FirstOrDefault(e => e.Scope != TemplateScope.BuiltIn && e.Name == settings.EchoCalcTemplate)
                          ?? templates.FirstOrDefault(e => e.Name == settings.EchoCalcTemplate)
                          ?? templates.FirstOrDefault(e => e.Name == "基础模板")
                          ?? templates.FirstOrDefault();
         // remember is false here, so opening the calculator does not overwrite the stored template
         // choice.
-        if (t != null) ApplyTemplate(t, false);
+        if (template != null) ApplyTemplate(template, false);
     }
 
     private void ApplyTemplate(ReportTemplate entry, bool remember = true)
@@ -150,8 +150,8 @@ internal partial class ReportWindow : Window
         IsDirty = false;
         if (remember)
         {
-            var s = AppSettings.Load();
-            s.EchoCalcTemplate = entry.Name; s.Save();
+            var settings = AppSettings.Load();
+            settings.EchoCalcTemplate = entry.Name; settings.Save();
         }
         StatusText.Text = Localizer.Choose("已生成「" + entry.Name + "」模板", "Inserted " + entry.Name + " template");
         FindingsEditor.Focus();
@@ -229,7 +229,7 @@ internal partial class ReportWindow : Window
         // is applied.
         ReportTemplate? current = currentTemplate;
         var preview = new ReportTemplate { Findings = FindingsDoc, Calc = Calc };
-        ApplyCalcHighlights(preview);
+        ClearTableValues(preview);
         SetContent(preview.Findings, null, Calc);
         currentTemplate = current;
         StatusText.Text = Localizer.Choose(StringTable.PreviewStatusZh(), StringTable.PreviewStatusEn());

@@ -267,7 +267,7 @@ internal partial class ReportWindow : Window
 
         ReportTemplate template = new() { Name = dialog.TemplateName, Findings = FindingsDoc, Impression = ImpressionDoc, Calc = dialog.KeepCalc ? Calc : null, Author = settings.AuthorName };
 
-        ApplyCalcHighlights(template);
+        ClearTableValues(template);
 
         if (SaveTemplate(template, dialog.Scope, settings, true))
         {
@@ -325,7 +325,7 @@ internal partial class ReportWindow : Window
             Calc = Calc, Author = settings.AuthorName
         };
 
-        ApplyCalcHighlights(updated);
+        ClearTableValues(updated);
 
         if (SaveTemplate(updated, template.Scope, settings, false))
         {
@@ -369,7 +369,7 @@ internal partial class ReportWindow : Window
     /// Works on the template's own Findings blocks, so it must run on a template built for saving,
     /// never on the document shown in the editor. Does nothing when the template has no Calc.
     /// </summary>
-    private static void ApplyCalcHighlights(ReportTemplate template)
+    private static void ClearTableValues(ReportTemplate template)
     {
         if (template.Calc == null)
             return;
@@ -379,7 +379,7 @@ internal partial class ReportWindow : Window
             // Only tables with at least one row reach here; row 0 is read as the header whose cell
             // texts decide which columns hold calculated values. A null map means the header is
             // not a recognised layout, and that table is left as it is.
-            EchoReportParser.ColumnMap map = EchoReportParser.ParseColumnMap(block.Rows[0].Select(TextOfSection).ToList());
+            EchoReportParser.ColumnMap map = EchoReportParser.ParseColumnMap(block.Rows[0].Select(CellText).ToList());
 
             if (map == null)
                 continue;
@@ -431,7 +431,7 @@ internal partial class ReportWindow : Window
 
     private static bool HasTableRows(Block2 block) => block.IsTable && block.Rows is { Count: > 0 };
 
-    private static string TextOfSection(Cell cell) => cell.Text;
+    private static string CellText(Cell cell) => cell.Text;
 
     private void OnSettingsClick(object sender, RoutedEventArgs e)
     {
