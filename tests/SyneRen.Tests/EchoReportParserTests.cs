@@ -7,7 +7,7 @@ namespace SyneRen.Tests;
 /// <summary>
 /// The WPF-free rules the echo calculations rest on: reading a measured value, the ratio helper
 /// and finding the columns of a calculated table. (The Teichholz and Simpson results are written
-/// into a FlowDocument by ExtractReport, which needs WPF and does not run here.)
+/// into a FlowDocument by FillCalculatedCells, which needs WPF and does not run here.)
 /// </summary>
 public class EchoReportParserTests
 {

@@ -127,7 +127,7 @@ internal static class EchoReportParser
             StringTable.QpQsPdaLabel(), StringTable.QpQsShuntLabel(),
         }.Select(NormalizeLabel));
 
-    private static readonly HashSet<string> RefRows = new(
+    private static readonly HashSet<string> ChoiceRows = new(
         new[]
         {
             StringTable.MrIntensityLabel(), StringTable.PresenceFindingLabel1(),
@@ -183,11 +183,11 @@ internal static class EchoReportParser
     // ── Table detection ──────────────────────────────────────────────────
 
     /// <summary>Returns whether the label belongs to a calculated row.</summary>
-    public static bool IsPrimaryLabel(string displayText)
+    public static bool IsCalculatedLabel(string displayText)
         => CalcRows.Contains(NormalizeLabel(displayText));
 
     /// <summary>Returns the selectable entries for a label under the given formula.</summary>
-    public static string[]? GetSources(string displayText, string calc)
+    public static string[]? GetChoices(string displayText, string calc)
     {
         // Only the two known formula names select a choice table; any other value yields no
         // choices.
@@ -204,8 +204,8 @@ internal static class EchoReportParser
             : null;
     }
 
-    public static bool IsSecondaryLabel(string displayText)
-        => RefRows.Contains(NormalizeLabel(displayText).TrimStart('★'));
+    public static bool IsChoiceLabel(string displayText)
+        => ChoiceRows.Contains(NormalizeLabel(displayText).TrimStart('★'));
 
     /// <summary>Maps header texts to the input, average and reference column indices.</summary>
     public static ColumnMap? ParseColumnMap(IReadOnlyList<string> headers)
@@ -213,8 +213,8 @@ internal static class EchoReportParser
         var names = headers.Select(static h => h.Trim()).ToList();
         // The average column must come after the label column, so an index of 0, or -1 when the
         // header is missing, rejects the table.
-        var source = names.IndexOf(Localizer.Choose(StringTable.AverageColumnPrimary(), StringTable.AverageColumnSecondary()));
-        if (source < 1) return null;
+        var average = names.IndexOf(Localizer.Choose(StringTable.AverageColumnPrimary(), StringTable.AverageColumnSecondary()));
+        if (average < 1) return null;
 
         // Measurement columns that are missing or sit at index 0 are dropped, so the map can hold
         // fewer than three inputs.
@@ -228,7 +228,7 @@ internal static class EchoReportParser
             .Where(index => index > 0)
             .ToArray();
         // The reference index may be -1. Callers then treat the reference cell as absent.
-        return new ColumnMap(inputs, source, names.IndexOf(StringTable.ReferenceColumn()));
+        return new ColumnMap(inputs, average, names.IndexOf(StringTable.ReferenceColumn()));
     }
 
     /// <summary>Reads the column layout from the table's header row, or from its first row.</summary>
@@ -243,7 +243,7 @@ internal static class EchoReportParser
     }
 
     /// <summary>Scans a FlowDocument for Echo tables and fills the calculated cells. Returns whether any cell changed.</summary>
-    public static bool ExtractReport(FlowDocument document, string calc)
+    public static bool FillCalculatedCells(FlowDocument document, string calc)
     {
         // Any formula other than Teichholz or Simpson leaves the document untouched.
         if (calc != StringTable.FormulaTeichholz() && calc != StringTable.FormulaSimpson())
@@ -251,7 +251,7 @@ internal static class EchoReportParser
         var state = new ReportState { Entries = new Dictionary<string, MeasureCells>() };
         foreach (var table in EnumerateTables(document.Blocks))
         {
-            var header = FindColumnMap(table);
+            var columnMap = FindColumnMap(table);
             var allRows = table.RowGroups.SelectMany(static g => g.Rows).ToList();
             var headerRow = allRows.FirstOrDefault(static r => Equals(r.Tag, FlowDocumentConverter.HeaderRowTag)) ?? allRows.FirstOrDefault();
             foreach (var rg in table.RowGroups)
@@ -260,27 +260,27 @@ internal static class EchoReportParser
                     // Column-spanning row = section title.
                     if (row.Cells.Count < 2 || row.Cells[0].ColumnSpan > 1) continue;
                     if (Equals(row.Tag, FlowDocumentConverter.HeaderRowTag)) continue;
-                    if (header != null && ReferenceEquals(row, headerRow)) continue;
+                    if (columnMap != null && ReferenceEquals(row, headerRow)) continue;
                     var key = NormalizeLabel(GetCellText(row.Cells[0]));
                     // The first occurrence of a label wins across all tables, so a duplicate row
                     // further down is never filled.
                     if (key.Length == 0 || state.Entries.ContainsKey(key)) continue;
-                    if (header is { } col)
+                    if (columnMap is { } map)
                     {
                         // Rows too short to reach the average column are skipped entirely instead
                         // of failing on the index.
-                        if (row.Cells.Count <= col.AverageColumn) continue;
+                        if (row.Cells.Count <= map.AverageColumn) continue;
                         state.Entries[key] = new MeasureCells
                         {
-                            Cells = col.Inputs.Where(i => i < row.Cells.Count).Select(i => row.Cells[i]).ToArray(),
-                            ValueCell = row.Cells[col.AverageColumn],
-                            UnitCell = col.Ref >= 0 && col.Ref < row.Cells.Count ? row.Cells[col.Ref] : null
+                            InputCells = map.Inputs.Where(i => i < row.Cells.Count).Select(i => row.Cells[i]).ToArray(),
+                            ValueCell = row.Cells[map.AverageColumn],
+                            RefCell = map.Ref >= 0 && map.Ref < row.Cells.Count ? row.Cells[map.Ref] : null
                         };
                     }
                     else
                     {
                         // Fallback: label, value and reference columns.
-                        state.Entries[key] = new MeasureCells { ValueCell = row.Cells[1], UnitCell = row.Cells.Count > 2 ? row.Cells[2] : null };
+                        state.Entries[key] = new MeasureCells { ValueCell = row.Cells[1], RefCell = row.Cells.Count > 2 ? row.Cells[2] : null };
                     }
                 }
         }
@@ -291,8 +291,8 @@ internal static class EchoReportParser
         {
             // Averaging applies only to plain measurement rows. Calculated and choice rows are
             // skipped so their computed or selected text is not overwritten.
-            if (set.Cells.Length == 0 || CalcRows.Contains(key) || RefRows.Contains(key.TrimStart('★'))) continue;
-            var inputs = set.Cells.Select(GetCellText).Where(static s => s.Length > 0).ToList();
+            if (set.InputCells.Length == 0 || CalcRows.Contains(key) || ChoiceRows.Contains(key.TrimStart('★'))) continue;
+            var inputs = set.InputCells.Select(GetCellText).Where(static s => s.Length > 0).ToList();
             var values = inputs.Select(ParseNumber).OfType<double>().ToList();
             // When no input parses as a number, the first non-empty text is copied instead, which
             // keeps qualitative entries.
@@ -353,9 +353,9 @@ internal static class EchoReportParser
         }
 
         // Teichholz reference ranges.
-        double? p = bw is > 0 ? 18.5 * Math.Pow(bw.Value, 0.294) : null;
+        double? expectedLvidd = bw is > 0 ? 18.5 * Math.Pow(bw.Value, 0.294) : null;
         SetRef(StringTable.IvsdLabel(), bw is > 0 ? 5.8999999999999995 * Math.Pow(bw.Value, 0.241) : null, ref state);
-        SetRef(StringTable.LviddLabel(), p, ref state);
+        SetRef(StringTable.LviddLabel(), expectedLvidd, ref state);
         SetRef(StringTable.LvfwdLabel(), bw is > 0 ? 6.0 * Math.Pow(bw.Value, 0.232) : null, ref state);
         SetRef(StringTable.IvssLabel(), bw is > 0 ? 7.9 * Math.Pow(bw.Value, 0.24) : null, ref state);
         SetRef(StringTable.LvidsLabel(), bw is > 0 ? 12.6 * Math.Pow(bw.Value, 0.315) : null, ref state);
@@ -377,7 +377,7 @@ internal static class EchoReportParser
 
         Set(StringTable.EdviLabel(), VolumeIndex(lviDd, 3.7, ref state), StringTable.MeasurementFormat(), ref state);
         Set(StringTable.EsviLabel(), VolumeIndex(lviDs, 5.9, ref state), StringTable.MeasurementFormat(), ref state);
-        SetRef(StringTable.EdviLabel(), VolumeIndex(p, 3.7, ref state), ref state);
+        SetRef(StringTable.EdviLabel(), VolumeIndex(expectedLvidd, 3.7, ref state), ref state);
         SetRef(StringTable.EsviLabel(), VolumeIndex(bw is > 0 ? 12.6 * Math.Pow(bw.Value, 0.315) : null, 5.9, ref state), ref state);
 
         // RWT = 2 × LVFWd / LVIDd. Example: 8 and 40 mm give 0.40.
@@ -502,40 +502,40 @@ internal static class EchoReportParser
     internal static string NormalizeLabel(string s) => new string(s.Where(c => !char.IsWhiteSpace(c)).ToArray()).ToLowerInvariant();
 
     /// <summary>Returns the numeric value of the value cell for the given parameter key.</summary>
-    private static double? GetF(string key, ref ReportState d)
+    private static double? GetF(string key, ref ReportState state)
     {
-        if (!d.Entries.TryGetValue(NormalizeLabel(key), out var set)) return null;
+        if (!state.Entries.TryGetValue(NormalizeLabel(key), out var set)) return null;
         return ParseNumber(GetCellText(set.ValueCell));
     }
 
     /// <summary>Sets the calculated value cell to <paramref name="value"/>; null/NaN → empty.</summary>
     private static void Set(
-        string key, double? value, string format, ref ReportState d)
+        string key, double? value, string format, ref ReportState state)
     {
-        if (!d.Entries.TryGetValue(NormalizeLabel(key), out var set)) return;
+        if (!state.Entries.TryGetValue(NormalizeLabel(key), out var set)) return;
         // NaN and infinities are written as the empty text, the same as a null value.
         var text = value is { } v && double.IsFinite(v) ? v.ToString(format, CultureInfo.InvariantCulture) : StringTable.GetString15();
-        d.Changed |= SetCellText(set.ValueCell, text);
+        state.Changed |= SetCellText(set.ValueCell, text);
     }
 
     /// <summary>Writes the text into a calculated row's value cell.</summary>
-    private static void Set(string key, string text, ref ReportState d)
+    private static void Set(string key, string text, ref ReportState state)
     {
-        if (d.Entries.TryGetValue(NormalizeLabel(key), out var set))
-            d.Changed |= SetCellText(set.ValueCell, text);
+        if (state.Entries.TryGetValue(NormalizeLabel(key), out var set))
+            state.Changed |= SetCellText(set.ValueCell, text);
     }
 
     /// <summary>Sets the reference cell of a row (no-op if absent).</summary>
     private static void SetRef(
-        string key, double? value, ref ReportState d)
+        string key, double? value, ref ReportState state)
     {
         // Reference values are written only when the row has a reference cell. A reference cell
         // that is present is blanked when the value is missing.
-        if (!d.Entries.TryGetValue(NormalizeLabel(key), out var set) || set.UnitCell == null) return;
+        if (!state.Entries.TryGetValue(NormalizeLabel(key), out var set) || set.RefCell == null) return;
         var text = value is { } v && double.IsFinite(v)
             ? StringTable.ReferencePrefix() + v.ToString(StringTable.MeasurementFormat(), CultureInfo.InvariantCulture)
             : StringTable.GetString15();
-        d.Changed |= SetCellText(set.UnitCell, text);
+        state.Changed |= SetCellText(set.RefCell, text);
     }
 
     /// <summary>Division helper that returns null when either operand is null or divisor is zero.</summary>
@@ -543,21 +543,21 @@ internal static class EchoReportParser
         => num is { } n && den is { } dv && dv != 0 ? n / dv : null;
 
     /// <summary>Power helper that returns null when operand is null or ≤ 0.</summary>
-    internal static double? Power(double? a, double b)
-        => a is > 0 ? Math.Pow(a.Value, b) : null;
+    internal static double? Power(double? value, double exponent)
+        => value is > 0 ? Math.Pow(value.Value, exponent) : null;
 
     /// <summary>Weight-normalised Teichholz volume of a diameter (mm), indexed to BSA.</summary>
-    private static double? VolumeIndex(double? val, double factor, ref ReportState d)
+    private static double? VolumeIndex(double? val, double factor, ref ReportState state)
     {
         // Weight and BSA must both be positive, because the weight is raised to a fractional power
         // and BSA is a divisor; otherwise the index stays empty.
-        if (val is not { } v || d.Weight is not > 0 || d.BodySurface is not > 0) return null;
+        if (val is not { } v || state.Weight is not > 0 || state.BodySurface is not > 0) return null;
         var cm = v / 10;
         // The diameter is converted to cm and adjusted by the cube root of body weight before the
         // Teichholz form 7·D³ / (2.4 + k·D'). Example: 40 mm at 10 kg with factor 3.7 gives 64 × 7
         // / (2.4 + 3.7 × 4 / (0.795 × 2.154)) ≈ 448 / 11.04 ≈ 40.6 mL, divided by BSA afterwards.
-        var volume = cm * cm * cm * 7 / (2.4 + factor * cm / (0.795 * Math.Pow(d.Weight.Value, 1.0 / 3)));
-        return volume / d.BodySurface.Value;
+        var volume = cm * cm * cm * 7 / (2.4 + factor * cm / (0.795 * Math.Pow(state.Weight.Value, 1.0 / 3)));
+        return volume / state.BodySurface.Value;
     }
 
     private static IEnumerable<Table> EnumerateTables(System.Windows.Documents.BlockCollection blocks)
@@ -576,8 +576,8 @@ internal static class EchoReportParser
     private sealed class MeasureCells
     {
         public TableCell ValueCell = null!;
-        public TableCell? UnitCell;
-        public TableCell[] Cells = Array.Empty<TableCell>();
+        public TableCell? RefCell;
+        public TableCell[] InputCells = Array.Empty<TableCell>();
     }
 
     /// <summary>

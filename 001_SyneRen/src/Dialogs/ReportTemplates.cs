@@ -61,14 +61,14 @@ internal static class ReportTemplates
             foreach (var it in items)
             {
                 List<Cell> row = [Cell.FromText(it.Label)]; // col 0 = the label
-                var noPos = EchoReportParser.IsSecondaryLabel(it.Label); var neg = noPos || EchoReportParser.IsPrimaryLabel(it.Label);
-                // Columns 1 to 3 are shaded with one colour pair for primary or secondary labels
-                // and another pair for every other label; a secondary label counts as primary here
+                var isChoice = EchoReportParser.IsChoiceLabel(it.Label); var isCalcOrChoice = isChoice || EchoReportParser.IsCalculatedLabel(it.Label);
+                // Columns 1 to 3 are shaded with one colour pair for calculated or choice labels
+                // and another pair for every other label; a choice label counts as calculated here
                 // too.
-                for (int i = 0; i < 3; i++) row.Add(new() { Paras = { Block2.FromText(StringTable.GetString15(), false) }, Bg = neg ? StringTable.GetString2350() : StringTable.GetString1682(), Fg = neg ? null : StringTable.GetString1683() });
-                // Column 4 is the value column (ValueCol = 4); it is shaded only for secondary
+                for (int i = 0; i < 3; i++) row.Add(new() { Paras = { Block2.FromText(StringTable.GetString15(), false) }, Bg = isCalcOrChoice ? StringTable.GetString2350() : StringTable.GetString1682(), Fg = isCalcOrChoice ? null : StringTable.GetString1683() });
+                // Column 4 is the value column (ValueCol = 4); it is shaded only for choice
                 // labels and left unstyled otherwise.
-                row.Add(new() { Paras = { Block2.FromText(StringTable.GetString15(), false) }, Bg = noPos ? StringTable.GetString1682() : null, Fg = noPos ? StringTable.GetString1683() : null });
+                row.Add(new() { Paras = { Block2.FromText(StringTable.GetString15(), false) }, Bg = isChoice ? StringTable.GetString1682() : null, Fg = isChoice ? StringTable.GetString1683() : null });
                 // Column 5 holds the reference text, with an extra background only for items built
                 // by BwItem.
                 row.Add(new() { Paras = { Block2.FromText(it.Ref, false) }, Bg = it.BwRef ? StringTable.GetString2351() : null });

@@ -515,7 +515,7 @@ internal partial class ReportWindow : Window
             currentTemplate = null;
             if (Calc != null)
             {
-                EchoReportParser.ExtractReport(FindingsEditor.Document, Calc);
+                EchoReportParser.FillCalculatedCells(FindingsEditor.Document, Calc);
             }
 
             if (IsCalculator)
@@ -626,7 +626,7 @@ internal partial class ReportWindow : Window
         isInitializing = true;
         try
         {
-            EchoReportParser.ExtractReport(FindingsEditor.Document, Calc);
+            EchoReportParser.FillCalculatedCells(FindingsEditor.Document, Calc);
         }
         finally
         {

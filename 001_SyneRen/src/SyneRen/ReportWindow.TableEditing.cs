@@ -216,11 +216,11 @@ internal partial class ReportWindow : Window
         }
         else if (e is { Key: Key.Enter or Key.Space or Key.F4 } or { Key: Key.System, SystemKey: Key.Down })
         {
-            (TableCell Cell, string[] Inputs)? table = FindCalcCellAt(richText.Selection.Start);
-            if (table != null)
+            (TableCell Cell, string[] Choices)? calcCell = FindCalcCellAt(richText.Selection.Start);
+            if (calcCell != null)
             {
-                (TableCell tableCell, string[] inputs) = table.Value;
-                ShowFormulaMenu(richText, tableCell, inputs);
+                (TableCell tableCell, string[] choices) = calcCell.Value;
+                ShowFormulaMenu(richText, tableCell, choices);
                 e.Handled = true;
             }
         }
@@ -307,7 +307,7 @@ internal partial class ReportWindow : Window
     /// <summary>
     /// Rules for calculated tables: header rows are locked; single spanning rows are free; rows too
     /// short to reach the average column are locked. The label cell is editable only for unknown
-    /// labels. Primary known-label rows are locked. Secondary-label rows allow only the average
+    /// labels. Calculated known-label rows are locked. Choice-label rows allow only the average
     /// column. Input columns are always editable, and the average column only when no inputs are
     /// defined. Other cells are editable only when the row's label is unknown.
     /// </summary>
@@ -339,11 +339,11 @@ internal partial class ReportWindow : Window
         {
             return !flag;
         }
-        if (flag && EchoReportParser.IsPrimaryLabel(text))
+        if (flag && EchoReportParser.IsCalculatedLabel(text))
         {
             return false;
         }
-        if (EchoReportParser.IsSecondaryLabel(text))
+        if (EchoReportParser.IsChoiceLabel(text))
         {
             return num == tableCalc.AverageColumn;
         }
@@ -388,7 +388,7 @@ internal partial class ReportWindow : Window
                 EchoReportParser.ColumnMap map = EchoReportParser.FindColumnMap(item)!;
                 // Only rows that have an average cell, are not headers, and carry a label with
                 // known formula sources are redrawn; their current result text is kept.
-                if (row.Cells.Count > map.AverageColumn && !Equals(row.Tag, FlowDocumentConverter.HeaderRowTag) && EchoReportParser.GetSources(EchoReportParser.GetCellText(row.Cells[0]), Calc) != null)
+                if (row.Cells.Count > map.AverageColumn && !Equals(row.Tag, FlowDocumentConverter.HeaderRowTag) && EchoReportParser.GetChoices(EchoReportParser.GetCellText(row.Cells[0]), Calc) != null)
                 {
                     TableCell cell = row.Cells[map.AverageColumn];
                     ShowCalcCell(FindingsEditor, cell, EchoReportParser.GetCellText(cell));
@@ -405,10 +405,10 @@ internal partial class ReportWindow : Window
         Border border = content;
         border.MouseLeftButtonDown += delegate
         {
-            string[]? sources = EchoReportParser.GetSources(GetRowKey(cell), Calc);
-            if (sources != null)
+            string[]? choices = EchoReportParser.GetChoices(GetRowKey(cell), Calc);
+            if (choices != null)
             {
-                ShowFormulaMenu(richText, cell, sources);
+                ShowFormulaMenu(richText, cell, choices);
             }
         };
 
@@ -462,7 +462,7 @@ internal partial class ReportWindow : Window
         }
     }
 
-    private (TableCell Cell, string[] Inputs)? FindCalcCellAt(TextPointer position)
+    private (TableCell Cell, string[] Choices)? FindCalcCellAt(TextPointer position)
     {
         CellLocation? data = FindTableLocation(position);
         if (data == null || !IsCalculatedTable(data.Table) || !CanEditCell(data))
@@ -474,15 +474,15 @@ internal partial class ReportWindow : Window
         {
             return null;
         }
-        string[]? sources = EchoReportParser.GetSources(EchoReportParser.GetCellText(data.Row.Cells[0]), Calc);
-        if (sources != null)
+        string[]? choices = EchoReportParser.GetChoices(EchoReportParser.GetCellText(data.Row.Cells[0]), Calc);
+        if (choices != null)
         {
-            return (data.Cell, sources);
+            return (data.Cell, choices);
         }
         return null;
     }
 
-    private void ShowFormulaMenu(RichTextBox richText, TableCell cell, string[] sources)
+    private void ShowFormulaMenu(RichTextBox richText, TableCell cell, string[] choices)
     {
         Rect characterRect = cell.ContentStart.GetInsertionPosition(LogicalDirection.Forward).GetCharacterRect(LogicalDirection.Forward);
         ContextMenu popup = new()
@@ -492,14 +492,14 @@ internal partial class ReportWindow : Window
             PlacementRectangle = new Rect(characterRect.Left - 4, characterRect.Top, 1, characterRect.Height + 2),
             Style = TryFindResource(StringTable.GetString195()) as Style
         };
-        string isEnabled = EchoReportParser.GetCellText(cell);
-        foreach (string calc in sources)
+        string currentText = EchoReportParser.GetCellText(cell);
+        foreach (string choice in choices)
         {
             // The entry matching the current cell text is prefixed as selected; choosing any entry
             // writes it via CommitCellValue.
-            popup.Items.Add(CreateMenuItem((calc == isEnabled ? StringTable.ActionTableCalculationSelected() : StringTable.ActionTableCalculationUnselected()) + calc, delegate
+            popup.Items.Add(CreateMenuItem((choice == currentText ? StringTable.ActionTableCalculationSelected() : StringTable.ActionTableCalculationUnselected()) + choice, delegate
             {
-                CommitCellValue(richText, cell, calc);
+                CommitCellValue(richText, cell, choice);
             }, true));
         }
         popup.Items.Add(CreateMenuSeparator());
@@ -568,19 +568,19 @@ internal partial class ReportWindow : Window
             _ = Dispatcher.BeginInvoke(new Action(RefreshCalculation), DispatcherPriority.Background);
             return;
         }
-        (TableCell Cell, string[] Inputs)? calcCell = FindCalcCellAt(richText.Selection.Start);
+        (TableCell Cell, string[] Choices)? calcCell = FindCalcCellAt(richText.Selection.Start);
         // Both ends of the selection must lie in the same calc cell. Deleting clears the result,
         // Enter opens the menu, and any other edit is blocked with a warning.
         if (calcCell.HasValue && FindTableLocation(richText.Selection.End)?.Cell == calcCell.Value.Cell)
         {
-            (TableCell tableCell, string[] inputs) = calcCell.Value;
+            (TableCell tableCell, string[] choices) = calcCell.Value;
             if (e.Command == EditingCommands.Backspace || e.Command == EditingCommands.Delete || e.Command == ApplicationCommands.Delete || e.Command == EditingCommands.DeletePreviousWord || e.Command == EditingCommands.DeleteNextWord)
             {
                 CommitCellValue(richText, tableCell, StringTable.GetString15());
             }
             else if (e.Command == EditingCommands.EnterParagraphBreak || e.Command == EditingCommands.EnterLineBreak)
             {
-                ShowFormulaMenu(richText, tableCell, inputs);
+                ShowFormulaMenu(richText, tableCell, choices);
             }
             else
             {

@@ -669,11 +669,11 @@ internal partial class ReportWindow : Window
     private void OnEditorTextInput(object sender, TextCompositionEventArgs e)
     {
         RichTextBox box = (RichTextBox)sender;
-        (TableCell Cell, string[] Formulas)? calcCell = FindCalcCellAt(box.Selection.Start);
+        (TableCell Cell, string[] Choices)? calcCell = FindCalcCellAt(box.Selection.Start);
 
         if (calcCell.HasValue)
         {
-            ShowFormulaMenu(box, calcCell.Value.Cell, calcCell.Value.Formulas);
+            ShowFormulaMenu(box, calcCell.Value.Cell, calcCell.Value.Choices);
             e.Handled = true;
             return;
         }
@@ -704,8 +704,8 @@ internal partial class ReportWindow : Window
     private void OpenFormulaMenuAtCaret(RichTextBox box)
     {
         if (!box.Selection.IsEmpty) return;
-        (TableCell Cell, string[] Formulas)? calcCell = FindCalcCellAt(box.CaretPosition);
+        (TableCell Cell, string[] Choices)? calcCell = FindCalcCellAt(box.CaretPosition);
         if (calcCell.HasValue)
-            ShowFormulaMenu(box, calcCell.Value.Cell, calcCell.Value.Formulas);
+            ShowFormulaMenu(box, calcCell.Value.Cell, calcCell.Value.Choices);
     }
 }
