@@ -263,32 +263,32 @@ internal partial class ReportWindow : Window
 
             // Capture table start and end Y positions to allow the mouse cursor graphic to be applied.
             var tableCell = list[0].Cells[0];
-            double num = tableCell.ContentStart.GetCharacterRect(LogicalDirection.Forward).Top
+            double top = tableCell.ContentStart.GetCharacterRect(LogicalDirection.Forward).Top
                          - tableCell.Padding.Top - 1.0;
             double y = list[list.Count - 1].Cells.Max((TableCell x) =>
                 x.ContentEnd.GetCharacterRect(LogicalDirection.Backward).Bottom + x.Padding.Bottom + 1.0);
 
             // Character rectangles are infinite when the cell has not been laid out yet, so such
             // tables are skipped rather than hit-tested.
-            if (double.IsInfinity(num) || double.IsInfinity(y))
+            if (double.IsInfinity(top) || double.IsInfinity(y))
             {
                 continue;
             }
 
             // The table's right edge is its width percent of the text width, capped at 100,
             // measured from the left content offset.
-            double num2 = ContentLeftOffset(richTextBox)
+            double rightEdge = ContentLeftOffset(richTextBox)
                           + richTextBoxTextWidth * Math.Min(FlowDocumentConverter.GetWidthPercent(item), 100) / 100.0;
             // The pointer must be within 5 units of the right edge. Within 6 units of the bottom
             // it counts as the resize handle; elsewhere along the table height it is a plain edge
             // hit.
-            bool flag = Math.Abs(clientPosition.X - num2) <= 5.0;
-            if (flag && Math.Abs(clientPosition.Y - y) <= 6.0)
+            bool nearRightEdge = Math.Abs(clientPosition.X - rightEdge) <= 5.0;
+            if (nearRightEdge && Math.Abs(clientPosition.Y - y) <= 6.0)
             {
                 return (table: item, isColumnResizeHandle: true);
             }
 
-            if (flag && clientPosition.Y >= num && clientPosition.Y <= y)
+            if (nearRightEdge && clientPosition.Y >= top && clientPosition.Y <= y)
             {
                 return (table: item, isColumnResizeHandle: false);
             }
@@ -366,8 +366,8 @@ internal partial class ReportWindow : Window
         // Set column widths based on the contents, ending up with all tables having the same multiple-column widths.
 
         // Starting point for overall <Table> width.
-        double descendibleWidth = AvailableWidth(richTextBox);
-        if (descendibleWidth <= 0)
+        double availableWidth = AvailableWidth(richTextBox);
+        if (availableWidth <= 0)
         // Can happen.
         {
             return;
@@ -376,12 +376,12 @@ internal partial class ReportWindow : Window
         double pixelsPerDip = VisualTreeHelper.GetDpi(richTextBox).PixelsPerDip;
 
         var contentRichTextBox = richTextBox;
-        foreach (var samplyTables in contentRichTextBox.Document.Blocks.OfType<Table>().Where(IsMultiColumn)
+        foreach (var sameColumnTables in contentRichTextBox.Document.Blocks.OfType<Table>().Where(IsMultiColumn)
                      .GroupBy((Table x) => x.Columns.Count))
         {
-            var list = samplyTables.ToList();
-            int tableColumnCount = samplyTables.Key;
-            var array = new double[tableColumnCount];
+            var list = sameColumnTables.ToList();
+            int tableColumnCount = sameColumnTables.Key;
+            var minWidths = new double[tableColumnCount];
             foreach (Table item in list)
             {
                 foreach (TableRow tableRow in item.RowGroups.SelectMany((TableRowGroup x) => x.Rows))
@@ -389,22 +389,22 @@ internal partial class ReportWindow : Window
                     int i = 0;
                     foreach (TableCell tableCell in tableRow.Cells)
                     {
-                        int num = Math.Max(1, tableCell.ColumnSpan);
+                        int span = Math.Max(1, tableCell.ColumnSpan);
                         // Cells spanning several columns, and cells beyond the column count, only
                         // advance the index and add no width.
-                        if (num != 1 || i >= tableColumnCount) // or skip if the cell will span multiple columns for now
+                        if (span != 1 || i >= tableColumnCount) // or skip if the cell will span multiple columns for now
                         {
-                            i += num;
+                            i += span;
                             continue;
                         }
 
                         var typeface = new Typeface(tableCell.FontFamily, tableCell.FontStyle, tableCell.FontWeight,
                             tableCell.FontStretch);
-                        double val = 0.0;
-                        string[] array2 = EchoReportParser.GetCellText(tableCell).Split('\n');
-                        foreach (string text in array2)
+                        double textWidth = 0.0;
+                        string[] lines = EchoReportParser.GetCellText(tableCell).Split('\n');
+                        foreach (string text in lines)
                         {
-                            val = Math.Max(val,
+                            textWidth = Math.Max(textWidth,
                                 new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, tableCell.FontSize,
                                         Brushes.Black, pixelsPerDip).WidthIncludingTrailingWhitespace);
                         }
@@ -413,13 +413,13 @@ internal partial class ReportWindow : Window
                         // element.
                         if (tableCell.Blocks.OfType<Paragraph>().Any(paragraph => paragraph.Inlines.OfType<InlineUIContainer>().Any()))
                         {
-                            val += 18.0;
+                            textWidth += 18.0;
                         }
 
                         // The text width plus padding and a 6-unit margin sets the column minimum.
-                        array[i] = Math.Max(array[i], val + tableCell.Padding.Left + tableCell.Padding.Right + 6.0);
+                        minWidths[i] = Math.Max(minWidths[i], textWidth + tableCell.Padding.Left + tableCell.Padding.Right + 6.0);
 
-                        i += num;
+                        i += span;
                     }
                 }
             }
@@ -427,49 +427,49 @@ internal partial class ReportWindow : Window
             for (int num2 = 0; num2 < tableColumnCount; num2++)
             {
                 // No column is narrower than 28 units, even when all its cells are empty.
-                array[num2] = Math.Max(array[num2], 28.0);
+                minWidths[num2] = Math.Max(minWidths[num2], 28.0);
             }
 
             // The 2 extra units allow for the table border.
-            double num3 = array.Sum() + 2.0;
-            int val2 = Math.Min(list.Max(FlowDocumentConverter.GetWidthPercent), 100);
+            double requiredWidth = minWidths.Sum() + 2.0;
+            int widthPercent = Math.Min(list.Max(FlowDocumentConverter.GetWidthPercent), 100);
             // The percentage is only raised, never lowered, and only when it is below 100 and too
             // narrow. For example, needing 300 of 400 units gives ceiling(75) = 75.
-            if (descendibleWidth * val2 / 100.0 < num3 && val2 < 100)
+            if (availableWidth * widthPercent / 100.0 < requiredWidth && widthPercent < 100)
             {
-                val2 = Math.Min(100, (int)Math.Ceiling(num3 / descendibleWidth * 100.0));
+                widthPercent = Math.Min(100, (int)Math.Ceiling(requiredWidth / availableWidth * 100.0));
             }
 
             foreach (Table item2 in list)
             {
                 // Only differing values are written, so tables already at the target are not
                 // modified.
-                if (FlowDocumentConverter.GetWidthPercent(item2) != val2)
+                if (FlowDocumentConverter.GetWidthPercent(item2) != widthPercent)
                 {
-                    FlowDocumentConverter.SetWidthPercent(item2, val2);
+                    FlowDocumentConverter.SetWidthPercent(item2, widthPercent);
                 }
             }
 
-            FlowDocumentConverter.ApplyTableMargins(richTextBox.Document, descendibleWidth);
+            FlowDocumentConverter.ApplyTableMargins(richTextBox.Document, availableWidth);
 
-            double reportRtfTableColumnWidthsTotal = descendibleWidth * val2 / 100.0;
+            double targetWidth = availableWidth * widthPercent / 100.0;
             var anyTable = list[0];
-            double num4 = anyTable.Columns.Sum(static (TableColumn x) => x.Width.Value);
-            var widthFilter = new ColumnWidthFilter { MinWidths = array, TotalWidth = reportRtfTableColumnWidthsTotal, TotalStars = num4 };
+            double totalStars = anyTable.Columns.Sum(static (TableColumn x) => x.Width.Value);
+            var widthFilter = new ColumnWidthFilter { MinWidths = minWidths, TotalWidth = targetWidth, TotalStars = totalStars };
             // The existing proportional widths are kept only when every column stays at or above
             // its measured minimum at the target width. Otherwise the measured pixel minimums
             // replace them.
-            var array3 = num4 > 0.0 && anyTable.Columns.Select<TableColumn, bool>(widthFilter.IsWideEnough)
+            var widths = totalStars > 0.0 && anyTable.Columns.Select<TableColumn, bool>(widthFilter.IsWideEnough)
                 .All(static flag => flag)
                 ? anyTable.Columns.Select(static x => x.Width).ToArray()
-                : array.Select(static x => new GridLength(x, GridUnitType.Pixel)).ToArray();
+                : minWidths.Select(static x => new GridLength(x, GridUnitType.Pixel)).ToArray();
             foreach (Table item3 in list)
             {
                 for (int num5 = 0; num5 < tableColumnCount; num5++)
                 {
-                    if (item3.Columns[num5].Width != array3[num5])
+                    if (item3.Columns[num5].Width != widths[num5])
                     {
-                        item3.Columns[num5].Width = array3[num5];
+                        item3.Columns[num5].Width = widths[num5];
                     }
                 }
             }

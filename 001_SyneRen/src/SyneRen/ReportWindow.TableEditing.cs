@@ -241,15 +241,15 @@ internal partial class ReportWindow : Window
             // flattened across rows, and selects the whole cell content; header rows are skipped
             // entirely.
             List<TableCell> list = cell.Table.RowGroups.SelectMany(group => group.Rows).SelectMany(row => from item in row.Cells select (row, cell: item)).Where(tuple => !Equals(tuple.row.Tag, FlowDocumentConverter.HeaderRowTag)).Select(tuple => tuple.cell).ToList();
-            int num = list.IndexOf(cell.Cell);
-            bool flag = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
+            int index = list.IndexOf(cell.Cell);
+            bool backward = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
             // When the caret cell is not in the list (e.g. in a header row), Tab starts at the
             // first cell and Shift+Tab at the last. Past either end nothing moves, but the key is
             // still consumed so focus does not leave the editor.
-            int num2 = ((num >= 0) ? (num + (flag ? (-1) : 1)) : (flag ? (list.Count - 1) : 0));
-            if (num2 >= 0 && num2 < list.Count)
+            int targetIndex = ((index >= 0) ? (index + (backward ? (-1) : 1)) : (backward ? (list.Count - 1) : 0));
+            if (targetIndex >= 0 && targetIndex < list.Count)
             {
-                TableCell tableCell = list[num2];
+                TableCell tableCell = list[targetIndex];
                 richText.Selection.Select(tableCell.ContentStart.GetInsertionPosition(LogicalDirection.Forward), tableCell.ContentEnd.GetInsertionPosition(LogicalDirection.Backward));
             }
             e.Handled = true;
@@ -257,29 +257,29 @@ internal partial class ReportWindow : Window
         else
         {
             List<TableRow> list2 = cell.Table.RowGroups.SelectMany(group => group.Rows).ToList();
-            int num3 = list2.IndexOf(cell.Row);
+            int rowIndex = list2.IndexOf(cell.Row);
             int cellIndex = cell.Row.Cells.IndexOf(cell.Cell);
-            bool flag2 = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
-            TableCell? tableCell2 = null;
-            if (flag2)
+            bool backward = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
+            TableCell? target = null;
+            if (backward)
             {
                 if (cellIndex > 0)
                 {
-                    tableCell2 = cell.Row.Cells[cellIndex - 1];
+                    target = cell.Row.Cells[cellIndex - 1];
                 }
-                else if (num3 > 0 && list2[num3 - 1].Cells.Count > 0)
+                else if (rowIndex > 0 && list2[rowIndex - 1].Cells.Count > 0)
                 {
-                    TableCellCollection cells = list2[num3 - 1].Cells;
-                    tableCell2 = cells[cells.Count - 1];
+                    TableCellCollection cells = list2[rowIndex - 1].Cells;
+                    target = cells[cells.Count - 1];
                 }
             }
             else if (cellIndex + 1 < cell.Row.Cells.Count)
             {
-                tableCell2 = cell.Row.Cells[cellIndex + 1];
+                target = cell.Row.Cells[cellIndex + 1];
             }
-            else if (num3 + 1 < list2.Count && list2[num3 + 1].Cells.Count > 0)
+            else if (rowIndex + 1 < list2.Count && list2[rowIndex + 1].Cells.Count > 0)
             {
-                tableCell2 = list2[num3 + 1].Cells[0];
+                target = list2[rowIndex + 1].Cells[0];
             }
             else
             {
@@ -288,13 +288,13 @@ internal partial class ReportWindow : Window
                 // InsertRow(true) adds the new row directly after the current one in the same
                 // group, so the target is the first cell at the current row's index + 1 within
                 // that group.
-                tableCell2 = cell.Group.Rows[cell.Group.Rows.IndexOf(cell.Row) + 1].Cells[0];
+                target = cell.Group.Rows[cell.Group.Rows.IndexOf(cell.Row) + 1].Cells[0];
             }
 
-            if (tableCell2 != null)
+            if (target != null)
             {
-                richText.CaretPosition = tableCell2.ContentStart.GetInsertionPosition(LogicalDirection.Forward);
-                richText.Selection.Select(tableCell2.ContentStart.GetInsertionPosition(LogicalDirection.Forward), tableCell2.ContentEnd.GetInsertionPosition(LogicalDirection.Backward));
+                richText.CaretPosition = target.ContentStart.GetInsertionPosition(LogicalDirection.Forward);
+                richText.Selection.Select(target.ContentStart.GetInsertionPosition(LogicalDirection.Forward), target.ContentEnd.GetInsertionPosition(LogicalDirection.Backward));
             }
 
             e.Handled = true;
@@ -332,30 +332,30 @@ internal partial class ReportWindow : Window
         {
             return false;
         }
-        int num = data.Row.Cells.IndexOf(data.Cell);
+        int columnIndex = data.Row.Cells.IndexOf(data.Cell);
         string text = EchoReportParser.GetCellText(data.Row.Cells[0]);
-        bool flag = ReportTemplates.IsKnownLabel(text);
-        if (num == 0)
+        bool isKnownLabel = ReportTemplates.IsKnownLabel(text);
+        if (columnIndex == 0)
         {
-            return !flag;
+            return !isKnownLabel;
         }
-        if (flag && EchoReportParser.IsCalculatedLabel(text))
+        if (isKnownLabel && EchoReportParser.IsCalculatedLabel(text))
         {
             return false;
         }
         if (EchoReportParser.IsChoiceLabel(text))
         {
-            return num == tableCalc.AverageColumn;
+            return columnIndex == tableCalc.AverageColumn;
         }
-        if (tableCalc.Inputs.Contains(num))
+        if (tableCalc.Inputs.Contains(columnIndex))
         {
             return true;
         }
-        if (num == tableCalc.AverageColumn)
+        if (columnIndex == tableCalc.AverageColumn)
         {
             return tableCalc.Inputs.Length == 0;
         }
-        return !flag;
+        return !isKnownLabel;
     }
     private bool IsPointerEditable(TextPointer position)
     {
