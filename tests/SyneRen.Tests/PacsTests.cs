@@ -214,7 +214,7 @@ public class PacsTests : IClassFixture<PacsFixture>
     private static Shot Measured(DicomSeries series) => new()
     {
         SeriesUid = series.SeriesInstanceUid,
-        ShotKey = new KeyImage2 { Series = series, ImageIndex = 0 }.SopInstanceUid,
+        ShotKey = new KeyImage2 { Series = series, ImageIndex = 0 }.AnnotationKey,
         Items = { new Annotation { Elements = { new Annotation2 { Type = StringTable.GetString203(), HasPixel = true, Px1 = 2, Py1 = 2, Px2 = 6, Py2 = 5 } } } },
     };
 

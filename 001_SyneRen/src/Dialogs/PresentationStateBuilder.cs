@@ -104,7 +104,7 @@ internal static class PresentationStateBuilder
 
         pr.AddOrUpdate(DicomTag.SpecificCharacterSet, StringTable.CharacterSetValue());
         pr.AddOrUpdate(DicomTag.Modality, StringTable.PresentationStateModality());
-        pr.AddOrUpdate(DicomTag.SeriesInstanceUID, SnapshotPackager.DeriveStudyUid(context.StudyInstanceUid));
+        pr.AddOrUpdate(DicomTag.SeriesInstanceUID, SnapshotPackager.DeriveSeriesUid(context.StudyInstanceUid));
         pr.AddOrUpdate(DicomTag.SeriesNumber, StringTable.PresentationSeriesNumber());
         pr.AddOrUpdate(DicomTag.SeriesDescription, StringTable.PresentationSeriesDescription());
         // One timestamp is shared by the series and content date and time fields, so they agree

@@ -77,5 +77,5 @@ internal sealed class KeyImage2 : INotifyPropertyChanged
     /// Key of this frame's annotations in the viewer: series UID, image index and frame index
     /// joined with the viewer's key separator.
     /// </summary>
-    public string SopInstanceUid => Series.SeriesInstanceUid + Resources.StringTable.GetString354() + ImageIndex + Resources.StringTable.GetString354() + FrameIndex;
+    public string AnnotationKey => Series.SeriesInstanceUid + Resources.StringTable.GetString354() + ImageIndex + Resources.StringTable.GetString354() + FrameIndex;
 }

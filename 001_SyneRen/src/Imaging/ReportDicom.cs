@@ -551,7 +551,7 @@ internal static class ReportDicom
                 report.Author = metadata.Author;
                 // Older payloads may lack Creator, so it falls back to text read from the SR
                 // content. A deleted report ends up with an empty string rather than null.
-                report.Creator = metadata.Creator ?? ReportRetrieval.ExtractReportText(dataset) ?? (metadata.Deleted ? StringTable.GetString15() : null);
+                report.Creator = metadata.Creator ?? ReportRetrieval.ReadCreatorName(dataset) ?? (metadata.Deleted ? StringTable.GetString15() : null);
                 report.SavedAt = metadata.SavedAt;
                 report.Calc = metadata.Calc;
                 report.Deleted = metadata.Deleted;
@@ -589,7 +589,7 @@ internal static class ReportDicom
                     text += text4;
                 }
             }
-            report.Creator = ReportRetrieval.ExtractReportText(dataset);
+            report.Creator = ReportRetrieval.ReadCreatorName(dataset);
             report.Findings = Document.FromText(text);
             report.Impression = Document.FromText(text2);
             string singleValueOrDefault = dataset.GetSingleValueOrDefault(DicomTag.ContentDate, StringTable.GetString15());

@@ -13,7 +13,7 @@ internal static class ReportRetrieval
     /// The creator's name from the SR content tree: the PNAME item that ReportDicom.BuildReportFile
     /// writes with the creator concept code. Null when the report has no such item.
     /// </summary>
-    public static string ExtractReportText(DicomDataset dataset)
+    public static string ReadCreatorName(DicomDataset dataset)
     {
         if (!dataset.TryGetSequence(DicomTag.ContentSequence, out var content))
             return null;

@@ -276,11 +276,11 @@ internal static class SnapshotPackager
                 for (int i = 0; i < s.Instances.Count; i++)
                     try
                     {
-                        string u = DicomFile.Open(s.Instances[i].FilePath, FileReadOption.SkipLargeTags)
+                        string sopUid = DicomFile.Open(s.Instances[i].FilePath, FileReadOption.SkipLargeTags)
                             .Dataset.GetSingleValueOrDefault(DicomTag.SOPInstanceUID, StringTable.GetString15());
                         // TryAdd keeps the first index for a duplicate SOP UID; unreadable files
                         // are skipped and simply never match.
-                        if (u.Length > 0) map.TryAdd(u, i);
+                        if (sopUid.Length > 0) map.TryAdd(sopUid, i);
                     }
                     catch { }
                 alias[s] = map;
@@ -294,20 +294,20 @@ internal static class SnapshotPackager
 
     /// <summary>Stable numeric UID derived from a study UID: SHA-256 of a fixed context plus the UID, its first
     /// 16 bytes read as an unsigned integer behind a fixed prefix.</summary>
-    public static string DeriveStudyUid(string raw)
+    public static string DeriveSeriesUid(string studyUid)
     {
-        string h = raw.Trim();
-        byte[] idBytes = Encoding.ASCII.GetBytes(StringTable.pcv() + h);
-        byte[] dig = System.Security.Cryptography.SHA256.HashData(idBytes);
+        string trimmed = studyUid.Trim();
+        byte[] idBytes = Encoding.ASCII.GetBytes(StringTable.pcv() + trimmed);
+        byte[] digest = System.Security.Cryptography.SHA256.HashData(idBytes);
         // A 17-byte buffer with byte 0 left zero: after the reverse that zero becomes the most
         // significant byte, so BigInteger (little-endian, two's complement) always reads the 16
         // digest bytes as a non-negative value, never a leading minus sign.
-        byte[] u = new byte[17];
-        Array.Copy(dig, 0, u, 1, 16);
+        byte[] buffer = new byte[17];
+        Array.Copy(digest, 0, buffer, 1, 16);
         // Reversal turns the big-endian digest order into the little-endian order BigInteger
         // expects; the first digest byte becomes the most significant digit.
-        Array.Reverse(u);
-        return StringTable.pbx() + new BigInteger(u).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        Array.Reverse(buffer);
+        return StringTable.pbx() + new BigInteger(buffer).ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public static string FormatInstanceKey(string prefix, string instanceNumber)
@@ -326,7 +326,7 @@ internal static class SnapshotPackager
     /// instance number, or null when none was found.</summary>
     public static async Task<PacsResult?> FindSeriesAsync(ClientSettings settings, string studyUid, string patientId, CancellationToken cancellationToken = default)
     {
-        string seriesUid = DeriveStudyUid(studyUid);
+        string seriesUid = DeriveSeriesUid(studyUid);
         string? latestSop = null;
         long latestNumber = long.MinValue;
         var request = new DicomCFindRequest(DicomQueryRetrieveLevel.Image, DicomPriority.Medium);

@@ -145,8 +145,8 @@ internal partial class MainWindow : Window
             };
             if (cached != null)
                 keys.UnionWith(cached.Series
-                    .Where(x => !string.IsNullOrEmpty(x.SopInstanceUid))
-                    .Select(x => x.SopInstanceUid));
+                    .Where(x => !string.IsNullOrEmpty(x.AnnotationKey))
+                    .Select(x => x.AnnotationKey));
 
             // Keys are recorded as excluded before annotations are removed, using the view key
             // plus every non-empty SOP instance UID of the cached series.
