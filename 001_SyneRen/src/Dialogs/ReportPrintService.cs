@@ -37,7 +37,7 @@ static class ReportDocumentBuilder
 
     public static double ContentWidth => PageWidth - PageMargin * 2;
 
-    public static FlowDocument BuildReportDocument(ReportData editor, int keyPages)
+    public static FlowDocument BuildReportDocument(ReportData report, int keyColumns)
     {
         var document = new FlowDocument
         {
@@ -61,19 +61,19 @@ static class ReportDocumentBuilder
         };
         document.Blocks.Add(title);
 
-        if (editor.Info.Count > 0)
-            document.Blocks.Add(InfoTable(editor.Info));
-        AppendDocument(document, Localizer.Choose(StringTable.GetString1520(), StringTable.GetString1521()), editor.Findings);
-        AppendDocument(document, Localizer.Choose(StringTable.GetString1522(), StringTable.GetString1523()), editor.Impression);
-        if (editor.KeyImages.Count > 0)
+        if (report.Info.Count > 0)
+            document.Blocks.Add(InfoTable(report.Info));
+        AppendDocument(document, Localizer.Choose(StringTable.GetString1520(), StringTable.GetString1521()), report.Findings);
+        AppendDocument(document, Localizer.Choose(StringTable.GetString1522(), StringTable.GetString1523()), report.Impression);
+        if (report.KeyImages.Count > 0)
         {
             document.Blocks.Add(Heading(StringTable.GetString1524()));
             // The column count is forced into 1..2, the only layouts ImageTable sizes for.
-            document.Blocks.Add(ImageTable(editor.KeyImages, Math.Clamp(keyPages, 1, 2)));
+            document.Blocks.Add(ImageTable(report.KeyImages, Math.Clamp(keyColumns, 1, 2)));
         }
-        if (!string.IsNullOrWhiteSpace(editor.Signature))
+        if (!string.IsNullOrWhiteSpace(report.Signature))
         {
-            document.Blocks.Add(new Paragraph(new Run(editor.Signature))
+            document.Blocks.Add(new Paragraph(new Run(report.Signature))
             {
                 TextAlignment = TextAlignment.Right,
                 Foreground = Muted,
@@ -164,25 +164,25 @@ static class ReportDocumentBuilder
     /// Lays the key images out one or two per row. A short last row is padded with empty cells, so
     /// every row keeps the same column count.
     /// </summary>
-    static Table ImageTable(List<(BitmapSource Image, string Text)> images, int keyPages)
+    static Table ImageTable(List<(BitmapSource Image, string Text)> images, int keyColumns)
     {
         var table = new Table { CellSpacing = 8 };
-        for (var column = 0; column < keyPages; column++) table.Columns.Add(new TableColumn { Width = new GridLength(1, GridUnitType.Star) });
+        for (var column = 0; column < keyColumns; column++) table.Columns.Add(new TableColumn { Width = new GridLength(1, GridUnitType.Star) });
         var group = new TableRowGroup();
         table.RowGroups.Add(group);
-        // Spacing of 8 occurs keyPages + 1 times across the content width of 689.7. With two
+        // Spacing of 8 occurs keyColumns + 1 times across the content width of 689.7. With two
         // columns each image gets (689.7 - 24) / 2 = 332.85. With one column it gets 673.7.
-        var imageWidth = (ContentWidth - 8 * (keyPages + 1)) / keyPages;
-        var imageHeight = keyPages == 1 ? 400.0 : 270;
-        for (var index = 0; index < images.Count; index += keyPages)
+        var imageWidth = (ContentWidth - 8 * (keyColumns + 1)) / keyColumns;
+        var imageHeight = keyColumns == 1 ? 400.0 : 270;
+        for (var index = 0; index < images.Count; index += keyColumns)
         {
             var row = new TableRow();
-            for (var page = 0; page < keyPages; page++)
+            for (var column = 0; column < keyColumns; column++)
             {
                 var cell = new TableCell();
-                if (index + page < images.Count)
+                if (index + column < images.Count)
                 {
-                    var (image, caption) = images[index + page];
+                    var (image, caption) = images[index + column];
                     // The Max guard avoids dividing by a zero height. A zero-width image gives
                     // ratio 0, so height falls back to imageHeight and the width becomes 0.
                     var ratio = image.PixelWidth / Math.Max(1d, image.PixelHeight);
@@ -237,10 +237,10 @@ sealed class ReportPaginator : DocumentPaginator
     readonly DocumentPaginator _pages;
     readonly ReportData _report;
 
-    public ReportPaginator(FlowDocument blocks, ReportData report)
+    public ReportPaginator(FlowDocument document, ReportData report)
     {
         _report = report;
-        _pages = ((IDocumentPaginatorSource)blocks).DocumentPaginator;
+        _pages = ((IDocumentPaginatorSource)document).DocumentPaginator;
         _pages.PageSize = new Size(ReportDocumentBuilder.PageWidth, ReportDocumentBuilder.PageHeight);
         // The page count is computed here so the "page n of m" footer has a total before the first
         // GetPage call.
@@ -396,7 +396,7 @@ sealed class PrintPreviewWindow : Window
     /// <summary>
     /// Any state other than "one" checked counts as two columns.
     /// </summary>
-    int KeyPages => _one.IsChecked == true ? 1 : 2;
+    int KeyColumns => _one.IsChecked == true ? 1 : 2;
 
     /// <summary>
     /// Rebuilds the report, writes it to a temporary XPS file and shows that file. Only a user's
@@ -411,9 +411,9 @@ sealed class PrintPreviewWindow : Window
             try
             {
                 var settings = AppSettings.Load();
-                if (settings.PrintKeyColumns != KeyPages)
+                if (settings.PrintKeyColumns != KeyColumns)
                 {
-                    settings.PrintKeyColumns = KeyPages;
+                    settings.PrintKeyColumns = KeyColumns;
                     settings.Save();
                 }
             }
@@ -424,7 +424,7 @@ sealed class PrintPreviewWindow : Window
         {
             // Releases the previous package and its file before a new one is written.
             CloseXps();
-            var paginator = new ReportPaginator(ReportDocumentBuilder.BuildReportDocument(_report, KeyPages), _report);
+            var paginator = new ReportPaginator(ReportDocumentBuilder.BuildReportDocument(_report, KeyColumns), _report);
             var directory = Path.Combine(System.IO.Path.GetTempPath(), StringTable.GetString126(), StringTable.GetString1538());
             Directory.CreateDirectory(directory);
             CleanupTemporaryFiles(directory);
