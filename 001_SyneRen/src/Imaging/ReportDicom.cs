@@ -30,35 +30,35 @@ internal static class ReportDicom
     private const int ReservedLimit = 10;
     public static string InboxDir => Path.Combine(TempFolders.TempRoot, StringTable.pau());
 
-    public static bool IsRemoteConfigured(ClientSettings a)
+    public static bool IsRemoteConfigured(ClientSettings settings)
     {
-        return !string.IsNullOrWhiteSpace(a.RemoteHost) && !string.IsNullOrWhiteSpace(a.RemoteAeTitle);
+        return !string.IsNullOrWhiteSpace(settings.RemoteHost) && !string.IsNullOrWhiteSpace(settings.RemoteAeTitle);
     }
 
-    public static async Task<(bool, string, ReportInstance)> StoreReportAsync(StudyViewModel a, ReportInstance b, InstanceRef head, string knownSeriesUid, CancellationToken c = default)
+    public static async Task<(bool, string, ReportInstance)> StoreReportAsync(StudyViewModel study, ReportInstance report, InstanceRef head, string knownSeriesUid, CancellationToken cancellationToken = default)
     {
         ClientSettings settings = ClientSettings.Load();
         if (!IsRemoteConfigured(settings))
         {
             return (false, Localizer.Choose(StringTable.rnd(), StringTable.rne()), null);
         }
-        if (string.IsNullOrWhiteSpace(a.StudyInstanceUid))
+        if (string.IsNullOrWhiteSpace(study.StudyInstanceUid))
         {
             return (false, Localizer.Choose(StringTable.rnf(), StringTable.rng()), null);
         }
         // The new version is always above the newest stored one. With head at version 3 and
-        // b.Version at 1, this saves version 4. With no head and a Version of 0, it saves 1.
-        b.Version = Math.Max(b.Version, (head?.Version ?? 0) + 1);
+        // report.Version at 1, this saves version 4. With no head and a Version of 0, it saves 1.
+        report.Version = Math.Max(report.Version, (head?.Version ?? 0) + 1);
         // Series choice runs in this order: the series of the newest report, then the caller's
         // known series, then the UID hashed from the study. FindLatestReportAsync always probes
         // that hashed series as well.
-        b.SeriesInstanceUid = head?.SeriesUid ?? knownSeriesUid ?? HashToUid(a.StudyInstanceUid);
-        b.SopInstanceUid = ExportFileValidator.CreateUid(StringTable.GetString286(), a.StudyInstanceUid);
-        b.SavedAt = DateTime.Now.ToString(StringTable.lns());
+        report.SeriesInstanceUid = head?.SeriesUid ?? knownSeriesUid ?? HashToUid(study.StudyInstanceUid);
+        report.SopInstanceUid = ExportFileValidator.CreateUid(StringTable.GetString286(), study.StudyInstanceUid);
+        report.SavedAt = DateTime.Now.ToString(StringTable.lns());
         DicomFile dicomFile;
         try
         {
-            dicomFile = BuildReportFile(a, b);
+            dicomFile = BuildReportFile(study, report);
         }
         catch (Exception ex)
         {
@@ -69,10 +69,10 @@ internal static class ReportDicom
         string actualSop;
         try
         {
-            (errorMessage, actualSop) = await ExportFileValidator.SendAsync(settings, dicomFile.Dataset, b.SopInstanceUid, c);
+            (errorMessage, actualSop) = await ExportFileValidator.SendAsync(settings, dicomFile.Dataset, report.SopInstanceUid, cancellationToken);
             // The remote side may report a SOP Instance UID other than the one generated above, so
-            // the returned value replaces it and is what the caller gets back in b.
-            b.SopInstanceUid = actualSop;
+            // the returned value replaces it and is what the caller gets back in report.
+            report.SopInstanceUid = actualSop;
         }
         catch (Exception ex3)
         {
@@ -86,32 +86,32 @@ internal static class ReportDicom
         // Logging is best effort. A failure here must not turn a completed store into an error.
         try
         {
-            string f = (b.Deleted ? StringTable.mqn() : StringTable.rnn());
-            string g = (b.Deleted ? StringTable.rnp() : StringTable.rno());
-            DiagnosticLog.WriteLog(StringTable.rnm(), Localizer.Choose($"{StringTable.rdz()}{b.Version}{StringTable.GetString181()}{f}", $"{StringTable.rdz()}{b.Version}{StringTable.GetString181()}{g}"));
+            string f = (report.Deleted ? StringTable.mqn() : StringTable.rnn());
+            string g = (report.Deleted ? StringTable.rnp() : StringTable.rno());
+            DiagnosticLog.WriteLog(StringTable.rnm(), Localizer.Choose($"{StringTable.rdz()}{report.Version}{StringTable.GetString181()}{f}", $"{StringTable.rdz()}{report.Version}{StringTable.GetString181()}{g}"));
         }
         catch
         {
         }
-        return (true, Localizer.Choose($"{StringTable.rnq()}{b.Version}{StringTable.GetString153()}", $"{StringTable.rnr()}{b.Version}{StringTable.GetString153()}"), b);
+        return (true, Localizer.Choose($"{StringTable.rnq()}{report.Version}{StringTable.GetString153()}", $"{StringTable.rnr()}{report.Version}{StringTable.GetString153()}"), report);
     }
 
-    private static DicomFile BuildReportFile(StudyViewModel a, ReportInstance b)
+    private static DicomFile BuildReportFile(StudyViewModel study, ReportInstance report)
     {
         DicomDataset dicomDataset = new DicomDataset();
         dicomDataset.AddOrUpdate(DicomTag.SpecificCharacterSet, StringTable.ozw());
-        DicomDataset dicomDataset2 = LoadSourceDataset(a);
+        DicomDataset dicomDataset2 = LoadSourceDataset(study);
         if (dicomDataset2 != null)
         {
             CopyTags(dicomDataset2, dicomDataset, DicomTag.PatientName, DicomTag.PatientID, DicomTag.PatientBirthDate, DicomTag.PatientSex, DicomTag.StudyInstanceUID, DicomTag.StudyDate, DicomTag.StudyTime, DicomTag.AccessionNumber, DicomTag.ReferringPhysicianName, DicomTag.StudyID, DicomTag.StudyDescription);
         }
         // Values from the viewer fill only tags that the copied source dataset left missing or
         // blank.
-        SetIfEmpty(dicomDataset, DicomTag.PatientName, a.PatientName);
-        SetIfEmpty(dicomDataset, DicomTag.PatientID, a.PatientId);
-        SetIfEmpty(dicomDataset, DicomTag.StudyInstanceUID, a.StudyInstanceUid);
-        SetIfEmpty(dicomDataset, DicomTag.StudyDate, a.StudyDate);
-        SetIfEmpty(dicomDataset, DicomTag.StudyDescription, a.StudyDescription);
+        SetIfEmpty(dicomDataset, DicomTag.PatientName, study.PatientName);
+        SetIfEmpty(dicomDataset, DicomTag.PatientID, study.PatientId);
+        SetIfEmpty(dicomDataset, DicomTag.StudyInstanceUID, study.StudyInstanceUid);
+        SetIfEmpty(dicomDataset, DicomTag.StudyDate, study.StudyDate);
+        SetIfEmpty(dicomDataset, DicomTag.StudyDescription, study.StudyDescription);
         DicomTag[] array = new DicomTag[6]
         {
             DicomTag.PatientBirthDate,
@@ -132,14 +132,14 @@ internal static class ReportDicom
         }
         DateTime dateTime = DateTime.Now;
         dicomDataset.AddOrUpdate(DicomTag.SOPClassUID, DicomUID.BasicTextSRStorage);
-        dicomDataset.AddOrUpdate(DicomTag.SOPInstanceUID, b.SopInstanceUid);
+        dicomDataset.AddOrUpdate(DicomTag.SOPInstanceUID, report.SopInstanceUid);
         dicomDataset.AddOrUpdate(DicomTag.Modality, StringTable.pav());
-        dicomDataset.AddOrUpdate(DicomTag.SeriesInstanceUID, b.SeriesInstanceUid);
+        dicomDataset.AddOrUpdate(DicomTag.SeriesInstanceUID, report.SeriesInstanceUid);
         dicomDataset.AddOrUpdate(DicomTag.SeriesNumber, StringTable.paw());
         dicomDataset.AddOrUpdate(DicomTag.SeriesDescription, StringTable.pax());
         dicomDataset.AddOrUpdate(DicomTag.Manufacturer, StringTable.obc());
         dicomDataset.AddOrUpdate(DicomTag.ManufacturerModelName, StringTable.GetString12());
-        dicomDataset.AddOrUpdate(DicomTag.InstanceNumber, b.Version.ToString());
+        dicomDataset.AddOrUpdate(DicomTag.InstanceNumber, report.Version.ToString());
         dicomDataset.AddOrUpdate(DicomTag.ContentDate, dateTime.ToString(StringTable.mse()));
         dicomDataset.AddOrUpdate(DicomTag.ContentTime, dateTime.ToString(StringTable.pae()));
         dicomDataset.AddOrUpdate(DicomTag.InstanceCreationDate, dateTime.ToString(StringTable.mse()));
@@ -163,13 +163,13 @@ internal static class ReportDicom
                 },
                 {
                     DicomTag.PersonName,
-                    string.IsNullOrWhiteSpace(b.Author) ? StringTable.GetString12() : b.Author
+                    string.IsNullOrWhiteSpace(report.Author) ? StringTable.GetString12() : report.Author
                 }
             }
         };
         // A deleted report carries no creator item. Its findings are replaced by a localized
         // notice and its impression is left out.
-        if (!b.Deleted && !string.IsNullOrWhiteSpace(b.Creator))
+        if (!report.Deleted && !string.IsNullOrWhiteSpace(report.Creator))
         {
             list.Add(new DicomDataset
             {
@@ -179,11 +179,11 @@ internal static class ReportDicom
                     DicomTag.ConceptNameCodeSequence,
                     CreateCode(StringTable.oop(), StringTable.ooq(), StringTable.pbj())
                 },
-                { DicomTag.PersonName, b.Creator.Trim() }
+                { DicomTag.PersonName, report.Creator.Trim() }
             });
         }
-        string text = ((!b.Deleted) ? FlowDocumentConverter.ToPlainText(b.Findings) : Localizer.Choose(StringTable.pbk(), StringTable.pbl()));
-        string text2 = (b.Deleted ? StringTable.GetString15() : FlowDocumentConverter.ToPlainText(b.Impression));
+        string text = ((!report.Deleted) ? FlowDocumentConverter.ToPlainText(report.Findings) : Localizer.Choose(StringTable.pbk(), StringTable.pbl()));
+        string text2 = (report.Deleted ? StringTable.GetString15() : FlowDocumentConverter.ToPlainText(report.Impression));
         list.Add(CreateTextContainer(StringTable.pbm(), StringTable.mzf(), StringTable.pbn(), StringTable.pbo(), text));
         // The impression container is added only when there is text, so readers may find the
         // findings container alone.
@@ -194,14 +194,14 @@ internal static class ReportDicom
         dicomDataset.AddOrUpdate(new DicomSequence(DicomTag.ContentSequence, list.ToArray()));
         ReportMetadata metadata = new ReportMetadata
         {
-            Author = b.Author,
-            Creator = (b.Deleted ? StringTable.GetString15() : (b.Creator?.Trim() ?? StringTable.GetString15())),
-            SavedAt = b.SavedAt,
-            Version = b.Version,
-            Calc = b.Calc,
-            Deleted = b.Deleted,
-            Findings = b.Findings,
-            Impression = b.Impression
+            Author = report.Author,
+            Creator = (report.Deleted ? StringTable.GetString15() : (report.Creator?.Trim() ?? StringTable.GetString15())),
+            SavedAt = report.SavedAt,
+            Version = report.Version,
+            Calc = report.Calc,
+            Deleted = report.Deleted,
+            Findings = report.Findings,
+            Impression = report.Impression
         };
         DicomPrivateCreator privateCreator = DicomDictionary.Default.GetPrivateCreator(StringTable.pbt());
         // Private element 0071,xx01 under the pbt creator holds the full editable report.
@@ -211,7 +211,7 @@ internal static class ReportDicom
         return new DicomFile(dicomDataset);
     }
 
-    private static DicomDataset CreateTextContainer(string a, string b, string c, string d, string e)
+    private static DicomDataset CreateTextContainer(string conceptCode, string conceptMeaning, string textCode, string textMeaning, string text)
     {
         return new DicomDataset
         {
@@ -222,7 +222,7 @@ internal static class ReportDicom
             { DicomTag.ValueType, StringTable.pba() },
             {
                 DicomTag.ConceptNameCodeSequence,
-                CreateCode(a, StringTable.ocr(), b)
+                CreateCode(conceptCode, StringTable.ocr(), conceptMeaning)
             },
             {
                 DicomTag.ContinuityOfContent,
@@ -244,11 +244,11 @@ internal static class ReportDicom
                         },
                         {
                             DicomTag.ConceptNameCodeSequence,
-                            CreateCode(c, StringTable.ocr(), d)
+                            CreateCode(textCode, StringTable.ocr(), textMeaning)
                         },
                         {
                             DicomTag.TextValue,
-                            e
+                            text
                         }
                     }
                 }
@@ -256,26 +256,26 @@ internal static class ReportDicom
         };
     }
 
-    private static DicomDataset CreateCode(string a, string b, string c)
+    private static DicomDataset CreateCode(string value, string scheme, string meaning)
     {
         return new DicomDataset
         {
             {
                 DicomTag.CodeValue,
-                a
+                value
             },
             {
                 DicomTag.CodingSchemeDesignator,
-                b
+                scheme
             },
             {
                 DicomTag.CodeMeaning,
-                c
+                meaning
             }
         };
     }
 
-    public static async Task<InstanceRef> FindLatestReportAsync(ClientSettings a, string b, string patientId, string knownSeriesUid, CancellationToken c = default)
+    public static async Task<InstanceRef> FindLatestReportAsync(ClientSettings settings, string studyUid, string patientId, string knownSeriesUid, CancellationToken cancellationToken = default)
     {
         // A known series UID skips the series-level query completely. The hashed series is then
         // added as the only other candidate.
@@ -287,9 +287,9 @@ internal static class ReportDicom
         else
         {
             List<string> list2 = list;
-            list2.AddRange(await FindReportSeriesAsync(a, b, patientId, c));
+            list2.AddRange(await FindReportSeriesAsync(settings, studyUid, patientId, cancellationToken));
         }
-        string newUid = HashToUid(b);
+        string newUid = HashToUid(studyUid);
         // Skips the hashed series when it is already in the list, so the same series is not
         // queried twice.
         if (!list.Contains(newUid))
@@ -299,7 +299,7 @@ internal static class ReportDicom
         InstanceRef latest = null;
         foreach (string item in list)
         {
-            List<InstanceRef> list3 = await FindInstancesAsync(a, b, item, patientId, c);
+            List<InstanceRef> list3 = await FindInstancesAsync(settings, studyUid, item, patientId, cancellationToken);
             foreach (InstanceRef item2 in list3)
             {
                 // A strict greater-than keeps the first of several equal instances.
@@ -312,11 +312,11 @@ internal static class ReportDicom
         return latest;
     }
 
-    public static string HashToUid(string a)
+    public static string HashToUid(string studyUid)
     {
         // Prefixes the study UID before hashing and trims it first, so trailing spaces do not
         // change the result.
-        byte[] hashSpan = SHA256.HashData(Encoding.ASCII.GetBytes(StringTable.pbw() + a.Trim()));
+        byte[] hashSpan = SHA256.HashData(Encoding.ASCII.GetBytes(StringTable.pbw() + studyUid.Trim()));
         // The 17th byte is a leading zero that becomes the top byte after the reverse, so
         // BigInteger reads the 16 hash bytes as an unsigned big-endian number and the result is
         // never negative. It comes to at most 39 decimal digits after the prefix.
@@ -347,7 +347,7 @@ internal static class ReportDicom
         return num;
     }
 
-    private static async Task<List<string>> FindReportSeriesAsync(ClientSettings a, string b, string patientId, CancellationToken c)
+    private static async Task<List<string>> FindReportSeriesAsync(ClientSettings settings, string studyUid, string patientId, CancellationToken cancellationToken)
     {
         List<string> list = new List<string>();
         DicomCFindRequest q = new DicomCFindRequest(DicomQueryRetrieveLevel.Series);
@@ -356,7 +356,7 @@ internal static class ReportDicom
         {
             q.Dataset.AddOrUpdate(DicomTag.PatientID, patientId);
         }
-        q.Dataset.AddOrUpdate(DicomTag.StudyInstanceUID, b);
+        q.Dataset.AddOrUpdate(DicomTag.StudyInstanceUID, studyUid);
         q.Dataset.AddOrUpdate(DicomTag.SeriesInstanceUID, StringTable.GetString15());
         q.Dataset.AddOrUpdate(DicomTag.Modality, StringTable.GetString15());
         q.Dataset.AddOrUpdate(DicomTag.SeriesDescription, StringTable.GetString15());
@@ -379,11 +379,11 @@ internal static class ReportDicom
                 }
             }
         };
-        await RunFindAsync(a, q, c);
+        await RunFindAsync(settings, q, cancellationToken);
         return list;
     }
 
-    private static async Task<List<InstanceRef>> FindInstancesAsync(ClientSettings a, string b, string c, string patientId, CancellationToken d)
+    private static async Task<List<InstanceRef>> FindInstancesAsync(ClientSettings settings, string studyUid, string seriesUid, string patientId, CancellationToken cancellationToken)
     {
         List<InstanceRef> list = new List<InstanceRef>();
         DicomCFindRequest q = new DicomCFindRequest(DicomQueryRetrieveLevel.Image);
@@ -392,8 +392,8 @@ internal static class ReportDicom
         {
             q.Dataset.AddOrUpdate(DicomTag.PatientID, patientId);
         }
-        q.Dataset.AddOrUpdate(DicomTag.StudyInstanceUID, b);
-        q.Dataset.AddOrUpdate(DicomTag.SeriesInstanceUID, c);
+        q.Dataset.AddOrUpdate(DicomTag.StudyInstanceUID, studyUid);
+        q.Dataset.AddOrUpdate(DicomTag.SeriesInstanceUID, seriesUid);
         q.Dataset.AddOrUpdate(DicomTag.SOPInstanceUID, StringTable.GetString15());
         q.Dataset.AddOrUpdate(DicomTag.InstanceNumber, StringTable.GetString15());
         q.Dataset.AddOrUpdate(DicomTag.ContentDate, StringTable.GetString15());
@@ -409,41 +409,41 @@ internal static class ReportDicom
                     // A missing or non-numeric InstanceNumber parses to 0, which ranks below every
                     // saved version because saves start at 1.
                     int.TryParse(dataset.GetSingleValueOrDefault(DicomTag.InstanceNumber, StringTable.lvh()).Trim(), out var result);
-                    list.Add(new InstanceRef(c, singleValueOrDefault, result, dataset.GetSingleValueOrDefault(DicomTag.ContentDate, StringTable.GetString15()), dataset.GetSingleValueOrDefault(DicomTag.ContentTime, StringTable.GetString15())));
+                    list.Add(new InstanceRef(seriesUid, singleValueOrDefault, result, dataset.GetSingleValueOrDefault(DicomTag.ContentDate, StringTable.GetString15()), dataset.GetSingleValueOrDefault(DicomTag.ContentTime, StringTable.GetString15())));
                 }
             }
         };
-        await RunFindAsync(a, q, d);
+        await RunFindAsync(settings, q, cancellationToken);
         return list;
     }
 
-    private static async Task RunFindAsync(ClientSettings a, DicomCFindRequest b, CancellationToken c)
+    private static async Task RunFindAsync(ClientSettings settings, DicomCFindRequest request, CancellationToken cancellationToken)
     {
         // Sends SpecificCharacterSet only when one is configured and is not the default value that
         // pcd names.
-        if (!string.IsNullOrWhiteSpace(a.CharacterSet) && !string.Equals(a.CharacterSet, StringTable.pcd(), StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrWhiteSpace(settings.CharacterSet) && !string.Equals(settings.CharacterSet, StringTable.pcd(), StringComparison.OrdinalIgnoreCase))
         {
-            b.Dataset.AddOrUpdate(DicomTag.SpecificCharacterSet, a.CharacterSet);
+            request.Dataset.AddOrUpdate(DicomTag.SpecificCharacterSet, settings.CharacterSet);
         }
-        IDicomClient idc = DicomClientFactory.Create(a.RemoteHost, a.RemotePort, a.UseDicomTls, a.LocalAeTitle, a.RemoteAeTitle);
+        IDicomClient idc = DicomClientFactory.Create(settings.RemoteHost, settings.RemotePort, settings.UseDicomTls, settings.LocalAeTitle, settings.RemoteAeTitle);
         idc.ServiceOptions.MaxPDULength = 16384u;
         idc.ClientOptions.AssociationRequestTimeoutInMs = 15000;
-        await idc.AddRequestAsync(b);
-        using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(c);
+        await idc.AddRequestAsync(request);
+        using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         linked.CancelAfter(TimeSpan.FromSeconds(10.0));
         await idc.SendAsync(linked.Token);
     }
 
-    public static async Task<(ReportInstance, string)> SendReportAsync(InstanceRef a, string b, string patientId, CancellationToken c = default)
+    public static async Task<(ReportInstance, string)> SendReportAsync(InstanceRef instance, string studyUid, string patientId, CancellationToken cancellationToken = default)
     {
         ClientSettings settings = ClientSettings.Load();
         // The inbox file name comes from the SOP UID. The local C-STORE service must write
         // incoming files to the same name, through BuildInboxPath, or the wait loop below never
         // finds the file.
-        string destination = Path.Combine(InboxDir, SanitizeFileName(a.SopUid) + StringTable.osi());
+        string destination = Path.Combine(InboxDir, SanitizeFileName(instance.SopUid) + StringTable.osi());
         // A cached inbox copy is reused only when MatchesFileInstance accepts it for this version. A copy that
         // cannot be parsed falls through to a new retrieve.
-        if (ExportFileValidator.MatchesFileInstance(destination, a.Version.ToString(CultureInfo.InvariantCulture)))
+        if (ExportFileValidator.MatchesFileInstance(destination, instance.Version.ToString(CultureInfo.InvariantCulture)))
         {
             ReportInstance cached = ReadReportMetadata(destination);
             if (cached != null)
@@ -465,7 +465,7 @@ internal static class ReportDicom
             {
                 localServer = null;
             }
-            DicomCMoveRequest request = new DicomCMoveRequest(settings.LocalAeTitle, b, a.SeriesUid, a.SopUid);
+            DicomCMoveRequest request = new DicomCMoveRequest(settings.LocalAeTitle, studyUid, instance.SeriesUid, instance.SopUid);
             if (!string.IsNullOrWhiteSpace(patientId))
             {
                 request.Dataset.AddOrUpdate(DicomTag.PatientID, patientId);
@@ -483,14 +483,14 @@ internal static class ReportDicom
             client.ServiceOptions.MaxPDULength = 65536u;
             client.ClientOptions.AssociationRequestTimeoutInMs = 15000;
             await client.AddRequestAsync(request);
-            using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(c);
+            using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             linked.CancelAfter(TimeSpan.FromSeconds(20.0));
             await client.SendAsync(linked.Token);
             // The stored file can arrive shortly after the move association closes, so the code
             // polls for it up to 20 times, 100 ms apart, for about 2 seconds.
             for (int i = 0; (i < 20) && !File.Exists(destination); i++)
             {
-                await Task.Delay(100, c);
+                await Task.Delay(100, cancellationToken);
             }
             if (!File.Exists(destination))
             {
@@ -520,23 +520,23 @@ internal static class ReportDicom
         }
     }
 
-    public static bool IsReportSeries(DicomDataset a)
+    public static bool IsReportSeries(DicomDataset dataset)
     {
-        return a.GetSingleValueOrDefault(DicomTag.Modality, StringTable.GetString15()) == StringTable.pav() && a.GetSingleValueOrDefault(DicomTag.SeriesDescription, StringTable.GetString15()) == StringTable.pax();
+        return dataset.GetSingleValueOrDefault(DicomTag.Modality, StringTable.GetString15()) == StringTable.pav() && dataset.GetSingleValueOrDefault(DicomTag.SeriesDescription, StringTable.GetString15()) == StringTable.pax();
     }
 
-    public static string BuildInboxPath(DicomDataset a)
+    public static string BuildInboxPath(DicomDataset dataset)
     {
         // With no SOP Instance UID, a new GUID is used as the name. This never matches a path
         // SendReportAsync waits for.
-        return Path.Combine(InboxDir, SanitizeFileName(a.GetSingleValueOrDefault(DicomTag.SOPInstanceUID, Guid.NewGuid().ToString(StringTable.mzy()))) + StringTable.osi());
+        return Path.Combine(InboxDir, SanitizeFileName(dataset.GetSingleValueOrDefault(DicomTag.SOPInstanceUID, Guid.NewGuid().ToString(StringTable.mzy()))) + StringTable.osi());
     }
 
-    public static ReportInstance ReadReportMetadata(string a)
+    public static ReportInstance ReadReportMetadata(string path)
     {
         try
         {
-            DicomDataset dataset = DicomFile.Open(a).Dataset;
+            DicomDataset dataset = DicomFile.Open(path).Dataset;
             ReportInstance report = new ReportInstance
             {
                 SopInstanceUid = dataset.GetSingleValueOrDefault(DicomTag.SOPInstanceUID, StringTable.GetString15()),
@@ -606,11 +606,11 @@ internal static class ReportDicom
         }
     }
 
-    private static string GetConceptName(DicomDataset a)
+    private static string GetConceptName(DicomDataset dataset)
     {
         try
         {
-            return a.GetSequence(DicomTag.ConceptNameCodeSequence).Items[0].GetSingleValueOrDefault(DicomTag.CodeMeaning, StringTable.GetString15());
+            return dataset.GetSequence(DicomTag.ConceptNameCodeSequence).Items[0].GetSingleValueOrDefault(DicomTag.CodeMeaning, StringTable.GetString15());
         }
         catch
         {
@@ -618,16 +618,16 @@ internal static class ReportDicom
         }
     }
 
-    private static string CollectText(DicomDataset a)
+    private static string CollectText(DicomDataset dataset)
     {
         StringBuilder stringBuilder = new StringBuilder();
         // Reads TEXT values at every depth and walks nested ContentSequences recursively, so each
         // text item ends with its own line break.
-        if (a.GetSingleValueOrDefault(DicomTag.ValueType, StringTable.GetString15()) == StringTable.pbv())
+        if (dataset.GetSingleValueOrDefault(DicomTag.ValueType, StringTable.GetString15()) == StringTable.pbv())
         {
-            stringBuilder.AppendLine(DicomTextRecovery.ReadBestString(a, DicomTag.TextValue));
+            stringBuilder.AppendLine(DicomTextRecovery.ReadBestString(dataset, DicomTag.TextValue));
         }
-        if (a.TryGetSequence(DicomTag.ContentSequence, out var result))
+        if (dataset.TryGetSequence(DicomTag.ContentSequence, out var result))
         {
             foreach (DicomDataset item in result.Items)
             {
@@ -637,24 +637,24 @@ internal static class ReportDicom
         return stringBuilder.ToString();
     }
 
-    private static string FormatTime(string a)
+    private static string FormatTime(string time)
     {
         // A time shorter than HHMM is returned unchanged. Otherwise only hours and minutes are
         // kept, for example 143005 becomes 14, the separator, then 30.
-        if (a.Length < 4)
+        if (time.Length < 4)
         {
-            return a;
+            return time;
         }
-        return a.Substring(0, 2) + StringTable.GetString324() + a.Substring(2, 2);
+        return time.Substring(0, 2) + StringTable.GetString324() + time.Substring(2, 2);
     }
 
     /// <summary>
     /// The payload is the prefix followed by base64 of gzipped UTF-8 JSON. DecodeMetadata skips
     /// exactly 4 characters, so the prefix must stay 4 characters long.
     /// </summary>
-    private static string EncodeMetadata(ReportMetadata a)
+    private static string EncodeMetadata(ReportMetadata metadata)
     {
-        byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(a);
+        byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(metadata);
         using MemoryStream memoryStream = new MemoryStream();
         using (GZipStream gZipStream = new GZipStream(memoryStream, CompressionLevel.Optimal, leaveOpen: true))
         {
@@ -663,20 +663,20 @@ internal static class ReportDicom
         return StringTable.pby() + Convert.ToBase64String(memoryStream.ToArray());
     }
 
-    private static ReportMetadata DecodeMetadata(DicomDataset a)
+    private static ReportMetadata DecodeMetadata(DicomDataset dataset)
     {
         try
         {
             DicomPrivateCreator privateCreator = DicomDictionary.Default.GetPrivateCreator(StringTable.pbt());
-            DicomTag privateTag = a.GetPrivateTag(new DicomTag(113, 1, privateCreator));
-            if (!a.Contains(privateTag))
+            DicomTag privateTag = dataset.GetPrivateTag(new DicomTag(113, 1, privateCreator));
+            if (!dataset.Contains(privateTag))
             {
                 return null;
             }
-            DicomElement dicomItem = a.GetDicomItem<DicomElement>(privateTag);
+            DicomElement dicomItem = dataset.GetDicomItem<DicomElement>(privateTag);
             // Archives that send the element back as UN lose its VR, so the raw bytes are read as
             // ASCII. This works because the payload is only the prefix and base64 characters.
-            string text = ((dicomItem.ValueRepresentation == DicomVR.UN) ? Encoding.ASCII.GetString(dicomItem.Buffer.Data) : a.GetString(privateTag));
+            string text = ((dicomItem.ValueRepresentation == DicomVR.UN) ? Encoding.ASCII.GetString(dicomItem.Buffer.Data) : dataset.GetString(privateTag));
             // Removes the NUL or space padding that makes the value length even.
             text = text.Trim('\0', ' ');
             if (!text.StartsWith(StringTable.pby(), StringComparison.Ordinal))
@@ -696,11 +696,11 @@ internal static class ReportDicom
         }
     }
 
-    private static DicomDataset LoadSourceDataset(StudyViewModel a)
+    private static DicomDataset LoadSourceDataset(StudyViewModel study)
     {
         // Uses the first instance file that can be opened as the source for patient and study
         // tags. Files that fail to open are skipped, and null means that no file opened.
-        foreach (DicomSeries item in a.Series)
+        foreach (DicomSeries item in study.Series)
         {
             foreach (DicomInstance item2 in item.Instances)
             {
@@ -720,41 +720,41 @@ internal static class ReportDicom
         return null;
     }
 
-    private static void CopyTags(DicomDataset a, DicomDataset b, params DicomTag[] tags)
+    private static void CopyTags(DicomDataset source, DicomDataset destination, params DicomTag[] tags)
     {
-        DicomDatasetCopier.CopyTags(a, b, tags);
+        DicomDatasetCopier.CopyTags(source, destination, tags);
     }
 
-    private static void SetIfEmpty(DicomDataset a, DicomTag b, string value)
+    private static void SetIfEmpty(DicomDataset dataset, DicomTag tag, string value)
     {
-        if (!a.Contains(b) || string.IsNullOrWhiteSpace(a.GetSingleValueOrDefault(b, StringTable.GetString15())))
+        if (!dataset.Contains(tag) || string.IsNullOrWhiteSpace(dataset.GetSingleValueOrDefault(tag, StringTable.GetString15())))
         {
-            DicomDatasetCopier.SetNormalizedTag(a, b, value);
+            DicomDatasetCopier.SetNormalizedTag(dataset, tag, value);
         }
     }
 
-    private static string SanitizeFileName(string a)
+    private static string SanitizeFileName(string name)
     {
         var charArray = Path.GetInvalidFileNameChars();
         foreach (char oldChar in charArray)
         {
-            a = a.Replace(oldChar, '_');
+            name = name.Replace(oldChar, '_');
         }
 
-        a = a.Trim();
+        name = name.Trim();
         // A name made only of dots or left empty falls back to ltv followed by underscores, so it
         // cannot resolve to the current or parent directory.
-        if (a.Length == 0 || a.Trim('.').Length == 0)
+        if (name.Length == 0 || name.Trim('.').Length == 0)
         {
-            a = StringTable.ltv() + new string('_', a.Length);
+            name = StringTable.ltv() + new string('_', name.Length);
         }
         // Names are cut to 80 characters. Two UIDs that share their first 80 characters would map
         // to the same file.
-        if (a.Length > 80)
+        if (name.Length > 80)
         {
-            return a.Substring(0, 80);
+            return name.Substring(0, 80);
         }
-        return a;
+        return name;
     }
 
     private sealed class ReportMetadata
