@@ -52,8 +52,8 @@ internal static class TemplateRepository
                     // Overwrite is false, so a file that already exists in the profile folder is
                     // kept.
                     if (Directory.Exists(LegacyPersonalDir))
-                        foreach (string f in Directory.GetFiles(LegacyPersonalDir, StringTable.pdh()))
-                            File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), false);
+                        foreach (string file in Directory.GetFiles(LegacyPersonalDir, StringTable.pdh()))
+                            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)), false);
                 }
                 catch { }
             }
@@ -65,19 +65,19 @@ internal static class TemplateRepository
     /// Built-in templates come first, then shared, then personal, so callers see that order. A
     /// shared-folder problem is reported through sharedError instead of being thrown.
     /// </summary>
-    public static List<ReportTemplate> LoadAllTemplates(AppSettings s, out string? sharedError)
+    public static List<ReportTemplate> LoadAllTemplates(AppSettings settings, out string? sharedError)
     {
         sharedError = null;
         var list = new List<ReportTemplate>();
         list.AddRange(ReportTemplates.Templates());
-        if (!string.IsNullOrWhiteSpace(s.SharedTemplateFolder))
+        if (!string.IsNullOrWhiteSpace(settings.SharedTemplateFolder))
         {
             try
             {
-                if (Directory.Exists(s.SharedTemplateFolder))
-                    list.AddRange(LoadFolder(s.SharedTemplateFolder, TemplateScope.Shared));
+                if (Directory.Exists(settings.SharedTemplateFolder))
+                    list.AddRange(LoadFolder(settings.SharedTemplateFolder, TemplateScope.Shared));
                 else
-                    sharedError = Localizer.Choose(StringTable.pff(), StringTable.pfg()) + s.SharedTemplateFolder;
+                    sharedError = Localizer.Choose(StringTable.pff(), StringTable.pfg()) + settings.SharedTemplateFolder;
             }
             catch (System.Exception ex) { sharedError = Localizer.Choose(StringTable.pfh(), StringTable.pfi()) + ex.Message; }
         }
@@ -91,59 +91,59 @@ internal static class TemplateRepository
         // Lazy iterator: files are read only as the caller enumerates, and a file that fails to
         // parse is skipped.
         if (!Directory.Exists(folder)) yield break;
-        foreach (string f in Directory.EnumerateFiles(folder, StringTable.pdh())
+        foreach (string path in Directory.EnumerateFiles(folder, StringTable.pdh())
                      .OrderBy(p => p, StringComparer.CurrentCultureIgnoreCase))
         {
-            ReportTemplate? t = null;
-            try { t = System.Text.Json.JsonSerializer.Deserialize<ReportTemplate>(File.ReadAllText(f), Json); } catch { }
-            if (t is null) continue;
+            ReportTemplate? template = null;
+            try { template = System.Text.Json.JsonSerializer.Deserialize<ReportTemplate>(File.ReadAllText(path), Json); } catch { }
+            if (template is null) continue;
             // A template with no name takes its file name, without the extension, as its name.
-            if (string.IsNullOrWhiteSpace(t.Name)) t.Name = Path.GetFileNameWithoutExtension(f);
-            t.Scope = scope; t.FilePath = f;
-            yield return t;
+            if (string.IsNullOrWhiteSpace(template.Name)) template.Name = Path.GetFileNameWithoutExtension(path);
+            template.Scope = scope; template.FilePath = path;
+            yield return template;
         }
     }
 
-    public static string GetScopeFolder(TemplateScope scope, AppSettings s) => scope switch
+    public static string GetScopeFolder(TemplateScope scope, AppSettings settings) => scope switch
     {
-        TemplateScope.Shared => s.SharedTemplateFolder,
+        TemplateScope.Shared => settings.SharedTemplateFolder,
         TemplateScope.Personal => PersonalDir,
         _ => throw new InvalidOperationException(Localizer.Choose(StringTable.pfj(), StringTable.pfk()))
     };
 
-    public static string GetTemplatePath(string name, TemplateScope scope, AppSettings s)
-        => Path.Combine(GetScopeFolder(scope, s), SafeName(name) + StringTable.oti());
+    public static string GetTemplatePath(string name, TemplateScope scope, AppSettings settings)
+        => Path.Combine(GetScopeFolder(scope, settings), SafeName(name) + StringTable.oti());
 
-    public static void SaveTemplate(ReportTemplate t, TemplateScope scope, AppSettings s)
+    public static void SaveTemplate(ReportTemplate template, TemplateScope scope, AppSettings settings)
     {
-        string folder = GetScopeFolder(scope, s);
+        string folder = GetScopeFolder(scope, settings);
         // An empty shared-folder setting would otherwise resolve to a path relative to the working
         // directory.
         if (string.IsNullOrWhiteSpace(folder)) throw new InvalidOperationException(Localizer.Choose(StringTable.pfl(), StringTable.pfm()));
         Directory.CreateDirectory(folder);
-        t.UpdatedAt = System.DateTime.Now.ToString(StringTable.noo());
-        string dest = GetTemplatePath(t.Name, scope, s);
+        template.UpdatedAt = System.DateTime.Now.ToString(StringTable.noo());
+        string dest = GetTemplatePath(template.Name, scope, settings);
         // Writing to a side file and then moving it over the target means a failed write never
         // leaves a half-written template at dest.
         string tmp = dest + StringTable.osq();
-        File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(t, Json));
+        File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(template, Json));
         File.Move(tmp, dest, true);
-        t.Scope = scope; t.FilePath = dest;
+        template.Scope = scope; template.FilePath = dest;
     }
 
-    public static void DeleteTemplate(ReportTemplate t)
+    public static void DeleteTemplate(ReportTemplate template)
     {
         // Built-in templates have no file and are never deleted.
-        if (t.Scope == TemplateScope.BuiltIn || string.IsNullOrEmpty(t.FilePath)) return;
-        File.Delete(t.FilePath);
+        if (template.Scope == TemplateScope.BuiltIn || string.IsNullOrEmpty(template.FilePath)) return;
+        File.Delete(template.FilePath);
     }
 
-    static string SafeName(string n)
+    static string SafeName(string name)
     {
         // Invalid file-name characters become underscores, the result is cut to 80 characters, and
         // an empty result gets a fixed fallback name. Different names can map to the same file and
         // overwrite each other.
-        string clean = new string(n.Trim().Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
+        string clean = new string(name.Trim().Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
         if (clean.Length > 80) clean = clean[..80];
         return clean.Length == 0 ? StringTable.pfn() : clean;
     }
