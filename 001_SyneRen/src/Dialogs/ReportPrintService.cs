@@ -268,15 +268,15 @@ sealed class ReportPaginator : DocumentPaginator
     }
 
     /// <summary>
-    /// These numbers repeat the ReportDocumentBuilder constants, so both must change together. The
+    /// Margin, page size and footer height are the ReportDocumentBuilder constants. The
     /// header rule sits at 52 + 36 = 88, inside the 52..96 header band. The footer text starts at
     /// 1122.5 - 52 - 30 + 10 = 1050.5, with its rule 4 units above.
     /// </summary>
     void DrawHeader(DrawingContext dc, int pageIndex)
     {
-        var margin = 52d;
-        var width = 793.7;
-        var height = 1122.5;
+        var margin = ReportDocumentBuilder.PageMargin;
+        var width = ReportDocumentBuilder.PageWidth;
+        var height = ReportDocumentBuilder.PageHeight;
         var dark = new SolidColorBrush(Color.FromRgb(17, 24, 39));
         var teal = new SolidColorBrush(Color.FromRgb(14, 122, 168));
         var muted = new SolidColorBrush(Color.FromRgb(91, 103, 120));
@@ -299,7 +299,7 @@ sealed class ReportPaginator : DocumentPaginator
         }
 
         dc.DrawLine(rule, new Point(margin, margin + 36), new Point(width - margin, margin + 36));
-        var footerY = height - margin - 30 + 10;
+        var footerY = height - margin - ReportDocumentBuilder.FooterHeight + 10;
         dc.DrawLine(rule, new Point(margin, footerY - 4), new Point(width - margin, footerY - 4));
         if (!string.IsNullOrWhiteSpace(_report.FooterLeft))
             dc.DrawText(Styled(_report.FooterLeft, 10, muted, FontWeights.Normal), new Point(margin, footerY));

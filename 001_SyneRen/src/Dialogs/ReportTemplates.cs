@@ -19,8 +19,7 @@ internal static class ReportTemplates
     public const string WhiteColor = "#FFFFFE";
 
     /// <summary>
-    /// ValueColumn matches the value column index that FindingsTable hardcodes as ValueCol = 4;
-    /// change both together.
+    /// ValueColumn is the value column index; FindingsTable passes it as ValueCol.
     /// </summary>
     public const int ValueColumn = 4;
     public const int ColumnCountLimit = 5;
@@ -80,7 +79,7 @@ internal static class ReportTemplates
         return new Block2
         {
             Type = StringTable.GetString1589(), Rows = sec, HeaderRows = 1, ColWidths = ColumnWidths.ToList(),
-            HideEmptyRows = true, ValueCol = 4, WidthPercent = 50,
+            HideEmptyRows = true, ValueCol = ValueColumn, WidthPercent = 50,
         };
     }
 

@@ -341,7 +341,7 @@ internal partial class ReportWindow : Window
             var col = block.ValueCol;
             // A negative or too-large ValueCol counts as an unfilled value. With hiding on, every
             // non-header row is then treated as empty.
-            Cell? cell = col >= 0 && col < row.Count ? row[(int)col] : null;
+            Cell? cell = col >= 0 && col < row.Count ? row[col] : null;
             return cell != null && cell.Text.Trim().Length > 0;
         }
 
