@@ -144,38 +144,38 @@ internal static class EchoReportParser
             StringTable.TeichholzFindingLabel(),
         }.Select(NormalizeLabel));
 
-    private static readonly string[] RawRecomBi = [StringTable.OptionNone(), StringTable.SeverityOption1(),
+    private static readonly string[] SeverityChoices = [StringTable.OptionNone(), StringTable.SeverityOption1(),
         StringTable.SeverityOption2(), StringTable.SeverityOption3()];
-    private static readonly string[] RawRecomMr = [StringTable.OptionPresent(), StringTable.OptionNone()];
-    private static readonly string[] RawRecomProlapse = [StringTable.OptionNone(), StringTable.GradeOption1(),
+    private static readonly string[] PresenceChoices = [StringTable.OptionPresent(), StringTable.OptionNone()];
+    private static readonly string[] GradeChoices = [StringTable.OptionNone(), StringTable.GradeOption1(),
         StringTable.GradeOption2(), StringTable.GradeOption3(), StringTable.GradeOption4()];
-    private static readonly Dictionary<string, string[]> RecomSimpson = new Dictionary<string, string[]>
+    private static readonly Dictionary<string, string[]> SimpsonChoices = new Dictionary<string, string[]>
     {
-        [StringTable.SeverityFindingLabel1()] = RawRecomBi,
-        [StringTable.SeverityFindingLabel2()] = RawRecomBi,
-        [StringTable.GradeFindingLabel()] = RawRecomProlapse,
+        [StringTable.SeverityFindingLabel1()] = SeverityChoices,
+        [StringTable.SeverityFindingLabel2()] = SeverityChoices,
+        [StringTable.GradeFindingLabel()] = GradeChoices,
         [StringTable.GradedFindingLabel()] = [StringTable.OptionNone(), StringTable.GradedOption1(), StringTable.GradedOption2()],
-        [StringTable.PresenceFindingLabel4()] = RawRecomMr,
-        [StringTable.PresenceFindingLabel5()] = RawRecomMr,
-        [StringTable.PresenceFindingLabel6()] = RawRecomMr,
-        [StringTable.PresenceFindingLabel7()] = RawRecomMr,
+        [StringTable.PresenceFindingLabel4()] = PresenceChoices,
+        [StringTable.PresenceFindingLabel5()] = PresenceChoices,
+        [StringTable.PresenceFindingLabel6()] = PresenceChoices,
+        [StringTable.PresenceFindingLabel7()] = PresenceChoices,
         [StringTable.PhenotypeLabel()] = [StringTable.PhenotypeOption1(), StringTable.PhenotypeOption2(),
         StringTable.PhenotypeOption3(), StringTable.PhenotypeOption4(), StringTable.PhenotypeOption5(),
         StringTable.PhenotypeOption6(), StringTable.PhenotypeOption7(), StringTable.PhenotypeOption8(),
         StringTable.PhenotypeOption9(), StringTable.PhenotypeOption10(), StringTable.PhenotypeOption11()],
         [StringTable.AcvimStageLabel()] = [StringTable.StageOption1(), StringTable.StageOption2(), StringTable.StageOption3(), StringTable.StageOption4(), StringTable.StageOption5()]
     }.ToDictionary(static kv => NormalizeLabel(kv.Key), static kv => kv.Value);
-    private static readonly Dictionary<string, string[]> RecomTeich = new Dictionary<string, string[]>
+    private static readonly Dictionary<string, string[]> TeichholzChoices = new Dictionary<string, string[]>
     {
-        [StringTable.MrIntensityLabel()] = RawRecomBi,
-        [StringTable.SeverityFindingLabel1()] = RawRecomBi,
-        [StringTable.SeverityFindingLabel2()] = RawRecomBi,
+        [StringTable.MrIntensityLabel()] = SeverityChoices,
+        [StringTable.SeverityFindingLabel1()] = SeverityChoices,
+        [StringTable.SeverityFindingLabel2()] = SeverityChoices,
         [StringTable.EquivocalFindingLabel()] = [StringTable.OptionPresent(), StringTable.OptionNone(), StringTable.OptionEquivocal()],
-        [StringTable.GradeFindingLabel()] = RawRecomProlapse,
-        [StringTable.PresenceFindingLabel()] = RawRecomMr,
-        [StringTable.PresenceFindingLabel1()] = RawRecomMr,
-        [StringTable.PresenceFindingLabel2()] = RawRecomMr,
-        [StringTable.PresenceFindingLabel3()] = RawRecomMr,
+        [StringTable.GradeFindingLabel()] = GradeChoices,
+        [StringTable.PresenceFindingLabel()] = PresenceChoices,
+        [StringTable.PresenceFindingLabel1()] = PresenceChoices,
+        [StringTable.PresenceFindingLabel2()] = PresenceChoices,
+        [StringTable.PresenceFindingLabel3()] = PresenceChoices,
         [StringTable.TeichholzFindingLabel()] = [StringTable.TeichholzOption1(), StringTable.TeichholzOption2(), StringTable.TeichholzOption3()],
         [StringTable.AcvimStageLabel()] = [StringTable.StageOption1(), StringTable.StageOption2(), StringTable.StageOption3(), StringTable.StageOption4(), StringTable.StageOption5()]
     }.ToDictionary(static kv => NormalizeLabel(kv.Key), static kv => kv.Value);
@@ -192,9 +192,9 @@ internal static class EchoReportParser
         // Only the two known formula names select a choice table; any other value yields no
         // choices.
         var recommendations = calc == StringTable.FormulaSimpson()
-            ? RecomSimpson
+            ? SimpsonChoices
             : calc == StringTable.FormulaTeichholz()
-                ? RecomTeich
+                ? TeichholzChoices
                 : null;
         // The leading star is stripped from the label before lookup, so starred and plain rows
         // offer the same choices.
