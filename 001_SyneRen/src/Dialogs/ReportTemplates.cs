@@ -35,10 +35,10 @@ internal static class ReportTemplates
     /// </summary>
     public static bool IsKnownLabel(string canonicalName) => (knownLabels ??= new HashSet<string>(Templates().SelectMany(t => t.Findings.Blocks).Where(b => b.IsTable && b.Rows != null).SelectMany(b => b.Rows).Where(r => r.Count > 1).Select(r => EchoReportParser.NormalizeLabel(r[0].Text)))).Contains(EchoReportParser.NormalizeLabel(canonicalName));
 
-    // A leaf row: label, value (an empty value renders a blank) and the reference flag.
-    private static TemplateItem Item(string label, string value = "") => new TemplateItem(label, value, false);
+    // A leaf row: label, reference text (an empty one renders a blank) and the BwRef flag off.
+    private static TemplateItem Item(string label, string reference = "") => new TemplateItem(label, reference, false);
     /// <summary>
-    /// A BwItem has the same blank value as an empty Item but is flagged for the special reference
+    /// A BwItem has the same blank reference as an empty Item but is flagged for the special reference
     /// shading.
     /// </summary>
     private static TemplateItem BwItem(string label) => new TemplateItem(label, StringTable.GetString15(), true);
@@ -47,16 +47,16 @@ internal static class ReportTemplates
     // Section banner: heading spanning all columns, followed by one data row per item.
     private static Block2 FindingsTable(params (string Heading, TemplateItem[] Items)[] sections)
     {
-        var sec = new List<List<Cell>>();
+        var rows = new List<List<Cell>>();
         // Row 0 is the column header row, which is why the returned block declares HeaderRows = 1.
-        sec.Add(ColumnHeaders.Select(h => Cell.FromText(h)).ToList());
+        rows.Add(ColumnHeaders.Select(h => Cell.FromText(h)).ToList());
         foreach (var (heading, items) in sections)
         {
             // The heading cell spans every header column, so adding or removing a header changes
             // the banner width with it.
-            Cell hd = new() { Span = ColumnHeaders.Length, Bg = StringTable.GetString2348() };
-            hd.Paras.Add(Block2.FromText(heading, true));
-            sec.Add(new() { hd });
+            Cell headingCell = new() { Span = ColumnHeaders.Length, Bg = StringTable.GetString2348() };
+            headingCell.Paras.Add(Block2.FromText(heading, true));
+            rows.Add(new() { headingCell });
             foreach (var it in items)
             {
                 List<Cell> row = [Cell.FromText(it.Label)]; // col 0 = the label
@@ -71,14 +71,14 @@ internal static class ReportTemplates
                 // Column 5 holds the reference text, with an extra background only for items built
                 // by BwItem.
                 row.Add(new() { Paras = { Block2.FromText(it.Ref, false) }, Bg = it.BwRef ? StringTable.GetString2351() : null });
-                sec.Add(row);
+                rows.Add(row);
             }
         }
         // ColWidths follows ColumnWidths index for index, so it must keep the same length as
         // ColumnHeaders and each row's cell count.
         return new Block2
         {
-            Type = StringTable.GetString1589(), Rows = sec, HeaderRows = 1, ColWidths = ColumnWidths.ToList(),
+            Type = StringTable.GetString1589(), Rows = rows, HeaderRows = 1, ColWidths = ColumnWidths.ToList(),
             HideEmptyRows = true, ValueCol = ValueColumn, WidthPercent = 50,
         };
     }
