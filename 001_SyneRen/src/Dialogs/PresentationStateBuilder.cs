@@ -55,23 +55,23 @@ internal static class PresentationStateBuilder
 
     private static DicomFile? BuildGrayscaleSoftcopyPresentationState(StudyViewModel context, Report session)
     {
-        var referencedImages = new List<(DicomFile File, int FrameNumber, Shot Shot, string ViewSeriesUid)>();
+        var referencedImages = new List<(DicomFile File, int ImageIndex, Shot Shot, string ViewSeriesUid)>();
         foreach (var shot in session.Shots)
         {
-            if (!TryGetShotSeries(context, shot, out var shotSeries, out var frameNumber))
+            if (!TryGetShotSeries(context, shot, out var shotSeries, out var imageIndex))
             {
                 continue;
             }
 
-            // The "frame number" is used as an index into the instance list, not as a frame inside
+            // The image index is an index into the instance list, not a frame inside
             // a multi-frame file.
-            var path = shotSeries.Instances[frameNumber].FilePath;
+            var path = shotSeries.Instances[imageIndex].FilePath;
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             {
                 continue;
             }
 
-            referencedImages.Add((DicomFile.Open(path), frameNumber, shot, shotSeries.SeriesInstanceUid));
+            referencedImages.Add((DicomFile.Open(path), imageIndex, shot, shotSeries.SeriesInstanceUid));
         }
 
         DicomFile? keyImageFile = null;
@@ -493,19 +493,19 @@ internal static class PresentationStateBuilder
     /// no series, the shot's own SeriesUid is tried. A missing key, an unparsable index, a negative
     /// index or an out-of-range index all return false.
     /// </summary>
-    private static bool TryGetShotSeries(StudyViewModel context, Shot shot, out DicomSeries series, out int frameNumber)
+    private static bool TryGetShotSeries(StudyViewModel context, Shot shot, out DicomSeries series, out int imageIndex)
     {
         var keyParts = (shot.ShotKey ?? StringTable.GetString15()).Split('|');
         series = null!;
-        frameNumber = -1;
-        if (keyParts.Length < 2 || !int.TryParse(keyParts[1], out frameNumber))
+        imageIndex = -1;
+        if (keyParts.Length < 2 || !int.TryParse(keyParts[1], out imageIndex))
         {
             return false;
         }
 
         series = context.Series.FirstOrDefault(s => s.SeriesInstanceUid == keyParts[0])
                  ?? context.Series.FirstOrDefault(s => s.SeriesInstanceUid == shot.SeriesUid);
-        return series != null && frameNumber >= 0 && frameNumber < series.Instances.Count;
+        return series != null && imageIndex >= 0 && imageIndex < series.Instances.Count;
     }
 
     private static void CopyIfPresent(DicomDataset source, DicomDataset destination, params DicomTag[] tags)
