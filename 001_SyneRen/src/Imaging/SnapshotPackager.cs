@@ -220,13 +220,13 @@ internal static class SnapshotPackager
     /// images, count of items dropped because their image is gone). Never mutates the manifest.</summary>
     public static (List<Shot> items, List<KeyImage> keys, int dropped) ResolveManifest(WorkDocument file, StudyViewModel study)
     {
-        var alias = new Dictionary<DicomSeries, Dictionary<string, int>>();
+        var sopIndexes = new Dictionary<DicomSeries, Dictionary<string, int>>();
         int dropped = 0;
         var items = new List<Shot>();
         foreach (var sh in file.Shots)
         {
             // A shot that cannot be rebound counts all of its items as dropped, not just one.
-            if (ResolveSop(study, sh.SeriesUid, sh.Sop, ref alias) is not { } hit) { dropped += sh.Items.Count; continue; }
+            if (ResolveSop(study, sh.SeriesUid, sh.Sop, ref sopIndexes) is not { } hit) { dropped += sh.Items.Count; continue; }
             var series = hit.series;
             items.Add(new Shot
             {
@@ -238,7 +238,7 @@ internal static class SnapshotPackager
         var keys = new List<KeyImage>();
         foreach (var ki in file.KeyImages)
         {
-            if (ResolveSop(study, ki.SeriesUid, ki.Sop, ref alias) is not { } hit) { dropped++; continue; }
+            if (ResolveSop(study, ki.SeriesUid, ki.Sop, ref sopIndexes) is not { } hit) { dropped++; continue; }
             var inst = hit.series.Instances[hit.index];
             keys.Add(new KeyImage
             {
@@ -253,7 +253,7 @@ internal static class SnapshotPackager
     /// and the series derived from it. Instances not yet seen get their SOP read once and memoized per resolve pass.</summary>
     private static (DicomSeries series, int index)? ResolveSop(
         StudyViewModel study, string seriesUid, string sop,
-        ref Dictionary<DicomSeries, Dictionary<string, int>> alias)
+        ref Dictionary<DicomSeries, Dictionary<string, int>> sopIndexes)
     {
         var candidates = study.Series.Where(s => s.SeriesInstanceUid == seriesUid).ToList();
         // No loaded series carries the exact UID, so fall back to the source series and every
@@ -269,8 +269,8 @@ internal static class SnapshotPackager
                 if (string.Equals(s.Instances[i].FileName, fileToken, StringComparison.OrdinalIgnoreCase))
                     return (s, i);
             // Slow path reads every instance header of the series once; the map is kept in the
-            // shared alias dictionary so later shots and key images in the same pass reuse it.
-            if (!alias.TryGetValue(s, out var map))
+            // shared sopIndexes dictionary so later shots and key images in the same pass reuse it.
+            if (!sopIndexes.TryGetValue(s, out var map))
             {
                 map = new Dictionary<string, int>(StringComparer.Ordinal);
                 for (int i = 0; i < s.Instances.Count; i++)
@@ -283,7 +283,7 @@ internal static class SnapshotPackager
                         if (sopUid.Length > 0) map.TryAdd(sopUid, i);
                     }
                     catch { }
-                alias[s] = map;
+                sopIndexes[s] = map;
             }
             if (map.TryGetValue(sop, out int idx)) return (s, idx);
         }
