@@ -15,19 +15,19 @@ namespace SyneRen
         {
             var en = En;
             // A null service provider, a missing IProvideValueTarget or a target property of
-            // another kind leaves t null, so the raw English string is returned.
-            System.Type t = (serviceProvider?.GetService(typeof(System.Windows.Markup.IProvideValueTarget)) as System.Windows.Markup.IProvideValueTarget)?.TargetProperty switch
+            // another kind leaves targetType null, so the raw English string is returned.
+            System.Type targetType = (serviceProvider?.GetService(typeof(System.Windows.Markup.IProvideValueTarget)) as System.Windows.Markup.IProvideValueTarget)?.TargetProperty switch
             {
                 DependencyProperty dp => dp.PropertyType,
                 System.Reflection.PropertyInfo pi => pi.PropertyType,
                 _ => null,
             };
-            if (t == null || t == typeof(string) || t == typeof(object)) return en;
-            var tc = System.ComponentModel.TypeDescriptor.GetConverter(t);
+            if (targetType == null || targetType == typeof(string) || targetType == typeof(object)) return en;
+            var converter = System.ComponentModel.TypeDescriptor.GetConverter(targetType);
             // Non-string targets such as Thickness or Brush get the English text parsed with the
             // invariant culture. A text the converter cannot parse throws. Types with no string
             // converter receive the plain string.
-            return tc.CanConvertFrom(typeof(string)) ? tc.ConvertFromInvariantString(en)! : en;
+            return converter.CanConvertFrom(typeof(string)) ? converter.ConvertFromInvariantString(en)! : en;
         }
     }
 
@@ -57,6 +57,6 @@ namespace Dialogs
 
         public static string FormatCount(int count) => count.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
-        public static string FormatDatasetValue(string key, string a, string b) => string.Join(" ", key, a, b);
+        public static string FormatDatasetValue(string key, string index, string count) => string.Join(" ", key, index, count);
     }
 }
