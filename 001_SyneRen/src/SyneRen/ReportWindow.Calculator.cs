@@ -157,7 +157,7 @@ internal partial class ReportWindow : Window
         FindingsEditor.Focus();
     }
 
-    private void OpenSecondaryWindow(object s, RoutedEventArgs e)
+    private void OpenCalculatorWindow(object s, RoutedEventArgs e)
     {
         // Only one calculator window exists at a time. A second request brings the open one to the
         // front.

@@ -549,7 +549,7 @@ internal partial class ReportWindow : Window
         toolbar.Children.Add(ButtonBorder);
 
         CalculatorButton = new Button();
-        CalculatorButton.Click += OpenSecondaryWindow;
+        CalculatorButton.Click += OpenCalculatorWindow;
         toolbar.Children.Add(CalculatorButton);
 
         PreviewButton = new Button();
