@@ -303,7 +303,7 @@ internal static class EchoReportParser
         }
 
         // BSA & indexing.
-        state.Weight = GetF(StringTable.BodyWeightLabel(), ref state);
+        state.Weight = GetNumber(StringTable.BodyWeightLabel(), ref state);
         var bw = state.Weight;
         // BSA is 10.1 × BW^0.67 / 100 in m², left null for a missing, zero or negative weight so
         // every BSA-indexed value below also stays empty. Example: 10 kg gives 10.1 × 4.677 / 100
@@ -315,11 +315,11 @@ internal static class EchoReportParser
         Set(StringTable.BsaLabel(), bsa, StringTable.AreaFormat(), ref state);
 
         // LV diameters & indexing.
-        var ivsd = GetF(StringTable.IvsdLabel(), ref state);
-        var lviDd = GetF(StringTable.LviddLabel(), ref state);
-        var lvFwd = GetF(StringTable.LvfwdLabel(), ref state);
-        var lviDs = GetF(StringTable.LvidsLabel(), ref state);
-        var ao = GetF(StringTable.AortaLabel(), ref state);
+        var ivsd = GetNumber(StringTable.IvsdLabel(), ref state);
+        var lviDd = GetNumber(StringTable.LviddLabel(), ref state);
+        var lvFwd = GetNumber(StringTable.LvfwdLabel(), ref state);
+        var lviDs = GetNumber(StringTable.LvidsLabel(), ref state);
+        var ao = GetNumber(StringTable.AortaLabel(), ref state);
 
         // FS = (LVIDd − LVIDs) / LVIDd × 100, left empty when LVIDd is zero. Example: 40 and 26 mm
         // give 35 %.
@@ -327,16 +327,16 @@ internal static class EchoReportParser
             ? (fsDd - fsDs) / fsDd * 100
             : null;
         Set(StringTable.FractionalShorteningLabel(), fs, StringTable.MeasurementFormat(), ref state);
-        Set(StringTable.LaAortaLabel(), Divide(GetF(StringTable.LaLabel(), ref state), ao), StringTable.RatioFormat(), ref state);
-        Set(StringTable.MitralProlapseAortaLabel(), Divide(GetF(StringTable.MitralProlapseLabel(), ref state), GetF(StringTable.ProlapseAortaLabel(), ref state)), StringTable.RatioFormat(), ref state);
-        Set(StringTable.EToALabel(), Divide(GetF(StringTable.EVelocityLabel(), ref state), GetF(StringTable.AVelocityLabel(), ref state)), StringTable.RatioFormat(), ref state);
+        Set(StringTable.LaAortaLabel(), Divide(GetNumber(StringTable.LaLabel(), ref state), ao), StringTable.RatioFormat(), ref state);
+        Set(StringTable.MitralProlapseAortaLabel(), Divide(GetNumber(StringTable.MitralProlapseLabel(), ref state), GetNumber(StringTable.ProlapseAortaLabel(), ref state)), StringTable.RatioFormat(), ref state);
+        Set(StringTable.EToALabel(), Divide(GetNumber(StringTable.EVelocityLabel(), ref state), GetNumber(StringTable.AVelocityLabel(), ref state)), StringTable.RatioFormat(), ref state);
         // The ×100 scales the ratio of the two velocities for display. Example: E 0.8 and E' 8
         // give 10.
-        Set(StringTable.EToEPrimeLabel(), Divide(GetF(StringTable.EVelocityLabel(), ref state), GetF(StringTable.EPrimeLabel(), ref state)) * 100, StringTable.MeasurementFormat(), ref state);
-        Set(StringTable.EToIvrtLabel(), Divide(GetF(StringTable.EVelocityLabel(), ref state), GetF(StringTable.IvrtLabel(), ref state)) * 100, StringTable.RatioFormat(), ref state);
-        Set(StringTable.EPrimeToAPrimeLabel(), Divide(GetF(StringTable.EPrimeLabel(), ref state), GetF(StringTable.APrimeLabel(), ref state)), StringTable.RatioFormat(), ref state);
+        Set(StringTable.EToEPrimeLabel(), Divide(GetNumber(StringTable.EVelocityLabel(), ref state), GetNumber(StringTable.EPrimeLabel(), ref state)) * 100, StringTable.MeasurementFormat(), ref state);
+        Set(StringTable.EToIvrtLabel(), Divide(GetNumber(StringTable.EVelocityLabel(), ref state), GetNumber(StringTable.IvrtLabel(), ref state)) * 100, StringTable.RatioFormat(), ref state);
+        Set(StringTable.EPrimeToAPrimeLabel(), Divide(GetNumber(StringTable.EPrimeLabel(), ref state), GetNumber(StringTable.APrimeLabel(), ref state)), StringTable.RatioFormat(), ref state);
 
-        var tr = GetF(StringTable.TrVelocityLabel(), ref state);
+        var tr = GetNumber(StringTable.TrVelocityLabel(), ref state);
         // 4·v² + 5 is taken as the pressure. Example: a TR velocity of 3 m/s gives 41.
         double? spap = tr is { } trVel ? 4 * trVel * trVel + 5 : null;
         Set(StringTable.SpapLabel(), spap, StringTable.MeasurementFormat(), ref state);
@@ -345,8 +345,8 @@ internal static class EchoReportParser
         // reference cells below are left as they are.
         if (calc == StringTable.FormulaSimpson())
         {
-            var edv = GetF(StringTable.EdvLabel(), ref state);
-            var esv = GetF(StringTable.EsvLabel(), ref state);
+            var edv = GetNumber(StringTable.EdvLabel(), ref state);
+            var esv = GetNumber(StringTable.EsvLabel(), ref state);
             Set(StringTable.EjectionFractionLabel(), edv is { } edvValue && edvValue != 0 && esv is { } esvValue
                 ? (edvValue - esvValue) / edvValue * 100 : null, StringTable.MeasurementFormat(), ref state);
             return state.Changed;
@@ -409,17 +409,17 @@ internal static class EchoReportParser
         }
         Set(StringTable.LvGeometryLabel(), geometry, ref state);
 
-        var mco = GetF(StringTable.MitralCloseOpenLabel(), ref state);
-        var et = GetF(StringTable.LvEjectionTimeLabel(), ref state);
+        var mco = GetNumber(StringTable.MitralCloseOpenLabel(), ref state);
+        var et = GetNumber(StringTable.LvEjectionTimeLabel(), ref state);
         // (MCO − ET) / ET. Example: 400 and 250 ms give 0.60.
         Set(StringTable.TeiIndexLabel(), mco is { } mcoValue && et is { } etValue && etValue != 0
             ? (mcoValue - etValue) / etValue : null, StringTable.RatioFormat(), ref state);
-        Set(StringTable.MpaAortaLabel(), Divide(GetF(StringTable.MpaLabel(), ref state), ao), StringTable.RatioFormat(), ref state);
+        Set(StringTable.MpaAortaLabel(), Divide(GetNumber(StringTable.MpaLabel(), ref state), ao), StringTable.RatioFormat(), ref state);
 
         // Mitral regurgitation (PISA).
-        var pisa = GetF(StringTable.PisaRadiusLabel(), ref state);
-        var aliasing = GetF(StringTable.AliasingVelocityLabel(), ref state);
-        var mr = GetF(StringTable.MrVelocityLabel(), ref state);
+        var pisa = GetNumber(StringTable.PisaRadiusLabel(), ref state);
+        var aliasing = GetNumber(StringTable.AliasingVelocityLabel(), ref state);
+        var mr = GetNumber(StringTable.MrVelocityLabel(), ref state);
         // Flow = 2πr² × aliasing velocity. Example: r 0.5 cm at 30 cm/s gives about 47.1 mL/s.
         double? rflow = pisa is { } radius && aliasing is { } aliasVel
             ? 2 * Math.PI * radius * radius * aliasVel : null;
@@ -430,29 +430,29 @@ internal static class EchoReportParser
             ? flow / mrVel / 100 : null;
         Set(StringTable.EroaLabel(), eroa, StringTable.AreaFormat(), ref state);
         // A null EROA or VTI propagates as null and blanks the volume.
-        Set(StringTable.RegurgitantVolumeLabel(), eroa * GetF(StringTable.MrVtiLabel(), ref state), StringTable.MeasurementFormat(), ref state);
+        Set(StringTable.RegurgitantVolumeLabel(), eroa * GetNumber(StringTable.MrVtiLabel(), ref state), StringTable.MeasurementFormat(), ref state);
 
-        var pr = GetF(StringTable.PrVelocityLabel(), ref state);
+        var pr = GetNumber(StringTable.PrVelocityLabel(), ref state);
         double? mpap = pr is { } prVel ? 4 * prVel * prVel : null;
         Set(StringTable.MpapLabel(), mpap, StringTable.MeasurementFormat(), ref state);
 
-        var rvotD = GetF(StringTable.RvotDiastoleLabel(), ref state);
-        var rvotS = GetF(StringTable.RvotSystoleLabel(), ref state);
+        var rvotD = GetNumber(StringTable.RvotDiastoleLabel(), ref state);
+        var rvotS = GetNumber(StringTable.RvotSystoleLabel(), ref state);
         Set(StringTable.RvotFractionalShorteningLabel(), rvotD is { } rd && rd != 0 && rvotS is { } rs
             ? (rd - rs) / rd * 100 : null, StringTable.MeasurementFormat(), ref state);
 
-        var laS = GetF(StringTable.LaDiameterSystoleLabel(), ref state);
-        var laD = GetF(StringTable.LaDiameterDiastoleLabel(), ref state);
+        var laS = GetNumber(StringTable.LaDiameterSystoleLabel(), ref state);
+        var laD = GetNumber(StringTable.LaDiameterDiastoleLabel(), ref state);
         // This uses (systole − diastole) / systole, with the systolic diameter as the divisor.
         Set(StringTable.LaFractionalShorteningLabel(), laS is { } ls && ls != 0 && laD is { } ld
             ? (ls - ld) / ls * 100 : null, StringTable.MeasurementFormat(), ref state);
 
-        Set(StringTable.RaaIndexLabel(), Divide(GetF(StringTable.RaaLabel(), ref state), bsa), StringTable.RatioFormat(), ref state);
-        Set(StringTable.RvedaIndexLabel(), Divide(GetF(StringTable.RvedaLabel(), ref state), bsa), StringTable.RatioFormat(), ref state);
+        Set(StringTable.RaaIndexLabel(), Divide(GetNumber(StringTable.RaaLabel(), ref state), bsa), StringTable.RatioFormat(), ref state);
+        Set(StringTable.RvedaIndexLabel(), Divide(GetNumber(StringTable.RvedaLabel(), ref state), bsa), StringTable.RatioFormat(), ref state);
         // Both Qp/Qs rows come from the same two VTIs as reciprocal ratios. Only the direction
         // differs between the PDA and the shunt rows.
-        Set(StringTable.QpQsPdaLabel(), Divide(GetF(StringTable.AvVtiLabel(), ref state), GetF(StringTable.PvVtiLabel(), ref state)), StringTable.RatioFormat(), ref state);
-        Set(StringTable.QpQsShuntLabel(), Divide(GetF(StringTable.PvVtiLabel(), ref state), GetF(StringTable.AvVtiLabel(), ref state)), StringTable.RatioFormat(), ref state);
+        Set(StringTable.QpQsPdaLabel(), Divide(GetNumber(StringTable.AvVtiLabel(), ref state), GetNumber(StringTable.PvVtiLabel(), ref state)), StringTable.RatioFormat(), ref state);
+        Set(StringTable.QpQsShuntLabel(), Divide(GetNumber(StringTable.PvVtiLabel(), ref state), GetNumber(StringTable.AvVtiLabel(), ref state)), StringTable.RatioFormat(), ref state);
 
         return state.Changed;
     }
@@ -502,7 +502,7 @@ internal static class EchoReportParser
     internal static string NormalizeLabel(string s) => new string(s.Where(c => !char.IsWhiteSpace(c)).ToArray()).ToLowerInvariant();
 
     /// <summary>Returns the numeric value of the value cell for the given parameter key.</summary>
-    private static double? GetF(string key, ref ReportState state)
+    private static double? GetNumber(string key, ref ReportState state)
     {
         if (!state.Entries.TryGetValue(NormalizeLabel(key), out var set)) return null;
         return ParseNumber(GetCellText(set.ValueCell));
