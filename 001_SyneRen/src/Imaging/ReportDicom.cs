@@ -86,9 +86,9 @@ internal static class ReportDicom
         // Logging is best effort. A failure here must not turn a completed store into an error.
         try
         {
-            string f = (report.Deleted ? StringTable.mqn() : StringTable.rnn());
-            string g = (report.Deleted ? StringTable.rnp() : StringTable.rno());
-            DiagnosticLog.WriteLog(StringTable.rnm(), Localizer.Choose($"{StringTable.rdz()}{report.Version}{StringTable.GetString181()}{f}", $"{StringTable.rdz()}{report.Version}{StringTable.GetString181()}{g}"));
+            string koSuffix = (report.Deleted ? StringTable.mqn() : StringTable.rnn());
+            string enSuffix = (report.Deleted ? StringTable.rnp() : StringTable.rno());
+            DiagnosticLog.WriteLog(StringTable.rnm(), Localizer.Choose($"{StringTable.rdz()}{report.Version}{StringTable.GetString181()}{koSuffix}", $"{StringTable.rdz()}{report.Version}{StringTable.GetString181()}{enSuffix}"));
         }
         catch
         {

@@ -205,15 +205,15 @@ internal static class SnapshotPackager
     /// <summary>Content fingerprint of a report's shots and key images.</summary>
     public static string ComputeSelectionHash(Report session)
     {
-        using var h = System.Security.Cryptography.IncrementalHash.CreateHash(
+        using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(
             System.Security.Cryptography.HashAlgorithmName.SHA256);
-        h.AppendData(JsonSerializer.SerializeToUtf8Bytes(session.Shots, Json));
+        hash.AppendData(JsonSerializer.SerializeToUtf8Bytes(session.Shots, Json));
         // A zero separator byte between the two JSON blobs keeps the shots/key-images boundary
         // part of the hash input.
-        h.AppendData(new byte[] { 0 });
-        h.AppendData(JsonSerializer.SerializeToUtf8Bytes(session.KeyImages, Json));
+        hash.AppendData(new byte[] { 0 });
+        hash.AppendData(JsonSerializer.SerializeToUtf8Bytes(session.KeyImages, Json));
         // Only the first 16 hex characters (64 bits) of the SHA-256 are kept as the fingerprint.
-        return Convert.ToHexString(h.GetHashAndReset())[..16];
+        return Convert.ToHexString(hash.GetHashAndReset())[..16];
     }
 
     /// <summary>Rebind a manifest's references to a loaded study: (kept shots, kept key
