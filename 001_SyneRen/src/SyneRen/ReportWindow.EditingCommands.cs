@@ -748,8 +748,8 @@ namespace SyneRen
                 // The column's share of the total width is held between 5% and 85%. With the other
                 // columns summing to 3 stars, the column must stay between 3·0.05/0.95 ≈ 0.158 and
                 // 3·0.85/0.15 = 17 stars. Those limits equal 5% and 85% of the new total.
-                double maxCat = restTotal * 0.85 / 0.15;
-                newStar = Math.Clamp(newStar, restTotal * 0.05 / 0.95, maxCat);
+                double maxStar = restTotal * 0.85 / 0.15;
+                newStar = Math.Clamp(newStar, restTotal * 0.05 / 0.95, maxStar);
             }
 
             col.Width = new GridLength(newStar, GridUnitType.Star);

@@ -65,8 +65,8 @@ internal partial class ReportWindow : Window
             return;
         }
         int rowIndex = data.Group.Rows.IndexOf(data.Row);
-        FlowDocumentConverter.TableLayout? rowEditing = FlowDocumentConverter.GetTableLayout(data.Table);
-        if (rowEditing != null)
+        FlowDocumentConverter.TableLayout? layout = FlowDocumentConverter.GetTableLayout(data.Table);
+        if (layout != null)
         {
             List<TableRow> rows = data.Table.RowGroups.SelectMany(group => group.Rows).ToList();
             int index = rows.IndexOf(data.Row);
@@ -74,11 +74,11 @@ internal partial class ReportWindow : Window
             // Hidden cell groups anchored to the deleted row are re-anchored to the row just
             // before it (null when the first row is deleted). A copy replaces each entry rather
             // than mutating it in place.
-            for (int i = 0; i < rowEditing.HiddenRowCells.Count; i++)
+            for (int i = 0; i < layout.HiddenRowCells.Count; i++)
             {
-                if (rowEditing.HiddenRowCells[i].Anchor == data.Row)
+                if (layout.HiddenRowCells[i].Anchor == data.Row)
                 {
-                    rowEditing.HiddenRowCells[i] = rowEditing.HiddenRowCells[i] with { Anchor = previous };
+                    layout.HiddenRowCells[i] = layout.HiddenRowCells[i] with { Anchor = previous };
                 }
             }
         }
@@ -91,13 +91,13 @@ internal partial class ReportWindow : Window
             RemoveTableBlock(data.Table);
             return;
         }
-        TableRowCollection rows2 = data.Group.Rows;
-        if (rows2.Count > 0)
+        TableRowCollection groupRows = data.Group.Rows;
+        if (groupRows.Count > 0)
         {
             // Caret goes to the row now at the deleted index, or to the last row when the bottom
             // row was deleted. Example: deleting index 4 of 5 rows leaves 4 rows, so the caret
             // lands on index 3.
-            MoveCaretToCell(editor, rows2[Math.Min(rowIndex, rows2.Count - 1)].Cells[0]);
+            MoveCaretToCell(editor, groupRows[Math.Min(rowIndex, groupRows.Count - 1)].Cells[0]);
         }
     }
     private void DeleteColumn()
@@ -524,11 +524,11 @@ internal partial class ReportWindow : Window
             return false;
         }
         TextSelection selection = richText.Selection;
-        CellLocation? data = FindTableLocation(selection.Start);
-        CellLocation? data2 = FindTableLocation(selection.End);
+        CellLocation? startCell = FindTableLocation(selection.Start);
+        CellLocation? endCell = FindTableLocation(selection.End);
         // The selection is invalid if either end is in a locked cell, or if its ends lie in
         // different cells, including one end in a table and one outside.
-        if (!IsPointerEditable(selection.Start) || !IsPointerEditable(selection.End) || (data != null || data2 != null) && data?.Cell != data2?.Cell)
+        if (!IsPointerEditable(selection.Start) || !IsPointerEditable(selection.End) || (startCell != null || endCell != null) && startCell?.Cell != endCell?.Cell)
         {
             StatusText.Text = Localizer.Choose(StringTable.ActionTableEditingWarningCellSelection(), StringTable.ActionTableEditingWarningCellSelectionDescription());
             return true;
