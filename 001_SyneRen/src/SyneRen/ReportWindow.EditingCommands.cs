@@ -504,7 +504,7 @@ namespace SyneRen
                 yield return CreateMenuItem(Localizer.Choose(Strings.sic(), Strings.sid()), WidenCalcColumn, true);
                 yield return CreateMenuItem(Localizer.Choose(Strings.sie(), Strings.sif()), NarrowCalcColumn, true);
                 yield return CreateMenuItem(Localizer.Choose(Strings.sig(), Strings.sih()), ResetColumnWidths, true);
-                yield return BuildZoomMenu();
+                yield return BuildTableWidthMenu();
                 yield return CreateMenuItem(Localizer.Choose(Strings.sii(), Strings.sij()), null, false);
                 yield break;
             }
@@ -521,12 +521,12 @@ namespace SyneRen
             yield return CreateMenuItem(Localizer.Choose(Strings.sic(), Strings.sid()), WidenColumn, true);
             yield return CreateMenuItem(Localizer.Choose(Strings.sie(), Strings.sif()), NarrowColumn, true);
             yield return CreateMenuItem(Localizer.Choose(Strings.sig(), Strings.sih()), ResetColumnWidths, true);
-            yield return BuildZoomMenu();
+            yield return BuildTableWidthMenu();
             yield return CreateMenuSeparator();
             yield return CreateMenuItem(Localizer.Choose(Strings.sis(), Strings.sit()), RemoveTable, true);
         }
 
-        private MenuItem BuildZoomMenu()
+        private MenuItem BuildTableWidthMenu()
         {
             MenuItem top = new MenuItem { Header = Localizer.Choose(StringTable.ReportColW(), StringTable.ReportColWEn()), Style = MenuStyle };
 
@@ -546,7 +546,7 @@ namespace SyneRen
             return top;
         }
 
-        private void SetZoom(int delta)
+        private void StepTableWidth(int delta)
         {
             CellLocation? location = GetCurrentTableLocation();
             if (location == null) return;

@@ -197,8 +197,8 @@ internal partial class ReportWindow : Window
         RichTextBox richText = (RichTextBox)sender;
         Key systemKey = e.Key == Key.System ? e.SystemKey : e.Key;
         // Alt+Shift+arrows act only inside a table. Left and Right scale the column width by 0.8
-        // or 1.25, which are reciprocal so one step each way cancels out. Up and Down change zoom
-        // by ±10. With Alt held, WPF reports Key.System and the real key in SystemKey.
+        // or 1.25, which are reciprocal so one step each way cancels out. Up and Down change the
+        // table width by ±10. With Alt held, WPF reports Key.System and the real key in SystemKey.
         if (Keyboard.Modifiers == (ModifierKeys.Alt | ModifierKeys.Shift) && systemKey is Key.Left or Key.Up or Key.Right or Key.Down && FindTableLocation(richText.CaretPosition) != null)
         {
             editor = richText;
@@ -209,7 +209,7 @@ internal partial class ReportWindow : Window
                     ResizeColumn(systemKey == Key.Right ? 1.25 : .8);
                     break;
                 default:
-                    SetZoom(systemKey == Key.Up ? 10 : -10);
+                    StepTableWidth(systemKey == Key.Up ? 10 : -10);
                     break;
             }
             e.Handled = true;
