@@ -547,11 +547,11 @@ internal static class EchoReportParser
         => value is > 0 ? Math.Pow(value.Value, exponent) : null;
 
     /// <summary>Weight-normalised Teichholz volume of a diameter (mm), indexed to BSA.</summary>
-    private static double? VolumeIndex(double? val, double factor, ref ReportState state)
+    private static double? VolumeIndex(double? diameter, double factor, ref ReportState state)
     {
         // Weight and BSA must both be positive, because the weight is raised to a fractional power
         // and BSA is a divisor; otherwise the index stays empty.
-        if (val is not { } v || state.Weight is not > 0 || state.BodySurface is not > 0) return null;
+        if (diameter is not { } v || state.Weight is not > 0 || state.BodySurface is not > 0) return null;
         var cm = v / 10;
         // The diameter is converted to cm and adjusted by the cube root of body weight before the
         // Teichholz form 7·D³ / (2.4 + k·D'). Example: 40 mm at 10 kg with factor 3.7 gives 64 × 7
