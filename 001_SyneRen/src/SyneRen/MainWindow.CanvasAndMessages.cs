@@ -50,7 +50,7 @@ namespace SyneRen
         /// </summary>
         private void OnReportClosed(object sender, System.EventArgs e)
         {
-            this.AutoPlayTimer?.Stop();
+            this.ReportPollTimer?.Stop();
             this.reportWindow = null;
             this.reportStudy = null;
         }

@@ -234,7 +234,7 @@ namespace SyneRen
 
                 // An unforced refresh skips the download when the server token matches the one
                 // already seen.
-                if (!force && context.LocalReport.Token == SeriesLabel)
+                if (!force && context.LocalReport.Token == OfferedServerReportToken)
                     return;
 
                 (ReportInstance, string) result = await Task.Run(context.FetchLocalReportData);
@@ -257,7 +257,7 @@ namespace SyneRen
                 // banner rather than applied over the local text.
                 if (reportWindow.IsDirty || report.ReportPendingUpload)
                 {
-                    SeriesLabel = context.LocalReport.Token;
+                    OfferedServerReportToken = context.LocalReport.Token;
                     string firstText = $"{(string.IsNullOrWhiteSpace(context.Report.Author) ? StringTable.GetString297() : context.Report.Author)}{StringTable.GetString299()}{context.Report.SavedAt}{StringTable.GetString3879()}{context.Report.Version}{StringTable.GetString3880()}";
                     string secondText = $"{(string.IsNullOrWhiteSpace(context.Report.Author) ? StringTable.GetString298() : context.Report.Author)}{StringTable.GetString3881()}{context.Report.Version}{StringTable.GetString3882()}{context.Report.SavedAt}{StringTable.GetString3002()}";
                     reportWindow.ShowBanner(

@@ -271,9 +271,9 @@ namespace SyneRen
 
             if (context.Report == null || reportWindow == null || ReportPath != context.StudyKey)
                 return;
-            // FrameCount holds the revision already known here, so only a strictly newer revision
+            // ReportRevision holds the revision already known here, so only a strictly newer revision
             // is taken.
-            if (context.Report.ReportRev <= FrameCount)
+            if (context.Report.ReportRev <= ReportRevision)
                 return;
 
             string editor = string.IsNullOrWhiteSpace(context.Report.ReportEditor)
@@ -283,11 +283,11 @@ namespace SyneRen
             // Unsaved edits are never overwritten: a banner offers save-and-refresh instead.
             if (reportWindow.IsDirty)
             {
-                // CurrentFrame remembers the revision already announced, so the banner appears
+                // AnnouncedReportRevision remembers the revision already announced, so the banner appears
                 // once per revision and not on every check.
-                if (CurrentFrame == context.Report.ReportRev)
+                if (AnnouncedReportRevision == context.Report.ReportRev)
                     return;
-                CurrentFrame = context.Report.ReportRev;
+                AnnouncedReportRevision = context.Report.ReportRev;
                 reportWindow.ShowBanner(Localizer.Choose(
                     editor + StringTable.GetString299() + context.Report.ReportEditedAt + StringTable.ReportChangedSuffix(),
                     editor + StringTable.ReportChangedInfixAlt() + context.Report.ReportEditedAt + StringTable.ReportChangedSuffixAlt()),

@@ -129,7 +129,7 @@ namespace SyneRen
                 // The cached retrieval for this study is dropped, so the next lookup sees the new
                 // version.
                 ReportRetrieval.RemoveCached(pending.StudyRecord.StudyInstanceUid);
-                SeriesLabel = null;
+                OfferedServerReportToken = null;
                 if (reportWindow != null && ReportPath == key)
                 {
                     reportWindow.HideBanner();

@@ -192,8 +192,8 @@ namespace SyneRen
             // decide which study the window shows.
             ReportPath = newKey;
             reportStudy = study;
-            SeriesLabel = null;
-            CurrentFrame = 0;
+            OfferedServerReportToken = null;
+            AnnouncedReportRevision = 0;
 
             // With shared storage, the cached entries for this study are dropped so the details
             // below are read fresh and pick up edits by others.
@@ -272,9 +272,9 @@ namespace SyneRen
             // The window is marked clean after loading so the loaded content does not count as an
             // unsaved edit.
             reportWindow.MarkClean();
-            // FrameCount holds the revision this window last loaded or saved. SaveReport compares
+            // ReportRevision holds the revision this window last loaded or saved. SaveReport compares
             // it with the shared revision to spot newer edits by others.
-            FrameCount = report?.ReportRev ?? 0;
+            ReportRevision = report?.ReportRev ?? 0;
             reportWindow.Title = Localizer.Choose(StringTable.GetString285(), StringTable.GetString286());
 
             string footer;
@@ -293,16 +293,16 @@ namespace SyneRen
 
         internal void RestartPollTimer()
         {
-            if (AutoPlayTimer == null)
-                AutoPlayTimer = new DispatcherTimer();
+            if (ReportPollTimer == null)
+                ReportPollTimer = new DispatcherTimer();
 
-            AutoPlayTimer.Stop();
-            AutoPlayTimer.Interval = TimeSpan.FromSeconds(AppSettings.Load().PollSeconds);
+            ReportPollTimer.Stop();
+            ReportPollTimer.Interval = TimeSpan.FromSeconds(AppSettings.Load().PollSeconds);
             // Removing the handler before adding it means repeated restarts never leave more than
             // one handler on the timer.
-            AutoPlayTimer.Tick -= OnPollTick;
-            AutoPlayTimer.Tick += OnPollTick;
-            AutoPlayTimer.Start();
+            ReportPollTimer.Tick -= OnPollTick;
+            ReportPollTimer.Tick += OnPollTick;
+            ReportPollTimer.Start();
         }
 
         internal void OnPollTick(object sender, EventArgs e)
@@ -311,7 +311,7 @@ namespace SyneRen
             // other cleanup.
             if (reportWindow == null)
             {
-                AutoPlayTimer?.Stop();
+                ReportPollTimer?.Stop();
                 return;
             }
 
@@ -375,7 +375,7 @@ namespace SyneRen
             if (ReportStore.SharedEnabled)
             {
                 var shared = ReportStore.TryLoadShared(filler.StudyUid);
-                if (shared != null && shared.ReportRev > FrameCount)
+                if (shared != null && shared.ReportRev > ReportRevision)
                 {
                     string editor = string.IsNullOrWhiteSpace(shared.ReportEditor)
                         ? Localizer.Choose(StringTable.GetString297(), StringTable.GetString298())
@@ -438,7 +438,7 @@ namespace SyneRen
             CacheStudy(filler.StudyUid, saved);
             // The revision is updated from the stored result so the next conflict check compares
             // against this save.
-            FrameCount = saved.ReportRev;
+            ReportRevision = saved.ReportRev;
             RefreshReportFlag(filler.Study);
             reportWindow.MarkClean();
             reportWindow.HideBanner();
@@ -485,13 +485,13 @@ namespace SyneRen
             Report updated = ReportStore.UpdateReport(key, context.CopyReportFields);
             CacheStudy(key, updated);
             RefreshReportFlag(context.Study);
-            SeriesLabel = null;
+            OfferedServerReportToken = null;
             // The open window is only refreshed when it shows this key. Other studies just get
             // their cache and flag updated.
             if (refreshWindow && reportWindow != null && ReportPath == key)
             {
                 reportWindow.SetContent(updated.FindingsDoc, updated.ImpressionDoc, updated.ReportCalc);
-                FrameCount = updated.ReportRev;
+                ReportRevision = updated.ReportRev;
                 reportWindow.Title = Localizer.Choose(StringTable.GetString285(), StringTable.GetString286());
             }
         }

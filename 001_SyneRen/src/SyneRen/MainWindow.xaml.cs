@@ -58,10 +58,10 @@ namespace SyneRen
         private ReportWindow reportWindow;
         private string ReportPath;
         private StudyViewModel reportStudy;
-        private DispatcherTimer AutoPlayTimer;
-        private string SeriesLabel;
-        private int FrameCount;
-        private int CurrentFrame;
+        private DispatcherTimer ReportPollTimer;
+        private string OfferedServerReportToken;
+        private int ReportRevision;
+        private int AnnouncedReportRevision;
         private SettingsWindow2 ProgressModelField;
         private string pendingFolder;
         private const string SpineKeyword = "spine";
