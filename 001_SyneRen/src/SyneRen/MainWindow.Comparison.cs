@@ -194,7 +194,7 @@ namespace SyneRen
                 context.Server = ClientSettings.Load();
                 try
                 {
-                    context.LocalReport = await Task.Run(context.FetchServerReport);
+                    context.ServerReportRef = await Task.Run(context.FetchServerReport);
                 }
                 catch (Exception ex)
                 {
@@ -212,7 +212,7 @@ namespace SyneRen
                 // edits in the window.
                 pendingUpload = report.ReportPendingUpload && !reportWindow.IsDirty;
 
-                if (context.LocalReport == null)
+                if (context.ServerReportRef == null)
                 {
                     UpdateReportText(context.Key, report.ReportVersion > 0
                         ? Localizer.Choose(StringTable.GetString3873(), StringTable.GetString3874())
@@ -222,7 +222,7 @@ namespace SyneRen
 
                 // When the server copy is the one already cached, or is older, the local report
                 // stands and the server copy is not loaded.
-                if (context.LocalReport.MatchesIdentifier(report.ReportSopUid) || context.LocalReport.Version < report.ReportVersion)
+                if (context.ServerReportRef.MatchesIdentifier(report.ReportSopUid) || context.ServerReportRef.Version < report.ReportVersion)
                 {
                     UpdateReportText(context.Key, !report.ReportPendingUpload
                         ? Localizer.Choose(
@@ -234,10 +234,10 @@ namespace SyneRen
 
                 // An unforced refresh skips the download when the server token matches the one
                 // already seen.
-                if (!force && context.LocalReport.Token == OfferedServerReportToken)
+                if (!force && context.ServerReportRef.Token == OfferedServerReportToken)
                     return;
 
-                (ReportInstance, string) result = await Task.Run(context.FetchLocalReportData);
+                (ReportInstance, string) result = await Task.Run(context.RetrieveServerReport);
                 context.Report = result.Item1;
                 string message = result.Item2;
 
@@ -257,7 +257,7 @@ namespace SyneRen
                 // banner rather than applied over the local text.
                 if (reportWindow.IsDirty || report.ReportPendingUpload)
                 {
-                    OfferedServerReportToken = context.LocalReport.Token;
+                    OfferedServerReportToken = context.ServerReportRef.Token;
                     string firstText = $"{(string.IsNullOrWhiteSpace(context.Report.Author) ? StringTable.GetString297() : context.Report.Author)}{StringTable.GetString299()}{context.Report.SavedAt}{StringTable.GetString3879()}{context.Report.Version}{StringTable.GetString3880()}";
                     string secondText = $"{(string.IsNullOrWhiteSpace(context.Report.Author) ? StringTable.GetString298() : context.Report.Author)}{StringTable.GetString3881()}{context.Report.Version}{StringTable.GetString3882()}{context.Report.SavedAt}{StringTable.GetString3002()}";
                     reportWindow.ShowBanner(

@@ -33,7 +33,7 @@ namespace SyneRen
 
                 try
                 {
-                    pending.LocalReport = await Task.Run<InstanceRef>(pending.FetchRemoteReport);
+                    pending.ServerReportRef = await Task.Run<InstanceRef>(pending.FindServerReport);
                 }
                 catch (Exception ex)
                 {
@@ -44,17 +44,17 @@ namespace SyneRen
                 // Warn only when the server holds a different report instance whose version is at
                 // least ours. For example, server version 3 against local version 3 warns, but
                 // server version 2 against local version 3 saves directly.
-                if (pending.LocalReport != null
-                    && !pending.LocalReport.MatchesIdentifier(pending.Report.ReportSopUid)
-                    && pending.LocalReport.Version >= pending.Report.ReportVersion)
+                if (pending.ServerReportRef != null
+                    && !pending.ServerReportRef.MatchesIdentifier(pending.Report.ReportSopUid)
+                    && pending.ServerReportRef.Version >= pending.Report.ReportVersion)
                 {
-                    string dateText = FormatStudyLabel(pending.LocalReport.ContentDate, pending.LocalReport.ContentTime);
+                    string dateText = FormatStudyLabel(pending.ServerReportRef.ContentDate, pending.ServerReportRef.ContentTime);
                     // The dialog belongs to the report window while it is visible, so it appears
                     // above the window the user is typing in.
                     Window owner = reportWindow == null || !reportWindow.IsVisible ? this : reportWindow;
                     string dateSuffix = dateText.Length > 0 ? StringTable.GetString638() + dateText : StringTable.GetString15();
-                    string jaHead = $"{StringTable.GetString3811()}{pending.LocalReport.Version}{dateSuffix}{StringTable.GetString3812()}";
-                    string enHead = $"{StringTable.GetString3813()}{pending.LocalReport.Version}{dateSuffix}{StringTable.GetString3814()}";
+                    string jaHead = $"{StringTable.GetString3811()}{pending.ServerReportRef.Version}{dateSuffix}{StringTable.GetString3812()}";
+                    string enHead = $"{StringTable.GetString3813()}{pending.ServerReportRef.Version}{dateSuffix}{StringTable.GetString3814()}";
                     MessageBoxResult answer = MessageBox.Show(
                         owner,
                         Localizer.Choose(jaHead, enHead)
@@ -67,8 +67,8 @@ namespace SyneRen
 
                     if (answer == MessageBoxResult.Cancel)
                     {
-                        string jaCancel = $"{StringTable.GetString3821()}{pending.LocalReport.Version}{StringTable.GetString3822()}";
-                        string enCancel = $"{StringTable.GetString3823()}{pending.LocalReport.Version}{StringTable.GetString153()}";
+                        string jaCancel = $"{StringTable.GetString3821()}{pending.ServerReportRef.Version}{StringTable.GetString3822()}";
+                        string enCancel = $"{StringTable.GetString3823()}{pending.ServerReportRef.Version}{StringTable.GetString153()}";
                         UpdateReportText(key, Localizer.Choose(jaCancel, enCancel));
                         return;
                     }
@@ -86,23 +86,23 @@ namespace SyneRen
                         {
                         }
 
-                        var (local, error) = await Task.Run<(ReportInstance, string)>(pending.FetchLocalReport);
-                        if (local == null)
+                        var (serverReport, error) = await Task.Run<(ReportInstance, string)>(pending.RetrieveServerReport);
+                        if (serverReport == null)
                         {
                             UpdateReportText(key, error);
                             return;
                         }
 
                         // The server version replaces the local report, and the save is skipped.
-                        ApplyStudyUpdate(key, pending.StudyRecord, local, true, true);
-                        string jaLoaded = $"{StringTable.GetString3824()}{local.Version}{StringTable.GetString181()}{local.Author}{StringTable.GetString181()}{local.SavedAt}{StringTable.GetString3825()}";
-                        string enLoaded = $"{StringTable.GetString3826()}{local.Version}{StringTable.GetString181()}{local.Author}{StringTable.GetString181()}{local.SavedAt}{StringTable.GetString3827()}";
+                        ApplyStudyUpdate(key, pending.StudyRecord, serverReport, true, true);
+                        string jaLoaded = $"{StringTable.GetString3824()}{serverReport.Version}{StringTable.GetString181()}{serverReport.Author}{StringTable.GetString181()}{serverReport.SavedAt}{StringTable.GetString3825()}";
+                        string enLoaded = $"{StringTable.GetString3826()}{serverReport.Version}{StringTable.GetString181()}{serverReport.Author}{StringTable.GetString181()}{serverReport.SavedAt}{StringTable.GetString3827()}";
                         UpdateReportText(key, Localizer.Choose(jaLoaded, enLoaded));
                         return;
                     }
                 }
 
-                pending.RemoteReport = new ReportInstance
+                pending.UploadReport = new ReportInstance
                 {
                     Author = settings.AuthorName,
                     Creator = deleted ? null : pending.Report.ReportCreator,

@@ -19,25 +19,25 @@ namespace SyneRen
             public StudyViewModel StudyRecord;
             public Report Report;
             public ClientSettings Server;
-            public InstanceRef LocalReport;
-            public ReportInstance RemoteReport;
+            public InstanceRef ServerReportRef;
+            public ReportInstance UploadReport;
             public ReportInstance SavedReport;
 
-            internal Task<InstanceRef> FetchRemoteReport()
+            internal Task<InstanceRef> FindServerReport()
             {
                 // Null and default select no extra filter and no cancellation for the archive
                 // lookup.
                 return ReportDicom.FindLatestReportAsync(Server, StudyRecord.StudyInstanceUid, StudyRecord.PatientId, null, default);
             }
 
-            internal Task<(ReportInstance, string)> FetchLocalReport()
+            internal Task<(ReportInstance, string)> RetrieveServerReport()
             {
-                return ReportDicom.SendReportAsync(LocalReport, StudyRecord.StudyInstanceUid, StudyRecord.PatientId, default);
+                return ReportDicom.SendReportAsync(ServerReportRef, StudyRecord.StudyInstanceUid, StudyRecord.PatientId, default);
             }
 
             internal Task<(bool, string, ReportInstance)> SaveReport()
             {
-                return ReportDicom.StoreReportAsync(StudyRecord, RemoteReport, LocalReport, Report.ReportSeriesUid, default);
+                return ReportDicom.StoreReportAsync(StudyRecord, UploadReport, ServerReportRef, Report.ReportSeriesUid, default);
             }
 
             internal void ApplyReportMetadata(Report report)
@@ -58,7 +58,7 @@ namespace SyneRen
             public MainWindow Window;
             public string Key;
             public ClientSettings Server;
-            public InstanceRef LocalReport;
+            public InstanceRef ServerReportRef;
             public ReportInstance Report;
 
             internal Task<InstanceRef> FetchServerReport()
@@ -66,9 +66,9 @@ namespace SyneRen
                 return ReportDicom.FindLatestReportAsync(Server, Study.StudyInstanceUid, Study.PatientId, null, default);
             }
 
-            internal Task<(ReportInstance, string)> FetchLocalReportData()
+            internal Task<(ReportInstance, string)> RetrieveServerReport()
             {
-                return ReportDicom.SendReportAsync(LocalReport, Study.StudyInstanceUid, Study.PatientId, default);
+                return ReportDicom.SendReportAsync(ServerReportRef, Study.StudyInstanceUid, Study.PatientId, default);
             }
 
             internal void ShowStudy()
