@@ -131,13 +131,13 @@ namespace SyneRen
                 return;
             }
 
-            // The first zip archive is opened through RefreshFolderAsync, which extracts it; it
+            // The first zip archive is opened through OpenZipArchiveAsync, which extracts it; it
             // takes priority over accepted files and folders.
             string firstPath = paths.FirstOrDefault(path => File.Exists(path) && string.Equals(Path.GetExtension(path), ".zip", StringComparison.OrdinalIgnoreCase));
 
             if (firstPath != null)
             {
-                await RefreshFolderAsync(firstPath);
+                await OpenZipArchiveAsync(firstPath);
 
                 // A path is added to the recent list only if loading produced at least one image
                 // study.
@@ -160,7 +160,7 @@ namespace SyneRen
 
             if (folderPath != null)
             {
-                await SaveSessionAsync(folderPath, false);
+                await LoadFolderAsync(folderPath, false);
 
                 if (loadedStudies.Count > 0)
                     recentFiles.Add(folderPath);
@@ -187,7 +187,7 @@ namespace SyneRen
 
             if (filePaths.Count == 1)
             {
-                await SaveSessionAsync(filePaths[0], false);
+                await LoadFolderAsync(filePaths[0], false);
 
                 if (loadedStudies.Count > 0)
                     recentFiles.Add(filePaths[0]);
@@ -214,7 +214,7 @@ namespace SyneRen
             await ApplyKeyImageAsync(study.KeyImages[0]);
         }
 
-        private async Task SaveSessionAsync(string seriesPath, bool showSummary)
+        private async Task LoadFolderAsync(string folderPath, bool showSummary)
         {
             ResetViewerState();
 
@@ -225,14 +225,14 @@ namespace SyneRen
 
             try
             {
-                loadingProfile = LoadingProfile.Create(seriesPath, displayLookup);
+                loadingProfile = LoadingProfile.Create(folderPath, viewerSettings);
 
                 if (LicenseManager.IsActive)
                 {
-                    // With an active license the profile built from displayLookup is replaced by
+                    // With an active license the profile built from viewerSettings is replaced by
                     // fixed settings: 4 header reads, 2 decodes, thumbnails for up to 60 series,
                     // no local cache, 30 s I/O timeout, 1 retry, 16 cached slices.
-                    loadingProfile = LoadingProfile.Create(seriesPath, new ViewerSettings
+                    loadingProfile = LoadingProfile.Create(folderPath, new ViewerSettings
                     {
                         ForceLowLoadMode = false,
                         LocalHeaderConcurrency = 4,
@@ -248,8 +248,8 @@ namespace SyneRen
 
                 // The loader is created after the final profile is chosen, so its decode
                 // concurrency matches the settings applied next.
-                renderQueue = new DicomImageLoader(loadingProfile.DecodeConcurrency);
-                renderQueue.ApplySettings(loadingProfile);
+                imageLoader = new DicomImageLoader(loadingProfile.DecodeConcurrency);
+                imageLoader.ApplySettings(loadingProfile);
 
                 SetStatusText(
                     true,
@@ -287,8 +287,8 @@ namespace SyneRen
                     });
 
                 IReadOnlyList<StudyViewModel> studies =
-                    await renderScheduler.LoadStudiesAsync(
-                        seriesPath,
+                    await seriesLoader.LoadStudiesAsync(
+                        folderPath,
                         progress,
                         loadToken,
                         loadingProfile,
@@ -306,7 +306,7 @@ namespace SyneRen
                     CopyThumbnailsBetweenStudies(loadedStudies, imageStudies);
 
                 loadedStudies = imageStudies;
-                AssignLoadGroup(loadedStudies, seriesPath);
+                AssignLoadGroup(loadedStudies, folderPath);
                 // loadedSeries is rebuilt from the image studies only, so video series never get
                 // an index in the series list and RebindPositions sees the new set.
                 loadedSeries = loadedStudies.SelectMany(study => study.Series).ToList();
@@ -404,7 +404,7 @@ namespace SyneRen
             }
         }
 
-        private async Task RefreshFolderAsync(string inputPath)
+        private async Task OpenZipArchiveAsync(string inputPath)
         {
             string sourcePath = inputPath;
             string targetPath = null;
@@ -433,11 +433,11 @@ namespace SyneRen
 
                 try
                 {
-                    // StudyUid holds the folder of the previous extraction; it is removed before
+                    // ExtractedArchiveFolder holds the folder of the previous extraction; it is removed before
                     // extracting again, and a failed delete is ignored so the new archive still
                     // opens.
-                    if (!string.IsNullOrEmpty(StudyUid) && Directory.Exists(StudyUid))
-                        Directory.Delete(StudyUid, true);
+                    if (!string.IsNullOrEmpty(ExtractedArchiveFolder) && Directory.Exists(ExtractedArchiveFolder))
+                        Directory.Delete(ExtractedArchiveFolder, true);
                 }
                 catch
                 {
@@ -450,7 +450,7 @@ namespace SyneRen
                 Directory.CreateDirectory(targetPath);
                 // Recorded before extraction so the next archive, or the temp directory tracking,
                 // can clean this folder up even if extraction fails.
-                StudyUid = targetPath;
+                ExtractedArchiveFolder = targetPath;
                 TempDirectoryManager.TrackDirectory(targetPath);
 
                 try
@@ -476,7 +476,7 @@ namespace SyneRen
 
                 SetStatusText(true, Localizer.Choose(StringTable.ArchiveExtracted(), StringTable.ArchiveExtractedAlt()));
 
-                await SaveSessionAsync(targetPath, false);
+                await LoadFolderAsync(targetPath, false);
             }
             catch (Exception ex)
             {

@@ -546,7 +546,7 @@ namespace SyneRen
         {
             try
             {
-                var folder = displayLookup.ScreenshotFolder;
+                var folder = viewerSettings.ScreenshotFolder;
                 if (string.IsNullOrWhiteSpace(folder))
                 {
                     folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), StringTable.ScreenshotFolderName());

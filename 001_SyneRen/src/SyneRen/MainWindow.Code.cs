@@ -186,7 +186,7 @@ namespace SyneRen
                         // keep the current ones.
                         double? width = preserveWindow || view.isDragging ? view.windowWidth : null;
                         double? level = preserveWindow || view.isDragging ? view.windowLevel : null;
-                        var image = await renderQueue.LoadImageAsync(filePath, width, level, token, 0);
+                        var image = await imageLoader.LoadImageAsync(filePath, width, level, token, 0);
                         // A null image counts as a failed slice, and the search moves on to the
                         // next neighbour.
                         if (image == null) continue;

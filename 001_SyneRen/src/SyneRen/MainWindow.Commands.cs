@@ -284,7 +284,7 @@ internal partial class MainWindow
         // An empty folder name is treated as a cancel.
         if (string.IsNullOrWhiteSpace(dlg.FolderName))
             return;
-        await SaveSessionAsync(dlg.FolderName, false);
+        await LoadFolderAsync(dlg.FolderName, false);
     }
 
     private async void OnViewerLoadedAsync(object sender, RoutedEventArgs e)

@@ -326,12 +326,12 @@ namespace SyneRen
 
                 // The distinct series are prefetched first, so the ones on screen are ready before
                 // the rest.
-                await renderCache.PrefetchAsync(filter.Items, 0, filter.Items.Count, progress, token, options);
+                await thumbnailLoader.PrefetchAsync(filter.Items, 0, filter.Items.Count, progress, token, options);
 
                 // The remaining series are those not in the first batch, so no series is
                 // prefetched twice.
                 List<DicomSeries> remaining = loadedSeries.Where(filter.IsNotInItems).ToList();
-                await renderCache.PrefetchAsync(remaining, progress, token, options);
+                await thumbnailLoader.PrefetchAsync(remaining, progress, token, options);
 
                 foreach (StudyViewModel study in loadedStudies)
                     study.SortSeries();

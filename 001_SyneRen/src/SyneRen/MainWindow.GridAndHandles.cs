@@ -36,11 +36,11 @@ internal partial class MainWindow
     private readonly HashSet<string> hiddenStudyUids = new();
     private readonly Dictionary<string, int> keyCounts = new();
     private readonly List<UIElement> crosshairElements = new();
-    private readonly Imaging.SeriesLoader renderScheduler = new() { MaxConcurrency = 1 };
+    private readonly Imaging.SeriesLoader seriesLoader = new() { MaxConcurrency = 1 };
     private double frameIntervalMs = 30d;
     private bool showOverlays = true;
-    private DicomImageLoader renderQueue = new(1);
-    private readonly ThumbnailLoader renderCache = new();
+    private DicomImageLoader imageLoader = new(1);
+    private readonly ThumbnailLoader thumbnailLoader = new();
     private IReadOnlyList<StudyViewModel> loadedStudies = Array.Empty<StudyViewModel>();
     private IReadOnlyList<DicomSeries> loadedSeries = Array.Empty<DicomSeries>();
     private int gridRows = 1;
@@ -55,7 +55,7 @@ internal partial class MainWindow
     private int activeIndex = -1;
     private readonly Dictionary<DicomSeries, NormalIndex> seriesViews = new();
     private ViewerPreferences shortcuts = ViewerPreferences.Load();
-    private ViewerSettings displayLookup = ViewerSettings.Load();
+    private ViewerSettings viewerSettings = ViewerSettings.Load();
     private readonly Stack<UndoEntry> undoStack = new();
     private int gridRow = 1;
     private int gridColumn = 1;

@@ -154,7 +154,7 @@ internal partial class MainWindow : Window
             }
         }
 
-        renderQueue.ClearCaches();
+        imageLoader.ClearCaches();
         // seriesViews is locked because other threads may read it; every access elsewhere needs
         // the same lock.
         lock (seriesViews)
@@ -175,7 +175,7 @@ internal partial class MainWindow : Window
         UpdateCineVisibility();
         // A fresh loader replaces the old one after its caches are cleared, so later renders start
         // with an empty queue.
-        renderQueue = new DicomImageLoader(1);
+        imageLoader = new DicomImageLoader(1);
         loadedStudies = Array.Empty<StudyViewModel>();
         loadedSeries = Array.Empty<DicomSeries>();
         itemsHost.ItemsSource = null;

@@ -196,11 +196,11 @@ namespace SyneRen
                 layout.Main = LayoutSettings.ReadLayout(LeftPanel);
                 layout.Save();
             }
-            var dialog = new SettingsWindow(shortcuts, displayLookup, a) { Owner = this };
+            var dialog = new SettingsWindow(shortcuts, viewerSettings, a) { Owner = this };
             if (dialog.ShowDialog().GetValueOrDefault())
             {
                 shortcuts = dialog.ResultShortcuts;
-                displayLookup = dialog.ResultNetwork;
+                viewerSettings = dialog.ResultNetwork;
                 if (!ColorStore.PerTool)
                     accentColor = ColorSettings.GetDefaultColor();
                 ApplyToolColor();

@@ -349,7 +349,7 @@ internal partial class MainWindow : Window
         try
         {
             await Task.Delay(80, token);
-            await renderCache.PrefetchThumbnailsAsync(GetDistinctSeries(), index, null, token, loadingProfile);
+            await thumbnailLoader.PrefetchThumbnailsAsync(GetDistinctSeries(), index, null, token, loadingProfile);
             itemsHost.Items.Refresh();
         }
         catch (OperationCanceledException)

@@ -28,7 +28,7 @@ internal partial class MainWindow : Window
             }
             string filePath = keyImage.Series.Instances[keyImage.ImageIndex].FilePath;
             string localPath = FileCache.ResolveLocalPath(filePath, loadingProfile?.UseLocalCache ?? true);
-            DicomImageLoader.LoadedImage image = await renderQueue.LoadImageAsync(localPath, null, null, default, keyImage.FrameIndex);
+            DicomImageLoader.LoadedImage image = await imageLoader.LoadImageAsync(localPath, null, null, default, keyImage.FrameIndex);
             if (image != null)
             {
                 // The orientation is found from the file's geometry starting from no flip and no
@@ -80,7 +80,7 @@ internal partial class MainWindow : Window
                 return;
             }
             statusText.Text = Localizer.Choose(StringTable.qgb(), StringTable.qgc());
-            await SaveSessionAsync(sessionPath, true);
+            await LoadFolderAsync(sessionPath, true);
             statusText.Text = Localizer.Choose(StringTable.qgd(), StringTable.qge());
             SetStatusText(false, Localizer.Choose(StringTable.qgf(), StringTable.qgg()));
         }
@@ -97,7 +97,7 @@ internal partial class MainWindow : Window
     {
         try
         {
-            LoadingProfile profile = LoadingProfile.Create(sourcePath, displayLookup);
+            LoadingProfile profile = LoadingProfile.Create(sourcePath, viewerSettings);
             new DicomImageLoader(profile.DecodeConcurrency).ApplySettings(profile);
             if (!isRefresh)
             {
@@ -113,11 +113,11 @@ internal partial class MainWindow : Window
                     // reuse earlier scans instead of rescanning every file.
                     tagValues[sourcePath] = scanned = new Dictionary<string, DicomFileScanner.ScanResult>(StringComparer.OrdinalIgnoreCase);
                 }
-                studies = await renderScheduler.LoadStudiesWithCacheAsync(sourcePath, scanned, profile, CancellationToken.None);
+                studies = await seriesLoader.LoadStudiesWithCacheAsync(sourcePath, scanned, profile, CancellationToken.None);
             }
             else
             {
-                studies = await renderScheduler.LoadStudiesAsync(sourcePath, progress, CancellationToken.None, profile, null);
+                studies = await seriesLoader.LoadStudiesAsync(sourcePath, progress, CancellationToken.None, profile, null);
             }
             // Video studies are filtered out before merging, so a folder holding only video ends
             // in the empty-result branch.

@@ -32,7 +32,7 @@ namespace SyneRen
                 // window, and its values are copied back into the view state further down.
                 double? explicitWW = vs.isDragging ? vs.windowWidth : (double?)null;
                 double? explicitWC = vs.isDragging ? vs.windowLevel : (double?)null;
-                var decoded = await renderQueue.LoadImageAsync(
+                var decoded = await imageLoader.LoadImageAsync(
                     watchdogPath, explicitWW, explicitWC,
                     CancellationToken.None, vs.trackIndex);
                 // Playback may have moved on while the decode was running, so this result is
@@ -125,7 +125,7 @@ namespace SyneRen
                     // Each call takes a new page number. If a later call starts before this decode
                     // finishes, the check below discards this older result.
                     int decodeGen = ++vs.page;
-                    var decoded = await renderQueue.LoadImageAsync(
+                    var decoded = await imageLoader.LoadImageAsync(
                         filePath, explicitWW, explicitWC,
                         loadCts.Token, vs.trackIndex);
 
@@ -241,7 +241,7 @@ namespace SyneRen
                             PlaceCrosshairForTile(vs);
                         RedrawIntersectionLines();
                     }
-                    else if (string.Equals(renderQueue.UnsupportedPath, filePath, StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(imageLoader.UnsupportedPath, filePath, StringComparison.OrdinalIgnoreCase))
                     {
                         ShowWelcomeOnce();
                     }
@@ -273,7 +273,7 @@ namespace SyneRen
 
             double? explicitWW = vs.isDragging ? vs.windowWidth : (double?)null;
             double? explicitWC = vs.isDragging ? vs.windowLevel : (double?)null;
-            var decoded = await renderQueue.LoadImageAsync(
+            var decoded = await imageLoader.LoadImageAsync(
                 filePath, explicitWW, explicitWC,
                 cancellationToken, vs.trackIndex);
             // A render that is cancelled during the decode throws here, before any UI is touched.

@@ -75,7 +75,7 @@ namespace SyneRen
             {
                 loadedGroups[folderPath] = 0;
             }
-            await SaveSessionAsync(folderPath, false);
+            await LoadFolderAsync(folderPath, false);
         }
 
         /// <summary>
@@ -294,7 +294,7 @@ namespace SyneRen
                     }
                     string sourcePath = keyImage.Series.Instances[keyImage.ImageIndex].FilePath;
                     string localPath = FileCache.ResolveLocalPath(sourcePath, loadingProfile?.UseLocalCache ?? true);
-                    var image = await renderQueue.LoadImageAsync(localPath, null, null, default, keyImage.FrameIndex);
+                    var image = await imageLoader.LoadImageAsync(localPath, null, null, default, keyImage.FrameIndex);
                     if (image == null)
                     {
                         continue;

@@ -98,7 +98,7 @@ internal partial class MainWindow
                 // returns and the cell keeps its previous preview.
                 using (var cancelSource = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
                 {
-                    var loaded = await renderQueue.LoadImageAsync(path, width, level, cancelSource.Token, 0);
+                    var loaded = await imageLoader.LoadImageAsync(path, width, level, cancelSource.Token, 0);
                     if (loaded?.Bitmap == null)
                         return;
 

@@ -138,7 +138,7 @@ namespace SyneRen
         private CancellationTokenSource SearchCancellation;
         private PacsSearchWindow PacsSearch;
         private bool IsSearchOpen;
-        private string StudyUid;
+        private string ExtractedArchiveFolder;
         private bool IsStudyLoaded;
         private bool IsSeriesLoaded;
         private DragMode dragMode;
