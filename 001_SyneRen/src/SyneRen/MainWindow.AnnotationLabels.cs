@@ -859,7 +859,7 @@ namespace SyneRen
 
         private void ClearStaleElements()
         {
-            PendingCount = 0;
+            NaClickStep = 0;
             if (overlayElements.Count == 0)
             {
                 return;

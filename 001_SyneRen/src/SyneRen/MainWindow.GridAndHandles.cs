@@ -268,7 +268,7 @@ internal partial class MainWindow
         if (owner != null)
             RemoveMeasureLine(owner);
         else
-            ResetZoomStep();
+            ResetRatioClickStep();
     }
 
     /// <summary>

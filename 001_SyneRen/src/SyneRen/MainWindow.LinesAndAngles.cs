@@ -35,10 +35,10 @@ namespace SyneRen
                 previewLabel = null;
             }
             a.dragStart = null;
-            if (HoverMeasure != null)
+            if (FirstLinePlaceholder != null)
             {
-                RemoveAnnotation(a, HoverMeasure);
-                HoverMeasure = null;
+                RemoveAnnotation(a, FirstLinePlaceholder);
+                FirstLinePlaceholder = null;
             }
             ClearPendingOverlay();
         }
@@ -67,21 +67,21 @@ namespace SyneRen
             }
             Point image = new Point(ix, iy);
 
-            // SliceCount drives a four-click flow: 0 starts line 1, 1 ends it, 2 starts line 2 and
+            // TpaClickStep drives a four-click flow: 0 starts line 1, 1 ends it, 2 starts line 2 and
             // 3 ends it and draws the angle. The dragStart check keeps a stale state without a
             // preview start from taking the next click as an endpoint.
-            if (SliceCount == 0)
+            if (TpaClickStep == 0)
             {
                 a.dragStart = view;
                 a.lastPoint = image;
                 ShowPreview(a, view);
-                SliceCount = 1;
+                TpaClickStep = 1;
                 statusText.Text = Localizer.Choose(StringTable.GetString413(), StringTable.GetString414());
                 return;
             }
             // The view points are used for drawing, and the image points are used for the angle
             // and apex calculation.
-            if (SliceCount == 1 && a.dragStart.HasValue)
+            if (TpaClickStep == 1 && a.dragStart.HasValue)
             {
                 startViewPoint = a.dragStart.Value;
                 startImagePoint = a.lastPoint;
@@ -90,33 +90,33 @@ namespace SyneRen
                 ClearPreview(a);
                 // A dashed placeholder for line 1 stays on screen until line 2 is finished. It is
                 // removed at step 3 before the final measurement is drawn.
-                HoverMeasure = DrawLineAnnotation(a, startViewPoint, endViewPoint);
-                SliceCount = 2;
+                FirstLinePlaceholder = DrawLineAnnotation(a, startViewPoint, endViewPoint);
+                TpaClickStep = 2;
                 statusText.Text = Localizer.Choose(StringTable.GetString415(), StringTable.GetString416());
                 return;
             }
-            if (SliceCount == 2)
+            if (TpaClickStep == 2)
             {
                 a.dragStart = view;
                 a.lastPoint = image;
                 ShowPreview(a, view);
-                SliceCount = 3;
+                TpaClickStep = 3;
                 statusText.Text = Localizer.Choose(StringTable.GetString417(), StringTable.GetString418());
                 return;
             }
-            if (SliceCount == 3 && a.dragStart.HasValue)
+            if (TpaClickStep == 3 && a.dragStart.HasValue)
             {
                 secondStartViewPoint = a.dragStart.Value;
                 secondStartImagePoint = a.lastPoint;
                 secondEndViewPoint = view;
                 secondEndImagePoint = image;
                 ClearPreview(a);
-                if (HoverMeasure != null)
+                if (FirstLinePlaceholder != null)
                 {
-                    RemoveAnnotation(a, HoverMeasure);
-                    HoverMeasure = null;
+                    RemoveAnnotation(a, FirstLinePlaceholder);
+                    FirstLinePlaceholder = null;
                 }
-                // SliceCount is not reset here. It relies on ClearPendingOverlay to do this.
+                // TpaClickStep is not reset here. It relies on ClearPendingOverlay to do this.
                 DrawAngleMeasurement(a);
                 ClearPendingOverlay();
             }

@@ -175,7 +175,7 @@ internal partial class MainWindow :
             return;
         }
         if (toolToHandle == Tool.Na) {
-            MeasurementTool_MouseDown(view, e);
+            HandleNaToolClick(view, e);
             e.Handled = true;
             return;
         }

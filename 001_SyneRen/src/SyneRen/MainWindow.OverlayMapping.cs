@@ -863,13 +863,13 @@ internal partial class MainWindow : Window
     // Removes the hovered measurement from every viewer, entry and panel.
     private void ClearPendingOverlay()
     {
-        SliceCount = 0;
-        if (HoverMeasure != null)
+        TpaClickStep = 0;
+        if (FirstLinePlaceholder != null)
         {
-            var hovered = HoverMeasure;
+            var hovered = FirstLinePlaceholder;
             // The field is cleared before removal so the hovered annotation is handled only once,
             // even if removal causes re-entry.
-            HoverMeasure = null;
+            FirstLinePlaceholder = null;
             foreach (var viewer in viewers)
             {
                 if (viewer != null)

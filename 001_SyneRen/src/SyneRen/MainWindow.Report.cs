@@ -17,7 +17,7 @@ namespace SyneRen
     internal partial class MainWindow : Window, IComponentConnector, IStyleConnector
     {
         /// <summary>
-        /// Two-line ratio tool driven by ZoomStep. Steps 0 and 1 take the two ends of the first
+        /// Two-line ratio tool driven by RatioClickStep. Steps 0 and 1 take the two ends of the first
         /// line, and steps 2 and 3 take the two ends of the second. The ratio shown is the first
         /// length over the second. Each click stores both the canvas point and the image point,
         /// because drawing uses canvas coordinates and lengths use image coordinates.
@@ -42,7 +42,7 @@ namespace SyneRen
                 return;
 
             var posCanvas = e.GetPosition(binding.canvas);
-            // A click that cannot be mapped to the image leaves ZoomStep unchanged, so the user
+            // A click that cannot be mapped to the image leaves RatioClickStep unchanged, so the user
             // can click again at the same step.
             if (!TryImageToViewport(binding, posCanvas.X, posCanvas.Y, out var ix, out var iy))
             {
@@ -52,52 +52,52 @@ namespace SyneRen
 
             var posImg = new Point(ix, iy);
 
-            if (ZoomStep == 0)
+            if (RatioClickStep == 0)
             {
                 binding.dragStart = posCanvas;
                 binding.lastPoint = posImg;
                 ShowPreview(binding, posCanvas);
-                ZoomStep = 1;
+                RatioClickStep = 1;
                 statusText.Text = Localizer.Choose(p2d + StringTable.GetString276() + toolName + StringTable.GetString277(), p2d + StringTable.GetString278() + toolName);
             }
-            else if (ZoomStep == 1 && binding.dragStart.HasValue)
+            else if (RatioClickStep == 1 && binding.dragStart.HasValue)
             {
-                ZoomCenter = binding.dragStart.Value;
-                WindowLevelStart = binding.lastPoint;
-                ZoomAnchor = posCanvas;
-                WindowLevelCurrent = posImg;
+                RatioFirstViewStart = binding.dragStart.Value;
+                RatioFirstImageStart = binding.lastPoint;
+                RatioFirstViewEnd = posCanvas;
+                RatioFirstImageEnd = posImg;
                 ClearPreview(binding);
-                DrawDimension(binding, ZoomCenter, ZoomAnchor, WindowLevelStart, WindowLevelCurrent, toolName);
-                // The first length is kept in CropRatio until the second line is done. It is
+                DrawDimension(binding, RatioFirstViewStart, RatioFirstViewEnd, RatioFirstImageStart, RatioFirstImageEnd, toolName);
+                // The first length is kept in RatioFirstLength until the second line is done. It is
                 // measured with pixel spacing, so both lengths use the same units.
-                CropRatio = ComputeDistance(binding, WindowLevelStart, WindowLevelCurrent);
-                ZoomStep = 2;
+                RatioFirstLength = ComputeDistance(binding, RatioFirstImageStart, RatioFirstImageEnd);
+                RatioClickStep = 2;
                 statusText.Text = Localizer.Choose(p2d + StringTable.GetString276() + phase2Name + StringTable.GetString279(), p2d + StringTable.GetString280() + phase2Name);
             }
-            else if (ZoomStep == 2)
+            else if (RatioClickStep == 2)
             {
                 binding.dragStart = posCanvas;
                 binding.lastPoint = posImg;
                 ShowPreview(binding, posCanvas);
-                ZoomStep = 3;
+                RatioClickStep = 3;
                 statusText.Text = Localizer.Choose(p2d + StringTable.GetString276() + phase2Name + StringTable.GetString277(), p2d + StringTable.GetString278() + phase2Name);
             }
-            else if (ZoomStep == 3 && binding.dragStart.HasValue)
+            else if (RatioClickStep == 3 && binding.dragStart.HasValue)
             {
-                RotateAnchor = binding.dragStart.Value;
-                CropStart = binding.lastPoint;
-                RotateCurrent = posCanvas;
-                CropEnd = posImg;
+                RatioSecondViewStart = binding.dragStart.Value;
+                RatioSecondImageStart = binding.lastPoint;
+                RatioSecondViewEnd = posCanvas;
+                RatioSecondImageEnd = posImg;
                 ClearPreview(binding);
                 // Copied before AddRatioLabel, which draws the second dimension and returns its
                 // length.
-                double phase1Px = CropRatio;
-                Annotation ratioText = AddRatioLabel(binding, RotateAnchor, RotateCurrent, CropStart, CropEnd, phase2Name, out double phase2Px);
+                double phase1Px = RatioFirstLength;
+                Annotation ratioText = AddRatioLabel(binding, RatioSecondViewStart, RatioSecondViewEnd, RatioSecondImageStart, RatioSecondImageEnd, phase2Name, out double phase2Px);
                 // A second line shorter than 1e-6 would make the quotient blow up, so the ratio
                 // falls back to 0. For example, a first line of 30 and a second of 20 in
                 // spacing-scaled units give 1.5.
                 double ratio2 = phase2Px > 1e-6 ? phase1Px / phase2Px : 0;
-                TryImageToCanvas(binding, CropEnd.X, CropEnd.Y, out _, out _);
+                TryImageToCanvas(binding, RatioSecondImageEnd.X, RatioSecondImageEnd.Y, out _, out _);
                 var sb2 = CreateColorBrush();
                 var labelCanvas = new TextBlock
                 {
@@ -110,7 +110,7 @@ namespace SyneRen
                     IsHitTestVisible = true,
                     Cursor = Cursors.Hand,
                 };
-                PositionLabelOnLine(binding, labelCanvas, RotateAnchor, RotateCurrent, 26);
+                PositionLabelOnLine(binding, labelCanvas, RatioSecondViewStart, RatioSecondViewEnd, 26);
                 // A label is only tied to an overlay when drawing left a selected annotation.
                 // Otherwise the label is built but not registered.
                 if (ratioText != null)
@@ -122,19 +122,19 @@ namespace SyneRen
             }
         }
 
-        private Annotation AddRatioLabel(ViewState binding, Point t1Img, Point f1Img, Point t2Img, Point f2Img, string pfxA, out double px)
+        private Annotation AddRatioLabel(ViewState binding, Point viewStart, Point viewEnd, Point imageStart, Point imageEnd, string title, out double px)
         {
-            px = DrawDimension(binding, t1Img, f1Img, t2Img, f2Img, pfxA);
+            px = DrawDimension(binding, viewStart, viewEnd, imageStart, imageEnd, title);
             // This relies on DrawDimension leaving the new dimension as the selected annotation.
             return binding.selectedAnnotation;
         }
 
-        private double ComputeDistance(ViewState binding, Point t1Img, Point f1Img)
+        private double ComputeDistance(ViewState binding, Point start, Point end)
         {
             // Spacing is resolved again on every call, so scaleX and scaleY match the current
             // series before the distance is computed.
             ResolveSpacing(binding);
-            return PixelSpacingReader.Distance(t1Img.X, t1Img.Y, f1Img.X, f1Img.Y,
+            return PixelSpacingReader.Distance(start.X, start.Y, end.X, end.Y,
                 binding.scaleX, binding.scaleY);
         }
 

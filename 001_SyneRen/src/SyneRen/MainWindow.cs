@@ -20,7 +20,7 @@ namespace SyneRen
         /// the reference line, 2 adds the angle at the first point, 3 adds the angle at the second
         /// point and ends the tool. Right click abandons the sequence at any step.
         /// </summary>
-        private void MeasurementTool_MouseDown(ViewState view, MouseButtonEventArgs e)
+        private void HandleNaToolClick(ViewState view, MouseButtonEventArgs e)
         {
             if (e.ChangedButton == MouseButton.Right)
             {
@@ -32,7 +32,7 @@ namespace SyneRen
                 return;
 
             Point screenPoint = e.GetPosition(view.canvas);
-            // Clicks outside the image are rejected before any state changes, so PendingCount does
+            // Clicks outside the image are rejected before any state changes, so NaClickStep does
             // not advance on a miss.
             if (!TryImageToViewport(view, screenPoint.X, screenPoint.Y, out double dataX, out double dataY))
             {
@@ -42,7 +42,7 @@ namespace SyneRen
 
             Point dataPoint = new(dataX, dataY);
 
-            if (PendingCount == 0)
+            if (NaClickStep == 0)
             {
                 firstAnchor = screenPoint;
                 firstDataPoint = dataPoint;
@@ -54,10 +54,10 @@ namespace SyneRen
                 DrawCrosshair(view, screenPoint);
                 overlayElements.AddRange(Enumerable.Skip(crosshairElements, oldCount));
                 crosshairElements.RemoveRange(oldCount, crosshairElements.Count - oldCount);
-                PendingCount = 1;
+                NaClickStep = 1;
                 statusText.Text = Localizer.Choose(StringTable.GetString213(), StringTable.GetString214());
             }
-            else if (PendingCount == 1)
+            else if (NaClickStep == 1)
             {
                 secondAnchor = screenPoint;
                 secondDataPoint = dataPoint;
@@ -68,20 +68,20 @@ namespace SyneRen
 
                 overlayElements.Clear();
                 AddDistanceLines(view);
-                PendingCount = 2;
+                NaClickStep = 2;
                 statusText.Text = Localizer.Choose(
                     StringTable.GetString215() + GetMeasureText(view, true) + StringTable.GetString216(),
                     StringTable.GetString217() + GetMeasureText(view, true) + StringTable.GetString153());
             }
-            else if (PendingCount == 2)
+            else if (NaClickStep == 2)
             {
                 FinalizeAngleMeasurement(view, true, screenPoint, dataPoint);
-                PendingCount = 3;
+                NaClickStep = 3;
                 statusText.Text = Localizer.Choose(
                     StringTable.GetString218() + GetMeasureText(view, false) + StringTable.GetString216(),
                     StringTable.GetString219() + GetMeasureText(view, false) + StringTable.GetString153());
             }
-            else if (PendingCount == 3)
+            else if (NaClickStep == 3)
             {
                 FinalizeAngleMeasurement(view, false, screenPoint, dataPoint);
                 // The status is captured before ClearStaleElements because clearing may reset the
@@ -703,9 +703,9 @@ namespace SyneRen
             return handlers.HighlightBorder;
         }
 
-        private void ResetZoomStep()
+        private void ResetRatioClickStep()
         {
-            ZoomStep = 0;
+            RatioClickStep = 0;
         }
 
         private void RemoveMeasureLine(ViewState view)
@@ -737,7 +737,7 @@ namespace SyneRen
             }
 
             view.dragStart = null;
-            ResetZoomStep();
+            ResetRatioClickStep();
         }
     }
 }
