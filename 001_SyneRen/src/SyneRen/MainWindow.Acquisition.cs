@@ -79,23 +79,23 @@ namespace SyneRen
                     return;
                 }
 
-                // ScaleFactors receives the patient-space point as three values, written out below
+                // CursorPatientPoint receives the patient-space point as three values, written out below
                 // in the order 0, 1, 2.
-                ScaleFactors = current.PixelToPatient(imageX, imageY);
+                CursorPatientPoint = current.PixelToPatient(imageX, imageY);
 
                 PositionCrosshair(view, mouse.X, mouse.Y);
 
                 statusText.Text =
                     StringTable.PatientPointPrefix()
-                    + ScaleFactors[0].ToString(StringTable.GetString173())
+                    + CursorPatientPoint[0].ToString(StringTable.GetString173())
                     + StringTable.CoordinateSeparator()
-                    + ScaleFactors[1].ToString(StringTable.GetString173())
+                    + CursorPatientPoint[1].ToString(StringTable.GetString173())
                     + StringTable.CoordinateSeparator()
-                    + ScaleFactors[2].ToString(StringTable.GetString173())
+                    + CursorPatientPoint[2].ToString(StringTable.GetString173())
                     + StringTable.PatientPointSuffix();
 
                 // Analysis runs only after a point was found and the status text set.
-                await RunAnalysisAsync(view.slotIndex);
+                await SyncViewersToCursorAsync(view.slotIndex);
             }
             catch (Exception ex)
             {

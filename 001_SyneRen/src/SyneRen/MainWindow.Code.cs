@@ -254,7 +254,7 @@ namespace SyneRen
         /// </summary>
         private void PushUndoState()
         {
-            var layout = new ImageHandle { start = gridRows, end = gridColumns, step = selectedIndex, isReversed = IsCalibrated, values = ScaleFactors };
+            var layout = new ImageHandle { start = gridRows, end = gridColumns, step = selectedIndex, isReversed = IsCursor3DMode, values = CursorPatientPoint };
             foreach (var view in viewers)
             {
                 layout.slices.Add(new CellSnapshot
@@ -401,11 +401,11 @@ namespace SyneRen
                     }
                 }
 
-                IsCalibrated = layout.isReversed;
-                ScaleFactors = layout.values;
-                if (IsCalibrated && ScaleFactors != null)
+                IsCursor3DMode = layout.isReversed;
+                CursorPatientPoint = layout.values;
+                if (IsCursor3DMode && CursorPatientPoint != null)
                 {
-                    await RunAnalysisAsync(-1);
+                    await SyncViewersToCursorAsync(-1);
                 }
                 else
                 {
@@ -415,8 +415,8 @@ namespace SyneRen
 
                 if (SelectToolButton != null)
                 {
-                    SelectToolButton.FontWeight = IsCalibrated ? FontWeights.Bold : FontWeights.SemiBold;
-                    SelectToolButton.Background = IsCalibrated
+                    SelectToolButton.FontWeight = IsCursor3DMode ? FontWeights.Bold : FontWeights.SemiBold;
+                    SelectToolButton.Background = IsCursor3DMode
                         ? new SolidColorBrush(Color.FromRgb(42, 77, 134))
                         : new SolidColorBrush(Color.FromRgb(42, 42, 42));
                     SelectToolButton.BorderBrush = new SolidColorBrush(Color.FromRgb(85, 85, 85));

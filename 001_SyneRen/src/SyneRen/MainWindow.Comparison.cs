@@ -31,7 +31,7 @@ namespace SyneRen
             if (panel.series == null)
                 return;
 
-            if (ScaleFactors != null)
+            if (CursorPatientPoint != null)
                 ResetViewportOverlays();
 
             // Cine panels resolve both slice and frame from delta in one call, so the frame and

@@ -188,8 +188,8 @@ internal partial class MainWindow : Window
             videoPanel.Visibility = Visibility.Collapsed;
         }
         undoStack.Clear();
-        ScaleFactors = null;
-        IsCalibrated = false;
+        CursorPatientPoint = null;
+        IsCursor3DMode = false;
         if (SelectToolButton != null)
         {
             SelectToolButton.FontWeight = FontWeights.SemiBold;

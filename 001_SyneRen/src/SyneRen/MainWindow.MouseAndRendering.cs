@@ -79,7 +79,7 @@ internal partial class MainWindow :
         }
         // When calibrated and nothing is being placed, a left press goes to the viewport click
         // handler and no tool runs.
-        if (IsCalibrated && e.ChangedButton == MouseButton.Left
+        if (IsCursor3DMode && e.ChangedButton == MouseButton.Left
             && measureLine == null && PointMarker == null && pendingPoints.Count == 0) {
             HandleViewportClickAsync(view, e);
             e.Handled = true;
@@ -428,7 +428,7 @@ internal partial class MainWindow :
         MeasureStart = p2;
 
         if (dragMode == DragMode.Pan) {
-            if (ScaleFactors != null) {
+            if (CursorPatientPoint != null) {
                 ResetViewportOverlays();
             }
             view.panX += dx2;
@@ -438,7 +438,7 @@ internal partial class MainWindow :
                 PropagateSeriesState(view);
             }
         } else if (dragMode == DragMode.Zoom) {
-            if (ScaleFactors != null) {
+            if (CursorPatientPoint != null) {
                 ResetViewportOverlays();
             }
             // Dragging up zooms in exponentially. For example, 100 px up gives a factor of e ≈
@@ -462,7 +462,7 @@ internal partial class MainWindow :
                 ChangeSliceAsync(view, steps);
             }
         } else if (dragMode == DragMode.Wwwc) {
-            if (ScaleFactors != null) {
+            if (CursorPatientPoint != null) {
                 ResetViewportOverlays();
             }
             // One undo entry is pushed per drag, on the first nonzero movement, not on every move.

@@ -716,20 +716,20 @@ internal partial class MainWindow
         RefreshActiveSeries();
     }
 
-    private async Task RunAnalysisAsync(int excludedSlot)
+    private async Task SyncViewersToCursorAsync(int excludedSlot)
     {
         FrameLoadContext context = new FrameLoadContext
         {
             ExcludedSlot = excludedSlot,
             FrameHost = this
         };
-        if (!IsCalibrated || ScaleFactors == null)
+        if (!IsCursor3DMode || CursorPatientPoint == null)
             return;
 
-        // Every call increments AnchorIndex. After the awaits, a result is applied only if no
+        // Every call increments CursorSyncVersion. After the awaits, a result is applied only if no
         // newer call has started in the meantime.
-        int version = ++AnchorIndex;
-        context.ValueSeries = ScaleFactors;
+        int version = ++CursorSyncVersion;
+        context.ValueSeries = CursorPatientPoint;
         List<ViewState> targets = viewers.Where(context.HasImagesExcludingSlot).ToList();
         // Crosshairs are placed right away, before the slice searches finish. Panels that keep
         // their current slice get them placed again afterwards.
@@ -737,7 +737,7 @@ internal partial class MainWindow
             PlaceCrosshairForTile(view);
 
         int[] results = await Task.WhenAll(targets.Select(context.ApplyFrameValuesAsync));
-        if (version != AnchorIndex)
+        if (version != CursorSyncVersion)
             return;
 
         foreach ((ViewState view, int frameIndex) in targets.Zip(results))

@@ -402,7 +402,7 @@ catch
 {
 }
 // Calibration is dropped, and the Select tool is set again after the overlays are cleared.
-IsCalibrated = false;
+IsCursor3DMode = false;
 activeTool = MainWindow.Tool.Select;
 RefreshToolbar();
 }

@@ -38,11 +38,11 @@ namespace SyneRen
 
         private void OnSelectToolClick(object a, RoutedEventArgs b)
         {
-            IsCalibrated = !IsCalibrated;
+            IsCursor3DMode = !IsCursor3DMode;
             if (SelectToolButton != null)
             {
-                SelectToolButton.FontWeight = IsCalibrated ? FontWeights.Bold : FontWeights.SemiBold;
-                SelectToolButton.Background = IsCalibrated
+                SelectToolButton.FontWeight = IsCursor3DMode ? FontWeights.Bold : FontWeights.SemiBold;
+                SelectToolButton.Background = IsCursor3DMode
                     ? new SolidColorBrush(Color.FromRgb(0x2A, 0x4D, 0x86))
                     : new SolidColorBrush(Color.FromRgb(0x2A, 0x2A, 0x2A));
                 SelectToolButton.BorderBrush = new SolidColorBrush(Color.FromRgb(0x55, 0x55, 0x55));
@@ -53,7 +53,7 @@ namespace SyneRen
             // Entering or leaving select mode drops the cached 3D point and hides every crosshair,
             // so no stale position stays on screen.
             ResetViewportOverlays();
-            if (IsCalibrated)
+            if (IsCursor3DMode)
             {
                 activeTool = Tool.Select;
                 RefreshToolbar();
@@ -68,7 +68,7 @@ namespace SyneRen
 
         private void ResetViewportOverlays()
         {
-            ScaleFactors = null;
+            CursorPatientPoint = null;
             foreach (var v in viewers)
                 SetCrosshairVisible(v, false);
         }
@@ -77,9 +77,9 @@ namespace SyneRen
         {
             // Returns early when select mode is already off, so calling it twice leaves the status
             // text untouched.
-            if (!IsCalibrated) return;
+            if (!IsCursor3DMode) return;
 
-            IsCalibrated = false;
+            IsCursor3DMode = false;
             // Clear crosshair from all viewports
             ResetViewportOverlays();
 
@@ -478,7 +478,7 @@ namespace SyneRen
         {
             // Without select mode, a cached point or images, the crosshair is hidden instead of
             // left at an old spot.
-            if (!IsCalibrated || ScaleFactors == null || a.series == null || a.series.Count == 0)
+            if (!IsCursor3DMode || CursorPatientPoint == null || a.series == null || a.series.Count == 0)
             {
                 SetCrosshairVisible(a, false);
                 return;
@@ -497,7 +497,7 @@ namespace SyneRen
 
             // Only the in-plane x and y are used; the depth is ignored, so the crosshair shows on
             // every slice.
-            var (x, y, _) = g.ProjectToSlice(ScaleFactors);
+            var (x, y, _) = g.ProjectToSlice(CursorPatientPoint);
             if (TryImageToCanvas(a, x, y, out double dx, out double dy))
                 PositionCrosshair(a, dx, dy);
             else
@@ -506,13 +506,13 @@ namespace SyneRen
 
         private void RefreshSelectionOverlay()
         {
-            if (!IsCalibrated || ScaleFactors == null)
+            if (!IsCursor3DMode || CursorPatientPoint == null)
             {
                 foreach (var v in viewers)
                     SetCrosshairVisible(v, false);
                 return;
             }
-            _ = RunAnalysisAsync(-1);
+            _ = SyncViewersToCursorAsync(-1);
         }
 
         private static void FitCanvasToViewport(ViewState v)

@@ -827,7 +827,7 @@ namespace SyneRen
                     // flag forces a reapply of the same index.
                     if (index == Frame.trackIndex && !Frame.isCancelled)
                         return;
-                    if (Owner.ScaleFactors != null)
+                    if (Owner.CursorPatientPoint != null)
                     {
                         Owner.ResetViewportOverlays();
                     }
@@ -846,7 +846,7 @@ namespace SyneRen
                 index = Math.Clamp(index, 0, Frame.series.Count - 1);
                 if (index == Frame.imageIndex && !Frame.isCancelled)
                     return;
-                if (Owner.ScaleFactors != null)
+                if (Owner.CursorPatientPoint != null)
                 {
                     Owner.ResetViewportOverlays();
                 }

@@ -322,7 +322,7 @@ internal partial class MainWindow : Window
             return;
         }
         ApplyCellState(view.slotIndex);
-        if (ScaleFactors != null)
+        if (CursorPatientPoint != null)
         {
             ResetViewportOverlays();
         }

@@ -237,7 +237,7 @@ namespace SyneRen
                         // the inverted one.
                         if (RegistrationPhaseField == RegPhase.Fuse)
                             await ApplyBitmapAsync(vs, decoded.Bitmap);
-                        if (IsCalibrated && ScaleFactors != null)
+                        if (IsCursor3DMode && CursorPatientPoint != null)
                             PlaceCrosshairForTile(vs);
                         RedrawIntersectionLines();
                     }
@@ -371,7 +371,7 @@ namespace SyneRen
             // Intersection lines are redrawn here only while the lines checkbox is checked.
             if (LinesCheckBox?.IsChecked == true)
                 RedrawIntersectionLines();
-            if (IsCalibrated && ScaleFactors != null)
+            if (IsCursor3DMode && CursorPatientPoint != null)
                 PlaceCrosshairForTile(vs);
         }
 

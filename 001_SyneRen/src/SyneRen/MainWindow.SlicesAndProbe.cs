@@ -125,7 +125,7 @@ internal partial class MainWindow : Window
         e.Handled = true;
         ViewState view = GetCurrentCell();
         if (view?.series == null) return true;
-        if (ScaleFactors != null) ResetViewportOverlays();
+        if (CursorPatientPoint != null) ResetViewportOverlays();
         if (imageStep != 0)
         {
             StepSliceAsync(view, imageStep);
@@ -181,7 +181,7 @@ internal partial class MainWindow : Window
         if (SelectToolButton != null) SelectToolButton.Visibility = isMulti
             ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         // A single-cell layout has no select tool button, so any active select tool is exited.
-        if (!isMulti && IsCalibrated) ExitSelectTool();
+        if (!isMulti && IsCursor3DMode) ExitSelectTool();
     }
 
     private int? FindMatchingSlice(ViewState source, int sourceIndex, ViewState target, int targetIndex)

@@ -222,7 +222,7 @@ internal partial class MainWindow
         if (!IsSelecting)
             AddOrUpdateThumbnail(slice);
 
-        if (IsCalibrated)
+        if (IsCursor3DMode)
             RefreshComparisonCandidates();
 
         if (!IsSelecting)

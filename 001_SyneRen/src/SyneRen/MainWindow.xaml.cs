@@ -106,8 +106,8 @@ namespace SyneRen
         private int selectedIndex;
         private bool IsSelecting;
         private Tool activeTool;
-        private bool IsCalibrated;
-        private double[] ScaleFactors;
+        private bool IsCursor3DMode;
+        private double[] CursorPatientPoint;
         private RegPhase RegistrationPhaseField;
         private DicomSeries FixedSeries;
         private DicomSeries MovingSeries;
@@ -167,7 +167,7 @@ namespace SyneRen
         private Point AnchorOffset;
         private double AnchorAngle;
         private double AnchorLength;
-        private int AnchorIndex;
+        private int CursorSyncVersion;
 
         private void OnAboutClick(object sender, MouseButtonEventArgs e)
         {
