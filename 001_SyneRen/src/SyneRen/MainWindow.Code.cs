@@ -97,7 +97,7 @@ namespace SyneRen
             }
         }
 
-        private async void RunAnalysisAsync(ViewState view)
+        private async void ToggleKeyImageAsync(ViewState view)
         {
             var filter = new FrameRangeFilter();
             filter.Frame = view;

@@ -599,7 +599,7 @@ internal partial class MainWindow : Window
         public MainWindow Owner;
         public ViewState Item;
 
-        internal void OnResetView(object sender, RoutedEventArgs e)
+        internal void OnToggleAnnotationsItemClick(object sender, RoutedEventArgs e)
         {
             Owner.OnToggleClick(Owner, new RoutedEventArgs());
         }

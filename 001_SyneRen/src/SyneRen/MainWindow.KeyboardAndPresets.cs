@@ -53,7 +53,7 @@ internal partial class MainWindow
 
         /* -- Image tools -- */
         if (e.Key == Key.Delete || e.Key == Key.Back) { DeleteItem(GetCurrentCell()); e.Handled = true; }
-        else if (ViewerPreferences.MatchesShortcut(e, bindings.KeyImage))    { RunAnalysisAsync(GetCurrentCell()); e.Handled = true; }
+        else if (ViewerPreferences.MatchesShortcut(e, bindings.KeyImage))    { ToggleKeyImageAsync(GetCurrentCell()); e.Handled = true; }
         else if (ViewerPreferences.MatchesShortcut(e, bindings.ToggleAnnotation))
         {   showOverlays = !showOverlays; UpdateOverlayVisibility(); e.Handled = true; }
         else if (ViewerPreferences.MatchesShortcut(e, bindings.CaptureLayout1))   { SaveScreenshot(0);  e.Handled = true; }
@@ -146,7 +146,7 @@ internal partial class MainWindow
         // uses the cached shortcuts. The undo state is pushed before the reset so the reset can be
         // reverted.
         if (ViewerPreferences.MatchesShortcut(e, ViewerPreferences.Load().Reset)) { PushUndoState(); await ResetViewerAsync(); e.Handled = true; }
-        else if (ViewerPreferences.MatchesShortcut(e, shortcuts.SaveWork))   { LoadStudy(); e.Handled = true; }
+        else if (ViewerPreferences.MatchesShortcut(e, shortcuts.SaveWork))   { SaveStudyWork(); e.Handled = true; }
         else { HandleKeyDown(e); }
     }
     #endregion

@@ -18,24 +18,24 @@ internal partial class MainWindow
 {
     private sealed partial class ButtonClickHandlers
     {
-        internal void OnButtonOneClick(object sender, RoutedEventArgs e)
+        internal void OnSaveWorkItemClick(object sender, RoutedEventArgs e)
         {
             Owner.OnLoadClick(Owner, new RoutedEventArgs());
         }
 
-        internal void OnButtonTwoClick(object sender, RoutedEventArgs e)
+        internal void OnClearWorkItemClick(object sender, RoutedEventArgs e)
         {
             Owner.OnClearClick(Owner, new RoutedEventArgs());
         }
 
-        internal void OnButtonThreeClick(object sender, RoutedEventArgs e)
+        internal void OnReportItemClick(object sender, RoutedEventArgs e)
         {
             Owner.OnRefreshClick(Owner, new RoutedEventArgs());
         }
 
-        internal void OnButtonFourClick(object sender, RoutedEventArgs e)
+        internal void OnKeyImageItemClick(object sender, RoutedEventArgs e)
         {
-            Owner.RunAnalysisAsync(Item);
+            Owner.ToggleKeyImageAsync(Item);
         }
     }
 

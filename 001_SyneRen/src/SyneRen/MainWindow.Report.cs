@@ -117,7 +117,7 @@ namespace SyneRen
                     RegisterOverlayElement(binding, ratioText, labelCanvas);
                 // Saving happens only after both lines are complete. A cancelled or half-drawn
                 // measurement is never saved.
-                LoadStudy();
+                SaveStudyWork();
                 SelectToolWithStatus($"{p2d}{StringTable.GetString276()}{ratio2.ToString(StringTable.GetString175())}");
             }
         }

@@ -161,7 +161,7 @@ internal partial class MainWindow : Window
     }
 
     private void OnRefreshClick(object sender, RoutedEventArgs e) => OpenReport();
-    private void OnLoadClick(object sender, RoutedEventArgs e) => LoadStudy();
+    private void OnLoadClick(object sender, RoutedEventArgs e) => SaveStudyWork();
     private void OnClearClick(object sender, RoutedEventArgs e) => ClearStudy();
 
     private void OnToggleClick(object sender, RoutedEventArgs e)
@@ -208,7 +208,7 @@ internal partial class MainWindow : Window
     }
 
     /// <summary>대상 스터디의 주석·표시 상태·키 이미지를 보고서 저장소에 반영합니다.</summary>
-    private void LoadStudy()
+    private void SaveStudyWork()
     {
         var context = new LoadContext();
         context.Window = this;

@@ -55,31 +55,31 @@ namespace SyneRen
             ContextMenu menu = new ContextMenu { PlacementTarget = handlers.Item.frameBorder, Style = menuStyle };
             menu.Items.Add(toolRoot);
             menu.Items.Add(new Separator { Style = TryFindResource(StringTable.GetString574()) as Style });
-            MenuItem resetItem = new MenuItem
+            MenuItem toggleAnnotationsItem = new MenuItem
             {
                 Header = annotationsVisible ? Localizer.Choose(StringTable.GetString363(), StringTable.GetString364()) : Localizer.Choose(StringTable.GetString361(), StringTable.GetString362()),
                 Style = itemStyle
             };
-            resetItem.Click += handlers.OnResetView;
-            MenuItem firstItem = new MenuItem { Header = Localizer.Choose(StringTable.GetString365(), StringTable.GetString366()), Style = itemStyle };
-            firstItem.Click += handlers.OnButtonOneClick;
-            MenuItem secondItem = new MenuItem { Header = Localizer.Choose(StringTable.GetString359(), StringTable.GetString360()), Style = itemStyle };
-            secondItem.Click += handlers.OnButtonTwoClick;
-            MenuItem thirdItem = new MenuItem { Header = Localizer.Choose(StringTable.GetString285(), StringTable.GetString286()), Style = itemStyle };
-            thirdItem.Click += handlers.OnButtonThreeClick;
+            toggleAnnotationsItem.Click += handlers.OnToggleAnnotationsItemClick;
+            MenuItem saveWorkItem = new MenuItem { Header = Localizer.Choose(StringTable.GetString365(), StringTable.GetString366()), Style = itemStyle };
+            saveWorkItem.Click += handlers.OnSaveWorkItemClick;
+            MenuItem clearWorkItem = new MenuItem { Header = Localizer.Choose(StringTable.GetString359(), StringTable.GetString360()), Style = itemStyle };
+            clearWorkItem.Click += handlers.OnClearWorkItemClick;
+            MenuItem reportItem = new MenuItem { Header = Localizer.Choose(StringTable.GetString285(), StringTable.GetString286()), Style = itemStyle };
+            reportItem.Click += handlers.OnReportItemClick;
             MenuItem keyImageItem = new MenuItem
             {
                 Header = HasKeyImages(handlers.Item) ? Localizer.Choose(StringTable.GetString577(), StringTable.GetString578()) : Localizer.Choose(StringTable.GetString575(), StringTable.GetString576()),
                 Style = itemStyle
             };
-            keyImageItem.Click += handlers.OnButtonFourClick;
+            keyImageItem.Click += handlers.OnKeyImageItemClick;
             // Items are added in this order: key image, reset, then the three actions; the order
             // they are created in does not decide their position.
             menu.Items.Add(keyImageItem);
-            menu.Items.Add(resetItem);
-            menu.Items.Add(firstItem);
-            menu.Items.Add(secondItem);
-            menu.Items.Add(thirdItem);
+            menu.Items.Add(toggleAnnotationsItem);
+            menu.Items.Add(saveWorkItem);
+            menu.Items.Add(clearWorkItem);
+            menu.Items.Add(reportItem);
             menu.IsOpen = true;
             // Marking the event handled keeps the mouse event from reaching other handlers after
             // this menu has opened.

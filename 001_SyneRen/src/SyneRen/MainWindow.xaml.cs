@@ -564,7 +564,7 @@ namespace SyneRen
 
         private void OnAnalyzeClick(object sender, RoutedEventArgs e)
         {
-            RunAnalysisAsync(GetCurrentCell());
+            ToggleKeyImageAsync(GetCurrentCell());
         }
 
         private static int CompareKeyImages(StudyViewModel study, KeyImage2 key)
