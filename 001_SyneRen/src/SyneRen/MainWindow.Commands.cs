@@ -305,6 +305,6 @@ internal partial class MainWindow
         if (dialog.ShowDialog() != true || string.IsNullOrEmpty(dialog.DownloadedFolder))
             return;
 
-        await ReportProgressAsync(dialog.DownloadedFolder, baseCount);
+        await LoadStudyFolderIntoViewerAsync(dialog.DownloadedFolder, baseCount);
     }
 }

@@ -18,8 +18,8 @@ internal partial class MainWindow : Window
 {
     private void ShowPacsSearch()
     {
-        SeriesCount = 0;
-        SeriesIndex = selectedIndex;
+        DownloadedStudyCount = 0;
+        DownloadStartSlot = selectedIndex;
         // The layout gives the monitor for the search window and the one for this window. -1 for
         // both means the windows are not moved.
         var (monitorIndex, windowMonitorIndex) = ParseScreenLayout(ClientSettings.Load().ScreenLayout);
@@ -53,7 +53,7 @@ internal partial class MainWindow : Window
             WindowStartupLocation = WindowStartupLocation.Manual
         };
         PacsSearch = pacsSearchWindow;
-        pacsSearchWindow.StudyDownloaded += BoostAdjacentSeriesPrefetchOnceAsync;
+        pacsSearchWindow.StudyDownloaded += OnPacsStudyDownloaded;
         pacsSearchWindow.Closed += OnPacsSearchClosed;
         pacsSearchWindow.ScreenLayoutChanged += ActivateWindowFor;
         pacsSearchWindow.Show();

@@ -207,14 +207,14 @@ namespace SyneRen
             }
         }
 
-        private async void BoostAdjacentSeriesPrefetchOnceAsync(string kind)
+        private async void OnPacsStudyDownloaded(string folderPath)
         {
-            // With SeriesIndex + SeriesCount = 7 and 5 viewers, start is 2; an empty viewer list
+            // With DownloadStartSlot + DownloadedStudyCount = 7 and 5 viewers, start is 2; an empty viewer list
             // gives 0 instead of dividing by zero.
-            int start = viewers.Count > 0 ? (SeriesIndex + SeriesCount) % viewers.Count : 0;
+            int start = viewers.Count > 0 ? (DownloadStartSlot + DownloadedStudyCount) % viewers.Count : 0;
             // Incremented before the await, so each call moves one series further on.
-            SeriesCount++;
-            await ReportProgressAsync(kind, start);
+            DownloadedStudyCount++;
+            await LoadStudyFolderIntoViewerAsync(folderPath, start);
             PacsSearch?.Activate();
         }
     }

@@ -20,7 +20,7 @@ namespace SyneRen
         /// <summary>
         /// Wczytuje folder z badaniem do wskazanego okna podglądu i zapamiętuje jego pozycję.
         /// </summary>
-        private async Task ReportProgressAsync(string folderPath, int position)
+        private async Task LoadStudyFolderIntoViewerAsync(string folderPath, int position)
         {
             // Runs before the gate so retrieve events are wired even if another load holds
             // saveGate and this call waits.
@@ -69,7 +69,7 @@ namespace SyneRen
         private async Task PrepareStudyAsync(string folderPath)
         {
             SubscribeRetrieveEvents();
-            // Keeps a position already set by ReportProgressAsync; only a folder seen for the
+            // Keeps a position already set by LoadStudyFolderIntoViewerAsync; only a folder seen for the
             // first time starts at viewer 0.
             if (!loadedGroups.ContainsKey(folderPath))
             {
@@ -144,7 +144,7 @@ namespace SyneRen
                     MessageBox.Show(error, Localizer.Choose(StringTable.RetrieveFailedTitlePl(), StringTable.RetrieveFailedTitleEn()), MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                await ReportProgressAsync(folder, index);
+                await LoadStudyFolderIntoViewerAsync(folder, index);
             }
             finally
             {
@@ -178,7 +178,7 @@ namespace SyneRen
             // download.
             if (dialogResult.GetValueOrDefault() && !string.IsNullOrEmpty(searchWindow.DownloadedFolder))
             {
-                await ReportProgressAsync(searchWindow.DownloadedFolder, index);
+                await LoadStudyFolderIntoViewerAsync(searchWindow.DownloadedFolder, index);
             }
         }
 

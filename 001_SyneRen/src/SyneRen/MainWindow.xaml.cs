@@ -126,8 +126,8 @@ namespace SyneRen
         private Point? LabelPoint;
         private DicomSeries PrimarySeries;
         private DicomSeries SecondarySeries;
-        private int SeriesCount;
-        private int SeriesIndex;
+        private int DownloadedStudyCount;
+        private int DownloadStartSlot;
         private bool IsBusy;
         private bool IsCancelled;
         private const double ThumbnailSize = 22d;
