@@ -143,8 +143,8 @@ namespace SyneRen
         /// </summary>
         private void WireLabelHandlers(TextBlock textBlock)
         {
-            textBlock.MouseLeftButtonDown -= OnLabelMouseDown2;
-            textBlock.MouseLeftButtonDown += OnLabelMouseDown2;
+            textBlock.MouseLeftButtonDown -= OnMeasureLabelMouseDown;
+            textBlock.MouseLeftButtonDown += OnMeasureLabelMouseDown;
             textBlock.MouseMove -= OnLabelMouseMove;
             textBlock.MouseMove += OnLabelMouseMove;
             textBlock.MouseLeftButtonUp -= OnLabelMouseUp;
@@ -155,7 +155,7 @@ namespace SyneRen
         /// Starts a label drag: selects the owning annotation and records the pointer and the
         /// label's starting position.
         /// </summary>
-        private void OnLabelMouseDown2(object sender, MouseButtonEventArgs e)
+        private void OnMeasureLabelMouseDown(object sender, MouseButtonEventArgs e)
         {
             // While a drawing tool is active, clicks go to drawing, not to the label.
             if (IsDrawingTool(activeTool) || sender is not TextBlock textBlock) return;
@@ -172,14 +172,14 @@ namespace SyneRen
                 return;
             }
 
-            // AnchorAngle and AnchorLength hold the label's starting Left and Top for this drag.
-            AnchorLabel = textBlock;
-            AnchorOffset = e.GetPosition(parentCanvas);
+            // LabelDragStartLeft and LabelDragStartTop hold the label's starting Left and Top for this drag.
+            DraggedLabel = textBlock;
+            LabelDragStart = e.GetPosition(parentCanvas);
             var left = Canvas.GetLeft(textBlock);
             // An unset Canvas.Left or Canvas.Top reads as NaN, so it counts as 0.
-            AnchorAngle = double.IsNaN(left) ? 0 : left;
+            LabelDragStartLeft = double.IsNaN(left) ? 0 : left;
             var top = Canvas.GetTop(textBlock);
-            AnchorLength = double.IsNaN(top) ? 0 : top;
+            LabelDragStartTop = double.IsNaN(top) ? 0 : top;
             // Capturing keeps MouseMove arriving when the pointer outruns the label.
             textBlock.CaptureMouse();
             e.Handled = true;
@@ -190,13 +190,13 @@ namespace SyneRen
         /// </summary>
         private void OnLabelMouseMove(object sender, MouseEventArgs e)
         {
-            if (sender is not TextBlock textBlock || AnchorLabel != textBlock) return;
+            if (sender is not TextBlock textBlock || DraggedLabel != textBlock) return;
             if (textBlock.Parent is not UIElement parentCanvas) return;
 
             var position = e.GetPosition(parentCanvas);
-            var delta = position - AnchorOffset;
-            Canvas.SetLeft(textBlock, AnchorAngle + delta.X);
-            Canvas.SetTop(textBlock, AnchorLength + delta.Y);
+            var delta = position - LabelDragStart;
+            Canvas.SetLeft(textBlock, LabelDragStartLeft + delta.X);
+            Canvas.SetTop(textBlock, LabelDragStartTop + delta.Y);
             e.Handled = true;
         }
 
@@ -207,18 +207,18 @@ namespace SyneRen
         {
             if (sender is not TextBlock textBlock) return;
 
-            if (AnchorLabel == textBlock)
+            if (DraggedLabel == textBlock)
             {
                 try { textBlock.ReleaseMouseCapture(); }
                 catch { }
-                AnchorLabel = null;
+                DraggedLabel = null;
 
                 var left = Canvas.GetLeft(textBlock);
                 var top = Canvas.GetTop(textBlock);
                 // Moves of 0.5 units or less count as a click; for example, a label going from
                 // Left 10 to 10.3 is not marked.
                 if (!double.IsNaN(left) && !double.IsNaN(top) &&
-                    (Math.Abs(left - AnchorAngle) > 0.5 || Math.Abs(top - AnchorLength) > 0.5))
+                    (Math.Abs(left - LabelDragStartLeft) > 0.5 || Math.Abs(top - LabelDragStartTop) > 0.5))
                 {
                     LabelPlacement.MarkLabel(textBlock);
                     if (textBlock.Tag is Annotation annotation)

@@ -644,22 +644,22 @@ namespace SyneRen
             var p2 = new Point(mainLine.X2, mainLine.Y2);
             double toP1 = (position - p1).Length;
             double toP2 = (position - p2).Length;
-            LengthGrab2 = toP1 <= tolerance && toP1 <= toP2
+            RulerGrabPart = toP1 <= tolerance && toP1 <= toP2
                 ? LengthGrab.P1
                 : toP2 <= tolerance ? LengthGrab.P2 : LengthGrab.Both;
-            PendingOverlay = annotation;
-            HoverViewport = pane;
-            StartPoint = position;
+            GrabbedRuler = annotation;
+            GrabPane = pane;
+            GrabStartPoint = position;
             // The original end points are kept. Each move adds the total pointer delta to them
             // instead of stepping, so no error builds up.
-            LastPoint = p1;
-            ReferencePoint = p2;
-            PanOffsetX = ZeroIfNaN(Canvas.GetLeft(label));
-            PanOffsetY = ZeroIfNaN(Canvas.GetTop(label));
+            GrabRulerStart = p1;
+            GrabRulerEnd = p2;
+            GrabLabelLeft = ZeroIfNaN(Canvas.GetLeft(label));
+            GrabLabelTop = ZeroIfNaN(Canvas.GetTop(label));
             grabbedElement = element;
             // The snapshot is taken before any change, so undo restores the state from before the
             // drag.
-            PendingAction = CaptureAnnotationSnapshot(annotation);
+            GrabUndoSnapshot = CaptureAnnotationSnapshot(annotation);
             element.MouseMove += OnGrabMove;
             element.MouseLeftButtonUp += OnGrabRelease;
             element.LostMouseCapture += OnGrabLostCapture;
@@ -671,27 +671,27 @@ namespace SyneRen
 
         private void OnGrabMove(object sender, MouseEventArgs e)
         {
-            ViewState pane = HoverViewport;
-            Annotation annotation = PendingOverlay;
-            if (pane == null || annotation == null || LengthGrab2 == LengthGrab.None)
+            ViewState pane = GrabPane;
+            Annotation annotation = GrabbedRuler;
+            if (pane == null || annotation == null || RulerGrabPart == LengthGrab.None)
             {
                 return;
             }
 
-            Vector delta = e.GetPosition(pane.canvas) - StartPoint;
-            Point newP1 = LengthGrab2 == LengthGrab.P1 || LengthGrab2 == LengthGrab.Both
-                ? LastPoint + delta
-                : LastPoint;
-            Point newP2 = LengthGrab2 == LengthGrab.P2 || LengthGrab2 == LengthGrab.Both
-                ? ReferencePoint + delta
-                : ReferencePoint;
+            Vector delta = e.GetPosition(pane.canvas) - GrabStartPoint;
+            Point newP1 = RulerGrabPart == LengthGrab.P1 || RulerGrabPart == LengthGrab.Both
+                ? GrabRulerStart + delta
+                : GrabRulerStart;
+            Point newP2 = RulerGrabPart == LengthGrab.P2 || RulerGrabPart == LengthGrab.Both
+                ? GrabRulerEnd + delta
+                : GrabRulerEnd;
 
             MoveAnnotation(
                 pane,
                 annotation,
                 newP1,
                 newP2,
-                LengthGrab2 == LengthGrab.Both ? delta : (Vector?)null);
+                RulerGrabPart == LengthGrab.Both ? delta : (Vector?)null);
             e.Handled = true;
         }
 
@@ -714,14 +714,14 @@ namespace SyneRen
             // on release and then on lost capture, and the second call finds no element and
             // returns.
             UIElement element = grabbedElement;
-            ViewState pane = HoverViewport;
-            state.SelectedEntry = PendingOverlay;
-            state.OnApply = PendingAction;
-            PendingAction = null;
+            ViewState pane = GrabPane;
+            state.SelectedEntry = GrabbedRuler;
+            state.OnApply = GrabUndoSnapshot;
+            GrabUndoSnapshot = null;
             grabbedElement = null;
-            LengthGrab2 = LengthGrab.None;
-            PendingOverlay = null;
-            HoverViewport = null;
+            RulerGrabPart = LengthGrab.None;
+            GrabbedRuler = null;
+            GrabPane = null;
             if (element == null)
             {
                 return;
@@ -745,8 +745,8 @@ namespace SyneRen
             if (state.SelectedEntry != null
                 && state.OnApply != null
                 && TryGetRulerParts(state.SelectedEntry, out Line mainLine, out _, out _, out _, out _, out _)
-                && ((new Point(mainLine.X1, mainLine.Y1) - LastPoint).Length > 0.01
-                    || (new Point(mainLine.X2, mainLine.Y2) - ReferencePoint).Length > 0.01))
+                && ((new Point(mainLine.X1, mainLine.Y1) - GrabRulerStart).Length > 0.01
+                    || (new Point(mainLine.X2, mainLine.Y2) - GrabRulerEnd).Length > 0.01))
             {
                 AddRemovedUid(state.SelectedEntry.label);
                 PushUndoAction(state.ClearAndReapply, Localizer.Choose(StringTable.GetString206(), StringTable.GetString207()));
@@ -825,8 +825,8 @@ namespace SyneRen
             {
                 if (labelOffset is Vector offset)
                 {
-                    Canvas.SetLeft(label, PanOffsetX + offset.X);
-                    Canvas.SetTop(label, PanOffsetY + offset.Y);
+                    Canvas.SetLeft(label, GrabLabelLeft + offset.X);
+                    Canvas.SetTop(label, GrabLabelTop + offset.Y);
                 }
             }
             else

@@ -27,16 +27,16 @@ namespace SyneRen
         private Point? PressPoint;
         private StudyViewModel ActiveBundle;
         private const double HandleRadius = 3d;
-        private LengthGrab LengthGrab2;
-        private Annotation PendingOverlay;
-        private ViewState HoverViewport;
+        private LengthGrab RulerGrabPart;
+        private Annotation GrabbedRuler;
+        private ViewState GrabPane;
         private UIElement grabbedElement;
-        private Point StartPoint;
-        private Point LastPoint;
-        private Point ReferencePoint;
-        private double PanOffsetX;
-        private double PanOffsetY;
-        private Action PendingAction;
+        private Point GrabStartPoint;
+        private Point GrabRulerStart;
+        private Point GrabRulerEnd;
+        private double GrabLabelLeft;
+        private double GrabLabelTop;
+        private Action GrabUndoSnapshot;
         private int NaClickStep;
         private Point firstAnchor;
         private Point firstDataPoint;
@@ -163,10 +163,10 @@ namespace SyneRen
         private long AnchorTicks;
         private ViewState AnchorViewport;
         private double AnchorScale;
-        private TextBlock AnchorLabel;
-        private Point AnchorOffset;
-        private double AnchorAngle;
-        private double AnchorLength;
+        private TextBlock DraggedLabel;
+        private Point LabelDragStart;
+        private double LabelDragStartLeft;
+        private double LabelDragStartTop;
         private int CursorSyncVersion;
 
         private void OnAboutClick(object sender, MouseButtonEventArgs e)
