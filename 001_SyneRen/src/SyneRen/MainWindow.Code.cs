@@ -16,7 +16,7 @@ namespace SyneRen
     {
         private async Task RefreshSeriesAsync(ViewState view)
         {
-            if (view.series == null || IsLoading) return;
+            if (view.series == null || IsPlaybackActive) return;
             // frameRowMap holds each slot's starting slice. For viewers showing another study, it
             // is the reference for scrolling by relative offset. A slot's first value is stored
             // only when it is missing, so later scrolling measures from that origin.

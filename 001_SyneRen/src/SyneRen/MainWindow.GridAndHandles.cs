@@ -37,7 +37,7 @@ internal partial class MainWindow
     private readonly Dictionary<string, int> keyCounts = new();
     private readonly List<UIElement> crosshairElements = new();
     private readonly Imaging.SeriesLoader seriesLoader = new() { MaxConcurrency = 1 };
-    private double frameIntervalMs = 30d;
+    private double framesPerSecond = 30d;
     private bool showOverlays = true;
     private DicomImageLoader imageLoader = new(1);
     private readonly ThumbnailLoader thumbnailLoader = new();

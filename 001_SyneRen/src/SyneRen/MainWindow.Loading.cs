@@ -479,7 +479,7 @@ internal partial class MainWindow : Window
     {
         // Cine playback starts automatically only for the current tile, when not loading, and only
         // for a multi-frame DICOM cine series.
-        if (IsLoading || panel != GetCurrentCell())
+        if (IsPlaybackActive || panel != GetCurrentCell())
         {
             return;
         }

@@ -403,15 +403,15 @@ internal partial class MainWindow
         public MainWindow RefreshHost;
         public int RefreshGeneration;
 
-        internal async void OnDeferredTick(object sender, EventArgs e)
+        internal async void OnPlaybackTick(object sender, EventArgs e)
         {
             // A tick is ignored once loading has ended or a newer generation has replaced this
             // one, so a stale timer cannot restart playback.
-            if (!RefreshHost.IsLoading || RefreshGeneration != RefreshHost.PlaybackIndex)
+            if (!RefreshHost.IsPlaybackActive || RefreshGeneration != RefreshHost.PlaybackGeneration)
                 return;
             // Only one playback loop runs at a time; a tick that arrives while a loop is active
             // does nothing.
-            if (RefreshHost.IsPlaying)
+            if (RefreshHost.IsPlaybackFrameLoading)
                 return;
 
             // Playback works on whichever cell is current when the tick fires, not necessarily the
@@ -453,19 +453,19 @@ internal partial class MainWindow
                 return;
             }
 
-            // IsPlaying is cleared in the finally block, so a loop that throws still allows the
+            // IsPlaybackFrameLoading is cleared in the finally block, so a loop that throws still allows the
             // next tick to start a new one.
-            RefreshHost.IsPlaying = true;
+            RefreshHost.IsPlaybackFrameLoading = true;
             try
             {
-                await RefreshHost.LoadSliceAsync(view, RefreshGeneration);
+                await RefreshHost.LoadPlaybackFrameAsync(view, RefreshGeneration);
             }
             catch
             {
             }
             finally
             {
-                RefreshHost.IsPlaying = false;
+                RefreshHost.IsPlaybackFrameLoading = false;
             }
         }
     }

@@ -17,28 +17,28 @@ internal partial class MainWindow
 {
 private void OnPlayPauseClick(object sender, System.Windows.RoutedEventArgs e)
 {
-// While the video surface is shown, IsLoading acts as the video's playing flag and this button
+// While the video surface is shown, IsPlaybackActive acts as the video's playing flag and this button
 // only toggles the MediaElement.
 if (VideoBorder?.Visibility == Visibility.Visible)
 {
-if (IsLoading)
+if (IsPlaybackActive)
 {
 VideoPlayer?.Pause();
-IsLoading = false;
+IsPlaybackActive = false;
 if (playPauseLabel != null)
     playPauseLabel.Text = Localizer.Choose(StringTable.luz(), StringTable.lva());
 if (playPauseIcon != null) playPauseIcon.Data = TryFindResource(StringTable.lvb()) as System.Windows.Media.Geometry;
 return;
 }
 VideoPlayer?.Play();
-IsLoading = true;
+IsPlaybackActive = true;
 if (playPauseLabel != null)
     playPauseLabel.Text = Localizer.Choose(StringTable.lvc(), StringTable.lvd());
 if (playPauseIcon != null) playPauseIcon.Data = TryFindResource(StringTable.lve()) as System.Windows.Media.Geometry;
 return;
 }
 // Outside video mode, a second press stops cine playback.
-if (IsLoading)
+if (IsPlaybackActive)
 {
 StopPlayback();
 return;
@@ -56,13 +56,13 @@ private void OnFrameRateChanged(object sender, System.Windows.RoutedPropertyChan
 {
 // The slider value is used as frames per second and held to 30–60. The timer interval is 1000 /
 // fps, so 30 gives about 33.3 ms and 60 about 16.7 ms per tick.
-frameIntervalMs = Math.Clamp(e.NewValue, 30.0, 60.0);
-if (frameRateLabel != null) frameRateLabel.Text = frameIntervalMs.ToString(StringTable.lvh()) + StringTable.lvi();
+framesPerSecond = Math.Clamp(e.NewValue, 30.0, 60.0);
+if (frameRateLabel != null) frameRateLabel.Text = framesPerSecond.ToString(StringTable.lvh()) + StringTable.lvi();
 // A timer that is running picks up the new rate at once. When stopped, the value is only stored
 // and StartPlayback reads it later.
-if (RefreshTimer != null && IsLoading)
+if (PlaybackTimer != null && IsPlaybackActive)
 {
-RefreshTimer.Interval = TimeSpan.FromMilliseconds(1000.0 / frameIntervalMs);
+PlaybackTimer.Interval = TimeSpan.FromMilliseconds(1000.0 / framesPerSecond);
 }
 }
 
@@ -82,7 +82,7 @@ return;
 }
 // Any loop still running for this cell is cancelled before its frame indices are reset to -1, so
 // it cannot write into the fresh state.
-var CancellationTokenSource = view.cancelSource; if (CancellationTokenSource != null) { CancellationTokenSource.Cancel(); }
+var runningLoop = view.cancelSource; if (runningLoop != null) { runningLoop.Cancel(); }
 view.isCancelled = false;
 view.selectedFrame = -1;
 view.lastFrame = -1;
@@ -107,36 +107,36 @@ if (steps <= 1)
 statusText.Text = Localizer.Choose(StringTable.lvn(), StringTable.lvo());
 return;
 }
-IsLoading = true;
-IsPlaying = false;
+IsPlaybackActive = true;
+IsPlaybackFrameLoading = false;
 // The generation counter is bumped on every start and stop. The loop and the refresh handler carry
 // the value they were started with, so an older loop can tell it has been superseded.
-PlaybackIndex++;
-refresh.RefreshGeneration = PlaybackIndex;
+PlaybackGeneration++;
+refresh.RefreshGeneration = PlaybackGeneration;
 if (playPauseLabel != null) playPauseLabel.Text = Localizer.Choose(StringTable.lvc(), StringTable.lvd());
 if (playPauseIcon != null) playPauseIcon.Data = TryFindResource(StringTable.lve()) as System.Windows.Media.Geometry;
 // The old timer is stopped before it is replaced, so two timers never tick at once.
-RefreshTimer?.Stop();
-RefreshTimer = new System.Windows.Threading.DispatcherTimer
+PlaybackTimer?.Stop();
+PlaybackTimer = new System.Windows.Threading.DispatcherTimer
 {
-Interval = TimeSpan.FromMilliseconds(1000.0 / Math.Clamp(frameIntervalMs, 30.0, 60.0))
+Interval = TimeSpan.FromMilliseconds(1000.0 / Math.Clamp(framesPerSecond, 30.0, 60.0))
 };
-RefreshTimer.Tick += refresh.OnDeferredTick;
-RefreshTimer.Start();
+PlaybackTimer.Tick += refresh.OnPlaybackTick;
+PlaybackTimer.Start();
 statusText.Text = (framesMode
-? Localizer.Choose(StringTable.lvt() + steps + StringTable.lvu() + frameIntervalMs.ToString(StringTable.lvh()) + StringTable.lvi(), StringTable.lvv() + steps + StringTable.lvw() + frameIntervalMs.ToString(StringTable.lvh()) + StringTable.lvi())
-: Localizer.Choose(StringTable.lvp() + steps + StringTable.lvq() + frameIntervalMs.ToString(StringTable.lvh()) + StringTable.lvi(), StringTable.lvr() + steps + StringTable.lvs() + frameIntervalMs.ToString(StringTable.lvh()) + StringTable.lvi()));
-this.LoadSliceAsync(view, refresh.RefreshGeneration);
+? Localizer.Choose(StringTable.lvt() + steps + StringTable.lvu() + framesPerSecond.ToString(StringTable.lvh()) + StringTable.lvi(), StringTable.lvv() + steps + StringTable.lvw() + framesPerSecond.ToString(StringTable.lvh()) + StringTable.lvi())
+: Localizer.Choose(StringTable.lvp() + steps + StringTable.lvq() + framesPerSecond.ToString(StringTable.lvh()) + StringTable.lvi(), StringTable.lvr() + steps + StringTable.lvs() + framesPerSecond.ToString(StringTable.lvh()) + StringTable.lvi()));
+this.LoadPlaybackFrameAsync(view, refresh.RefreshGeneration);
 }
 
 private void StopPlayback()
 {
-// PlaybackIndex is bumped here too, so a loop already in flight sees a stale generation and ends.
-IsLoading = false;
-IsPlaying = false;
-PlaybackIndex++;
-RefreshTimer?.Stop();
-RefreshTimer = null;
+// PlaybackGeneration is bumped here too, so a loop already in flight sees a stale generation and ends.
+IsPlaybackActive = false;
+IsPlaybackFrameLoading = false;
+PlaybackGeneration++;
+PlaybackTimer?.Stop();
+PlaybackTimer = null;
 if (playPauseLabel != null) playPauseLabel.Text = Localizer.Choose(StringTable.luz(), StringTable.lva());
 if (playPauseIcon != null)
    playPauseIcon.Data = TryFindResource(StringTable.lvb()) as System.Windows.Media.Geometry;
@@ -199,7 +199,7 @@ VideoPlayer.Play();
 statusText.Text = Localizer.Choose(StringTable.lwf(), StringTable.lwg()) + System.IO.Path.GetFileName(path);
 if (playPauseLabel != null) playPauseLabel.Text = Localizer.Choose(StringTable.lvc(), StringTable.lvd());
 if (playPauseIcon != null) playPauseIcon.Data = TryFindResource(StringTable.lve()) as System.Windows.Media.Geometry;
-IsLoading = true;
+IsPlaybackActive = true;
 return;
 }
 catch (System.Exception ex)

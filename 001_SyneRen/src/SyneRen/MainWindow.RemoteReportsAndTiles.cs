@@ -804,7 +804,7 @@ namespace SyneRen
                     return;
                 if (Frame.isTracking)
                     return;
-                if (Owner.IsLoading)
+                if (Owner.IsPlaybackActive)
                     return;
                 // Scroll bar position is rounded to the nearest whole slice; fractional thumb
                 // positions never pick a frame directly.

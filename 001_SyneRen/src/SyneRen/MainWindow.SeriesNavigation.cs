@@ -21,7 +21,7 @@ internal partial class MainWindow : Window
     /// </summary>
     private async Task ApplyFrameAsync(ViewState view, int? imageIndex, int? frameIndex, bool prefetch)
     {
-        if (view.series == null || IsLoading)
+        if (view.series == null || IsPlaybackActive)
             return;
 
         if (imageIndex.HasValue)

@@ -11,21 +11,21 @@ namespace SyneRen
 {
     internal partial class MainWindow : Window
     {
-        private async Task LoadSliceAsync(ViewState vs, int gen)
+        private async Task LoadPlaybackFrameAsync(ViewState vs, int gen)
         {
             if (vs.series == null || vs.series.Count == 0) return;
             // The playback generation is checked before the await and again after it, so a slice
             // requested for an earlier generation, or after loading stops, never overwrites the
             // tile.
-            if (!IsLoading || gen != PlaybackIndex) return;
+            if (!IsPlaybackActive || gen != PlaybackGeneration) return;
 
             // The series is non-empty here, so the clamp range is valid.
             vs.imageIndex = Math.Clamp(vs.imageIndex, 0, vs.series.Count - 1);
-            var watchdogPath = vs.series.Instances[vs.imageIndex].FilePath;
+            var framePath = vs.series.Instances[vs.imageIndex].FilePath;
             // Slice and render loads resolve the path without the local cache. ShowSeriesAsync
             // follows the loading profile instead, and uses the cache when there is no profile.
-            watchdogPath = FileCache.ResolveLocalPath(watchdogPath, false);
-            vs.filePath = watchdogPath;
+            framePath = FileCache.ResolveLocalPath(framePath, false);
+            vs.filePath = framePath;
             try
             {
                 // An explicit window is passed only during a drag. Otherwise the decoder picks the
@@ -33,11 +33,11 @@ namespace SyneRen
                 double? explicitWW = vs.isDragging ? vs.windowWidth : (double?)null;
                 double? explicitWC = vs.isDragging ? vs.windowLevel : (double?)null;
                 var decoded = await imageLoader.LoadImageAsync(
-                    watchdogPath, explicitWW, explicitWC,
+                    framePath, explicitWW, explicitWC,
                     CancellationToken.None, vs.trackIndex);
                 // Playback may have moved on while the decode was running, so this result is
                 // dropped if the generation no longer matches.
-                if (!IsLoading || gen != PlaybackIndex) return;
+                if (!IsPlaybackActive || gen != PlaybackGeneration) return;
                 if (decoded is null) return;
                 // Once a file decodes with more than one frame, the series is marked as cine and
                 // takes that frame count.

@@ -96,10 +96,10 @@ namespace SyneRen
         private DragState DragStateField;
         private LoadingProfile loadingProfile;
         private string currentSpineLabel;
-        private DispatcherTimer RefreshTimer;
-        private bool IsLoading;
-        private bool IsPlaying;
-        private int PlaybackIndex;
+        private DispatcherTimer PlaybackTimer;
+        private bool IsPlaybackActive;
+        private bool IsPlaybackFrameLoading;
+        private int PlaybackGeneration;
         private MediaElement VideoPlayer;
         private Border VideoBorder;
         private CancellationTokenSource LoadCancellation;
