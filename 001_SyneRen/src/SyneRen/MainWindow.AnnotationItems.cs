@@ -91,7 +91,7 @@ namespace SyneRen
             // its id.
             if (annotation.id == 0)
             {
-                annotation.id = ++ElapsedTicks;
+                annotation.id = ++LastAnnotationId;
             }
             AddRemovedUid(seriesKey);
             if (!view.overlays.TryGetValue(seriesKey, out var annotationsForKey))

@@ -147,7 +147,7 @@ namespace SyneRen
         /// A press starts a selection at once and takes the event, so nothing below the canvas
         /// handles it.
         /// </summary>
-        private void OnCanvasMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void OnImageGridMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             BeginGridSelection();
             this.UpdateGridSelection(e.GetPosition(this.imageGrid));
@@ -155,20 +155,20 @@ namespace SyneRen
         }
 
         /// <summary>
-        /// Move and up events only act while IsBusy is set. Leaving the canvas clears that flag, so
+        /// Move and up events only act while IsGridSelecting is set. Leaving the canvas clears that flag, so
         /// a drag that leaves the canvas is dropped without EndGridSelection being called.
         /// </summary>
-        private void OnCanvasMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        private void OnImageGridMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (this.IsBusy)
+            if (this.IsGridSelecting)
             {
                 this.UpdateGridSelection(e.GetPosition(this.imageGrid));
             }
         }
 
-        private void OnCanvasMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void OnImageGridMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            if (this.IsBusy == false)
+            if (this.IsGridSelecting == false)
             {
                 return;
             }
@@ -176,9 +176,9 @@ namespace SyneRen
             this.EndGridSelection(e.GetPosition(this.imageGrid));
         }
 
-        private void OnCanvasMouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
+        private void OnImageGridLostCapture(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            this.IsBusy = false;
+            this.IsGridSelecting = false;
         }
 
         internal static System.Windows.Controls.TextBlock CreateOverlayText(System.Windows.HorizontalAlignment horizontal, System.Windows.VerticalAlignment vertical)

@@ -282,7 +282,7 @@ namespace SyneRen
         /// </summary>
         private void PushUndoMeasurement(ViewState view)
         {
-            undoStack.Push(new UndoEntry { Kind = UndoKind.Measurement, Position = view?.slotIndex ?? selectedIndex, Stamp = ElapsedTicks });
+            undoStack.Push(new UndoEntry { Kind = UndoKind.Measurement, Position = view?.slotIndex ?? selectedIndex, Stamp = LastAnnotationId });
         }
 
         private void PushUndoAction(Action revert, string description)
@@ -338,9 +338,9 @@ namespace SyneRen
                 return;
             }
 
-            // IsLabelShown stays set for the whole restore and is cleared in finally, even if a
+            // IsRestoringUndo stays set for the whole restore and is cleared in finally, even if a
             // step throws.
-            IsLabelShown = true;
+            IsRestoringUndo = true;
             try
             {
                 var layout = entry.Target;
@@ -468,7 +468,7 @@ namespace SyneRen
             }
             finally
             {
-                IsLabelShown = false;
+                IsRestoringUndo = false;
             }
         }
 

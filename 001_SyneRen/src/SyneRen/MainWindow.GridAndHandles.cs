@@ -767,16 +767,16 @@ internal partial class MainWindow
         imageGrid.Background = Brushes.Transparent;
         // The grid picks up its own mouse events and captures the mouse. A transparent background
         // makes the gaps hit-testable too.
-        imageGrid.MouseLeftButtonDown += OnCanvasMouseDown;
-        imageGrid.MouseMove += OnCanvasMouseMove;
-        imageGrid.MouseLeftButtonUp += OnCanvasMouseUp;
-        imageGrid.LostMouseCapture += OnCanvasMouseLeave;
+        imageGrid.MouseLeftButtonDown += OnImageGridMouseDown;
+        imageGrid.MouseMove += OnImageGridMouseMove;
+        imageGrid.MouseLeftButtonUp += OnImageGridMouseUp;
+        imageGrid.LostMouseCapture += OnImageGridLostCapture;
     }
 
     private void BeginGridSelection()
     {
-        IsBusy = true;
-        IsCancelled = false;
+        IsGridSelecting = true;
+        HasEnteredGrid = false;
         Mouse.Capture(imageGrid);
     }
 
@@ -794,9 +794,9 @@ internal partial class MainWindow
         {
             // The selection is tracked only after the pointer has been inside the grid once.
             // Before that, moves are ignored.
-            IsCancelled = true;
+            HasEnteredGrid = true;
         }
-        if (!IsCancelled) return;
+        if (!HasEnteredGrid) return;
         // With a width of 250 each cell is 50 wide, so x = 120 gives column 3. The clamp holds
         // drags past the edge at 1..5.
         gridColumn = Math.Clamp((int)(position.X / (width / 5d)) + 1, 1, 5);
@@ -806,8 +806,8 @@ internal partial class MainWindow
 
     private void EndGridSelection(Point position)
     {
-        IsBusy = false;
-        bool entered = IsCancelled;
+        IsGridSelecting = false;
+        bool entered = HasEnteredGrid;
         if (Mouse.Captured == imageGrid)
         {
             imageGrid.ReleaseMouseCapture();

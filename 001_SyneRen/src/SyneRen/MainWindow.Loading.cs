@@ -314,14 +314,14 @@ internal partial class MainWindow : Window
         }
 
         var count = listedStudies.Count;
-        StudyListHeader.Text = IsStudyLoaded
+        StudyListHeader.Text = IsStudyListExpanded
             ? Localizer.Choose(
                 $"{StringTable.GetString511()}{count}{StringTable.GetString512()}",
                 $"{StringTable.GetString513()}{count}{StringTable.GetString514()}")
             : Localizer.Choose(
                 $"{StringTable.GetString507()}{count}{StringTable.GetString508()}",
                 $"{StringTable.GetString509()}{count}{StringTable.GetString510()}");
-        StudyList.Visibility = IsStudyLoaded ? Visibility.Visible : Visibility.Collapsed;
+        StudyList.Visibility = IsStudyListExpanded ? Visibility.Visible : Visibility.Collapsed;
         if (StudyList.ItemsSource is not IEnumerable<StudyViewModel> shownStudies ||
             !shownStudies.SequenceEqual(listedStudies))
         {
@@ -332,7 +332,7 @@ internal partial class MainWindow : Window
 
     private void OnToggleExpandClick(object sender, MouseButtonEventArgs e)
     {
-        IsStudyLoaded = !IsStudyLoaded;
+        IsStudyListExpanded = !IsStudyListExpanded;
         UpdateSeriesCountLabel();
         e.Handled = true;
     }
@@ -378,12 +378,12 @@ internal partial class MainWindow : Window
     {
         // Guards against subscribing the retriever events twice, which would run each handler
         // twice.
-        if (IsSearchOpen)
+        if (AreRetrieveEventsSubscribed)
         {
             return;
         }
 
-        IsSearchOpen = true;
+        AreRetrieveEventsSubscribed = true;
         DicomRetriever.RetrieveProgress += ScheduleRefresh;
         DicomRetriever.RetrieveCompleted += ScheduleTaskFor;
     }

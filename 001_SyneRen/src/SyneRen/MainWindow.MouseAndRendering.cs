@@ -30,10 +30,10 @@ internal partial class MainWindow :
         // A left press in a different panel than the one where placement started cancels the
         // in-progress shapes instead of starting anything new. That press only reactivates the
         // slot.
-        if (e.ChangedButton == MouseButton.Left && AnchorViewport != null && !ReferenceEquals(AnchorViewport, view)
+        if (e.ChangedButton == MouseButton.Left && PlacementPane != null && !ReferenceEquals(PlacementPane, view)
             && HasAnyAnnotations()) {
             ClearTransientShapes();
-            AnchorViewport = null;
+            PlacementPane = null;
             ApplyCellState(view.slotIndex);
             statusText.Text = Localizer.Choose(StringTable.GetString608(), StringTable.GetString609());
             e.Handled = true;
@@ -43,7 +43,7 @@ internal partial class MainWindow :
         if (e.ChangedButton == MouseButton.Left) {
             // A left press records which panel owns the current placement. The move handler uses
             // this to ignore angle previews from other panels.
-            AnchorViewport = view;
+            PlacementPane = view;
         }
 
         ApplyCellState(view.slotIndex);     // click on slot → activate
@@ -337,7 +337,7 @@ internal partial class MainWindow :
         IsMeasuring = false;
         // Clears the stack-scroll remainder so a new drag does not inherit motion from the last
         // one.
-        AnchorScale = 0;
+        StackDragRemainder = 0;
         view.frameBorder.CaptureMouse();
         e.Handled = true;
     }
@@ -375,7 +375,7 @@ internal partial class MainWindow :
         if (activeTool == Tool.Angle && pendingPoints.Count > 0 && SecondLineMarker != null) {
             // Angle previews follow the cursor only in the panel that owns the placement, or in
             // any panel when no owner is set.
-            if (AnchorViewport == null || ReferenceEquals(AnchorViewport, view)) {
+            if (PlacementPane == null || ReferenceEquals(PlacementPane, view)) {
                 var p = e.GetPosition(view.canvas);
                 var last = pendingPoints[pendingPoints.Count - 1];
                 SecondLineMarker.X1 = last.X;  SecondLineMarker.Y1 = last.Y;
@@ -452,13 +452,13 @@ internal partial class MainWindow :
             statusText.Text = $"{StringTable.GetString628()}{view.zoom.ToString(StringTable.GetString175())}{StringTable.GetString629()}";
         } else if (dragMode == DragMode.Stack) {
             // Accumulate sub-step motion so slow drags still advance.
-            AnchorScale -= dy2;
+            StackDragRemainder -= dy2;
             double snímekSpacingPx = GetTickSpacing(view);
             // The cast truncates toward zero, so partial steps in either direction wait in the
             // remainder.
-            int steps = (int)(AnchorScale / snímekSpacingPx);
+            int steps = (int)(StackDragRemainder / snímekSpacingPx);
             if (steps != 0) {
-                AnchorScale -= steps * snímekSpacingPx;
+                StackDragRemainder -= steps * snímekSpacingPx;
                 ChangeSliceAsync(view, steps);
             }
         } else if (dragMode == DragMode.Wwwc) {
@@ -519,21 +519,21 @@ internal partial class MainWindow :
     private void RequestRender(ViewState view) {
         var started = Environment.TickCount64;
         // Renders run at most once every 40 ms. Events inside that window do not render directly.
-        if (started - LastClickTicks < 40) {
-            if (!IsPointerDown) {
+        if (started - LastRenderTicks < 40) {
+            if (!IsRenderDeferred) {
                 // The flag allows only one deferred render to be queued at a time. It reads the
                 // view's current width and level when it runs, so the last value is drawn.
-                IsPointerDown = true;
+                IsRenderDeferred = true;
                 // Schedule a deferred re-render so the final value lands
                 // even when no further events arrive.
                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, () => {
-                    IsPointerDown = false;
+                    IsRenderDeferred = false;
                     RenderLinkedPanels(view);
                 });
             }
             return;
         }
-        LastClickTicks = started;
+        LastRenderTicks = started;
         RenderLinkedPanels(view);
     }
 

@@ -46,12 +46,12 @@ internal partial class MainWindow
 
         internal void FinishDragGesture()
         {
-            DragWindow.IsPointerDown = false;
+            DragWindow.IsRenderDeferred = false;
             // Only a window/level drag records the release time and re-renders the linked panels.
             // Every other mode just clears the pointer flag.
             if (DragWindow.dragMode != MainWindow.DragMode.Wwwc)
                 return;
-            DragWindow.LastClickTicks = Environment.TickCount64;
+            DragWindow.LastRenderTicks = Environment.TickCount64;
             DragWindow.RenderLinkedPanels(DragItem);
         }
     }

@@ -407,9 +407,9 @@ internal partial class MainWindow : Window
         var now = Environment.TickCount64;
         // The pixel read is throttled to one every 40 ms. In between, the last text in
         // defaultTitle is reused, so rapid mouse moves don't reread the file each time.
-        if (now - AnchorTicks >= 40)
+        if (now - LastProbeReadTicks >= 40)
         {
-            AnchorTicks = now;
+            LastProbeReadTicks = now;
             var st = RoiStatistics.MeasureAtPoint(panel.filePath, col, row, 0);
             string huLabel = st.HasValue && st.Value.IsHu
                 ? StringTable.GetString182()

@@ -103,7 +103,7 @@ namespace SyneRen
             bool retrieved = DicomRetriever.HasRetrievedFiles(record.StudyInstanceUid);
             // Blocks a new retrieval while one is running, unless this study's files already exist
             // locally and can be loaded without waiting.
-            if (IsPanning || (DicomRetriever.IsRetrieving && !retrieved))
+            if (IsOpeningStudyRecord || (DicomRetriever.IsRetrieving && !retrieved))
             {
                 // Shows the notice once: if the top child is already the tagged banner, repeated
                 // clicks add nothing.
@@ -124,7 +124,7 @@ namespace SyneRen
             studyPopup.IsOpen = false;
             // Set before the first await so that a second click during retrieval takes the notice
             // branch above.
-            IsPanning = true;
+            IsOpeningStudyRecord = true;
             try
             {
                 ClientSettings settings = ClientSettings.Load();
@@ -150,7 +150,7 @@ namespace SyneRen
             {
                 // Cleared in finally so a thrown retrieval or load does not block all later
                 // retrievals.
-                IsPanning = false;
+                IsOpeningStudyRecord = false;
             }
         }
 

@@ -425,10 +425,10 @@ namespace SyneRen
         private void ShowWelcomeOnce()
         {
             statusText.Text = Localizer.Choose(StringTable.lnx(), StringTable.lny());
-            // The status text is set every time, but the dialog appears only until IsSeriesLoaded
+            // The status text is set every time, but the dialog appears only until IsWelcomeShown
             // is set.
-            if (IsSeriesLoaded) return;
-            IsSeriesLoaded = true;
+            if (IsWelcomeShown) return;
+            IsWelcomeShown = true;
             MessageBox.Show(this,
                 Localizer.Choose(StringTable.lnz(), StringTable.loa())
                 + Localizer.Choose(StringTable.lob(), StringTable.loc())

@@ -287,7 +287,7 @@ namespace SyneRen
         {
             // Polling is skipped during a drag, with no open studies, or while the license manager
             // is active.
-            if (IsDragging || loadedStudies == null || LicenseManager.IsActive)
+            if (IsResolvingKeyImages || loadedStudies == null || LicenseManager.IsActive)
                 return;
 
             ClientSettings settings;
@@ -367,17 +367,17 @@ namespace SyneRen
             context.SourceStudy.KeyImagesLoaded = false;
             hiddenKeyImages.Remove(key);
 
-            // IsDragging is set during ResolveKeyImages so CheckRemoteReports returns early
+            // IsResolvingKeyImages is set during ResolveKeyImages so CheckRemoteReports returns early
             // instead of re-entering mid-merge. The finally block guarantees it is cleared if
             // resolution throws.
-            IsDragging = true;
+            IsResolvingKeyImages = true;
             try
             {
                 ResolveKeyImages();
             }
             finally
             {
-                IsDragging = false;
+                IsResolvingKeyImages = false;
             }
 
             // Only viewers that currently show a series from this study are redrawn.
@@ -509,11 +509,11 @@ namespace SyneRen
             if (patientId == null)
                 return;
 
-            // IsZooming guards a one-time subscription to the popup Closed event, so repeated
+            // IsPopupClosedHooked guards a one-time subscription to the popup Closed event, so repeated
             // clicks do not add duplicate handlers.
-            if (!IsZooming)
+            if (!IsPopupClosedHooked)
             {
-                IsZooming = true;
+                IsPopupClosedHooked = true;
                 studyPopup.Closed += RecordPopupToggle;
             }
 
