@@ -67,7 +67,7 @@ namespace SyneRen
 
                 Point mouse = e.GetPosition(view.canvas);
 
-                if (!TryImageToViewport(
+                if (!TryViewportToImage(
                         view,
                         mouse.X,
                         mouse.Y,

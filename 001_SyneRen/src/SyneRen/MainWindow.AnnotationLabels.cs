@@ -813,8 +813,8 @@ namespace SyneRen
 
             // Distance is measured in image coordinates with the pane's pixel scale. If either
             // point cannot be converted, the label and status keep their previous text.
-            if (TryImageToViewport(pane, start.X, start.Y, out double imageX1, out double imageY1)
-                && TryImageToViewport(pane, end.X, end.Y, out double imageX2, out double imageY2))
+            if (TryViewportToImage(pane, start.X, start.Y, out double imageX1, out double imageY1)
+                && TryViewportToImage(pane, end.X, end.Y, out double imageX2, out double imageY2))
             {
                 double distance = PixelSpacingReader.Distance(imageX1, imageY1, imageX2, imageY2, pane.scaleX, pane.scaleY);
                 label.Text = FormatMeasurement(distance, pane.hasFocus);

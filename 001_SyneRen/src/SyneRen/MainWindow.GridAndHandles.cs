@@ -686,7 +686,7 @@ internal partial class MainWindow
         if (state == null || state.handle != sender || e.LeftButton != MouseButtonState.Pressed) return;
         ViewState view = state.panel;
         Point position = e.GetPosition(view.canvas);
-        if (!TryImageToViewport(view, position.X, position.Y, out double x, out double y)) return;
+        if (!TryViewportToImage(view, position.X, position.Y, out double x, out double y)) return;
         var end = new Point(x, y);
         // Moves closer than 2 units to the start point are ignored so the line never collapses.
         if (Distance(state.startPoint, end) < 2d) return;

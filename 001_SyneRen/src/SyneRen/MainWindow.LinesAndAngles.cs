@@ -60,7 +60,7 @@ namespace SyneRen
 
             Point view = e.GetPosition(a.canvas);
             // Clicks outside the image are rejected without advancing the step.
-            if (!TryImageToViewport(a, view.X, view.Y, out double ix, out double iy))
+            if (!TryViewportToImage(a, view.X, view.Y, out double ix, out double iy))
             {
                 statusText.Text = Localizer.Choose(StringTable.GetString411(), StringTable.GetString412());
                 return;
@@ -496,7 +496,7 @@ namespace SyneRen
             }
 
             Point view = e.GetPosition(a.canvas);
-            if (!TryImageToViewport(a, view.X, view.Y, out double ix, out double iy))
+            if (!TryViewportToImage(a, view.X, view.Y, out double ix, out double iy))
             {
                 statusText.Text = (vhs ? StringTable.GetString430() : StringTable.GetString429())
                     + Localizer.Choose(StringTable.GetString274(), StringTable.GetString275());

@@ -210,9 +210,9 @@ namespace SyneRen
             double centerX, centerY, edgeX = 0, edgeY = 0, unused;
             // All three points must map; the edge points give the radii in viewport coordinates.
             // For example, center 100 and right edge 130 give radiusX 30.
-            bool mapped = TryImageToViewport(v, cxC, cyC, out centerX, out centerY)
-                && TryImageToViewport(v, x + w, cyC, out edgeX, out unused)
-                && TryImageToViewport(v, cxC, y + h, out unused, out edgeY);
+            bool mapped = TryViewportToImage(v, cxC, cyC, out centerX, out centerY)
+                && TryViewportToImage(v, x + w, cyC, out edgeX, out unused)
+                && TryViewportToImage(v, cxC, y + h, out unused, out edgeY);
 
             string labelText;
             string infoResults;

@@ -118,7 +118,7 @@ internal partial class MainWindow :
             Point p = e.GetPosition(view.canvas);
             // The click must map to image coordinates. A click outside the image leaves the start
             // point unset.
-            if (!TryImageToViewport(view, p.X, p.Y, out double ix, out double iy)) {
+            if (!TryViewportToImage(view, p.X, p.Y, out double ix, out double iy)) {
                 statusText.Text = Localizer.Choose(StringTable.GetString610(), StringTable.GetString611());
                 e.Handled = true;
                 return;
@@ -193,7 +193,7 @@ internal partial class MainWindow :
         if (toolToHandle == Tool.Angle) {
             // Each click adds a point; from the third point on the angle is drawn.
             Point p = e.GetPosition(view.canvas);
-            if (!TryImageToViewport(view, p.X, p.Y, out double ix, out double iy)) {
+            if (!TryViewportToImage(view, p.X, p.Y, out double ix, out double iy)) {
                 statusText.Text = Localizer.Choose(StringTable.GetString614(), StringTable.GetString615());
                 e.Handled = true;
                 return;
@@ -403,7 +403,7 @@ internal partial class MainWindow :
                 measureLine.Y2 = p.Y;
                 if (previewLabel != null) {
                     double mm = 0;
-                    if (TryImageToViewport(view, p.X, p.Y, out double iMx, out double iMy)) {
+                    if (TryViewportToImage(view, p.X, p.Y, out double iMx, out double iMy)) {
                         var anchorIdle = view.lastPoint;
                         double dxN = iMx - anchorIdle.X;
                         double dyN = iMy - anchorIdle.Y;

@@ -537,7 +537,7 @@ namespace SyneRen
         }
 
         // Display pixel → image pixel (image scaled uniformly to fit and centered in the canvas).
-        private static bool TryImageToViewport(ViewState v, double px, double py, out double ix, out double iy)
+        private static bool TryViewportToImage(ViewState v, double px, double py, out double ix, out double iy)
         {
             ix = iy = 0;
             FitCanvasToViewport(v);
@@ -556,7 +556,7 @@ namespace SyneRen
             return true;
         }
 
-        // Image pixel → display pixel (inverse of TryImageToViewport).
+        // Image pixel → display pixel (inverse of TryViewportToImage).
         private static bool TryImageToCanvas(ViewState v, double ix, double iy, out double px, out double py)
         {
             px = py = 0;
@@ -576,7 +576,7 @@ namespace SyneRen
 
         // Helpers that delegate to the fit-aware ones.
         private static bool TryMapToViewport(ViewState v, double ix, double iy, out double px, out double py)
-            => TryImageToViewport(v, ix, iy, out px, out py);
+            => TryViewportToImage(v, ix, iy, out px, out py);
 
         private static bool TryMapToCanvas(ViewState v, double px, double py, out double ix, out double iy)
             => TryImageToCanvas(v, px, py, out ix, out iy);

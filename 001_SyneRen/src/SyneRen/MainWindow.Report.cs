@@ -44,7 +44,7 @@ namespace SyneRen
             var posCanvas = e.GetPosition(binding.canvas);
             // A click that cannot be mapped to the image leaves RatioClickStep unchanged, so the user
             // can click again at the same step.
-            if (!TryImageToViewport(binding, posCanvas.X, posCanvas.Y, out var ix, out var iy))
+            if (!TryViewportToImage(binding, posCanvas.X, posCanvas.Y, out var ix, out var iy))
             {
                 statusText.Text = Localizer.Choose(p2d + StringTable.GetString274(), p2d + StringTable.GetString275());
                 return;

@@ -251,7 +251,7 @@ internal partial class MainWindow : Window
             if (width < 5 || height < 5)
             {
                 Point point = AnchorPoint ?? e.GetPosition(view.canvas);
-                if (TryImageToViewport(view, point.X, point.Y, out double imageX, out double imageY))
+                if (TryViewportToImage(view, point.X, point.Y, out double imageX, out double imageY))
                 {
                     DrawMeanMarker(view, point, imageX, imageY);
                 }

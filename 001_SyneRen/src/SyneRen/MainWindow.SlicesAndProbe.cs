@@ -399,7 +399,7 @@ internal partial class MainWindow : Window
         if (ThirdLabel == null) return;
         // Outside the image, or with no file, a placeholder is shown at the pointer and the cached
         // value is left alone.
-        if (!TryImageToViewport(panel, p.X, p.Y, out var col, out var row)
+        if (!TryViewportToImage(panel, p.X, p.Y, out var col, out var row)
             || string.IsNullOrEmpty(panel.filePath))
         { ThirdLabel.Text = StringTable.GetString642()
                 ; Canvas.SetLeft(ThirdLabel, p.X + 12); Canvas.SetTop(ThirdLabel, p.Y + 8);

@@ -549,7 +549,7 @@ internal partial class MainWindow : Window
             // A stored mapping is trusted only when the owning view shows the same series key at
             // the same pixel size; a view with no mapping is always used directly.
             if (sameKey && sameSize || !hasMapping)
-                return TryImageToViewport(owner, x, y, out imageX, out imageY);
+                return TryViewportToImage(owner, x, y, out imageX, out imageY);
         }
 
         // Screen point to image point inverts the fit: image = (screen - offset) / scale. With
@@ -563,6 +563,6 @@ internal partial class MainWindow : Window
 
         // The fallback view is used only when it shows the same key, so a point is never mapped
         // through an unrelated image.
-        return fallback != null && BuildSeriesKey(fallback) == key && TryImageToViewport(fallback, x, y, out imageX, out imageY);
+        return fallback != null && BuildSeriesKey(fallback) == key && TryViewportToImage(fallback, x, y, out imageX, out imageY);
     }
 }

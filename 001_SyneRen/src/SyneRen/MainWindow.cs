@@ -34,7 +34,7 @@ namespace SyneRen
             Point screenPoint = e.GetPosition(view.canvas);
             // Clicks outside the image are rejected before any state changes, so NaClickStep does
             // not advance on a miss.
-            if (!TryImageToViewport(view, screenPoint.X, screenPoint.Y, out double dataX, out double dataY))
+            if (!TryViewportToImage(view, screenPoint.X, screenPoint.Y, out double dataX, out double dataY))
             {
                 statusText.Text = Localizer.Choose(StringTable.GetString211(), StringTable.GetString212());
                 return;

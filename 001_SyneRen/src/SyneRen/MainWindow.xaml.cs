@@ -213,7 +213,7 @@ namespace SyneRen
             var pos = e.GetPosition(d.canvas);
             // A click that cannot be mapped to the image is refused and the click step stays the
             // same.
-            if (!TryImageToViewport(d, pos.X, pos.Y, out double ix, out double iy))
+            if (!TryViewportToImage(d, pos.X, pos.Y, out double ix, out double iy))
             {
                 statusText.Text = Localizer.Choose(StringTable.GetString144(), StringTable.GetString145());
                 return;
@@ -405,7 +405,7 @@ namespace SyneRen
             {
                 // Points that fail the conversion are left out, so the polygon can end up with
                 // fewer than 3 vertices even when the stroke had more.
-                if (TryImageToViewport(d, pt.X, pt.Y, out double ix, out double iy))
+                if (TryViewportToImage(d, pt.X, pt.Y, out double ix, out double iy))
                     pts.Add((ix, iy));
             }
             string path = d.filePath;
