@@ -17,7 +17,7 @@ namespace SyneRen
 {
     internal partial class MainWindow
     {
-        private void OnFlipHorizontalClick(object a, RoutedEventArgs b)
+        private void OnFlipHorizontalClick(object sender, RoutedEventArgs e)
         {
             var v = GetCurrentCell();
             v.isLoaded = !v.isLoaded;
@@ -26,7 +26,7 @@ namespace SyneRen
             v.phase = (360 - v.phase) % 360;
             ApplyTransforms(v);
         }
-        private void OnFlipVerticalClick(object a, RoutedEventArgs b)
+        private void OnFlipVerticalClick(object sender, RoutedEventArgs e)
         {
             var v = GetCurrentCell();
             v.isBusy = !v.isBusy;
@@ -36,7 +36,7 @@ namespace SyneRen
             ApplyTransforms(v);
         }
 
-        private void OnSelectToolClick(object a, RoutedEventArgs b)
+        private void OnSelectToolClick(object sender, RoutedEventArgs e)
         {
             IsCursor3DMode = !IsCursor3DMode;
             if (SelectToolButton != null)
@@ -95,21 +95,21 @@ namespace SyneRen
             statusText.Text = StringTable.SelectOffStatus();
         }
 
-        private static string BuildSeriesLabel(DicomSeries a)
+        private static string BuildSeriesLabel(DicomSeries series)
         {
             // A blank description falls back to modality; labels over 22 characters are cut to 20
             // plus an ellipsis.
-            string label = string.IsNullOrWhiteSpace(a.Description) ? a.Modality : a.Description;
+            string label = string.IsNullOrWhiteSpace(series.Description) ? series.Modality : series.Description;
             if (label.Length > 22)
                 label = label.Substring(0, 20) + StringTable.Ellipsis();
             return label;
         }
 
-        private void SetLayoutButtonState(bool a)
+        private void SetLayoutButtonState(bool isActive)
         {
             if (LayoutButton == null) return;
-            LayoutButton.FontWeight = a ? FontWeights.Bold : FontWeights.SemiBold;
-            LayoutButton.Background = a
+            LayoutButton.FontWeight = isActive ? FontWeights.Bold : FontWeights.SemiBold;
+            LayoutButton.Background = isActive
                 ? new SolidColorBrush(Color.FromRgb(0x2A, 0x4D, 0x86))
                 : Brushes.Transparent;
         }
@@ -132,7 +132,7 @@ namespace SyneRen
             statusText.Text = Localizer.Choose(StringTable.MatchResetStatus(), StringTable.MatchResetStatusAlt());
         }
 
-        private void OnConfirmMatchClick(object a, RoutedEventArgs b)
+        private void OnConfirmMatchClick(object sender, RoutedEventArgs e)
         {
             // Confirmation applies only in the match phase; a locked state starts a fresh pair of
             // points.
@@ -144,22 +144,22 @@ namespace SyneRen
                 SecondaryStatusText.Text = Localizer.Choose(StringTable.MatchPromptHint(), StringTable.MatchPromptHintAlt());
         }
 
-        private void HandleMeasurePoint(ViewState a, Point e)
+        private void HandleMeasurePoint(ViewState view, Point point)
         {
             // Width and height are floored at 1 so an unlaid-out canvas gives no division by zero;
             // the click is stored as a 0..1 fraction of the canvas.
-            var w = Math.Max(1, a.canvas.ActualWidth);
-            var h = Math.Max(1, a.canvas.ActualHeight);
-            Point click = new Point(e.X / w, e.Y / h);
+            var w = Math.Max(1, view.canvas.ActualWidth);
+            var h = Math.Max(1, view.canvas.ActualHeight);
+            Point click = new Point(point.X / w, point.Y / h);
             // The first point must come from slot 0 and the second from slot 1; clicks in any
             // other order are ignored.
-            if (a.slotIndex == 0 && LockedPoint == null)
+            if (view.slotIndex == 0 && LockedPoint == null)
             {
                 LockedPoint = click;
                 statusText.Text = Localizer.Choose(StringTable.FirstPointStatus(), StringTable.FirstPointStatusAlt());
                 return;
             }
-            if (a.slotIndex == 1 && LockedPoint != null)
+            if (view.slotIndex == 1 && LockedPoint != null)
             {
                 LockedOrigin = click;
 
@@ -174,19 +174,19 @@ namespace SyneRen
             }
         }
 
-        private void OnResetClick(object a, RoutedEventArgs b)
+        private void OnResetClick(object sender, RoutedEventArgs e)
         {
             ResetMeasurement();
         }
 
         // -------- Settings --------
 
-        private void OnSettingsClick(object a, RoutedEventArgs b)
+        private void OnSettingsClick(object sender, RoutedEventArgs e)
         {
             ShowSettings(null);
         }
 
-        private void ShowSettings(string a)
+        private void ShowSettings(string focusShortcutKey)
         {
             var layout = LayoutSettings.Load();
             // An empty saved layout is seeded from the current panel before the dialog opens, so
@@ -196,7 +196,7 @@ namespace SyneRen
                 layout.Main = LayoutSettings.ReadLayout(LeftPanel);
                 layout.Save();
             }
-            var dialog = new SettingsWindow(shortcuts, viewerSettings, a) { Owner = this };
+            var dialog = new SettingsWindow(shortcuts, viewerSettings, focusShortcutKey) { Owner = this };
             if (dialog.ShowDialog().GetValueOrDefault())
             {
                 shortcuts = dialog.ResultShortcuts;
@@ -209,11 +209,11 @@ namespace SyneRen
             }
         }
 
-        private void OnViewportRightClick(object a, MouseButtonEventArgs b)
+        private void OnViewportRightClick(object sender, MouseButtonEventArgs e)
         {
             var state = new ContextMenuState();
             state.PanelHost = this;
-            ButtonBase button = FindAncestorButton(b.OriginalSource as DependencyObject);
+            ButtonBase button = FindAncestorButton(e.OriginalSource as DependencyObject);
             if (button == null || string.IsNullOrEmpty(button.Name))
                 return;
             // Only buttons listed in contextMenuEntries get a menu; other right-clicks pass
@@ -228,21 +228,21 @@ namespace SyneRen
             item.Click += state.OnTagButtonClick;
             menu.Items.Add(item);
             menu.IsOpen = true;
-            b.Handled = true;
+            e.Handled = true;
         }
 
-        private static ButtonBase FindAncestorButton(DependencyObject a)
+        private static ButtonBase FindAncestorButton(DependencyObject element)
         {
-            while (a != null)
+            while (element != null)
             {
-                if (a is ButtonBase button)
+                if (element is ButtonBase button)
                     return button;
                 // Non-visual elements such as content elements have no visual parent, so the walk
                 // falls back to the logical tree.
-                DependencyObject parent = a is Visual || a is Visual3D ? VisualTreeHelper.GetParent(a) : null;
+                DependencyObject parent = element is Visual || element is Visual3D ? VisualTreeHelper.GetParent(element) : null;
                 if (parent == null)
-                    parent = LogicalTreeHelper.GetParent(a);
-                a = parent;
+                    parent = LogicalTreeHelper.GetParent(element);
+                element = parent;
             }
             return null;
         }
@@ -265,7 +265,7 @@ namespace SyneRen
             return ViewOrientation.Oblique;
         }
 
-        private void OnShowLinesClick(object a, RoutedEventArgs b)
+        private void OnShowLinesClick(object sender, RoutedEventArgs e)
         {
             RedrawIntersectionLines();
         }
@@ -339,36 +339,36 @@ namespace SyneRen
             }
         }
 
-        private static void EnsureGeometry(ViewState a)
+        private static void EnsureGeometry(ViewState view)
         {
-            if (a.series == null)
+            if (view.series == null)
                 return;
             // With no file path yet, the current image index is clamped into the series so a stale
             // index cannot go out of range.
-            if (string.IsNullOrEmpty(a.filePath) && a.series.Count > 0)
+            if (string.IsNullOrEmpty(view.filePath) && view.series.Count > 0)
             {
-                int ang = Math.Clamp(a.imageIndex, 0, a.series.Count - 1);
-                a.filePath = a.series.Instances[ang].FilePath;
+                int index = Math.Clamp(view.imageIndex, 0, view.series.Count - 1);
+                view.filePath = view.series.Instances[index].FilePath;
             }
-            var g = a.Geometry;
+            var g = view.Geometry;
             if (g == null || !g.Valid)
             {
-                if (!string.IsNullOrEmpty(a.filePath))
+                if (!string.IsNullOrEmpty(view.filePath))
                 {
                     // A failed load leaves Geometry as it was; callers check Valid and skip this
                     // viewport.
-                    try { a.Geometry = ImageGeometry.LoadFromFile(a.filePath); } catch { }
+                    try { view.Geometry = ImageGeometry.LoadFromFile(view.filePath); } catch { }
                 }
             }
-            var gg = a.Geometry;
+            var gg = view.Geometry;
             // A geometry loaded without Rows or Cols takes its size from the displayed bitmap,
             // which the edge sampling in TryGetIntersectionEndpoints needs.
             if (gg != null && gg.Valid && (gg.Rows <= 0 || gg.Cols <= 0))
             {
-                var src = a.previewImage.Source as BitmapSource;
+                var src = view.previewImage.Source as BitmapSource;
                 if (src != null)
                 {
-                    a.Geometry = new ImageGeometry
+                    view.Geometry = new ImageGeometry
                     {
                         Origin = gg.Origin,
                         RowCos = gg.RowCos,
@@ -399,16 +399,16 @@ namespace SyneRen
             catch { return false; }
         }
 
-        private static void ClearIntersectionLines(ViewState a)
+        private static void ClearIntersectionLines(ViewState view)
         {
-            foreach (var l in a.guides)
-                a.canvas.Children.Remove(l);
-            a.guides.Clear();
+            foreach (var l in view.guides)
+                view.canvas.Children.Remove(l);
+            view.guides.Clear();
         }
 
-        private static bool TryGetIntersectionEndpoints(ImageGeometry a, ImageGeometry b, out Point c, out Point d)
+        private static bool TryGetIntersectionEndpoints(ImageGeometry a, ImageGeometry b, out Point start, out Point end)
         {
-            c = d = default;
+            start = end = default;
             var search = new IntersectionSearchState { AnchorStart = b, AnchorEnd = a, Points = new List<Point>() };
             // Sample the four image edges of b.
             int aw = Math.Max(2, search.AnchorStart.Cols);
@@ -446,18 +446,18 @@ namespace SyneRen
                         bestJ = j;
                     }
                 }
-            c = unique[bestI];
-            d = unique[bestJ];
+            start = unique[bestI];
+            end = unique[bestJ];
             // A pair under one pixel apart (squared distance 1.0) would draw as a dot, so it
             // counts as no intersection.
             return best > 1.0;
         }
 
-        private void ToggleCheckBoxWithStatus(CheckBox a)
+        private void ToggleCheckBoxWithStatus(CheckBox checkBox)
         {
-            if (a == null) return;
-            a.IsChecked = !(a.IsChecked ?? false);
-            statusText.Text = a.Content + StringTable.GetString276() + ((a.IsChecked ?? false) ? StringTable.OnText() : StringTable.OffText());
+            if (checkBox == null) return;
+            checkBox.IsChecked = !(checkBox.IsChecked ?? false);
+            statusText.Text = checkBox.Content + StringTable.GetString276() + ((checkBox.IsChecked ?? false) ? StringTable.OnText() : StringTable.OffText());
         }
 
         // -------- Crosshair projection --------
@@ -474,34 +474,34 @@ namespace SyneRen
         }
 
         // Recompute projected crosshair coords for a single viewport from cached 3D state.
-        private void PlaceCrosshairForTile(ViewState a)
+        private void PlaceCrosshairForTile(ViewState view)
         {
             // Without select mode, a cached point or images, the crosshair is hidden instead of
             // left at an old spot.
-            if (!IsCursor3DMode || CursorPatientPoint == null || a.series == null || a.series.Count == 0)
+            if (!IsCursor3DMode || CursorPatientPoint == null || view.series == null || view.series.Count == 0)
             {
-                SetCrosshairVisible(a, false);
+                SetCrosshairVisible(view, false);
                 return;
             }
 
-            ImageGeometry g = a.Geometry;
+            ImageGeometry g = view.Geometry;
             if (g == null || !g.Valid)
             {
-                var paths = a.filePath;
-                if (string.IsNullOrEmpty(paths))
-                    paths = a.series.Instances[Math.Clamp(a.imageIndex, 0, a.series.Count - 1)].FilePath;
-                try { a.Geometry = ImageGeometry.LoadFromFile(paths); } catch { }
+                var path = view.filePath;
+                if (string.IsNullOrEmpty(path))
+                    path = view.series.Instances[Math.Clamp(view.imageIndex, 0, view.series.Count - 1)].FilePath;
+                try { view.Geometry = ImageGeometry.LoadFromFile(path); } catch { }
             }
-            g = a.Geometry;
-            if (g == null || !g.Valid) { SetCrosshairVisible(a, false); return; }
+            g = view.Geometry;
+            if (g == null || !g.Valid) { SetCrosshairVisible(view, false); return; }
 
             // Only the in-plane x and y are used; the depth is ignored, so the crosshair shows on
             // every slice.
             var (x, y, _) = g.ProjectToSlice(CursorPatientPoint);
-            if (TryImageToCanvas(a, x, y, out double dx, out double dy))
-                PositionCrosshair(a, dx, dy);
+            if (TryImageToCanvas(view, x, y, out double dx, out double dy))
+                PositionCrosshair(view, dx, dy);
             else
-                SetCrosshairVisible(a, false);
+                SetCrosshairVisible(view, false);
         }
 
         private void RefreshSelectionOverlay()
@@ -603,12 +603,12 @@ namespace SyneRen
             SetCrosshairVisible(v, true);
         }
 
-        private static void SetCrosshairVisible(ViewState a, bool b)
+        private static void SetCrosshairVisible(ViewState view, bool visible)
         {
-            var visibility = b ? Visibility.Visible : Visibility.Collapsed;
-            if (a.horizontalGuide != null) a.horizontalGuide.Visibility = visibility;
-            if (a.verticalGuide != null) a.verticalGuide.Visibility = visibility;
-            if (a.cursorDot != null) a.cursorDot.Visibility = visibility;
+            var visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+            if (view.horizontalGuide != null) view.horizontalGuide.Visibility = visibility;
+            if (view.verticalGuide != null) view.verticalGuide.Visibility = visibility;
+            if (view.cursorDot != null) view.cursorDot.Visibility = visibility;
         }
     }
 }
