@@ -179,41 +179,41 @@ namespace SyneRen
 
         private void ResetClickState() => ClickStep = 0;
 
-        private void RemoveMeasurePreview(ViewState d)
+        private void RemoveMeasurePreview(ViewState view)
         {
             if (measureLine != null)
             {
                 // Removal errors are ignored and the field is still cleared, so a reset never
                 // throws.
-                try { d.canvas.Children.Remove(measureLine); } catch { }
+                try { view.canvas.Children.Remove(measureLine); } catch { }
                 measureLine = null;
             }
             if (previewLabel != null)
             {
-                try { d.canvas.Children.Remove(previewLabel); } catch { }
+                try { view.canvas.Children.Remove(previewLabel); } catch { }
                 previewLabel = null;
             }
             // Clearing dragStart and the click step puts the tool back to waiting for its first
             // click.
-            d.dragStart = null;
+            view.dragStart = null;
             ResetClickState();
         }
 
-        private void OnMeasureClick(ViewState d, MouseButtonEventArgs e)
+        private void OnMeasureClick(ViewState view, MouseButtonEventArgs e)
         {
             // Right-click clears
             if (e.ChangedButton == MouseButton.Right)
             {
-                RemoveMeasurePreview(d);
+                RemoveMeasurePreview(view);
                 statusText.Text = Localizer.Choose(StringTable.GetString142(), StringTable.GetString143());
                 return;
             }
             if (e.ChangedButton != MouseButton.Left) return;
 
-            var pos = e.GetPosition(d.canvas);
+            var pos = e.GetPosition(view.canvas);
             // A click that cannot be mapped to the image is refused and the click step stays the
             // same.
-            if (!TryViewportToImage(d, pos.X, pos.Y, out double ix, out double iy))
+            if (!TryViewportToImage(view, pos.X, pos.Y, out double ix, out double iy))
             {
                 statusText.Text = Localizer.Choose(StringTable.GetString144(), StringTable.GetString145());
                 return;
@@ -222,33 +222,33 @@ namespace SyneRen
 
             if (ClickStep == 0)
             {
-                d.dragStart = pos;
-                d.lastPoint = imgPt;
-                ShowPreview(d, pos);
+                view.dragStart = pos;
+                view.lastPoint = imgPt;
+                ShowPreview(view, pos);
                 ClickStep = 1;
                 statusText.Text = Localizer.Choose(StringTable.GetString146(), StringTable.GetString147());
                 return;
             }
             // The second click needs the stored first point. If it is missing, the click does
             // nothing and the tool stays at step 1.
-            if (ClickStep == 1 && d.dragStart.HasValue)
+            if (ClickStep == 1 && view.dragStart.HasValue)
             {
-                var p1 = d.dragStart.Value;
-                var p1Img = d.lastPoint;
+                var p1 = view.dragStart.Value;
+                var p1Img = view.lastPoint;
                 // The preview is cleared before the final dimension is drawn, so the dimension
                 // does not sit under the preview line.
-                ClearPreview(d);
+                ClearPreview(view);
 
-                double mmDist = DrawDimension(d, p1, pos, p1Img, imgPt,
+                double mmDist = DrawDimension(view, p1, pos, p1Img, imgPt,
                     Localizer.Choose(StringTable.GetString148(), StringTable.GetString149()));
-                Annotation annotation = d.selectedAnnotation;
+                Annotation annotation = view.selectedAnnotation;
 
                 // The label value is the measured distance times LabelScale (0.7). A 50 mm
                 // distance is shown as 35.
                 double shapeSize = mmDist * LabelScale;
-                TryImageToCanvas(d, imgPt.X, imgPt.Y, out double textX, out double textY);
+                TryImageToCanvas(view, imgPt.X, imgPt.Y, out double textX, out double textY);
                 var labelFg = CreateColorBrush();
-                string labelString = $"{StringTable.GetString150()}{FormatMeasurement(shapeSize, d.hasFocus)}{StringTable.GetString151()}{LabelScale.ToString(StringTable.GetString152())}{StringTable.GetString153()}";
+                string labelString = $"{StringTable.GetString150()}{FormatMeasurement(shapeSize, view.hasFocus)}{StringTable.GetString151()}{LabelScale.ToString(StringTable.GetString152())}{StringTable.GetString153()}";
                 var labelText = new TextBlock
                 {
                     Text = labelString,
@@ -260,10 +260,10 @@ namespace SyneRen
                     IsHitTestVisible = true,
                     Cursor = Cursors.Hand,
                 };
-                PositionLabelOnLine(d, labelText, p1, pos, 26d);
+                PositionLabelOnLine(view, labelText, p1, pos, 26d);
                 // The label is registered only when DrawDimension left a selected annotation.
                 // Otherwise it is not attached to an annotation.
-                if (annotation != null) RegisterOverlayElement(d, annotation, labelText);
+                if (annotation != null) RegisterOverlayElement(view, annotation, labelText);
 
                 ResetClickState();
                 SelectToolWithStatus(labelString);
@@ -272,10 +272,10 @@ namespace SyneRen
 
         // -------- Freehand tool --------
 
-        private void BeginFreehand(ViewState d, Point start, bool closed = false)
+        private void BeginFreehand(ViewState view, Point start, bool closed = false)
         {
             ClearFreehand();
-            FitCanvasToViewport(d);
+            FitCanvasToViewport(view);
             IsClosedStroke = closed;
             FreehandStroke = new Polyline
             {
@@ -288,12 +288,12 @@ namespace SyneRen
                 IsHitTestVisible = false,
             };
             FreehandStroke.Points.Add(start);
-            d.canvas.Children.Add(FreehandStroke);
+            view.canvas.Children.Add(FreehandStroke);
             // The viewport is kept so ClearFreehand can remove the stroke from the same canvas
             // later.
-            StrokeViewport = d;
+            StrokeViewport = view;
             dragMode = DragMode.Freehand;
-            MeasureViewport = d;
+            MeasureViewport = view;
             statusText.Text = closed
                 ? Localizer.Choose(StringTable.GetString156(), StringTable.GetString157())
                 : Localizer.Choose(StringTable.GetString154(), StringTable.GetString155());
@@ -328,7 +328,7 @@ namespace SyneRen
             StrokeViewport = null;
         }
 
-        private void FinishFreehand(ViewState d)
+        private void FinishFreehand(ViewState view)
         {
             // The stroke is kept in a local before ClearFreehand sets the field to null and takes
             // the preview off the canvas.
@@ -340,7 +340,7 @@ namespace SyneRen
             {
                 // The closed mode needs at least 2 points to make a line.
                 if (list.Count < 2) { statusText.Text = Localizer.Choose(StringTable.GetString158(), StringTable.GetString159()); return; }
-                AddClosedPolylineMeasure(d, list);
+                AddClosedPolylineMeasure(view, list);
                 return;
             }
             // These run before the count check. The list holds at least the start point, so Min
@@ -352,15 +352,15 @@ namespace SyneRen
             // An open stroke needs at least 3 points and a bounding box of at least 4 units on one
             // side or the other, so a tiny scribble is refused.
             if (list.Count < 3 || (maxX - minX < 4.0 && maxY - minY < 4.0)) { statusText.Text = Localizer.Choose(StringTable.GetString160(), StringTable.GetString161()); return; }
-            try { AddAreaMeasure(d, list); }
+            try { AddAreaMeasure(view, list); }
             catch (Exception ex) { statusText.Text = Localizer.Choose(StringTable.GetString162(), StringTable.GetString163()) + ex.Message; }
         }
 
         /// <summary>Open polyline without an area annotation.</summary>
-        private void AddClosedPolylineMeasure(ViewState d, List<Point> list)
+        private void AddClosedPolylineMeasure(ViewState view, List<Point> list)
         {
-            PushUndoMeasurement(d);
-            FitCanvasToViewport(d);
+            PushUndoMeasurement(view);
+            FitCanvasToViewport(view);
             // The polyline is not closed back to its start point and no statistics are computed
             // for it.
             var line = new Polyline { Points = new PointCollection(list) };
@@ -374,15 +374,15 @@ namespace SyneRen
                 opacity = Math.Max(0.5, lineThickness),
             };
             annotation.visuals.Add(line);
-            AttachItem(d, annotation);
+            AttachItem(view, annotation);
             statusText.Text = Localizer.Choose(StringTable.GetString165(), StringTable.GetString166());
         }
 
         /// <summary>Closes the ROI and reports mean / min / max / area.</summary>
-        private void AddAreaMeasure(ViewState d, List<Point> list)
+        private void AddAreaMeasure(ViewState view, List<Point> list)
         {
-            PushUndoMeasurement(d);
-            FitCanvasToViewport(d);
+            PushUndoMeasurement(view);
+            FitCanvasToViewport(view);
             var brush = CreateColorBrush();
             // The first point is added again at the end to close the outline. The list passed to
             // the statistics has no repeated point.
@@ -392,12 +392,12 @@ namespace SyneRen
             line.Fill = new SolidColorBrush(Color.FromArgb(40, accentColor.R, accentColor.G, accentColor.B));
             line.IsHitTestVisible = true; line.Cursor = Cursors.Hand;
 
-            if (!string.IsNullOrEmpty(d.filePath))
+            if (!string.IsNullOrEmpty(view.filePath))
             {
                 // Pixel spacing from the file replaces the view's scale only when both values are
                 // positive. Otherwise the existing scale and focus flag stay as they are.
-                var (sx, sy, ok) = PixelSpacingReader.ReadPixelSpacing(d.filePath);
-                if (ok && sx > 0 && sy > 0) { d.scaleX = sx; d.scaleY = sy; d.hasFocus = true; }
+                var (sx, sy, ok) = PixelSpacingReader.ReadPixelSpacing(view.filePath);
+                if (ok && sx > 0 && sy > 0) { view.scaleX = sx; view.scaleY = sy; view.hasFocus = true; }
             }
 
             var pts = new List<(double, double)>();
@@ -405,14 +405,14 @@ namespace SyneRen
             {
                 // Points that fail the conversion are left out, so the polygon can end up with
                 // fewer than 3 vertices even when the stroke had more.
-                if (TryViewportToImage(d, pt.X, pt.Y, out double ix, out double iy))
+                if (TryViewportToImage(view, pt.X, pt.Y, out double ix, out double iy))
                     pts.Add((ix, iy));
             }
-            string path = d.filePath;
+            string path = view.filePath;
             // With no file path on the view, the current image of the series is used. The index is
             // clamped into the series range.
-            if (string.IsNullOrEmpty(path) && d.series != null && d.series.Count > 0)
-                path = d.series.Instances[Math.Clamp(d.imageIndex, 0, d.series.Count - 1)].FilePath;
+            if (string.IsNullOrEmpty(path) && view.series != null && view.series.Count > 0)
+                path = view.series.Instances[Math.Clamp(view.imageIndex, 0, view.series.Count - 1)].FilePath;
 
             string info;
             string status;
@@ -424,7 +424,7 @@ namespace SyneRen
             else
             {
                 RoiStatistics.RoiResult? measurement = RoiStatistics.MeasurePolygon(path ?? StringTable.GetString15(), pts,
-                    d.scaleX, d.scaleY, d.hasFocus, Math.Max(0, d.trackIndex));
+                    view.scaleX, view.scaleY, view.hasFocus, Math.Max(0, view.trackIndex));
 
                 string areaText;
                 if (measurement is RoiStatistics.RoiResult area)
@@ -482,7 +482,7 @@ namespace SyneRen
             // PositionLabelForShape places it.
             Canvas.SetLeft(labelText, maxX + 4d);
             Canvas.SetTop(labelText, minY);
-            PositionLabelForShape(d, labelText, line);
+            PositionLabelForShape(view, labelText, line);
 
             var annotation = new Annotation
             {
@@ -492,7 +492,7 @@ namespace SyneRen
             };
             annotation.visuals.Add(line);
             annotation.visuals.Add(labelText);
-            AttachItem(d, annotation);
+            AttachItem(view, annotation);
 
             statusText.Text = status;
         }
@@ -506,12 +506,12 @@ namespace SyneRen
             return ReferenceEquals(key.Series, series) && key.ImageIndex == imageIndex && key.FrameIndex == frameIndex;
         }
 
-        private static int GetFrameIndex(ViewState d)
+        private static int GetFrameIndex(ViewState view)
         {
             // Single-frame images always use frame 0, so the bookmark comparison does not depend
             // on the value of trackIndex.
-            if (!d.IsMultiFrame) return 0;
-            return d.trackIndex;
+            if (!view.IsMultiFrame) return 0;
+            return view.trackIndex;
         }
 
         private DicomSeries CreateKeySeries(StudyViewModel study)
@@ -550,16 +550,16 @@ namespace SyneRen
             return keySeries;
         }
 
-        private bool HasKeyImages(ViewState d)
+        private bool HasKeyImages(ViewState view)
         {
-            if (d.series == null) return false;
+            if (view.series == null) return false;
             // A series found in seriesCache is a key series built from bookmarks, so every image
             // in it counts as a key image.
-            if (seriesCache.ContainsKey(d.series)) return true;
-            var study = FindStudyForKey(d.series);
+            if (seriesCache.ContainsKey(view.series)) return true;
+            var study = FindStudyForKey(view.series);
             if (study == null) return false;
-            int fi = GetFrameIndex(d);
-            return study.KeyImages.Any(row => IsSameKeyImage(row, d.series, d.imageIndex, fi));
+            int fi = GetFrameIndex(view);
+            return study.KeyImages.Any(row => IsSameKeyImage(row, view.series, view.imageIndex, fi));
         }
 
         private void OnAnalyzeClick(object sender, RoutedEventArgs e)
