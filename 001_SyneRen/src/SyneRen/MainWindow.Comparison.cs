@@ -71,9 +71,9 @@ namespace SyneRen
             FixedSeries = firstSeries;
             MovingSeries = secondSeries;
             RegistrationPhaseField = RegPhase.Match;
-            IsLocked = false;
-            LockedPoint = LockedOrigin = null;
-            OverlayScale = OverlayOffset = 0d;
+            IsPickingMatchPoints = false;
+            MatchFixedPoint = MatchMovingPoint = null;
+            MatchOffsetX = MatchOffsetY = 0d;
             activeIndex = -1;
 
             // The grid is rebuilt only when the layout differs, which avoids recreating the

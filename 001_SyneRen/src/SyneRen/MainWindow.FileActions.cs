@@ -24,12 +24,12 @@ namespace SyneRen
                 return;
             }
 
-            // The fused view reuses OverlayAlpha and OverlayIndex to hold the matched slice
+            // The fused view reuses FusedFixedIndex and FusedMovingIndex to hold the matched slice
             // indices of the fixed and moving series, taken before the grid is rebuilt.
-            OverlayAlpha = viewers[0].imageIndex;
-            OverlayIndex = viewers[1].imageIndex;
+            FusedFixedIndex = viewers[0].imageIndex;
+            FusedMovingIndex = viewers[1].imageIndex;
             RegistrationPhaseField = RegPhase.Fuse;
-            defaultScale = 0.5;
+            fuseBlendWeight = 0.5;
             activeIndex = -1;
             gridRows = 1;
             gridColumns = 1;
@@ -42,10 +42,10 @@ namespace SyneRen
                 fusePanel.Visibility = Visibility.Visible;
 
             // Suppress the slider handler while the blend is reset.
-            IsOverlayVisible = true;
+            IsBlendSliderResetting = true;
             if (blendSlider != null)
                 blendSlider.Value = 50d;
-            IsOverlayVisible = false;
+            IsBlendSliderResetting = false;
 
             if (fixedSeriesLabel != null)
                 fixedSeriesLabel.Text = BuildSeriesLabel(FixedSeries);
@@ -59,13 +59,13 @@ namespace SyneRen
             // The clamp keeps the stored index inside the fixed series; with 10 slices, a stored
             // 12 becomes 9.
             if (viewers.Count > 0)
-                viewers[0].imageIndex = Math.Clamp(OverlayAlpha, 0, FixedSeries.Count - 1);
+                viewers[0].imageIndex = Math.Clamp(FusedFixedIndex, 0, FixedSeries.Count - 1);
             if (viewers.Count > 0)
                 await ShowSeriesAsync(viewers[0], false);
 
             statusText.Text = Localizer.Choose(
-                $"{StringTable.FusePairPrefix()}{OverlayAlpha + 1}{StringTable.FusePairSeparator()}{OverlayIndex + 1}",
-                $"{StringTable.FusePairPrefixAlt()}{OverlayAlpha + 1}{StringTable.FusePairSeparator()}{OverlayIndex + 1}");
+                $"{StringTable.FusePairPrefix()}{FusedFixedIndex + 1}{StringTable.FusePairSeparator()}{FusedMovingIndex + 1}",
+                $"{StringTable.FusePairPrefixAlt()}{FusedFixedIndex + 1}{StringTable.FusePairSeparator()}{FusedMovingIndex + 1}");
         }
 
         /// <summary>Lets the user pick two series and opens the registration view for them.</summary>
@@ -75,7 +75,7 @@ namespace SyneRen
             // starting a new registration.
             if (RegistrationPhaseField != default(RegPhase))
             {
-                ResetMeasurement();
+                ResetRegistration();
                 return;
             }
             if (loadedSeries.Count < 2)

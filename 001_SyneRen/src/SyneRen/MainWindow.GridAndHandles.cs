@@ -51,7 +51,7 @@ internal partial class MainWindow
     private Color accentColor = ColorSettings.GetDefaultColor();
     private double lineThickness = 1d;
     private readonly Dictionary<int, int> frameRowMap = new();
-    private double defaultScale = 0.5;
+    private double fuseBlendWeight = 0.5;
     private int activeIndex = -1;
     private readonly Dictionary<DicomSeries, NormalIndex> seriesViews = new();
     private ViewerPreferences shortcuts = ViewerPreferences.Load();

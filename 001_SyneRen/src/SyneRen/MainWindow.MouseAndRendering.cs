@@ -54,8 +54,8 @@ internal partial class MainWindow :
         MeasureStart = e.GetPosition(view.frameBorder);
         MeasureViewport = view;
 
-        if (RegistrationPhaseField == RegPhase.Match && IsLocked && e.ChangedButton == MouseButton.Left) {
-            HandleMeasurePoint(view, e.GetPosition(view.canvas));
+        if (RegistrationPhaseField == RegPhase.Match && IsPickingMatchPoints && e.ChangedButton == MouseButton.Left) {
+            HandleMatchPointClick(view, e.GetPosition(view.canvas));
             e.Handled = true;
             return;
         }

@@ -213,18 +213,18 @@ namespace SyneRen
         private async void OnPositionSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // Blending applies only in the fuse phase with the overlay hidden.
-            if (IsOverlayVisible || RegistrationPhaseField != RegPhase.Fuse)
+            if (IsBlendSliderResetting || RegistrationPhaseField != RegPhase.Fuse)
             {
                 return;
             }
 
             // The slider runs from 0 to 100 and maps to a weight between 0 and 1. For example, 30
             // becomes 0.3, and the status shows 70 and 30 percent.
-            defaultScale = Math.Clamp(e.NewValue / 100d, 0d, 1d);
+            fuseBlendWeight = Math.Clamp(e.NewValue / 100d, 0d, 1d);
             if (FixedImage != null && MovingImage != null && viewers.Count > 0)
             {
-                viewers[0].previewImage.Source = ImageComposer.Compose(FixedImage, MovingImage, defaultScale, OverlayScale, OverlayOffset);
-                statusText.Text = $"{StringTable.GetString3832()}{(100d * (1d - defaultScale)).ToString(StringTable.GetString171())}{StringTable.GetString3833()}{(100d * defaultScale).ToString(StringTable.GetString171())}{StringTable.GetString1134()}";
+                viewers[0].previewImage.Source = ImageComposer.Compose(FixedImage, MovingImage, fuseBlendWeight, MatchOffsetX, MatchOffsetY);
+                statusText.Text = $"{StringTable.GetString3832()}{(100d * (1d - fuseBlendWeight)).ToString(StringTable.GetString171())}{StringTable.GetString3833()}{(100d * fuseBlendWeight).ToString(StringTable.GetString171())}{StringTable.GetString1134()}";
             }
         }
 

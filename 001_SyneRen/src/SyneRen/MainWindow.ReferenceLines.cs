@@ -114,15 +114,15 @@ namespace SyneRen
                 : Brushes.Transparent;
         }
 
-        private void ResetMeasurement()
+        private void ResetRegistration()
         {
             // Puts every registration field back to its empty state, then redraws the first
             // viewport if it holds a series.
             RegistrationPhaseField = RegPhase.Off;
-            IsLocked = false;
+            IsPickingMatchPoints = false;
             FixedSeries = MovingSeries = null;
             FixedImage = MovingImage = null;
-            LockedPoint = LockedOrigin = null;
+            MatchFixedPoint = MatchMovingPoint = null;
             activeIndex = -1;
             if (ResultBorder != null)
                 ResultBorder.Visibility = Visibility.Collapsed;
@@ -137,14 +137,14 @@ namespace SyneRen
             // Confirmation applies only in the match phase; a locked state starts a fresh pair of
             // points.
             if (RegistrationPhaseField != RegPhase.Match) return;
-            IsLocked = true;
-            LockedPoint = LockedOrigin = null;
+            IsPickingMatchPoints = true;
+            MatchFixedPoint = MatchMovingPoint = null;
             statusText.Text = Localizer.Choose(StringTable.MatchPromptStatus(), StringTable.MatchPromptStatusAlt());
             if (SecondaryStatusText != null)
                 SecondaryStatusText.Text = Localizer.Choose(StringTable.MatchPromptHint(), StringTable.MatchPromptHintAlt());
         }
 
-        private void HandleMeasurePoint(ViewState view, Point point)
+        private void HandleMatchPointClick(ViewState view, Point point)
         {
             // Width and height are floored at 1 so an unlaid-out canvas gives no division by zero;
             // the click is stored as a 0..1 fraction of the canvas.
@@ -153,22 +153,22 @@ namespace SyneRen
             Point click = new Point(point.X / w, point.Y / h);
             // The first point must come from slot 0 and the second from slot 1; clicks in any
             // other order are ignored.
-            if (view.slotIndex == 0 && LockedPoint == null)
+            if (view.slotIndex == 0 && MatchFixedPoint == null)
             {
-                LockedPoint = click;
+                MatchFixedPoint = click;
                 statusText.Text = Localizer.Choose(StringTable.FirstPointStatus(), StringTable.FirstPointStatusAlt());
                 return;
             }
-            if (view.slotIndex == 1 && LockedPoint != null)
+            if (view.slotIndex == 1 && MatchFixedPoint != null)
             {
-                LockedOrigin = click;
+                MatchMovingPoint = click;
 
                 // Track accumulated translation
-                OverlayScale = LockedPoint.Value.X - click.X;
-                OverlayOffset = LockedPoint.Value.Y - click.Y;
-                IsLocked = false;
-                statusText.Text = Localizer.Choose(StringTable.OffsetPrefix() + OverlayScale.ToString(StringTable.GetString175()) + StringTable.OffsetSeparator() + OverlayOffset.ToString(StringTable.GetString175()) + StringTable.OffsetSuffix(),
-                    StringTable.OffsetPrefixAlt() + OverlayScale.ToString(StringTable.GetString175()) + StringTable.OffsetSeparator() + OverlayOffset.ToString(StringTable.GetString175()) + StringTable.OffsetSuffixAlt());
+                MatchOffsetX = MatchFixedPoint.Value.X - click.X;
+                MatchOffsetY = MatchFixedPoint.Value.Y - click.Y;
+                IsPickingMatchPoints = false;
+                statusText.Text = Localizer.Choose(StringTable.OffsetPrefix() + MatchOffsetX.ToString(StringTable.GetString175()) + StringTable.OffsetSeparator() + MatchOffsetY.ToString(StringTable.GetString175()) + StringTable.OffsetSuffix(),
+                    StringTable.OffsetPrefixAlt() + MatchOffsetX.ToString(StringTable.GetString175()) + StringTable.OffsetSeparator() + MatchOffsetY.ToString(StringTable.GetString175()) + StringTable.OffsetSuffixAlt());
                 if (SecondaryStatusText != null)
                     SecondaryStatusText.Text = Localizer.Choose(StringTable.MatchDoneHint(), StringTable.MatchDoneHintAlt());
             }
@@ -176,7 +176,7 @@ namespace SyneRen
 
         private void OnResetClick(object sender, RoutedEventArgs e)
         {
-            ResetMeasurement();
+            ResetRegistration();
         }
 
         // -------- Settings --------

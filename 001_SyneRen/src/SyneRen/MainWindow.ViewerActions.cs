@@ -77,12 +77,12 @@ internal partial class MainWindow
         try
         {
             FixedImage = bitmap;
-            // The fixed slice's distance from OverlayAlpha is applied to OverlayIndex, so both
+            // The fixed slice's distance from FusedFixedIndex is applied to FusedMovingIndex, so both
             // series step together from their paired positions; the result is clamped to the
-            // moving series. Example: imageIndex 12, OverlayAlpha 10, OverlayIndex 5 gives moving
+            // moving series. Example: imageIndex 12, FusedFixedIndex 10, FusedMovingIndex 5 gives moving
             // slice 7.
-            int offset = slice.imageIndex - OverlayAlpha;
-            int targetIndex = Math.Clamp(OverlayIndex + offset, 0, MovingSeries.Count - 1);
+            int offset = slice.imageIndex - FusedFixedIndex;
+            int targetIndex = Math.Clamp(FusedMovingIndex + offset, 0, MovingSeries.Count - 1);
 
             if (MovingImage == null || targetIndex != activeIndex)
             {
@@ -109,15 +109,15 @@ internal partial class MainWindow
                 }
             }
 
-            slice.previewImage.Source = ImageComposer.Compose(FixedImage, MovingImage, defaultScale, OverlayScale, OverlayOffset);
+            slice.previewImage.Source = ImageComposer.Compose(FixedImage, MovingImage, fuseBlendWeight, MatchOffsetX, MatchOffsetY);
 
             if (slice.bottomLeftText != null)
             {
                 slice.bottomLeftText.Text = string.Concat(
                     StringTable.FusionLabelPrefix(),
-                    (100.0 * (1.0 - defaultScale)).ToString(StringTable.GetString171()),
+                    (100.0 * (1.0 - fuseBlendWeight)).ToString(StringTable.GetString171()),
                     StringTable.FusionLabelBlendPart(),
-                    (100.0 * defaultScale).ToString(StringTable.GetString171()),
+                    (100.0 * fuseBlendWeight).ToString(StringTable.GetString171()),
                     StringTable.FusionLabelFixedIndexPart(),
                     (slice.imageIndex + 1).ToString(),
                     StringTable.FusionLabelMovingIndexPart(),
