@@ -235,7 +235,7 @@ namespace SyneRen
                             TextSanitizer.SanitizeText(image.StudyDate, true),
                             TextSanitizer.SanitizeText(image.InstitutionName, true),
                             TextSanitizer.SanitizeText((image.Modality + StringTable.GetString323() + title).Trim(), true)
-                        }.Where(DelegateCache.Instance.IsNonBlankC));
+                        }.Where(DelegateCache.Instance.IsNonBlank));
                         view.bottomLeftText.Text = $"{StringTable.WindowLevelLabel()}{Math.Round(view.windowLevel)}{StringTable.WindowWidthLabel()}{Math.Round(view.windowWidth)}";
                         view.bottomRightText.Text = title;
                         statusText.Text = $"{view.series.Description}{StringTable.GetString181()}{view.imageIndex + 1}{StringTable.GetString252()}{view.series.Count}";

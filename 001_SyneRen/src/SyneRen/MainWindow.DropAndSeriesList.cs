@@ -397,7 +397,7 @@ internal partial class MainWindow : Window
             if (Context.Owner.loadedStudies != null)
                 CopyThumbnailsBetweenStudies(Context.Owner.loadedStudies, studies);
             Context.Owner.loadedStudies = studies;
-            Context.Owner.loadedSeries = Context.Owner.loadedStudies.SelectMany(DelegateCache.Instance.StudySeriesC).ToList();
+            Context.Owner.loadedSeries = Context.Owner.loadedStudies.SelectMany(DelegateCache.Instance.StudySeries).ToList();
             Context.Owner.RebindPositions();
             Context.Owner.RefreshStudyList(true, false);
             // The first series is selected only once, on the first batch that has any series. The

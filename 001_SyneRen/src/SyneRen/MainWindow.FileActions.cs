@@ -210,7 +210,7 @@ namespace SyneRen
             }
 
             int loadedCount = loadedSeries
-                .SelectMany<DicomSeries, DicomInstance>(DelegateCache.Instance.SeriesInstancesB)
+                .SelectMany<DicomSeries, DicomInstance>(DelegateCache.Instance.SeriesInstances)
                 .Count(filter.MatchesPrefix);
             // The reload happens only when the folder holds more files than are loaded; equal or
             // fewer counts do nothing.

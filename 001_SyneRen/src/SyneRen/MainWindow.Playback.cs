@@ -236,9 +236,9 @@ private void RemoveMatchingAnnotations(System.Func<string, bool> keyFilter)
 // Distinct makes sure a dictionary reached both through a viewer and through the annotation list
 // is processed only once.
 List<Dictionary<string, List<Annotation>>> groups = viewers
-.Where(DelegateCache.Instance.IsNotNullViewB)
-.Select(DelegateCache.Instance.ViewDictionaryB)
-.Concat(annotations.Select(DelegateCache.Instance.DictionaryOfBcB))
+.Where(DelegateCache.Instance.IsNotNullView)
+.Select(DelegateCache.Instance.ViewOverlays)
+.Concat(annotations.Select(DelegateCache.Instance.EntryOverlays))
 .Distinct()
 .ToList();
 // The annotations are collected first and their visuals removed afterwards from every viewer,

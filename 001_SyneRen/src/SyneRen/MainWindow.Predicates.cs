@@ -32,31 +32,31 @@ namespace SyneRen
             // Spine labels are the annotations whose kind is the spine-label comment.
             private static bool IsSpineLabel(string kind) => kind == StringTable.GetString330();
 
-            internal void ClearCaches() => CStoreService.ResetStatistics();
+            internal void ResetStoreStatistics() => CStoreService.ResetStatistics();
             internal bool IsKindMatch(Annotation a) => IsSpineLabel(a.comment);
             internal bool IsKindMatchC(Annotation a) => IsSpineLabel(a.comment);
-            internal bool IsKindMatchAci(global::Imaging.Annotation a) => IsSpineLabel(a.Kind);
-            internal int CountMatchingItems(Shot shot) => shot.Items.Count(a => IsSpineLabel(a.Kind));
-            internal int CountMatchingBe(List<Annotation> list) => list.Count(IsKindMatch);
+            internal bool IsSavedSpineLabel(global::Imaging.Annotation a) => IsSpineLabel(a.Kind);
+            internal int CountSavedSpineLabels(Shot shot) => shot.Items.Count(a => IsSpineLabel(a.Kind));
+            internal int CountSpineLabels(List<Annotation> list) => list.Count(IsKindMatch);
             internal bool IsNonEmptyText(string s) => !string.IsNullOrEmpty(s);
             internal bool IsNonEmptyB(string s) => !string.IsNullOrEmpty(s);
             internal bool IsNonEmptyC(string s) => !string.IsNullOrEmpty(s);
             internal bool HasText(string s) => !string.IsNullOrEmpty(s);
-            internal bool IsNonBlankC(string s) => !string.IsNullOrWhiteSpace(s);
+            internal bool IsNonBlank(string s) => !string.IsNullOrWhiteSpace(s);
             internal bool IsMultiFrameSeries(DicomSeries s) => s != null && s.Count > 1;
-            internal bool IsNotNullViewB(ViewState v) => v != null;
-            internal Dictionary<string, List<Annotation>> ViewDictionaryB(ViewState v) => v.overlays;
-            internal Dictionary<string, List<Annotation>> DictionaryOfBcB(SeriesEntry e) => e.overlays;
+            internal bool IsNotNullView(ViewState v) => v != null;
+            internal Dictionary<string, List<Annotation>> ViewOverlays(ViewState v) => v.overlays;
+            internal Dictionary<string, List<Annotation>> EntryOverlays(SeriesEntry e) => e.overlays;
             internal string ShotKeyOf(Shot s) => s.ShotKey;
-            internal string SeriesUidOfAck(DisplayState v) => v.SeriesUid;
+            internal string DisplayStateSeriesUid(DisplayState v) => v.SeriesUid;
             internal bool IsSavedOf(KeyImage2 k) => k.IsSaved;
             internal bool IsUnsaved(KeyImage2 k) => !k.IsSaved;
             internal bool IsNotVideoStudyB(StudyViewModel s) => !s.IsVideoStudy;
             internal bool IsNotVideoStudyC(StudyViewModel s) => !s.IsVideoStudy;
-            internal IEnumerable<DicomSeries> StudySeriesC(StudyViewModel s) => s.Series;
+            internal IEnumerable<DicomSeries> StudySeries(StudyViewModel s) => s.Series;
             internal string StudyUidOfStudy(StudyViewModel s) => s.StudyInstanceUid;
             internal string GroupKeyOf(KeyValuePair<string, List<Annotation>> pair) => pair.Key;
-            internal IEnumerable<DicomInstance> SeriesInstancesB(DicomSeries s) => s.Instances;
+            internal IEnumerable<DicomInstance> SeriesInstances(DicomSeries s) => s.Instances;
             internal IEnumerable<Annotation> EntryItems(KeyValuePair<string, List<Annotation>> pair) => pair.Value;
             internal bool IsPolyShape(System.Windows.Shapes.Shape s) => s is System.Windows.Shapes.Polygon || s is System.Windows.Shapes.Polyline;
             internal (System.Windows.Shapes.Line, double, double, double, double) LineEndpoints(System.Windows.Shapes.Line l) => (l, l.X1, l.Y1, l.X2, l.Y2);
@@ -84,11 +84,11 @@ namespace SyneRen
             internal string SeriesUidOfD(DicomSeries s) => s.SeriesInstanceUid;
             internal string SeriesUidOfE(DicomSeries s) => s.SeriesInstanceUid;
             internal string SeriesUidForKey(DicomSeries s) => s.SeriesInstanceUid;
-            internal DicomSeries GroupItemsB(KeyValuePair<DicomSeries, CachedSeries> pair) => pair.Key;
+            internal DicomSeries CachedSeriesKey(KeyValuePair<DicomSeries, CachedSeries> pair) => pair.Key;
             // Sources shown in a viewer come first, so when a key is held twice the live viewer wins.
             internal int PrefixOrderKey((string SeriesUid, Dictionary<string, List<Annotation>> Overlays, ViewState View) source) => source.View != null ? 0 : 1;
             // Work in progress on a viewer: a drag start or end that has not been cleared yet.
-            internal bool HasCropValues(ViewState v) => v != null && (v.dragStart.HasValue || v.dragEnd.HasValue);
+            internal bool HasPendingDrag(ViewState v) => v != null && (v.dragStart.HasValue || v.dragEnd.HasValue);
             // The popup opens below its target, left edges aligned.
             internal System.Windows.Controls.Primitives.CustomPopupPlacement[] PopupPlacements(Size popupSize, Size targetSize, Point offset)
                 => new[] { new System.Windows.Controls.Primitives.CustomPopupPlacement(new Point(0, targetSize.Height), System.Windows.Controls.Primitives.PopupPrimaryAxis.Horizontal) };

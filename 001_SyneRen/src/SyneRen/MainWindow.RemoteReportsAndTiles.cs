@@ -249,7 +249,7 @@ namespace SyneRen
                 filter.ShotKeys = new HashSet<string>(Shots.Select(DelegateCache.Instance.ShotKeyOf));
                 List<Shot> keptShots = report.Shots.Where(filter.IsNewShot).ToList();
                 report.Shots = Shots.Concat(keptShots).ToList();
-                filter.ViewUids = new HashSet<string>(Views.Select(DelegateCache.Instance.SeriesUidOfAck));
+                filter.ViewUids = new HashSet<string>(Views.Select(DelegateCache.Instance.DisplayStateSeriesUid));
                 // Same merge for views: fresh views win and stored views are kept only for series
                 // UIDs not already present.
                 report.Views = Views.Concat(report.Views.Where(filter.IsNewView)).ToList();

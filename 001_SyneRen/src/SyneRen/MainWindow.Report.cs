@@ -140,7 +140,7 @@ namespace SyneRen
 
         internal void StartReportListener()
         {
-            Task.Run(DelegateCache.Instance.ClearCaches);
+            Task.Run(DelegateCache.Instance.ResetStoreStatistics);
             CStoreService.ReportReceived += path => Dispatcher.BeginInvoke(() => OpenStudyByUid(path));
         }
 
@@ -702,10 +702,10 @@ namespace SyneRen
             }
 
             Report report = LoadStudyCache(study);
-            int savedCount = report != null ? report.Shots.Sum(DelegateCache.Instance.CountMatchingItems) : 0;
+            int savedCount = report != null ? report.Shots.Sum(DelegateCache.Instance.CountSavedSpineLabels) : 0;
             // When nothing matches in memory or in the saved report, the function returns before
             // asking for confirmation.
-            if (buckets.Sum(DelegateCache.Instance.CountMatchingBe) == 0 && savedCount == 0)
+            if (buckets.Sum(DelegateCache.Instance.CountSpineLabels) == 0 && savedCount == 0)
             {
                 statusText.Text = Localizer.Choose(StringTable.GetString338(), StringTable.GetString339());
                 return;
@@ -749,7 +749,7 @@ namespace SyneRen
             if (report != null)
             {
                 foreach (Shot shot in report.Shots)
-                    shot.Items.RemoveAll(DelegateCache.Instance.IsKindMatchAci);
+                    shot.Items.RemoveAll(DelegateCache.Instance.IsSavedSpineLabel);
             }
 
             string start = (ProgressModelField?.Settings ?? UserSettings.Load()).Start;

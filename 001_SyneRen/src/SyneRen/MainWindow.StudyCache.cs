@@ -368,7 +368,7 @@ internal partial class MainWindow : Window
 
         // Matches are collected into a list before removal, since the cache cannot be changed
         // while it is being enumerated.
-        foreach (DicomSeries series in seriesCache.Where(context.MatchesStudyEntry).Select(DelegateCache.Instance.GroupItemsB).ToList())
+        foreach (DicomSeries series in seriesCache.Where(context.MatchesStudyEntry).Select(DelegateCache.Instance.CachedSeriesKey).ToList())
             seriesCache.Remove(series);
 
         string key = StudyKey(context.Study);
