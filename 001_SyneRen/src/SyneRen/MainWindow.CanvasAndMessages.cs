@@ -386,11 +386,11 @@ namespace SyneRen
                 {
                 }
             }
-            if (this.ThirdLabel != null)
+            if (this.ProbeLabel != null)
             {
                 try
                 {
-                    view.canvas.Children.Remove(this.ThirdLabel);
+                    view.canvas.Children.Remove(this.ProbeLabel);
                 }
                 catch
                 {

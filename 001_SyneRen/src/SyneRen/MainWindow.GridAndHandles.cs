@@ -72,7 +72,7 @@ internal partial class MainWindow
     private readonly List<Point> pendingPoints = new();
     private readonly List<Point> angleImagePoints = new();
     private readonly List<UIElement> angleSegments = new();
-    private string defaultTitle = StringTable.GetString15();
+    private string lastProbeText = StringTable.GetString15();
     private (int Rows, int Columns)? maximizedFrom;
 
     public MainWindow()

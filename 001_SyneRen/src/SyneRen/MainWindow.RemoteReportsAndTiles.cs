@@ -159,7 +159,7 @@ namespace SyneRen
             {
                 // Closing the spine label window drops the progress reference and returns to the
                 // select tool if spine labelling was active.
-                Owner.ProgressModelField = null;
+                Owner.SpineLabelSettingsWindow = null;
                 if (Owner.activeTool == Tool.SpineLabel)
                 {
                     Owner.activeTool = Tool.Select;

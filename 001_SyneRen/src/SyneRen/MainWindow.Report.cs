@@ -549,7 +549,7 @@ namespace SyneRen
                 return;
             }
 
-            ProgressModelField?.Close();
+            SpineLabelSettingsWindow?.Close();
         }
 
         internal void OpenToolSettings()
@@ -558,9 +558,9 @@ namespace SyneRen
             context.Owner = this;
             // Only one settings window can exist. A second request brings the existing one
             // forward, and the context built above goes unused.
-            if (ProgressModelField != null)
+            if (SpineLabelSettingsWindow != null)
             {
-                ProgressModelField.Activate();
+                SpineLabelSettingsWindow.Activate();
                 return;
             }
 
@@ -575,7 +575,7 @@ namespace SyneRen
             context.SettingsStore.WindowStartupLocation = WindowStartupLocation.Manual;
             context.SettingsStore.Left = Left + 90;
             context.SettingsStore.Top = Top + 120;
-            ProgressModelField = context.SettingsStore;
+            SpineLabelSettingsWindow = context.SettingsStore;
             context.SettingsStore.Show();
             statusText.Text = Localizer.Choose(StringTable.GetString325() + currentSpineLabel + StringTable.GetString326(), StringTable.GetString327() + currentSpineLabel);
         }
@@ -583,7 +583,7 @@ namespace SyneRen
         private void DrawLabelAtPoint(ViewState binding, Point point)
         {
             // Live settings from the open window take priority over the stored ones.
-            UserSettings settings = ProgressModelField?.Settings ?? UserSettings.Load();
+            UserSettings settings = SpineLabelSettingsWindow?.Settings ?? UserSettings.Load();
             if (currentSpineLabel == null)
             {
                 statusText.Text = Localizer.Choose(StringTable.GetString328(), StringTable.GetString329());
@@ -620,7 +620,7 @@ namespace SyneRen
             // The label moves on to the next one in the settings list. When the list runs out it
             // becomes null, and further clicks are refused until it is reset.
             currentSpineLabel = settings.GetAdjacentLabel(placed);
-            ProgressModelField?.SelectStart(currentSpineLabel);
+            SpineLabelSettingsWindow?.SelectStart(currentSpineLabel);
             statusText.Text = currentSpineLabel != null
                 ? Localizer.Choose(StringTable.GetString331() + placed + StringTable.GetString334() + currentSpineLabel, StringTable.GetString331() + placed + StringTable.GetString335() + currentSpineLabel)
                 : Localizer.Choose(StringTable.GetString331() + placed + StringTable.GetString332(), StringTable.GetString331() + placed + StringTable.GetString333());
@@ -712,7 +712,7 @@ namespace SyneRen
             }
 
             // The settings window owns the prompt when it is open, so the prompt appears above it.
-            Window owner = ProgressModelField;
+            Window owner = SpineLabelSettingsWindow;
             if (owner == null)
                 owner = this;
             if (MessageBox.Show(owner, Localizer.Choose(StringTable.GetString340(), StringTable.GetString341()), StringTable.GetString342(),
@@ -752,9 +752,9 @@ namespace SyneRen
                     shot.Items.RemoveAll(DelegateCache.Instance.IsSavedSpineLabel);
             }
 
-            string start = (ProgressModelField?.Settings ?? UserSettings.Load()).Start;
+            string start = (SpineLabelSettingsWindow?.Settings ?? UserSettings.Load()).Start;
             currentSpineLabel = start;
-            ProgressModelField?.SelectStart(start);
+            SpineLabelSettingsWindow?.SelectStart(start);
             statusText.Text = Localizer.Choose(StringTable.GetString343() + start + StringTable.GetString344(), StringTable.GetString345() + start + StringTable.GetString346());
         }
 

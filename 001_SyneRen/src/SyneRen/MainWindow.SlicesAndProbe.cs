@@ -362,7 +362,7 @@ internal partial class MainWindow : Window
         }
         crosshairHorizontal = null;
         crosshairVertical = null;
-        ThirdLabel = null;
+        ProbeLabel = null;
     }
 
     private void UpdateCrosshair(ViewState panel, Point p)
@@ -377,13 +377,13 @@ internal partial class MainWindow : Window
             crosshairHorizontal = new Line { Stroke = System.Windows.Media.Brushes.Lime,
                 StrokeThickness = 0.5, IsHitTestVisible = false };
             crosshairVertical = new Line { Stroke = System.Windows.Media.Brushes.Lime, StrokeThickness = 0.5, IsHitTestVisible = false };
-            ThirdLabel = new TextBlock { Foreground = System.Windows.Media.Brushes.Lime,
+            ProbeLabel = new TextBlock { Foreground = System.Windows.Media.Brushes.Lime,
                 FontSize = 13, FontWeight = FontWeights.SemiBold, IsHitTestVisible = false,
                 Background = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromArgb(160, 0, 0, 0)) };
             panel.canvas.Children.Add(crosshairHorizontal);
             panel.canvas.Children.Add(crosshairVertical);
-            panel.canvas.Children.Add(ThirdLabel);
+            panel.canvas.Children.Add(ProbeLabel);
         }
 
         const double gap = 10;
@@ -396,17 +396,17 @@ internal partial class MainWindow : Window
     private void UpdateProbe(ViewState panel, Point p)
     {
         UpdateCrosshair(panel, p);
-        if (ThirdLabel == null) return;
+        if (ProbeLabel == null) return;
         // Outside the image, or with no file, a placeholder is shown at the pointer and the cached
         // value is left alone.
         if (!TryViewportToImage(panel, p.X, p.Y, out var col, out var row)
             || string.IsNullOrEmpty(panel.filePath))
-        { ThirdLabel.Text = StringTable.GetString642()
-                ; Canvas.SetLeft(ThirdLabel, p.X + 12); Canvas.SetTop(ThirdLabel, p.Y + 8);
-          ApplyCounterScale(ThirdLabel, panel); return; }
+        { ProbeLabel.Text = StringTable.GetString642()
+                ; Canvas.SetLeft(ProbeLabel, p.X + 12); Canvas.SetTop(ProbeLabel, p.Y + 8);
+          ApplyCounterScale(ProbeLabel, panel); return; }
         var now = Environment.TickCount64;
         // The pixel read is throttled to one every 40 ms. In between, the last text in
-        // defaultTitle is reused, so rapid mouse moves don't reread the file each time.
+        // lastProbeText is reused, so rapid mouse moves don't reread the file each time.
         if (now - LastProbeReadTicks >= 40)
         {
             LastProbeReadTicks = now;
@@ -414,15 +414,15 @@ internal partial class MainWindow : Window
             string huLabel = st.HasValue && st.Value.IsHu
                 ? StringTable.GetString182()
                 : StringTable.GetString15();
-            defaultTitle = st.HasValue && st.Value.Count != 0
+            lastProbeText = st.HasValue && st.Value.Count != 0
                 ? st.Value.Mean.ToString(StringTable.GetString173()) + huLabel
                 : StringTable.GetString642()
                     ;
         }
-        ThirdLabel.Text = defaultTitle;
-        Canvas.SetLeft(ThirdLabel, p.X + 12);
-        Canvas.SetTop(ThirdLabel, p.Y + 8);
-        ApplyCounterScale(ThirdLabel, panel);
+        ProbeLabel.Text = lastProbeText;
+        Canvas.SetLeft(ProbeLabel, p.X + 12);
+        Canvas.SetTop(ProbeLabel, p.Y + 8);
+        ApplyCounterScale(ProbeLabel, panel);
     }
 
     private void DrawMeanMarker(ViewState panel, Point p, double col, double row)

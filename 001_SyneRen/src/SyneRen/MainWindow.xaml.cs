@@ -62,7 +62,7 @@ namespace SyneRen
         private string OfferedServerReportToken;
         private int ReportRevision;
         private int AnnouncedReportRevision;
-        private SettingsWindow2 ProgressModelField;
+        private SettingsWindow2 SpineLabelSettingsWindow;
         private string pendingFolder;
         private const string SpineKeyword = "spine";
         private int TpaClickStep;
@@ -156,7 +156,7 @@ namespace SyneRen
         private TextBlock previewLabel;
         private Line SecondLineMarker;
         private TextBlock SecondLineLabel;
-        private TextBlock ThirdLabel;
+        private TextBlock ProbeLabel;
         private Line crosshairHorizontal;
         private Line crosshairVertical;
         private Point? AnchorPoint;
