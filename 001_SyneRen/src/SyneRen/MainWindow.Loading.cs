@@ -432,10 +432,10 @@ internal partial class MainWindow : Window
 
     private void RecordDragStart(object sender, MouseButtonEventArgs e)
     {
-        LabelPoint = e.GetPosition(null);
+        SeriesDragStart = e.GetPosition(null);
         if (sender is FrameworkElement element && element.Tag is DicomSeries series)
         {
-            PrimarySeries = series;
+            DraggedSeries = series;
         }
     }
 
@@ -446,7 +446,7 @@ internal partial class MainWindow : Window
             return;
         }
 
-        if (!LabelPoint.HasValue || PrimarySeries == null)
+        if (!SeriesDragStart.HasValue || DraggedSeries == null)
         {
             return;
         }
@@ -454,24 +454,24 @@ internal partial class MainWindow : Window
         var position = e.GetPosition(null);
         // A drag starts only after the pointer moves 6 units on either axis, so an ordinary click
         // on a thumbnail does not begin a drag.
-        if (Math.Abs(position.X - LabelPoint.Value.X) < 6 && Math.Abs(position.Y - LabelPoint.Value.Y) < 6)
+        if (Math.Abs(position.X - SeriesDragStart.Value.X) < 6 && Math.Abs(position.Y - SeriesDragStart.Value.Y) < 6)
         {
             return;
         }
 
-        var data = new DataObject(typeof(DicomSeries), PrimarySeries);
+        var data = new DataObject(typeof(DicomSeries), DraggedSeries);
         DragDrop.DoDragDrop(sender as DependencyObject ?? this, data, DragDropEffects.Copy);
         // The drag state is cleared after DoDragDrop returns, because that call blocks until the
         // drop ends. A new drag then needs a fresh mouse-down.
-        LabelPoint = null;
-        PrimarySeries = null;
+        SeriesDragStart = null;
+        DraggedSeries = null;
     }
 
     private void RecordContextSeries(object sender, ContextMenuEventArgs e)
     {
         if (sender is FrameworkElement element && element.Tag is DicomSeries series)
         {
-            SecondarySeries = series;
+            ContextMenuSeries = series;
         }
     }
 

@@ -239,9 +239,9 @@ internal partial class MainWindow : Window
         await ApplyFrameAsync(view, middle, null, true);
     }
 
-    private async void OpenSecondarySeries()
+    private async void OpenContextMenuSeries()
     {
-        var series = SecondarySeries;
+        var series = ContextMenuSeries;
         if (series == null)
             return;
 

@@ -123,9 +123,9 @@ namespace SyneRen
         private Point? MatchMovingPoint;
         private const int MaxPoints = 5;
         private bool IsRestoringUndo;
-        private Point? LabelPoint;
-        private DicomSeries PrimarySeries;
-        private DicomSeries SecondarySeries;
+        private Point? SeriesDragStart;
+        private DicomSeries DraggedSeries;
+        private DicomSeries ContextMenuSeries;
         private int DownloadedStudyCount;
         private int DownloadStartSlot;
         private bool IsGridSelecting;
