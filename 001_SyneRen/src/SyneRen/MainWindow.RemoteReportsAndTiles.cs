@@ -226,13 +226,13 @@ namespace SyneRen
             public MainWindow Window;
             public List<DisplayState> Views;
             public List<KeyImage> KeyImageFrames;
-            public bool IsRunning;
-            public StudyViewModel Path;
-            public Report Options;
+            public bool IsAlreadyStored;
+            public StudyViewModel StudyToStore;
+            public Report ReportToStore;
             public string Name;
-            public bool RunVerify;
-            public int PageIndex;
-            public string PageCount;
+            public bool ExportAfterStore;
+            public int ItemCount;
+            public string SharedStatusText;
 
             internal void FillReport(Report report)
             {
@@ -277,7 +277,7 @@ namespace SyneRen
                 status.Error = null;
                 // While another operation runs, saving is skipped and only a busy message is
                 // reported.
-                if (IsRunning)
+                if (IsAlreadyStored)
                 {
                     status.StatusText = Localizer.Choose(StringTable.SaveBusyText(), StringTable.SaveBusyTextAlt());
                 }
@@ -285,7 +285,7 @@ namespace SyneRen
                 {
                     try
                     {
-                        (string, string) result = await PresentationStateBuilder.StoreAsync(Path, Options, default);
+                        (string, string) result = await PresentationStateBuilder.StoreAsync(StudyToStore, ReportToStore, default);
                         status.StatusText = result.Item1;
                         status.Error = result.Item2;
                     }
@@ -308,11 +308,11 @@ namespace SyneRen
                 }
                 // Export runs after the store attempt whether the store succeeded or not, and its
                 // result or error is appended to the same status text.
-                if (RunVerify)
+                if (ExportAfterStore)
                 {
                     try
                     {
-                        string exported = AppPaths.ExportStudy(Path, Options);
+                        string exported = AppPaths.ExportStudy(StudyToStore, ReportToStore);
                         if (!string.IsNullOrEmpty(exported))
                         {
                             status.StatusText = status.StatusText + StringTable.GetString181() + exported;
@@ -380,8 +380,8 @@ namespace SyneRen
             internal string BuildStatusText()
             {
                 string text = Localizer.Choose(
-                    $"{StringTable.PageStatusPrefix()}{Parent.PageIndex}{StringTable.PageStatusSeparator()}{Parent.PageCount}{StringTable.GetString181()}{StatusText}",
-                    $"{StringTable.PageStatusPrefixAlt()}{Parent.PageIndex}{StringTable.PageStatusSeparatorAlt()}{Parent.PageCount}{StringTable.GetString181()}{StatusText}");
+                    $"{StringTable.PageStatusPrefix()}{Parent.ItemCount}{StringTable.PageStatusSeparator()}{Parent.SharedStatusText}{StringTable.GetString181()}{StatusText}",
+                    $"{StringTable.PageStatusPrefixAlt()}{Parent.ItemCount}{StringTable.PageStatusSeparatorAlt()}{Parent.SharedStatusText}{StringTable.GetString181()}{StatusText}");
                 Parent.Window.statusText.Text = text;
                 return text;
             }

@@ -237,20 +237,20 @@ internal partial class MainWindow : Window
         hiddenStudyUids.RemoveWhere(context.HasSeriesUid);
         excludedKeys.RemoveWhere(context.HasSeriesPrefix);
         RemoveUids(context.Study.Series.Select(DelegateCache.Instance.SeriesUidOfB));
-        context.PageIndex = report.Shots.Sum(DelegateCache.Instance.ItemCountB);
-        context.PageCount = SharedStatus(report);
+        context.ItemCount = report.Shots.Sum(DelegateCache.Instance.ItemCountB);
+        context.SharedStatusText = SharedStatus(report);
 
-        string first = $"{StringTable.GetString373()}{context.PageIndex}{StringTable.GetString374()}{report.KeyImages.Count}{StringTable.GetString375()}{context.PageCount}{StringTable.GetString376()}";
-        string second = $"{StringTable.GetString377()}{context.PageIndex}{StringTable.GetString378()}{report.KeyImages.Count}{StringTable.GetString379()}{context.PageCount}{StringTable.GetString380()}";
+        string first = $"{StringTable.GetString373()}{context.ItemCount}{StringTable.GetString374()}{report.KeyImages.Count}{StringTable.GetString375()}{context.SharedStatusText}{StringTable.GetString376()}";
+        string second = $"{StringTable.GetString377()}{context.ItemCount}{StringTable.GetString378()}{report.KeyImages.Count}{StringTable.GetString379()}{context.SharedStatusText}{StringTable.GetString380()}";
         statusText.Text = Localizer.Choose(first, second);
 
-        context.Path = context.Study;
-        context.Options = report;
+        context.StudyToStore = context.Study;
+        context.ReportToStore = report;
         // The selection hash is compared so the background step can tell whether the last
         // submitted selection still matches the report.
-        context.IsRunning = !string.IsNullOrEmpty(report.PacsWorkSop) && report.PacsWorkHash != null
+        context.IsAlreadyStored = !string.IsNullOrEmpty(report.PacsWorkSop) && report.PacsWorkHash != null
                             && SnapshotPackager.ComputeSelectionHash(report) == report.PacsWorkHash;
-        context.RunVerify = false;
+        context.ExportAfterStore = false;
         // Saving and refreshing run off the UI thread; the status text is set before this so the
         // user sees the result at once.
         Task.Run(() => context.SaveAndRefreshAsync());
