@@ -17,13 +17,13 @@ namespace SyneRen
         private async Task RefreshSeriesAsync(ViewState view)
         {
             if (view.series == null || IsPlaybackActive) return;
-            // frameRowMap holds each slot's starting slice. For viewers showing another study, it
+            // slotStartSlices holds each slot's starting slice. For viewers showing another study, it
             // is the reference for scrolling by relative offset. A slot's first value is stored
             // only when it is missing, so later scrolling measures from that origin.
-            if (frameRowMap.Count == 0)
+            if (slotStartSlices.Count == 0)
                 SaveSliceIndices();
-            if (!frameRowMap.ContainsKey(view.slotIndex))
-                frameRowMap[view.slotIndex] = view.imageIndex;
+            if (!slotStartSlices.ContainsKey(view.slotIndex))
+                slotStartSlices[view.slotIndex] = view.imageIndex;
 
             var geometry = view.Geometry;
             if (geometry == null || !geometry.Valid)
@@ -52,10 +52,10 @@ namespace SyneRen
                 }
                 else
                 {
-                    if (!frameRowMap.ContainsKey(other.slotIndex))
-                        frameRowMap[other.slotIndex] = other.imageIndex;
-                    int origin = frameRowMap.TryGetValue(view.slotIndex, out var saved) ? saved : view.imageIndex;
-                    int otherOrigin = frameRowMap[other.slotIndex];
+                    if (!slotStartSlices.ContainsKey(other.slotIndex))
+                        slotStartSlices[other.slotIndex] = other.imageIndex;
+                    int origin = slotStartSlices.TryGetValue(view.slotIndex, out var saved) ? saved : view.imageIndex;
+                    int otherOrigin = slotStartSlices[other.slotIndex];
                     int? match = FindMatchingSlice(view, origin, other, otherOrigin);
                     // When no anatomical match is found, the other viewer moves by the same
                     // offset. With origin 10, current 14 and other origin 30, the target is 34,

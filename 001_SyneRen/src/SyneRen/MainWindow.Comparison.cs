@@ -74,7 +74,7 @@ namespace SyneRen
             IsPickingMatchPoints = false;
             MatchFixedPoint = MatchMovingPoint = null;
             MatchOffsetX = MatchOffsetY = 0d;
-            activeIndex = -1;
+            movingImageIndex = -1;
 
             // The grid is rebuilt only when the layout differs, which avoids recreating the
             // viewers when two columns are already shown.

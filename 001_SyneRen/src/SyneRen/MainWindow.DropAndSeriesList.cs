@@ -324,9 +324,9 @@ internal partial class MainWindow : Window
 
             // The cached name, stamp and tag entries for the key are removed only after the folder
             // change has completed.
-            Owner.knownNames.Remove(StudyKey);
+            Owner.retrievingFolders.Remove(StudyKey);
             Owner.cacheStamps.Remove(StudyKey);
-            Owner.tagValues.Remove(StudyKey);
+            Owner.folderScanCache.Remove(StudyKey);
             timer.Stop();
 
             string elapsed = Localizer.Choose(

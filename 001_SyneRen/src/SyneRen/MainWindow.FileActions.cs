@@ -30,7 +30,7 @@ namespace SyneRen
             FusedMovingIndex = viewers[1].imageIndex;
             RegistrationPhaseField = RegPhase.Fuse;
             fuseBlendWeight = 0.5;
-            activeIndex = -1;
+            movingImageIndex = -1;
             gridRows = 1;
             gridColumns = 1;
             UpdateLabels();
@@ -240,7 +240,7 @@ namespace SyneRen
             }
             // The cached tag values for this folder are dropped only after the reload has
             // finished.
-            tagValues.Remove(folderPath);
+            folderScanCache.Remove(folderPath);
         }
 
         private async Task ShutdownWithNoticeAsync()

@@ -168,8 +168,8 @@ internal partial class MainWindow : Window
         excludedKeys.Clear();
         seriesCache.Clear();
         dirtySeriesUids.Clear();
-        keyCounts.Clear();
-        cachedSeries.Clear();
+        overlayBuildAttempts.Clear();
+        cachedReports.Clear();
         cachedReportKeys.Clear();
         recentFiles.Clear();
         UpdateCineVisibility();

@@ -525,13 +525,13 @@ internal partial class MainWindow : Window
         // stored canvas coordinates.
         if (!(context.Frame.previewImage.Source is BitmapSource) || !TryGetViewportSize(context.Frame, out _, out _))
         {
-            if (!keyCounts.TryGetValue(context.Path, out var attempts))
+            if (!overlayBuildAttempts.TryGetValue(context.Path, out var attempts))
             {
                 attempts = 0;
             }
             if (attempts < 20)
             {
-                keyCounts[context.Path] = attempts + 1;
+                overlayBuildAttempts[context.Path] = attempts + 1;
                 Dispatcher.BeginInvoke(new Action(context.RefreshFrameIfKeyMatches), DispatcherPriority.Loaded);
                 return;
             }

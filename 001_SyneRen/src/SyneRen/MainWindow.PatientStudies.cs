@@ -152,7 +152,7 @@ namespace SyneRen
             var filter = new PatientRecordFilter();
             filter.PatientId = patientId;
             // Earlier results are reused unless a refresh is forced.
-            if (!forceRefresh && instanceGroups.ContainsKey(filter.PatientId))
+            if (!forceRefresh && patientStudyRecords.ContainsKey(filter.PatientId))
             {
                 return;
             }
@@ -189,7 +189,7 @@ namespace SyneRen
                     failedPaths.Remove(filter.PatientId);
                     // Records are filtered to the patient, reduced to the first record for each
                     // study UID, and sorted newest-first by ordinal sort key.
-                    instanceGroups[filter.PatientId] = records
+                    patientStudyRecords[filter.PatientId] = records
                         .Where(filter.MatchesPatientRecord)
                         .GroupBy(DelegateCache.Instance.StudyUidOfRecord)
                         .Select(DelegateCache.Instance.FirstRecordOfGroup)

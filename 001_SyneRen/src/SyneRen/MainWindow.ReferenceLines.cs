@@ -123,7 +123,7 @@ namespace SyneRen
             FixedSeries = MovingSeries = null;
             FixedImage = MovingImage = null;
             MatchFixedPoint = MatchMovingPoint = null;
-            activeIndex = -1;
+            movingImageIndex = -1;
             if (ResultBorder != null)
                 ResultBorder.Visibility = Visibility.Collapsed;
             SetLayoutButtonState(false);

@@ -199,7 +199,7 @@ namespace SyneRen
             // below are read fresh and pick up edits by others.
             if (ReportStore.SharedEnabled)
             {
-                cachedSeries.Remove(newKey);
+                cachedReports.Remove(newKey);
                 cachedReportKeys.Remove(newKey);
             }
 

@@ -107,11 +107,11 @@ internal partial class MainWindow : Window
             IReadOnlyList<StudyViewModel> studies;
             if (isRefresh)
             {
-                if (!tagValues.TryGetValue(sourcePath, out var scanned))
+                if (!folderScanCache.TryGetValue(sourcePath, out var scanned))
                 {
                     // Scan results are cached per source path, ignoring case, so a refresh can
                     // reuse earlier scans instead of rescanning every file.
-                    tagValues[sourcePath] = scanned = new Dictionary<string, DicomFileScanner.ScanResult>(StringComparer.OrdinalIgnoreCase);
+                    folderScanCache[sourcePath] = scanned = new Dictionary<string, DicomFileScanner.ScanResult>(StringComparer.OrdinalIgnoreCase);
                 }
                 studies = await seriesLoader.LoadStudiesWithCacheAsync(sourcePath, scanned, profile, CancellationToken.None);
             }

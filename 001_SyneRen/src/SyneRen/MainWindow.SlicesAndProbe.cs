@@ -166,10 +166,10 @@ internal partial class MainWindow : Window
     private void SaveSliceIndices()
     {
         // Clearing first drops indices of slots whose series was removed since the last save.
-        frameRowMap.Clear();
+        slotStartSlices.Clear();
         foreach (ViewState view in viewers)
         {
-            if (view.series != null) frameRowMap[view.slotIndex] = view.imageIndex;
+            if (view.series != null) slotStartSlices[view.slotIndex] = view.imageIndex;
         }
     }
 

@@ -56,7 +56,7 @@ internal partial class MainWindow : Window
         string key = StudyKey(study);
         // A cached report is returned as is; the legacy remap runs only once, when the report is
         // first read from the store.
-        if (cachedSeries.TryGetValue(key, out Report? cached))
+        if (cachedReports.TryGetValue(key, out Report? cached))
             return cached;
         // Keys already found empty are remembered so the store is not read again for a study with
         // no report.
@@ -67,7 +67,7 @@ internal partial class MainWindow : Window
         if (report != null)
         {
             RestoreSeriesState(study, report);
-            cachedSeries[key] = report;
+            cachedReports[key] = report;
         }
         else
         {
@@ -142,7 +142,7 @@ internal partial class MainWindow : Window
 
     private void CacheStudy(string key, Report report)
     {
-        cachedSeries[key] = report;
+        cachedReports[key] = report;
         // Saving a report must clear the remembered "no report" mark, or later loads would return
         // null.
         cachedReportKeys.Remove(key);
@@ -372,7 +372,7 @@ internal partial class MainWindow : Window
             seriesCache.Remove(series);
 
         string key = StudyKey(context.Study);
-        cachedSeries.Remove(key);
+        cachedReports.Remove(key);
         cachedReportKeys.Remove(key);
     }
 

@@ -52,7 +52,7 @@ namespace SyneRen
             // read a partial study.
             if (DicomRetriever.IsActiveStudy(folderPath))
             {
-                knownNames.Add(folderPath);
+                retrievingFolders.Add(folderPath);
             }
             else
             {

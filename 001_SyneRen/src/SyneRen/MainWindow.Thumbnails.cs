@@ -170,7 +170,7 @@ namespace SyneRen
             {
                 var direct = loadedStudies.FirstOrDefault(l => l.Series.Any(ln => ln.SeriesInstanceUid == series.SeriesInstanceUid));
                 if (direct != null) return direct;
-                if (settingsValues.TryGetValue(series.SeriesInstanceUid, out var studyUid))
+                if (seriesStudyUids.TryGetValue(series.SeriesInstanceUid, out var studyUid))
                     return loadedStudies.FirstOrDefault(l => l.StudyInstanceUid == studyUid);
             }
             return null;
@@ -190,7 +190,7 @@ namespace SyneRen
                 foreach (var series in loadedStudy.Series)
                 {
                     if (!string.IsNullOrEmpty(series.SeriesInstanceUid))
-                        settingsValues[series.SeriesInstanceUid] = loadedStudy.StudyInstanceUid;
+                        seriesStudyUids[series.SeriesInstanceUid] = loadedStudy.StudyInstanceUid;
                 }
             }
         }

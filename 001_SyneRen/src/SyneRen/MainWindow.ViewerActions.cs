@@ -84,7 +84,7 @@ internal partial class MainWindow
             int offset = slice.imageIndex - FusedFixedIndex;
             int targetIndex = Math.Clamp(FusedMovingIndex + offset, 0, MovingSeries.Count - 1);
 
-            if (MovingImage == null || targetIndex != activeIndex)
+            if (MovingImage == null || targetIndex != movingImageIndex)
             {
                 // The moving image is reloaded only when the target index changes or nothing is
                 // cached yet, so scrolling within the same moving slice reuses the bitmap.
@@ -103,9 +103,9 @@ internal partial class MainWindow
                         return;
 
                     MovingImage = loaded.Bitmap;
-                    // activeIndex is updated only after a successful load, so a failed load
+                    // movingImageIndex is updated only after a successful load, so a failed load
                     // retries next time.
-                    activeIndex = targetIndex;
+                    movingImageIndex = targetIndex;
                 }
             }
 
@@ -121,7 +121,7 @@ internal partial class MainWindow
                     StringTable.FusionLabelFixedIndexPart(),
                     (slice.imageIndex + 1).ToString(),
                     StringTable.FusionLabelMovingIndexPart(),
-                    (activeIndex + 1).ToString());
+                    (movingImageIndex + 1).ToString());
             }
         }
         catch (Exception ex)
@@ -197,7 +197,7 @@ internal partial class MainWindow
         slice.series = context.Series;
         slice.imageIndex = 0;
         slice.trackIndex = 0;
-        frameRowMap[slice.slotIndex] = 0;
+        slotStartSlices[slice.slotIndex] = 0;
         // Cine series get at least one frame even if NumberOfFrames is zero.
         slice.frameCount = context.Series.IsCine ? Math.Max(1, context.Series.NumberOfFrames) : 1;
         slice.isDragging = false;

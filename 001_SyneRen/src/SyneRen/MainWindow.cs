@@ -434,7 +434,7 @@ namespace SyneRen
             expandedPatientIds.Add(patientId);
             UpdatePatientButton();
             // A full load is requested only when no records are cached yet for this patient.
-            _ = LoadPatientStudiesAsync(patientId, !instanceGroups.ContainsKey(patientId));
+            _ = LoadPatientStudiesAsync(patientId, !patientStudyRecords.ContainsKey(patientId));
         }
 
         private static bool IsTemporarySeries(DicomSeries series)
@@ -473,7 +473,7 @@ namespace SyneRen
             if (patientId != null && !expandedPatientIds.Contains(patientId) && IsTemporarySeries(GetCurrentCell().series))
             {
                 expandedPatientIds.Add(patientId);
-                _ = LoadPatientStudiesAsync(patientId, !instanceGroups.ContainsKey(patientId));
+                _ = LoadPatientStudiesAsync(patientId, !patientStudyRecords.ContainsKey(patientId));
             }
 
             if (patientId == null || !expandedPatientIds.Contains(patientId))
@@ -484,7 +484,7 @@ namespace SyneRen
             }
 
             patientButton.Visibility = Visibility.Visible;
-            if (instanceGroups.TryGetValue(patientId, out List<StudyRecord>? records))
+            if (patientStudyRecords.TryGetValue(patientId, out List<StudyRecord>? records))
             {
                 patientStatusText.Text = StringTable.GetString232() + records.Count + StringTable.GetString153();
             }
@@ -567,7 +567,7 @@ namespace SyneRen
                 true,
                 false));
 
-            if (!instanceGroups.TryGetValue(context.PatientId, out List<StudyRecord>? records))
+            if (!patientStudyRecords.TryGetValue(context.PatientId, out List<StudyRecord>? records))
             {
                 studyListPanel.Children.Add(new TextBlock
                 {
