@@ -243,7 +243,7 @@ namespace SyneRen
             folderScanCache.Remove(folderPath);
         }
 
-        private async Task ShutdownWithNoticeAsync()
+        private async Task PrintReportWithNoticeAsync()
         {
             try
             {

@@ -176,11 +176,11 @@ namespace SyneRen
             if (reportWindow == null)
             {
                 reportWindow = new ReportWindow(false) { Owner = this };
-                reportWindow.SaveRequested += SaveReportUnflagged;
-                reportWindow.PrintRequested += StartDeferred;
-                reportWindow.DeleteRequested       += SaveReportFlagged;
-                reportWindow.RefreshRequested      += SaveAllReports;
-                reportWindow.SettingsChanged       += RestartPollAndSaveReports;
+                reportWindow.SaveRequested += OnReportSaveRequested;
+                reportWindow.PrintRequested += OnReportPrintRequested;
+                reportWindow.DeleteRequested       += OnReportDeleteRequested;
+                reportWindow.RefreshRequested      += OnReportRefreshRequested;
+                reportWindow.SettingsChanged       += OnReportSettingsChanged;
                 reportWindow.ContentEdited += RefreshReportTitle;
                 reportWindow.Closing += OnReportClosing;
                 reportWindow.Closed  += OnReportClosed;

@@ -137,7 +137,7 @@ namespace SyneRen
             base.Dispatcher.BeginInvoke(new Action(context.InvokeSelect), Array.Empty<object>());
         }
 
-        private void SaveReportUnflagged()
+        private void OnReportSaveRequested()
         {
             this.SaveReport(false);
         }
@@ -145,20 +145,20 @@ namespace SyneRen
         /// <summary>
         /// The returned task is not awaited, so this method returns before startup completes.
         /// </summary>
-        private void StartDeferred()
+        private void OnReportPrintRequested()
         {
-            this.ShutdownWithNoticeAsync();
+            this.PrintReportWithNoticeAsync();
         }
 
-        private void SaveReportFlagged()
+        private void OnReportDeleteRequested()
         {
             this.SaveReport(true);
         }
 
         /// <summary>
-        /// As in StartDeferred, the save is started but not awaited.
+        /// As in OnReportPrintRequested, the save is started but not awaited.
         /// </summary>
-        private void SaveAllReports()
+        private void OnReportRefreshRequested()
         {
             this.TryRefreshReportsAsync(true);
         }
@@ -167,7 +167,7 @@ namespace SyneRen
         /// The poll timer is restarted first, then the save is started without awaiting, so the
         /// next poll can fire while saving is still running.
         /// </summary>
-        private void RestartPollAndSaveReports()
+        private void OnReportSettingsChanged()
         {
             this.RestartPollTimer();
             this.TryRefreshReportsAsync(true);
