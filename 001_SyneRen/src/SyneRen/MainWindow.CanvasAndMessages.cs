@@ -265,7 +265,7 @@ namespace SyneRen
             base.Dispatcher.InvokeAsync(new System.Action(callback.UpdateProgress));
         }
 
-        private void ScheduleTaskFor(string studyKey)
+        private void ScheduleFolderReload(string studyKey)
         {
             MainWindow.RemoveStudyContext context = new MainWindow.RemoveStudyContext();
             context.Owner = this;
@@ -276,7 +276,7 @@ namespace SyneRen
             {
                 return;
             }
-            base.Dispatcher.InvokeAsync(new System.Func<System.Threading.Tasks.Task>(context.RemoveAsync));
+            base.Dispatcher.InvokeAsync(new System.Func<System.Threading.Tasks.Task>(context.ReloadRetrievedFolderAsync));
         }
 
         private void ShowNoticeMessage(string message)

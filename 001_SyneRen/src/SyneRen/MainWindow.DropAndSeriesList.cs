@@ -293,7 +293,7 @@ internal partial class MainWindow : Window
                     StringTable.GetString3524() + summary + StringTable.GetString3525());
             }
 
-            Owner.ScheduleTaskFor(Label);
+            Owner.ScheduleFolderReload(Label);
         }
     }
 
@@ -303,7 +303,7 @@ internal partial class MainWindow : Window
         public int Index;
         public MainWindow Owner;
 
-        internal async Task RemoveAsync()
+        internal async Task ReloadRetrievedFolderAsync()
         {
             // The statistics report is built before the wait and the folder change, so it reflects
             // the state before removal.

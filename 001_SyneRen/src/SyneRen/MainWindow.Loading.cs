@@ -385,7 +385,7 @@ internal partial class MainWindow : Window
 
         AreRetrieveEventsSubscribed = true;
         DicomRetriever.RetrieveProgress += ScheduleRefresh;
-        DicomRetriever.RetrieveCompleted += ScheduleTaskFor;
+        DicomRetriever.RetrieveCompleted += ScheduleFolderReload;
     }
 
     /// <summary>The studies the study list shows: the loaded ones without the video studies.</summary>
