@@ -175,7 +175,7 @@ internal partial class MainWindow : Window
             // A study is kept if it is the current study, has the current study UID, or is not in
             // the excluded set. The current study therefore survives even when its UID is
             // excluded.
-            return ReferenceEquals(study, Study) || StudyKey2(study) == StudyUid || !ExcludedUids.Contains(StudyKey2(study));
+            return ReferenceEquals(study, Study) || StudyGroupKey(study) == StudyUid || !ExcludedUids.Contains(StudyGroupKey(study));
         }
     }
 
@@ -590,7 +590,7 @@ internal partial class MainWindow : Window
 
         internal bool MatchesStudyKey(StudyViewModel study)
         {
-            return StudyKey2(study) == SeriesUid;
+            return StudyGroupKey(study) == SeriesUid;
         }
     }
 

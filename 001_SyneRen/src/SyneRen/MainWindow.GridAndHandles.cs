@@ -740,7 +740,7 @@ internal partial class MainWindow
             {
                 // The title is refreshed from the study whenever that study can be found.
                 // Otherwise the last stored title is returned.
-                entry.title = StudyKey2(study);
+                entry.title = StudyGroupKey(study);
             }
         }
         return entry.title;

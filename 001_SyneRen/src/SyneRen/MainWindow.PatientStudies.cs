@@ -286,7 +286,7 @@ namespace SyneRen
             var removed = new List<StudyViewModel>();
             if (study != null)
             {
-                context.SeriesUid = StudyKey2(study);
+                context.SeriesUid = StudyGroupKey(study);
                 // A study is dropped from the list only when no remaining entry still belongs to
                 // it.
                 if (!annotations.Any(context.MatchesSeriesUid))

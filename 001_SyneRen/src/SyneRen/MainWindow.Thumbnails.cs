@@ -114,7 +114,7 @@ namespace SyneRen
         /// plus the patient id, or the normalized name when the id is blank. Null parts join as
         /// empty text.
         /// </summary>
-        private static string StudyKey2(StudyViewModel study)
+        private static string StudyGroupKey(StudyViewModel study)
         {
             if (string.IsNullOrEmpty(study.LoadGroup))
             {

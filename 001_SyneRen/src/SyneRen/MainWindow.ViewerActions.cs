@@ -174,7 +174,7 @@ internal partial class MainWindow
             }
 
             StudyViewModel study = FindStudyForSeries(closure.Context.Series);
-            closure.Uid = study != null ? StudyKey2(study) : null;
+            closure.Uid = study != null ? StudyGroupKey(study) : null;
             if (!string.IsNullOrEmpty(closure.Uid))
             {
                 SeriesEntry match = annotations.FirstOrDefault(closure.HasUid);
