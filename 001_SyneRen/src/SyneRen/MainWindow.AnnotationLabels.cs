@@ -857,7 +857,7 @@ namespace SyneRen
             }
         }
 
-        private void ClearStaleElements()
+        private void ResetNaToolState()
         {
             NaClickStep = 0;
             if (overlayElements.Count == 0)

@@ -479,7 +479,7 @@ namespace SyneRen
             ClearCrosshair();
         }
 
-        private void HandleToolClick2(ViewState a, Tool tool, MouseButtonEventArgs e)
+        private void HandleVhsVlasClick(ViewState a, Tool tool, MouseButtonEventArgs e)
         {
             bool vhs = tool == Tool.Vhs;
             if (e.ChangedButton == MouseButton.Right)

@@ -165,7 +165,7 @@ internal partial class MainWindow :
         }
 
         if (toolToHandle == Tool.Vhs || toolToHandle == Tool.Vlas) {
-            HandleToolClick2(view, toolToHandle, e);
+            HandleVhsVlasClick(view, toolToHandle, e);
             e.Handled = true;
             return;
         }
@@ -180,7 +180,7 @@ internal partial class MainWindow :
             return;
         }
         if (toolToHandle == Tool.Ttir || toolToHandle == Tool.KidneyL2L || toolToHandle == Tool.KidneyL2R) {
-            HandleToolClick(view, toolToHandle, e);
+            HandleRatioToolClick(view, toolToHandle, e);
             e.Handled = true;
             return;
         }

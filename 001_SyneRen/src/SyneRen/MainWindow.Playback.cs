@@ -384,7 +384,7 @@ angleImagePoints.Clear();
 angleSegments.Clear();
 this.ClearCrosshair();
 this.ClearPendingOverlay();
-this.ClearStaleElements();
+this.ResetNaToolState();
 ClearRegionPreview();
 this.ResetClickState();
 try

@@ -22,7 +22,7 @@ namespace SyneRen
         /// length over the second. Each click stores both the canvas point and the image point,
         /// because drawing uses canvas coordinates and lengths use image coordinates.
         /// </summary>
-        private void HandleToolClick(ViewState binding, Tool tool, MouseButtonEventArgs e)
+        private void HandleRatioToolClick(ViewState binding, Tool tool, MouseButtonEventArgs e)
         {
             bool ttir = tool == Tool.Ttir;
             bool kidney = tool == Tool.KidneyL2L;

@@ -226,7 +226,7 @@ namespace SyneRen
             // no longer active, so switching between related tools keeps their work in progress.
             if (!(activeTool == Tool.Vlas || activeTool == Tool.Tpa)) ClearCrosshair();
             if (activeTool != Tool.Tpa) ClearPendingOverlay();
-            if (activeTool != Tool.Na) ClearStaleElements();
+            if (activeTool != Tool.Na) ResetNaToolState();
             if (!(activeTool == Tool.KidneyL2L || activeTool == Tool.Lesion || activeTool == Tool.LesionTrace)) ClearRegionPreview();
             if (activeTool != Tool.EtTube) ResetClickState();
             // The panel, cursors and hit testing are updated after the clears, because they depend
@@ -299,7 +299,7 @@ namespace SyneRen
             MeasureViewport = null;
             ClearCrosshair();
             ClearPendingOverlay();
-            ClearStaleElements();
+            ResetNaToolState();
             ClearRegionPreview();
             ResetClickState();
         }

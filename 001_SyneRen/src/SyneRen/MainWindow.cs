@@ -24,7 +24,7 @@ namespace SyneRen
         {
             if (e.ChangedButton == MouseButton.Right)
             {
-                ClearStaleElements();
+                ResetNaToolState();
                 statusText.Text = Localizer.Choose(StringTable.GetString209(), StringTable.GetString210());
                 return;
             }
@@ -84,11 +84,11 @@ namespace SyneRen
             else if (NaClickStep == 3)
             {
                 FinalizeAngleMeasurement(view, false, screenPoint, dataPoint);
-                // The status is captured before ClearStaleElements because clearing may reset the
+                // The status is captured before ResetNaToolState because clearing may reset the
                 // status text; the last angle label is then carried into the tool-selection
                 // status.
                 string status = statusText.Text;
-                ClearStaleElements();
+                ResetNaToolState();
                 SelectToolWithStatus(string.IsNullOrWhiteSpace(status)
                     ? Localizer.Choose(StringTable.GetString220(), StringTable.GetString221())
                     : status);
