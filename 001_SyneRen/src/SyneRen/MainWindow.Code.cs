@@ -329,7 +329,7 @@ namespace SyneRen
                 activeTool = Tool.Select;
                 RefreshToolbar();
                 dragMode = DragMode.None;
-                MeasureViewport = null;
+                DragPane = null;
                 return;
             }
             if (entry.Target == null)
@@ -459,7 +459,7 @@ namespace SyneRen
                         view.dragEnd = null;
                     }
                     dragMode = DragMode.None;
-                    MeasureViewport = null;
+                    DragPane = null;
                 }
                 catch { }
 

@@ -26,7 +26,7 @@ internal partial class MainWindow : Window
             // A Wwwc drag in the closed measure viewport is passed back to the mouse-down handler
             // instead of ending the drag, so the window/level interaction continues on button
             // release.
-            if (Owner.IsMeasureClosed && Owner.dragMode == DragMode.Wwwc && Owner.MeasureViewport == Frame)
+            if (Owner.IsRightDragWwwc && Owner.dragMode == DragMode.Wwwc && Owner.DragPane == Frame)
             {
                 Owner.HandleMouseDownAsync(Frame, e);
             }
@@ -45,8 +45,8 @@ internal partial class MainWindow : Window
 
             // Measure state is cleared on every mouse-up, on both branches, so a stale overlay or
             // closed flag never carries into the next gesture.
-            Owner.MeasureOverlayField = null;
-            Owner.IsMeasureClosed = false;
+            Owner.RightPressPane = null;
+            Owner.IsRightDragWwwc = false;
         }
 
         internal void OnMouseDown(object sender, MouseButtonEventArgs e)

@@ -51,8 +51,8 @@ internal partial class MainWindow :
         // Stored in frameBorder coordinates, not canvas coordinates. Pan, zoom, stack and
         // window/level deltas in the move handler are measured against this point and it is
         // advanced on every move.
-        MeasureStart = e.GetPosition(view.frameBorder);
-        MeasureViewport = view;
+        LastDragPoint = e.GetPosition(view.frameBorder);
+        DragPane = view;
 
         if (RegistrationPhaseField == RegPhase.Match && IsPickingMatchPoints && e.ChangedButton == MouseButton.Left) {
             HandleMatchPointClick(view, e.GetPosition(view.canvas));
@@ -334,7 +334,7 @@ internal partial class MainWindow :
             _ => DragMode.Pan,
         };
         dragMode = mode;
-        IsMeasuring = false;
+        IsDragUndoPushed = false;
         // Clears the stack-scroll remainder so a new drag does not inherit motion from the last
         // one.
         StackDragRemainder = 0;
@@ -343,17 +343,17 @@ internal partial class MainWindow :
     }
 
     private void HandleMouseMove(ViewState view, MouseEventArgs e) {
-        // A right press that moves more than 4 pixels from MeasureEnd, with no drag mode active,
+        // A right press that moves more than 4 pixels from RightPressPoint, with no drag mode active,
         // is converted into a window/level drag starting at the current point.
-        if (!IsMeasureClosed && ReferenceEquals(MeasureOverlayField, view) && e.RightButton == MouseButtonState.Pressed && dragMode == DragMode.None) {
+        if (!IsRightDragWwwc && ReferenceEquals(RightPressPane, view) && e.RightButton == MouseButtonState.Pressed && dragMode == DragMode.None) {
             var p = e.GetPosition(view.frameBorder);
-            double dx = p.X - MeasureEnd.X, dy = p.Y - MeasureEnd.Y;
+            double dx = p.X - RightPressPoint.X, dy = p.Y - RightPressPoint.Y;
             if (Math.Sqrt(dx * dx + dy * dy) > 4) {
-                IsMeasureClosed = true;
+                IsRightDragWwwc = true;
                 dragMode = DragMode.Wwwc;    // promote right-drag to WWWC
-                IsMeasuring = false;
-                MeasureViewport = view;
-                MeasureStart = p;
+                IsDragUndoPushed = false;
+                DragPane = view;
+                LastDragPoint = p;
             }
         }
         // With the ellipse or probe tool and no ellipse drag or pan in progress, every move only
@@ -366,7 +366,7 @@ internal partial class MainWindow :
                 return;
             }
         }
-        if (dragMode == DragMode.Freehand && ReferenceEquals(MeasureViewport, view)) {
+        if (dragMode == DragMode.Freehand && ReferenceEquals(DragPane, view)) {
             AddFreehandPoint(e.GetPosition(view.canvas));
             e.Handled = true;
             return;
@@ -395,7 +395,7 @@ internal partial class MainWindow :
         }
         // Drags belong to the panel where they began. Moves over another panel only update a hover
         // preview.
-        if (dragMode == DragMode.None || !ReferenceEquals(MeasureViewport, view)) {
+        if (dragMode == DragMode.None || !ReferenceEquals(DragPane, view)) {
             // Idle hover — live preview while placing a Length / Arrow tool.
             if (view.dragStart.HasValue && measureLine != null) {
                 var p = e.GetPosition(view.canvas);
@@ -422,10 +422,10 @@ internal partial class MainWindow :
             return;
         }
         var p2 = e.GetPosition(view.frameBorder);
-        double dx2 = p2.X - MeasureStart.X, dy2 = p2.Y - MeasureStart.Y;
+        double dx2 = p2.X - LastDragPoint.X, dy2 = p2.Y - LastDragPoint.Y;
         // Advancing the reference point each move makes dx2 and dy2 per-event deltas rather than
         // totals since the press.
-        MeasureStart = p2;
+        LastDragPoint = p2;
 
         if (dragMode == DragMode.Pan) {
             if (CursorPatientPoint != null) {
@@ -466,8 +466,8 @@ internal partial class MainWindow :
                 ResetViewportOverlays();
             }
             // One undo entry is pushed per drag, on the first nonzero movement, not on every move.
-            if (!IsMeasuring && (Math.Abs(dx2) > 0 || Math.Abs(dy2) > 0)) {
-                IsMeasuring = true;
+            if (!IsDragUndoPushed && (Math.Abs(dx2) > 0 || Math.Abs(dy2) > 0)) {
+                IsDragUndoPushed = true;
                 PushUndoState();
             }
             // Each pixel to the right widens the window by 2 and each pixel down lowers the level

@@ -291,7 +291,7 @@ catch
 {
 }
 dragMode = DragMode.None;
-MeasureViewport = null;
+DragPane = null;
 foreach (ViewState view in viewers)
 {
 if (view?.canvas != null)

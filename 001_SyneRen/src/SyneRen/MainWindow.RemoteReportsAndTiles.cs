@@ -899,11 +899,11 @@ namespace SyneRen
                     return;
                 }
                 // Start and end are the same point at mouse down; the drag extends the end later.
-                Owner.MeasureOverlayField = Frame;
-                Owner.MeasureEnd = e.GetPosition(Frame.frameBorder);
-                Owner.IsMeasureClosed = false;
-                Owner.MeasureStart = Owner.MeasureEnd;
-                Owner.MeasureViewport = Frame;
+                Owner.RightPressPane = Frame;
+                Owner.RightPressPoint = e.GetPosition(Frame.frameBorder);
+                Owner.IsRightDragWwwc = false;
+                Owner.LastDragPoint = Owner.RightPressPoint;
+                Owner.DragPane = Frame;
                 // Capturing the mouse keeps move and up events coming to this border even when the
                 // pointer leaves it.
                 Frame.frameBorder.CaptureMouse();

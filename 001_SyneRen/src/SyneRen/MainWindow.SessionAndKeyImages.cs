@@ -197,7 +197,7 @@ internal partial class MainWindow : Window
         // Only ellipse, freehand and arrow drags are redirected to the viewport where the
         // measurement started; a window/level drag always finishes on the viewport that got the
         // mouse-up.
-        bool redirect = MeasureViewport != null && MeasureViewport != view;
+        bool redirect = DragPane != null && DragPane != view;
         if (redirect)
         {
             redirect = mode == DragMode.Ellipse || mode == DragMode.Freehand || mode == DragMode.Arrow;
@@ -206,7 +206,7 @@ internal partial class MainWindow : Window
         {
             // The measuring viewport may still hold capture when the button is released over
             // another one, so its capture is released as well.
-            view = MeasureViewport!;
+            view = DragPane!;
             if (view.frameBorder.IsMouseCaptured)
             {
                 view.frameBorder.ReleaseMouseCapture();
@@ -307,7 +307,7 @@ internal partial class MainWindow : Window
         }
         // Cleared on every path, including a mode that matched no branch, so the next drag never
         // inherits a stale redirect target.
-        MeasureViewport = null;
+        DragPane = null;
     }
 
     /// <summary>

@@ -296,7 +296,7 @@ namespace SyneRen
             PointMarker = null;
             ClearFreehand();
             dragMode = DragMode.None;
-            MeasureViewport = null;
+            DragPane = null;
             ClearCrosshair();
             ClearPendingOverlay();
             ResetNaToolState();

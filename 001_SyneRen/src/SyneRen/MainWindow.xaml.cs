@@ -142,12 +142,12 @@ namespace SyneRen
         private bool IsStudyListExpanded;
         private bool IsWelcomeShown;
         private DragMode dragMode;
-        private bool IsMeasuring;
-        private Point MeasureStart;
-        private ViewState MeasureViewport;
-        private Point MeasureEnd;
-        private bool IsMeasureClosed;
-        private ViewState MeasureOverlayField;
+        private bool IsDragUndoPushed;
+        private Point LastDragPoint;
+        private ViewState DragPane;
+        private Point RightPressPoint;
+        private bool IsRightDragWwwc;
+        private ViewState RightPressPane;
         private const double PointRadius = 4d;
         private long LastRenderTicks;
         private bool IsRenderDeferred;
@@ -293,7 +293,7 @@ namespace SyneRen
             // later.
             StrokeViewport = view;
             dragMode = DragMode.Freehand;
-            MeasureViewport = view;
+            DragPane = view;
             statusText.Text = closed
                 ? Localizer.Choose(StringTable.GetString156(), StringTable.GetString157())
                 : Localizer.Choose(StringTable.GetString154(), StringTable.GetString155());
