@@ -364,7 +364,7 @@ internal partial class MainWindow
         labelAnchor = best.a;
         labelTarget = best.b;
         // The reversed flag is read later to push the result text down by 22 units.
-        IsRegistering = best.reversed;
+        IsLabelPairReversed = best.reversed;
     }
 
     /// <summary>根据已采集的点生成单轴/双轴测量并打开数值输入窗口.</summary>
@@ -587,7 +587,7 @@ internal partial class MainWindow
             Cursor = Cursors.Hand,
         };
         // A reversed anchor pair shifts the text by 22 units. Otherwise it sits on the line.
-        PositionLabelOnLine(view, resultText, labelAnchor, labelTarget, IsRegistering ? 22d : 0d);
+        PositionLabelOnLine(view, resultText, labelAnchor, labelTarget, IsLabelPairReversed ? 22d : 0d);
         RegisterOverlayElement(view, annotation, resultText);
         AddRemovedUid(state.colorName);
         ApplyOverlayLayout(view);

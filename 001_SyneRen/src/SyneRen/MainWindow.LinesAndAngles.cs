@@ -444,9 +444,9 @@ namespace SyneRen
 
         private void ClearCrosshair()
         {
-            // Clearing the crosshair also resets MeasureIndex, so any tool cancel restarts the
+            // Clearing the crosshair also resets VhsVlasClickStep, so any tool cancel restarts the
             // tool flow at step 0.
-            MeasureIndex = 0;
+            VhsVlasClickStep = 0;
             if (crosshairElements.Count > 0)
             {
                 // Crosshair elements are removed from every viewer because the list is shared and
@@ -506,25 +506,25 @@ namespace SyneRen
 
             // The step numbers differ by tool. A ruler uses 0–1 for the line, 2 for the marker and
             // 3 to confirm. VHS adds a second line at 2–3, then uses 4 for the marker and 5 to
-            // confirm. A secondLineStep of -1 is never reached because MeasureIndex starts at 0
+            // confirm. A secondLineStep of -1 is never reached because VhsVlasClickStep starts at 0
             // and only increases.
             int first = 0;
             int secondLineStep = vhs ? 2 : -1;
             int markerStep = vhs ? 4 : 2;
             int confirmStep = vhs ? 5 : 3;
 
-            if (MeasureIndex == first)
+            if (VhsVlasClickStep == first)
             {
                 a.dragStart = view;
                 a.lastPoint = image;
                 ShowPreview(a, view);
-                MeasureIndex = first + 1;
+                VhsVlasClickStep = first + 1;
                 statusText.Text = vhs
                     ? Localizer.Choose(StringTable.GetString433(), StringTable.GetString434())
                     : Localizer.Choose(StringTable.GetString431(), StringTable.GetString432());
                 return;
             }
-            if (MeasureIndex == first + 1 && a.dragStart.HasValue)
+            if (VhsVlasClickStep == first + 1 && a.dragStart.HasValue)
             {
                 toolStartViewPoint = a.dragStart.Value;
                 primaryStart = a.lastPoint;
@@ -536,22 +536,22 @@ namespace SyneRen
                 // The distance is measured again through MeasureDistance so that uncalibrated
                 // images fall back to plain pixel length.
                 primaryLength = MeasureDistance(a, primaryStart, primaryEnd);
-                MeasureIndex = first + 2;
+                VhsVlasClickStep = first + 2;
                 statusText.Text = vhs
                     ? Localizer.Choose(StringTable.GetString439(), StringTable.GetString440())
                     : Localizer.Choose(StringTable.GetString437(), StringTable.GetString438());
                 return;
             }
-            if (vhs && MeasureIndex == secondLineStep)
+            if (vhs && VhsVlasClickStep == secondLineStep)
             {
                 a.dragStart = view;
                 a.lastPoint = image;
                 ShowPreview(a, view);
-                MeasureIndex = secondLineStep + 1;
+                VhsVlasClickStep = secondLineStep + 1;
                 statusText.Text = Localizer.Choose(StringTable.GetString441(), StringTable.GetString442());
                 return;
             }
-            if (vhs && MeasureIndex == secondLineStep + 1 && a.dragStart.HasValue)
+            if (vhs && VhsVlasClickStep == secondLineStep + 1 && a.dragStart.HasValue)
             {
                 secondToolStartViewPoint = a.dragStart.Value;
                 secondToolStartImagePoint = a.lastPoint;
@@ -560,21 +560,21 @@ namespace SyneRen
                 ClearPreview(a);
                 DrawDimension(a, secondToolStartViewPoint, secondToolEndViewPoint, secondToolStartImagePoint, secondToolEndImagePoint, StringTable.GetString443());
                 secondToolLength = MeasureDistance(a, secondToolStartImagePoint, secondToolEndImagePoint);
-                MeasureIndex = markerStep;
+                VhsVlasClickStep = markerStep;
                 statusText.Text = Localizer.Choose(StringTable.GetString444(), StringTable.GetString445());
                 return;
             }
-            if (MeasureIndex == markerStep)
+            if (VhsVlasClickStep == markerStep)
             {
                 markerViewPoint = view;
                 anchorStart = image;
                 DrawCrosshair(a, view);
-                MeasureIndex = confirmStep;
+                VhsVlasClickStep = confirmStep;
                 statusText.Text = (vhs ? StringTable.GetString430() : StringTable.GetString429())
                     + Localizer.Choose(StringTable.GetString446(), StringTable.GetString447());
                 return;
             }
-            if (MeasureIndex == confirmStep)
+            if (VhsVlasClickStep == confirmStep)
             {
                 confirmViewPoint = view;
                 anchorEnd = image;

@@ -453,12 +453,12 @@ internal partial class MainWindow :
         } else if (dragMode == DragMode.Stack) {
             // Accumulate sub-step motion so slow drags still advance.
             StackDragRemainder -= dy2;
-            double snímekSpacingPx = GetTickSpacing(view);
+            double sliceSpacingPx = GetTickSpacing(view);
             // The cast truncates toward zero, so partial steps in either direction wait in the
             // remainder.
-            int steps = (int)(StackDragRemainder / snímekSpacingPx);
+            int steps = (int)(StackDragRemainder / sliceSpacingPx);
             if (steps != 0) {
-                StackDragRemainder -= steps * snímekSpacingPx;
+                StackDragRemainder -= steps * sliceSpacingPx;
                 ChangeSliceAsync(view, steps);
             }
         } else if (dragMode == DragMode.Wwwc) {

@@ -437,7 +437,7 @@ namespace SyneRen
             // Any pending step counter or leftover preview counts as an annotation, even when
             // nothing has been finished yet.
             return viewers.Any(DelegateCache.Instance.HasPendingDrag) || measureLine != null || previewLabel != null || PointMarker != null
-                || pendingPoints.Count > 0 || FreehandStroke != null || MeasureIndex > 0 || TpaClickStep > 0 || NaClickStep > 0 || RatioClickStep > 0 || ClickStep > 0;
+                || pendingPoints.Count > 0 || FreehandStroke != null || VhsVlasClickStep > 0 || TpaClickStep > 0 || NaClickStep > 0 || RatioClickStep > 0 || ClickStep > 0;
         }
         #endregion
     }

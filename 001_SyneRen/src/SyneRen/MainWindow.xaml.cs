@@ -75,7 +75,7 @@ namespace SyneRen
         private Point secondStartImagePoint;
         private Point secondEndImagePoint;
         private Annotation FirstLinePlaceholder;
-        private int MeasureIndex;
+        private int VhsVlasClickStep;
         private Point toolStartViewPoint;
         private Point toolEndViewPoint;
         private Point primaryStart;
@@ -92,7 +92,7 @@ namespace SyneRen
         private Point anchorEnd;
         private Point labelAnchor;
         private Point labelTarget;
-        private bool IsRegistering;
+        private bool IsLabelPairReversed;
         private DragState DragStateField;
         private LoadingProfile loadingProfile;
         private string currentSpineLabel;
