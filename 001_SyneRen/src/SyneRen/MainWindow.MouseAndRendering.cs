@@ -185,7 +185,7 @@ internal partial class MainWindow :
             return;
         }
         if (toolToHandle == Tool.EtTube) {
-            OnMeasureClick(view, e);
+            HandleEtTubeClick(view, e);
             e.Handled = true;
             return;
         }

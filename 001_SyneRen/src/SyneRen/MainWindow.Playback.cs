@@ -386,7 +386,7 @@ this.ClearCrosshair();
 this.ClearPendingOverlay();
 this.ResetNaToolState();
 ClearRegionPreview();
-this.ResetClickState();
+this.ResetEtTubeClickStep();
 try
 {
 ClearOverlays(null);

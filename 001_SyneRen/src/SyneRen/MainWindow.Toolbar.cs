@@ -228,7 +228,7 @@ namespace SyneRen
             if (activeTool != Tool.Tpa) ClearPendingOverlay();
             if (activeTool != Tool.Na) ResetNaToolState();
             if (!(activeTool == Tool.KidneyL2L || activeTool == Tool.Lesion || activeTool == Tool.LesionTrace)) ClearRegionPreview();
-            if (activeTool != Tool.EtTube) ResetClickState();
+            if (activeTool != Tool.EtTube) ResetEtTubeClickStep();
             // The panel, cursors and hit testing are updated after the clears, because they depend
             // on the newly active tool.
             UpdateToolPanelVisibility();
@@ -301,7 +301,7 @@ namespace SyneRen
             ClearPendingOverlay();
             ResetNaToolState();
             ClearRegionPreview();
-            ResetClickState();
+            ResetEtTubeClickStep();
         }
         #endregion
 
@@ -437,7 +437,7 @@ namespace SyneRen
             // Any pending step counter or leftover preview counts as an annotation, even when
             // nothing has been finished yet.
             return viewers.Any(DelegateCache.Instance.HasPendingDrag) || measureLine != null || previewLabel != null || PointMarker != null
-                || pendingPoints.Count > 0 || FreehandStroke != null || VhsVlasClickStep > 0 || TpaClickStep > 0 || NaClickStep > 0 || RatioClickStep > 0 || ClickStep > 0;
+                || pendingPoints.Count > 0 || FreehandStroke != null || VhsVlasClickStep > 0 || TpaClickStep > 0 || NaClickStep > 0 || RatioClickStep > 0 || EtTubeClickStep > 0;
         }
         #endregion
     }

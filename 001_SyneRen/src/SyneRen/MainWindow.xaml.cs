@@ -18,7 +18,7 @@ namespace SyneRen
     internal partial class MainWindow : Window
     {
         private const double LabelScale = 0.7;
-        private int ClickStep;
+        private int EtTubeClickStep;
         private Polyline FreehandStroke;
         private ViewState StrokeViewport;
         private bool IsClosedStroke;
@@ -177,7 +177,7 @@ namespace SyneRen
 
         // -------- Measure (distance) tool --------
 
-        private void ResetClickState() => ClickStep = 0;
+        private void ResetEtTubeClickStep() => EtTubeClickStep = 0;
 
         private void RemoveMeasurePreview(ViewState view)
         {
@@ -196,10 +196,10 @@ namespace SyneRen
             // Clearing dragStart and the click step puts the tool back to waiting for its first
             // click.
             view.dragStart = null;
-            ResetClickState();
+            ResetEtTubeClickStep();
         }
 
-        private void OnMeasureClick(ViewState view, MouseButtonEventArgs e)
+        private void HandleEtTubeClick(ViewState view, MouseButtonEventArgs e)
         {
             // Right-click clears
             if (e.ChangedButton == MouseButton.Right)
@@ -220,18 +220,18 @@ namespace SyneRen
             }
             var imgPt = new Point(ix, iy);
 
-            if (ClickStep == 0)
+            if (EtTubeClickStep == 0)
             {
                 view.dragStart = pos;
                 view.lastPoint = imgPt;
                 ShowPreview(view, pos);
-                ClickStep = 1;
+                EtTubeClickStep = 1;
                 statusText.Text = Localizer.Choose(StringTable.GetString146(), StringTable.GetString147());
                 return;
             }
             // The second click needs the stored first point. If it is missing, the click does
             // nothing and the tool stays at step 1.
-            if (ClickStep == 1 && view.dragStart.HasValue)
+            if (EtTubeClickStep == 1 && view.dragStart.HasValue)
             {
                 var p1 = view.dragStart.Value;
                 var p1Img = view.lastPoint;
@@ -265,7 +265,7 @@ namespace SyneRen
                 // Otherwise it is not attached to an annotation.
                 if (annotation != null) RegisterOverlayElement(view, annotation, labelText);
 
-                ResetClickState();
+                ResetEtTubeClickStep();
                 SelectToolWithStatus(labelString);
             }
         }
