@@ -380,12 +380,12 @@ namespace SyneRen
                 // The selection is clamped into range. With no viewers it becomes 0.
                 selectedIndex = Math.Clamp(layout.step, 0, Math.Max(0, viewers.Count - 1));
                 UpdateCellBorders();
-                if (selectedIndex2 >= 0 && selectedIndex2 < annotations.Count)
+                if (selectedEntryIndex >= 0 && selectedEntryIndex < annotations.Count)
                 {
                     var currentSeries = GetCurrentCell()?.series;
                     if (currentSeries != null)
                     {
-                        var seriesEntry = annotations[selectedIndex2];
+                        var seriesEntry = annotations[selectedEntryIndex];
                         if (seriesEntry != null)
                         {
                             var oldSeries = seriesEntry.series;

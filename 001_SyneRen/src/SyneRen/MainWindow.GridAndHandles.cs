@@ -47,7 +47,7 @@ internal partial class MainWindow
     private int gridColumns = 1;
     private readonly List<ViewState> viewers = new();
     private readonly List<SeriesEntry> annotations = new();
-    private int selectedIndex2 = -1;
+    private int selectedEntryIndex = -1;
     private Color accentColor = ColorSettings.GetDefaultColor();
     private double lineThickness = 1d;
     private readonly Dictionary<int, int> slotStartSlices = new();

@@ -140,7 +140,7 @@ internal partial class MainWindow : Window
         {
             viewer.keys = new HashSet<string>();
         }
-        selectedIndex2 = -1;
+        selectedEntryIndex = -1;
         RefreshBorderHighlights();
 
         ThumbnailLoader.ClearThumbnails(loadedSeries);

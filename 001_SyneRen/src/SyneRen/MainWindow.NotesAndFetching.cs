@@ -666,13 +666,13 @@ internal partial class MainWindow
         // Clicking the entry that is already selected, or one that is not in the list, changes
         // nothing.
         int index = annotations.IndexOf(entry);
-        if (index < 0 || index == selectedIndex2)
+        if (index < 0 || index == selectedEntryIndex)
             return;
 
-        // The outgoing entry's state is saved before selectedIndex2 changes; otherwise it would be
+        // The outgoing entry's state is saved before selectedEntryIndex changes; otherwise it would be
         // saved under the new index.
         SaveSelectedState();
-        selectedIndex2 = index;
+        selectedEntryIndex = index;
         RefreshBorderHighlights();
         ViewState view = GetCurrentCell();
         // IsSelecting stays set for the whole restore, including the await, and is cleared even if

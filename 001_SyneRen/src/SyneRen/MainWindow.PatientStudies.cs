@@ -256,7 +256,7 @@ namespace SyneRen
 
             // When the removed entry is the selected one, the current cell's overlays are released
             // as well.
-            if (index == selectedIndex2 && GetCurrentCell()?.series != null)
+            if (index == selectedEntryIndex && GetCurrentCell()?.series != null)
             {
                 seriesUids.AddRange(GetCurrentCell().overlays.Keys.Select(DelegateCache.Instance.BeforePipeB));
             }
@@ -271,7 +271,7 @@ namespace SyneRen
             {
                 // Removing the last entry resets the viewer entirely and skips the reselection
                 // below.
-                selectedIndex2 = -1;
+                selectedEntryIndex = -1;
                 ResetViewerState();
                 ForgetSeries(seriesUids);
                 if (statusText != null)
@@ -301,20 +301,20 @@ namespace SyneRen
                 }
             }
 
-            if (index == selectedIndex2)
+            if (index == selectedEntryIndex)
             {
                 // The next selection stays at the same position, or moves to the new last entry.
                 // For example, removing index 2 of three entries selects index 1.
-                selectedIndex2 = Math.Min(index, annotations.Count - 1);
-                SeriesEntry next = annotations[selectedIndex2];
-                selectedIndex2 = -1;
+                selectedEntryIndex = Math.Min(index, annotations.Count - 1);
+                SeriesEntry next = annotations[selectedEntryIndex];
+                selectedEntryIndex = -1;
                 await LoadThumbnailAsync(next);
             }
-            else if (index < selectedIndex2)
+            else if (index < selectedEntryIndex)
             {
                 // Entries after the removed one shift down by one, so the selection index follows
                 // them.
-                selectedIndex2--;
+                selectedEntryIndex--;
             }
 
             ForgetSeries(seriesUids);
@@ -339,7 +339,7 @@ namespace SyneRen
             int position = annotations.IndexOf(target);
             // When this slot is already selected and both the cell and the entry already show this
             // exact series object, only the highlights are refreshed and nothing is reloaded.
-            if (position == selectedIndex2 && ReferenceEquals(viewState.series, series) && ReferenceEquals(target.series, series))
+            if (position == selectedEntryIndex && ReferenceEquals(viewState.series, series) && ReferenceEquals(target.series, series))
             {
                 RefreshBorderHighlights();
                 return;
@@ -347,7 +347,7 @@ namespace SyneRen
 
             // An undo state is pushed only when the selected, already populated cell switches to a
             // different series UID.
-            if (viewState.series != null && position == selectedIndex2 && target.series?.SeriesInstanceUid != series.SeriesInstanceUid)
+            if (viewState.series != null && position == selectedEntryIndex && target.series?.SeriesInstanceUid != series.SeriesInstanceUid)
             {
                 PushUndoState();
             }
@@ -401,7 +401,7 @@ namespace SyneRen
             UpdateThumbnailLabels(target);
             // The selection is cleared before loading, so LoadThumbnailAsync starts with no
             // current selection.
-            selectedIndex2 = -1;
+            selectedEntryIndex = -1;
             viewState.isMarked = false;
             await LoadThumbnailAsync(target);
             // Default orientation is applied only to a newly shown series that had no stored

@@ -30,9 +30,9 @@ namespace SyneRen
         /// </summary>
         private void SaveSelectedState()
         {
-            if (selectedIndex2 < 0 || selectedIndex2 >= annotations.Count) return;
+            if (selectedEntryIndex < 0 || selectedEntryIndex >= annotations.Count) return;
             var s = GetCurrentCell();
-            var loaded = annotations[selectedIndex2];
+            var loaded = annotations[selectedEntryIndex];
 
             loaded.series = s.series;
             loaded.index = s.imageIndex;
@@ -84,7 +84,7 @@ namespace SyneRen
                 {
                     existing.series = i.series;
                     UpdateThumbnailLabels(existing);
-                    selectedIndex2 = annotations.IndexOf(existing);
+                    selectedEntryIndex = annotations.IndexOf(existing);
                     RefreshBorderHighlights();
                     return;
                 }
@@ -103,7 +103,7 @@ namespace SyneRen
             annotations.Add(loaded);
             // The new entry is always last, so it becomes the selection before its tile is built
             // and highlighted.
-            selectedIndex2 = annotations.Count - 1;
+            selectedEntryIndex = annotations.Count - 1;
             CreateThumbnail(loaded);
             RefreshBorderHighlights();
         }
@@ -335,9 +335,9 @@ namespace SyneRen
                 var border = annotations[i].border;
                 if (border == null) continue;
 
-                // Only the selected index gets the highlight brush. With selectedIndex2 at -1,
+                // Only the selected index gets the highlight brush. With selectedEntryIndex at -1,
                 // every tile gets the normal brush.
-                border.BorderBrush = (i == selectedIndex2)
+                border.BorderBrush = (i == selectedEntryIndex)
                     ? (System.Windows.Media.Brush)FindResource(StringTable.lno())
                     : (System.Windows.Media.Brush)FindResource(StringTable.GetString110());
             }
@@ -360,7 +360,7 @@ namespace SyneRen
                 entry.border = null;
             }
             annotations.Clear();
-            selectedIndex2 = -1;
+            selectedEntryIndex = -1;
             ResetViewerState();
             if (statusText != null)
                 statusText.Text = Localizer.Choose(StringTable.lnp(), StringTable.lnq());
