@@ -543,10 +543,10 @@ internal partial class MainWindow : Window
         public MainWindow Owner;
         public SeriesEntry Entry;
 
-        internal void OnSelect(object sender, RoutedEventArgs e)
+        internal void OnDeleteButtonClick(object sender, RoutedEventArgs e)
         {
             e.Handled = true;
-            Owner.RefreshThumbnailAsync(Entry);
+            Owner.RemoveSeriesEntryAsync(Entry);
         }
 
         internal async void OnMouseSelect(object sender, MouseButtonEventArgs e)
@@ -558,7 +558,7 @@ internal partial class MainWindow : Window
             await Owner.LoadThumbnailAsync(Entry);
         }
 
-        internal async void OnAsyncClick(object sender, RoutedEventArgs e)
+        internal async void OnLoadImagesItemClick(object sender, RoutedEventArgs e)
         {
             // Entries with no series have nothing to load.
             if (Entry.series == null)
@@ -566,12 +566,12 @@ internal partial class MainWindow : Window
             await Owner.LoadSeriesImagesAsync(Entry.series);
         }
 
-        internal void OnOpen(object sender, RoutedEventArgs e)
+        internal void OnRemoveItemClick(object sender, RoutedEventArgs e)
         {
-            Owner.RefreshThumbnailAsync(Entry);
+            Owner.RemoveSeriesEntryAsync(Entry);
         }
 
-        internal void OnReset(object sender, RoutedEventArgs e)
+        internal void OnClearAllItemClick(object sender, RoutedEventArgs e)
         {
             Owner.ClearThumbnails();
         }
@@ -580,17 +580,17 @@ internal partial class MainWindow : Window
     private sealed class RemovalContext
     {
         public MainWindow Owner;
-        public string SeriesUid;
+        public string GroupKey;
         public Func<StudyViewModel, bool> Predicate;
 
-        internal bool MatchesSeriesUid(SeriesEntry entry)
+        internal bool MatchesGroupKey(SeriesEntry entry)
         {
-            return Owner.ResolveLabelText(entry) == SeriesUid;
+            return Owner.ResolveLabelText(entry) == GroupKey;
         }
 
         internal bool MatchesStudyKey(StudyViewModel study)
         {
-            return StudyGroupKey(study) == SeriesUid;
+            return StudyGroupKey(study) == GroupKey;
         }
     }
 

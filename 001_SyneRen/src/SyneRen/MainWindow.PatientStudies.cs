@@ -228,7 +228,7 @@ namespace SyneRen
             }
         }
 
-        private async void RefreshThumbnailAsync(SeriesEntry entry)
+        private async void RemoveSeriesEntryAsync(SeriesEntry entry)
         {
             var context = new RemovalContext();
             context.Owner = this;
@@ -286,10 +286,10 @@ namespace SyneRen
             var removed = new List<StudyViewModel>();
             if (study != null)
             {
-                context.SeriesUid = StudyGroupKey(study);
+                context.GroupKey = StudyGroupKey(study);
                 // A study is dropped from the list only when no remaining entry still belongs to
                 // it.
-                if (!annotations.Any(context.MatchesSeriesUid))
+                if (!annotations.Any(context.MatchesGroupKey))
                 {
                     foreach (StudyViewModel item in loadedStudies.Where(context.MatchesStudyKey).ToList())
                     {

@@ -261,7 +261,7 @@ namespace SyneRen
                 FontSize = 12,
                 ToolTip = Localizer.Choose(StringTable.lnf(), StringTable.lng()),
             };
-            deleteBtn.Click += handlers.OnSelect;
+            deleteBtn.Click += handlers.OnDeleteButtonClick;
 
             var headerPanel = new System.Windows.Controls.StackPanel
             {
@@ -290,18 +290,18 @@ namespace SyneRen
             // ---- 每个部分的上下文菜单 ----
             var ctx = new System.Windows.Controls.ContextMenu();
 
-            var firstItem = new System.Windows.Controls.MenuItem { Header = Localizer.Choose(StringTable.lni(), StringTable.lnj()) };
-            firstItem.Click += handlers.OnAsyncClick;
-            ctx.Items.Add(firstItem);
+            var loadImagesItem = new System.Windows.Controls.MenuItem { Header = Localizer.Choose(StringTable.lni(), StringTable.lnj()) };
+            loadImagesItem.Click += handlers.OnLoadImagesItemClick;
+            ctx.Items.Add(loadImagesItem);
             ctx.Items.Add(new System.Windows.Controls.Separator());
 
-            var openItem = new System.Windows.Controls.MenuItem { Header = Localizer.Choose(StringTable.lnk(), StringTable.lnl()) };
-            openItem.Click += handlers.OnOpen;
-            ctx.Items.Add(openItem);
+            var removeItem = new System.Windows.Controls.MenuItem { Header = Localizer.Choose(StringTable.lnk(), StringTable.lnl()) };
+            removeItem.Click += handlers.OnRemoveItemClick;
+            ctx.Items.Add(removeItem);
 
-            var resetItem = new System.Windows.Controls.MenuItem { Header = Localizer.Choose(StringTable.lnm(), StringTable.lnn()) };
-            resetItem.Click += handlers.OnReset;
-            ctx.Items.Add(resetItem);
+            var clearAllItem = new System.Windows.Controls.MenuItem { Header = Localizer.Choose(StringTable.lnm(), StringTable.lnn()) };
+            clearAllItem.Click += handlers.OnClearAllItemClick;
+            ctx.Items.Add(clearAllItem);
 
             border.ContextMenu = ctx;
 
