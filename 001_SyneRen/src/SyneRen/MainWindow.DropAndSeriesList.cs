@@ -21,14 +21,14 @@ internal partial class MainWindow : Window
 {
     private sealed partial class CellBuildContext
     {
-        internal void OnMouseUp(object sender, MouseButtonEventArgs e)
+        internal void OnTileRightButtonUp(object sender, MouseButtonEventArgs e)
         {
             // A Wwwc drag in the closed measure viewport is passed back to the mouse-down handler
             // instead of ending the drag, so the window/level interaction continues on button
             // release.
             if (Owner.IsRightDragWwwc && Owner.dragMode == DragMode.Wwwc && Owner.DragPane == Frame)
             {
-                Owner.HandleMouseDownAsync(Frame, e);
+                Owner.HandleMouseUpAsync(Frame, e);
             }
             else
             {
@@ -49,12 +49,12 @@ internal partial class MainWindow : Window
             Owner.IsRightDragWwwc = false;
         }
 
-        internal void OnMouseDown(object sender, MouseButtonEventArgs e)
+        internal void OnTileMouseUp(object sender, MouseButtonEventArgs e)
         {
             // Only the middle button is forwarded here; other buttons are not acted on by this
             // handler.
             if (e.ChangedButton == MouseButton.Middle)
-                Owner.HandleMouseDownAsync(Frame, e);
+                Owner.HandleMouseUpAsync(Frame, e);
         }
 
         internal void OnMouseWheel(object sender, MouseWheelEventArgs e)

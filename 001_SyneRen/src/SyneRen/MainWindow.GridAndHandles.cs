@@ -226,12 +226,12 @@ internal partial class MainWindow
             view.frameBorder.SizeChanged += context.OnFrameSizeChanged;
             // The double click comes first: when it takes the second press, the tool does not.
             view.frameBorder.MouseLeftButtonDown += context.OnTileDoubleClick;
-            view.frameBorder.MouseLeftButtonDown += context.OnTileMouseUp;
-            view.frameBorder.MouseLeftButtonUp += context.OnTileRightUp;
-            view.frameBorder.MouseRightButtonDown += context.OnTileLeftDown;
-            view.frameBorder.MouseRightButtonUp += context.OnMouseUp;
+            view.frameBorder.MouseLeftButtonDown += context.OnTileLeftButtonDown;
+            view.frameBorder.MouseLeftButtonUp += context.OnTileLeftButtonUp;
+            view.frameBorder.MouseRightButtonDown += context.OnTileRightButtonDown;
+            view.frameBorder.MouseRightButtonUp += context.OnTileRightButtonUp;
             view.frameBorder.MouseDown += context.OnTileMouseDown;
-            view.frameBorder.MouseUp += context.OnMouseDown;
+            view.frameBorder.MouseUp += context.OnTileMouseUp;
             view.frameBorder.MouseMove += context.OnTileMouseMove;
             view.frameBorder.MouseWheel += context.OnMouseWheel;
             view.frameBorder.Drop += context.OnDropAsync;

@@ -865,7 +865,7 @@ namespace SyneRen
                 }
             }
 
-            internal void OnTileMouseUp(object sender, MouseButtonEventArgs e)
+            internal void OnTileLeftButtonDown(object sender, MouseButtonEventArgs e)
             {
                 Owner.HandleMouseDown(Frame, e);
             }
@@ -879,7 +879,7 @@ namespace SyneRen
                 }
             }
 
-            internal void OnTileLeftDown(object sender, MouseButtonEventArgs e)
+            internal void OnTileRightButtonDown(object sender, MouseButtonEventArgs e)
             {
                 // While a dialog is open, left clicks on cells are swallowed and only a status
                 // message is shown.
@@ -915,9 +915,9 @@ namespace SyneRen
                 Owner.HandleMouseMove(Frame, e);
             }
 
-            internal void OnTileRightUp(object sender, MouseButtonEventArgs e)
+            internal void OnTileLeftButtonUp(object sender, MouseButtonEventArgs e)
             {
-                Owner.HandleMouseDownAsync(Frame, e);
+                Owner.HandleMouseUpAsync(Frame, e);
             }
         }
     }

@@ -184,7 +184,7 @@ internal partial class MainWindow : Window
     /// <summary>
     /// Ends the current drag: window/level, ellipse, freehand or arrow measurement.
     /// </summary>
-    private async void HandleMouseDownAsync(ViewState view, MouseButtonEventArgs e)
+    private async void HandleMouseUpAsync(ViewState view, MouseButtonEventArgs e)
     {
         DragMode mode = dragMode;
         // The mode is copied and cleared before any await, so a second mouse-up or a new drag
