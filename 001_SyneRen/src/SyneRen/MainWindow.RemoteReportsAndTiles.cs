@@ -135,9 +135,9 @@ namespace SyneRen
         private sealed class SettingsContext
         {
             public MainWindow Owner;
-            public SettingsWindow2 SettingsStore;
+            public SettingsWindow2 SpineLabelWindow;
 
-            internal void SetCurrentPath(string label)
+            internal void SetCurrentSpineLabel(string label)
             {
                 Owner.currentSpineLabel = label;
                 Owner.statusText.Text = Localizer.Choose(StringTable.GetString325() + label + StringTable.StartLabelSuffix(), StringTable.StartLabelPrefixAlt() + label);
@@ -145,13 +145,13 @@ namespace SyneRen
 
             internal void ApplySettings()
             {
-                Owner.ApplyToolColor(SettingsStore.Settings);
+                Owner.ApplyToolColor(SpineLabelWindow.Settings);
                 // If the current spine label is no longer in the configured list, it falls back to
                 // the start label so placement never uses a removed label.
-                if (Owner.currentSpineLabel != null && UserSettings.IndexOfLabel(SettingsStore.Settings.GetLabels(), Owner.currentSpineLabel) < 0)
+                if (Owner.currentSpineLabel != null && UserSettings.IndexOfLabel(SpineLabelWindow.Settings.GetLabels(), Owner.currentSpineLabel) < 0)
                 {
-                    Owner.currentSpineLabel = SettingsStore.Settings.Start;
-                    SettingsStore.SelectStart(Owner.currentSpineLabel);
+                    Owner.currentSpineLabel = SpineLabelWindow.Settings.Start;
+                    SpineLabelWindow.SelectStart(Owner.currentSpineLabel);
                 }
             }
 

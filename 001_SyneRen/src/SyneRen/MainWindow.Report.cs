@@ -567,16 +567,16 @@ namespace SyneRen
             UserSettings settings = UserSettings.Load();
             // Labelling starts again from the configured start label each time the window opens.
             currentSpineLabel = settings.Start;
-            context.SettingsStore = new SettingsWindow2(settings) { Owner = this };
-            context.SettingsStore.CurrentPicked += context.SetCurrentPath;
-            context.SettingsStore.SettingsChanged += context.ApplySettings;
-            context.SettingsStore.DeleteAllRequested += DeleteAllAnnotations;
-            context.SettingsStore.Closed += context.OnSpineLabelClosed;
-            context.SettingsStore.WindowStartupLocation = WindowStartupLocation.Manual;
-            context.SettingsStore.Left = Left + 90;
-            context.SettingsStore.Top = Top + 120;
-            SpineLabelSettingsWindow = context.SettingsStore;
-            context.SettingsStore.Show();
+            context.SpineLabelWindow = new SettingsWindow2(settings) { Owner = this };
+            context.SpineLabelWindow.CurrentPicked += context.SetCurrentSpineLabel;
+            context.SpineLabelWindow.SettingsChanged += context.ApplySettings;
+            context.SpineLabelWindow.DeleteAllRequested += DeleteAllAnnotations;
+            context.SpineLabelWindow.Closed += context.OnSpineLabelClosed;
+            context.SpineLabelWindow.WindowStartupLocation = WindowStartupLocation.Manual;
+            context.SpineLabelWindow.Left = Left + 90;
+            context.SpineLabelWindow.Top = Top + 120;
+            SpineLabelSettingsWindow = context.SpineLabelWindow;
+            context.SpineLabelWindow.Show();
             statusText.Text = Localizer.Choose(StringTable.GetString325() + currentSpineLabel + StringTable.GetString326(), StringTable.GetString327() + currentSpineLabel);
         }
 
