@@ -95,7 +95,7 @@ internal partial class MainWindow
             }
             throw;
         }
-        InitializeZoomComboBox();
+        InitializeLineThicknessComboBox();
         Loaded += OnLoadedAsync;
         try
         {

@@ -404,7 +404,7 @@ namespace SyneRen
         #endregion
 
         #region ── 선 굵기 콤보박스 핸들러 ─────────────────────
-        private void InitializeZoomComboBox()
+        private void InitializeLineThicknessComboBox()
         {
             try
             {
