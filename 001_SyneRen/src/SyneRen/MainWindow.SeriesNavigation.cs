@@ -149,7 +149,7 @@ internal partial class MainWindow : Window
                     .Select(x => x.AnnotationKey));
 
             // Keys are recorded as excluded before annotations are removed, using the view key
-            // plus every non-empty SOP instance UID of the cached series.
+            // plus every non-empty annotation key of the cached series.
             excludedKeys.UnionWith(keys);
             RemoveMatchingAnnotations(keys.Contains);
             ResetProbe(view);

@@ -53,7 +53,7 @@ namespace SyneRen
             // Ctrl+S
             if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.S)
             {
-                // Ctrl+S refreshes the report rather than exporting it to a file.
+                // Ctrl+S saves the report rather than exporting it to a file.
                 saveHandlers?.Invoke();
                 e.Handled = true;
             }
