@@ -468,53 +468,53 @@ internal partial class MprWindow : Window
 
     private void SaveViewState()
     {
-        IsZooming = true;
-        ViewportWidth = crosshairX;
+        HasSavedViewState = true;
+        SavedCrosshairX = crosshairX;
         SavedCrosshairY = crosshairY;
-        PanX = crosshairZ;
-        PanY = CropFractionX;
-        ZoomLevel = CropFractionY;
-        MinZoom = CropFractionZ;
+        SavedCrosshairZ = crosshairZ;
+        SavedCropFractionX = CropFractionX;
+        SavedCropFractionY = CropFractionY;
+        SavedCropFractionZ = CropFractionZ;
 
-        MaxZoom = CropCenterX;
-        RotationAngle = CropCenterY;
-        ScaleX = CropCenterZ;
-        ScaleY = windowWidth;
-        OffsetX = windowLevel;
+        SavedCropCenterX = CropCenterX;
+        SavedCropCenterY = CropCenterY;
+        SavedCropCenterZ = CropCenterZ;
+        SavedWindowWidth = windowWidth;
+        SavedWindowLevel = windowLevel;
         SavedAxis0X = Axis0X;
-        CropX = Axis0Y;
-        CropY = Axis0Z;
-        CropSize = Axis1X;
-        SliceSpacingX = Axis1Y;
-        SliceSpacingY = Axis1Z;
-        SliceSpacingZ = Axis2X;
-        PixelSpacingX = Axis2Y;
-        PixelSpacingY = Axis2Z;
-        // IsLayoutDirty records whether cropping was active, so the saved crop bounds below are
+        SavedAxis0Y = Axis0Y;
+        SavedAxis0Z = Axis0Z;
+        SavedAxis1X = Axis1X;
+        SavedAxis1Y = Axis1Y;
+        SavedAxis1Z = Axis1Z;
+        SavedAxis2X = Axis2X;
+        SavedAxis2Y = Axis2Y;
+        SavedAxis2Z = Axis2Z;
+        // SavedCropEnabled records whether cropping was active, so the saved crop bounds below are
         // only meaningful when it is true.
-        IsLayoutDirty = (volume != null && volume.CropEnabled);
+        SavedCropEnabled = (volume != null && volume.CropEnabled);
         if (volume != null)
         {
-            LastPanX = volume.CropMinX;
-            LastPanY = volume.CropMaxX;
-            LastZoom = volume.CropMinY;
-            LastRotation = volume.CropMaxY;
-            WorldOriginX = volume.CropMinZ;
-            WorldOriginY = volume.CropMaxZ;
+            SavedCropMinX = volume.CropMinX;
+            SavedCropMaxX = volume.CropMaxX;
+            SavedCropMinY = volume.CropMinY;
+            SavedCropMaxY = volume.CropMaxY;
+            SavedCropMinZ = volume.CropMinZ;
+            SavedCropMaxZ = volume.CropMaxZ;
         }
 
         for (int pane = 0; pane < 3; pane++)
         {
-            PaneCameraX[pane] = PlaneOriginX[pane];
-            PaneCameraY[pane] = PlaneOriginY[pane];
-            PaneCameraZ[pane] = PlaneOriginZ[pane];
-            PaneCenterX[pane] = PaneZoom[pane];
-            PaneCenterY[pane] = PanePanX[pane];
-            PaneCenterZ[pane] = PanePanY[pane];
-            PaneSnapshotScale[pane] = PaneAngle[pane];
-            PaneDirty[pane] = PaneFlipH[pane];
-            PaneLocked[pane] = PaneFlipV[pane];
-            PaneLastUpdate[pane] = PaneCrosshairAngle[pane];
+            SavedPlaneOriginX[pane] = PlaneOriginX[pane];
+            SavedPlaneOriginY[pane] = PlaneOriginY[pane];
+            SavedPlaneOriginZ[pane] = PlaneOriginZ[pane];
+            SavedPaneZoom[pane] = PaneZoom[pane];
+            SavedPanePanX[pane] = PanePanX[pane];
+            SavedPanePanY[pane] = PanePanY[pane];
+            SavedPaneAngle[pane] = PaneAngle[pane];
+            SavedPaneFlipH[pane] = PaneFlipH[pane];
+            SavedPaneFlipV[pane] = PaneFlipV[pane];
+            SavedPaneCrosshairAngle[pane] = PaneCrosshairAngle[pane];
         }
     }
 
@@ -586,25 +586,25 @@ internal partial class MprWindow : Window
         // rebuilding it from the volume bounds.
         if (isCropEditing)
         {
-            PanY = CropFractionX;
-            ZoomLevel = CropFractionY;
-            MinZoom = CropFractionZ;
-            MaxZoom = CropCenterX;
-            RotationAngle = CropCenterY;
-            ScaleX = CropCenterZ;
-            IsZooming = true;
+            SavedCropFractionX = CropFractionX;
+            SavedCropFractionY = CropFractionY;
+            SavedCropFractionZ = CropFractionZ;
+            SavedCropCenterX = CropCenterX;
+            SavedCropCenterY = CropCenterY;
+            SavedCropCenterZ = CropCenterZ;
+            HasSavedViewState = true;
         }
         isCropEditing = !isCropEditing;
         if (isCropEditing && phase == MprPhase.Ready)
         {
-            if (IsZooming)
+            if (HasSavedViewState)
             {
-                CropFractionX = PanY;
-                CropFractionY = ZoomLevel;
-                CropFractionZ = MinZoom;
-                CropCenterX = MaxZoom;
-                CropCenterY = RotationAngle;
-                CropCenterZ = ScaleX;
+                CropFractionX = SavedCropFractionX;
+                CropFractionY = SavedCropFractionY;
+                CropFractionZ = SavedCropFractionZ;
+                CropCenterX = SavedCropCenterX;
+                CropCenterY = SavedCropCenterY;
+                CropCenterZ = SavedCropCenterZ;
             }
             else if (volume != null && volume.CropEnabled)
             {

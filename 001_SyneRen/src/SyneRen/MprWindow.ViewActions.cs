@@ -188,45 +188,45 @@ namespace SyneRen
             // The current state is pushed first, so this restore can itself be undone. It is
             // pushed even when the early return below is taken.
             PushUndoState();
-            if (IsZooming && OverlayBorder != null)
+            if (HasSavedViewState && OverlayBorder != null)
             {
                 OverlayBorder.Visibility = Visibility.Collapsed;
             }
-            if (!IsZooming)
+            if (!HasSavedViewState)
             {
                 PostStatusText(Localizer.Choose(StringTable.moi(), StringTable.moj()));
                 return;
             }
 
-            crosshairX = ViewportWidth;
+            crosshairX = SavedCrosshairX;
             crosshairY = SavedCrosshairY;
-            crosshairZ = PanX;
-            CropFractionX = PanY;
-            CropFractionY = ZoomLevel;
-            CropFractionZ = MinZoom;
-            CropCenterX = MaxZoom;
-            CropCenterY = RotationAngle;
-            CropCenterZ = ScaleX;
+            crosshairZ = SavedCrosshairZ;
+            CropFractionX = SavedCropFractionX;
+            CropFractionY = SavedCropFractionY;
+            CropFractionZ = SavedCropFractionZ;
+            CropCenterX = SavedCropCenterX;
+            CropCenterY = SavedCropCenterY;
+            CropCenterZ = SavedCropCenterZ;
             // IsCropCentered is set before UpdateNormalizedOffsets so that the offsets are computed
             // from the restored selection values.
             IsCropCentered = true;
             UpdateNormalizedOffsets();
-            windowWidth = ScaleY;
-            windowLevel = OffsetX;
+            windowWidth = SavedWindowWidth;
+            windowLevel = SavedWindowLevel;
             Axis0X = SavedAxis0X;
-            Axis0Y = CropX;
-            Axis0Z = CropY;
-            Axis1X = CropSize;
-            Axis1Y = SliceSpacingX;
-            Axis1Z = SliceSpacingY;
-            Axis2X = SliceSpacingZ;
-            Axis2Y = PixelSpacingX;
-            Axis2Z = PixelSpacingY;
+            Axis0Y = SavedAxis0Y;
+            Axis0Z = SavedAxis0Z;
+            Axis1X = SavedAxis1X;
+            Axis1Y = SavedAxis1Y;
+            Axis1Z = SavedAxis1Z;
+            Axis2X = SavedAxis2X;
+            Axis2Y = SavedAxis2Y;
+            Axis2Z = SavedAxis2Z;
             // A saved crop is reapplied only when one was recorded. In every other case the
             // volume's crop is cleared.
-            if (IsLayoutDirty && volume != null)
+            if (SavedCropEnabled && volume != null)
             {
-                volume.SetCrop(LastPanX, LastPanY, LastZoom, LastRotation, WorldOriginX, WorldOriginY);
+                volume.SetCrop(SavedCropMinX, SavedCropMaxX, SavedCropMinY, SavedCropMaxY, SavedCropMinZ, SavedCropMaxZ);
             }
             else
             {
@@ -235,16 +235,16 @@ namespace SyneRen
 
             for (int i = 0; i < 3; i++)
             {
-                PlaneOriginX[i] = PaneCameraX[i];
-                PlaneOriginY[i] = PaneCameraY[i];
-                PlaneOriginZ[i] = PaneCameraZ[i];
-                PaneZoom[i] = PaneCenterX[i];
-                PanePanX[i] = PaneCenterY[i];
-                PanePanY[i] = PaneCenterZ[i];
-                PaneAngle[i] = PaneSnapshotScale[i];
-                PaneFlipH[i] = PaneDirty[i];
-                PaneFlipV[i] = PaneLocked[i];
-                PaneCrosshairAngle[i] = PaneLastUpdate[i];
+                PlaneOriginX[i] = SavedPlaneOriginX[i];
+                PlaneOriginY[i] = SavedPlaneOriginY[i];
+                PlaneOriginZ[i] = SavedPlaneOriginZ[i];
+                PaneZoom[i] = SavedPaneZoom[i];
+                PanePanX[i] = SavedPanePanX[i];
+                PanePanY[i] = SavedPanePanY[i];
+                PaneAngle[i] = SavedPaneAngle[i];
+                PaneFlipH[i] = SavedPaneFlipH[i];
+                PaneFlipV[i] = SavedPaneFlipV[i];
+                PaneCrosshairAngle[i] = SavedPaneCrosshairAngle[i];
             }
 
             phase = MprPhase.Ready;
@@ -340,7 +340,7 @@ namespace SyneRen
             }
             CropCenterOffsetX = CropCenterOffsetY = CropCenterOffsetZ = 0;
             IsCropCentered = false;
-            IsZooming = false;
+            HasSavedViewState = false;
             CenterVolumeIfNeeded();
             volume?.ResetCrop();
 
