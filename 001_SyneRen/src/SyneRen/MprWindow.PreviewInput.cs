@@ -238,45 +238,45 @@ internal partial class MprWindow : Window
     {
         public MprWindow window;
         public MprPhase phase;
-        public bool savedAutoFit;
-        public double savedScale;
-        public double savedOffsetX;
-        public double savedOffsetY;
-        public double savedZoomLevel;
-        public double savedRotation;
-        public double savedSliceSpacing;
-        public double savedCenter;
-        public double savedWidth;
-        public double savedLevel;
-        public double[] savedZoom;
-        public double[] savedPanX;
-        public double[] savedPanY;
-        public double[] savedAngles;
-        public double[] savedSlab;
-        public double[] savedWindowCenter;
-        public double[] savedWindowWidth;
-        public bool[] savedFlipped;
-        public bool[] savedInverted;
-        public double[] savedThickness;
+        public bool savedCropEditing;
+        public double savedCropFractionX;
+        public double savedCropFractionY;
+        public double savedCropFractionZ;
+        public double savedCropCenterX;
+        public double savedCropCenterY;
+        public double savedCropCenterZ;
+        public double savedCrosshairX;
+        public double savedCrosshairY;
+        public double savedCrosshairZ;
+        public double[] savedPlaneOriginX;
+        public double[] savedPlaneOriginY;
+        public double[] savedPlaneOriginZ;
+        public double[] savedPaneZoom;
+        public double[] savedPanePanX;
+        public double[] savedPanePanY;
+        public double[] savedPaneAngle;
+        public bool[] savedPaneFlipH;
+        public bool[] savedPaneFlipV;
+        public double[] savedPaneCrosshairAngle;
         public List<Annotation>[] savedAnnotations;
-        public double savedCropLeft;
-        public double savedCropTop;
-        public double savedCropRight;
-        public double savedCropBottom;
-        public double savedRotationAngle;
-        public double savedMipThickness;
-        public double savedMipOffset;
-        public double savedBlendFactor;
-        public double savedOpacity;
-        public double savedRenderX;
-        public double savedRenderY;
-        public bool hasCameraState;
-        public double cameraX;
-        public double cameraY;
-        public double cameraZ;
-        public double cameraPitch;
-        public double cameraYaw;
-        public double cameraDistance;
+        public double savedAxis0X;
+        public double savedAxis0Y;
+        public double savedAxis0Z;
+        public double savedAxis1X;
+        public double savedAxis1Y;
+        public double savedAxis1Z;
+        public double savedAxis2X;
+        public double savedAxis2Y;
+        public double savedAxis2Z;
+        public double savedWindowWidth;
+        public double savedWindowLevel;
+        public bool savedCropEnabled;
+        public double savedCropMinX;
+        public double savedCropMaxX;
+        public double savedCropMinY;
+        public double savedCropMaxY;
+        public double savedCropMinZ;
+        public double savedCropMaxZ;
 
         internal void RestoreState()
         {
@@ -287,28 +287,28 @@ internal partial class MprWindow : Window
             try
             {
                 window.phase = phase;
-                window.isCropEditing = savedAutoFit;
-                window.CropFractionX = savedScale;
-                window.CropFractionY = savedOffsetX;
-                window.CropFractionZ = savedOffsetY;
-                window.CropCenterX = savedZoomLevel;
-                window.CropCenterY = savedRotation;
-                window.CropCenterZ = savedSliceSpacing;
-                window.crosshairX = savedCenter;
-                window.crosshairY = savedWidth;
-                window.crosshairZ = savedLevel;
+                window.isCropEditing = savedCropEditing;
+                window.CropFractionX = savedCropFractionX;
+                window.CropFractionY = savedCropFractionY;
+                window.CropFractionZ = savedCropFractionZ;
+                window.CropCenterX = savedCropCenterX;
+                window.CropCenterY = savedCropCenterY;
+                window.CropCenterZ = savedCropCenterZ;
+                window.crosshairX = savedCrosshairX;
+                window.crosshairY = savedCrosshairY;
+                window.crosshairZ = savedCrosshairZ;
                 for (int i = 0; i < 3; i++)
                 {
-                    window.PlaneOriginX[i] = savedZoom[i];
-                    window.PlaneOriginY[i] = savedPanX[i];
-                    window.PlaneOriginZ[i] = savedPanY[i];
-                    window.PaneZoom[i] = savedAngles[i];
-                    window.PanePanX[i] = savedSlab[i];
-                    window.PanePanY[i] = savedWindowCenter[i];
-                    window.PaneAngle[i] = savedWindowWidth[i];
-                    window.PaneFlipH[i] = savedFlipped[i];
-                    window.PaneFlipV[i] = savedInverted[i];
-                    window.PaneCrosshairAngle[i] = savedThickness[i];
+                    window.PlaneOriginX[i] = savedPlaneOriginX[i];
+                    window.PlaneOriginY[i] = savedPlaneOriginY[i];
+                    window.PlaneOriginZ[i] = savedPlaneOriginZ[i];
+                    window.PaneZoom[i] = savedPaneZoom[i];
+                    window.PanePanX[i] = savedPanePanX[i];
+                    window.PanePanY[i] = savedPanePanY[i];
+                    window.PaneAngle[i] = savedPaneAngle[i];
+                    window.PaneFlipH[i] = savedPaneFlipH[i];
+                    window.PaneFlipV[i] = savedPaneFlipV[i];
+                    window.PaneCrosshairAngle[i] = savedPaneCrosshairAngle[i];
                     // Each saved annotation list replaces the live one. First the old shapes are
                     // removed from the overlay canvas, so they do not stay drawn after the list no
                     // longer tracks them.
@@ -323,21 +323,21 @@ internal partial class MprWindow : Window
                     // indexing above throws.
                     window.PaneAnnotations[i].AddRange(savedAnnotations[i]);
                 }
-                window.Axis0X = savedCropLeft;
-                window.Axis0Y = savedCropTop;
-                window.Axis0Z = savedCropRight;
-                window.Axis1X = savedCropBottom;
-                window.Axis1Y = savedRotationAngle;
-                window.Axis1Z = savedMipThickness;
-                window.Axis2X = savedMipOffset;
-                window.Axis2Y = savedBlendFactor;
-                window.Axis2Z = savedOpacity;
-                window.windowWidth = savedRenderX;
-                window.windowLevel = savedRenderY;
-                // Without saved camera state the crop is reset, so no crop from the view being
+                window.Axis0X = savedAxis0X;
+                window.Axis0Y = savedAxis0Y;
+                window.Axis0Z = savedAxis0Z;
+                window.Axis1X = savedAxis1X;
+                window.Axis1Y = savedAxis1Y;
+                window.Axis1Z = savedAxis1Z;
+                window.Axis2X = savedAxis2X;
+                window.Axis2Y = savedAxis2Y;
+                window.Axis2Z = savedAxis2Z;
+                window.windowWidth = savedWindowWidth;
+                window.windowLevel = savedWindowLevel;
+                // Without a saved crop the crop is reset, so no crop from the view being
                 // replaced carries over.
-                if (hasCameraState)
-                    window.volume.SetCrop(cameraX, cameraY, cameraZ, cameraPitch, cameraYaw, cameraDistance);
+                if (savedCropEnabled)
+                    window.volume.SetCrop(savedCropMinX, savedCropMaxX, savedCropMinY, savedCropMaxY, savedCropMinZ, savedCropMaxZ);
                 else
                     window.volume.ResetCrop();
                 window.CropDragPane = -1;
