@@ -461,43 +461,43 @@ internal partial class RegistrationMprWindow : Window
         public double SavedCropFractionX;
         public double SavedCropFractionY;
         public double SavedCropFractionZ;
-        public double SavedOffsetX;
-        public double SavedOffsetY;
-        public double SavedOffsetZ;
-        public double SavedScaleX;
-        public double SavedScaleY;
-        public double SavedScaleZ;
+        public double SavedCenterX;
+        public double SavedCenterY;
+        public double SavedCenterZ;
+        public double SavedCursorX;
+        public double SavedCursorY;
+        public double SavedCursorZ;
         public double SavedZoom;
         public double SavedFixedWindowWidth;
         public double SavedFixedWindowLevel;
         public double SavedMovingWindowWidth;
         public double SavedMovingWindowLevel;
         public SliceTransform Alignment;
-        public bool SavedAutoAlign;
-        public bool SavedFlagB;
-        public double[] SavedPositionX;
-        public double[] SavedPositionY;
-        public double[] SavedPositionZ;
-        public double[] SavedSliderScales;
-        public double[] SavedWindowCenters;
-        public bool[] SavedInverted;
-        public bool[] SavedEnabledFlags;
+        public bool SavedComparing;
+        public bool SavedEllipseReady;
+        public double[] SavedViewOriginsX;
+        public double[] SavedViewOriginsY;
+        public double[] SavedViewOriginsZ;
+        public double[] SavedPanelCenters;
+        public double[] SavedOffsetValues;
+        public bool[] SavedDefaultFlipX;
+        public bool[] SavedDefaultFlipY;
         public double[] SavedPanOffsetsX;
         public double[] SavedPanOffsetsY;
-        public bool SavedHasCropA;
+        public bool SavedCropEnabled;
         public double SavedCropMinX;
-        public double SavedCropMinY;
-        public double SavedCropMinZ;
         public double SavedCropMaxX;
+        public double SavedCropMinY;
         public double SavedCropMaxY;
+        public double SavedCropMinZ;
         public double SavedCropMaxZ;
-        public bool SavedHasCropB;
-        public double SavedCropBMinX;
-        public double SavedCropBMinY;
-        public double SavedCropBMinZ;
-        public double SavedCropBMaxX;
-        public double SavedCropBMaxY;
-        public double SavedCropBMaxZ;
+        public bool SavedMovingCropEnabled;
+        public double SavedMovingCropMinX;
+        public double SavedMovingCropMaxX;
+        public double SavedMovingCropMinY;
+        public double SavedMovingCropMaxY;
+        public double SavedMovingCropMinZ;
+        public double SavedMovingCropMaxZ;
 
         internal void ApplySavedState()
         {
@@ -511,12 +511,12 @@ internal partial class RegistrationMprWindow : Window
                 Window.CropFractionX = SavedCropFractionX;
                 Window.CropFractionY = SavedCropFractionY;
                 Window.CropFractionZ = SavedCropFractionZ;
-                Window.CenterX = SavedOffsetX;
-                Window.CenterY = SavedOffsetY;
-                Window.CenterZ = SavedOffsetZ;
-                Window.CursorX = SavedScaleX;
-                Window.CursorY = SavedScaleY;
-                Window.CursorZ = SavedScaleZ;
+                Window.CenterX = SavedCenterX;
+                Window.CenterY = SavedCenterY;
+                Window.CenterZ = SavedCenterZ;
+                Window.CursorX = SavedCursorX;
+                Window.CursorY = SavedCursorY;
+                Window.CursorZ = SavedCursorZ;
                 Window.zoomScale = SavedZoom;
                 Window.fixedWindowWidth = SavedFixedWindowWidth;
                 Window.fixedWindowLevel = SavedFixedWindowLevel;
@@ -527,19 +527,19 @@ internal partial class RegistrationMprWindow : Window
                 Window.displayWindowWidth = SavedFixedWindowWidth;
                 Window.displayWindowLevel = SavedFixedWindowLevel;
                 Window.movingTransform.CopyFrom(Alignment);
-                Window.isComparing = SavedAutoAlign;
-                Window.ellipseReady = SavedFlagB;
+                Window.isComparing = SavedComparing;
+                Window.ellipseReady = SavedEllipseReady;
 
                 // Every saved array must hold at least three entries, one per view.
                 for (int i = 0; i < 3; i++)
                 {
-                    Window.ViewOriginsX[i] = SavedPositionX[i];
-                    Window.ViewOriginsY[i] = SavedPositionY[i];
-                    Window.ViewOriginsZ[i] = SavedPositionZ[i];
-                    Window.panelCenters[i] = SavedSliderScales[i];
-                    Window.offsetValuesA[i] = SavedWindowCenters[i];
-                    Window.defaultFlipX[i] = SavedInverted[i];
-                    Window.defaultFlipY[i] = SavedEnabledFlags[i];
+                    Window.ViewOriginsX[i] = SavedViewOriginsX[i];
+                    Window.ViewOriginsY[i] = SavedViewOriginsY[i];
+                    Window.ViewOriginsZ[i] = SavedViewOriginsZ[i];
+                    Window.panelCenters[i] = SavedPanelCenters[i];
+                    Window.offsetValuesA[i] = SavedOffsetValues[i];
+                    Window.defaultFlipX[i] = SavedDefaultFlipX[i];
+                    Window.defaultFlipY[i] = SavedDefaultFlipY[i];
                     Window.panOffsetsX[i] = SavedPanOffsetsX[i];
                     Window.panOffsetsY[i] = SavedPanOffsetsY[i];
                     if (Window.opacitySliders[i] != null)
@@ -549,13 +549,13 @@ internal partial class RegistrationMprWindow : Window
 
                 // When no crop was saved, the crop is reset, so no crop from the current state
                 // survives the restore.
-                if (SavedHasCropA)
-                    Window.Volume.SetCrop(SavedCropMinX, SavedCropMinY, SavedCropMinZ, SavedCropMaxX, SavedCropMaxY, SavedCropMaxZ);
+                if (SavedCropEnabled)
+                    Window.Volume.SetCrop(SavedCropMinX, SavedCropMaxX, SavedCropMinY, SavedCropMaxY, SavedCropMinZ, SavedCropMaxZ);
                 else
                     Window.Volume.ResetCrop();
 
-                if (SavedHasCropB)
-                    Window.movingVolume.SetCrop(SavedCropBMinX, SavedCropBMinY, SavedCropBMinZ, SavedCropBMaxX, SavedCropBMaxY, SavedCropBMaxZ);
+                if (SavedMovingCropEnabled)
+                    Window.movingVolume.SetCrop(SavedMovingCropMinX, SavedMovingCropMaxX, SavedMovingCropMinY, SavedMovingCropMaxY, SavedMovingCropMinZ, SavedMovingCropMaxZ);
                 else
                     Window.movingVolume.ResetCrop();
 
