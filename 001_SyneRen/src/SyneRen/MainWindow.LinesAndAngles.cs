@@ -20,36 +20,36 @@ namespace SyneRen
         // ---------------- Medição de ângulo entre duas linhas ----------------
 
         /// <summary>Cancela a medição de linhas em curso num painel.</summary>
-        private void CancelLineDrawing(ViewState a)
+        private void CancelLineDrawing(ViewState view)
         {
             if (measureLine != null)
             {
                 // Removal is wrapped in try/catch so that cancelling never throws, even if the
                 // element is no longer on this canvas.
-                try { a.canvas.Children.Remove(measureLine); } catch { }
+                try { view.canvas.Children.Remove(measureLine); } catch { }
                 measureLine = null;
             }
             if (previewLabel != null)
             {
-                try { a.canvas.Children.Remove(previewLabel); } catch { }
+                try { view.canvas.Children.Remove(previewLabel); } catch { }
                 previewLabel = null;
             }
-            a.dragStart = null;
+            view.dragStart = null;
             if (FirstLinePlaceholder != null)
             {
-                RemoveAnnotation(a, FirstLinePlaceholder);
+                RemoveAnnotation(view, FirstLinePlaceholder);
                 FirstLinePlaceholder = null;
             }
             ClearPendingOverlay();
         }
 
-        private void HandleLineClick(ViewState a, MouseButtonEventArgs e)
+        private void HandleLineClick(ViewState view, MouseButtonEventArgs e)
         {
             // A right click abandons the whole angle measurement at any step, including the
             // placeholder line.
             if (e.ChangedButton == MouseButton.Right)
             {
-                CancelLineDrawing(a);
+                CancelLineDrawing(view);
                 statusText.Text = Localizer.Choose(StringTable.GetString409(), StringTable.GetString410());
                 return;
             }
@@ -58,9 +58,9 @@ namespace SyneRen
                 return;
             }
 
-            Point view = e.GetPosition(a.canvas);
+            Point viewPoint = e.GetPosition(view.canvas);
             // Clicks outside the image are rejected without advancing the step.
-            if (!TryViewportToImage(a, view.X, view.Y, out double ix, out double iy))
+            if (!TryViewportToImage(view, viewPoint.X, viewPoint.Y, out double ix, out double iy))
             {
                 statusText.Text = Localizer.Choose(StringTable.GetString411(), StringTable.GetString412());
                 return;
@@ -72,60 +72,60 @@ namespace SyneRen
             // preview start from taking the next click as an endpoint.
             if (TpaClickStep == 0)
             {
-                a.dragStart = view;
-                a.lastPoint = image;
-                ShowPreview(a, view);
+                view.dragStart = viewPoint;
+                view.lastPoint = image;
+                ShowPreview(view, viewPoint);
                 TpaClickStep = 1;
                 statusText.Text = Localizer.Choose(StringTable.GetString413(), StringTable.GetString414());
                 return;
             }
             // The view points are used for drawing, and the image points are used for the angle
             // and apex calculation.
-            if (TpaClickStep == 1 && a.dragStart.HasValue)
+            if (TpaClickStep == 1 && view.dragStart.HasValue)
             {
-                startViewPoint = a.dragStart.Value;
-                startImagePoint = a.lastPoint;
-                endViewPoint = view;
+                startViewPoint = view.dragStart.Value;
+                startImagePoint = view.lastPoint;
+                endViewPoint = viewPoint;
                 endImagePoint = image;
-                ClearPreview(a);
+                ClearPreview(view);
                 // A dashed placeholder for line 1 stays on screen until line 2 is finished. It is
                 // removed at step 3 before the final measurement is drawn.
-                FirstLinePlaceholder = DrawLineAnnotation(a, startViewPoint, endViewPoint);
+                FirstLinePlaceholder = DrawLineAnnotation(view, startViewPoint, endViewPoint);
                 TpaClickStep = 2;
                 statusText.Text = Localizer.Choose(StringTable.GetString415(), StringTable.GetString416());
                 return;
             }
             if (TpaClickStep == 2)
             {
-                a.dragStart = view;
-                a.lastPoint = image;
-                ShowPreview(a, view);
+                view.dragStart = viewPoint;
+                view.lastPoint = image;
+                ShowPreview(view, viewPoint);
                 TpaClickStep = 3;
                 statusText.Text = Localizer.Choose(StringTable.GetString417(), StringTable.GetString418());
                 return;
             }
-            if (TpaClickStep == 3 && a.dragStart.HasValue)
+            if (TpaClickStep == 3 && view.dragStart.HasValue)
             {
-                secondStartViewPoint = a.dragStart.Value;
-                secondStartImagePoint = a.lastPoint;
-                secondEndViewPoint = view;
+                secondStartViewPoint = view.dragStart.Value;
+                secondStartImagePoint = view.lastPoint;
+                secondEndViewPoint = viewPoint;
                 secondEndImagePoint = image;
-                ClearPreview(a);
+                ClearPreview(view);
                 if (FirstLinePlaceholder != null)
                 {
-                    RemoveAnnotation(a, FirstLinePlaceholder);
+                    RemoveAnnotation(view, FirstLinePlaceholder);
                     FirstLinePlaceholder = null;
                 }
                 // TpaClickStep is not reset here. It relies on ClearPendingOverlay to do this.
-                DrawAngleMeasurement(a);
+                DrawAngleMeasurement(view);
                 ClearPendingOverlay();
             }
         }
 
         /// <summary>Desenha a primeira linha (tracejada) enquanto se espera pela segunda.</summary>
-        private Annotation DrawLineAnnotation(ViewState a, Point start, Point end)
+        private Annotation DrawLineAnnotation(ViewState view, Point start, Point end)
         {
-            PushUndoMeasurement(a);
+            PushUndoMeasurement(view);
             var brush = new SolidColorBrush(ColorStore.GetToolColorOrDefault(0, accentColor));
             double thickness = Math.Max(0.5, lineThickness);
             var line = new Line
@@ -146,7 +146,7 @@ namespace SyneRen
                 IsHitTestVisible = true,
                 Cursor = Cursors.Hand
             };
-            PositionLabelOnLine(a, label, start, end, 0);
+            PositionLabelOnLine(view, label, start, end, 0);
 
             var annotation = new Annotation
             {
@@ -156,33 +156,33 @@ namespace SyneRen
             };
             annotation.visuals.Add(line);
             annotation.visuals.Add(label);
-            AttachItem(a, annotation);
+            AttachItem(view, annotation);
             statusText.Text = Localizer.Choose(StringTable.GetString421(), StringTable.GetString422());
             return annotation;
         }
 
-        private void RemoveAnnotation(ViewState a, Annotation annotation)
+        private void RemoveAnnotation(ViewState view, Annotation annotation)
         {
             // The annotation is removed from its label group, and the group is dropped once empty
             // so no empty lists remain.
-            if (a.overlays.TryGetValue(annotation.label, out var list))
+            if (view.overlays.TryGetValue(annotation.label, out var list))
             {
                 list.Remove(annotation);
                 if (list.Count == 0)
                 {
-                    a.overlays.Remove(annotation.label);
+                    view.overlays.Remove(annotation.label);
                 }
             }
             foreach (UIElement element in annotation.visuals)
             {
-                try { a.canvas.Children.Remove(element); } catch { }
-                a.visuals.Remove(element);
+                try { view.canvas.Children.Remove(element); } catch { }
+                view.visuals.Remove(element);
             }
             // Clearing the selection prevents a deleted annotation from still being treated as
             // selected.
-            if (ReferenceEquals(a.selectedAnnotation, annotation))
+            if (ReferenceEquals(view.selectedAnnotation, annotation))
             {
-                a.selectedAnnotation = null;
+                view.selectedAnnotation = null;
             }
         }
 
@@ -223,9 +223,9 @@ namespace SyneRen
             return Math.Acos(Math.Abs(Math.Clamp(nx * ux + ny * uy, -1, 1))) * 180 / Math.PI;
         }
 
-        private void DrawAngleMeasurement(ViewState a)
+        private void DrawAngleMeasurement(ViewState view)
         {
-            var (sx, sy) = GetPixelSpacing(a, true);
+            var (sx, sy) = GetPixelSpacing(view, true);
             double angle = AngleBetween(startImagePoint, endImagePoint, secondStartImagePoint, secondEndImagePoint, sx, sy);
 
             double dx1 = endImagePoint.X - startImagePoint.X;
@@ -285,13 +285,13 @@ namespace SyneRen
 
             // All seven points must map to the canvas. If any one fails, nothing is drawn and no
             // undo entry is pushed.
-            if (!TryImageToCanvas(a, apex.X, apex.Y, out double cx, out double cy)
-                || !TryImageToCanvas(a, startImagePoint.X, startImagePoint.Y, out double firstX1, out double firstY1)
-                || !TryImageToCanvas(a, endImagePoint.X, endImagePoint.Y, out double firstX2, out double firstY2)
-                || !TryImageToCanvas(a, normalStart.X, normalStart.Y, out double normalX1, out double normalY1)
-                || !TryImageToCanvas(a, normalEnd.X, normalEnd.Y, out double normalX2, out double normalY2)
-                || !TryImageToCanvas(a, secondStartImagePoint.X, secondStartImagePoint.Y, out double secondX1, out double secondY1)
-                || !TryImageToCanvas(a, secondEndImagePoint.X, secondEndImagePoint.Y, out double secondX2, out double secondY2))
+            if (!TryImageToCanvas(view, apex.X, apex.Y, out double cx, out double cy)
+                || !TryImageToCanvas(view, startImagePoint.X, startImagePoint.Y, out double firstX1, out double firstY1)
+                || !TryImageToCanvas(view, endImagePoint.X, endImagePoint.Y, out double firstX2, out double firstY2)
+                || !TryImageToCanvas(view, normalStart.X, normalStart.Y, out double normalX1, out double normalY1)
+                || !TryImageToCanvas(view, normalEnd.X, normalEnd.Y, out double normalX2, out double normalY2)
+                || !TryImageToCanvas(view, secondStartImagePoint.X, secondStartImagePoint.Y, out double secondX1, out double secondY1)
+                || !TryImageToCanvas(view, secondEndImagePoint.X, secondEndImagePoint.Y, out double secondX2, out double secondY2))
             {
                 statusText.Text = Localizer.Choose(StringTable.GetString411(), StringTable.GetString412());
                 return;
@@ -300,7 +300,7 @@ namespace SyneRen
             Point center = new Point(cx, cy);
             // The undo entry is pushed only after the mapping has succeeded, so a failed attempt
             // leaves no empty undo step.
-            PushUndoMeasurement(a);
+            PushUndoMeasurement(view);
             var firstBrush = new SolidColorBrush(ColorStore.GetToolColorOrDefault(0, accentColor));
             var normalBrush = new SolidColorBrush(ColorStore.GetToolColorOrDefault(1, accentColor));
             var secondBrush = new SolidColorBrush(ColorStore.GetToolColorOrDefault(2, accentColor));
@@ -390,7 +390,7 @@ namespace SyneRen
             annotation.visuals.Add(arc);
             annotation.visuals.Add(vertex);
             annotation.visuals.Add(label);
-            AttachItem(a, annotation);
+            AttachItem(view, annotation);
             SelectToolWithStatus(text);
         }
 
@@ -463,28 +463,28 @@ namespace SyneRen
             }
         }
 
-        private void CancelToolDrawing(ViewState a)
+        private void CancelToolDrawing(ViewState view)
         {
             if (measureLine != null)
             {
-                try { a.canvas.Children.Remove(measureLine); } catch { }
+                try { view.canvas.Children.Remove(measureLine); } catch { }
                 measureLine = null;
             }
             if (previewLabel != null)
             {
-                try { a.canvas.Children.Remove(previewLabel); } catch { }
+                try { view.canvas.Children.Remove(previewLabel); } catch { }
                 previewLabel = null;
             }
-            a.dragStart = null;
+            view.dragStart = null;
             ClearCrosshair();
         }
 
-        private void HandleVhsVlasClick(ViewState a, Tool tool, MouseButtonEventArgs e)
+        private void HandleVhsVlasClick(ViewState view, Tool tool, MouseButtonEventArgs e)
         {
             bool vhs = tool == Tool.Vhs;
             if (e.ChangedButton == MouseButton.Right)
             {
-                CancelToolDrawing(a);
+                CancelToolDrawing(view);
                 statusText.Text = vhs
                     ? Localizer.Choose(StringTable.GetString427(), StringTable.GetString428())
                     : Localizer.Choose(StringTable.GetString425(), StringTable.GetString426());
@@ -495,8 +495,8 @@ namespace SyneRen
                 return;
             }
 
-            Point view = e.GetPosition(a.canvas);
-            if (!TryViewportToImage(a, view.X, view.Y, out double ix, out double iy))
+            Point viewPoint = e.GetPosition(view.canvas);
+            if (!TryViewportToImage(view, viewPoint.X, viewPoint.Y, out double ix, out double iy))
             {
                 statusText.Text = (vhs ? StringTable.GetString430() : StringTable.GetString429())
                     + Localizer.Choose(StringTable.GetString274(), StringTable.GetString275());
@@ -515,27 +515,27 @@ namespace SyneRen
 
             if (VhsVlasClickStep == first)
             {
-                a.dragStart = view;
-                a.lastPoint = image;
-                ShowPreview(a, view);
+                view.dragStart = viewPoint;
+                view.lastPoint = image;
+                ShowPreview(view, viewPoint);
                 VhsVlasClickStep = first + 1;
                 statusText.Text = vhs
                     ? Localizer.Choose(StringTable.GetString433(), StringTable.GetString434())
                     : Localizer.Choose(StringTable.GetString431(), StringTable.GetString432());
                 return;
             }
-            if (VhsVlasClickStep == first + 1 && a.dragStart.HasValue)
+            if (VhsVlasClickStep == first + 1 && view.dragStart.HasValue)
             {
-                toolStartViewPoint = a.dragStart.Value;
-                primaryStart = a.lastPoint;
-                toolEndViewPoint = view;
+                toolStartViewPoint = view.dragStart.Value;
+                primaryStart = view.lastPoint;
+                toolEndViewPoint = viewPoint;
                 primaryEnd = image;
-                ClearPreview(a);
-                DrawDimension(a, toolStartViewPoint, toolEndViewPoint, primaryStart, primaryEnd,
+                ClearPreview(view);
+                DrawDimension(view, toolStartViewPoint, toolEndViewPoint, primaryStart, primaryEnd,
                     vhs ? StringTable.GetString226() : Localizer.Choose(StringTable.GetString435(), StringTable.GetString436()));
                 // The distance is measured again through MeasureDistance so that uncalibrated
                 // images fall back to plain pixel length.
-                primaryLength = MeasureDistance(a, primaryStart, primaryEnd);
+                primaryLength = MeasureDistance(view, primaryStart, primaryEnd);
                 VhsVlasClickStep = first + 2;
                 statusText.Text = vhs
                     ? Localizer.Choose(StringTable.GetString439(), StringTable.GetString440())
@@ -544,31 +544,31 @@ namespace SyneRen
             }
             if (vhs && VhsVlasClickStep == secondLineStep)
             {
-                a.dragStart = view;
-                a.lastPoint = image;
-                ShowPreview(a, view);
+                view.dragStart = viewPoint;
+                view.lastPoint = image;
+                ShowPreview(view, viewPoint);
                 VhsVlasClickStep = secondLineStep + 1;
                 statusText.Text = Localizer.Choose(StringTable.GetString441(), StringTable.GetString442());
                 return;
             }
-            if (vhs && VhsVlasClickStep == secondLineStep + 1 && a.dragStart.HasValue)
+            if (vhs && VhsVlasClickStep == secondLineStep + 1 && view.dragStart.HasValue)
             {
-                secondToolStartViewPoint = a.dragStart.Value;
-                secondToolStartImagePoint = a.lastPoint;
-                secondToolEndViewPoint = view;
+                secondToolStartViewPoint = view.dragStart.Value;
+                secondToolStartImagePoint = view.lastPoint;
+                secondToolEndViewPoint = viewPoint;
                 secondToolEndImagePoint = image;
-                ClearPreview(a);
-                DrawDimension(a, secondToolStartViewPoint, secondToolEndViewPoint, secondToolStartImagePoint, secondToolEndImagePoint, StringTable.GetString443());
-                secondToolLength = MeasureDistance(a, secondToolStartImagePoint, secondToolEndImagePoint);
+                ClearPreview(view);
+                DrawDimension(view, secondToolStartViewPoint, secondToolEndViewPoint, secondToolStartImagePoint, secondToolEndImagePoint, StringTable.GetString443());
+                secondToolLength = MeasureDistance(view, secondToolStartImagePoint, secondToolEndImagePoint);
                 VhsVlasClickStep = markerStep;
                 statusText.Text = Localizer.Choose(StringTable.GetString444(), StringTable.GetString445());
                 return;
             }
             if (VhsVlasClickStep == markerStep)
             {
-                markerViewPoint = view;
+                markerViewPoint = viewPoint;
                 anchorStart = image;
-                DrawCrosshair(a, view);
+                DrawCrosshair(view, viewPoint);
                 VhsVlasClickStep = confirmStep;
                 statusText.Text = (vhs ? StringTable.GetString430() : StringTable.GetString429())
                     + Localizer.Choose(StringTable.GetString446(), StringTable.GetString447());
@@ -576,14 +576,14 @@ namespace SyneRen
             }
             if (VhsVlasClickStep == confirmStep)
             {
-                confirmViewPoint = view;
+                confirmViewPoint = viewPoint;
                 anchorEnd = image;
-                BuildMeasurement(a, vhs);
+                BuildMeasurement(view, vhs);
             }
         }
 
         /// <summary>Linha e rótulo provisórios a partir do primeiro clique.</summary>
-        private void ShowPreview(ViewState a, Point p)
+        private void ShowPreview(ViewState view, Point p)
         {
             measureLine = new Line
             {
@@ -600,30 +600,30 @@ namespace SyneRen
                 FontWeight = FontWeights.SemiBold,
                 IsHitTestVisible = false
             };
-            a.canvas.Children.Add(measureLine);
-            a.canvas.Children.Add(previewLabel);
+            view.canvas.Children.Add(measureLine);
+            view.canvas.Children.Add(previewLabel);
             // Counter-scaling keeps the preview text the same screen size at any zoom.
-            ApplyCounterScale(previewLabel, a);
-            PositionLabelAtPoint(a, previewLabel, p, 8, -8);
+            ApplyCounterScale(previewLabel, view);
+            PositionLabelAtPoint(view, previewLabel, p, 8, -8);
         }
 
-        private void ClearPreview(ViewState a)
+        private void ClearPreview(ViewState view)
         {
             if (measureLine != null)
             {
-                try { a.canvas.Children.Remove(measureLine); } catch { }
+                try { view.canvas.Children.Remove(measureLine); } catch { }
                 measureLine = null;
             }
             if (previewLabel != null)
             {
-                try { a.canvas.Children.Remove(previewLabel); } catch { }
+                try { view.canvas.Children.Remove(previewLabel); } catch { }
                 previewLabel = null;
             }
-            a.dragStart = null;
+            view.dragStart = null;
         }
 
         /// <summary>Pequena cruz de 12 px no ponto indicado.</summary>
-        private void DrawCrosshair(ViewState a, Point p)
+        private void DrawCrosshair(ViewState view, Point p)
         {
             SolidColorBrush brush = CreateColorBrush();
             double thickness = Math.Max(0.5, lineThickness);
@@ -641,20 +641,20 @@ namespace SyneRen
                 StrokeThickness = thickness / GetCurrentScale(),
                 IsHitTestVisible = false
             };
-            a.canvas.Children.Add(horizontal);
-            a.canvas.Children.Add(vertical);
+            view.canvas.Children.Add(horizontal);
+            view.canvas.Children.Add(vertical);
             crosshairElements.Add(horizontal);
             crosshairElements.Add(vertical);
         }
 
         /// <summary>Régua com marcas nas pontas; devolve o comprimento medido.</summary>
-        private double DrawDimension(ViewState a, Point viewStart, Point viewEnd, Point imageStart, Point imageEnd, string title)
+        private double DrawDimension(ViewState view, Point viewStart, Point viewEnd, Point imageStart, Point imageEnd, string title)
         {
-            PushUndoMeasurement(a);
-            ResolveSpacing(a);
+            PushUndoMeasurement(view);
+            ResolveSpacing(view);
             // The label uses whatever spacing ResolveSpacing left on the view, so uncalibrated
             // images show a pixel-based length.
-            double length = PixelSpacingReader.Distance(imageStart.X, imageStart.Y, imageEnd.X, imageEnd.Y, a.scaleX, a.scaleY);
+            double length = PixelSpacingReader.Distance(imageStart.X, imageStart.Y, imageEnd.X, imageEnd.Y, view.scaleX, view.scaleY);
             SolidColorBrush brush = CreateColorBrush();
             double thickness = Math.Max(0.5, lineThickness);
             // The tick half-length grows with line thickness: thickness 1 gives 6 px to each side.
@@ -695,14 +695,14 @@ namespace SyneRen
             };
             var label = new TextBlock
             {
-                Text = title + StringTable.GetString276() + FormatMeasurement(length, a.hasFocus),
+                Text = title + StringTable.GetString276() + FormatMeasurement(length, view.hasFocus),
                 Foreground = brush,
                 FontSize = 14,
                 FontWeight = FontWeights.SemiBold,
                 IsHitTestVisible = true,
                 Cursor = Cursors.Hand
             };
-            PositionLabelOnLine(a, label, viewStart, viewEnd, 0);
+            PositionLabelOnLine(view, label, viewStart, viewEnd, 0);
 
             var annotation = new Annotation
             {
@@ -714,51 +714,51 @@ namespace SyneRen
             annotation.visuals.Add(startTick);
             annotation.visuals.Add(endTick);
             annotation.visuals.Add(label);
-            AttachItem(a, annotation);
+            AttachItem(view, annotation);
             statusText.Text = title + StringTable.GetString276() + label.Text;
             return length;
         }
 
         /// <summary>Obtém o espaçamento de pixel do ficheiro ou, em alternativa, da geometria.</summary>
-        private void ResolveSpacing(ViewState a)
+        private void ResolveSpacing(ViewState view)
         {
-            if (!string.IsNullOrEmpty(a.filePath))
+            if (!string.IsNullOrEmpty(view.filePath))
             {
-                var (rowSpacing, colSpacing, found) = PixelSpacingReader.ReadPixelSpacing(a.filePath);
+                var (rowSpacing, colSpacing, found) = PixelSpacingReader.ReadPixelSpacing(view.filePath);
                 // A zero or negative spacing from the file is ignored.
                 if (found && rowSpacing > 0 && colSpacing > 0)
                 {
-                    a.scaleX = rowSpacing;
-                    a.scaleY = colSpacing;
-                    a.hasFocus = true;
+                    view.scaleX = rowSpacing;
+                    view.scaleY = colSpacing;
+                    view.hasFocus = true;
                 }
             }
             // Geometry is tried only when the file gave no usable spacing.
-            if (!a.hasFocus || a.scaleX <= 0 || a.scaleY <= 0)
+            if (!view.hasFocus || view.scaleX <= 0 || view.scaleY <= 0)
             {
-                ImageGeometry geometry = a.Geometry;
+                ImageGeometry geometry = view.Geometry;
                 if (geometry != null && geometry.Valid && geometry.RowSpacing > 0 && geometry.ColSpacing > 0)
                 {
                     // Ignora o espaçamento 1×1.
                     if (!(Math.Abs(geometry.RowSpacing - 1) < 1e-9) || !(Math.Abs(geometry.ColSpacing - 1) < 1e-9))
                     {
-                        a.scaleX = geometry.RowSpacing;
-                        a.scaleY = geometry.ColSpacing;
-                        a.hasFocus = true;
+                        view.scaleX = geometry.RowSpacing;
+                        view.scaleY = geometry.ColSpacing;
+                        view.hasFocus = true;
                     }
                 }
             }
         }
 
-        private double MeasureDistance(ViewState a, Point start, Point end)
+        private double MeasureDistance(ViewState view, Point start, Point end)
         {
-            ResolveSpacing(a);
+            ResolveSpacing(view);
             // The negated comparisons also reject NaN spacing.
-            if (!a.hasFocus || !(a.scaleX > 0) || !(a.scaleY > 0))
+            if (!view.hasFocus || !(view.scaleX > 0) || !(view.scaleY > 0))
             {
                 return Distance(start, end);
             }
-            return PixelSpacingReader.Distance(start.X, start.Y, end.X, end.Y, a.scaleX, a.scaleY);
+            return PixelSpacingReader.Distance(start.X, start.Y, end.X, end.Y, view.scaleX, view.scaleY);
         }
 
         private static double Distance(Point a, Point b)
@@ -772,7 +772,7 @@ namespace SyneRen
         /// Calcula as pontas (em coordenadas do painel) de um ou dois segmentos paralelos a
         /// origin→direction, com o comprimento físico quando o espaçamento é conhecido.
         /// </summary>
-        private bool ComputeDimensionEnds(ViewState a, bool both, Point origin, Point direction,
+        private bool ComputeDimensionEnds(ViewState view, bool both, Point origin, Point direction,
             double physicalA, double physicalB, double pixelA, double pixelB,
             out Point startA, out Point endA, out Point startB, out Point endB)
         {
@@ -800,12 +800,12 @@ namespace SyneRen
             double nx = -uy;
             double ny = ux;
 
-            ResolveSpacing(a);
-            bool calibrated = a.hasFocus && a.scaleX > 0 && a.scaleY > 0;
+            ResolveSpacing(view);
+            bool calibrated = view.hasFocus && view.scaleX > 0 && view.scaleY > 0;
             if (calibrated)
             {
-                double colSpacing = a.scaleY;
-                double rowSpacing = a.scaleX;
+                double colSpacing = view.scaleY;
+                double rowSpacing = view.scaleX;
                 // This is the physical length of one image-pixel step along the unit direction.
                 // Dividing a physical length by it gives pixels. For example, 0.2 mm columns along
                 // pure X turn 10 mm into 50 px.
@@ -829,8 +829,8 @@ namespace SyneRen
             Point firstEnd = new Point(firstStart.X + ux * lenA, firstStart.Y + uy * lenA);
             // The method returns false as soon as any endpoint cannot be mapped. The out points
             // then keep whatever was set before.
-            if (!TryImageToCanvas(a, firstStart.X, firstStart.Y, out double sax, out double say)
-                || !TryImageToCanvas(a, firstEnd.X, firstEnd.Y, out double eax, out double eay))
+            if (!TryImageToCanvas(view, firstStart.X, firstStart.Y, out double sax, out double say)
+                || !TryImageToCanvas(view, firstEnd.X, firstEnd.Y, out double eax, out double eay))
             {
                 return false;
             }
@@ -844,8 +844,8 @@ namespace SyneRen
 
             Point secondStart = new Point(origin.X + nx * gap / 2, origin.Y + ny * gap / 2);
             Point secondEnd = new Point(secondStart.X + ux * lenB, secondStart.Y + uy * lenB);
-            if (!TryImageToCanvas(a, secondStart.X, secondStart.Y, out double sbx, out double sby)
-                || !TryImageToCanvas(a, secondEnd.X, secondEnd.Y, out double ebx, out double eby))
+            if (!TryImageToCanvas(view, secondStart.X, secondStart.Y, out double sbx, out double sby)
+                || !TryImageToCanvas(view, secondEnd.X, secondEnd.Y, out double ebx, out double eby))
             {
                 return false;
             }
