@@ -234,12 +234,17 @@ internal static class EchoReportParser
     /// <summary>Reads the column layout from the table's header row, or from its first row.</summary>
     public static ColumnMap? FindColumnMap(Table table)
     {
+        var headerRow = FindHeaderRow(table);
+        if (headerRow == null) return null;
+        return ParseColumnMap(headerRow.Cells.Select(GetCellText).ToList());
+    }
+
+    private static TableRow? FindHeaderRow(Table table)
+    {
         var rows = table.RowGroups.SelectMany(static g => g.Rows).ToList();
         // The tagged header row is preferred; when no row is tagged, the first row is read as the
         // header.
-        var headerRow = rows.FirstOrDefault(static r => Equals(r.Tag, FlowDocumentConverter.HeaderRowTag)) ?? rows.FirstOrDefault();
-        if (headerRow == null) return null;
-        return ParseColumnMap(headerRow.Cells.Select(GetCellText).ToList());
+        return rows.FirstOrDefault(static r => Equals(r.Tag, FlowDocumentConverter.HeaderRowTag)) ?? rows.FirstOrDefault();
     }
 
     /// <summary>Scans a FlowDocument for Echo tables and fills the calculated cells. Returns whether any cell changed.</summary>
@@ -252,8 +257,7 @@ internal static class EchoReportParser
         foreach (var table in EnumerateTables(document.Blocks))
         {
             var columnMap = FindColumnMap(table);
-            var allRows = table.RowGroups.SelectMany(static g => g.Rows).ToList();
-            var headerRow = allRows.FirstOrDefault(static r => Equals(r.Tag, FlowDocumentConverter.HeaderRowTag)) ?? allRows.FirstOrDefault();
+            var headerRow = FindHeaderRow(table);
             foreach (var rg in table.RowGroups)
                 foreach (var row in rg.Rows)
                 {
